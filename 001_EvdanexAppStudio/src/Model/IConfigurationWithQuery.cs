@@ -1,0 +1,18 @@
+using Evdanex.AppStudio.Apps;
+using Evdanex.AppStudio.Attributes;
+using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Exceptions;
+
+namespace Evdanex.AppStudio.Model
+{
+    /// <summary>
+    /// IConfigurationWithQuery.
+    /// </summary>
+    public interface IConfigurationWithQuery
+    {
+        /// <summary>
+        /// Query has a setter, so the whole MobileQuery can be replaced, not only edited.
+        /// </summary>
+        MobileQuery Query { get; set; }
+    }
+}

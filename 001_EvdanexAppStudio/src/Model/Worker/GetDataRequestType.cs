@@ -1,0 +1,26 @@
+using System;
+using System.Runtime.Serialization;
+
+namespace Evdanex.AppStudio.Model.Worker {
+
+    /// <summary>
+    /// Flags combine, so DataItems | TotalCount equals 3 and requests items together with their
+    /// count.
+    /// </summary>
+    [DataContract]
+    [Flags]
+    public enum GetDataRequestType {
+        [EnumMember]
+        DataItems=1,
+
+        [EnumMember]
+        TotalCount = 2,
+
+        [EnumMember]
+        OnlyKeys = 4,
+        
+        [EnumMember]
+        Internal=8
+    }
+
+}

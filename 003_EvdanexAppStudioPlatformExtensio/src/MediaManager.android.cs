@@ -1,0 +1,312 @@
+using System;
+using System.Threading.Tasks;
+using Android.Media;
+using Java.Nio;
+using Evdanex.AppStudio.IO;
+using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Media;
+
+namespace Evdanex.AppStudio.Platform.Extensions
+{
+    abstract class FileMediaSourceBase : MediaSource
+    {
+        private Exception _initException;
+
+
+        private readonly System.Threading.ManualResetEventSlim _whenReady = new System.Threading.ManualResetEventSlim();
+
+        private CircularBuffer<float> _decodeBuffers;
+        private readonly Threading.SemaphoreSafe _bufferInput = new Threading.SemaphoreSafe(DecodeBufferCount, DecodeBufferCount);
+        private readonly Threading.SemaphoreSafe _bufferOutput = new Threading.SemaphoreSafe(0, DecodeBufferCount);
+        private const int DecodeBufferCount = 2;
+        private float[] _readBuffer;
+        private int _readIndex;
+
+        private readonly object _lockAddSample = new object();
+        private float[] _writeBuffer;
+        private int _writeIndex = 0;
+
+        protected FileMediaSourceBase(SmartFile smartFile)
+        {
+            Name = smartFile.Name;
+
+            Threading.SmartDispatcher.RunDetachedTask(() =>
+            {
+                BackgroundExtract(smartFile);
+            });
+
+            _whenReady.Wait();
+
+            if (_initException != null)
+            {
+                throw _initException;
+            }
+        }
+
+        protected abstract void BackgroundExtract(SmartFile smartFile);
+
+        protected override async Task FillBufferAsync(float[] buffer)
+        {
+            for (int n = 0; n < buffer.Length; n++)
+            {
+                if (_readBuffer == null)
+                {
+                    await _bufferOutput.WaitAsync().ConfigureAwait(false);
+                    _readBuffer = _decodeBuffers.GetReadBuffer();
+                }
+
+                buffer[n] = _readBuffer[_readIndex++];
+
+                if (_readIndex == _readBuffer.Length)
+                {
+                    _decodeBuffers.EnqueueReadBuffer(_readBuffer);
+
+                    _bufferInput.Release();
+                    _readBuffer = null;
+
+                    _readIndex = 0;
+                }
+            }
+        }
+
+        protected void FinalizeInit(double sampleRate, short channelCount, TimeSpan duration)
+        {
+            MediaInfo = new MediaInfo
+            {
+                SampleRate = sampleRate,
+                ChannelCount = channelCount,
+                Duration = duration
+            };
+
+            DurationInSamples = (int)(MediaInfo.SampleRate * MediaInfo.ChannelCount * Duration.TotalSeconds);
+            _decodeBuffers = new CircularBuffer<float>((int)(MediaInfo.SampleRate * MediaInfo.ChannelCount / 20.0));
+            _whenReady.Set();
+        }
+
+        protected void FinalizeInitException(Exception ex)
+        {
+            _initException = ex;
+            _whenReady.Set();
+        }
+
+        protected void AddSample(float s)
+        {
+            lock (_lockAddSample)
+            {
+                if (_writeBuffer == null)
+                {
+                    _bufferInput.Wait();
+                    _writeBuffer = _decodeBuffers.GetWriteBuffer();
+                }
+
+                _writeBuffer[_writeIndex++] = s;
+
+                if (_writeIndex == _writeBuffer.Length)
+                {
+                    _decodeBuffers.EnqueueWriteBuffer(_writeBuffer);
+                    _bufferOutput.Release();
+                    _writeBuffer = null;
+                    _writeIndex = 0;
+                }
+            }
+        }
+
+        protected void ResetDecodeBuffers()
+        {
+            lock (_lockAddSample)
+            {
+                if (_writeBuffer != null)
+                {
+                    _decodeBuffers.EnqueueReadBuffer(_writeBuffer);
+
+                    _bufferInput.Release();
+                    _writeBuffer = null;
+
+                    _writeIndex = 0;
+                }
+            }
+        }
+    }
+
+    class FileMediaSource : FileMediaSourceBase
+    {
+        private MediaExtractor _extractor;
+
+        public FileMediaSource(SmartFile smartFile) : base(smartFile)
+        {
+
+        }
+
+        protected override void BackgroundExtract(SmartFile smartFile)
+        {
+            try
+            {
+                using (MediaExtractor extractor = _extractor = new MediaExtractor())
+                {
+                    string filePath = smartFile.Path;
+                    if (filePath == null)
+                    {
+                        string tmpDir = System.IO.Path.Combine(MobileHost.Configuration.StorageRootDirectory, "tmp");
+                        if (!System.IO.Directory.Exists(tmpDir))
+                        {
+                            System.IO.Directory.CreateDirectory(tmpDir);
+                        }
+
+                        filePath = System.IO.Path.Combine(tmpDir, "mediaplayer.tmp");
+
+                        using (var inputStream = smartFile.OpenStreamForRead())
+                        using (var outputStream = System.IO.File.Create(filePath))
+                        {
+                            inputStream.CopyTo(outputStream);
+                        }
+                    }
+
+                    extractor.SetDataSource(filePath);
+
+                    var codec = CreateMediaCodec(extractor, out var format);
+
+                    FinalizeInit(format.GetInteger("sample-rate"), (short) format.GetInteger("channel-count"), TimeSpan.FromTicks(format.GetLong("durationUs") * 10000L / 1000L));
+
+                    bool firstLoop = true;
+
+                    using (codec)
+                    {
+                        codec.Start();
+
+                        bool isExtracting = false;
+                        for (;;)
+                        {
+                            if (!isExtracting)
+                            {
+                                int inBufIndex = codec.DequeueInputBuffer(10000);
+                                if (inBufIndex >= 0)
+                                {
+                                    var inBuf = codec.GetInputBuffer(inBufIndex);
+                                    int size = extractor.ReadSampleData(inBuf, 0);
+
+                                    if (size < 0)
+                                    {
+                                        if (firstLoop)
+                                        {
+                                            extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
+                                        }
+                                        else
+                                        {
+                                            codec.QueueInputBuffer(inBufIndex, 0, 0, 0, MediaCodecBufferFlags.EndOfStream);
+                                            isExtracting = true;
+                                        }
+                                    }
+                                    else
+                                    {
+                                        codec.QueueInputBuffer(inBufIndex, 0, size, extractor.SampleTime, 0);
+                                        extractor.Advance();
+                                    }
+                                }
+                            }
+
+                            var info = new MediaCodec.BufferInfo();
+                            int outIndex = codec.DequeueOutputBuffer(info, 10000);
+                            if (outIndex >= 0)
+                            {
+                                if (info.Flags == 0 && info.Size > 0)
+                                {
+                                    ByteBuffer outBuf = codec.GetOutputBuffer(outIndex);
+                                    MediaFormat outForamt = codec.GetOutputFormat(outIndex);
+
+                                    Encoding encoding = Encoding.Pcm16bit;
+
+                                    try
+                                    {
+                                        if (outForamt.ContainsKey("pcm-encoding"))
+                                        {
+                                            encoding = (Encoding) outForamt.GetInteger("pcm-encoding");
+                                        }
+                                    }
+                                    catch
+                                    {
+                                    }
+
+                                    switch (encoding)
+                                    {
+                                        case Encoding.Pcm8bit:
+                                            for (int i = 0; i < info.Size; i++)
+                                            {
+                                                sbyte sample = outBuf.Get(info.Offset + i);
+                                                AddSample(AppStudio.Extensions.MediaPlayer.Pcm8ToFloat(sample));
+                                            }
+                                            break;
+
+                                        case Encoding.Pcm16bit:
+                                            for (int i = 0; i < info.Size; i += 2)
+                                            {
+                                                short sample = outBuf.GetShort(info.Offset + i);
+                                                AddSample(AppStudio.Extensions.MediaPlayer.Pcm16ToFloat(sample));
+                                            }
+                                            break;
+
+                                        case Encoding.PcmFloat:
+                                            for (int i = 0; i < info.Size; i += 4)
+                                            {
+                                                float sample = outBuf.GetFloat(info.Offset + i);
+                                                AddSample(sample);
+                                            }
+                                            break;
+                                    }
+
+                                    codec.ReleaseOutputBuffer(outIndex, false);
+                                }
+
+                                if (info.Flags.HasFlag(MediaCodecBufferFlags.EndOfStream))
+                                {
+                                    break;
+                                }
+                            }
+                        }
+
+                        codec.Stop();
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                FinalizeInitException(ex);
+            }
+        }
+
+        private static MediaCodec CreateMediaCodec(MediaExtractor extractor, out MediaFormat format)
+        {
+            MediaCodec codec = null;
+
+            format = null;
+
+            for (var i = 0; i < extractor.TrackCount; ++i)
+            {
+                format = extractor.GetTrackFormat(i);
+                string mime = format.GetString(MediaFormat.KeyMime);
+                if (mime.StartsWith("audio/"))
+                {
+                    extractor.SelectTrack(i);
+                    codec = MediaCodec.CreateDecoderByType(mime);
+                    codec.Configure(format, null, null, 0);
+                    break;
+                }
+            }
+
+            if (codec == null)
+            {
+                throw new Exception("No decoder for file format");
+            }
+
+            return codec;
+        }
+
+        public override void Reset()
+        {
+            base.Reset();
+
+            ResetDecodeBuffers();
+
+            _extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
+        }
+    }
+}
