@@ -10,7 +10,7 @@ using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
+using static Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;

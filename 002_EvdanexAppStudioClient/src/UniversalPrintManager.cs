@@ -9,7 +9,7 @@ using Evdanex.AppStudio.Client.Designer;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Views.RootFrame;
+using static Evdanex.AppStudio.Client.Views.RootFrame;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Extensions.Text;

@@ -10,7 +10,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Exceptions;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
 using NLog;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Util;
 using System.Diagnostics;
 using Evdanex.AppStudio.Net;
 

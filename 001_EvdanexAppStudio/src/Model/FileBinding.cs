@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Runtime.Serialization;
 
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Generator;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Net;
 

@@ -1,7 +1,4 @@
-using Evdanex.AppStudio.Apps;
-using Evdanex.AppStudio.Attributes;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Exceptions;
 
 namespace Evdanex.AppStudio.Model
 {

@@ -1,8 +1,5 @@
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Application;
-using Evdanex.AppStudio.Attributes;
-using Evdanex.AppStudio.Helpers;
 using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Model

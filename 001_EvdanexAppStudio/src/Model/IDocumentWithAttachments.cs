@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Evdanex.AppStudio.Attributes;
 
 namespace Evdanex.AppStudio.Model
 {

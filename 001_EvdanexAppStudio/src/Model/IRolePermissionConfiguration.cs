@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Attributes;
 
 namespace Evdanex.AppStudio.Model
 {

@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Helpers;
 using Evdanex.AppStudio.Model.Database;
 
 namespace Evdanex.AppStudio.Model

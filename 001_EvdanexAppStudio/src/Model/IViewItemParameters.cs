@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Application;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 

@@ -14,7 +14,6 @@ using NLog;
 using static Evdanex.AppStudio.Runtime.ValidationException;
 using TimeZoneConverter;
 using Evdanex.AppStudio.Net;
-using Evdanex.AppStudio.Model.Activities.Expressions;
 using Evdanex.AppStudio.Extensions;
 
 namespace Evdanex.AppStudio.Model

@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model.Activities;
-using Evdanex.AppStudio.Model.Activities.Expressions;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Serialization;

@@ -3,7 +3,6 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Data;
 using System.Runtime;
-using Evdanex.AppStudio.Data.Collections;
 using System.Threading;
 
 namespace Evdanex.AppStudio.Model

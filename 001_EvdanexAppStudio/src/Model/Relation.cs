@@ -1,5 +1,4 @@
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Model.Native;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -2,7 +2,6 @@ using Ical.Net;
 using Ical.Net.CalendarComponents;
 using Ical.Net.DataTypes;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Metadata;
 using Evdanex.AppStudio.Runtime.Model;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.ExpressionsCore.Converters;
 using Newtonsoft.Json;
 using NLog;
 using System;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Evdanex.AppStudio.Runtime.Serialization;
 using Evdanex.AppStudio.IO;
 using System.IO;
-using Evdanex.AppStudio.Services;
 
 namespace Evdanex.AppStudio.Net
 {

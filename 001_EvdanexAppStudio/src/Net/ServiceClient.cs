@@ -3,7 +3,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Runtime;
 using NLog;
-using Evdanex.AppStudio.Globalization;
 using Evdanex.AppStudio.Runtime.Serialization;
 
 namespace Evdanex.AppStudio.Net

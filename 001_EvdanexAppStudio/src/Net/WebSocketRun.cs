@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using System.IO;
 using System.Runtime.Serialization.Json;
-using Evdanex.AppStudio.Util;
 using Evdanex.AppStudio.Model;
 
 namespace Evdanex.AppStudio.Net

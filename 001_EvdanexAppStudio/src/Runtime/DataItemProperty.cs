@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.BarCode;
 using Evdanex.AppStudio.Runtime.View;
 using Evdanex.AppStudio.Threading;
 using Newtonsoft.Json;

@@ -11,7 +11,6 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Runtime.Data;
-using Evdanex.AppStudio.Runtime.Exceptions;
 using Evdanex.AppStudio.Runtime.Serialization;
 using Evdanex.AppStudio.Threading;
 using NLog;

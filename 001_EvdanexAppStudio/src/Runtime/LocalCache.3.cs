@@ -15,20 +15,10 @@ using Newtonsoft.Json;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Communication;
 using Evdanex.AppStudio.Model.Database;
-using Evdanex.AppStudio.Model.Sales;
-using Evdanex.AppStudio.Model.Schema;
 using Evdanex.AppStudio.Model.Worker;
-using Evdanex.AppStudio.ObjectExpressionVisitor;
 using Evdanex.AppStudio.Runtime.Data;
-using Evdanex.AppStudio.Runtime.Annotations;
 using Evdanex.AppStudio.Runtime.Serialization;
-using Evdanex.AppStudio.Utility;
 using Evdanex.AppStudio.Threading;
-using Evdanex.AppStudio.Expressions;
-using Evdanex.AppStudio.Worker;
-using Evdanex.AppStudio.Model.Businesslogic;
-using Evdanex.AppStudio.Model.Form;
-using Evdanex.AppStudio.Runtime.FormControls;
 
 namespace Evdanex.AppStudio.Runtime
 {

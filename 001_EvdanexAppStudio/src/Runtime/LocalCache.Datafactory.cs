@@ -1,8 +1,6 @@
-using Evdanex.AppStudio.Collections.Extensions;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Extensions.Counters;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.Communication.Primitives;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Runtime.Data;

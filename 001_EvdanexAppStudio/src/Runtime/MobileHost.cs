@@ -10,7 +10,6 @@ using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Extensions.DependencyInjection;
-using Evdanex.AppStudio.Util;
 
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;

@@ -2,8 +2,6 @@ using Evdanex.AppStudio.Extensions;
 using Justification = System.Diagnostics.CodeAnalysis.SuppressMessageAttribute;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;
-using Evdanex.AppStudio.UI.Model;
-using Evdanex.AppStudio.UI.Services;
 using System.Threading.Tasks;
 using System;
 using System.Runtime.CompilerServices;

@@ -4,7 +4,6 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Security;
-using Evdanex.AppStudio.UI.Services;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Net;
 using System;

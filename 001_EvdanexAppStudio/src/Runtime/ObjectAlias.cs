@@ -2,11 +2,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.UI.Controls;
-using Evdanex.AppStudio.UI.Helpers;
-using Evdanex.AppStudio.UI.Model;
-using Evdanex.AppStudio.UI.Services;
-using Evdanex.AppStudio.UI.Views;
 using Evdanex.AppStudio.Net;
 
 namespace Evdanex.AppStudio.Runtime

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Extensions.ClassExtensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Runtime.Data;

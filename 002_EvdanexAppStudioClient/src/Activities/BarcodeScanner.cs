@@ -1,7 +1,6 @@
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Runtime.Resources;
 using Evdanex.AppStudio.Threading;
 using NLog;
 using System;

@@ -13,7 +13,7 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Client.Converters;
-using Evdanex.AppStudio.Runtime.Model.SystemSettings;
+using static Evdanex.AppStudio.Runtime.Model.SystemSettings;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Threading;
 using static Evdanex.AppStudio.Runtime.MobileHost;

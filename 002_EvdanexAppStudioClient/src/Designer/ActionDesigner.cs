@@ -1,6 +1,6 @@
 using Evdanex.AppStudio.Client.Designer.Views;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
+using static Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using System;

@@ -8,9 +8,7 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Models;
 using System.Linq;
-using Evdanex.AppStudio.Client.Menus;
 using static Evdanex.AppStudio.Client.Designer.Menus.DesignerMenus;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 

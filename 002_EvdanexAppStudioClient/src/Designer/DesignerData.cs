@@ -1,5 +1,4 @@
 using Evdanex.AppStudio.Client.Designer.Converters;
-using Evdanex.AppStudio.Client.Designer.Data;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;

@@ -2,19 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.Actions;
 using Evdanex.AppStudio.Client.Converters;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Pages.Common;
-using Evdanex.AppStudio.Client.ViewModels.Common;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Client.ViewModels.Common.Controls;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Border = Evdanex.AppStudio.Client.Views.Border;
-using Evdanex.AppStudio.Model.Views;
 
 namespace Evdanex.AppStudio.Client.Designer
 {

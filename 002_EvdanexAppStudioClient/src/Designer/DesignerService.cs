@@ -5,7 +5,6 @@ using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Extensions.Counters;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.Common;
 using Evdanex.AppStudio.Model.Communication;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Evdanex.AppStudio.Client.Builders;
-using Evdanex.AppStudio.Client.Designer.Exceptions;
 using Evdanex.AppStudio.Client.Designer.Views;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Layouts;

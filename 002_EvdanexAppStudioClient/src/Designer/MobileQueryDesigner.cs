@@ -4,7 +4,7 @@ using System.ComponentModel;
 using Xamarin.Forms;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
+using static Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Designer.Views;

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Evdanex.AppStudio.Client.Designer.Menus;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Menus;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Extensions;

@@ -1,6 +1,5 @@
 namespace Evdanex.AppStudio.Client.Designer
 {
-    using BaseClient;
     using Layouts;
     using Evdanex.AppStudio.Extensions;
     using Evdanex.AppStudio.Model;

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Extensions;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Layouts;

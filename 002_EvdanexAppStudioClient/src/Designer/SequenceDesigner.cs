@@ -2,18 +2,14 @@ using System;
 using System.Linq;
 using Xamarin.Forms;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Models;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Designer;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Designer.Controls;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Renderers;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Views.Common;
-using Evdanex.AppStudio.Client.Views.DynamicView;
+using static Evdanex.AppStudio.Client.Views.DynamicView;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;

@@ -4,19 +4,10 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Xamarin.Forms;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Client.Forms;
-using Evdanex.AppStudio.Client.Wizards;
-using Evdanex.AppStudio.Client.Selectors;
-using Evdanex.AppStudio.Client.Translation;
-using Evdanex.AppStudio.Client.PropertyEditors;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Services;
-using Evdanex.AppStudio.Client.Exporting;
-using Evdanex.Platform;
 using Evdanex.AppStudio.Client.Views;
 using ZXing.Net.Mobile.Forms;
 using Evdanex.AppStudio.Client.Converters;
-using Evdanex.AppStudio.Designers;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 
 namespace Evdanex.AppStudio.Client.Designer

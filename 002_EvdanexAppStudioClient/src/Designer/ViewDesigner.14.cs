@@ -1,7 +1,6 @@
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.IO;
-using Evdanex.AppStudio.Localization;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Threading;

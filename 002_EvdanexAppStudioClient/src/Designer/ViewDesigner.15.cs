@@ -7,25 +7,15 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
-using Evdanex.AppStudio.Base;
 using Evdanex.AppStudio.Client.Extensions;
-using Evdanex.AppStudio.Client.Images;
-using Evdanex.AppStudio.Client.Localization;
-using Evdanex.AppStudio.Client.Styles;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Views.Common;
-using Evdanex.AppStudio.Client.Views.DataItems;
-using Evdanex.AppStudio.Client.Views.SearchViews;
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Holders;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Reports;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Diagnostics;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Services;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 
 namespace Evdanex.AppStudio.Client.Designer

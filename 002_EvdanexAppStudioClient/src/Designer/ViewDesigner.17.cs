@@ -1,27 +1,17 @@
 using Evdanex.AppStudio;
 using Evdanex.AppStudio.Client;
-using Evdanex.AppStudio.Client.Controls;
-using Evdanex.AppStudio.Client.Common;
-using Evdanex.AppStudio.Client.Designer.Tools;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Main;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Commands;
-using Evdanex.AppStudio.Runtime.Commands.ViewNavigation;
-using Evdanex.AppStudio.Runtime.GraphQL;
-using Evdanex.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Runtime.ViewNavigations;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Client.Services;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 
 namespace Evdanex.AppStudio.Client.Designer

@@ -10,9 +10,6 @@ using System.Linq;
 using Evdanex.AppStudio.Client.Extensions;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Client.Converters;
-using Evdanex.AppStudio.Client.IconSelector;
-using Evdanex.AppStudio.Client.Views.PropertyMaps;
-using Evdanex.AppStudio.Client.Styles;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 using Picker = Evdanex.AppStudio.Client.Views.Picker;
 

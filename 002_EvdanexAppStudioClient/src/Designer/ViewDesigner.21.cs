@@ -1,7 +1,5 @@
 using System;
 using System.ComponentModel;
-using Evdanex.AppStudio.ComponentModel;
-using Evdanex.AppStudio.Client.Converters.Common;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Client.Layouts;
 

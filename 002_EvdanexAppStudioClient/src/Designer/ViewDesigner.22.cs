@@ -11,11 +11,8 @@ using Evdanex.AppStudio.Client.Converters;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Extensions;
-using Evdanex.AppStudio.Client.Designer.Pages;
-using Evdanex.AppStudio.Client.Client.Classes;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Client.Pages.Common;
-using Evdanex.AppStudio.Client.Designer.Pages.Common;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 
 namespace Evdanex.AppStudio.Client.Designer

@@ -4,7 +4,6 @@ using ClientLayouts = Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Net;
-using Evdanex.AppStudio.Resources.Controls;
 using Evdanex.AppStudio.Runtime.Model;
 using System;
 using Xamarin.Forms;

@@ -1,12 +1,9 @@
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Helpers;
-using Evdanex.AppStudio.Client.Designer.Properties;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Models;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Contracts;
 using Evdanex.AppStudio.Runtime.Model;
 
 using System;

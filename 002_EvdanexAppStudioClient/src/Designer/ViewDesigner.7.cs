@@ -17,8 +17,6 @@ using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Diagnostics;
-using Evdanex.AppStudio.Helpers;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using Layout = Evdanex.AppStudio.Model.Layout;
 using Picker = Evdanex.AppStudio.Client.Views.Picker;

@@ -6,7 +6,6 @@ using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Pages.Common;
-using Evdanex.AppStudio.Client.ValueConverters;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;

@@ -3,7 +3,6 @@ using Evdanex.AppStudio.Client.Designer.Views;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.Utilities;
 
 namespace Evdanex.AppStudio.Client.Designer
 {

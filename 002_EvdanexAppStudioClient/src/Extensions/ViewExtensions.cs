@@ -5,7 +5,6 @@ using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Client.Binding;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Views.Common;

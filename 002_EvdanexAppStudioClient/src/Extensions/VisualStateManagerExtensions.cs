@@ -1,4 +1,4 @@
-using Evdanex.AppStudio.Client.Views.DynamicView;
+using static Evdanex.AppStudio.Client.Views.DynamicView;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;

@@ -7,7 +7,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Extensions;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
 using System;

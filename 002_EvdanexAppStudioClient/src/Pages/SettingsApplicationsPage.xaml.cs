@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Pages.Common;
-using Evdanex.AppStudio.Client.Services;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Extensions;

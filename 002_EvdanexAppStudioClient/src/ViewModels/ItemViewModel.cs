@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Xamarin.Forms;
 using System.Linq;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Functions;
 using Evdanex.AppStudio.Model;
 using TimeZoneConverter;
 using Evdanex.AppStudio.Extensions;

@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.Automation;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Security;

@@ -16,7 +16,6 @@ namespace Evdanex.AppStudio.Client.ViewModels
     using Evdanex.AppStudio.Client.Views;
     using Evdanex.AppStudio.Client.Extensions;
     using Evdanex.AppStudio.Client.Builders;
-    using Evdanex.AppStudio.Client.Controls;
     using Evdanex.AppStudio.Client.Pages.Common;
     using Xamarin.Forms;
     using System.Reactive.Concurrency;

@@ -1,7 +1,6 @@
 using System;
 using System.Reactive;
 using System.Windows.Input;
-using Evdanex.AppStudio.Client.Behaviors;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Layouts;

@@ -6,7 +6,6 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Threading;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Client.Layouts.Converters;
 
 // ReSharper disable SuggestVarOrType_SimpleTypes
 

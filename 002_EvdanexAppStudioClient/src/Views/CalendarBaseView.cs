@@ -4,7 +4,6 @@ using Evdanex.AppStudio.Client.Helpers;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Items;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
 using NLog;

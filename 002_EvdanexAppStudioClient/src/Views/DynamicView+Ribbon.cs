@@ -1,7 +1,6 @@
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Layouts.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;

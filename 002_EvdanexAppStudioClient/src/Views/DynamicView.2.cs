@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Resources;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Client.Views.Internal;

@@ -6,34 +6,22 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Client.Controls.Xamarin;
-using Evdanex.AppStudio.Client.Controls;
-using Evdanex.AppStudio.Client.Device;
 using Evdanex.AppStudio.Client.Designer;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Designer.Views;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Helpers;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Menu.ViewModels;
-using Evdanex.AppStudio.Client.Views.Cells;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Generic;
-using Evdanex.AppStudio.Runtime.Helpers;
 using Evdanex.AppStudio.Runtime.View;
 using Evdanex.AppStudio.Runtime.Weak;
-using Evdanex.AppStudio.Recognizer;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Client.Builders;
-using Evdanex.AppStudio.Client.Controls.Behaviors;
-using Evdanex.AppStudio.Client.Layouts.Extensions;
-using Evdanex.AppStudio.Client.Views.Extensions;
-using Evdanex.AppStudio.Requests;
 
 namespace Evdanex.AppStudio.Client.Views
 {

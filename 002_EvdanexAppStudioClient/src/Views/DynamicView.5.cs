@@ -3,7 +3,6 @@ using System;
 using Xamarin.Forms;
 
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Layouts.Base;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.View;
@@ -13,8 +12,6 @@ using System.Reactive.Linq;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Net;
-using Evdanex.AppStudio.Client.Dialogs;
-using Evdanex.AppStudio.Transfer;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Threading;
 

@@ -1,7 +1,6 @@
 using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
-using Evdanex.AppStudio.Client.Helpers.Common;
 using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;

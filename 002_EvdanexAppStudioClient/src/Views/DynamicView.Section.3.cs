@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Client.Behaviors;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Designer;
 using Evdanex.AppStudio.Client.Extensions;
@@ -11,10 +10,7 @@ using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Mobile.Extensions;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.CoreExtensions;
-using Evdanex.AppStudio.Runtime.AppData;
 using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Pages.Common;
@@ -22,9 +18,6 @@ using System.Reactive.Linq;
 using Evdanex.AppStudio.Runtime.View;
 using System.Reactive.Subjects;
 using HorizontalAlignment = Evdanex.AppStudio.Model.HorizontalAlignment;
-using Evdanex.AppStudio.Model.Controls.ObjectList;
-using Evdanex.AppStudio.Client.Views.Common.Renderers;
-using Evdanex.AppStudio.Client.Model;
 using Evdanex.AppStudio.Client.Views.Internal;
 
 namespace Evdanex.AppStudio.Client.Views

@@ -6,7 +6,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Helpers;
-using Evdanex.AppStudio.Client.Internal.Extensions;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.View;

@@ -17,11 +17,9 @@ using Evdanex.AppStudio.Runtime.Model;
 using System.Runtime.CompilerServices;
 using Evdanex.AppStudio.Runtime;
 using System.Linq;
-using Evdanex.AppStudio.Client.Populators;
 using Evdanex.AppStudio.Net;
 using System.Xml.Linq;
 using Evdanex.AppStudio.Client.Converters;
-using Evdanex.AppStudio.Client.Layouts.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Client.Views.Common;
 

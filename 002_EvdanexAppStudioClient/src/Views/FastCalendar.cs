@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Client.Builders;
-using Evdanex.AppStudio.Client.Colors;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.ViewModels;

@@ -4,14 +4,12 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Text.RegularExpressions;
 using Xamarin.Forms;
-using Evdanex.AppStudio.Login;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Threading;
-using Evdanex.AppStudio.Client.Themes;
 using Evdanex.AppStudio.Model.Activities;
 
 namespace Evdanex.AppStudio.Client.Views

@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
-using Evdanex.AppStudio.Client.Pages.Controls;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;

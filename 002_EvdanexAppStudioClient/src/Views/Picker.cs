@@ -13,7 +13,7 @@ using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Model.MobileStyleText;
+using static Evdanex.AppStudio.Model.MobileStyleText;
 #endregion
 
 namespace Evdanex.AppStudio.Client.Views

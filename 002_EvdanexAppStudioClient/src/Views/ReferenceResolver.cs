@@ -8,7 +8,7 @@ using Xamarin.Forms;
 
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Model.MobileObjectProperty;
+using static Evdanex.AppStudio.Model.MobileObjectProperty;
 
 namespace Evdanex.AppStudio.Client.Views
 {

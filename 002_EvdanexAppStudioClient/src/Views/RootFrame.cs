@@ -2,7 +2,6 @@ using Evdanex.AppStudio.Client.Builders;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Pages.Common;
-using Evdanex.AppStudio.Client.Runtime;
 using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;

@@ -9,7 +9,6 @@ using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Threading.Extensions;
 using Xamarin.Forms;
 using ImageSource = Evdanex.AppStudio.Model.MobileImage;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
@@ -17,10 +16,8 @@ using System.Runtime.CompilerServices;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.Client.ViewModels;
-using Evdanex.AppStudio.Client.Pages.Dynamic;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Client.Builders;
-using Evdanex.AppStudio.Client.Tools;
 using Evdanex.AppStudio.Client.Designer;
 using Evdanex.AppStudio.Model;
 

@@ -2,7 +2,6 @@ using Evdanex.AppStudio.Client.Converters;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
-using Evdanex.AppStudio.Themes;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 

@@ -14,7 +14,7 @@ using HtmlAgilityPack;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.ReportFactory;
+using static Evdanex.AppStudio.Runtime.ReportFactory;
 using Newtonsoft.Json;
 using ZXing;
 

@@ -1,5 +1,3 @@
-using Evdanex.AppStudio.Attributes;
-using Evdanex.AppStudio.Diagnostics;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.Runtime;

@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Attributes;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;

@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Attributes;
 using Evdanex.AppStudio.Runtime;
 using System.Collections.Generic;
 using System.Linq;

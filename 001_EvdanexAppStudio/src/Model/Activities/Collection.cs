@@ -1,5 +1,4 @@
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Serialization;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using Evdanex.AppStudio.Extensions.Text;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Security;
-using Evdanex.AppStudio.Services.Client;
 using NLog;
 
 namespace Evdanex.AppStudio.Model.Activities

@@ -26,7 +26,6 @@ using System.Runtime.CompilerServices;
 using MobileUser = Evdanex.AppStudio.Runtime.User;
 using System.IO;
 using System.Diagnostics;
-using Text;
 
 namespace Evdanex.AppStudio.Model.Activities
 {

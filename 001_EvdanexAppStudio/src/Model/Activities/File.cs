@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.UX;
 
 namespace Evdanex.AppStudio.Model.Activities
 {

@@ -1,5 +1,4 @@
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Model.Designer;
 using Evdanex.AppStudio.Runtime;
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Model.Designer;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using System;

@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model.Communication;
-using Evdanex.AppStudio.Model.Designer;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using System;

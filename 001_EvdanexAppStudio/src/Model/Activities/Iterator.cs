@@ -2,7 +2,6 @@
 
 using NLog;
 using Evdanex.AppStudio.Model.Communication;
-using Evdanex.AppStudio.Model.Designer;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;

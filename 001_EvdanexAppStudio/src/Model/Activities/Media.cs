@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
-using Evdanex.AppStudio.Resources;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Media;
 using System;

@@ -10,7 +10,6 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Extensions.Text;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Expressions;
 
 namespace Evdanex.AppStudio.Model.Activities
 {

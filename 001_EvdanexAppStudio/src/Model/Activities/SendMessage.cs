@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Collections;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Model;

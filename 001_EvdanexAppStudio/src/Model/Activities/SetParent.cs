@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 
-using Evdanex.AppStudio.Common;
-using Evdanex.AppStudio.Models;
-using Evdanex.AppStudio.Resources;
 using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Model.Activities

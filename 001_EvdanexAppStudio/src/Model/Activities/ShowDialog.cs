@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Serialization;
 
 namespace Evdanex.AppStudio.Model.Activities {
     [ActivityCategory(ActivityCategory.UserInterface)]

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Services.UserExperience;
 
 namespace Evdanex.AppStudio.Model.Activities {
     [ActivityCategory(ActivityCategory.UserInterface)]

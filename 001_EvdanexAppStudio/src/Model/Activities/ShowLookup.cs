@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Linq;
 using Evdanex.AppStudio.Extensions;
-using Evdanex.AppStudio.Services.UserExperience;
-using Evdanex.AppStudio.Serialization;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.View;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Text;
 using System.Threading.Tasks;
 using System.Linq;
-using Evdanex.AppStudio.Expressions;
 using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Model.Activities {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using Evdanex.AppStudio.Services;
 
 namespace Evdanex.AppStudio.Model.Communication
 {

@@ -1,9 +1,6 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Extensions.Counters;
-using Evdanex.AppStudio.Extensions.StreamExtensions;
-using Evdanex.AppStudio.Helpers;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Serialization.Bson;
 using NLog;
 using System;
 using System.Collections;

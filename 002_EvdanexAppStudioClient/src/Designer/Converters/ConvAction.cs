@@ -1,5 +1,3 @@
-using Evdanex.AppStudio.Client.Designer.Output;
-using Evdanex.AppStudio.Model.Scripting;
 using Evdanex.AppStudio.Runtime;
 using System;
 using System.Threading.Tasks;

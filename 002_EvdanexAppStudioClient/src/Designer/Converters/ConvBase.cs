@@ -1,7 +1,5 @@
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Client.Designer.Output;
-using Evdanex.AppStudio.Client.Designer.Input;
 using System;
 using System.Threading.Tasks;
 

@@ -5,7 +5,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Client.Designer.Output;
 
 namespace Evdanex.AppStudio.Client.Designer.Converters
 {

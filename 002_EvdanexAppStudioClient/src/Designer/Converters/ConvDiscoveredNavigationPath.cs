@@ -2,7 +2,6 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using System;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Client.Designer.Output;
 
 namespace Evdanex.AppStudio.Client.Designer.Converters
 {

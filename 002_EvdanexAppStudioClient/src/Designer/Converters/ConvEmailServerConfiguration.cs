@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Client.Designer.Input;
 
 namespace Evdanex.AppStudio.Client.Designer.Converters
 {

@@ -3,7 +3,6 @@ using Evdanex.AppStudio.Runtime;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Evdanex.AppStudio.Client.Designer.Input;
 
 namespace Evdanex.AppStudio.Client.Designer.Converters
 {

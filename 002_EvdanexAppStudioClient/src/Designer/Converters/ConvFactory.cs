@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using AM = Evdanex.AppStudio.Model;
 using AR = Evdanex.AppStudio.Runtime;
 using System.Reflection;
-using Evdanex.AppStudio.Client.Designer.Services;
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 
 namespace Evdanex.AppStudio.Client.Designer.Converters

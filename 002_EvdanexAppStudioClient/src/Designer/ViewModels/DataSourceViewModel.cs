@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Model;
-using Evdanex.AppStudio.Api.Db2;
 
 namespace Evdanex.AppStudio.Client.Designer.ViewModels
 {

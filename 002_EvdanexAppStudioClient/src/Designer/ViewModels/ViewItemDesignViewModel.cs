@@ -1,6 +1,6 @@
 using Evdanex.AppStudio.Client.Designer.ViewModels;
 using Evdanex.AppStudio.Client.Layouts;
-using Evdanex.AppStudio.Client.Views.DynamicView;
+using static Evdanex.AppStudio.Client.Views.DynamicView;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;

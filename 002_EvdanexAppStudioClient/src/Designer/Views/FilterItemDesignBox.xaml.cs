@@ -16,7 +16,6 @@ using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Builders;
-using Evdanex.AppStudio.Client.Renderers;
 using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Designer.Views;
 using Label = Evdanex.AppStudio.Client.Views.Label;

@@ -5,7 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using DataLoader;
+using static Evdanex.AppStudio.Client.DataLoader;
 using Evdanex.AppStudio.Client.Layouts;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Model;

@@ -1,15 +1,9 @@
 using System.ComponentModel;
 using System.Diagnostics;
-using Evdanex.AppStudio.Client.Commands.Tree.Activities;
 using Evdanex.AppStudio.Client.Extensions;
-using Evdanex.AppStudio.Client.Resources;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
-using Evdanex.AppStudio.Model.Extensions;
-using Evdanex.AppStudio.Model.Resources;
-using Evdanex.AppStudio.Model.Tree;
-using Evdanex.AppStudio.Model.Tree.Activities;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;
 

@@ -5,7 +5,6 @@ using System.Text;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
-using Evdanex.AppStudio.Model.Extensions;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;
 

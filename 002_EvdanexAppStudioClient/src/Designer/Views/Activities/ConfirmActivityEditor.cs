@@ -1,4 +1,3 @@
-using Evdanex.AppStudio.Client.Resources;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Model.Activities;
 using Xamarin.Forms;

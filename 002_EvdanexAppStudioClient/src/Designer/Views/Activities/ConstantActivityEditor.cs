@@ -1,6 +1,5 @@
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
-using Evdanex.AppStudio.ObjectBrowser.Activities;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;
 

@@ -3,7 +3,6 @@ using Xamarin.Forms;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Client.Views;
-using Evdanex.AppStudio.Client.Views.v1;
 
 namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 {

@@ -36,7 +36,7 @@ using Evdanex.AppStudio.Threading;
 using Evdanex.AppStudio.Platform.Extensions;
 using Plugin.LatestVersion;
 using Evdanex.AppStudio.Client;
-using Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
+using static Evdanex.AppStudio.Client.Views.Common.LayoutSettings;
 using Newtonsoft.Json;
 
 using Label = Evdanex.AppStudio.Client.Views.Label;
