@@ -2,7 +2,12 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using Evdanex.AppStudio.IO;
+using Evdanex.AppStudio.Security;
 using Evdanex.AppStudio.Threading;
 using Xunit;
 
@@ -133,6 +138,48 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal(bytes, File.ReadAllBytes(copy));
             sf.Dispose();
             Assert.False(File.Exists(copy));
+        }
+
+        [Fact]
+        public void PasswordHashVerifiesOnlyTheSamePassword()
+        {
+            var hash = Password.ComputeHash("s3cret!");
+            Assert.True(Password.VerifyHash("s3cret!", hash));
+            Assert.False(Password.VerifyHash("s3cret?", hash));
+            // A random salt makes two hashes of one password differ; both verify.
+            var hash2 = Password.ComputeHash("s3cret!");
+            Assert.NotEqual(hash, hash2);
+            Assert.True(Password.VerifyHash("s3cret!", hash2));
+            // A given salt gives a repeatable hash; a stored value that is not a hash is refused.
+            var salt = new byte[] { 1, 2, 3, 4, 5 };
+            Assert.Equal(SimpleHash.ComputeHash("a", "SHA256", salt), SimpleHash.ComputeHash("a", "SHA256", salt));
+            Assert.False(SimpleHash.VerifyHash("a", "SHA512", "not base64!"));
+            Assert.False(SimpleHash.VerifyHash("a", "SHA512", Convert.ToBase64String(new byte[10])));
+        }
+
+        [Fact]
+        public void XAdESSignatureCoversDocumentAndSignedProperties()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Test Doctor", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+
+            var signed = Evdanex.AppStudio.Security.Signature.SignWithXAdES(cert, "<doc><item>1</item></doc>");
+
+            bool Verify(string xml)
+            {
+                var doc = new XmlDocument { PreserveWhitespace = true };
+                doc.LoadXml(xml);
+                var signedXml = new SignedXml(doc);
+                signedXml.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+                return signedXml.CheckSignature(cert, true);
+            }
+
+            Assert.True(Verify(signed));
+            Assert.Contains("SignedProperties", signed);
+            Assert.Contains(Convert.ToBase64String(SHA256.HashData(cert.RawData)), signed);
+            Assert.False(Verify(signed.Replace("<item>1</item>", "<item>2</item>")));
+            Assert.False(Verify(signed.Replace("SigningTime>2", "SigningTime>1")));
         }
 
         private sealed class ForwardOnlyStream : MemoryStream

@@ -3,12 +3,21 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Input;
+using System.Xml.Linq;
+using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Weak;
+using SkiaSharp;
 
 namespace Evdanex.AppStudio.Extensions
 {
@@ -296,6 +305,194 @@ namespace Evdanex.AppStudio.Extensions
                 copied += read;
                 progress?.Invoke(copied, total);
             }
+        }
+
+        #endregion
+
+        #region Dictionaries
+
+        /// <summary>
+        /// A shallow copy with the same comparer.
+        /// </summary>
+        public static Dictionary<TKey, TValue> Clone<TKey, TValue>(this Dictionary<TKey, TValue> dictionary)
+            => new Dictionary<TKey, TValue>(dictionary, dictionary.Comparer);
+
+        #endregion
+
+        #region Text, dates and versions
+
+        /// <summary>
+        /// The lines of the text, split at "\r\n", "\r" or "\n"; a null text has no lines.
+        /// </summary>
+        public static string[] SplitLines(this string text)
+        {
+            if (text == null)
+                return Array.Empty<string>();
+            return text.Split(new[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+        }
+
+        /// <summary>
+        /// Encrypts the text with the registered <see cref="IDataProtection"/>, the salt as entropy;
+        /// the result is Base64. Null stays null.
+        /// </summary>
+        public static string Protect(this string text, byte[] salt)
+        {
+            if (text == null)
+                return null;
+            var protection = ServiceProvider.Instance.GetServices<IDataProtection>();
+            return Convert.ToBase64String(protection.Protect(Encoding.UTF8.GetBytes(text), salt));
+        }
+
+        /// <summary>
+        /// Reverses <see cref="Protect"/> with the same salt. Null stays null.
+        /// </summary>
+        public static string Unprotect(this string protectedText, byte[] salt)
+        {
+            if (protectedText == null)
+                return null;
+            var protection = ServiceProvider.Instance.GetServices<IDataProtection>();
+            return Encoding.UTF8.GetString(protection.Unprotect(Convert.FromBase64String(protectedText), salt));
+        }
+
+        public static Age ToAge(this DateTime birthDate, DateTime now) => new Age(birthDate, now);
+
+        /// <summary>
+        /// Formats a time span with a TimeSpan format, or, where the format is one for times of day
+        /// ("HH:mm", "t") and the span lies within a day, as that time of day. A format that fits
+        /// neither gives the span's default text instead of an exception.
+        /// </summary>
+        public static string ToStringSafe(this TimeSpan value, string format)
+        {
+            if (string.IsNullOrEmpty(format))
+                return value.ToString();
+            try
+            {
+                return value.ToString(format, CultureInfo.CurrentCulture);
+            }
+            catch (FormatException)
+            {
+            }
+            if (value >= TimeSpan.Zero && value < TimeSpan.FromDays(1))
+            {
+                try
+                {
+                    return DateTime.MinValue.Add(value).ToString(format, CultureInfo.CurrentCulture);
+                }
+                catch (FormatException)
+                {
+                }
+            }
+            return value.ToString();
+        }
+
+        /// <summary>
+        /// The version with its missing build and revision numbers set to 0, so 1.2 and 1.2.0.0
+        /// compare (and show) alike.
+        /// </summary>
+        public static Version Normalize(this Version version)
+        {
+            if (version == null)
+                return null;
+            return new Version(version.Major, version.Minor, Math.Max(version.Build, 0), Math.Max(version.Revision, 0));
+        }
+
+        public static string GetAttributeValue(this XElement element, XName name) => element.Attribute(name)?.Value;
+
+        public static void WriteNullableString(this BinaryWriter writer, string value)
+        {
+            writer.Write(value != null);
+            if (value != null)
+                writer.Write(value);
+        }
+
+        #endregion
+
+        #region Commands, archives and images
+
+        /// <summary>
+        /// A command that passes calls to <paramref name="command"/> but listens to its
+        /// CanExecuteChanged only weakly, so the command does not keep the users alive.
+        /// </summary>
+        public static ICommand ToWeakCommand(this ICommand command) => command == null ? null : new WeakCommandWrapper(command);
+
+        /// <summary>
+        /// The entry at <paramref name="relativePath"/> seen from the folder of
+        /// <paramref name="entry"/> ("../x", "./x", or "/x" from the archive root); null when the
+        /// archive has none.
+        /// </summary>
+        public static ZipArchiveEntry GetRelativeEntry(this ZipArchiveEntry entry, string relativePath)
+        {
+            if (string.IsNullOrEmpty(relativePath))
+                return null;
+            var parts = new List<string>();
+            if (!relativePath.StartsWith("/"))
+            {
+                parts.AddRange(entry.FullName.Split('/'));
+                parts.RemoveAt(parts.Count - 1);
+            }
+            foreach (var part in relativePath.Split('/'))
+            {
+                if (part.Length == 0 || part == ".")
+                    continue;
+                if (part == "..")
+                {
+                    if (parts.Count > 0)
+                        parts.RemoveAt(parts.Count - 1);
+                }
+                else
+                    parts.Add(Uri.UnescapeDataString(part));
+            }
+            var fullName = string.Join("/", parts);
+            return entry.Archive.GetEntry(fullName)
+                ?? entry.Archive.Entries.FirstOrDefault(e => string.Equals(e.FullName, fullName, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>
+        /// A copy scaled to fit <paramref name="width"/> x <paramref name="height"/> with its
+        /// aspect ratio kept (a null size leaves that side free), in the colour type of
+        /// <paramref name="info"/> when given. Null when the bitmap already has that size and
+        /// colour type, or when no size and no info is given.
+        /// </summary>
+        public static SKBitmap ResizeIfNeeded(this SKBitmap bitmap, int? width, int? height, SKImageInfo? info = null)
+        {
+            if (bitmap == null || bitmap.Width <= 0 || bitmap.Height <= 0)
+                return null;
+
+            double scale = double.PositiveInfinity;
+            if (width > 0)
+                scale = Math.Min(scale, (double)width.Value / bitmap.Width);
+            if (height > 0)
+                scale = Math.Min(scale, (double)height.Value / bitmap.Height);
+
+            int newWidth = bitmap.Width, newHeight = bitmap.Height;
+            if (!double.IsInfinity(scale))
+            {
+                newWidth = Math.Max(1, (int)Math.Round(bitmap.Width * scale));
+                newHeight = Math.Max(1, (int)Math.Round(bitmap.Height * scale));
+            }
+
+            var targetInfo = (info ?? bitmap.Info).WithSize(newWidth, newHeight);
+            if (newWidth == bitmap.Width && newHeight == bitmap.Height
+                && targetInfo.ColorType == bitmap.Info.ColorType && targetInfo.AlphaType == bitmap.Info.AlphaType)
+                return null;
+
+            var result = new SKBitmap(targetInfo);
+            using (var canvas = new SKCanvas(result))
+            using (var paint = new SKPaint { IsAntialias = true })
+            {
+                canvas.Clear();
+                canvas.DrawBitmap(bitmap, new SKRect(0, 0, newWidth, newHeight), paint);
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Draws the bitmap unscaled in the middle of a <paramref name="width"/> x
+        /// <paramref name="height"/> area at the canvas origin.
+        /// </summary>
+        public static void DrawBitmapCentered(this SKCanvas canvas, SKBitmap bitmap, int width, int height)
+        {
+            canvas.DrawBitmap(bitmap, (width - bitmap.Width) / 2f, (height - bitmap.Height) / 2f);
         }
 
         #endregion

@@ -7,7 +7,7 @@ using NLog.LayoutRenderers;
 using NLog.Layouts;
 using NLog.Targets;
 
-namespace Evdanex.AppStudio.Extensions
+namespace Evdanex.AppStudio
 {
     /// <summary>
     /// Method tracing and value logging on NLog loggers, at Trace level.

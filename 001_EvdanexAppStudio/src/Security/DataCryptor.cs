@@ -49,6 +49,14 @@ namespace Evdanex.AppStudio.Security
             return new CryptoStream(s, cryptor, csm);
         }
 
+        /// <summary>
+        /// An empty stream to read, given where there is no data (a new instance each time, since
+        /// the reader disposes it).
+        /// </summary>
+        public static Stream EmptyStream => new MemoryStream(Array.Empty<byte>(), false);
+
+        public static Task<TResult> ReadObjectAsync<TResult>(MobileApplication app, Stream stream) => ReadObjectAsync<TResult>(app, stream, null);
+
         public static async Task<TResult> ReadObjectAsync<TResult>(MobileApplication app, Stream stream, string password) => (TResult)await ReadObjectAsync(app, stream, password).ConfigureAwait(false);
 
         public static async Task<object> ReadObjectAsync(MobileApplication app, Stream stream, string password)

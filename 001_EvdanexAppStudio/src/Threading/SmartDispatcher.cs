@@ -85,6 +85,15 @@ namespace Evdanex.AppStudio.Threading
 
 
         /// <summary>
+        /// Runs the action at once on the main (UI) thread, or queues it there from any other
+        /// thread; exceptions are logged.
+        /// </summary>
+        public static void EnsureInvokeInMainThread(Action action)
+        {
+            BeginInvoke(action, false);
+        }
+
+        /// <summary>
         /// Always queues, so the action runs after the current UI work even when called on the UI
         /// thread.
         /// </summary>

@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+
+namespace Evdanex.AppStudio
+{
+    /// <summary>
+    /// Extension methods on system types that every namespace of the application reaches.
+    /// </summary>
+    public static partial class CommonExtensions
+    {
+        /// <summary>
+        /// Stack trace lines of the framework's own async and exception plumbing, which say nothing
+        /// about where the error came from.
+        /// </summary>
+        private static readonly string[] FilteredStackTracePrefixes =
+        {
+            "at System.Runtime.CompilerServices.",
+            "at System.Runtime.ExceptionServices.",
+            "at System.Threading.ExecutionContext.",
+            "at System.Threading.Tasks.Task.",
+            "at System.Threading.Tasks.AwaitTaskContinuation.",
+            "at System.Threading.ThreadPoolWorkQueue.",
+            "--- End of stack trace from previous location",
+        };
+
+        /// <summary>
+        /// The stack trace without the framework's async plumbing lines.
+        /// </summary>
+        public static string FilterStackTrace(this string stackTrace)
+        {
+            if (string.IsNullOrEmpty(stackTrace))
+                return stackTrace;
+            var lines = stackTrace.Split(new[] { "\r\n", "\n" }, StringSplitOptions.None)
+                .Where(line => !FilteredStackTracePrefixes.Any(p => line.TrimStart().StartsWith(p, StringComparison.Ordinal)));
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>
+        /// Exception.ToString() (type, message, inner exceptions, stack traces) without the
+        /// framework's async plumbing lines.
+        /// </summary>
+        public static string ToStringFiltered(this Exception exception) => exception?.ToString().FilterStackTrace();
+
+        /// <summary>
+        /// The exception itself or the first exception of type <typeparamref name="T"/> among its
+        /// inner exceptions (all of them for an AggregateException); null when there is none.
+        /// </summary>
+        public static T FindException<T>(this Exception exception) where T : Exception
+        {
+            if (exception == null)
+                return null;
+            if (exception is T found)
+                return found;
+            if (exception is AggregateException aggregate)
+            {
+                foreach (var inner in aggregate.InnerExceptions)
+                {
+                    var result = inner.FindException<T>();
+                    if (result != null)
+                        return result;
+                }
+                return null;
+            }
+            return exception.InnerException.FindException<T>();
+        }
+
+        /// <summary>
+        /// Line ends "\r\n" and "\r" turned into "\n".
+        /// </summary>
+        public static string NormalizeEndLine(this string text) => text?.Replace("\r\n", "\n").Replace('\r', '\n');
+
+        public static Stream GetAssemblyManifestResourceStream(this Type type, string name) => type.GetTypeInfo().Assembly.GetManifestResourceStream(name);
+
+        public static string[] GetAssemblyManifestResourceNames(this Type type) => type.GetTypeInfo().Assembly.GetManifestResourceNames();
+    }
+}
