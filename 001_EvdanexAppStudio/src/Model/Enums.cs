@@ -566,6 +566,21 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         ListPrint,
+        /// <summary>
+        /// Formularz: the read view of a record laid out as a grid of its properties, with its
+        /// navigation paths on a second tab.
+        /// </summary>
+        [EnumMember]
+        Form,
+        /// <summary>
+        /// Ikona: the Navigator's icon view.
+        /// </summary>
+        [EnumMember]
+        Icon,
+
+        // Names another version of the model gives the same view types.
+        NewView = New,
+        EditView = Edit,
     }
 
     /// <summary>
@@ -626,6 +641,15 @@ namespace Evdanex.AppStudio.Model
         Binary = 9,
         [EnumMember]
         Guid = 10,
+
+        // Names another version of the model gives the same types.
+        String = Text,
+        Long = LongInteger,
+        Bool = Boolean,
+        Real = Double,
+        BinaryType = Binary,
+        TimeSpan = Time,
+        Int = Integer,
     }
 
     /// <summary>
@@ -1081,6 +1105,12 @@ namespace Evdanex.AppStudio.Model
         Light,
         [EnumMember]
         Dark,
+
+        // Names another version of the model gives the same modes.
+        Default = System,
+        Auto = System,
+        DarkMode = Dark,
+        DarkTheme = Dark,
     }
 
     /// <summary>

@@ -1,0 +1,40 @@
+using System.ComponentModel;
+using System.Runtime.Serialization;
+
+namespace Evdanex.AppStudio.Model
+{
+	/// <summary>
+	/// Which changes of an object's records are written to the history, and how much of the old
+	/// data is kept with them.
+	/// </summary>
+	[DataContract]
+	public class History
+	{
+		[DataMember, DefaultValue(false)]
+		public bool LogCreate { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogCreateAdditionalObjects { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogUpdate { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogUpdateAdditionalObjects { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogDelete { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogDeleteAdditionalObjects { get; set; }
+
+		[DataMember, DefaultValue(false)]
+		public bool LogOldData { get; set; }
+
+		/// <summary>
+		/// The largest old-data record kept, in bytes; 0 keeps it whole.
+		/// </summary>
+		[DataMember]
+		public int MaxOldDataSize { get; set; }
+	}
+}
