@@ -72,6 +72,52 @@ namespace Evdanex.AppStudio.Model
             Paths = new Path[] { new Path { Data = path, Fill = fill ?? MobileThemeSelectorBrush.CreateDefault() } };
         }
 
+        /// <summary>
+        /// An image whose content is at source: for ImageType.Url the name of a resource embedded
+        /// in one of the application's assemblies (or a file path), read here when found; an image
+        /// whose source is not found stays without data.
+        /// </summary>
+        public MobileImage(ImageType type, string source)
+        {
+            Type = type;
+            Source = source;
+            Name = source;
+            if (type == ImageType.Url && source != null)
+            {
+                var contentTypes = ContentTypeInfo.GetContentTypesFromFileExtension(System.IO.Path.GetExtension(source));
+                using (var stream = OpenSource(source))
+                {
+                    if (stream != null)
+                    {
+                        Import(stream, contentTypes);
+                    }
+                }
+            }
+        }
+
+        static Stream OpenSource(string source)
+        {
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
+            {
+                if (assembly.IsDynamic)
+                {
+                    continue;
+                }
+                var stream = assembly.GetManifestResourceStream(source);
+                if (stream != null)
+                {
+                    return stream;
+                }
+            }
+            return File.Exists(source) ? File.OpenRead(source) : null;
+        }
+
+        [DataMember]
+        public ImageType Type { get; set; }
+
+        [DataMember]
+        public string Source { get; set; }
+
         [DataMember]
         public string Name { get; set; }
 

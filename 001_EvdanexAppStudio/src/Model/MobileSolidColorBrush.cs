@@ -77,7 +77,16 @@ namespace Evdanex.AppStudio.Model
                 }
                 throw new FormatException($"Invalid color '{color}'");
             }
-            var named = new Xamarin.Forms.ColorTypeConverter().ConvertFromInvariantString(s);
+            object named;
+            try
+            {
+                named = new Xamarin.Forms.ColorTypeConverter().ConvertFromInvariantString(s);
+            }
+            catch (InvalidOperationException ex)
+            {
+                // an unknown name: the converter would ask the platform for a named colour
+                throw new FormatException($"Invalid color '{color}'", ex);
+            }
             if (named is Xamarin.Forms.Color xc)
             {
                 return ((uint)Math.Round(xc.A * 255) << 24)

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Threading;
+using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Model
 {
@@ -64,6 +65,24 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [DataMember, DefaultValue(false)]
         public bool IsSectionVisibilitySource { get; set; }
+
+        /// <summary>
+        /// Translation id of the item's tool tip.
+        /// </summary>
+        [DataMember]
+        public string tidToolTip { get; set; }
+
+        /// <summary>
+        /// The translated tool tip, or null when the item has none.
+        /// </summary>
+        public string GetToolTip(DataItem di)
+        {
+            if (string.IsNullOrEmpty(tidToolTip))
+            {
+                return null;
+            }
+            return di?.MobileHost?.Translator[tidToolTip] ?? tidToolTip;
+        }
 
         /// <summary>
         /// Built by the view builder; not serialized.

@@ -15,10 +15,21 @@ namespace Evdanex.AppStudio.Model
         [DataMember]
         public string tidDisplayName { get; set; }
 
-        [DataMember]
-        public string tidToolTip { get; set; }
 
         [DataMember]
         public string ImageName { get; set; }
+
+        /// <summary>
+        /// The button's image from the application; null when it has none (or, with
+        /// ignoreMissing, when the application lacks it).
+        /// </summary>
+        public MobileImage GetButtonImage(MobileHost mh, bool ignoreMissing)
+        {
+            if (string.IsNullOrEmpty(ImageName))
+            {
+                return null;
+            }
+            return mh.Application.GetImage(ImageName, !ignoreMissing);
+        }
     }
 }

@@ -137,8 +137,30 @@ namespace Evdanex.AppStudio.Model
         [DataMember, DefaultValue(false)]
         public bool IsTapActionWhenEmpty { get; set; }
 
+
+        /// <summary>
+        /// The list of a fast lookup of the reference (filter shown …).
+        /// </summary>
         [DataMember]
-        public string tidToolTip { get; set; }
+        public ObjectListConfiguration FastLookupObjectListConfiguration { get; set; }
+
+        /// <summary>
+        /// A fast lookup lists the records with the reference view.
+        /// </summary>
+        [DataMember, DefaultValue(false)]
+        public bool ShowReferencesInFastLookup { get; set; }
+
+        /// <summary>
+        /// Kind of total computed for the column in a list (empty for none).
+        /// </summary>
+        [DataMember]
+        public string TotalType { get; set; }
+
+        /// <summary>
+        /// Calculation of the object whose result the item shows.
+        /// </summary>
+        [DataMember]
+        public string CalculationName { get; set; }
 
         private Dictionary<string, string> _referenceViewNames;
         /// <summary>

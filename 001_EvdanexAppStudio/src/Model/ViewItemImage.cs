@@ -19,7 +19,5 @@ namespace Evdanex.AppStudio.Model
         [DataMember, DefaultValue(Double.NaN)]
         public double Height { get; set; } = double.NaN;
 
-        [DataMember]
-        public string tidToolTip { get; set; }
     }
 }

@@ -12,8 +12,6 @@ namespace Evdanex.AppStudio.Model
         [DataMember]
         public string tidHeader { get; set; }
 
-        [DataMember]
-        public string tidToolTip { get; set; }
 
         [DataMember, DefaultValue(true)]
         public bool IsHeaderTextSelectionEnabled { get; set; } = true;

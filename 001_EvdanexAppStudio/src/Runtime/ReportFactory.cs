@@ -48,7 +48,7 @@ namespace Evdanex.AppStudio.Runtime
                         DataItemProperty prop = child.GetProperty(col.ViewItemData.PropertyName, false);
                         if (prop != null)
                         {
-                            CompiledStyle cs = await col.ViewItemData.Style.CompileAsync(prop, child, di.MobileHost).ConfigureAwait(false);
+                            MobileStyle cs = await col.ViewItemData.Style.CompileAsync(prop, child, di.MobileHost).ConfigureAwait(false);
                             // A hidden field still gets a cell, with an empty value and IsVisible
                             // false. This keeps each row's cell count and positions aligned with
                             // Columns.

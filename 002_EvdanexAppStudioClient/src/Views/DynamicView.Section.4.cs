@@ -30,7 +30,7 @@ namespace Evdanex.AppStudio.Client.Views
             /// style and whether all data is loaded. It returns null when an on-demand section is
             /// built outside the designer.
             /// </summary>
-            async Task<View> BuildVisualTreeAsync(NavigationParameters np, ObjectListViewItem vi, ViewBuilderContext vbc, ViewSettings vs, Section viewSection, bool isOnDemand)
+            async Task<View> BuildVisualTreeAsync(NavigationParameters np, ViewItemNavigationPath vi, ViewBuilderContext vbc, ViewSettings vs, Section viewSection, bool isOnDemand)
             {
                 var mh = _di.MobileHost;
                 var isDesigned = mh.IsDesigned;
