@@ -20,7 +20,19 @@ namespace Evdanex.AppStudio.Model.Worker {
         OnlyKeys = 4,
         
         [EnumMember]
-        Internal=8
+        Internal=8,
+
+        /// <summary>
+        /// Asks for the total count along with the items; the same bit as TotalCount.
+        /// </summary>
+        [EnumMember]
+        GetCount = TotalCount,
+
+        /// <summary>
+        /// Asks for the shape of the result only; alone it returns no items.
+        /// </summary>
+        [EnumMember]
+        Schema = 16
     }
 
 }

@@ -14,7 +14,24 @@ namespace Evdanex.AppStudio.Model.Worker {
         DataSetFromStart = 3,
         
         [EnumMember]
-        DataSetFromOffset=4
+        DataSetFromOffset=4,
+
+        /// <summary>
+        /// The first part of all data, read without paging; the next part continues at its size.
+        /// </summary>
+        [EnumMember]
+        AllDataFirstPartAvailableUnpaged = DataSetFromStart,
+
+        /// <summary>
+        /// A part of all data read at an offset; the next part continues after it.
+        /// </summary>
+        [EnumMember]
+        AllDataFirstPartAvailablePagedWithOffset = DataSetFromOffset,
+
+        /// <summary>
+        /// From this value on, a result ends with EndOfData instead of a continuation token.
+        /// </summary>
+        NewVersion = DataSetFromStart
     }
 
 }
