@@ -632,7 +632,12 @@ namespace Evdanex.AppStudio.Runtime {
 			LogOn,
 			Run,
 			Home,
-			Back
+			Back,
+			GetObject,
+			GetDataCollection,
+			GetNavigationPath,
+			GetNavigationReversePath,
+			GetDetailsViewItem
 		}
 
 		/// <summary>

@@ -13,7 +13,7 @@ namespace Evdanex.AppStudio.Runtime
 		public delegate void DeferralEventHandler(DataItem sender, DeferralEventArgs args);
 
 
-		public async Task<MobileObjectView> GetViewAsync(MobileObjectViewType type, string name)
+		public async Task<MobileObjectView> GetDynamicViewAsync(MobileObjectViewType type, string name)
 		{
 			// The name must start with the "System.Dynamic:" prefix, since that many characters
 			// are cut off before the rest is read as a query string.

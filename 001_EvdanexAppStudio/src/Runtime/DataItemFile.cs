@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 
 using Evdanex.AppStudio.Model;
 
@@ -235,5 +236,34 @@ namespace Evdanex.AppStudio.Runtime
 		public byte[] SynchronizationData { get; set; }
 
 		public bool IsReadOnly { get; set; }
+
+		/// <summary>
+		/// True while the file is being sent or fetched; the same as IsSynchronizing.
+		/// </summary>
+		public bool IsInProgress => IsSynchronizing;
+
+		/// <summary>
+		/// Progress of the running transfer, 0–100; 100 while the server analyzes the file.
+		/// </summary>
+		public int InternalProgress => SynchronizationProgress;
+
+		/// <summary>
+		/// The running transfer sends the local file (its content differs from the remote
+		/// original).
+		/// </summary>
+		public bool IsUpload { get; set; }
+
+		/// <summary>
+		/// The stream that uploads the local file: its hash is read from the file and compared
+		/// with the remote original to tell whether it changed.
+		/// </summary>
+		public async Task<MobileStream> ToUploadMobileStreamAsync()
+		{
+			var ms = await MobileStream.CreateFromFileAsync(Path, true, LocalPath).ConfigureAwait(false);
+			ms.Name = Name;
+			ms.OriginalHash = OriginalHash;
+			ms.DataSourceId = DataSourceId;
+			return ms;
+		}
 	}
 }

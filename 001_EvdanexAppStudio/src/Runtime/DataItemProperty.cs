@@ -1895,6 +1895,38 @@ namespace Evdanex.AppStudio.Runtime
 
         internal bool UsesBindeableValue { get; set; }
 
+        /// <summary>
+        /// Calls the action whenever the value changes (the bindable value is raised); with
+        /// dispatch set it runs on the UI dispatcher, else on the thread that changed the value.
+        /// </summary>
+        public IDisposable SubscribeToValueChanged(Action action, bool dispatch = true)
+        {
+            return SubscribeToValueChanged(_ => action(), dispatch);
+        }
+
+        public IDisposable SubscribeToValueChanged(Action<object> action, bool dispatch = true)
+        {
+            SetUsesBindableValue();
+            System.ComponentModel.PropertyChangedEventHandler h = (s, e) =>
+            {
+                if (e.PropertyName != nameof(BindableValue))
+                {
+                    return;
+                }
+                var value = _internalValue;
+                if (dispatch)
+                {
+                    SmartDispatcher.BeginInvoke(() => action(value));
+                }
+                else
+                {
+                    action(value);
+                }
+            };
+            PropertyChanged += h;
+            return Disposable.Create(() => PropertyChanged -= h);
+        }
+
         #region SetBindableValue
         private readonly SemaphoreSafe _allowBindeable = new SemaphoreSafe(1, 1);
 

@@ -336,6 +336,15 @@ namespace Evdanex.AppStudio.Runtime
             return DataItem;
         }
 
+        /// <summary>
+        ///     Resolves the referenced record with the host of the property (or of the attached
+        ///     record).
+        /// </summary>
+        public Task<DataItem> LoadDataItemAsync()
+        {
+            return GetDataItemAsync(MobileHost);
+        }
+
         public async Task<string> GetDisplayNameAsync(MobileHost mh, ViewItemData vid = null, bool? online = null)
         {
             var di = await GetDataItemAsync(mh, online).ConfigureAwait(false);

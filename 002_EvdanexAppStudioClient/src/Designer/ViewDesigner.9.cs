@@ -561,7 +561,7 @@ namespace Evdanex.AppStudio.Client.Designer
             try {
                 DesignerSettingsViewFragment dsvf = new DesignerSettingsViewFragment(this);
 
-                DataObject dataObject = GetDataObject(vi);
+                MobileObject dataObject = GetDataObject(vi);
                 bool isFilter = GetIsFilter(vi);
                 List<string> listaPól = GetAvailableDataPropertyNames(vi);
                 var metadata = isFilter ? dataObject.GetFilterProperty(vi.PropertyName) : dataObject.GetProperty(vi.PropertyName);
