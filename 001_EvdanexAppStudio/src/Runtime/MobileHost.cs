@@ -23,7 +23,7 @@ using TimeZoneConverter;
 #endregion Using
 
 namespace Evdanex.AppStudio.Runtime {
-    public class MobileHost : IDisposable, IDataSourceReader {
+    public class MobileHost : IDisposable, IDataSourceReader, IMobileHostServicesInternal {
         private readonly CompositeDisposable _cd = new CompositeDisposable();
 
         private static Extensions.IConfiguration _configuration;
@@ -574,6 +574,10 @@ namespace Evdanex.AppStudio.Runtime {
                 }
                 return result;
             }
+        }
+
+        async Task<WorkerResult> IMobileHostServicesInternal.ExecuteWorkerAsync(Model.Worker.GetDataRequest request) {
+            return new WorkerResult { Content = await Data.GetDataAsync(request, null, true).ConfigureAwait(false) };
         }
 
         Task<List<DataItem>> IDataSourceReader.GetAllDataAsync(MobileQuery mq, bool? online) {

@@ -1,0 +1,947 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Extensions;
+using Evdanex.AppStudio.Extensions.DependencyInjection;
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Model.Communication;
+using Evdanex.AppStudio.Model.Worker;
+using Evdanex.AppStudio.Net;
+using Evdanex.AppStudio.Runtime.Data;
+using Evdanex.AppStudio.Threading;
+using NLog;
+
+namespace Evdanex.AppStudio.Runtime
+{
+    /// <summary>
+    /// One running application: its model, user, translator, user experience, local cache and
+    /// connection to the server, and whether it is online. An application whose id is
+    /// Guid.Empty and that allows offline use runs on its local database with no server.
+    /// Browser is the built-in service the start page runs in; DesignerService derives from it.
+    /// </summary>
+    public class ApplicationService : IDisposable
+    {
+        private static readonly Logger Log = LogManager.GetLogger("ApplicationService");
+
+        #region Statics
+
+        private static ApplicationService _browser;
+
+        /// <summary>
+        /// The service of the start and settings pages: no application, no user, no local cache.
+        /// </summary>
+        public static ApplicationService Browser => LazyInitializer.EnsureInitialized(ref _browser, () => new ApplicationService { IsBrowser = true, HasLocalCache = false });
+
+        /// <summary>
+        /// Application opened at start; Guid.Empty when the studio itself starts (see RunFromAppStudio).
+        /// </summary>
+        public static Guid? StartupApplicationId { get; set; }
+
+        /// <summary>
+        /// True when the program runs as the studio, whose start application is the empty id.
+        /// </summary>
+        public static bool RunFromAppStudio => StartupApplicationId == Guid.Empty;
+
+        /// <summary>
+        /// Service of the last log-on page, reused by the next one.
+        /// </summary>
+        public static ApplicationService LastLogonService { get; set; }
+
+        private static readonly Dictionary<int, ApplicationService> _services = new Dictionary<int, ApplicationService>();
+
+        /// <summary>
+        /// The service of the application the page's query string names (controller, application
+        /// id, user): a settings page without an application gets Browser, an unknown application
+        /// a new service that reads its settings; a complete application is loaded from its file.
+        /// </summary>
+        public static async Task<ApplicationService> FromPageStateAsync(QueryString qs, Dictionary<string, object> data, bool isCompleteApplicationRequired, bool isSettingsPage, string pageName)
+        {
+            var controllerAddress = qs[QueryStringExtensions.ApplicationServiceControllerAddress];
+            var appId = qs[QueryStringExtensions.ApplicationServiceApplicationId];
+            var userName = qs[QueryStringExtensions.ApplicationServiceUserName];
+            if (appId == null) {
+                if (isCompleteApplicationRequired && !isSettingsPage) {
+                    return LastLogonService;
+                }
+                if (LastLogonService != null && !isSettingsPage && pageName == "LogonPage") {
+                    return LastLogonService;
+                }
+                return isSettingsPage || !isCompleteApplicationRequired ? Browser : null;
+            }
+            var settings = SettingsContext.Current.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : SettingsContext.Current.System.DefaultControllerAddress, Guid.Parse(appId), userName);
+            if (settings == null) {
+                Log.Warn($"FromPageState: no application settings for {controllerAddress}/{appId}/{userName}, page {pageName}");
+                return null;
+            }
+            ApplicationService service;
+            lock (_services) {
+                _services.TryGetValue(settings.LocalId, out service);
+            }
+            if (service == null || service.IsDisposed) {
+                service = await CreateFromSettingsAsync(settings).ConfigureAwait(false);
+                lock (_services) {
+                    _services[settings.LocalId] = service;
+                }
+            }
+            return service;
+        }
+
+        /// <summary>
+        /// Opens an installed application from its settings: reads its definition from the
+        /// storage folder, restores the user and opens the local cache.
+        /// </summary>
+        public static async Task<ApplicationService> CreateFromSettingsAsync(ApplicationSettings settings)
+        {
+            var service = new ApplicationService {
+                _localId = settings.LocalId,
+                ControllerAddress = settings.ControllerAddress,
+                AllowOnline = settings.AllowOnline,
+                AllowOffline = settings.AllowOffline,
+                _isOnline = settings.IsOnline && settings.AllowOnline,
+                CurrentUserName = settings.UserName,
+                IsCompleteApplication = true
+            };
+            var path = service.GetApplicationPath();
+            if (System.IO.File.Exists(path)) {
+                using (var s = System.IO.File.OpenRead(path)) {
+                    service.Application = await MobileApplication.LoadAsync(s).ConfigureAwait(false);
+                }
+            }
+            if (service.Application == null) {
+                throw MobileException.CreateError("Application definition not found: " + path);
+            }
+            service.Translator.InitializeFromCurrentCulture(settings.Language);
+            if (service.CurrentUser == null && settings.UserName != null) {
+                service.CurrentUser = service.Application.Users.FirstOrDefault(u => u.Name == settings.UserName) ?? new MobileUser { Name = settings.UserName };
+            }
+            if (service.HasLocalCache) {
+                await service.LocalCache.InitAsync().ConfigureAwait(false);
+            }
+            return service;
+        }
+
+        /// <summary>
+        /// A new service for the log-on page, not yet bound to an application.
+        /// </summary>
+        public static Task<ApplicationService> CreateAndInitializeAsync()
+        {
+            var service = new ApplicationService {
+                ControllerAddress = SettingsContext.Current.System.DefaultControllerAddress,
+                AllowOnline = true
+            };
+            return Task.FromResult(service);
+        }
+
+        /// <summary>
+        /// Deletes the storage folder (local database, application file) of an installed
+        /// application; its open service is disposed first.
+        /// </summary>
+        public static async Task ClearCacheAsync(int localId)
+        {
+            ApplicationService service;
+            lock (_services) {
+                _services.TryGetValue(localId, out service);
+                _services.Remove(localId);
+            }
+            if (service != null) {
+                await service.DisposeAsync().ConfigureAwait(false);
+            }
+            var path = ApplicationSettings.GetStoragePath(localId);
+            if (Directory.Exists(path)) {
+                Directory.Delete(path, true);
+            }
+        }
+
+        /// <summary>
+        /// The logo saved with an installed application (logo.png in its storage folder), or null.
+        /// </summary>
+        public static MobileImage GetApplicationLogoImage(int localId)
+        {
+            var path = Path.Combine(ApplicationSettings.GetStoragePath(localId), LogoFileName);
+            if (!System.IO.File.Exists(path)) {
+                return null;
+            }
+            return new MobileImage {
+                Name = LogoFileName,
+                DataType = "image/png",
+                Data = System.IO.File.ReadAllBytes(path)
+            };
+        }
+
+        private const string LogoFileName = "logo.png";
+        private const string ApplicationFileName = "application.mcapp";
+
+        public static MobileTheme CreateDefaultTheme()
+        {
+            return new MobileTheme { Name = "Default" };
+        }
+
+        /// <summary>
+        /// Writes stored credentials (a contract in JSON) into the credentials record.
+        /// </summary>
+        public static async Task FillSavedCredentialsAsync(DataItem diCredentials, string credentials)
+        {
+            if (credentials == null) return;
+            var contract = Newtonsoft.Json.JsonConvert.DeserializeObject<DataItemContract>(credentials);
+            await diCredentials.SetPropertiesFromContractAsync(contract).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Marks the credentials as a change of credentials (System.IsChange).
+        /// </summary>
+        public static async Task SetLogOn_IsChangeAsync(DataItem credentials)
+        {
+            var p = credentials?.GetProperty("System.IsChange", false);
+            if (p != null) {
+                await p.SetValueAsync(true).ConfigureAwait(false);
+            }
+        }
+
+        private static long _lastRequestId;
+
+        /// <summary>
+        /// Logs a data request and returns its number for the matching result line.
+        /// </summary>
+        public static long? WriteDataRequestToLog(string source, GetDataRequest request, string continuationToken)
+        {
+            if (!Log.IsDebugEnabled) return null;
+            var id = Interlocked.Increment(ref _lastRequestId);
+            Log.Debug($"GetData #{id} {source}: {request.Query?.ObjectName} count={request.Count} token={continuationToken}");
+            return id;
+        }
+
+        public static void WriteDataRequestResultToLog(long? requestId, GetDataResult result, string error = null)
+        {
+            if (requestId == null) return;
+            if (error != null) {
+                Log.Debug($"GetData #{requestId} failed: {error}");
+            }
+            else {
+                Log.Debug($"GetData #{requestId}: {result?.Items.Count} items, total {result?.TotalCount}, token {result?.ContinuationToken}");
+            }
+        }
+
+        #endregion Statics
+
+        #region Construction
+
+        private MobileHost _mobileHost;
+        private Translator _translator;
+        private IUserExperience _userExperience;
+        private LocalCache _localCache;
+        private ApplicationHubClient _connection;
+        private DataItemCache _dataItemCache;
+        private DataItemKeyCache _dataItemKeyCache;
+        private SchemaCache _schemaCache;
+        private ConflictResolver _conflictResolver;
+        private VisualStateManager _visualStateManager;
+        private int _localId;
+        private bool _isOnline;
+        private LogOnState _logOnState;
+        private readonly BehaviorSubject<bool> _whenIsOnlineChanged = new BehaviorSubject<bool>(false);
+        private readonly Subject<LogOnState> _whenLogOnStateChanged = new Subject<LogOnState>();
+        private readonly Subject<int> _whenAdvanceSelector = new Subject<int>();
+        private readonly TaskCompletionSource<bool> _whenCurrentUserReady = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        private readonly Dictionary<int, DataItem> _extraItems = new Dictionary<int, DataItem>();
+        private readonly HashSet<int> _hiddenItems = new HashSet<int>();
+        private readonly List<IDataLoader> _offlineDataLoaders = new List<IDataLoader>();
+        private readonly Dictionary<int, int> _delayedImportReferences = new Dictionary<int, int>();
+        private MobileUser _currentUser;
+
+        public ApplicationService()
+        {
+        }
+
+        public string Id { get; set; } = Guid.NewGuid().ToString();
+
+        public bool IsBrowser { get; private set; }
+
+        public bool IsDisposed { get; private set; }
+
+        public ApplicationService ParentService { get; set; }
+
+        public MobileApplication Application { get; set; }
+
+        /// <summary>
+        /// The host of the service; created on first use, so a derived service can prepare its
+        /// data source first.
+        /// </summary>
+        public MobileHost MobileHost => LazyInitializer.EnsureInitialized(ref _mobileHost, () => new MobileHost(this));
+
+        public Translator Translator => LazyInitializer.EnsureInitialized(ref _translator, () => new Translator(MobileHost));
+
+        /// <summary>
+        /// The user experience the program registered (IUserExperience), bound to this service.
+        /// </summary>
+        public IUserExperience UserExperience {
+            get {
+                if (_userExperience == null) {
+                    var ux = ServiceProvider.Instance.GetServices<IUserExperience>(false);
+                    if (ux != null) {
+                        ux.Service = this;
+                        _userExperience = ux;
+                    }
+                }
+                return _userExperience;
+            }
+            set {
+                _userExperience = value;
+                if (value != null) value.Service = this;
+            }
+        }
+
+        /// <summary>
+        /// Creates the data access of a host; the designer returns its own.
+        /// </summary>
+        public virtual MobileData OnGetMobileData(MobileHost mobileHost) => null;
+
+        #endregion Construction
+
+        #region Application
+
+        public Uri ControllerAddress { get; set; }
+
+        public string SessionId { get; set; }
+
+        public bool IsCompleteApplication { get; set; }
+
+        public string ApplicationTitle => Application?.Title ?? Application?.Name;
+
+        public MobileTheme CurrentTheme => Application?.GetTheme(null) ?? LazyInitializer.EnsureInitialized(ref _defaultTheme, CreateDefaultTheme);
+
+        private MobileTheme _defaultTheme;
+
+        public IDataFactory DataFactory { get; set; }
+
+        public Dictionary<string, object> RuntimeVariables { get; } = new Dictionary<string, object>();
+
+        public object PrivateClipboardContent { get; set; }
+
+        public bool PrivateClipboardMoveOperation { get; set; }
+
+        public VisualStateManager VisualStateManager => LazyInitializer.EnsureInitialized(ref _visualStateManager, () => new VisualStateManager());
+
+        public ApplicationSettings GetApplicationSettings()
+        {
+            if (IsBrowser) return null;
+            if (_localId != 0) {
+                return SettingsContext.Current.GetApplication(_localId);
+            }
+            if (Application == null || ControllerAddress == null || CurrentUserName == null) {
+                return null;
+            }
+            var settings = SettingsContext.Current.GetApplication(ControllerAddress, Application.Id, CurrentUserName);
+            if (settings != null) {
+                _localId = settings.LocalId;
+            }
+            return settings;
+        }
+
+        /// <summary>
+        /// Storage folder of the application ({root}/Apps/{LocalId}); the browser and a service
+        /// without installed settings use the storage root.
+        /// </summary>
+        public string StoragePath {
+            get {
+                var settings = GetApplicationSettings();
+                var path = settings?.StoragePath ?? MobileHost.Configuration.StorageRootDirectory;
+                if (!string.IsNullOrEmpty(path) && !Directory.Exists(path)) {
+                    Directory.CreateDirectory(path);
+                }
+                return path;
+            }
+        }
+
+        public string GetApplicationPath() => Path.Combine(StoragePath, ApplicationFileName);
+
+        public Task<Uri> GetApplicationLogoUriAsync(bool allowDownload)
+        {
+            var settings = GetApplicationSettings();
+            if (settings == null) return Task.FromResult<Uri>(null);
+            var path = Path.Combine(settings.StoragePath, LogoFileName);
+            return Task.FromResult(System.IO.File.Exists(path) ? new Uri(path) : null);
+        }
+
+        protected virtual bool IsObjectReadOnly(string objectName) => false;
+
+        public bool AllowClearCache => !IsBrowser && HasLocalCache;
+
+        /// <summary>
+        /// Asked before the application closes; the base service always allows it.
+        /// </summary>
+        public virtual Task<bool> ConfirmApplicationCloseAsync() => Task.FromResult(true);
+
+        public void AdvanceSelector(int id) => _whenAdvanceSelector.OnNext(id);
+
+        public IObservable<int> WhenAdvanceSelector => _whenAdvanceSelector;
+
+        #endregion Application
+
+        #region User
+
+        public MobileUser CurrentUser {
+            get => _currentUser;
+            set {
+                _currentUser = value;
+                if (value != null) {
+                    CurrentUserName = value.Name;
+                    _whenCurrentUserReady.TrySetResult(true);
+                }
+            }
+        }
+
+        public string CurrentUserName { get; private set; }
+
+        public Task WhenCurrentUserReady => _whenCurrentUserReady.Task;
+
+        public Task<MobileUser> GetCurrentUserAsync() => Task.FromResult(CurrentUser);
+
+        /// <summary>
+        /// A service without an application user (the browser, a log-on page) works with public
+        /// data only.
+        /// </summary>
+        public bool IsPublicAccess => IsBrowser || (CurrentUser == null && CurrentUserName == null);
+
+        public Task<bool> GetAllowChangeCredentialsAsync()
+        {
+            return Task.FromResult(!IsBrowser && AllowOnline && Application?.Id != Guid.Empty);
+        }
+
+        #endregion User
+
+        #region Online state
+
+        public bool AllowOnline { get; set; }
+
+        public bool AllowOffline { get; set; }
+
+        public bool AllowSwitchOnlineOffline => AllowOnline && AllowOffline;
+
+        public bool IsOnline => _isOnline;
+
+        public IObservable<bool> WhenIsOnlineChanged => _whenIsOnlineChanged.DistinctUntilChanged();
+
+        /// <summary>
+        /// Switches online or offline (online only where allowed) and keeps the choice in the
+        /// application's settings.
+        /// </summary>
+        public void SetIsOnline(bool online, string context)
+        {
+            if (online && !AllowOnline) {
+                online = false;
+            }
+            Log.Info($"SetIsOnline {online} ({context})");
+            if (_isOnline == online) return;
+            _isOnline = online;
+            var settings = GetApplicationSettings();
+            if (settings != null && settings.IsOnline != online) {
+                settings.IsOnline = online;
+                SettingsContext.Current.InsertOrReplace(settings);
+            }
+            _whenIsOnlineChanged.OnNext(online);
+        }
+
+        public LogOnState LogOnState {
+            get => _logOnState;
+            private set {
+                if (_logOnState == value) return;
+                _logOnState = value;
+                _whenLogOnStateChanged.OnNext(value);
+            }
+        }
+
+        public IObservable<LogOnState> WhenLogOnStateChanged => _whenLogOnStateChanged;
+
+        public bool IsOnlineAndStableLogOnState => IsOnline && LogOnState == LogOnState.SignedIn;
+
+        /// <summary>
+        /// The connection to the application's server; an application with no server (offline,
+        /// not allowed online) has none.
+        /// </summary>
+        public ApplicationHubClient Connection {
+            get {
+                if (_connection == null && !IsBrowser && (AllowOnline || Application == null)) {
+                    LazyInitializer.EnsureInitialized(ref _connection, () => new ApplicationHubClient(this));
+                }
+                return _connection;
+            }
+        }
+
+        #endregion Online state
+
+        #region Caches
+
+        public bool HasLocalCache { get; set; } = true;
+
+        public LocalCache LocalCache {
+            get {
+                if (_localCache == null && HasLocalCache && !IsBrowser && Application != null && !IsPublicAccess) {
+                    LazyInitializer.EnsureInitialized(ref _localCache, () => new LocalCache(this));
+                }
+                return _localCache;
+            }
+        }
+
+        public DataItemCache DataItemCache => LazyInitializer.EnsureInitialized(ref _dataItemCache, () => new DataItemCache(this));
+
+        public DataItemKeyCache DataItemKeyCache => LazyInitializer.EnsureInitialized(ref _dataItemKeyCache, () => new DataItemKeyCache(this));
+
+        public SchemaCache SchemaCache => LazyInitializer.EnsureInitialized(ref _schemaCache, () => new SchemaCache(this, _localCache?.DatabaseSynchronizer));
+
+        public ConflictResolver ConflictResolver => LazyInitializer.EnsureInitialized(ref _conflictResolver, () => new ConflictResolver(this));
+
+        /// <summary>
+        /// Gate around the start and end of edits and the registration of extra items.
+        /// </summary>
+        public SemaphoreSafe IsEditingAndExtraItemsAllowed { get; } = new SemaphoreSafe(1, 1);
+
+        public List<DataItem> EditingItems { get; } = new List<DataItem>();
+
+        /// <summary>
+        /// Registers a record that lives outside the data (a settings record, a dialog) so that
+        /// reads by its id find it.
+        /// </summary>
+        public async Task RegisterExtraItemAsync(DataItem di)
+        {
+            if (di.Id == 0) {
+                DataItemCache.RegisterItemId(di);
+            }
+            await IsEditingAndExtraItemsAllowed.WaitAsync().ConfigureAwait(false);
+            try {
+                _extraItems[di.Id] = di;
+            }
+            finally {
+                IsEditingAndExtraItemsAllowed.Release();
+            }
+        }
+
+        public async Task UnregisterExtraItemAsync(int id)
+        {
+            await IsEditingAndExtraItemsAllowed.WaitAsync().ConfigureAwait(false);
+            try {
+                _extraItems.Remove(id);
+            }
+            finally {
+                IsEditingAndExtraItemsAllowed.Release();
+            }
+        }
+
+        public async Task<DataItem> TryGetRegisteredExtraItemAsync(int id)
+        {
+            await IsEditingAndExtraItemsAllowed.WaitAsync().ConfigureAwait(false);
+            try {
+                _extraItems.TryGetValue(id, out var di);
+                return di;
+            }
+            finally {
+                IsEditingAndExtraItemsAllowed.Release();
+            }
+        }
+
+        /// <summary>
+        /// A record created by an activity that lists must not show yet.
+        /// </summary>
+        public void HideItem(int id)
+        {
+            lock (_hiddenItems) {
+                _hiddenItems.Add(id);
+            }
+        }
+
+        public bool IsItemHidden(int id)
+        {
+            lock (_hiddenItems) {
+                return _hiddenItems.Contains(id);
+            }
+        }
+
+        /// <summary>
+        /// The cached copy of a record read from a list, so that every page works on one instance.
+        /// </summary>
+        public async Task<DataItem> GetImportedDataItemAsync(DataItem di)
+        {
+            if (di.Id == 0) return null;
+            var cached = await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
+            return cached;
+        }
+
+        public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
+
+        public void LocalCache_AddReferenceToDelayedImport(int[] ids)
+        {
+            lock (_delayedImportReferences) {
+                foreach (var id in ids) {
+                    _delayedImportReferences.TryGetValue(id, out var c);
+                    _delayedImportReferences[id] = c + 1;
+                }
+            }
+            _localCache?.DelayedImportCache.AddReference(ids);
+        }
+
+        public void LocalCache_ReleaseDelayedImport(int[] ids)
+        {
+            lock (_delayedImportReferences) {
+                foreach (var id in ids) {
+                    if (_delayedImportReferences.TryGetValue(id, out var c)) {
+                        if (c <= 1) _delayedImportReferences.Remove(id);
+                        else _delayedImportReferences[id] = c - 1;
+                    }
+                }
+            }
+            _localCache?.DelayedImportCache.Release(ids);
+        }
+
+        public void RegisterOfflineDataLoader(IDataLoader dataLoader)
+        {
+            lock (_offlineDataLoaders) {
+                if (!_offlineDataLoaders.Contains(dataLoader)) {
+                    _offlineDataLoaders.Add(dataLoader);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops the records held in memory (on a new log-on).
+        /// </summary>
+        public Task ClearMemoryCacheAsync()
+        {
+            _dataItemCache?.Clear();
+            lock (_extraItems) {
+                _extraItems.Clear();
+            }
+            return Task.CompletedTask;
+        }
+
+        public async Task InvalidateSchemaAsync(string objectName)
+        {
+            DataItemCache.InvalidateSchema(objectName);
+            await Task.CompletedTask.ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Deletes this application's local database and memory caches.
+        /// </summary>
+        public async Task ClearCacheAsync()
+        {
+            await ClearMemoryCacheAsync().ConfigureAwait(false);
+            var lc = _localCache;
+            _localCache = null;
+            if (lc != null) {
+                await lc.DeleteDatabaseAsync().ConfigureAwait(false);
+                await lc.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+
+        #endregion Caches
+
+        #region Recent items
+
+        private readonly List<int> _recentItems = new List<int>();
+
+        public void AddRecentItem(DataItem di)
+        {
+            if (di == null || !di.IsPersistent) return;
+            lock (_recentItems) {
+                _recentItems.Remove(di.Id);
+                _recentItems.Insert(0, di.Id);
+                if (_recentItems.Count > 100) {
+                    _recentItems.RemoveAt(_recentItems.Count - 1);
+                }
+            }
+        }
+
+        public async Task<List<DataItem>> GetRecentItemsAsync(int count)
+        {
+            int[] ids;
+            lock (_recentItems) {
+                ids = _recentItems.ToArray();
+            }
+            var result = new List<DataItem>();
+            foreach (var id in ids) {
+                if (result.Count >= count) break;
+                try {
+                    var di = await MobileHost.Data.GetDataItemAsync(id).ConfigureAwait(false);
+                    if (di != null && !di.IsDeleted) result.Add(di);
+                }
+                catch (Exception ex) {
+                    Log.Warn(ex, "Recent item " + id);
+                }
+            }
+            return result;
+        }
+
+        #endregion Recent items
+
+        #region Permissions
+
+        /// <summary>
+        /// The user's roles decide; a service without a user (the designer's own data, an
+        /// offline workspace) allows everything that is not read-only.
+        /// </summary>
+        private async Task<bool> HasPermissionAsync(MobileObject mo, MobilePermissionName name, string specialName = null, DataItem parent = null, NavigationPath np = null)
+        {
+            if (mo == null) return false;
+            if (name != MobilePermissionName.Read && IsObjectReadOnly(mo.Name)) return false;
+            var user = CurrentUser;
+            if (user == null) return true;
+            return await user.CheckPermissionAsync(MobileHost, mo, name, specialName, parent, np).ConfigureAwait(false);
+        }
+
+        public Task<bool> AllowReadDataItemAsync(MobileObject mo, DataItem parent = null, NavigationPath np = null)
+            => HasPermissionAsync(mo, MobilePermissionName.Read, null, parent, np);
+
+        public Task<bool> AllowCreateDataItemAsync(MobileObject mo, DataItem parent, NavigationPath np)
+            => HasPermissionAsync(mo, MobilePermissionName.Create, null, parent, np);
+
+        public Task<bool> AllowEditDataItemAsync(DataItem di, bool isDelete, DataItem parent, NavigationPath np)
+            => HasPermissionAsync(di?.MobileObject, isDelete ? MobilePermissionName.Delete : MobilePermissionName.Update, null, parent, np);
+
+        public Task<bool> AllowDeleteDataItemAsync(DataItem di, DataItem parent, NavigationPath np)
+            => HasPermissionAsync(di?.MobileObject, MobilePermissionName.Delete, null, parent, np);
+
+        public Task<bool> HasSpecialPermissionDataItemAsync(DataItem di, string menuName, DataItem parent, NavigationPath np)
+            => HasPermissionAsync(di?.MobileObject, MobilePermissionName.Special, menuName, parent, np);
+
+        /// <summary>
+        /// The objects a new record of the list can be: the object itself and the objects derived
+        /// from it that the user may create.
+        /// </summary>
+        public async Task<List<MobileObject>> GetObjectsToCreateDataItemAsync(MobileObject mo, DataItem parent, NavigationPath np)
+        {
+            var result = new List<MobileObject>();
+            foreach (var o in new[] { mo }.Concat(Application.Objects.Where(o => o.BaseObjectName == mo.Name))) {
+                if (await AllowCreateDataItemAsync(o, parent, np).ConfigureAwait(false)) {
+                    result.Add(o);
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Shows a dialog for the parameters of a list; false when it is cancelled.
+        /// </summary>
+        public async Task<bool> ShowParametersDialogAsync(Dictionary<string, string> parameters, string title = null, MobileObject parametersObject = null)
+        {
+            var mo = parametersObject ?? Application.GetObject(MobileSystemObjectName.Parameters, false);
+            if (mo == null) return true;
+            var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
+            foreach (var kv in parameters) {
+                var p = di.GetProperty(kv.Key, false);
+                if (p != null) await p.SetValueAsync(kv.Value).ConfigureAwait(false);
+            }
+            if (!await MobileHost.Task.ShowDialogAsync(di, title).ConfigureAwait(false)) {
+                return false;
+            }
+            foreach (var key in parameters.Keys.ToList()) {
+                if (di.GetProperty(key, false) != null) {
+                    parameters[key] = await di.GetStringAsync(key).ConfigureAwait(false);
+                }
+            }
+            return true;
+        }
+
+        #endregion Permissions
+
+        #region Log on
+
+        /// <summary>
+        /// Loads the log-on application (from the server, or the one already held for an
+        /// offline application) and returns a new credentials record of its log-on object.
+        /// </summary>
+        public async Task<DataItem> PrepareLogOnAsync(Guid applicationId, string adapterId, string workerAddress, string language)
+        {
+            LogOnState = LogOnState.SigningIn;
+            if (Application == null || Application.Id != applicationId) {
+                if (Connection == null) {
+                    throw MobileException.CreateError("No connection for application " + applicationId);
+                }
+                Connection.StartConnectionMonitor();
+                Application = await Connection.GetLogOnApplicationAsync().ConfigureAwait(false);
+                _translator = null;
+            }
+            Translator.InitializeFromCurrentCulture(language);
+            var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+            var mo = Application.GetObject(objectName);
+            var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
+            await RegisterExtraItemAsync(di).ConfigureAwait(false);
+            LogOnState = LogOnState.SignedOut;
+            return di;
+        }
+
+        private async Task<LogOnResponse> SendLogOnAsync(DataItem credentials, LogOnType type)
+        {
+            var req = new LogOnRequest {
+                ControllerAddress = ControllerAddress?.ToString(),
+                ApplicationId = Application.Id,
+                DeviceId = MobileHost.DeviceId,
+                DeviceName = MobileHost.Configuration.DeviceName,
+                Platform = MobileHost.Platform,
+                Language = Translator.Language,
+                Type = type,
+                Data = await credentials.ToDataItemContractAsync().ConfigureAwait(false)
+            };
+            return await Connection.LogOnAsync(req, CancellationToken.None).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Logs on with the credentials: the server returns the user and the session; the
+        /// application's settings are stored and its definition loaded.
+        /// </summary>
+        public async Task LogOnAsync(DataItem credentials)
+        {
+            LogOnState = LogOnState.SigningIn;
+            try {
+                var response = await SendLogOnAsync(credentials, LogOnType.Default).ConfigureAwait(false);
+                SessionId = response.SessionId == null ? null : Convert.ToBase64String(response.SessionId);
+                CurrentUser = response.User;
+                var userName = response.User?.Name ?? await credentials.GetStringAsync("UserName").ConfigureAwait(false);
+                CurrentUserName = userName;
+                var settings = SettingsContext.Current.GetApplication(ControllerAddress, Application.Id, userName) ?? new ApplicationSettings {
+                    ControllerAddress = ControllerAddress,
+                    Id = Application.Id,
+                    UserName = userName,
+                    AllowOnline = true,
+                    IsOnline = true
+                };
+                settings.Credentials = Newtonsoft.Json.JsonConvert.SerializeObject(await credentials.ToDataItemContractAsync().ConfigureAwait(false));
+                settings.Language = Translator.Language;
+                SettingsContext.Current.InsertOrReplace(settings);
+                settings = SettingsContext.Current.GetApplication(ControllerAddress, Application.Id, userName);
+                _localId = settings.LocalId;
+                AllowOnline = settings.AllowOnline;
+                AllowOffline = settings.AllowOffline;
+                SetIsOnline(true, "LogOn");
+                Application = await Connection.GetExecuteApplicationAsync().ConfigureAwait(false);
+                _translator = null;
+                IsCompleteApplication = true;
+                LogOnState = LogOnState.SignedIn;
+                lock (_services) {
+                    _services[_localId] = this;
+                }
+                if (HasLocalCache) {
+                    await LocalCache.InitAsync().ConfigureAwait(false);
+                }
+            }
+            catch {
+                LogOnState = LogOnState.SignedOut;
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// The stored credentials of the application as a credentials record, for a new log-on.
+        /// </summary>
+        public async Task<DataItem> GetReLogOnCredentialsAsync(ApplicationSettings settings, bool isShowErrors)
+        {
+            try {
+                var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+                var di = await Application.GetObject(objectName).CreateDataItemAsync(MobileHost).ConfigureAwait(false);
+                await FillSavedCredentialsAsync(di, settings?.Credentials).ConfigureAwait(false);
+                return di;
+            }
+            catch (Exception ex) {
+                if (isShowErrors) MobileHost.Task.ShowException(ex);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Writes the message of an access-denied error into the credentials (System.Message);
+        /// false for other errors.
+        /// </summary>
+        public async Task<bool> FillLogOnMessageAsync(Exception ex, DataItem credentials)
+        {
+            if (ex is MobileException mex && mex.IsAccessDenied) {
+                var p = credentials?.GetProperty("System.Message", false);
+                if (p != null) {
+                    await p.SetValueAsync(mex.GetTranslatedMessage(MobileHost)).ConfigureAwait(false);
+                }
+                return true;
+            }
+            return false;
+        }
+
+        public async Task<bool> RegisterNewUserAsync(Guid applicationId, DataItem registration)
+        {
+            var response = await SendLogOnAsync(registration, LogOnType.Registration).ConfigureAwait(false);
+            if (response.RegistrationCredentials != null && Application.LogOnConfiguration.AutoLogonAfterRegistration) {
+                var di = await Application.GetObject(response.RegistrationCredentials.ObjectName).CreateDataItemAsync(MobileHost).ConfigureAwait(false);
+                await di.SetPropertiesFromContractAsync(response.RegistrationCredentials).ConfigureAwait(false);
+                await LogOnAsync(di).ConfigureAwait(false);
+            }
+            return true;
+        }
+
+        public async Task<bool> RecoverPasswordAsync(Guid applicationId, DataItem recovery)
+        {
+            var response = await SendLogOnAsync(recovery, LogOnType.PasswordRecovery).ConfigureAwait(false);
+            if (!string.IsNullOrEmpty(response.WelcomeMessage)) {
+                await MobileHost.Task.ShowMessageAsync(response.WelcomeMessage).ConfigureAwait(false);
+            }
+            return true;
+        }
+
+        #endregion Log on
+
+        #region Synchronisation
+
+        /// <summary>
+        /// First filling of the local database: an application with no server gets an empty
+        /// database built from its model; an online one imports the data of the bulk import
+        /// settings from the server.
+        /// </summary>
+        public async Task SynchronizeAsync(BulkImportSettings bulkImportSettings)
+        {
+            var lc = LocalCache;
+            if (lc == null) return;
+            if (!lc.DatabaseSynchronizer.DatabaseExists) {
+                await lc.DatabaseSynchronizer.DatabaseCreateAsync().ConfigureAwait(false);
+            }
+            if (bulkImportSettings != null && AllowOnline) {
+                var importer = new DatabaseImporter(lc);
+                await importer.ImportAsync(bulkImportSettings, CancellationToken.None).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// After local changes were synchronised the lists are refreshed.
+        /// </summary>
+        public void OnAfterSynchronize()
+        {
+            lock (_offlineDataLoaders) {
+                foreach (var dl in _offlineDataLoaders) {
+                    dl.Refresh();
+                }
+            }
+        }
+
+        #endregion Synchronisation
+
+        #region Dispose
+
+        public async Task DisposeAsync()
+        {
+            if (IsDisposed) return;
+            IsDisposed = true;
+            var lc = _localCache;
+            if (lc != null) {
+                await lc.DisposeAsync().ConfigureAwait(false);
+            }
+            _connection?.Dispose();
+            _dataItemCache?.Dispose();
+            _mobileHost?.Dispose();
+        }
+
+        public void Dispose()
+        {
+            SmartDispatcher.RunDetachedTask(DisposeAsync);
+        }
+
+        #endregion Dispose
+    }
+}
