@@ -7,7 +7,10 @@ namespace Evdanex.AppStudio.Extensions
     {
         Arrow,
         Hand,
-        SizeNorthwestSoutheast
+        SizeNorthwestSoutheast,
+        Normal,
+        Resize,
+        Move
     }
 
     public enum ExpirationType
@@ -36,7 +39,7 @@ namespace Evdanex.AppStudio.Extensions
     /// </summary>
     public enum NavigationTarget
     {
-        Reload, SafeBack, Back, DataItem, List, Logon, Settings, Preview, Designer
+        Reload, SafeBack, Back, DataItem, List, Logon, Settings, Preview, Designer, DesignerService, Forward, Popup
     }
 
     /// <summary>

@@ -554,6 +554,24 @@ namespace Evdanex.AppStudio.Net
 			this._signalDatabaseStateChange.Set();
 		}
 
+		/// <summary>
+		/// Tells the server which records this device holds: the database id and the committed
+		/// versions, or with full the state of every record. After the full state the connection's
+		/// data cache counts as ready, so data requests waiting for it go on.
+		/// </summary>
+		public async Task SendClientDatabaseStateAsync(bool full, CancellationToken ct)
+		{
+			using (var tc = CreateTimeCounter("ClientDatabaseState", String.Format("full: {0}", full)))
+			{
+				var cs = await this.GetAuthenticatedConnectionSemaphoreAsync(false, ct, tc).ConfigureAwait(false);
+				var lc = this._service.LocalCache;
+				var state = await lc.GetClientDatabaseState(full).ConfigureAwait(false);
+				await this.InvokeAsync<object>(state, ct, cs.ConnectionNumber, false).ConfigureAwait(false);
+				if (full)
+					cs.SetDataCacheReady();
+			}
+		}
+
 		private async Task MonitorClientDatabaseStateAsync(CancellationToken ct)
 		{
 			while (!ct.IsCancellationRequested)

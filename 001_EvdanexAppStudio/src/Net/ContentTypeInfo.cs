@@ -146,6 +146,8 @@ namespace Evdanex.AppStudio.Net
 
         public string Name { get { return ct.Name; } }
 
+        public bool IsImage => ct.Name.StartsWith("image/", StringComparison.OrdinalIgnoreCase);
+
         public String DisplayName { get { return ct.GetDisplayName(MobileHost?.Translator); } }
 
         public List<String> FileExtensions { get { return ct.FileExtensions; } }

@@ -122,5 +122,10 @@ namespace Evdanex.AppStudio.Net
         protected virtual void OnSignalResult(object result)
         {
         }
+
+        protected virtual Task OnSignalPushSynchronizationDatabaseAsync()
+        {
+            return Task.CompletedTask;
+        }
     }
 }

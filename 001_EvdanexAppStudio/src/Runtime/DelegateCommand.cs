@@ -169,4 +169,13 @@ namespace Evdanex.AppStudio.Runtime
             return newCommand.ToWeakCommand();
         }
     }
+
+    public static class CommandExtensions
+    {
+        /// <summary>
+        /// Wraps the command so that its CanExecuteChanged subscribers are held weakly and the
+        /// command does not keep them alive.
+        /// </summary>
+        public static ICommand ToWeakCommand(this ICommand command) => new Weak.WeakCommandWrapper(command);
+    }
 }

@@ -15,7 +15,7 @@ namespace Evdanex.AppStudio.Runtime
     /// </summary>
     public class ListRefreshService
     {
-        public enum NotifyType { Create, Update, Delete }
+        public enum NotifyType { Create, Update, Delete, Added = Create, Inserted = Create, Updated = Update }
 
         private class ListCacheItem
         {

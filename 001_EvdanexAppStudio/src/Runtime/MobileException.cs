@@ -360,6 +360,14 @@ namespace Evdanex.AppStudio.Runtime
             };
         }
 
+        /// <summary>
+        /// Reports this error to the telemetry service the program registered.
+        /// </summary>
+        public void TrackException(string details = null, MobileHost mobileHost = null)
+        {
+            global::Evdanex.AppStudio.Extensions.Telemetry.TrackException(this, details, mobileHost);
+        }
+
         public override string ToString()
         {
             StringBuilder message = new StringBuilder();

@@ -576,7 +576,7 @@ namespace Evdanex.AppStudio.Runtime {
             }
         }
 
-        async Task<WorkerResult> IMobileHostServicesInternal.ExecuteWorkerAsync(Model.Worker.GetDataRequest request) {
+        async Task<WorkerResult> IMobileHostServicesInternal.ExecuteWorkerAsync(Evdanex.AppStudio.Model.Worker.GetDataRequest request) {
             return new WorkerResult { Content = await Data.GetDataAsync(request, null, true).ConfigureAwait(false) };
         }
 

@@ -181,6 +181,15 @@ namespace Evdanex.AppStudio.Runtime
             }
         }
 
+        public string Translate(string tid) => this[tid];
+
+        public string Translate(string tid, params object[] args) => this[tid, args];
+
+        /// <summary>
+        /// A binding to the text of the id that follows a change of language.
+        /// </summary>
+        public Xamarin.Forms.Binding GetBinding(string tid) => new Xamarin.Forms.Binding($"[{tid}]", source: this);
+
         private TranslatorLanguageItem[] _availableLanguages = null;
 
         public TranslatorLanguageItem[] AvailableLanguages
