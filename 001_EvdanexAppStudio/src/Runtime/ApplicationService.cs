@@ -310,9 +310,9 @@ namespace Evdanex.AppStudio.Runtime
 
         public bool IsCompleteApplication { get; set; }
 
-        public string ApplicationTitle => Application?.Title ?? Application?.Name;
+        public string ApplicationTitle => Application?.tidDisplayName != null ? Translator[Application.tidDisplayName] : Application?.Name;
 
-        public MobileTheme CurrentTheme => Application?.GetTheme(null) ?? LazyInitializer.EnsureInitialized(ref _defaultTheme, CreateDefaultTheme);
+        public MobileTheme CurrentTheme => Application?.GetDefaultTheme() ?? LazyInitializer.EnsureInitialized(ref _defaultTheme, CreateDefaultTheme);
 
         private MobileTheme _defaultTheme;
 
@@ -708,16 +708,14 @@ namespace Evdanex.AppStudio.Runtime
             => HasPermissionAsync(di?.MobileObject, MobilePermissionName.Special, menuName, parent, np);
 
         /// <summary>
-        /// The objects a new record of the list can be: the object itself and the objects derived
-        /// from it that the user may create.
+        /// The objects a new record of the list can be made of: the list's object when the user
+        /// may create it.
         /// </summary>
         public async Task<List<MobileObject>> GetObjectsToCreateDataItemAsync(MobileObject mo, DataItem parent, NavigationPath np)
         {
             var result = new List<MobileObject>();
-            foreach (var o in new[] { mo }.Concat(Application.Objects.Where(o => o.BaseObjectName == mo.Name))) {
-                if (await AllowCreateDataItemAsync(o, parent, np).ConfigureAwait(false)) {
-                    result.Add(o);
-                }
+            if (mo != null && await AllowCreateDataItemAsync(mo, parent, np).ConfigureAwait(false)) {
+                result.Add(mo);
             }
             return result;
         }

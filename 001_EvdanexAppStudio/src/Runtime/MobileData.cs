@@ -116,7 +116,7 @@ namespace Evdanex.AppStudio.Runtime
                     return di;
                 }
             }
-            return await OnGetDataItemAsync(Service.Application.BuildQuery(key), download).ConfigureAwait(false);
+            return await Service.DataItemKeyCache.GetDataItemAsync(key, download).ConfigureAwait(false);
         }
 
         /// <summary>

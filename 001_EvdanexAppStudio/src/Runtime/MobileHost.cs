@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using System.Threading.Tasks;
@@ -310,6 +311,31 @@ namespace Evdanex.AppStudio.Runtime {
             }
         }
 
+        /// <summary>
+        /// Calls the action after the online or log-on state changed and stayed so for the delay;
+        /// the subscription lives as long as the owner.
+        /// </summary>
+        public void SubscribeToNetworkAvailabilityChanged(int delayMilliseconds, object owner, Action action) {
+            var changes = WhenIsOnlineChanged.Select(_ => 0).Merge(WhenLogOnStateChanged.Select(_ => 0));
+            changes.Throttle(TimeSpan.FromMilliseconds(delayMilliseconds)).Subscribe(_ => action()).Stick(owner);
+        }
+
+        /// <summary>
+        /// An error with the translated text of the id.
+        /// </summary>
+        public MobileException CreateException(string tid) {
+            return MobileException.CreateError(Translator[tid]);
+        }
+
+        /// <summary>
+        /// The program's services (ServiceProvider) by type.
+        /// </summary>
+        public IocContainer Ioc { get; } = new IocContainer();
+
+        public class IocContainer {
+            public T Resolve<T>() => ServiceProvider.Instance.GetServices<T>();
+        }
+
         public void PrintCurrentDataItem() {
             ServiceProvider.Instance.GetServices<IPrintManager>(false)?.PrintCurrentDataItemCommand.Execute();
         }
@@ -434,6 +460,13 @@ namespace Evdanex.AppStudio.Runtime {
                     dataItem["Status"].BindableValue = value.Status;
                     IsBusy = true;
                 });
+            }
+
+            /// <summary>
+            /// A progress for a part of the work, mapped onto start..end percent of this one.
+            /// </summary>
+            public IProgressWithCancellation GetSubProgress(byte start, byte end) {
+                return new ProgressWithCancellationSubTask(this, start, end, CancellationToken.None);
             }
 
             public void Report(byte value) {
