@@ -10,7 +10,7 @@ namespace Evdanex.AppStudio.Runtime
     /// </summary>
     public class Tailor
     {
-        private readonly Model.MobilePlatform _platform;
+        private readonly AppStudio.Model.MobilePlatform _platform;
 
         internal const string FramePropertySize = "Size";
         internal const string FramePropertySizeSmall = "Small";
@@ -49,7 +49,7 @@ namespace Evdanex.AppStudio.Runtime
         {
         }
 
-        public Tailor(Model.MobilePlatform platform)
+        public Tailor(AppStudio.Model.MobilePlatform platform)
         {
             _platform = platform;
             // Thresholds are in the same units as the width and height passed to OnSizeChanged; a
@@ -57,17 +57,17 @@ namespace Evdanex.AppStudio.Runtime
             // anything between is Medium.
             switch(platform)
             {
-                case Model.MobilePlatform.iOS:
+                case AppStudio.Model.MobilePlatform.iOS:
                     FrameSmallMaxSize = 812d;
                     FrameLargeMinSize = 2560d;
                     break;
 
-                case Model.MobilePlatform.Windows:
+                case AppStudio.Model.MobilePlatform.Windows:
                     FrameSmallMaxSize = 800d;
                     FrameLargeMinSize = 1008d;
                     break;
 
-                case Model.MobilePlatform.Android:
+                case AppStudio.Model.MobilePlatform.Android:
                     FrameSmallMaxSize = 800d;
                     FrameLargeMinSize = 1280d;
                     break;
@@ -97,13 +97,13 @@ namespace Evdanex.AppStudio.Runtime
             }
         }
 
-        public bool IsFramePropertySizeSmall => Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeSmall);
+        public bool IsFramePropertySizeSmall => AppStudio.Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeSmall);
 
         /// <summary>
         /// True only on Android or iOS with a Small or Medium frame; desktop and web frames are
         /// never handheld whatever their size.
         /// </summary>
-        public bool IsFramePropertyHandheld => ((this._platform == Model.MobilePlatform.Android) || (this._platform == Model.MobilePlatform.iOS)) && (Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeSmall) || Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeMedium));
+        public bool IsFramePropertyHandheld => ((this._platform == AppStudio.Model.MobilePlatform.Android) || (this._platform == AppStudio.Model.MobilePlatform.iOS)) && (AppStudio.Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeSmall) || AppStudio.Model.MobileApplication.IsTailoringRuleMatch(this.FrameProperties, FramePropertySize + ":" + FramePropertySizeMedium));
 
         /// <summary>
         /// Rebuilt on every call; entries always come in the order Size, Orientation, Platform.
@@ -134,19 +134,19 @@ namespace Evdanex.AppStudio.Runtime
         {
             switch(this._platform)
             {
-                case Model.MobilePlatform.Android:
+                case AppStudio.Model.MobilePlatform.Android:
                     FramePropertyAppend(sb, FramePropertyPlatform, FramePropertyPlatformAndroid);
                     break;
 
-                case Model.MobilePlatform.iOS:
+                case AppStudio.Model.MobilePlatform.iOS:
                     FramePropertyAppend(sb, FramePropertyPlatform, FramePropertyPlatformiOS);
                     break;
 
-                case Model.MobilePlatform.macOS:
+                case AppStudio.Model.MobilePlatform.macOS:
                     FramePropertyAppend(sb, FramePropertyPlatform, FramePropertyPlatformmacOS);
                     break;
 
-                case Model.MobilePlatform.WebPage:
+                case AppStudio.Model.MobilePlatform.WebPage:
                     FramePropertyAppend(sb, FramePropertyPlatform, FramePropertyPlatformWebPage);
                     break;
 

@@ -15,7 +15,7 @@ namespace Evdanex.AppStudio.Runtime
 
         public Dictionary<string, ValidationError> PropertyValidationErrors { get; } = new Dictionary<string, ValidationError>();
 
-        public Model.MobileObjectView MobileObjectView { get; set; }
+        public AppStudio.Model.MobileObjectView MobileObjectView { get; set; }
 
         public ValidationException(string objectName)
         {
@@ -62,7 +62,7 @@ namespace Evdanex.AppStudio.Runtime
             var propertyDisplayTid = new Dictionary<string, string>();
 
             if (MobileObjectView != null)
-                foreach (var vi in MobileObjectView.GetAllViewItems().OfType<Model.ViewItemData>())
+                foreach (var vi in MobileObjectView.GetAllViewItems().OfType<AppStudio.Model.ViewItemData>())
                     if ((vi.PropertyName != null) && !string.IsNullOrEmpty(vi.tidHeader) && (vi.tidHeader != "!*"))
                         propertyDisplayTid[vi.PropertyName] = vi.tidHeader;
 
