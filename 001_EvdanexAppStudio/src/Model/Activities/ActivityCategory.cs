@@ -11,5 +11,16 @@ namespace Evdanex.AppStudio.Model.Activities
         ControlFlow,
         API,
         Activity,
+
+        // The designer's names of the same categories (another version of the enum); each stands
+        // for the category above that it shows, so both tag the same activities.
+        None = SimpleValue,
+        Constant = SimpleValue,
+        Dialog = UserInterface,
+        Collection = Data,
+        Operator = ControlFlow,
+        Device = API,
+        DeviceCategory = API,
+        Integration = API,
     }
 }

@@ -13,6 +13,9 @@ namespace Evdanex.AppStudio.Model.Activities
 	[ActivityCategory(ActivityCategory.Data)]
 	public class SetParent : Activity
 	{
+		public string Parent => GetSimpleProperty(nameof(Parent))?.SerializedValue;
+		public string Path => GetSimpleProperty(nameof(Path))?.SerializedValue;
+
 		#region Activity members
 
 		/// <summary>

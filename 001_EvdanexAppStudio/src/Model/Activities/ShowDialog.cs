@@ -20,6 +20,12 @@ namespace Evdanex.AppStudio.Model.Activities {
             });
         }
 
+        public string ObjectName => GetSimpleProperty(nameof(ObjectName))?.SerializedValue;
+        public bool IsReadOnly => Convert.ToBoolean(GetSimpleProperty(nameof(IsReadOnly))?.Value ?? false);
+        public ActivityBinding Init => GetActivityBinding(nameof(Init));
+        public ActivityBinding Commit => GetActivityBinding(nameof(Commit));
+        public ActivityBinding Cancel => GetActivityBinding(nameof(Cancel));
+
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var name = (await ExecuteAsync("ObjectName", context).ConfigureAwait(false))?.ToString();
             var mo = context.MobileHost.Application.GetObject(name);

@@ -20,6 +20,8 @@ namespace Evdanex.AppStudio.Model.Activities {
             get { return GetSimpleProperty("ViewType")?.SerializedValue ?? MobileObjectViewType.View.ToString(); }
             set { SetSimpleProperty("ViewType", value, MobileObjectType.Text); }
         }
+        public string Source => GetSimpleProperty(nameof(Source))?.SerializedValue;
+        public string ViewName => GetSimpleProperty(nameof(ViewName))?.SerializedValue;
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var source = await GetObjectSourceAsync(context, "Source", false).ConfigureAwait(false);
             // A source that is not a DataItem opens nothing, and no error is raised.

@@ -17,6 +17,12 @@ namespace Evdanex.AppStudio.Model.Activities {
             });
         }
 
+        public string Message => GetSimpleProperty(nameof(Message))?.SerializedValue;
+        public string MessageCommit => GetSimpleProperty(nameof(MessageCommit))?.SerializedValue;
+        public string MessageCancel => GetSimpleProperty(nameof(MessageCancel))?.SerializedValue;
+        public bool IsMultiline => Convert.ToBoolean(GetSimpleProperty(nameof(IsMultiline))?.Value ?? false);
+        public string InputType => GetSimpleProperty(nameof(InputType))?.SerializedValue;
+
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var msg = (await ExecuteAsync("Message", context).ConfigureAwait(false))?.ToString();
             var msgCommit = (await ExecuteAsync("MessageCommit", context).ConfigureAwait(false))?.ToString();
@@ -25,10 +31,10 @@ namespace Evdanex.AppStudio.Model.Activities {
             var isMultiline = (bool?)await ExecuteAsync("IsMultiline", context).ConfigureAwait(false) ?? false;
             var strInputType = (await ExecuteAsync("InputType", context).ConfigureAwait(false))?.ToString() ?? "Text";
             // The input type defaults to Text and must name a MobileObjectType member exactly.
-            var inputType = (Serialization.MobileObjectType)Enum.Parse(typeof(Serialization.MobileObjectType), strInputType);
+            var inputType = (MobileObjectType)Enum.Parse(typeof(MobileObjectType), strInputType);
             var resultSerialized = await context.MobileHost.ApplicationService.UserExperience.ShowInputAsync(msg, msgCommit, msgCancel, isMultiline, inputType).ConfigureAwait(false);
             // A null result, such as after cancel, is returned as null without deserializing.
-            return resultSerialized != null ? Serialization.MobileObjectProperty.DeserializeValue(inputType, resultSerialized) : null;
+            return resultSerialized != null ? MobileObjectProperty.DeserializeValue(inputType, resultSerialized) : null;
         }
     }
 }

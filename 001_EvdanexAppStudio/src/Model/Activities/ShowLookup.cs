@@ -19,6 +19,11 @@ namespace Evdanex.AppStudio.Model.Activities {
             });
         }
 
+        public string PropertyName => GetSimpleProperty(nameof(PropertyName))?.SerializedValue;
+        public bool? Editing => (bool?)GetSimpleProperty(nameof(Editing))?.Value;
+        public ActivityBinding Commit => GetActivityBinding(nameof(Commit));
+        public ActivityBinding Cancel => GetActivityBinding(nameof(Cancel));
+
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var diTmp = await context.GetValueAsync(Name).ConfigureAwait(false);
             var di = diTmp as DataItem;

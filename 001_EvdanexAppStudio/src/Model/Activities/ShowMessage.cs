@@ -11,6 +11,7 @@ namespace Evdanex.AppStudio.Model.Activities {
                 new ActivityBinding("Message", 0, Int32.MaxValue, true, false, false, false),
             });
         }
+        public string Message => GetSimpleProperty(nameof(Message))?.SerializedValue;
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var msg = (await ExecuteAsync("Message", context).ConfigureAwait(false))?.ToString();
             // The message is returned as the step's result once the message has been dismissed.

@@ -13,6 +13,7 @@ namespace Evdanex.AppStudio.Model.Activities {
                 new ActivityBinding("ViewName", 0, Int32.MaxValue, false, false, false, false),
             });
         }
+        public string ViewName => GetSimpleProperty(nameof(ViewName))?.SerializedValue;
         protected override async Task<object> OnExecuteAsync(ActivityContext context) {
             var value = await context.GetValueAsync(Name).ConfigureAwait(false);
             // A value that is not a DataItem reaches ShowPreview as null.

@@ -6,7 +6,8 @@ using System.Linq;
 using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Model.Activities {
-    [ActivityCategory(ActivityCategory.Data, ActivityCategory.SimpleValue)]
+    [ActivityCategory(ActivityCategory.Data)]
+    [ActivityCategory(ActivityCategory.SimpleValue)]
     public class StringInterpolation : Activity {
         /// <summary>
         /// These are custom DateTime format strings; a token such as {yyyy} gives the year, for
@@ -20,8 +21,11 @@ namespace Evdanex.AppStudio.Model.Activities {
 
         public string ContentType {
             get { return GetSimpleProperty(PropertyNameContentType)?.SerializedValue ?? ContentTypeInterpolation; }
-            set { SetSimpleProperty(PropertyNameContentType, value, Serialization.MobileObjectType.Text); }
+            set { SetSimpleProperty(PropertyNameContentType, value, MobileObjectType.Text); }
         }
+
+        public string Source => GetSimpleProperty(nameof(Source))?.SerializedValue;
+        public string Content => GetSimpleProperty(nameof(Content))?.SerializedValue;
 
         protected override IEnumerable<ActivityBinding> OnGetDefaultActivityBindings() {
             return base.OnGetDefaultActivityBindings().Union(new[] {
