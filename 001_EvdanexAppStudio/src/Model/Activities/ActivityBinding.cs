@@ -20,15 +20,15 @@ namespace Evdanex.AppStudio.Model.Activities
         }
 
         public ActivityBinding(string name, int minCount = 0, int maxCount = int.MaxValue,
-            bool isRequired = false, bool isPrompted = false, bool isHidden = false, bool isSimple = false)
+            bool required = false, bool multiline = false, bool isHidden = false, bool isSimpleValue = false)
         {
             Name = name;
             MinCount = minCount;
             MaxCount = maxCount;
-            IsRequired = isRequired;
-            IsPrompted = isPrompted;
+            IsRequired = required;
+            IsPrompted = multiline;
             IsHidden = isHidden;
-            IsSimple = isSimple;
+            IsSimple = isSimpleValue;
         }
 
         public string Name { get; set; }

@@ -23,7 +23,7 @@ using Evdanex.AppStudio.Security;
 using System.Reflection;
 using Evdanex.AppStudio.Runtime.View;
 using System.Runtime.CompilerServices;
-using MobileUser = Evdanex.AppStudio.Runtime.User;
+using MobileUser = Evdanex.AppStudio.Model.MobileUser;
 using System.IO;
 using System.Diagnostics;
 

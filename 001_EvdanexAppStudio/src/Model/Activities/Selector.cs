@@ -41,7 +41,7 @@ namespace Evdanex.AppStudio.Model.Activities
         {
             DataItem diDef=null;
             var ofType = await GetStringArrayAsync(context, "OfType").ConfigureAwait(false);
-            var source = await GetObjectSourceAsync(context, "Source", required: true, name:"Selector").ConfigureAwait(false);
+            var source = await GetObjectSourceAsync(context, "Source", true, "Selector").ConfigureAwait(false);
             var path = (await ExecuteAsync("Path", context).ConfigureAwait(false))?.ToString();
             // A missing, zero or negative PageSize falls back to 10000.
             _pageSize = Convert.ToInt32(await ExecuteAsync("PageSize", context).ConfigureAwait(false) ?? DefaultPageSize);
