@@ -55,7 +55,7 @@ namespace Evdanex.AppStudio.Extensions
         /// <summary>
         /// True when both arrays are null, or both hold equal items in the same order.
         /// </summary>
-        public static bool ArraysEqual<T>(T[] a, T[] b, Func<T, T, bool> equals = null)
+        public static bool ArraysEqual<T>(this T[] a, T[] b, Func<T, T, bool> equals = null)
         {
             if (ReferenceEquals(a, b))
                 return true;
