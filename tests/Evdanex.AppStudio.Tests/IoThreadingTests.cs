@@ -1,4 +1,6 @@
 using System;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -6,6 +8,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Security;
 using Evdanex.AppStudio.Threading;
@@ -180,6 +183,44 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains(Convert.ToBase64String(SHA256.HashData(cert.RawData)), signed);
             Assert.False(Verify(signed.Replace("<item>1</item>", "<item>2</item>")));
             Assert.False(Verify(signed.Replace("SigningTime>2", "SigningTime>1")));
+        }
+
+        [Fact]
+        public void SetRangeChangesOnlyWhatDiffersAndReportsRemovedItems()
+        {
+            var list = new ObservableCollection<string> { "a", "b", "c", "d", "b" };
+            var actions = new System.Collections.Generic.List<NotifyCollectionChangedAction>();
+            list.CollectionChanged += (s, e) => actions.Add(e.Action);
+
+            var result = list.SetRange(new[] { "d", "b", "e" });
+
+            Assert.Equal(new[] { "d", "b", "e" }, list);
+            Assert.Equal(new[] { "a", "b", "c" }, result.Removed.OrderBy(x => x));
+            Assert.Equal(new[] { "e" }, result.Added);
+            Assert.True(result.WasChange);
+            Assert.DoesNotContain(NotifyCollectionChangedAction.Reset, actions);
+
+            Assert.False(list.SetRange(new[] { "d", "b", "e" }).WasChange);
+        }
+
+        [Fact]
+        public void CollectionObserverFillsFollowsAndReportsTargetChanges()
+        {
+            var source = new ObservableCollection<int> { 1, 2 };
+            var target = new ObservableCollection<int> { 9 };
+            int targetChanges = 0;
+            using (source.RegisterCollectionObserver(target, true, true, (s, e) => targetChanges++))
+            {
+                Assert.Equal(new[] { 1, 2 }, target);
+                Assert.Equal(0, targetChanges);
+                source.Insert(1, 5);
+                source.Remove(1);
+                source.Move(0, 1);
+                Assert.Equal(source, target);
+                Assert.True(targetChanges >= 3);
+            }
+            source.Add(7);
+            Assert.DoesNotContain(7, target);
         }
 
         private sealed class ForwardOnlyStream : MemoryStream
