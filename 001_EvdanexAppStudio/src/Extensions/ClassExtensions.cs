@@ -53,21 +53,10 @@ namespace Evdanex.AppStudio.Extensions
         #region Arrays and collections
 
         /// <summary>
-        /// True when both arrays are null, or both hold equal items in the same order.
+        /// True when both arrays are null, or both hold equal items in the same order
+        /// (<see cref="CommonExtensions.ArraysEqual{T}"/>).
         /// </summary>
-        public static bool ArraysEqual<T>(this T[] a, T[] b, Func<T, T, bool> equals = null)
-        {
-            if (ReferenceEquals(a, b))
-                return true;
-            if (a == null || b == null || a.Length != b.Length)
-                return false;
-            for (int i = 0; i < a.Length; i++)
-            {
-                if (equals != null ? !equals(a[i], b[i]) : !EqualityComparer<T>.Default.Equals(a[i], b[i]))
-                    return false;
-            }
-            return true;
-        }
+        public static bool ArraysEqual<T>(T[] a, T[] b, Func<T, T, bool> equals = null) => CommonExtensions.ArraysEqual(a, b, equals);
 
         /// <summary>
         /// The first name "prefix1", "prefix2", … that no item has.
@@ -83,14 +72,15 @@ namespace Evdanex.AppStudio.Extensions
             }
         }
 
-        public static TValue GetValueOrCreateNew<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
+        /// <summary>
+        /// Adds the item unless the list already holds an equal one; true when it was added.
+        /// </summary>
+        public static bool AddIfNew<T>(this IList<T> list, T item)
         {
-            if (!dictionary.TryGetValue(key, out var value))
-            {
-                value = new TValue();
-                dictionary[key] = value;
-            }
-            return value;
+            if (list.Contains(item))
+                return false;
+            list.Add(item);
+            return true;
         }
 
         /// <summary>
@@ -493,6 +483,46 @@ namespace Evdanex.AppStudio.Extensions
         public static void DrawBitmapCentered(this SKCanvas canvas, SKBitmap bitmap, int width, int height)
         {
             canvas.DrawBitmap(bitmap, (width - bitmap.Width) / 2f, (height - bitmap.Height) / 2f);
+        }
+
+        #endregion
+
+        #region Values
+
+        /// <summary>
+        /// Compares two byte arrays byte by byte, then by length: 0 when equal, a negative number
+        /// when <paramref name="a"/> sorts first. Null sorts before any array.
+        /// </summary>
+        public static int Compare(this byte[] a, byte[] b)
+        {
+            if (ReferenceEquals(a, b))
+                return 0;
+            if (a == null)
+                return -1;
+            if (b == null)
+                return 1;
+            return ((ReadOnlySpan<byte>)a).SequenceCompareTo(b);
+        }
+
+        /// <summary>
+        /// The value as text for logs and messages: "null", strings as they are, byte arrays as
+        /// their length, lists as their items, other values in the invariant culture.
+        /// </summary>
+        public static string GetString(this object value)
+        {
+            switch (value)
+            {
+                case null:
+                    return "null";
+                case string s:
+                    return s;
+                case byte[] bytes:
+                    return $"byte[{bytes.Length}]";
+                case System.Collections.IEnumerable items:
+                    return "[" + string.Join(", ", items.Cast<object>().Select(GetString)) + "]";
+                default:
+                    return Convert.ToString(value, CultureInfo.InvariantCulture);
+            }
         }
 
         #endregion

@@ -75,5 +75,37 @@ namespace Evdanex.AppStudio
         public static Stream GetAssemblyManifestResourceStream(this Type type, string name) => type.GetTypeInfo().Assembly.GetManifestResourceStream(name);
 
         public static string[] GetAssemblyManifestResourceNames(this Type type) => type.GetTypeInfo().Assembly.GetManifestResourceNames();
+
+        /// <summary>
+        /// True when both arrays are null, or both hold equal items in the same order (compared
+        /// with <paramref name="equals"/> when given).
+        /// </summary>
+        public static bool ArraysEqual<T>(this T[] a, T[] b, Func<T, T, bool> equals = null)
+        {
+            if (ReferenceEquals(a, b))
+                return true;
+            if (a == null || b == null || a.Length != b.Length)
+                return false;
+            for (int i = 0; i < a.Length; i++)
+            {
+                if (equals != null ? !equals(a[i], b[i]) : !EqualityComparer<T>.Default.Equals(a[i], b[i]))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// The value under the key, created with its parameterless constructor and stored when
+        /// missing.
+        /// </summary>
+        public static TValue GetValueOrCreateNew<TKey, TValue>(this IDictionary<TKey, TValue> dictionary, TKey key) where TValue : new()
+        {
+            if (!dictionary.TryGetValue(key, out var value))
+            {
+                value = new TValue();
+                dictionary[key] = value;
+            }
+            return value;
+        }
     }
 }
