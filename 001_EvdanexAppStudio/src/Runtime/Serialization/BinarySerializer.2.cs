@@ -746,7 +746,7 @@ namespace Evdanex.AppStudio.Runtime.Serialization
             }
             // An exception contract read from the stream is thrown again as a MobileException
             // rather than returned.
-            if (retObject is Model.MobileExceptionContract contract) throw new MobileException(contract);
+            if (retObject is Evdanex.AppStudio.Model.MobileExceptionContract contract) throw new MobileException(contract);
             return retObject;
         }
 
