@@ -505,6 +505,11 @@ namespace Evdanex.AppStudio.Extensions
         }
 
         /// <summary>
+        /// The bytes as hexadecimal text, two upper-case digits a byte; null stays null.
+        /// </summary>
+        public static string ToHex(this byte[] data) => data == null ? null : Convert.ToHexString(data);
+
+        /// <summary>
         /// The value as text for logs and messages: "null", strings as they are, byte arrays as
         /// their length, lists as their items, other values in the invariant culture.
         /// </summary>
