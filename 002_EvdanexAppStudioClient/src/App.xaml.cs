@@ -585,8 +585,8 @@ namespace Evdanex.AppStudio.Client
             // The credentials page uses the "System" view, trying the new view first and then the
             // edit view. Without either, the default view is used.
             string viewName = "System";
-            var view = credentials.MobileObject.GetView(MobileObjectViewType.NewView, viewName)
-                ?? credentials.MobileObject.GetView(MobileObjectViewType.EditView, viewName);
+            var view = credentials.MobileObject.GetView(MobileObjectViewType.New, viewName)
+                ?? credentials.MobileObject.GetView(MobileObjectViewType.Edit, viewName);
             if (view == null)
             {
 				viewName = null;
@@ -754,7 +754,7 @@ namespace Evdanex.AppStudio.Client
 								service1.SaveChanges();
 							}
 
-							var v = di.MobileObject.GetView(MobileObjectViewType.EditView, viewName);
+							var v = di.MobileObject.GetView(MobileObjectViewType.Edit, viewName);
 							if (v != null)
 							{
 								var o = await ds.Factory.ConvertToDataItemAsync(v, di.MobileObject).ConfigureAwait(false);
@@ -771,7 +771,7 @@ namespace Evdanex.AppStudio.Client
 							// property. The new view therefore lists all of them, in the order
 							// GetParameters returns them.
 							EnsureParameters(di, viewName, ps);
-							var v = di.MobileObject.CreateDefaultView(MobileObjectViewType.EditView, viewName);
+							var v = di.MobileObject.CreateDefaultView(MobileObjectViewType.Edit, viewName);
 							var vs = v.GetFirstSection();
 							// The default section content is replaced by one item per parameter.
 							vs.ViewItems.Clear();
@@ -959,7 +959,7 @@ namespace Evdanex.AppStudio.Client
 								// ShowReLogOnView and ShowPasswordRecoveryView read their views
 								// without repairing.
 								mo.AutoRepair(service1.DesignedApplication);
-								var view = mo.GetView(MobileObjectViewType.NewView, null, "Welcome");
+								var view = mo.GetView(MobileObjectViewType.New, null, "Welcome");
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
 							}
@@ -968,14 +968,14 @@ namespace Evdanex.AppStudio.Client
 							{
 								var mo = service1.DesignedApplication.GetObject(service1.DesignedApplication.LogOnConfiguration.DataSource.ObjectName);
 								mo.AutoRepair(service1.DesignedApplication);
-								var view = mo.GetView(MobileObjectViewType.NewView, null);
+								var view = mo.GetView(MobileObjectViewType.New, null);
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
 							}
 							if (commandId == "ShowReLogOnView")
 							{
 								var mo = service1.DesignedApplication.GetObject(service1.DesignedApplication.LogOnConfiguration.DataSource.ObjectName);
-								var view = mo.GetView(MobileObjectViewType.EditView, null);
+								var view = mo.GetView(MobileObjectViewType.Edit, null);
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
 
@@ -989,14 +989,14 @@ namespace Evdanex.AppStudio.Client
 							{
 								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.Users);
 								mo.AutoRepair(service1.DesignedApplication);
-								var view = mo.GetView(MobileObjectViewType.NewView, null);
+								var view = mo.GetView(MobileObjectViewType.New, null);
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
 							}
 							if (commandId == "ShowPasswordRecoveryView")
 							{
 								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.Users);
-								var view = mo.GetView(MobileObjectViewType.NewView, "PasswordRecovery");
+								var view = mo.GetView(MobileObjectViewType.New, "PasswordRecovery");
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
 							}
@@ -1277,7 +1277,7 @@ namespace Evdanex.AppStudio.Client
 								// name, replacing its tabs, hints and style. Without such a
 								// details view, or for an empty or non-edit view, SetDefaultView
 								// builds it.
-								if ((mov.ViewType == MobileObjectViewType.EditView) && createDefaultView)
+								if ((mov.ViewType == MobileObjectViewType.Edit) && createDefaultView)
                                 {
                                     var v = obj.GetView(MobileObjectViewType.DetailsView, mov.Name);
                                     if (v != null)

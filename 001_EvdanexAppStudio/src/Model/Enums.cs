@@ -577,10 +577,6 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         Icon,
-
-        // Names another version of the model gives the same view types.
-        NewView = New,
-        EditView = Edit,
     }
 
     /// <summary>
@@ -649,7 +645,6 @@ namespace Evdanex.AppStudio.Model
         Real = Double,
         BinaryType = Binary,
         TimeSpan = Time,
-        Int = Integer,
     }
 
     /// <summary>

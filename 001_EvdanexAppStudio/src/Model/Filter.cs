@@ -159,8 +159,7 @@ namespace Evdanex.AppStudio.Model
 
                 FilterCondition condition = null;
                 var value = await leftProp.GetStringAsync().ConfigureAwait(false);
-                // A null left value becomes an IsNullOrEmpty test, or IsNotNullOrEmpty when
-                // inverted.
+                // A null left value becomes a Null test, or NotNull when inverted.
                 if (value != null)
                 {
                     var oper = isJoinInverted ? FilterConditionOperator.NotEqual : FilterConditionOperator.Equal;
@@ -304,7 +303,7 @@ namespace Evdanex.AppStudio.Model
                             // Contains/NotContains, even over In for several values.
                             if (rightProp.ReferenceInfo?.IsMultiSelect == true)
                             {
-                                oper = isJoinInverted ? FilterConditionOperator.NotContains : FilterConditionOperator.Contains;
+                                oper = isJoinInverted ? FilterConditionOperator.DoesNotContain : FilterConditionOperator.Contains;
                             }
 
                             condition = new FilterCondition(pj.RightPropertyName, oper, values);
@@ -313,7 +312,7 @@ namespace Evdanex.AppStudio.Model
                 }
                 else
                 {
-                    var oper = isJoinInverted ? FilterConditionOperator.IsNotNullOrEmpty : FilterConditionOperator.IsNullOrEmpty;
+                    var oper = isJoinInverted ? FilterConditionOperator.NotNull : FilterConditionOperator.Null;
                     condition = new FilterCondition(pj.RightPropertyName, oper);
                 }
                 conditions.Add(condition);
@@ -353,7 +352,7 @@ namespace Evdanex.AppStudio.Model
                     switch (obj.GetProperty(p)?.Type)
                     {
                         case MobileObjectType.Long:
-                        case MobileObjectType.Int:
+                        case MobileObjectType.Integer:
                             paramName = QuickFindInt;
                             break;
                         default:

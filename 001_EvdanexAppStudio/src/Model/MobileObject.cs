@@ -542,7 +542,7 @@ namespace Evdanex.AppStudio.Model
 			var mp = GetPermissionObject(name, specialName);
 			if (enabled && mp == null)
 			{
-				mp = new MobilePermission { Name = name, SpecialName = specialName, ObjectName = this.Name };
+				mp = new MobilePermission { Name = name, SpecialName = specialName };
 				AvailablePermissions.Add(mp);
 			}
 			else if (!enabled && mp != null)

@@ -26,7 +26,7 @@ namespace Evdanex.AppStudio.Model
 				// A stored Default resolves to Constant when Action is empty and to Function
 				// otherwise, so the getter never returns Default and the Default test in IsEmpty
 				// never matches.
-				return (_type == MobileParameterType.Default) ? (string.IsNullOrEmpty(Action) ? MobileParameterType.Constant : MobileParameterType.Function) : _type;
+				return (_type == MobileParameterType.None) ? (string.IsNullOrEmpty(Action) ? MobileParameterType.Constant : MobileParameterType.Function) : _type;
 			}
 			set { _type = value; }
 		}
@@ -52,7 +52,7 @@ namespace Evdanex.AppStudio.Model
             {
                 // Constant and Function count as empty on an empty string, but Settings and
                 // DataItem only on null, so an empty PropertyName is not empty.
-                return Type == MobileParameterType.Default ||
+                return Type == MobileParameterType.None ||
                        Type == MobileParameterType.Constant && string.IsNullOrEmpty(Value) ||
                        Type == MobileParameterType.Function && string.IsNullOrEmpty(Action) ||
                        Type == MobileParameterType.DataItem && PropertyName == null ||

@@ -77,10 +77,10 @@ namespace Evdanex.AppStudio.Model
 
         public bool IsMatch(MobilePermissionName mobilePermissionName, string specialName = null, string objectName = null)
         {
-            // SpecialName must match only when Name is None; ObjectName must always match, null
+            // SpecialName must match only when Name is Special; ObjectName must always match, null
             // included.
             return Name == mobilePermissionName && 
-                (Name != MobilePermissionName.None || SpecialName == specialName) &&
+                (Name != MobilePermissionName.Special || SpecialName == specialName) &&
                 ObjectName == objectName;
         }
 

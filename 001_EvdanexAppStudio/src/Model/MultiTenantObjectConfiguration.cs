@@ -166,7 +166,7 @@ namespace Evdanex.AppStudio.Model
                     {
                         if (RoleView.TryGetValue(roleName, out string viewName))
                         {
-                            MobileListView lv = obj.GetListView(viewName) ?? throw new IndexOutOfRangeException($"MultiTenant.GetCriteria: ListView '{viewName}' not found in object '{obj.Name}' (context '{Id}')");
+                            MobileObjectListView lv = obj.GetListView(viewName) ?? throw new IndexOutOfRangeException($"MultiTenant.GetCriteria: ListView '{viewName}' not found in object '{obj.Name}' (context '{Id}')");
                             Filter fc = lv.Query.Criteria.GetParsedFilter();
                             criterias.Add(Filter.Combine(FilterType.And, new FilterCondition(GroupId, groupName).ToFilter(), fc));
                         }

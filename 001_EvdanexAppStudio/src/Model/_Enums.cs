@@ -179,7 +179,12 @@ namespace Evdanex.AppStudio.Model
         [EnumMember]
         ZusZla,
         [EnumMember]
-        CezReceptaAnulowanie
+        CezReceptaAnulowanie,
+        /// <summary>
+        /// A gateway the configuration itself describes (query, address, credentials).
+        /// </summary>
+        [EnumMember]
+        Custom,
     }
 
 	/// <summary>

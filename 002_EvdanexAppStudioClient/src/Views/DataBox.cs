@@ -706,10 +706,10 @@ namespace Evdanex.AppStudio.Client.Views
 										// A filter record carries ">=" and "<=" companion
 										// properties. When both exist, a From/To range pair is
 										// shown instead of one picker.
-										var dip = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.GreaterThanOrEqual), false);
+										var dip = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.GreaterEqual), false);
 										if (dip != null)
 										{
-											var dip2 = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.LessThanOrEqual), false);
+											var dip2 = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.LessEqual), false);
 											if (dip2 != null)
 											{
 												var fromView = HeaderedView.Create(BuildDatePicker(f.DataItem, dip, f.ViewItemData, _sticker, this),

@@ -3,11 +3,6 @@ namespace Evdanex.AppStudio.Runtime.Model
   /// <summary>
   /// The IPickerItem interface
   /// </summary>
-  public interface IPickerItem
-  {
-    object Value { get; }
-  }
-
   public class PickerItem<T> : IPickerItem
   {
     /// <summary>

@@ -284,7 +284,7 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
             await di.SetValueAsync("IsEnabledAction", item.IsEnabledAction).ConfigureAwait(false);
             // A SpecialName permission shows its own text. Every other permission's display name
             // is looked up through the translator under "Permission." plus its name.
-            if (item.Name == AM.MobilePermissionName.SpecialName)
+            if (item.Name == AM.MobilePermissionName.Special)
                 await di.SetValueAsync("DisplayName", item.SpecialName).ConfigureAwait(false);
             else
                 await di.SetValueAsync("DisplayName", _service.Translator["Permission." + item.Name]).ConfigureAwait(false);
