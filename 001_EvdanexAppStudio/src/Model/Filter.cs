@@ -370,7 +370,7 @@ namespace Evdanex.AppStudio.Model
         /// Works on a clone so the stored filter keeps its placeholders and can be parsed again
         /// with different search text.
         /// </summary>
-        public Filter GetParsedFilter(string quickFindCriteria)
+        public Filter GetParsedFilter(string quickFindCriteria = null)
         {
             var result = this.Clone();
             result.ApplyParameters(quickFindCriteria);

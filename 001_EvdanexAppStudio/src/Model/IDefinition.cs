@@ -1,6 +1,13 @@
 namespace Evdanex.AppStudio.Model
 {
     /// <summary>
+    /// A part of the definition that can be compared with another of its kind.
+    /// </summary>
+    public interface IDefinition
+    {
+    }
+
+    /// <summary>
     /// The class constraint lets implementations compare against null references of T.
     /// </summary>
     public interface IDefinition<T> : IDefinition

@@ -115,18 +115,18 @@ namespace Evdanex.AppStudio.Model
 			set => _objects = value;
 		}
 
-		public MobileObject GetObject(string name, bool throwIfMissing = true)
+		public MobileObject GetObject(string name, bool throwIfNotFound = true)
 		{
 			var obj = name == null ? null : Objects.FirstOrDefault(o => o.Name == name);
-			if (obj == null && throwIfMissing)
+			if (obj == null && throwIfNotFound)
 				throw new ArgumentException($"Object '{name}' not found in application '{Name}'.", nameof(name));
 			return obj;
 		}
 
-		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfMissing = true)
+		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = true)
 		{
 			var obj = Objects.FirstOrDefault(o => o.SystemName == systemName);
-			if (obj == null && throwIfMissing)
+			if (obj == null && throwIfNotFound)
 				throw new ArgumentException($"System object '{systemName}' not found in application '{Name}'.", nameof(systemName));
 			return obj;
 		}
@@ -153,6 +153,19 @@ namespace Evdanex.AppStudio.Model
 			return Objects
 				.Where(o => (type.HasFlag(ObjType.Mobile) && o.IsVirtual) || (type.HasFlag(ObjType.Business) && !o.IsVirtual))
 				.Select(o => o.Name);
+		}
+
+		/// <summary>
+		/// The query that reads the record of a key.
+		/// </summary>
+		public MobileQuery BuildQuery(DataItemKey key)
+		{
+			var obj = GetObject(key.ObjectName);
+			return new MobileQuery
+			{
+				ObjectName = obj.Name,
+				Criteria = obj.GetFilterForKey(key),
+			};
 		}
 
 		public MobileObject GetBuildApplicationSettingsObject()

@@ -148,7 +148,7 @@ namespace Evdanex.AppStudio.Model
 		/// <summary>
 		/// The key properties in their primary-key order.
 		/// </summary>
-		public List<MobileObjectProperty> KeyProperties => Properties.Where(p => p.IsPrimaryKey).ToList();
+		public MobileObjectProperty[] KeyProperties => Properties.Where(p => p.IsPrimaryKey).ToArray();
 
 		/// <summary>
 		/// Looks a property up by name. With throwIfMissing a missing name is an error.
@@ -363,11 +363,23 @@ namespace Evdanex.AppStudio.Model
 			set => _subObjects = value;
 		}
 
-		public MobileSubObject GetSubObject(string name, bool throwIfMissing = false)
+		/// <summary>
+		/// The sub-object whose records are stored in this object's records, by the sub-object's
+		/// name.
+		/// </summary>
+		public MobileSubObject GetSubObject(string name)
 		{
-			var so = SubObjects.FirstOrDefault(s => s.Object?.Name == name);
-			if (so == null && throwIfMissing)
-				throw new ArgumentException($"Sub object '{name}' not found in object '{Name}'.", nameof(name));
+			return name == null ? null : SubObjects.FirstOrDefault(s => s.Object?.Name == name);
+		}
+
+		/// <summary>
+		/// The sub-object and its property binding (sub-object property name → property of this
+		/// object).
+		/// </summary>
+		public MobileSubObject GetSubObject(string name, out Dictionary<string, string> propertyBinding)
+		{
+			var so = GetSubObject(name);
+			propertyBinding = so?.PropertyBinding;
 			return so;
 		}
 
@@ -608,6 +620,25 @@ namespace Evdanex.AppStudio.Model
 				IsFilterItem = true,
 			};
 			return Task.FromResult(di);
+		}
+		#endregion
+
+		#region // Key filter
+		/// <summary>
+		/// The filter that finds the record of a key: each key value compared with its property;
+		/// a key without property names uses the key properties in order.
+		/// </summary>
+		public Filter GetFilterForKey(DataItemKey key)
+		{
+			var names = key.PropertyNames ?? KeyProperties.Select(p => p.Name).ToArray();
+			var filter = new Filter { Type = FilterType.And };
+			for (int i = 0; i < key.Values.Length && i < names.Length; i++)
+			{
+				filter.Conditions.Add(key.Values[i] == null
+					? new FilterCondition(names[i], FilterConditionOperator.Null)
+					: new FilterCondition(names[i], FilterConditionOperator.Equal, key.Values[i]));
+			}
+			return filter;
 		}
 		#endregion
 

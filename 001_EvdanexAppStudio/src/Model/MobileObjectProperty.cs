@@ -341,6 +341,15 @@ namespace Evdanex.AppStudio.Model {
         [DataMember]
         public string DefaultListViewName { get; set; }
 
+        /// <summary>
+        /// The reference's own default list view, else the default list view of the referenced
+        /// object.
+        /// </summary>
+        public MobileObjectListView GetDefaultListView(MobileApplication app) {
+          return ListViews.FirstOrDefault(lv => lv.Name == DefaultListViewName) ?? ListViews.FirstOrDefault()
+            ?? app?.GetObject(ObjectName, false)?.GetDefaultListView();
+        }
+
         [DataMember]
         public MobileObjectViewType? DefaultViewType { get; set; }
 
@@ -579,7 +588,7 @@ namespace Evdanex.AppStudio.Model {
         if (ValidationAction != null) {
           MobileHost mh = dip.DataItem?.MobileHost;
           if (mh!=null) {
-            Activity activity = Activity.Create(ValidationAction);
+            Activities.Activity activity = Activities.Activity.Create(ValidationAction);
             object result = await new WorkflowApplication(mh, activity).RunAsync(new Dictionary<string, object> { ["di"] = dip.DataItem, ["pn"] = dip.Metadata.Name }).ConfigureAwait(false);
             if (result is string tidValidationErrorMessage) {
               throw CreateValidationException(dip, new ValidationException.ValidationError("=" + tidValidationErrorMessage));

@@ -112,6 +112,19 @@ namespace Evdanex.AppStudio.Model
         [DataMember]
         public string DrillDownLevelPropertyName { get; set; }
 
+        /// <summary>
+        /// The path's own default list view (the named one, else the first). With app, a path
+        /// without list views falls back to the default list view of its final object.
+        /// </summary>
+        public MobileObjectListView GetDefaultListView(MobileApplication app = null)
+        {
+            var lv = ListViews.FirstOrDefault(l => l.Name == DefaultListViewName) ?? ListViews.FirstOrDefault();
+            if (lv != null || app == null)
+                return lv;
+            var final = GetFinalObjectInfo();
+            return final?.Name == null ? null : app.GetObject(final.Name, false)?.GetDefaultListView();
+        }
+
         public List<MobileObjectProperty> GetProperties(MobileApplication app)
         {
             return Relation?.GetProperties(app) ?? new List<MobileObjectProperty>();
