@@ -1718,7 +1718,7 @@ namespace Evdanex.AppStudio.Client
 					diSettings.MobileObject.Properties.Add(new MobileObjectProperty
 					{
 						Name = p.Name,
-						Type = MobileObjectType.String,
+						Type = MobileObjectType.Text,
 						IsVirtual = true,
 						IsPersistent = false
 					});

@@ -1103,7 +1103,7 @@ namespace Evdanex.AppStudio.Client
                             var value = await propFilter.GetValueAsync().ConfigureAwait(false);
 
                             // An empty string adds no condition.
-                            if (propFilter.Metadata.Type == MobileObjectType.String && value is string s && s.Length == 0)
+                            if (propFilter.Metadata.Type == MobileObjectType.Text && value is string s && s.Length == 0)
                             {
                                 value = null; // Actually (DataItemContract)null would work as well, but ODataBuilder it would throw ArgumentNullException (at least now)
                             }
@@ -1167,7 +1167,7 @@ namespace Evdanex.AppStudio.Client
                                         else
                                         {
                                             var str = await propFilter.GetSerializedValueAsync().ConfigureAwait(false);
-                                            if (str != null && propFilter.Metadata.Type == MobileObjectType.String)
+                                            if (str != null && propFilter.Metadata.Type == MobileObjectType.Text)
                                             {
                                                 // '*' works as a wildcard, so "ab*" becomes Like
                                                 // "ab%". A plain string property with no picklist or
@@ -1180,7 +1180,7 @@ namespace Evdanex.AppStudio.Client
                                                 }
                                                 else
                                                 {
-                                                    if (md.Type == MobileObjectType.String && md.PicklistInfo == null && propFilter.Metadata.PicklistInfo == null && md.ReferenceInfo == null && propFilter.Metadata.ReferenceInfo == null)
+                                                    if (md.Type == MobileObjectType.Text && md.PicklistInfo == null && propFilter.Metadata.PicklistInfo == null && md.ReferenceInfo == null && propFilter.Metadata.ReferenceInfo == null)
                                                     {
                                                         str = "%" + str + "%";
                                                         op = FilterConditionOperator.Like;

@@ -34,7 +34,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
       MobileImage img;
       // The dictionary is chosen per call from the current colour mode, so switching theme changes
       // the result without clearing anything.
-      var images = Runtime.MobileHost.CurrentColorMode == ThemeColorMode.DarkMode ? StaticImagesDarkMode : StaticImages;
+      var images = Runtime.MobileHost.CurrentColorMode == ThemeColorMode.Dark ? StaticImagesDarkMode : StaticImages;
       images.TryGetValue(si, out img);
       // The name is written onto the shared cached instance, so every caller of the same
       // SystemImage sees the same object and name. A missing key yields null.

@@ -637,14 +637,6 @@ namespace Evdanex.AppStudio.Model
         Binary = 9,
         [EnumMember]
         Guid = 10,
-
-        // Names another version of the model gives the same types.
-        String = Text,
-        Long = LongInteger,
-        Bool = Boolean,
-        Real = Double,
-        BinaryType = Binary,
-        TimeSpan = Time,
     }
 
     /// <summary>
@@ -1100,12 +1092,6 @@ namespace Evdanex.AppStudio.Model
         Light,
         [EnumMember]
         Dark,
-
-        // Names another version of the model gives the same modes.
-        Default = System,
-        Auto = System,
-        DarkMode = Dark,
-        DarkTheme = Dark,
     }
 
     /// <summary>

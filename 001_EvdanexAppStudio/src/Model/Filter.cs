@@ -351,7 +351,7 @@ namespace Evdanex.AppStudio.Model
                     // falls to the text placeholder.
                     switch (obj.GetProperty(p)?.Type)
                     {
-                        case MobileObjectType.Long:
+                        case MobileObjectType.LongInteger:
                         case MobileObjectType.Integer:
                             paramName = QuickFindInt;
                             break;

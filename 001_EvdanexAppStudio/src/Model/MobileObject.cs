@@ -462,11 +462,14 @@ namespace Evdanex.AppStudio.Model
 		[DataMember]
 		public QueryConfiguration QueryConfiguration { get; set; }
 
-		private Dictionary<ServiceEnterpriseKind, object> _configurationsEnterprise;
+		private Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration> _configurationsEnterprise;
+		/// <summary>
+		/// The enterprise services the object is configured for, by kind.
+		/// </summary>
 		[DataMember]
-		public Dictionary<ServiceEnterpriseKind, object> ConfigurationsEnterprise
+		public Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration> ConfigurationsEnterprise
 		{
-			get => LazyInitializer.EnsureInitialized(ref _configurationsEnterprise, () => new Dictionary<ServiceEnterpriseKind, object>());
+			get => LazyInitializer.EnsureInitialized(ref _configurationsEnterprise, () => new Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration>());
 			set => _configurationsEnterprise = value;
 		}
 

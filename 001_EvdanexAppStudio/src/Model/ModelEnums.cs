@@ -24,10 +24,6 @@ namespace Evdanex.AppStudio.Model
 	{
 		[EnumMember]
 		Document,
-		[EnumMember]
-		Email,
-		[EnumMember]
-		Payment,
 	}
 
 	/// <summary>

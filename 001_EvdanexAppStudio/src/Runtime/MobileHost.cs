@@ -529,10 +529,10 @@ namespace Evdanex.AppStudio.Runtime {
         public ThemeColorMode ColorMode {
             get {
                 var theme = CurrentTheme.ColorMode;
-                if (theme == ThemeColorMode.Default) {
+                if (theme == ThemeColorMode.System) {
                     theme = UserColorMode;
                 }
-                if (theme == ThemeColorMode.Default) {
+                if (theme == ThemeColorMode.System) {
                     theme = SystemColorMode;
                 }
                 return theme;

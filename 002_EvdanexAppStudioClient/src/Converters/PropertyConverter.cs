@@ -52,8 +52,8 @@ namespace Evdanex.AppStudio.Client.Converters
 
 						case MobileObjectType.Boolean:
 						case MobileObjectType.DateTime:
-						case MobileObjectType.TimeSpan:
-						case MobileObjectType.String:
+						case MobileObjectType.Time:
+						case MobileObjectType.Text:
 						case MobileObjectType.Image:
 						case MobileObjectType.Location:
 							break;

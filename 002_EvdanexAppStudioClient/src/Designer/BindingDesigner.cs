@@ -36,7 +36,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			var tb = obj.LogBinding;
 			// Each list holds only property names of a matching type, so a picker can never offer,
 			// say, a string property for the log date.
-			var propStrings = obj.Properties.Where(prop => prop.Type == MobileObjectType.String).Select(prop => prop.Name).ToList();
+			var propStrings = obj.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
 			var propDates = obj.Properties.Where(prop => prop.Type == MobileObjectType.DateTime || prop.Type == MobileObjectType.Date).Select(prop => prop.Name).ToList();
 			var propNumbers = obj.Properties.Where(prop => prop.IsIntegerNumber).Select(prop => prop.Name).ToList();
 
@@ -71,7 +71,7 @@ namespace Evdanex.AppStudio.Client.Designer
 		protected override void BuildBinding_Content(MobileObject obj, StackLayout sp)
 		{
 			var tb = obj.MapBinding;
-			var propStrings = obj.Properties.Where(prop => prop.Type == MobileObjectType.String).Select(prop => prop.Name).ToList();
+			var propStrings = obj.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
 			// IsNumber is wider than the integer check used for the log, so decimal properties can
 			// also be picked for latitude and longitude.
 			var propNumbers = obj.Properties.Where(prop => prop.IsNumber).Select(prop => prop.Name).ToList();

@@ -25,7 +25,7 @@ namespace Evdanex.AppStudio.Client.Designer
       // Each picker lists only the object's properties whose type fits the certificate field it
       // binds, so a binary field can't be offered for the password. With no matching property the
       // list is empty.
-      List<string> stringProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.String)).Select(prop => prop.Name).ToList();
+      List<string> stringProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.Text)).Select(prop => prop.Name).ToList();
       // Both DateTime and DateTimeOffset properties are accepted for the validity dates.
       List<string> dateProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.DateTime || prop.Type == MobileObjectType.DateTimeOffset)).Select(prop => prop.Name).ToList();
       List<string> byteArrayProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.ByteArray)).Select(prop => prop.Name).ToList();

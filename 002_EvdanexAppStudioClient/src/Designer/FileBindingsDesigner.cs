@@ -71,7 +71,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 
             // String properties are sorted by name and kept, because the antivirus message picker
             // further down reuses this list.
-            lStringProperties = MobileObject.Properties.Where(p => p.Type == MobileObjectType.String).Select(p => p.Name).OrderBy(p => p).ToList();
+            lStringProperties = MobileObject.Properties.Where(p => p.Type == MobileObjectType.Text).Select(p => p.Name).OrderBy(p => p).ToList();
             AppendPickerEditor(spMain, binding, nameof(binding.Path), lStringProperties, "File.Path", isMandatory: true);
 
             AppendParameterEditor(spMain, binding.DefaultPath, MobileObject.Name, "File.DefaultPath");
@@ -196,7 +196,7 @@ namespace Evdanex.AppStudio.Client.Designer {
             AppendHistoryEventEditor(spFILE_CheckOutHistory, binding.HistoryCheckOutEventBinding, MobileObject, false, true);
 
             // Unlike the other pickers, this list excludes virtual properties and is not sorted.
-            lProperties = MobileObject.Properties.Where(p => p.IsVirtual == false && p.Type == MobileObjectType.String).Select(p => p.Name).ToList();
+            lProperties = MobileObject.Properties.Where(p => p.IsVirtual == false && p.Type == MobileObjectType.Text).Select(p => p.Name).ToList();
             AppendPickerEditor(spFILE_CheckOutHistory, binding, nameof(binding.CheckedOutToken), lProperties, "File.CheckedOutToken");
 
             return spMain;

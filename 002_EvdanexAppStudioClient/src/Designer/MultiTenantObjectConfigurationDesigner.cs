@@ -36,7 +36,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 			// Virtual properties are excluded. Only integer, string and decimal properties can
 			// serve as the group id.
-			var propUnion = MobileObject.Properties.Where(prop => !prop.IsVirtual && (prop.IsIntegerNumber || prop.Type == MobileObjectType.String || prop.Type == MobileObjectType.Decimal)).Select(prop => prop.Name).ToList();
+			var propUnion = MobileObject.Properties.Where(prop => !prop.IsVirtual && (prop.IsIntegerNumber || prop.Type == MobileObjectType.Text || prop.Type == MobileObjectType.Decimal)).Select(prop => prop.Name).ToList();
 
 			AppendPickerEditor(sp, mtLocal, nameof(mtLocal.GroupId), propUnion, "Object.Property");
 			AppendBooleanEditor(sp, mtLocal, nameof(mtLocal.IsReference), "Property.Reference");

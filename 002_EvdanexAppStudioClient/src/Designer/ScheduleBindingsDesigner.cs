@@ -34,14 +34,14 @@ namespace Evdanex.AppStudio.Client.Designer
             var propsDateTime = GetPropertyNames(prop =>
                 prop.Type == MobileObjectType.Date || prop.Type == MobileObjectType.DateTime);
 
-            var propsString = GetPropertyNames(prop => prop.Type == MobileObjectType.String);
+            var propsString = GetPropertyNames(prop => prop.Type == MobileObjectType.Text);
 
             var propsBool = GetPropertyNames(prop => prop.Type == MobileObjectType.Boolean);
             
             // UniqueId accepts any scalar that can serve as a key. Booleans, TimeSpans and
             // references are left out.
             var propsAll = GetPropertyNames(prop =>
-                prop.Type == MobileObjectType.String || prop.Type == MobileObjectType.Number ||
+                prop.Type == MobileObjectType.Text || prop.Type == MobileObjectType.Number ||
                 prop.Type == MobileObjectType.Integer ||
                 prop.Type == MobileObjectType.Date
                 || prop.Type == MobileObjectType.DateTime);
@@ -67,7 +67,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // as a length of time.
             var propsNum = MobileObject.Properties
                 .Where(prop =>
-                    prop.Type == MobileObjectType.TimeSpan ||
+                    prop.Type == MobileObjectType.Time ||
                     prop.TypeInfoAsINumberTypeMetadata?.UnitType == UnitType.Milliseconds)
                 .Select(prop => prop.Name).OrderBy(prop => prop).ToList();
 
@@ -123,10 +123,10 @@ namespace Evdanex.AppStudio.Client.Designer
                 "ScheduleBinding.UniqueId", true);
 
             AppendParameterEditor(panel, binding.WorkStartTime, MobileObject.Name, "!WorkStartTime",
-                null, null, new[] {MobileObjectType.TimeSpan});
+                null, null, new[] {MobileObjectType.Time});
 
             AppendParameterEditor(panel, binding.WorkEndTime, MobileObject.Name, "!WorkEndTime",
-                null, null, new[] {MobileObjectType.TimeSpan});
+                null, null, new[] {MobileObjectType.Time});
 
             AppendParameterEditor(panel, binding.TimeScaleInterval, MobileObject.Name, "!TimeScaleInterval",
                 ScheduleBinding.TimeScaleIntervalAvailableValues);

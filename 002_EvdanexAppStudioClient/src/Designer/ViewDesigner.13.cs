@@ -50,10 +50,10 @@ namespace Evdanex.AppStudio.Client.Designer
 
 				// role & group name
 				AppendParameterEditor(sp, config.RoleName, queryObj, "Obj.UserRole.RoleName",
-					null, null, new[] { MobileObjectType.Integer, MobileObjectType.String,
+					null, null, new[] { MobileObjectType.Integer, MobileObjectType.Text,
 					MobileObjectType.MobileReference }, null);
 				AppendParameterEditor(sp, config.GroupName, queryObj, "Obj.UserRole.GroupName",
-					null, null, new[] { MobileObjectType.Integer, MobileObjectType.String,
+					null, null, new[] { MobileObjectType.Integer, MobileObjectType.Text,
 					MobileObjectType.MobileReference }, null);
 			}
 

@@ -137,7 +137,7 @@ namespace Evdanex.AppStudio.Client.Designer
             var gatewayObjectName = obj.BoundInformation.ObjectName;
             var documentConfiguration = (DocumentConfiguration)cfg;
             // String properties of the gateway's bound object, matched by name.
-            var polaText = DesignedApplication.Objects.Where(x => x.Name == gatewayObjectName).SelectMany(x => x.Properties.Where(y => y.Type == MobileObjectType.String).Select(y => y.Name)).ToList();
+            var polaText = DesignedApplication.Objects.Where(x => x.Name == gatewayObjectName).SelectMany(x => x.Properties.Where(y => y.Type == MobileObjectType.Text).Select(y => y.Name)).ToList();
             // Integer primary-key properties of the gateway's bound object.
             var polaId = DesignedApplication.Objects.Where(x => x.Name == gatewayObjectName).SelectMany(x => x.Properties.Where(y => y.IsIntegerNumber && y.PrimaryKeyOrder != null).Select(y => y.Name)).ToList();
             // True when a property references the same object the gateway is bound to.
@@ -177,7 +177,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 MobileObject contact = DesignedApplication.GetObject(contactObjectName, false);
                 if (contact == null) return null;
                 // Contact field pickers list only the string properties of the given object.
-                var pText = objItems.Properties.Where(prop => prop.Type == MobileObjectType.String).Select(prop => prop.Name).ToList();
+                var pText = objItems.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
                 EntityContactConfiguration cc = c.ContactConfiguration;
                 // The country picker shows for every entity under eDuzel, only for the recipient
                 // under CEZ, and otherwise only when a country mapping is already set. In that
@@ -230,10 +230,10 @@ namespace Evdanex.AppStudio.Client.Designer
                 if (referenceObjectName == null) return;
                 MobileObject referenceObject = DesignedApplication.GetObject(referenceObjectName, false);
                 if (referenceObject == null) return;
-                var pText = referenceObject.Properties.Where(prop => prop.Type == MobileObjectType.String).Select(prop => prop.Name).ToList();
+                var pText = referenceObject.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
                 // Identifier pickers accept string or integer properties, because identifiers may
                 // be stored either way.
-                var pInt = referenceObject.Properties.Where(prop => prop.Type == MobileObjectType.String || prop.IsIntegerNumber).Select(prop => prop.Name).ToList();
+                var pInt = referenceObject.Properties.Where(prop => prop.Type == MobileObjectType.Text || prop.IsIntegerNumber).Select(prop => prop.Name).ToList();
                 var c = itemConfiguration.ObjectConfiguration;
                 // The Id mapping applies only to eDuzel and IRZ. Under eDuzel it is labelled as a
                 // package EAN.

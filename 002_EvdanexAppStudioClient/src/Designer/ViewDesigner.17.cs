@@ -175,8 +175,8 @@ namespace Evdanex.AppStudio.Client.Designer
                         AppendPickerEditor(spPaymentItems, c, nameof(c.UnitPrice), polaAmount, "Payment.Item.UnitPrice");
                         // These letters are only offered as sample choices in the VAT id editor.
                         var vatExampleList = new[] { "A", "B", "C", "D", "E", "F", "G" };
-                        AppendParameterEditor(spPaymentItems, c.VatId, name, "Payment.Item.VatId", vatExampleList, null, new[] { MobileObjectType.Text, MobileObjectType.Real, MobileObjectType.Integer });
-                        AppendParameterEditor(spPaymentItems, c.Vat, name, "Payment.Item.Vat", null, null, new[] { MobileObjectType.Text, MobileObjectType.Real, MobileObjectType.Integer, MobileObjectType.Percentage, MobileObjectType.Decimal });
+                        AppendParameterEditor(spPaymentItems, c.VatId, name, "Payment.Item.VatId", vatExampleList, null, new[] { MobileObjectType.Text, MobileObjectType.Double, MobileObjectType.Integer });
+                        AppendParameterEditor(spPaymentItems, c.Vat, name, "Payment.Item.Vat", null, null, new[] { MobileObjectType.Text, MobileObjectType.Double, MobileObjectType.Integer, MobileObjectType.Percentage, MobileObjectType.Decimal });
                         if (hasGateway(PaymentGateway.Ekoncentar))
                         {
                             AppendPickerEditor(spPaymentItems, c, nameof(c.Number), polaText.Union(polaNumber), "ProductNumber");

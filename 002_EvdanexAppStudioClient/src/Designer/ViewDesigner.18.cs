@@ -68,7 +68,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                 case MobileObjectType.Boolean: newValue = true; break;
                                 // Text fields show their own metadata name, so each sample value
                                 // tells which field it fills.
-                                case MobileObjectType.String: newValue = p.Metadata.Name; break;
+                                case MobileObjectType.Text: newValue = p.Metadata.Name; break;
                                 case MobileObjectType.Date: newValue = DateTime.Now.Date; break;
                                 case MobileObjectType.Time: newValue = DateTime.Now.TimeOfDay; break;
                                 case MobileObjectType.DateTime: newValue = DateTime.Now; break;

@@ -51,7 +51,7 @@ namespace Evdanex.AppStudio.Client.Designer
         pEditFormat.IsVisible = !metadata.IsReadOnly;
       }
       // BinaryType special settings
-      if (metadata.Type == MobileObjectType.BinaryType)
+      if (metadata.Type == MobileObjectType.Binary)
       {
         // Binary-specific parameters are scoped by the owning object's name.
         AppendBinaryParametersEditor(p, metadata.TypeInfoAsBinary, dataObject.Name);
@@ -151,7 +151,7 @@ namespace Evdanex.AppStudio.Client.Designer
       // IsDataTextSelectionEnabled
       this.AppendBooleanEditor(p, vi, nameof(MobileObjectViewAttributes.IsDataTextSelectionEnabled), "Property.IsTextSelectionEnabled");
       // IsDownloadingAllowed
-      if (metadata is object && metadata.Type == MobileObjectType.BinaryType)
+      if (metadata is object && metadata.Type == MobileObjectType.Binary)
       {
         this.AppendBooleanEditor(p, vi, nameof(MobileObjectViewAttributes.IsDownloadingAllowed), "Property.ViewItem.IsDownloadingAllowed");
       }

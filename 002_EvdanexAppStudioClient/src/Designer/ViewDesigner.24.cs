@@ -351,7 +351,7 @@ namespace Evdanex.AppStudio.Client.Designer
 								ViewItemData.GetPropertyDefaultTidHeader(contentObject.GetProperty(propName, false))], true);
 					this.RegisterEditor(pickerContentPropsId);
 					pDeduplication.Children.Add(ClientViews.HeaderedView.Create(pickerContentPropsId, this.MobileHost.Translator["Deduplication.Id"]));
-					var contentPropList = from prop in contentObject.Properties where prop.Type == MobileObjectType.String || prop.Type == MobileObjectType.Byte select prop.Name;
+					var contentPropList = from prop in contentObject.Properties where prop.Type == MobileObjectType.Text || prop.Type == MobileObjectType.Byte select prop.Name;
 					var pickerPropsContent = ClientViews.Picker.Create(contentPropList, dd, "Content", true, (propName) => this.DesignedHost.Translator[ViewItemData.GetPropertyDefaultTidHeader(
 									contentObject.GetProperty(propName, false))], true);
 					this.RegisterEditor(pickerPropsContent);

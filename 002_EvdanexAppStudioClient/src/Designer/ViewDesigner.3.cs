@@ -37,7 +37,7 @@ namespace Evdanex.AppStudio.Client.Designer
             {
                 this.AppendParameterEditor(sp, cfg.AccountId, gatewayObjectName, "AccountId", null, null, new MobileObjectType[]
                 {
-                    MobileObjectType.Text, MobileObjectType.Integer, MobileObjectType.Real
+                    MobileObjectType.Text, MobileObjectType.Integer, MobileObjectType.Double
                 }, null);
             }
             else if(IsPaymentGateway(PaymentGateway.Mucke))
@@ -152,7 +152,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
                 this.AppendParameterEditor(spPayment, payment.Amount, objName, "Payment.Amount", null, null, new MobileObjectType[]
                 {
-                    MobileObjectType.Decimal, MobileObjectType.Long, MobileObjectType.Integer, MobileObjectType.Real
+                    MobileObjectType.Decimal, MobileObjectType.LongInteger, MobileObjectType.Integer, MobileObjectType.Double
                 }, null);
 
                 if (IsPaymentGateway(PaymentGateway.Dotpay) || IsParameterSet(spPayment, payment.Currency))
@@ -198,7 +198,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 {
                     this.AppendParameterEditor(spPayment, payment.BuyersTaxNumber, objName, "Payment.BuyersTaxNumber", null, null, new MobileObjectType[]
                     {
-                        MobileObjectType.Text, MobileObjectType.Integer, MobileObjectType.Real, MobileObjectType.Decimal
+                        MobileObjectType.Text, MobileObjectType.Integer, MobileObjectType.Double, MobileObjectType.Decimal
                     }, null);
                     this.AppendParameterEditor(spPayment, payment.BuyersTaxNumberCaption, objName, "Payment.BuyersTaxNumberCaption", null, null, new MobileObjectType[]
                     {
@@ -266,12 +266,12 @@ namespace Evdanex.AppStudio.Client.Designer
 
             this.AppendParameterEditor(spPayment, ds.Percent, objName, "Payment.DiscountSurcharge.Percent", null, null, new MobileObjectType[]
                 {
-                    MobileObjectType.Decimal, MobileObjectType.Long, MobileObjectType.Integer, MobileObjectType.Real
+                    MobileObjectType.Decimal, MobileObjectType.LongInteger, MobileObjectType.Integer, MobileObjectType.Double
                 }, null);
 
             this.AppendParameterEditor(spPayment, ds.Amount, objName, "Payment.DiscountSurcharge.Amount", null, null, new MobileObjectType[]
             {
-                MobileObjectType.Decimal, MobileObjectType.Long, MobileObjectType.Integer, MobileObjectType.Real
+                MobileObjectType.Decimal, MobileObjectType.LongInteger, MobileObjectType.Integer, MobileObjectType.Double
             }, null);
         }
 

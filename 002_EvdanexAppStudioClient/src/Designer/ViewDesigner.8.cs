@@ -677,7 +677,7 @@ namespace Evdanex.AppStudio.Client.Designer
         {
             var availablePropertyNamesString = MobileObjectView?.GetAvailablePropertyNames(MobileObject,
                 DesignedApplication,
-                prop => prop.Type == MobileObjectType.String);
+                prop => prop.Type == MobileObjectType.Text);
             var availablePropertyNamesBool = MobileObjectView?.GetAvailablePropertyNames(MobileObject,
                 DesignedApplication,
                 prop => prop.Type == MobileObjectType.Boolean);

@@ -228,7 +228,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     AppendPickerEditor(sp, config, nameof(config.PasswordHash), propertiesHash2Check, path: "Obj.User.PasswordHash", designTime: true, required: true);
                     AppendPickerEditor(sp, config, nameof(config.RecoveryPassword), propertiesText, path: "Obj.User.RecoveryPassword", designTime: false, required: true);
                     AppendPickerEditor(sp, config, nameof(config.RecoveryPasswordExpirationTime), propertiesTimeCode, path: "Obj.User.RecoveryPasswordExpirationTime", designTime: false, required: true);
-                    AppendParameterEditor(sp, config.IsEnabled, objName, "Obj.User.IsEnabled", types: new[] { MobileObjectType.Bool });
+                    AppendParameterEditor(sp, config.IsEnabled, objName, "Obj.User.IsEnabled", types: new[] { MobileObjectType.Boolean });
                     AppendParameterEditor(sp, config.ExpirationTime, objName, "Obj.User.ExpirationTime", types: new[] { MobileObjectType.DateTime, MobileObjectType.Date });
                     AppendParameterEditor(sp, config.LockMessage, objName, "Obj.User.LockMessage", types: new[] { MobileObjectType.Text });
                     AppendHeader(sp, MobileHost.Translator["Obj.User.RegisteringAction"]);
@@ -250,7 +250,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     sp.Children.Add(CreateViewIndent(sub7));
                     // Parameter editors in these sub-sections go into indented child layouts, so
                     // they appear nested under the header added just before them.
-                    AppendParameterEditor(sub7, config.NfzEwuśIsProduction, objName, "IsProduction", types: new[] { MobileObjectType.Bool });
+                    AppendParameterEditor(sub7, config.NfzEwuśIsProduction, objName, "IsProduction", types: new[] { MobileObjectType.Boolean });
                     AppendParameterEditor(sub7, config.NfzEwuśDomain, objName, "Nfz.eWUS.Domain", types: new[] { MobileObjectType.Text });
                     AppendParameterEditor(sub7, config.NfzEwuśType, objName, "Nfz.eWUS.Type", types: new[] { MobileObjectType.Text });
                     AppendParameterEditor(sub7, config.NfzEwuśId, objName, "Nfz.eWUS.Id", types: new[] { MobileObjectType.Alias, MobileObjectType.Text, MobileObjectType.Number });
@@ -259,7 +259,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     AppendHeader(sp, MobileHost.Translator["eZdrowie.RPWDL"]);
                     var sub8 = new StackLayout();
                     sp.Children.Add(CreateViewIndent(sub8));
-                    AppendParameterEditor(sub8, config.EzdrowieRpwdlIsProduction, objName, "IsProduction", types: new[] { MobileObjectType.Bool });
+                    AppendParameterEditor(sub8, config.EzdrowieRpwdlIsProduction, objName, "IsProduction", types: new[] { MobileObjectType.Boolean });
                     AppendHeader(sp, MobileHost.Translator["eZdrowie.P1"]);
                     var sub1 = new StackLayout();
                     sp.Children.Add(CreateViewIndent(sub1));
@@ -331,13 +331,13 @@ namespace Evdanex.AppStudio.Client.Designer
                     var obj = app.GetObject(objName, false);
                     // The role Id and Name pickers are given Bool and File types, and Name also
                     // allows Alias.
-                    var propertiesIdMemberOf = GetProperties(MobileObjectActionName.Read, false, () => new[] { MobileObjectType.Bool, MobileObjectType.File }, _ => false, obj);
-                    var propertiesNameText = GetProperties(MobileObjectActionName.Read, false, () => new[] { MobileObjectType.Bool, MobileObjectType.File, MobileObjectType.Alias }, _ => false, obj);
+                    var propertiesIdMemberOf = GetProperties(MobileObjectActionName.Read, false, () => new[] { MobileObjectType.Boolean, MobileObjectType.File }, _ => false, obj);
+                    var propertiesNameText = GetProperties(MobileObjectActionName.Read, false, () => new[] { MobileObjectType.Boolean, MobileObjectType.File, MobileObjectType.Alias }, _ => false, obj);
                     AppendPickerEditor(sp, config, nameof(config.Id), propertiesIdMemberOf, path: "Obj.Role.Id", designTime: false, required: true);
                     AppendPickerEditor(sp, config, nameof(config.Name), propertiesNameText, path: "Obj.Role.Name", designTime: true, required: true);
                     // The label key is built from the bound property's name, so renaming that
                     // property changes the translation key that is looked up.
-                    AppendParameterEditor(sp, config.IsAdmin, objName, $"Obj.Role.{config.IsAdmin.Property.Name}", tidIndirectQuestion: true, types: new[] { MobileObjectType.Bool });
+                    AppendParameterEditor(sp, config.IsAdmin, objName, $"Obj.Role.{config.IsAdmin.Property.Name}", tidIndirectQuestion: true, types: new[] { MobileObjectType.Boolean });
                 },
                 null);
         }

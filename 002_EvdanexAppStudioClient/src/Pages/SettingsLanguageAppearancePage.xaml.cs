@@ -151,7 +151,7 @@ namespace Evdanex.AppStudio.Client.Pages
 				page.LayoutRoot.Children.Add(fontSizeContainer);
 				// The colour scheme choice is only offered when the theme itself leaves the mode
 				// open (Default).
-				if (Service.CurrentTheme.ColorMode == ThemeColorMode.Default)
+				if (Service.CurrentTheme.ColorMode == ThemeColorMode.System)
 				{
 					var colorSchemeTitle = new Views.Label()
 					{
@@ -165,7 +165,7 @@ namespace Evdanex.AppStudio.Client.Pages
 					};
 
 					colorSchemeContainer.Children.Add(colorSchemeTitle);
-					var colorModes = new ThemeColorMode[] { ThemeColorMode.Default, ThemeColorMode.Light, ThemeColorMode.Dark };
+					var colorModes = new ThemeColorMode[] { ThemeColorMode.System, ThemeColorMode.Light, ThemeColorMode.Dark };
 					var cPicker = Views.Picker.Create<ThemeColorMode>(colorModes, null, null, true, cm => tr[$"!ColorMode.{cm}"], true);
 					cPicker.SelectedValue = MobileHost.UserColorMode;
 					cPicker.SelectedIndexChanged += delegate

@@ -57,7 +57,7 @@ namespace Evdanex.AppStudio.Client.Views
         /// otherwise.
         /// </summary>
         private Color GetItemColor(bool isSelected) =>
-            MobileHost.CurrentColorMode == ThemeColorMode.DarkTheme
+            MobileHost.CurrentColorMode == ThemeColorMode.Dark
                 ? isSelected
                     ? Color.Accent
                     : _sb.BackgroundAppointmentBrush

@@ -74,7 +74,7 @@ namespace Evdanex.AppStudio.Runtime.Data
 
                 // Shared by the fresh-create path and the 4 -> 5 upgrade, so both end up with the
                 // same ColorMode column definition and default.
-                string systemLastAppTimeStampTableSql = string.Format("[ColorMode] INTEGER NOT NULL DEFAULT {0}", (int)ThemeColorMode.Auto);
+                string systemLastAppTimeStampTableSql = string.Format("[ColorMode] INTEGER NOT NULL DEFAULT {0}", (int)ThemeColorMode.System);
 
                 string applicationTableSql = "CREATE TABLE [Applications] ([LocalId] INTEGER, [ControllerAddress] TEXT, [Id] BLOB, [UserName] TEXT, [Name] TEXT, [PersistentParameters] TEXT, [Credentials] TEXT, [Type] TEXT, [IsOnline] INTEGER, [AllowOnline] INTEGER, [AllowOffline] INTEGER, [DescriptionHeader] TEXT, [DescriptionDetails] TEXT, [Language] TEXT, [Settings] TEXT)";
 

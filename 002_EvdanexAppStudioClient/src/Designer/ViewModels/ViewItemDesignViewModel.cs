@@ -531,7 +531,7 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                                 propSettings = new MobileObjectProperty
                                 {
                                     Name = newObjectName,
-                                    Type = MobileObjectType.String,
+                                    Type = MobileObjectType.Text,
                                     IsVirtual = true, IsPersistent = false
                                 };
                                 objSettings.Properties.Add(propSettings);
@@ -567,7 +567,7 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                                     prop = new MobileObjectProperty
                                     {
                                         Name = name,
-                                        Type = MobileObjectType.String,
+                                        Type = MobileObjectType.Text,
                                         IsVirtual = true, IsPersistent = false
                                     };
                                     collection.Add(prop);

@@ -2454,7 +2454,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 		protected void AppendSimplePropertyNumberEditor(Layout<View> p, string name)
 		{
 			this.AppendSimplePropertyEditor(p, new ActivityEditorSettings(name, null, MobileObjectType.Integer,
-				new[] { MobileObjectType.Unknown, MobileObjectType.Long, MobileObjectType.Number }));
+				new[] { MobileObjectType.Unknown, MobileObjectType.LongInteger, MobileObjectType.Number }));
 		}
 		
 		/// <summary>

@@ -136,7 +136,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 
                 // Files
                 AppendSimplePropertyBooleanEditor(pAdvanced, "IsFromFiles");
-                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("FileSource", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("FileSource", null, MobileObjectType.Text)
                 {
                     ValidValues = new string[] { FileSourceSources.AskSingle, FileSourceSources.System, FileSourceSources.Storage, FileSourceSources.Scanner }
                 });
@@ -146,7 +146,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 var lObject = this.ViewDesigner.DesignedApplication.GetObject(lcObjectName);
                 if (lObject != null)
                 {
-                    AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("FileBinding", null, MobileObjectType.String)
+                    AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("FileBinding", null, MobileObjectType.Text)
                     {
                         ValidValues = lObject.FileBindings.Select(fb => fb.Id).ToArray()
                     });

@@ -43,7 +43,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 AppendSimplePropertyTextEditor(p, "Item", ActivityEditor.AdvancedEditorType.Variable);
                 // The action list merges the "has" and "get" action sets; Union also drops any
                 // action present in both.
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.Text)
                 {
                     ValidValues = DataCursor.ActionsHas.Union(DataCursor.ActionsGet).ToArray()
                 });

@@ -53,7 +53,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     // Only Transform is typed here, as a string; other actions use the base result
                     // type.
                     case DocumentEditorActions.Transform:
-                        return new ActivityVariableInfo { Type = MobileObjectType.String };
+                        return new ActivityVariableInfo { Type = MobileObjectType.Text };
                     default:
                         return base.GetResultInfo();
                 }
@@ -62,7 +62,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             protected override void OnAppendEditor(Layout<View> p, Layout<View> pAdvanced)
             {
                 base.OnAppendEditor(p, pAdvanced);
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.Text)
                 {
                     ValidValues = DocumentEditor.Actions,
                     InvalidateEditorOnChange = true
@@ -82,7 +82,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 {
                     lcValidDocumentServicesConfigurations = this.ViewDesigner.DesignedApplication.DocumentServiceConfigurations.Where(i => i.Gateway == DocumentGateway.DataItem || i.Gateway == DocumentGateway.DataItemPdf).Select(i => i.Id).ToArray();
                 }
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Name", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Name", null, MobileObjectType.Text)
                 {
                     ValidValues = lcValidDocumentServicesConfigurations,
                     InvalidateEditorOnChange = true
@@ -91,7 +91,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 switch (lcActivityAction)
                 {
                     case DocumentEditorActions.Sign:
-                        AppendSimplePropertyEditor(p, new ActivityEditorSettings("SignatureType", null, MobileObjectType.String)
+                        AppendSimplePropertyEditor(p, new ActivityEditorSettings("SignatureType", null, MobileObjectType.Text)
                         {
                             ValidValues = DocumentEditor.SignatureTypes,
                             InvalidateEditorOnChange = true

@@ -41,7 +41,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 // When Name resolves to a variable, data-item actions are offered; otherwise only
                 // global actions.
                 var viName = GetActivityPropertyVariableInfo("Name");
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.Text)
                 {
                     ValidValues = viName != null ? File.DataItemActions : File.GlobalActions,
                     InvalidateEditorOnChange = true
@@ -53,20 +53,20 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 // because Action rebuilds the editor on change, these lists stay in step with it.
                 if (this.Activity.Action == "PickSingleFile")
                 {
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", null, MobileObjectType.String)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", null, MobileObjectType.Text)
                     {
                         ValidValues = MobileFile.FileSources
                     });
                 }
                 if (this.Activity.Action == "Set")
                 {
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("FileBinding", null, MobileObjectType.String)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("FileBinding", null, MobileObjectType.Text)
                     {
                         ValidValues = GetFileBindings(viName?.ObjectName)
                     });
                     AppendSimplePropertyEditorVariableDataItem(p, "Template", true);
                     var viTemplate = GetActivityPropertyVariableInfo("Template");
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("TemplateBinding", null, MobileObjectType.String)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("TemplateBinding", null, MobileObjectType.Text)
                     {
                         ValidValues = GetFileBindings(viTemplate?.ObjectName)
                     });
@@ -103,7 +103,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     case "Get":
                         return new ActivityVariableInfo { SystemType = SystemTypes.DataItemFile };
                     case "GetLocalPath":
-                        return new ActivityVariableInfo { Type = MobileObjectType.String };
+                        return new ActivityVariableInfo { Type = MobileObjectType.Text };
                     case "PickMultipleFiles":
                         return new ActivityVariableInfo { SystemType = "SmartFile", IsCollection = true };
                     case "PickSingleFile":

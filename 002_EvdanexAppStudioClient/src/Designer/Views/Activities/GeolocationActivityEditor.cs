@@ -21,7 +21,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             protected override void OnAppendEditor(Xamarin.Forms.Layout<Xamarin.Forms.View> p, Xamarin.Forms.Layout<Xamarin.Forms.View> pAdvanced)
             {
                 base.OnAppendEditor(p, pAdvanced);
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.Text)
                 {
                     ValidValues = new string[] { GeolocationActions.GetLastKnownLocation, GeolocationActions.GetLocation },
                     InvalidateEditorOnChange = true
@@ -30,7 +30,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 // rebuilt when Action changes, so they show only for GetLocation.
                 if (Activity.Action == GeolocationActions.GetLocation)
                 {
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Accuracy", null, MobileObjectType.String)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Accuracy", null, MobileObjectType.Text)
                     {
                         ValidValues = Geolocation.AccuracyValues
                     });

@@ -69,7 +69,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 					case "Geocode":
 						return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { SystemType = "Location" };
 					case "GetMapHtml":
-						return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { Type = MobileObjectType.String };
+						return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { Type = MobileObjectType.Text };
 				}
 			}
 			return base.GetResultInfo();

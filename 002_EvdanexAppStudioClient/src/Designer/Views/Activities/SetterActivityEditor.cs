@@ -79,7 +79,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             AppendSimplePropertyEditorVariableDataItem(p, nameof(Activity.Name));
             AppendSimplePropertyBooleanEditor(p, nameof(Activity.Editing));
 
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(Activity.FileSource), null, MobileObjectType.String)
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(Activity.FileSource), null, MobileObjectType.Text)
             {
                 ValidValues = new string[]
                 {

@@ -52,13 +52,13 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             if (vi != null && vi.IsDataItem)
             {
 
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowFlyout.ViewType), null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowFlyout.ViewType), null, MobileObjectType.Text)
                 {
                     ValidValues = ValidViewTypes,
                     InvalidateEditorOnChange = true,
                 });
                 var names = GetValidNames(vi);
-                AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowFlyout.ViewName), null, MobileObjectType.String)
+                AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowFlyout.ViewName), null, MobileObjectType.Text)
                 {
                     ValidValues = names,
                 });

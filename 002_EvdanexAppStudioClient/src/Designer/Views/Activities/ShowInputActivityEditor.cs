@@ -68,7 +68,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             AppendSimplePropertyTextEditor(p, nameof(ShowInput.MessageCommit));
             AppendSimplePropertyTextEditor(p, nameof(ShowInput.MessageCancel));
 
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowInput.InputType), null, MobileObjectType.String)
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowInput.InputType), null, MobileObjectType.Text)
             {
                 ValidValues = new string[]
                 {

@@ -52,7 +52,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 
             // The data item variable is passed along so the PropertyName editor is tied to that
             // variable.
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowLookup.PropertyName), null, MobileObjectType.String, null, dataItemVariable)
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(ShowLookup.PropertyName), null, MobileObjectType.Text, null, dataItemVariable)
             {
                 ValidValues = valid,
             });

@@ -38,7 +38,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             }
 
             // With no known object the ViewName list stays null.
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(ShowPreview.ViewName), null, MobileObjectType.String)
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(ShowPreview.ViewName), null, MobileObjectType.Text)
             {
                 ValidValues = valid,
             });

@@ -59,7 +59,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         {
             return new ActivityVariableInfo()
             {
-                Type = MobileObjectType.String,
+                Type = MobileObjectType.Text,
             };
         }
 

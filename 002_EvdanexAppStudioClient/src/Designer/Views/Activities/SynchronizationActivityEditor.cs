@@ -31,7 +31,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         {
             base.OnAppendEditor(p, pAdvanced);
 
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(Synchronization.Name), null, MobileObjectType.String)
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings(nameof(Synchronization.Name), null, MobileObjectType.Text)
             {
                 ValidValues = new string[]
                 {

@@ -27,7 +27,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         {
             base.OnAppendEditor(p, pAdvanced);
             AppendSimplePropertyTextEditor(p, nameof(Text.tid));
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(Text.ResultType), null, MobileObjectType.String)
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings(nameof(Text.ResultType), null, MobileObjectType.Text)
             {
                 ValidValues = new string[]
                 {
@@ -51,7 +51,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             }
             return new ActivityVariableInfo()
             {
-                Type = MobileObjectType.String,
+                Type = MobileObjectType.Text,
                 IsCollection = Activity.GetActivityBinding("Split", false) != null,
             };
         }
