@@ -590,19 +590,24 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// Creates a new, not yet saved record of this object for the host. cacheInstance allows
-		/// the caller's record to be kept and reused with its default values; a fresh record is
-		/// always valid for it.
+		/// Creates a new, not yet saved record of this object for the host, with the default values
+		/// of its properties. cacheInstance allows the caller to keep and reuse the record with its
+		/// default values; a fresh record is always valid for it.
 		/// </summary>
-		public Task<DataItem> CreateDataItemAsync(bool cacheInstance = false, MobileHost mobileHost = null)
+		public async Task<DataItem> CreateDataItemAsync(bool cacheInstance = false, MobileHost mobileHost = null)
 		{
 			var di = new DataItem
 			{
 				MobileHost = mobileHost,
-				ObjectName = this.Name,
+				MobileObject = this,
 				IsCreated = true,
 			};
-			return Task.FromResult(di);
+			foreach (var dip in di.Properties)
+			{
+				if (!dip.Metadata.IsCalculated)
+					await dip.SetDefaultValueAsync(true).ConfigureAwait(false);
+			}
+			return di;
 		}
 
 		public Task<DataItem> CreateFilterItemAsync(MobileHost mobileHost)
@@ -619,7 +624,7 @@ namespace Evdanex.AppStudio.Model
 			var di = new DataItem
 			{
 				MobileHost = mobileHost,
-				ObjectName = this.Name,
+				MobileObject = this,
 				IsFilterItem = true,
 			};
 			return Task.FromResult(di);

@@ -736,7 +736,7 @@ namespace Evdanex.AppStudio.Model
                 End = new CalDateTime(eventEnd)
             };
 
-            var fqt = FrequencyType.None;
+            FrequencyType? fqt = null;
             if (!String.IsNullOrEmpty(recurrenceRule))
             {
                 var rule = new RecurrencePattern(recurrenceRule); // "FREQ=DAILY;COUNT=10"
@@ -746,15 +746,15 @@ namespace Evdanex.AppStudio.Model
 
             if (!String.IsNullOrEmpty(recurrenceDateTimes))
             {
-                ce.RecurrenceDates.Add(new PeriodList(recurrenceDateTimes));
+                ce.RecurrenceDates.AddRange(ParseDateTimes(recurrenceDateTimes));
             };
 
             if (!String.IsNullOrEmpty(recurrenceExceptionDateTimes))
             {
-                ce.ExceptionDates.Add(new PeriodList(recurrenceExceptionDateTimes));
+                ce.ExceptionDates.AddRange(ParseDateTimes(recurrenceExceptionDateTimes));
             };
 
-            var occurrences = ce.GetOccurrences(visualStart, visualEnd).Select(d => new DateTimeInterval(d.Period.StartTime.Value, d.Period.EndTime.Value)).ToList();
+            var occurrences = ce.GetOccurrences(new CalDateTime(visualStart)).TakeWhileBefore(new CalDateTime(visualEnd)).Select(d => new DateTimeInterval(d.Period.StartTime.Value, d.Period.EffectiveEndTime.Value)).ToList();
 
             if (fixMonthLength)
             {
@@ -777,7 +777,7 @@ namespace Evdanex.AppStudio.Model
                         ce.Start = new CalDateTime(dt);
                         ce.End = new CalDateTime(dt + eventDuration);
 
-                        var oo = ce.GetOccurrences(visualStart, visualEnd).Select(d => new DateTimeInterval(d.Period.StartTime.Value, d.Period.EndTime.Value)).ToList();
+                        var oo = ce.GetOccurrences(new CalDateTime(visualStart)).TakeWhileBefore(new CalDateTime(visualEnd)).Select(d => new DateTimeInterval(d.Period.StartTime.Value, d.Period.EffectiveEndTime.Value)).ToList();
                         foreach (var o in oo)
                         {
                             if (!IsKnown(o.Start))
@@ -810,6 +810,14 @@ namespace Evdanex.AppStudio.Model
         }
 
 
+
+        /// <summary>
+        /// Reads a comma-separated list of date-times in the form FormatExceptionDate writes.
+        /// </summary>
+        private static IEnumerable<CalDateTime> ParseDateTimes(string dateTimes)
+        {
+            return dateTimes.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => new CalDateTime(v.Trim(), null));
+        }
 
         public static string FormatExceptionDate(DateTime dt)
         {
