@@ -79,7 +79,6 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         public MobileImage(ImageType type, string source)
         {
-            Type = type;
             Source = source;
             Name = source;
             if (type == ImageType.Url && source != null)
@@ -111,9 +110,6 @@ namespace Evdanex.AppStudio.Model
             }
             return File.Exists(source) ? File.OpenRead(source) : null;
         }
-
-        [DataMember]
-        public ImageType Type { get; set; }
 
         [DataMember]
         public string Source { get; set; }
