@@ -234,7 +234,7 @@ namespace Evdanex.AppStudio.Net
         /// <summary>
         /// Returns the list of file extensions compatible with one of the content types given in the parameter.
         /// </summary>
-        public static List<String> GetFileExtensionsFromContentTypes(String[] contentTypes)
+        public static List<String> GetFileExtensionsFromContentTypes(params String[] contentTypes)
         {
             List<String> ret = new List<string>();
             foreach (String ct in contentTypes)

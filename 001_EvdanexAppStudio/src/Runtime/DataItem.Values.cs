@@ -195,6 +195,15 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
+		/// The value of the item's property as the item shows it (a picklist hint included).
+		/// </summary>
+		public async Task<string> GetDisplayValueAsync(ViewItemData vid)
+		{
+			var dip = await GetPropertyByPathAsync(vid.PropertyName).ConfigureAwait(false);
+			return dip == null ? null : await dip.GetDisplayValueAsync(vid).ConfigureAwait(false);
+		}
+
+		/// <summary>
 		/// The first record the named reference property points to; null when it is empty.
 		/// </summary>
 		public async Task<DataItem> GetReferencedDataItemAsync(string name)

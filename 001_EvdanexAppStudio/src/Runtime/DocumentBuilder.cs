@@ -1056,7 +1056,7 @@ namespace Evdanex.AppStudio.Runtime
         var toDeleteItems=new List<XElement>();
         foreach(var bookmark in bookmarks)
         {
-          Model.ViewSection vs=sections[bookmark.Name];
+          ViewSection vs=sections[bookmark.Name];
           // The content is anchored at the paragraph holding the bookmark start, or at the
           // bookmark element itself when it has no paragraph.
           var xBookmarkParagraph=dbu.GetParentXmlParagraph(bookmark.Start)?.Element??bookmark.Start;

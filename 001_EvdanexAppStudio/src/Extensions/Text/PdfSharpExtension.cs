@@ -33,7 +33,7 @@ namespace Evdanex.AppStudio.Extensions.Text
             }
         }
 
-        public static PdfAcroField GetField(PdfDocument doc, string name)
+        public static PdfAcroField GetField(this PdfDocument doc, string name)
         {
             var fields = doc.AcroForm.Fields;
 
@@ -53,7 +53,7 @@ namespace Evdanex.AppStudio.Extensions.Text
             return null;
         }
 
-        public static void SetFormValuesVisible(PdfDocument doc)
+        public static void SetFormValuesVisible(this PdfDocument doc)
         {
             // Asks viewers to regenerate field appearances, so values written straight to /V
             // become visible.
