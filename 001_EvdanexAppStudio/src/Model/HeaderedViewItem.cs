@@ -24,9 +24,6 @@ namespace Evdanex.AppStudio.Model
             set { _headerStyle = value; }
         }
 
-        [DataMember]
-        public string HeaderTapAction { get; set; }
-
         [DataMember, DefaultValue(true)]
         public bool IsHeaderTextSelectionEnabled { get; set; } = true;
     }

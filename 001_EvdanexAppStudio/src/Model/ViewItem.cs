@@ -49,6 +49,21 @@ namespace Evdanex.AppStudio.Model
         public string RightTapAction { get; set; }
 
         /// <summary>
+        /// Action run on a tap of the item's header.
+        /// </summary>
+        [DataMember]
+        public string HeaderTapAction { get; set; }
+
+        /// <summary>
+        /// Actions run when the item's editor gets and loses the focus.
+        /// </summary>
+        [DataMember]
+        public string FocusAction { get; set; }
+
+        [DataMember]
+        public string LostFocusAction { get; set; }
+
+        /// <summary>
         /// Menu shown as the item's context menu.
         /// </summary>
         [DataMember]

@@ -107,12 +107,6 @@ namespace Evdanex.AppStudio.Model
         [DataMember, DefaultValue(0)]
         public int FastLookupItemsCountLimit { get; set; }
 
-        [DataMember]
-        public string FocusAction { get; set; }
-
-        [DataMember]
-        public string LostFocusAction { get; set; }
-
         /// <summary>
         /// Property that gets the context (the text around the cursor) of a text editor.
         /// </summary>
