@@ -502,6 +502,20 @@ namespace Evdanex.AppStudio.Model
 			}
 			return true;
 		}
+
+		/// <summary>
+		/// The rule against current values written as a tailoring string ("Size:Small;
+		/// Orientation:Horizontal;Platform:Windows", as Tailor.FrameProperties).
+		/// </summary>
+		public static bool IsTailoringRuleMatch(string tailoringData, string rule)
+		{
+			var current = (tailoringData ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+				.Select(c => c.Split(new[] { ':' }, 2))
+				.Where(kv => kv.Length == 2)
+				.GroupBy(kv => kv[0].Trim(), StringComparer.OrdinalIgnoreCase)
+				.ToDictionary(g => g.Key, g => g.Last()[1].Trim(), StringComparer.OrdinalIgnoreCase);
+			return IsTailoringRuleMatch(rule, current);
+		}
 		#endregion
 
 		#region // Load, save, clone
