@@ -1190,12 +1190,5 @@ namespace Evdanex.AppStudio.Model
         View,
         [EnumMember]
         Edit,
-        // Names another version of the program gives to the scopes above.
-        None = ViewOrEdit,
-        All = ViewOrEdit,
-        Displaying = View,
-        ViewMode = View,
-        Editing = Edit,
-        EditMode = Edit,
     }
 }

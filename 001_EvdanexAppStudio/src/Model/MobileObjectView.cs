@@ -246,7 +246,7 @@ namespace Evdanex.AppStudio.Model
 					for (int i = vs.ViewItems.Count - 1; i >= 0; i--)
 					{
 						var vi = vs.ViewItems[i];
-						if (vi.VisibilityScope == ViewItemVisibilityScope.None || vi.VisibilityScope == ViewItemVisibilityScope.Edit)
+						if (vi.VisibilityScope == ViewItemVisibilityScope.ViewOrEdit || vi.VisibilityScope == ViewItemVisibilityScope.Edit)
 						{
 							var vid = vi as ViewItemData;
 							if (vid != null)

@@ -257,18 +257,18 @@ namespace Evdanex.AppStudio.Client.Views
 				// A change in a condition the style depends on triggers a full rebuild.
 				f.GetConditionalEventSummary()?.SubscribeToConditionChanged(DataItem, () => _dtaInvalidateView.Execute(), _sticker);
 
-				if (f.ViewItemData.VisibilityScope != ViewItemVisibilityScope.None && !f.IsDesignerInDesignView)
+				if (f.ViewItemData.VisibilityScope != ViewItemVisibilityScope.ViewOrEdit && !f.IsDesignerInDesignView)
 				{
 					var visible = true;
 					if (ViewType == MobileObjectViewType.Content)
 					{
-						if (f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Editing)
+						if (f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Edit)
 						{
 							visible = false;
 						}
 					}
 					else
-						if (ViewType.IsEditingType() && f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Displaying)
+						if (ViewType.IsEditingType() && f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.View)
 						{
 							visible = false;
 						}

@@ -40,15 +40,15 @@ namespace Evdanex.AppStudio.Client.Views
 				{
 					switch (vi.VisibilityScope)
 					{
-						case ViewItemVisibilityScope.EditMode:
+						case ViewItemVisibilityScope.Edit:
 							isVisible = _viewType.IsEditingType();
 							break;
-						case ViewItemVisibilityScope.ViewMode:
+						case ViewItemVisibilityScope.View:
 							// ItemDetailsExtended counts as an editing type yet still shows
 							// view-mode items.
 							isVisible = !_viewType.IsEditingType() || _viewType == MobileObjectViewType.ItemDetailsExtended;
 							break;
-						case ViewItemVisibilityScope.All:
+						case ViewItemVisibilityScope.ViewOrEdit:
 							isVisible = true;
 							break;
 						default:
