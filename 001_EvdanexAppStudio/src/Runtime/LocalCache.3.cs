@@ -51,6 +51,12 @@ namespace Evdanex.AppStudio.Runtime
 
             public Task IsReady { get; private set; }
 
+            public async Task<IDisposable> WaitAsync()
+            {
+                await IsReady.ConfigureAwait(false);
+                return this;
+            }
+
             public void Dispose()
             {
                 // TrySetResult makes a second Dispose harmless.

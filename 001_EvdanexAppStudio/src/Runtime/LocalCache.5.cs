@@ -11,7 +11,7 @@ namespace Evdanex.AppStudio.Runtime
     {
         #region GetDataAsync
 
-        private async Task<DataItem> GetData_ReadSynchronizationRowAsync(Model.Database.Metadata.Object queryObjectInfo, int objCallId, DbDataReader dataReader)
+        private async Task<DataItem> GetData_ReadSynchronizationRowAsync(AppStudio.Model.Database.Metadata.Object queryObjectInfo, int objCallId, DbDataReader dataReader)
         {
             // Columns are read by position: 0 id, 1 call id, 2 synchronization state, 3 name, 4
             // message; the query must select them in this order.

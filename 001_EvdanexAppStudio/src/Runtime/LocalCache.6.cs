@@ -19,7 +19,7 @@ namespace Evdanex.AppStudio.Runtime
   public partial class LocalCache : IDataCache, IDataFactory
   {
 
-    async Task<GetDataResult> IDataFactory.GetDataAsync(GetDataRequest request, string continuationToken, bool allowImport)
+    public async Task<GetDataResult> GetDataAsync(GetDataRequest request, string continuationToken, bool allowImport)
     {
       long? requestId = ApplicationService.WriteDataRequestToLog("OFFLINE", request, continuationToken);
       GetDataResult result = new GetDataResult();

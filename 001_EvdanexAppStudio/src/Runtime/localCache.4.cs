@@ -21,7 +21,7 @@ namespace Evdanex.AppStudio.Runtime
 		/// makes no request. With download set, it only refreshes already synchronized items and
 		/// does not wait on other synchronizations.
 		/// </summary>
-		public async Task Synchronize(int[] itemIds, bool download = false)
+		public async Task SynchronizeAsync(int[] itemIds, bool download = false)
 		{
 			List<int> download_ids, naPotem;
 			using (Log.EnterMethod("Synchronize"))
