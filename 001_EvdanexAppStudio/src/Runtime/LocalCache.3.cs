@@ -162,7 +162,7 @@ namespace Evdanex.AppStudio.Runtime
                     throw new InvalidOperationException("item is not in editing state");
                 }
 
-                EndEditResult eer = new EndEditResult(handled: true);
+                EndEditResult eer = new EndEditResult(result: true);
                 bool sync = false;
                 bool wasCreated = false;
 
@@ -413,7 +413,7 @@ namespace Evdanex.AppStudio.Runtime
 
                     if (item.IsCreated)
                     {
-                        await ((IDataFactory)this).DeleteAsync(item).ConfigureAwait(continueOnCapturedContext: false);
+                        await ((IDataFactory)this).DeleteAsync(item, null).ConfigureAwait(continueOnCapturedContext: false);
                     }
                     else
                     {
@@ -434,7 +434,7 @@ namespace Evdanex.AppStudio.Runtime
                                 if (dbChange.Original != null)
                                 {
                                     await item.SetPropertiesFromByteArrayAsync(dbChange.Original).ConfigureAwait(continueOnCapturedContext: false);
-                                    await SaveToDatabaseAsync(item, recalculate: true).ConfigureAwait(continueOnCapturedContext: false);
+                                    await SaveToDatabaseAsync(item).ConfigureAwait(continueOnCapturedContext: false);
                                 }
                                 else
                                 {
@@ -451,7 +451,7 @@ namespace Evdanex.AppStudio.Runtime
                             RefreshChangesCount();
                         }
                         item.IncrementChangeId();
-                        _service.SchemaCache.InvokeTriggerAfterPropertiesChange(item.Properties, originalItem, isNew: false);
+                        _service.SchemaCache.InvokeTriggerAfterPropertiesChange(item.Properties, originalItem, objectCountChanged: false);
                     }
 
                     await item.InvokeActionAsync("System.Undone").ConfigureAwait(continueOnCapturedContext: false);
@@ -487,7 +487,7 @@ namespace Evdanex.AppStudio.Runtime
                 // An item id of 0 means the call refers to no item, so nothing else is refreshed.
                 if (itemId != 0)
                 {
-                    DataItem originalDataItem = await _dataItemCache.GetDataItemAsync(itemId, cacheInstance:false).ConfigureAwait(continueOnCapturedContext: false);
+                    DataItem originalDataItem = await _dataItemCache.GetDataItemAsync(itemId, lockWhenAbsent: false).ConfigureAwait(continueOnCapturedContext: false);
                     if (originalDataItem != null)
                     {
                         await DatabaseSynchronizer.RefreshSynchronizationStateAsync(originalDataItem).ConfigureAwait(continueOnCapturedContext: false);
@@ -535,7 +535,7 @@ namespace Evdanex.AppStudio.Runtime
         /// </summary>
         private async Task<DataItem> GetDataItemAsync(SystemCall call)
         {
-            DataItem di = await this._dataItemCache.GetDataItemAsync(call.Id, cacheInstance: true).ConfigureAwait(continueOnCapturedContext: false);
+            DataItem di = await this._dataItemCache.GetDataItemAsync(call.Id, lockWhenAbsent: true).ConfigureAwait(continueOnCapturedContext: false);
             
             if (di == null)
             {

@@ -176,7 +176,7 @@ namespace Evdanex.AppStudio.Runtime
 
                   indexToName = new Dictionary<int, string>();
                   result.ContinuationToken = await GetData_MainLoopAsync(request, result.Items, cmd, offset, totalTimeCounter, 
-                    r => GetData_ReadFromDataReaderAsync(allowImport, dq, queryBuilder, indexToName, r, queryBuilder.GetRowIdAsInt32(r), mapFilter)).ConfigureAwait(false);
+                    r => GetData_ReadFromDataReaderAsync(allowImport, dq, queryBuilder, indexToName, r, queryBuilder.GetRowIdAsInt32(r))).ConfigureAwait(false);
                 }
 
                 // When the main query is a union, rows come back with only a row id and a null

@@ -221,7 +221,7 @@ namespace Evdanex.AppStudio.Runtime
 										}
 										if (change != null && change.FunctionArgumentItemId != 0)
                                         {
-											var pItem = await GetDataItemAsync(change.FunctionArgumentItemId, updateLastAccessTime: false).ConfigureAwait(false);
+											var pItem = await GetDataItemAsync(change.FunctionArgumentItemId).ConfigureAwait(false);
 											if (pItem.Version > 0)
 											{
 												items.Add(new DataItemVersion()
