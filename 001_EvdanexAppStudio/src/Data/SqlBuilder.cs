@@ -1069,7 +1069,7 @@ namespace Evdanex.AppStudio.Data
 
           var hasInvertedValue = false;
           // kosheruje operatory dla multi select
-          if (CommandType != SqlCommandType.Delete && CommandType != SqlCommandType.Update && (mop.ReferenceInfo ?? mop.PicklistInfo) is MobileObjectProperty.IMobileDictionary p && p.IsMultiSelect == true)
+          if (CommandType != SqlCommandType.Delete && CommandType != SqlCommandType.Update && (mop.ReferenceInfo ?? (MobileObjectProperty.IMobileDictionary)mop.PicklistInfo) is MobileObjectProperty.IMobileDictionary p && p.IsMultiSelect == true)
           {
             switch (fOperator)
             {

@@ -878,6 +878,8 @@ namespace Evdanex.AppStudio.Model
         Outer,
         [EnumMember]
         NotExists,
+        [EnumMember]
+        Exists,
     }
 
     /// <summary>
