@@ -17,7 +17,7 @@ namespace Evdanex.AppStudio.Runtime
 		/// Runs workflow content with the record as "di" (and the view item as "vi"); the
 		/// caller's dictionary is copied, not changed.
 		/// </summary>
-		public async Task<object> ExecuteWorkflowAsync(string content, Dictionary<string, object> parameters = null, IViewItem viewItem = null, DataItemProperty.ChangeContext changeContext = null)
+		public async Task<object> ExecuteWorkflowAsync(string content, Dictionary<string, object> parameters = null, DataItemProperty.ChangeContext changeContext = null, IViewItem viewItem = null)
 		{
 			if (string.IsNullOrEmpty(content) || MobileHost == null)
 				return null;

@@ -249,6 +249,7 @@ namespace Evdanex.AppStudio.Runtime
 			di.Name = br.ReadString();
 			di.IsFilled = br.ReadBoolean();
 			await ReadPropertiesAsync(br, md, di, false).ConfigureAwait(false);
+			di.LastImportDateTime = DateTime.UtcNow;
 			return di;
 		}
 

@@ -282,6 +282,12 @@ namespace Evdanex.AppStudio.Runtime
 			}
 		}
 
+		/// <summary>
+		/// When (UTC) the record was last imported from the server into the local store; null for
+		/// a record that was not imported.
+		/// </summary>
+		public DateTime? LastImportDateTime { get; set; }
+
 		public bool IsCurrent
 		{
 			get { return _isCurrent; }
@@ -373,12 +379,12 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
-		/// The data factory that reads and writes the record: set by the store that loaded it,
-		/// else the host's (the local cache or the server).
+		/// The data factory that saves the record: the one set for it (settings, designer), else
+		/// the one of its application service, else the service's local database.
 		/// </summary>
 		public IDataFactory DataFactory
 		{
-			get { return _dataFactory ?? _mobileHost?.DataFactory; }
+			get { return _dataFactory ?? _mobileHost?.DataFactory ?? _mobileHost?.ApplicationService?.LocalCache; }
 			set { _dataFactory = value; }
 		}
 		IDataFactory _dataFactory;

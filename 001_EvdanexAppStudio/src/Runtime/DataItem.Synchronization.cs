@@ -160,24 +160,11 @@ namespace Evdanex.AppStudio.Runtime
 		/// The server calls queued for the record, by their ordinal: the initial ones (made before
 		/// the record was stored) or the later ones; all when initial is null.
 		/// </summary>
-		public async Task<MobileCall[]> GetCallsAsync(bool? initial = null)
+		public Task<MobileCall[]> GetCallsAsync(bool? initial = null)
 		{
-			var mh = MobileHost;
-			var moCall = mh?.Application?.Objects.FirstOrDefault(o => o.SystemName == MobileSystemObjectName.Call);
-			if (moCall == null || Id == 0)
-				return Array.Empty<MobileCall>();
-			var items = await mh.Data.GetAllDataAsync(new MobileQuery { ObjectName = moCall.Name }).ConfigureAwait(false);
-			var calls = new List<(int Ordinal, MobileCall Call)>();
-			foreach (var item in items)
-			{
-				var call = new MobileCall(item);
-				if (await call.GetItemIdAsync().ConfigureAwait(false) != Id)
-					continue;
-				if (initial != null && await call.GetIsInitialAsync().ConfigureAwait(false) != initial.Value)
-					continue;
-				calls.Add((await call.GetOrdinalAsync().ConfigureAwait(false), call));
-			}
-			return calls.OrderBy(c => c.Ordinal).Select(c => c.Call).ToArray();
+			if (MobileHost == null || Id == 0)
+				return Task.FromResult(Array.Empty<MobileCall>());
+			return MobileHost.Data.GetCallsAsync(initial, Id);
 		}
 
 		/// <summary>

@@ -67,7 +67,7 @@ namespace Evdanex.AppStudio.Runtime
 			var candidates = GetCandidateViews(type, name).ToList();
 			if (frameProperties != null)
 			{
-				var tailored = candidates.FirstOrDefault(v => !string.IsNullOrEmpty(v.TailoringRule) && MobileApplication.IsTailoringRuleMatch(v.TailoringRule, frameProperties));
+				var tailored = candidates.FirstOrDefault(v => !string.IsNullOrEmpty(v.TailoringRule) && MobileApplication.IsTailoringRuleMatch(frameProperties, v.TailoringRule));
 				if (tailored != null)
 					return tailored;
 			}

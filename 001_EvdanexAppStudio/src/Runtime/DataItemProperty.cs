@@ -1,7 +1,9 @@
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Runtime.View;
 using Evdanex.AppStudio.Threading;
+using static Evdanex.AppStudio.Model.MobileObjectProperty;
 using Newtonsoft.Json;
 using NLog;
 using System;

@@ -110,7 +110,7 @@ namespace Evdanex.AppStudio.Runtime
                 {
                     string newValue = null;
                     if (Key != null)
-                        newValue = Key.GetSerializedValue();
+                        newValue = Key.GetSerializedValue(false);
                     if (newValue == null && Property != null)
                         newValue = await Property.GetSerializedValueAsync().ConfigureAwait(false);
                     // For example, a key serializing to "42" gives "… (42)"; with no key value and
