@@ -91,7 +91,7 @@ namespace Evdanex.AppStudio.Runtime
 			}
 
 			_wasPersistentBeforeEditing = IsPersistent;
-			_original = await CloneDataAsync(true).ConfigureAwait(false);
+			_original = await CreateSnapshotAsync().ConfigureAwait(false);
 			await CreateScheduleContextsAsync().ConfigureAwait(false);
 			IsEditing = true;
 			try
@@ -131,27 +131,33 @@ namespace Evdanex.AppStudio.Runtime
 			if (await RaiseDeferralEventAsync(BeforeEndEdit).ConfigureAwait(false))
 				return;
 
-			await ValidateAsync().ConfigureAwait(false);
+			// Filter criteria are not required values, so a filter is not validated.
+			if (!IsFilterItem)
+				await ValidateAsync().ConfigureAwait(false);
 
 			EndEditResult result = null;
 			var df = DataFactory;
 			if (df != null)
 				result = await df.EndEditAsync(this).ConfigureAwait(false);
 
+			var original = _original;
 			_original = null;
 			ScheduleContexts = null;
 			IsEditing = false;
-			if (!IsFilterItem && MobileObject?.CanGetData == false && !IsPersistent)
-			{
-				// A record of an object that has no store lives on in memory only.
-				IsCreated = true;
-			}
 			_whenEditEnded.OnNext(true);
 			OnPropertyChanged(nameof(CanUndo));
 			OnPropertyChanged_Indexer();
 
-			if (result?.EditedTask != null)
-				await result.EditedTask().ConfigureAwait(false);
+			try
+			{
+				// The triggers run after the save may compare with the values before the edit.
+				if (result?.EditedTask != null)
+					await result.EditedTask().ConfigureAwait(false);
+			}
+			finally
+			{
+				original?.Dispose();
+			}
 		}
 
 		/// <summary>
@@ -190,6 +196,17 @@ namespace Evdanex.AppStudio.Runtime
 				_whenEditEnded.OnNext(false);
 				OnPropertyChanged(nameof(CanUndo));
 			}
+		}
+
+		/// <summary>
+		/// The values when the edit begins, as a record that neither changes nor calculates.
+		/// </summary>
+		async Task<DataItem> CreateSnapshotAsync()
+		{
+			var snapshot = await CloneDataAsync(true).ConfigureAwait(false);
+			snapshot.IsImmutable = true;
+			snapshot.SuspendCalculations();
+			return snapshot;
 		}
 
 		/// <summary>
@@ -332,7 +349,7 @@ namespace Evdanex.AppStudio.Runtime
 		/// </summary>
 		public async Task<DataItem> GetOriginalDataAsDataItemAsync()
 		{
-			return _original ?? await CloneDataAsync(true).ConfigureAwait(false);
+			return _original ?? await CreateSnapshotAsync().ConfigureAwait(false);
 		}
 
 		/// <summary>

@@ -61,7 +61,7 @@ namespace Evdanex.AppStudio.Runtime
 			var key = await GetDataItemKeyAsync().ConfigureAwait(false);
 			if (key?.Values == null || key.Values.All(v => v == null))
 				return;
-			var fresh = await MobileHost.Data.GetDataItemAsync(key, true).ConfigureAwait(false);
+			var fresh = await MobileHost.Data.GetDataItemAsync(key, true, false).ConfigureAwait(false);
 			if (fresh == null || ReferenceEquals(fresh, this))
 				return;
 			await RestorePropertiesAsync(fresh).ConfigureAwait(false);
@@ -398,8 +398,9 @@ namespace Evdanex.AppStudio.Runtime
 		#region Copies
 
 		/// <summary>
-		/// A detached copy of the record with the same identity and state; with allProperties the
-		/// virtual (not stored) values are copied too, else only the persistent ones.
+		/// A detached copy of the record with the same identity and state; with allProperties (or
+		/// cacheInstance, a copy kept to compare with later) the virtual (not stored) values are
+		/// copied too, else only the persistent ones.
 		/// </summary>
 		public async Task<DataItem> CloneDataAsync(bool allProperties = false, bool cacheInstance = false)
 		{
@@ -420,7 +421,6 @@ namespace Evdanex.AppStudio.Runtime
 			clone._isDeleted = _isDeleted;
 			clone._isFilled = _isFilled;
 			clone.DataCache = DataCache;
-			clone.IsImmutable = true;
 			clone.EnsureProperties();
 			foreach (var src in Properties)
 			{
