@@ -27,7 +27,7 @@ namespace Evdanex.AppStudio.Runtime
 		public async Task<List<DataItem>> GetChildrenAsync(string navigationPathName, int maxCount = -1, Dictionary<string, string> parameters = null)
 		{
 			var np = GetNavigationPathOrThrow(navigationPathName);
-			var children = await MobileHost.Data.GetChildrenAsync(this, np, parameters, maxcount: maxCount).ConfigureAwait(false);
+			var children = await MobileHost.Data.GetChildrenAsync(this, np, parameters, count: maxCount).ConfigureAwait(false);
 			return children?.ToList() ?? new List<DataItem>();
 		}
 
