@@ -312,7 +312,7 @@ namespace Evdanex.AppStudio.Net
 
 				// Only a LogOn request marks the connection as authenticated; other logon request
 				// types do not.
-				if (req.Type == LogOnRequestType.LogOn)
+				if (req.Type == LogOnType.Default)
 					cs?.SetAuthenticated();
 
 				return logOnResponse;
@@ -397,7 +397,7 @@ namespace Evdanex.AppStudio.Net
 					}
 
 					// validate if the connection has not changed also during waiting for data cache
-					if (this.ValidateConnectionNumber(connectionNumber))
+					if (this.ValidateConnectionNumber(connectionNumber, false))
 						return cs;
 				}
 
@@ -530,7 +530,7 @@ namespace Evdanex.AppStudio.Net
 						tc.Mark("Exception: " + ex.Message);
 						
 						// Important: If connection didn't change fault was thrown from server, so do not repeat but throw further
-						if (this.ValidateConnectionNumber(cn))
+						if (this.ValidateConnectionNumber(cn, false))
 							throw;
 
 						Log.Warn(ex, "GetData - connection changed: {0}", cn);
@@ -635,7 +635,7 @@ namespace Evdanex.AppStudio.Net
 
 		#region Synchronize
 
-		public async Task<WorkerSynchronizeResponse> SynchronizeAsync(WorkerSynchronizeRequest request, CancellationToken ct)
+		public async Task<WorkerSynchronizeResponse> SynchronizeAsync(WorkerSynchronizeRequest request, CancellationToken ct = default)
 		{
 			using (var tc = CreateTimeCounter("Synchronize", string.Format("upload size: {0}, refresh count: {1}", request.Data?.Length, request.RefreshIds?.Length)))
 			{
@@ -697,6 +697,12 @@ namespace Evdanex.AppStudio.Net
 		#endregion
 
 		#region ReLogOnAsync
+
+		protected override async Task<bool> OnLogOnRequiredAsync(CancellationToken ct)
+		{
+			await this.ReLogOnAsync().ConfigureAwait(false);
+			return true;
+		}
 
 		public async Task ReLogOnAsync(bool isChangeCredentials = false)
 		{

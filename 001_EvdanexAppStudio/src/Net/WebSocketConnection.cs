@@ -655,9 +655,46 @@ namespace Evdanex.AppStudio.Net
 
         public bool IsOpen => _ws?.State == WebSocketState.Open;
 
-        public Task InvokeAsync(object data, CancellationToken ct, int connectionNumber = 0)
+        public Task InvokeAsync(object data, CancellationToken ct = default, int connectionNumber = 0)
         {
             return InvokeAsync<object>(data, ct, connectionNumber);
+        }
+
+        /// <summary>
+        /// Sends the request on a new channel and reads the reply from it. When the reply says
+        /// access is denied and the request is not itself part of a log-on
+        /// (logOnResponse_required), the connection logs on again and the request is repeated
+        /// once on the current connection.
+        /// </summary>
+        public async Task<T> InvokeAsync<T>(object data, CancellationToken ct = default, int connectionNumber = 0, bool logOnResponse_required = true)
+        {
+            try
+            {
+                return await InvokeOnChannelAsync<T>(data, ct, connectionNumber).ConfigureAwait(false);
+            }
+            catch (Runtime.MobileException mex) when (logOnResponse_required && mex.IsAccessDenied)
+            {
+                if (!await OnLogOnRequiredAsync(ct).ConfigureAwait(false))
+                    throw;
+                return await InvokeOnChannelAsync<T>(data, ct, 0).ConfigureAwait(false);
+            }
+        }
+
+        private async Task<T> InvokeOnChannelAsync<T>(object data, CancellationToken ct, int connectionNumber)
+        {
+            using (var channel = CreateChannel(connectionNumber))
+            {
+                return await channel.InvokeAsync<T>(data, ct).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Logs on again after the server denied access; false when this connection cannot, and
+        /// the denial goes to the caller.
+        /// </summary>
+        protected virtual Task<bool> OnLogOnRequiredAsync(CancellationToken ct)
+        {
+            return Task.FromResult(false);
         }
 
         #region ConnectionMonitor

@@ -250,7 +250,6 @@ namespace Evdanex.AppStudio.Runtime
         private readonly Dictionary<int, DataItem> _extraItems = new Dictionary<int, DataItem>();
         private readonly HashSet<int> _hiddenItems = new HashSet<int>();
         private readonly List<IDataLoader> _offlineDataLoaders = new List<IDataLoader>();
-        private readonly Dictionary<int, int> _delayedImportReferences = new Dictionary<int, int>();
         private MobileUser _currentUser;
 
         public ApplicationService()
@@ -572,28 +571,26 @@ namespace Evdanex.AppStudio.Runtime
 
         public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
 
+        /// <summary>
+        /// Records read from a list but not yet imported stay in the delayed import cache while a
+        /// list holds them.
+        /// </summary>
         public void LocalCache_AddReferenceToDelayedImport(int[] ids)
         {
-            lock (_delayedImportReferences) {
-                foreach (var id in ids) {
-                    _delayedImportReferences.TryGetValue(id, out var c);
-                    _delayedImportReferences[id] = c + 1;
-                }
+            var cache = _localCache?.DelayedImportCache;
+            if (cache == null) return;
+            foreach (var id in ids) {
+                cache.AddReferenceToDelayedImport(id);
             }
-            _localCache?.DelayedImportCache.AddReference(ids);
         }
 
         public void LocalCache_ReleaseDelayedImport(int[] ids)
         {
-            lock (_delayedImportReferences) {
-                foreach (var id in ids) {
-                    if (_delayedImportReferences.TryGetValue(id, out var c)) {
-                        if (c <= 1) _delayedImportReferences.Remove(id);
-                        else _delayedImportReferences[id] = c - 1;
-                    }
-                }
+            var cache = _localCache?.DelayedImportCache;
+            if (cache == null) return;
+            foreach (var id in ids) {
+                cache.ReleaseDelayedImport(id);
             }
-            _localCache?.DelayedImportCache.Release(ids);
         }
 
         public void RegisterOfflineDataLoader(IDataLoader dataLoader)
@@ -721,23 +718,34 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Shows a dialog for the parameters of a list; false when it is cancelled.
+        /// Asks for the parameters that have no value (and are visible); with the cache the
+        /// answers are kept for the next time. False when the user cancels.
         /// </summary>
-        public async Task<bool> ShowParametersDialogAsync(Dictionary<string, string> parameters, string title = null, MobileObject parametersObject = null)
+        public async Task<bool> ShowParametersDialogAsync(Dictionary<string, string> parameters, bool useParametersCache = false, Func<string, bool> isParameterVisible = null)
         {
-            var mo = parametersObject ?? Application.GetObject(MobileSystemObjectName.Parameters, false);
-            if (mo == null) return true;
-            var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
-            foreach (var kv in parameters) {
-                var p = di.GetProperty(kv.Key, false);
-                if (p != null) await p.SetValueAsync(kv.Value).ConfigureAwait(false);
-            }
-            if (!await MobileHost.Task.ShowDialogAsync(di, title).ConfigureAwait(false)) {
-                return false;
-            }
-            foreach (var key in parameters.Keys.ToList()) {
-                if (di.GetProperty(key, false) != null) {
-                    parameters[key] = await di.GetStringAsync(key).ConfigureAwait(false);
+            if (parameters == null) return true;
+            foreach (var name in parameters.Keys.ToList()) {
+                if (!string.IsNullOrEmpty(parameters[name]) || (isParameterVisible != null && !isParameterVisible(name))) {
+                    continue;
+                }
+                var cacheKey = "Parameter:" + name;
+                if (useParametersCache) {
+                    lock (RuntimeVariables) {
+                        if (RuntimeVariables.TryGetValue(cacheKey, out var cached)) {
+                            parameters[name] = cached as string;
+                            continue;
+                        }
+                    }
+                }
+                var value = await MobileHost.Task.InputDialogAsync(name, Translator["!Menu.OK"], Translator["!Menu.Cancel"]).ConfigureAwait(false);
+                if (value == null) {
+                    return false;
+                }
+                parameters[name] = value;
+                if (useParametersCache) {
+                    lock (RuntimeVariables) {
+                        RuntimeVariables[cacheKey] = value;
+                    }
                 }
             }
             return true;
@@ -763,7 +771,7 @@ namespace Evdanex.AppStudio.Runtime
                 _translator = null;
             }
             Translator.InitializeFromCurrentCulture(language);
-            var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+            var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
             var mo = Application.GetObject(objectName);
             var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
             await RegisterExtraItemAsync(di).ConfigureAwait(false);
@@ -837,7 +845,7 @@ namespace Evdanex.AppStudio.Runtime
         public async Task<DataItem> GetReLogOnCredentialsAsync(ApplicationSettings settings, bool isShowErrors)
         {
             try {
-                var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+                var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
                 var di = await Application.GetObject(objectName).CreateDataItemAsync(MobileHost).ConfigureAwait(false);
                 await FillSavedCredentialsAsync(di, settings?.Credentials).ConfigureAwait(false);
                 return di;
@@ -889,20 +897,24 @@ namespace Evdanex.AppStudio.Runtime
         #region Synchronisation
 
         /// <summary>
-        /// First filling of the local database: an application with no server gets an empty
-        /// database built from its model; an online one imports the data of the bulk import
-        /// settings from the server.
+        /// First filling of the local database: a missing database is created from the model (an
+        /// application with no server stays with it empty); with bulk import settings the
+        /// server's records of those settings are imported.
         /// </summary>
         public async Task SynchronizeAsync(BulkImportSettings bulkImportSettings)
         {
             var lc = LocalCache;
             if (lc == null) return;
             if (!lc.DatabaseSynchronizer.DatabaseExists) {
-                await lc.DatabaseSynchronizer.DatabaseCreateAsync().ConfigureAwait(false);
+                using (var importer = new DatabaseImporter(lc.DatabaseSynchronizer)) {
+                    await importer.CreateDatabaseModelAsync(lc.Metadata).ConfigureAwait(false);
+                }
             }
-            if (bulkImportSettings != null && AllowOnline) {
-                var importer = new DatabaseImporter(lc);
-                await importer.ImportAsync(bulkImportSettings, CancellationToken.None).ConfigureAwait(false);
+            if (bulkImportSettings != null && AllowOnline && Connection != null) {
+                var response = await Connection.SynchronizeAsync(new WorkerSynchronizeRequest {
+                    BulkImportSettings = bulkImportSettings
+                }).ConfigureAwait(false);
+                await lc.ImportRefreshedObjectsAsync(response.RefreshedObjects).ConfigureAwait(false);
             }
         }
 
@@ -913,7 +925,7 @@ namespace Evdanex.AppStudio.Runtime
         {
             lock (_offlineDataLoaders) {
                 foreach (var dl in _offlineDataLoaders) {
-                    dl.Refresh();
+                    SmartDispatcher.RunDetachedTask(dl.LoadFromStartAsync);
                 }
             }
         }

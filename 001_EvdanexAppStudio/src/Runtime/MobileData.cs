@@ -207,14 +207,17 @@ namespace Evdanex.AppStudio.Runtime
 
         #region Files
 
-        public Task<byte[]> GetFileContentAsync(DataItem di, FileBinding fileBinding = null)
+        /// <summary>
+        /// The content of the record's file under the binding (null for the default binding).
+        /// </summary>
+        public Task<byte[]> GetFileContentAsync(DataItem di, string bindingName = null)
         {
-            return File.ReadAllBytesAsync(di, fileBinding);
+            return File.ReadAllBytesAsync(di, bindingName);
         }
 
-        public Task SetFileContentAsync(DataItem di, FileBinding fileBinding, byte[] content, string fileName, string contentType)
+        public Task SetFileContentAsync(DataItem di, string bindingName, byte[] content, string fileName, string contentType)
         {
-            return File.WriteAllBytesAsync(di, fileBinding, content, fileName, contentType);
+            return File.WriteAllBytesAsync(di, bindingName, content, fileName, contentType);
         }
 
         /// <summary>

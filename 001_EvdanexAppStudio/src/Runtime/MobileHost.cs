@@ -273,7 +273,7 @@ namespace Evdanex.AppStudio.Runtime {
             // The workflow is built and run on a background task, so the caller's thread does not
             // run it.
             return await SmartDispatcher.RunBackgroundAsync(async () => {
-                var a = new WorkflowApplication(this, Activity.Create(content));
+                var a = new WorkflowApplication(this, AppStudio.Model.Activities.Activity.Create(content));
                 var result = await a.RunAsync(parameters, changeContext).ConfigureAwait(false);
                 return result;
             }).ConfigureAwait(false);
@@ -337,7 +337,7 @@ namespace Evdanex.AppStudio.Runtime {
         }
 
         public void PrintCurrentDataItem() {
-            ServiceProvider.Instance.GetServices<IPrintManager>(false)?.PrintCurrentDataItemCommand.Execute();
+            ServiceProvider.Instance.GetServices<IPrintManager>(false)?.PrintCurrentDataItemCommand.Execute(null);
         }
 
         public MobileTheme CurrentTheme => ApplicationService.CurrentTheme;

@@ -153,7 +153,7 @@ namespace Evdanex.AppStudio.Runtime
                 }
 
             if (this._mh.Application == null)
-                return Model.MobileApplicationLocalization.Default.Translate(tid, Language, null);
+                return AppStudio.Model.MobileApplicationLocalization.Default.Translate(tid, Language, null);
 
             return this._mh.Application.Localization.Translate(tid, Language, null);
         }
@@ -208,7 +208,7 @@ namespace Evdanex.AppStudio.Runtime
                     var avl = new List<string>();
 
                     if (this._useAllAvailableLanguages)
-                        avl.AddRange(Model.MobileApplicationLocalization.Default.AvailableLanguages);
+                        avl.AddRange(AppStudio.Model.MobileApplicationLocalization.Default.AvailableLanguages);
 
                     // Union removes duplicates and keeps the order of first appearance, default
                     // languages first.

@@ -51,7 +51,7 @@ namespace Evdanex.AppStudio.Runtime
         /// With a host, errors are grouped by message text and each group lists the display names
         /// of the affected properties, both sorted.
         /// </summary>
-        public string GetMessage(MobileHost mh)
+        public string GetMessage(MobileHost mh = null)
         {
             if (mh == null)
                 return ToString();

@@ -20,7 +20,7 @@ namespace Evdanex.AppStudio.Runtime
         /// When immediate is set or the dispatcher is off, handlers run now. Otherwise the current
         /// handler list is queued, so handlers added later miss this change.
         /// </summary>
-        protected void OnPropertyChanged(string prop, bool immediate = false)
+        protected void OnPropertyChanged([CallerMemberName] string prop = null, bool immediate = false)
         {
             if (immediate || !PropertyChangedDispatcher.IsEnabled)
             {
