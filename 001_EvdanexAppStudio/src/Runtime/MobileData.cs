@@ -59,7 +59,7 @@ namespace Evdanex.AppStudio.Runtime
             if (localCache == null) {
                 return new GetDataResult();
             }
-            return await ((IDataFactory)localCache).GetDataAsync(request, continuationToken, importAll).ConfigureAwait(false);
+            return await localCache.GetDataAsync(request, continuationToken, importAll).ConfigureAwait(false);
         }
 
         public Task<DataItem> GetDataItemAsync(int id)
