@@ -194,7 +194,7 @@ namespace Evdanex.AppStudio.Net
         {
             if (!_connection.IsMultiChannel) return;
 
-            using (new TimeCounter("SendCloseChannel", LogLevel.Info, log: Log, parameters: string.Format("number: {0}", number), warningThreshold:6000))
+            using (new TimeCounter("SendCloseChannel", LogLevel.Info, logger: Log, msg: string.Format("number: {0}", number), warnMilliseconds: 6000))
             {
                 // Close requests travel only over channel 0, and they name the channel being
                 // closed.

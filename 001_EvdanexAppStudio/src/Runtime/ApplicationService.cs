@@ -315,7 +315,16 @@ namespace Evdanex.AppStudio.Runtime
 
         private MobileTheme _defaultTheme;
 
-        public IDataFactory DataFactory { get; set; }
+        private IDataFactory _dataFactory;
+
+        /// <summary>
+        /// Where records of the application are saved: the local cache unless another source
+        /// (the designer's data) is set.
+        /// </summary>
+        public IDataFactory DataFactory {
+            get => _dataFactory ?? LocalCache;
+            set => _dataFactory = value;
+        }
 
         public Dictionary<string, object> RuntimeVariables { get; } = new Dictionary<string, object>();
 

@@ -199,8 +199,7 @@ namespace Evdanex.AppStudio.Runtime
             if (di == null) {
                 throw MobileException.CreateDataItemNotFound(0, $"DataAction {path}/{action}");
             }
-            await di.InvokeMenuAsync(action, parameters).ConfigureAwait(false);
-            return di;
+            return await di.InvokeMenuAsync(action, parameters).ConfigureAwait(false);
         }
 
         #endregion Calls and actions

@@ -153,7 +153,7 @@ namespace Evdanex.AppStudio.Runtime
         /// Makes the file at the path the record's file under the binding (the record must be in
         /// edit).
         /// </summary>
-        public async Task SetDataItemFileAsync(string sourcePath, DataItem di, string bindingName)
+        public async Task SetDataItemFileAsync(string sourcePath, DataItem di, string bindingName = null)
         {
             await WriteAllBytesAsync(di, bindingName, System.IO.File.ReadAllBytes(sourcePath), Path.GetFileName(sourcePath), null).ConfigureAwait(false);
         }
