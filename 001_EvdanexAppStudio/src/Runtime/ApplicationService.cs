@@ -176,9 +176,42 @@ namespace Evdanex.AppStudio.Runtime
         private const string LogoFileName = "logo.png";
         private const string ApplicationFileName = "application.mcapp";
 
+        /// <summary>
+        /// The "Default" theme: a style for each standard style name (StyleNames), all based on
+        /// Root, with the text sizes and weights of their role.
+        /// </summary>
         public static MobileTheme CreateDefaultTheme()
         {
-            return new MobileTheme { Name = "Default" };
+            var theme = new MobileTheme { Name = "Default" };
+            void Add(string name, double fontSize, MobileStyleText.FontWeightEnum weight = MobileStyleText.FontWeightEnum.Default)
+            {
+                theme.Styles[name] = new MobileStyle {
+                    BasedOn = name == StyleNames.Root ? null : StyleNames.Root,
+                    Text = new MobileStyleText { FontSize = fontSize, FontWeightName = weight }
+                };
+            }
+            Add(StyleNames.Root, 14, MobileStyleText.FontWeightEnum.Normal);
+            Add(StyleNames.ViewHeader, 20, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.CollectionHeader, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.TabHeader, 14);
+            Add(StyleNames.SelectedTabHeader, 14, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.SectionHeader, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Data, 14);
+            Add(StyleNames.SubData, 12);
+            Add(StyleNames.Reference, 14);
+            Add(StyleNames.BoldData, 14, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.SemiBoldData, 14, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Tile, 14);
+            Add(StyleNames.TileDescription, 12);
+            Add(StyleNames.Tab, 14);
+            Add(StyleNames.Grid, 14);
+            Add(StyleNames.GridView, 14);
+            Add(StyleNames.Header, 12);
+            Add(StyleNames.Header1, 24, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.Header2, 20, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.Header3, 18, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Header4, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            return theme;
         }
 
         /// <summary>
@@ -305,7 +338,10 @@ namespace Evdanex.AppStudio.Runtime
 
         public Uri ControllerAddress { get; set; }
 
-        public string SessionId { get; set; }
+        /// <summary>
+        /// Session of the last log-on, as the server sent it.
+        /// </summary>
+        public byte[] SessionId { get; set; }
 
         public bool IsCompleteApplication { get; set; }
 
@@ -812,7 +848,7 @@ namespace Evdanex.AppStudio.Runtime
             LogOnState = LogOnState.SigningIn;
             try {
                 var response = await SendLogOnAsync(credentials, LogOnType.Default).ConfigureAwait(false);
-                SessionId = response.SessionId == null ? null : Convert.ToBase64String(response.SessionId);
+                SessionId = response.SessionId;
                 CurrentUser = response.User;
                 var userName = response.User?.Name ?? await credentials.GetStringAsync("UserName").ConfigureAwait(false);
                 CurrentUserName = userName;
