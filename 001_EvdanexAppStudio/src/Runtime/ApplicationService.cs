@@ -56,24 +56,21 @@ namespace Evdanex.AppStudio.Runtime
 
         /// <summary>
         /// The service of the application the page's query string names (controller, application
-        /// id, user): a settings page without an application gets Browser, an unknown application
-        /// a new service that reads its settings; a complete application is loaded from its file.
+        /// id, user): an open one, or one opened from the installed application's settings. A
+        /// query string naming no application gives Browser (the log-on page then creates its
+        /// own service). Null when the application is not installed, or when the page needs a
+        /// complete application and the service has only the log-on part.
         /// </summary>
         public static async Task<ApplicationService> FromPageStateAsync(QueryString qs, Dictionary<string, object> data, bool isCompleteApplicationRequired, bool isSettingsPage, string pageName)
         {
-            var controllerAddress = qs[QueryStringExtensions.ApplicationServiceControllerAddress];
             var appId = qs[QueryStringExtensions.ApplicationServiceApplicationId];
-            var userName = qs[QueryStringExtensions.ApplicationServiceUserName];
             if (appId == null) {
-                if (isCompleteApplicationRequired && !isSettingsPage) {
-                    return LastLogonService;
-                }
-                if (LastLogonService != null && !isSettingsPage && pageName == "LogonPage") {
-                    return LastLogonService;
-                }
-                return isSettingsPage || !isCompleteApplicationRequired ? Browser : null;
+                return Browser;
             }
-            var settings = SettingsContext.Current.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : SettingsContext.Current.System.DefaultControllerAddress, Guid.Parse(appId), userName);
+            var controllerAddress = qs[QueryStringExtensions.ApplicationServiceControllerAddress];
+            var userName = qs[QueryStringExtensions.ApplicationServiceUserName];
+            var settingsContext = SettingsContext.Current;
+            var settings = settingsContext.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : settingsContext.System.DefaultControllerAddress, Guid.Parse(appId), userName);
             if (settings == null) {
                 Log.Warn($"FromPageState: no application settings for {controllerAddress}/{appId}/{userName}, page {pageName}");
                 return null;
@@ -87,6 +84,10 @@ namespace Evdanex.AppStudio.Runtime
                 lock (_services) {
                     _services[settings.LocalId] = service;
                 }
+            }
+            if (isCompleteApplicationRequired && !isSettingsPage && !service.IsCompleteApplication) {
+                Log.Warn($"FromPageState: application {appId} is not complete, page {pageName}");
+                return null;
             }
             return service;
         }
@@ -118,6 +119,13 @@ namespace Evdanex.AppStudio.Runtime
             service.Translator.InitializeFromCurrentCulture(settings.Language);
             if (service.CurrentUser == null && settings.UserName != null) {
                 service.CurrentUser = service.Application.Users.FirstOrDefault(u => u.Name == settings.UserName) ?? new MobileUser { Name = settings.UserName };
+            }
+            var connection = service.Connection;
+            if (connection != null) {
+                connection.Configure(settings.Id, service.Translator.Language);
+                if (service.IsOnline) {
+                    connection.StartConnectionMonitor();
+                }
             }
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
@@ -482,6 +490,11 @@ namespace Evdanex.AppStudio.Runtime
             Log.Info($"SetIsOnline {online} ({context})");
             if (_isOnline == online) return;
             _isOnline = online;
+            var connection = _connection;
+            if (connection != null) {
+                if (online) connection.StartConnectionMonitor();
+                else connection.StopConnectionMonitor();
+            }
             var settings = GetApplicationSettings();
             if (settings != null && settings.IsOnline != online) {
                 settings.IsOnline = online;
