@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;
 using Evdanex.AppStudio.Runtime.Data;
@@ -171,23 +172,83 @@ namespace Evdanex.AppStudio.Runtime
             return call;
         }
 
-        private readonly System.Reactive.Subjects.Subject<Tuple<string, string, Dictionary<string, object>>> _whenDataAction = new System.Reactive.Subjects.Subject<Tuple<string, string, Dictionary<string, object>>>();
+        #region Named lists
+
+        private readonly Dictionary<string, WeakReference<IObjectListViewModel>> _lists = new Dictionary<string, WeakReference<IObjectListViewModel>>();
 
         /// <summary>
-        /// Actions on a whole named list (path, action, parameters), e.g. "Reload", for the views
-        /// that show that list.
+        /// Names a list of records shown by a view (its DataItemListViewHint name), so workflows
+        /// reach it as "//Data/{name}"; the list is held weakly and a later list of the same name
+        /// replaces it.
         /// </summary>
-        public IObservable<Tuple<string, string, Dictionary<string, object>>> WhenDataAction => _whenDataAction;
+        public void RegisterList(string name, IObjectListViewModel list)
+        {
+            lock (_lists) {
+                _lists[name ?? string.Empty] = new WeakReference<IObjectListViewModel>(list);
+            }
+        }
+
+        private IObjectListViewModel GetList(string name)
+        {
+            lock (_lists) {
+                if (_lists.TryGetValue(name ?? string.Empty, out var wr) && wr.TryGetTarget(out var list)) {
+                    return list;
+                }
+                return null;
+            }
+        }
 
         /// <summary>
-        /// With a key the action is the name of a menu item of the record of that key; without one
-        /// it is passed to the views of the named list (WhenDataAction).
+        /// The records of the named list (its loaded records, or only the selected ones); empty
+        /// when no such list is shown.
+        /// </summary>
+        public async Task<List<DataItem>> GetDataAsync(string listName, bool selectedOnly)
+        {
+            var result = new List<DataItem>();
+            var list = GetList(listName);
+            if (list == null) {
+                return result;
+            }
+            if (selectedOnly) {
+                foreach (var r in list.SelectedItems.ToList()) {
+                    var di = r.DataItem ?? await r.GetDataItemAsync(_mh).ConfigureAwait(false);
+                    if (di != null) result.Add(di);
+                }
+            }
+            else if (list.CurrentDataLoader != null) {
+                result.AddRange(list.CurrentDataLoader.Items.Where(i => i != null));
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Runs an action on the named list: Reload, Count, Create (a new record of the list),
+        /// SelectAll, ClearSelection, Select and Deselect (the record given as key). Any other
+        /// action is the name of a menu item of the record given as key.
         /// </summary>
         public async Task<object> DataActionAsync(string path, string action, Dictionary<string, object> parameters, object key)
         {
-            if (key == null) {
-                _whenDataAction.OnNext(Tuple.Create(path, action, parameters));
-                return null;
+            var list = GetList(path);
+            switch (action) {
+                case "Reload":
+                    list?.Reload();
+                    return null;
+                case "Count":
+                    return list?.CurrentDataLoader?.Items.Count ?? 0;
+                case "Create":
+                    return list == null ? null : await list.CreateDataItemAsync().ConfigureAwait(false);
+                case "SelectAll":
+                    if (list != null) await list.SelectAllAsync().ConfigureAwait(false);
+                    return null;
+                case "ClearSelection":
+                    list?.ClearSelection();
+                    return null;
+                case "Select":
+                    if (list != null && key != null) list.Select(key);
+                    return null;
+                case "Deselect":
+                    if (list != null && key != null) list.Deselect(key);
+                    return null;
             }
             var di = key as DataItem;
             if (di == null && key is int id) {
@@ -201,6 +262,8 @@ namespace Evdanex.AppStudio.Runtime
             }
             return await di.InvokeMenuAsync(action, parameters).ConfigureAwait(false);
         }
+
+        #endregion Named lists
 
         #endregion Calls and actions
 

@@ -76,6 +76,8 @@ namespace Evdanex.AppStudio.Client.Views
                 if (!isDesigned)
                     viewParameters = await MobileParametersSettings.ParseParametersAsync(_di, vi);
                 await vm.AddAsync(np, _di, viewParameters);
+                if (!isDesigned && !string.IsNullOrEmpty(ohl.Name))
+                    mh.Data.RegisterList(ohl.Name, vm);
 
                 // This replaces the earlier true. It can only be decided once AddAsync has filled
                 // the view model, so it must stay after that call.
