@@ -56,24 +56,21 @@ namespace Evdanex.AppStudio.Runtime
 
         /// <summary>
         /// The service of the application the page's query string names (controller, application
-        /// id, user): a settings page without an application gets Browser, an unknown application
-        /// a new service that reads its settings; a complete application is loaded from its file.
+        /// id, user): an open one, or one opened from the installed application's settings. A
+        /// query string naming no application gives Browser (the log-on page then creates its
+        /// own service). Null when the application is not installed, or when the page needs a
+        /// complete application and the service has only the log-on part.
         /// </summary>
         public static async Task<ApplicationService> FromPageStateAsync(QueryString qs, Dictionary<string, object> data, bool isCompleteApplicationRequired, bool isSettingsPage, string pageName)
         {
-            var controllerAddress = qs[QueryStringExtensions.ApplicationServiceControllerAddress];
             var appId = qs[QueryStringExtensions.ApplicationServiceApplicationId];
-            var userName = qs[QueryStringExtensions.ApplicationServiceUserName];
             if (appId == null) {
-                if (isCompleteApplicationRequired && !isSettingsPage) {
-                    return LastLogonService;
-                }
-                if (LastLogonService != null && !isSettingsPage && pageName == "LogonPage") {
-                    return LastLogonService;
-                }
-                return isSettingsPage || !isCompleteApplicationRequired ? Browser : null;
+                return Browser;
             }
-            var settings = SettingsContext.Current.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : SettingsContext.Current.System.DefaultControllerAddress, Guid.Parse(appId), userName);
+            var controllerAddress = qs[QueryStringExtensions.ApplicationServiceControllerAddress];
+            var userName = qs[QueryStringExtensions.ApplicationServiceUserName];
+            var settingsContext = SettingsContext.Current;
+            var settings = settingsContext.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : settingsContext.System.DefaultControllerAddress, Guid.Parse(appId), userName);
             if (settings == null) {
                 Log.Warn($"FromPageState: no application settings for {controllerAddress}/{appId}/{userName}, page {pageName}");
                 return null;
@@ -87,6 +84,10 @@ namespace Evdanex.AppStudio.Runtime
                 lock (_services) {
                     _services[settings.LocalId] = service;
                 }
+            }
+            if (isCompleteApplicationRequired && !isSettingsPage && !service.IsCompleteApplication) {
+                Log.Warn($"FromPageState: application {appId} is not complete, page {pageName}");
+                return null;
             }
             return service;
         }
@@ -118,6 +119,13 @@ namespace Evdanex.AppStudio.Runtime
             service.Translator.InitializeFromCurrentCulture(settings.Language);
             if (service.CurrentUser == null && settings.UserName != null) {
                 service.CurrentUser = service.Application.Users.FirstOrDefault(u => u.Name == settings.UserName) ?? new MobileUser { Name = settings.UserName };
+            }
+            var connection = service.Connection;
+            if (connection != null) {
+                connection.Configure(settings.Id, service.Translator.Language);
+                if (service.IsOnline) {
+                    connection.StartConnectionMonitor();
+                }
             }
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
@@ -176,9 +184,42 @@ namespace Evdanex.AppStudio.Runtime
         private const string LogoFileName = "logo.png";
         private const string ApplicationFileName = "application.mcapp";
 
+        /// <summary>
+        /// The "Default" theme: a style for each standard style name (StyleNames), all based on
+        /// Root, with the text sizes and weights of their role.
+        /// </summary>
         public static MobileTheme CreateDefaultTheme()
         {
-            return new MobileTheme { Name = "Default" };
+            var theme = new MobileTheme { Name = "Default" };
+            void Add(string name, double fontSize, MobileStyleText.FontWeightEnum weight = MobileStyleText.FontWeightEnum.Default)
+            {
+                theme.Styles[name] = new MobileStyle {
+                    BasedOn = name == StyleNames.Root ? null : StyleNames.Root,
+                    Text = new MobileStyleText { FontSize = fontSize, FontWeightName = weight }
+                };
+            }
+            Add(StyleNames.Root, 14, MobileStyleText.FontWeightEnum.Normal);
+            Add(StyleNames.ViewHeader, 20, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.CollectionHeader, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.TabHeader, 14);
+            Add(StyleNames.SelectedTabHeader, 14, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.SectionHeader, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Data, 14);
+            Add(StyleNames.SubData, 12);
+            Add(StyleNames.Reference, 14);
+            Add(StyleNames.BoldData, 14, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.SemiBoldData, 14, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Tile, 14);
+            Add(StyleNames.TileDescription, 12);
+            Add(StyleNames.Tab, 14);
+            Add(StyleNames.Grid, 14);
+            Add(StyleNames.GridView, 14);
+            Add(StyleNames.Header, 12);
+            Add(StyleNames.Header1, 24, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.Header2, 20, MobileStyleText.FontWeightEnum.Bold);
+            Add(StyleNames.Header3, 18, MobileStyleText.FontWeightEnum.SemiBold);
+            Add(StyleNames.Header4, 16, MobileStyleText.FontWeightEnum.SemiBold);
+            return theme;
         }
 
         /// <summary>
@@ -250,7 +291,6 @@ namespace Evdanex.AppStudio.Runtime
         private readonly Dictionary<int, DataItem> _extraItems = new Dictionary<int, DataItem>();
         private readonly HashSet<int> _hiddenItems = new HashSet<int>();
         private readonly List<IDataLoader> _offlineDataLoaders = new List<IDataLoader>();
-        private readonly Dictionary<int, int> _delayedImportReferences = new Dictionary<int, int>();
         private MobileUser _currentUser;
 
         public ApplicationService()
@@ -306,7 +346,10 @@ namespace Evdanex.AppStudio.Runtime
 
         public Uri ControllerAddress { get; set; }
 
-        public string SessionId { get; set; }
+        /// <summary>
+        /// Session of the last log-on, as the server sent it.
+        /// </summary>
+        public byte[] SessionId { get; set; }
 
         public bool IsCompleteApplication { get; set; }
 
@@ -316,7 +359,16 @@ namespace Evdanex.AppStudio.Runtime
 
         private MobileTheme _defaultTheme;
 
-        public IDataFactory DataFactory { get; set; }
+        private IDataFactory _dataFactory;
+
+        /// <summary>
+        /// Where records of the application are saved: the local cache unless another source
+        /// (the designer's data) is set.
+        /// </summary>
+        public IDataFactory DataFactory {
+            get => _dataFactory ?? LocalCache;
+            set => _dataFactory = value;
+        }
 
         public Dictionary<string, object> RuntimeVariables { get; } = new Dictionary<string, object>();
 
@@ -438,6 +490,11 @@ namespace Evdanex.AppStudio.Runtime
             Log.Info($"SetIsOnline {online} ({context})");
             if (_isOnline == online) return;
             _isOnline = online;
+            var connection = _connection;
+            if (connection != null) {
+                if (online) connection.StartConnectionMonitor();
+                else connection.StopConnectionMonitor();
+            }
             var settings = GetApplicationSettings();
             if (settings != null && settings.IsOnline != online) {
                 settings.IsOnline = online;
@@ -572,28 +629,26 @@ namespace Evdanex.AppStudio.Runtime
 
         public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
 
+        /// <summary>
+        /// Records read from a list but not yet imported stay in the delayed import cache while a
+        /// list holds them.
+        /// </summary>
         public void LocalCache_AddReferenceToDelayedImport(int[] ids)
         {
-            lock (_delayedImportReferences) {
-                foreach (var id in ids) {
-                    _delayedImportReferences.TryGetValue(id, out var c);
-                    _delayedImportReferences[id] = c + 1;
-                }
+            var cache = _localCache?.DelayedImportCache;
+            if (cache == null) return;
+            foreach (var id in ids) {
+                cache.AddReferenceToDelayedImport(id);
             }
-            _localCache?.DelayedImportCache.AddReference(ids);
         }
 
         public void LocalCache_ReleaseDelayedImport(int[] ids)
         {
-            lock (_delayedImportReferences) {
-                foreach (var id in ids) {
-                    if (_delayedImportReferences.TryGetValue(id, out var c)) {
-                        if (c <= 1) _delayedImportReferences.Remove(id);
-                        else _delayedImportReferences[id] = c - 1;
-                    }
-                }
+            var cache = _localCache?.DelayedImportCache;
+            if (cache == null) return;
+            foreach (var id in ids) {
+                cache.ReleaseDelayedImport(id);
             }
-            _localCache?.DelayedImportCache.Release(ids);
         }
 
         public void RegisterOfflineDataLoader(IDataLoader dataLoader)
@@ -721,23 +776,34 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Shows a dialog for the parameters of a list; false when it is cancelled.
+        /// Asks for the parameters that have no value (and are visible); with the cache the
+        /// answers are kept for the next time. False when the user cancels.
         /// </summary>
-        public async Task<bool> ShowParametersDialogAsync(Dictionary<string, string> parameters, string title = null, MobileObject parametersObject = null)
+        public async Task<bool> ShowParametersDialogAsync(Dictionary<string, string> parameters, bool useParametersCache = false, Func<string, bool> isParameterVisible = null)
         {
-            var mo = parametersObject ?? Application.GetObject(MobileSystemObjectName.Parameters, false);
-            if (mo == null) return true;
-            var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
-            foreach (var kv in parameters) {
-                var p = di.GetProperty(kv.Key, false);
-                if (p != null) await p.SetValueAsync(kv.Value).ConfigureAwait(false);
-            }
-            if (!await MobileHost.Task.ShowDialogAsync(di, title).ConfigureAwait(false)) {
-                return false;
-            }
-            foreach (var key in parameters.Keys.ToList()) {
-                if (di.GetProperty(key, false) != null) {
-                    parameters[key] = await di.GetStringAsync(key).ConfigureAwait(false);
+            if (parameters == null) return true;
+            foreach (var name in parameters.Keys.ToList()) {
+                if (!string.IsNullOrEmpty(parameters[name]) || (isParameterVisible != null && !isParameterVisible(name))) {
+                    continue;
+                }
+                var cacheKey = "Parameter:" + name;
+                if (useParametersCache) {
+                    lock (RuntimeVariables) {
+                        if (RuntimeVariables.TryGetValue(cacheKey, out var cached)) {
+                            parameters[name] = cached as string;
+                            continue;
+                        }
+                    }
+                }
+                var value = await MobileHost.Task.InputDialogAsync(name, Translator["!Menu.OK"], Translator["!Menu.Cancel"]).ConfigureAwait(false);
+                if (value == null) {
+                    return false;
+                }
+                parameters[name] = value;
+                if (useParametersCache) {
+                    lock (RuntimeVariables) {
+                        RuntimeVariables[cacheKey] = value;
+                    }
                 }
             }
             return true;
@@ -763,7 +829,7 @@ namespace Evdanex.AppStudio.Runtime
                 _translator = null;
             }
             Translator.InitializeFromCurrentCulture(language);
-            var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+            var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
             var mo = Application.GetObject(objectName);
             var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
             await RegisterExtraItemAsync(di).ConfigureAwait(false);
@@ -795,7 +861,7 @@ namespace Evdanex.AppStudio.Runtime
             LogOnState = LogOnState.SigningIn;
             try {
                 var response = await SendLogOnAsync(credentials, LogOnType.Default).ConfigureAwait(false);
-                SessionId = response.SessionId == null ? null : Convert.ToBase64String(response.SessionId);
+                SessionId = response.SessionId;
                 CurrentUser = response.User;
                 var userName = response.User?.Name ?? await credentials.GetStringAsync("UserName").ConfigureAwait(false);
                 CurrentUserName = userName;
@@ -837,7 +903,7 @@ namespace Evdanex.AppStudio.Runtime
         public async Task<DataItem> GetReLogOnCredentialsAsync(ApplicationSettings settings, bool isShowErrors)
         {
             try {
-                var objectName = Application.LogOnConfiguration?.DataSource?.ObjectName ?? MobileSystemObjectName.LogOn.ToString();
+                var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
                 var di = await Application.GetObject(objectName).CreateDataItemAsync(MobileHost).ConfigureAwait(false);
                 await FillSavedCredentialsAsync(di, settings?.Credentials).ConfigureAwait(false);
                 return di;
@@ -889,20 +955,24 @@ namespace Evdanex.AppStudio.Runtime
         #region Synchronisation
 
         /// <summary>
-        /// First filling of the local database: an application with no server gets an empty
-        /// database built from its model; an online one imports the data of the bulk import
-        /// settings from the server.
+        /// First filling of the local database: a missing database is created from the model (an
+        /// application with no server stays with it empty); with bulk import settings the
+        /// server's records of those settings are imported.
         /// </summary>
         public async Task SynchronizeAsync(BulkImportSettings bulkImportSettings)
         {
             var lc = LocalCache;
             if (lc == null) return;
             if (!lc.DatabaseSynchronizer.DatabaseExists) {
-                await lc.DatabaseSynchronizer.DatabaseCreateAsync().ConfigureAwait(false);
+                using (var importer = new DatabaseImporter(lc.DatabaseSynchronizer)) {
+                    await importer.CreateDatabaseModelAsync(lc.Metadata).ConfigureAwait(false);
+                }
             }
-            if (bulkImportSettings != null && AllowOnline) {
-                var importer = new DatabaseImporter(lc);
-                await importer.ImportAsync(bulkImportSettings, CancellationToken.None).ConfigureAwait(false);
+            if (bulkImportSettings != null && AllowOnline && Connection != null) {
+                var response = await Connection.SynchronizeAsync(new WorkerSynchronizeRequest {
+                    BulkImportSettings = bulkImportSettings
+                }).ConfigureAwait(false);
+                await lc.ImportRefreshedObjectsAsync(response.RefreshedObjects).ConfigureAwait(false);
             }
         }
 
@@ -913,7 +983,7 @@ namespace Evdanex.AppStudio.Runtime
         {
             lock (_offlineDataLoaders) {
                 foreach (var dl in _offlineDataLoaders) {
-                    dl.Refresh();
+                    SmartDispatcher.RunDetachedTask(dl.LoadFromStartAsync);
                 }
             }
         }
