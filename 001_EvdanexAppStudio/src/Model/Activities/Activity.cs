@@ -615,7 +615,7 @@ namespace Evdanex.AppStudio.Model.Activities
 						await Task.Delay(delay).ConfigureAwait(false);
 
 						if (delayedTaskAggregatorIdHash !=
-						    context.MobileHost.DelayedTaskAggregatorIdCheck(delayedTaskAggregatorId))
+						    context.MobileHost.DelayedTaskAggregatorIdCheck(delayedTaskAggregatorId, false))
 						{
 							return null;
 						}
