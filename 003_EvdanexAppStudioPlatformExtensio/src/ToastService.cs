@@ -4,6 +4,7 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime.Model;
 using Xamarin.Forms;
 using Evdanex.AppStudio.Threading;
+using Toast = Evdanex.AppStudio.Runtime.Model.Toast;
 
 namespace Evdanex.AppStudio.Platform.Extensions
 {

@@ -31,8 +31,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
 {
     internal partial class UserExperience : Evdanex.AppStudio.Extensions.IUserExperience
     {
-        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
-
         /// <summary>
         /// Shows the image in a flyout with zoom, rotate and confirm buttons. The task finishes
         /// with the edited image on confirm, or is cancelled when the flyout closes first.

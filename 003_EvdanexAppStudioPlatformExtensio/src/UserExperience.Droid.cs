@@ -26,9 +26,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
 {
   internal partial class UserExperience : IUserExperience
   {
-    private static readonly Dictionary<SystemImage, MobileImage> StaticImages = new Dictionary<SystemImage, MobileImage>();
-    private static readonly Dictionary<SystemImage, MobileImage> StaticImagesDarkMode = new Dictionary<SystemImage, MobileImage>();
-
     public MobileImage GetSystemImage(SystemImage si)
     {
       MobileImage img;

@@ -1,4 +1,3 @@
-using Android.Content.Res;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using NLog;

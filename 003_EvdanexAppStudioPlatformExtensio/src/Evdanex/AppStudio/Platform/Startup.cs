@@ -519,6 +519,60 @@ namespace Evdanex.AppStudio.Platform
 			}, false);
 		}
 
+		/// <summary>
+		/// Reads codes from a keyboard (wedge) scanner, which types each code as a line ended with
+		/// Enter: a flyout holds a focused entry, and each line typed into it is one code. In batch
+		/// mode every code is passed on and the flyout stays open until the user closes it;
+		/// otherwise the first code closes it. The subject completes when the flyout closes, and a
+		/// new scan closes the one before it.
+		/// </summary>
+		public static Subject<Barcode> StartKeyboardBarcodeScanner(bool isBatchMode)
+		{
+			var subject = new Subject<Barcode>();
+			SmartDispatcher.BeginInvoke(() =>
+			{
+				_barcodeFlyout?.Close(false);
+				var pageState = PageState.Current;
+				var frame = pageState?.RootFrame;
+				if (frame == null)
+				{
+					subject.OnCompleted();
+					return;
+				}
+				var mh = pageState.Service?.MobileHost ?? ApplicationService.Browser.MobileHost;
+				var f = frame.CreateFlyout(false);
+				_barcodeFlyout = f;
+				_barcodeSubject = subject;
+				_isBatchModeBarcodeScanner = isBatchMode;
+
+				var entry = new Evdanex.AppStudio.Client.Views.Entry { Placeholder = mh.Translator["!Source.Scanner"], WidthRequest = 300 };
+				entry.Completed += (sender, e) =>
+				{
+					var text = entry.Text;
+					entry.Text = null;
+					if (_barcodeFlyout != f || string.IsNullOrEmpty(text))
+						return;
+					_barcodeSubject.OnNext(new Barcode { Text = text });
+					if (_isBatchModeBarcodeScanner)
+						entry.Focus();
+					else
+						f.Close(true);
+				};
+				f.WhenClosed.Subscribe(_ =>
+				{
+					subject.OnCompleted();
+					if (_barcodeFlyout == f)
+					{
+						_barcodeFlyout = null;
+						_barcodeSubject = null;
+					}
+				});
+				f.Show(new SmartGrid { BackgroundColor = MobileView.SystemBackgroundColor.GetColor(), Padding = 10, Content = entry }, true);
+				entry.Focus();
+			}, false);
+			return subject;
+		}
+
 		#endregion // Methods
 	}
 }
