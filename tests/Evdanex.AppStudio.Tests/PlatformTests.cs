@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
+using BitMiracle.LibTiff.Classic;
 using Evdanex.AppStudio.Platform.Extensions;
+using PdfSharp.Pdf.IO;
+using SkiaSharp;
 using Xunit;
 
 namespace Evdanex.AppStudio.Tests
@@ -60,6 +64,81 @@ namespace Evdanex.AppStudio.Tests
                 Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
                 Directory.Delete(root, true);
             }
+        }
+    }
+
+    public class MultiPageTests : IDisposable
+    {
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "evdanex-pages-" + Guid.NewGuid().ToString("N"));
+
+        public MultiPageTests()
+        {
+            Directory.CreateDirectory(_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_dir, true);
+        }
+
+        private string Scan(string name, int width, int height, SKColor color, SKEncodedImageFormat format)
+        {
+            var path = Path.Combine(_dir, name);
+            using (var bmp = new SKBitmap(width, height))
+            {
+                bmp.Erase(color);
+                using (var data = bmp.Encode(format, 90))
+                    File.WriteAllBytes(path, data.ToArray());
+            }
+            return path;
+        }
+
+        [Fact]
+        public async Task JoinsScansIntoATiffAndAPdfWithAPagePerImage()
+        {
+            var scans = new[]
+            {
+                Scan("1.png", 40, 30, SKColors.Red, SKEncodedImageFormat.Png),
+                Scan("2.jpg", 20, 50, SKColors.Blue, SKEncodedImageFormat.Jpeg),
+            };
+            var ux = new UserExperience();
+
+            var tif = Path.Combine(_dir, "out.tif");
+            await ux.ConvertToMultiPageAsync(scans, tif, "image/tiff");
+            using (var tiff = Tiff.Open(tif, "r"))
+            {
+                Assert.Equal(2, tiff.NumberOfDirectories());
+                Assert.Equal(40, tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
+                var raster = new int[40 * 30];
+                Assert.True(tiff.ReadRGBAImage(40, 30, raster));
+                Assert.Equal(255, Tiff.GetR(raster[0]));
+                Assert.Equal(0, Tiff.GetB(raster[0]));
+                Assert.True(tiff.ReadDirectory());
+                Assert.Equal(50, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+            }
+
+            var pdf = Path.Combine(_dir, "out.pdf");
+            await ux.ConvertToMultiPageAsync(scans, pdf, "application/pdf");
+            using (var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(2, doc.PageCount);
+                Assert.True(doc.Pages[0].Width.Point > doc.Pages[0].Height.Point);
+                Assert.True(doc.Pages[1].Width.Point < doc.Pages[1].Height.Point);
+            }
+        }
+
+        [Fact]
+        public async Task RefusesAnotherFormatOrAFileThatIsNoImage()
+        {
+            var ux = new UserExperience();
+            var scan = Scan("1.png", 10, 10, SKColors.White, SKEncodedImageFormat.Png);
+            var ex = await Assert.ThrowsAsync<Exception>(() => ux.ConvertToMultiPageAsync(new[] { scan }, Path.Combine(_dir, "out.bmp"), "image/bmp"));
+            Assert.Contains("image/bmp", ex.Message);
+
+            var text = Path.Combine(_dir, "notes.txt");
+            File.WriteAllText(text, "not an image");
+            await Assert.ThrowsAsync<Exception>(() => ux.ConvertToMultiPageAsync(new[] { scan, text }, Path.Combine(_dir, "out.tif"), "image/tiff"));
+            Assert.False(File.Exists(Path.Combine(_dir, "out.tif")));
         }
     }
 }

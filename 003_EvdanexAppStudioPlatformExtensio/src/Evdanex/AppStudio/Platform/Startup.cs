@@ -361,7 +361,7 @@ namespace Evdanex.AppStudio.Platform
 				tc.Items.Add(new TabItem { Header = "Translation", Content = () => sTranslation });
 
 				var v = new SmartGrid { BackgroundColor = MobileView.SystemBackgroundColor.GetColor(), Content = tc };
-				f.Show(v);
+				f.Show(v, true);
 			}, false);
 		}
 		
