@@ -223,6 +223,18 @@ namespace Evdanex.AppStudio.Tests
             Assert.DoesNotContain(7, target);
         }
 
+        [Fact]
+        public async Task SortAsyncOrdersWithAnAwaitedComparisonAndKeepsEqualItemsInOrder()
+        {
+            var items = new[] { "c1", "a1", "b1", "a2", "c2", "b2", "a3" }.ToList();
+            await items.SortAsync(async (x, y) =>
+            {
+                await Task.Yield();
+                return x[0].CompareTo(y[0]);
+            });
+            Assert.Equal(new[] { "a1", "a2", "a3", "b1", "b2", "c1", "c2" }, items);
+        }
+
         private sealed class ForwardOnlyStream : MemoryStream
         {
             public ForwardOnlyStream(byte[] data) : base(data) { }

@@ -84,6 +84,44 @@ namespace Evdanex.AppStudio.Extensions
         }
 
         /// <summary>
+        /// Sorts the list in place with a comparison that has to await (e.g. reads property
+        /// values); the sort is stable, so equal items keep their order.
+        /// </summary>
+        public static async Task SortAsync<T>(this List<T> list, Func<T, T, Task<int>> comparison)
+        {
+            if (list.Count < 2)
+                return;
+            var source = list.ToArray();
+            var buffer = new T[source.Length];
+            // Bottom-up merge sort: runs of width 1, 2, 4, … are merged from source into buffer.
+            for (int width = 1; width < source.Length; width *= 2)
+            {
+                for (int start = 0; start < source.Length; start += 2 * width)
+                {
+                    int middle = Math.Min(start + width, source.Length);
+                    int end = Math.Min(start + 2 * width, source.Length);
+                    int left = start, right = middle, target = start;
+                    while (left < middle && right < end)
+                    {
+                        if (await comparison(source[right], source[left]).ConfigureAwait(false) < 0)
+                            buffer[target++] = source[right++];
+                        else
+                            buffer[target++] = source[left++];
+                    }
+                    while (left < middle)
+                        buffer[target++] = source[left++];
+                    while (right < end)
+                        buffer[target++] = source[right++];
+                }
+                var swap = source;
+                source = buffer;
+                buffer = swap;
+            }
+            for (int i = 0; i < source.Length; i++)
+                list[i] = source[i];
+        }
+
+        /// <summary>
         /// What <see cref="SetRange{T}"/> changed.
         /// </summary>
         public class SetRangeResult<T>
