@@ -235,6 +235,47 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal(new[] { "a1", "a2", "a3", "b1", "b2", "c1", "c2" }, items);
         }
 
+        [Fact]
+        public void WeakCommandForwardsCanExecuteChangedWithoutKeepingItsUsersAlive()
+        {
+            var command = new RaisingCommand();
+            var weak = command.ToWeakCommand();
+            int raised = 0;
+            weak.CanExecuteChanged += (s, e) => raised++;
+            command.Raise();
+            Assert.Equal(1, raised);
+
+            var dropped = CreateAndDropWeakCommand(command);
+            Assert.Equal(2, command.SubscriberCount);
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(dropped.IsAlive);
+
+            // The next event finds the dropped wrapper gone and detaches its listener.
+            command.Raise();
+            Assert.Equal(2, raised);
+            Assert.Equal(1, command.SubscriberCount);
+            GC.KeepAlive(weak);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static WeakReference CreateAndDropWeakCommand(System.Windows.Input.ICommand command)
+        {
+            var weak = command.ToWeakCommand();
+            weak.CanExecuteChanged += (s, e) => { };
+            return new WeakReference(weak);
+        }
+
+        private sealed class RaisingCommand : System.Windows.Input.ICommand
+        {
+            public event EventHandler CanExecuteChanged;
+            public int SubscriberCount => CanExecuteChanged?.GetInvocationList().Length ?? 0;
+            public void Raise() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            public bool CanExecute(object parameter) => true;
+            public void Execute(object parameter) { }
+        }
+
         private sealed class ForwardOnlyStream : MemoryStream
         {
             public ForwardOnlyStream(byte[] data) : base(data) { }
