@@ -865,6 +865,11 @@ namespace Evdanex.AppStudio.Model
         Outer,
         [EnumMember]
         NotExists,
+        /// <summary>
+        /// The left record is kept when a joined record exists (the counterpart of NotExists).
+        /// </summary>
+        [EnumMember]
+        Exists,
     }
 
     /// <summary>
@@ -910,6 +915,28 @@ namespace Evdanex.AppStudio.Model
         Filter,
         Lookup,
         LocalFile,
+        // System objects named by the client and the runtime services.
+        Users,
+        HomePage,
+        MobileTile,
+        Registration,
+        Any,
+        AppointmentPreview,
+        Command,
+        DefaultTheme,
+        Menu,
+        MobileProcess,
+        Navigation,
+        NewObject,
+        RefreshDataService,
+        SendFileService,
+        StartView,
+        SystemMenu,
+        Tab,
+        UserBinding,
+        Workflow,
+        LogOn,
+        Parameters,
     }
 
     /// <summary>

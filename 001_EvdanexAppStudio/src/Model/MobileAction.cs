@@ -51,6 +51,10 @@ namespace Evdanex.AppStudio.Model
         [DataMember]
         public string ServerAction { get; set; }
 
+        // The names these members had in older definitions; the binary serializer maps them on reading.
+        public const string ClientScript = nameof(ClientScript);
+        public const string ServerScript = nameof(ServerScript);
+
         public override bool Equals(object obj)
         {
             var a = obj as MobileAction;

@@ -28,6 +28,24 @@ namespace Evdanex.AppStudio.Model
 		/// </summary>
 		public const int CurrentModelVersion = 1;
 
+		public MobileApplication()
+		{
+		}
+
+		/// <summary>
+		/// With isNew the definition starts at the current model version with an empty data source,
+		/// ready for the generator to fill in.
+		/// </summary>
+		public MobileApplication(bool isNew)
+		{
+			if (isNew)
+			{
+				ModelVersion = CurrentModelVersion;
+				DataSource = new DataSource();
+				ModifiedDate = DateTime.UtcNow;
+			}
+		}
+
 		#region // Id, Name, Version
 		[DataMember]
 		public Guid Id { get; set; }

@@ -204,6 +204,8 @@ namespace Evdanex.AppStudio.Model
 
         [DataMember]
         public string Action { get; set; }
+        // The name this member had in older definitions; the binary serializer maps it on reading.
+        public const string Script = nameof(Script);
 
         /// <summary>
         /// A null name maps to an empty key. The name is escaped so it can be used where reserved

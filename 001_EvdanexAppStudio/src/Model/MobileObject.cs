@@ -631,6 +631,21 @@ namespace Evdanex.AppStudio.Model
 		}
 		#endregion
 
+		#region // Aggregates
+		/// <summary>
+		/// Whether an aggregate is computed by a query of the data source: the aggregated records
+		/// must be readable on their own, so not sub-records stored inside this object's records.
+		/// </summary>
+		public bool GetUseQueryAggregate(MobileApplication app, MobileObjectProperty.PropertyCalculationDefinition pcd)
+		{
+			if (pcd == null || !pcd.IsAggregate)
+				return false;
+			var finalName = GetNavigationPath(pcd.AggregatePath)?.GetFinalObjectInfo()?.Name;
+			var obj = finalName == null ? null : app?.GetObject(finalName, false);
+			return obj != null && obj.CanGetData && GetSubObject(obj.Name) == null;
+		}
+		#endregion
+
 		#region // Key filter
 		/// <summary>
 		/// The filter that finds the record of a key: each key value compared with its property;

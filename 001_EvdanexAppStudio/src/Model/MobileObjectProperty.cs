@@ -570,6 +570,8 @@ namespace Evdanex.AppStudio.Model {
 
       [DataMember]
       public string ValidationAction { get; set; }
+      // The name this member had in older definitions; the binary serializer maps it on reading.
+      public const string ValidationScript = nameof(ValidationScript);
 
       [DataMember]
       public string Format { get; set; }
@@ -1166,6 +1168,9 @@ namespace Evdanex.AppStudio.Model {
 
     [DataMember]
     public string ValueChangedInteractiveAction { get; set; }
+    // The names these members had in older definitions; the binary serializer maps them on reading.
+    public const string ValueChangedScript = nameof(ValueChangedScript);
+    public const string ValueChangedInteractiveScript = nameof(ValueChangedInteractiveScript);
 
     [DataMember]
     public MobileAction IsReadAllowedAction { get; set; }

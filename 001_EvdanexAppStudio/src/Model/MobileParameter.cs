@@ -34,6 +34,8 @@ namespace Evdanex.AppStudio.Model
 		public string Value { get; set; }
         [DataMember]
 		public string Action { get; set; }
+		// The name this member had in older definitions; the binary serializer maps it on reading.
+		public const string Script = nameof(Script);
         [DataMember]
 		public string PropertyName { get; set; }
         

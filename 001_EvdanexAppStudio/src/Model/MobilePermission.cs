@@ -23,6 +23,8 @@ namespace Evdanex.AppStudio.Model
         
         [DataMember]
         public string IsEnabledAction { get; set; }
+        // The name this member had in older definitions; the binary serializer maps it on reading.
+        public const string IsEnabledScript = nameof(IsEnabledScript);
         
         public async Task<bool> CalculateIsEnabledAsync(MobileHost mh, DataItem di = null, DataItem diParent = null, NavigationPath np = null)
         {

@@ -40,6 +40,9 @@ namespace Evdanex.AppStudio.Model
 
         [DataMember]
         public string SuffixAction { get; set; }
+        // The names these members had in older definitions; the binary serializer maps them on reading.
+        public const string PrefixScript = nameof(PrefixScript);
+        public const string SuffixScript = nameof(SuffixScript);
 
         [DataMember]
         [DefaultValue(false)]

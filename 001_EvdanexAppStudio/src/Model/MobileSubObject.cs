@@ -32,6 +32,8 @@ namespace Evdanex.AppStudio.Model
 
         [DataMember]
         public String UnionKeyAction { get; set; }
+        // The name this member had in older definitions; the binary serializer maps it on reading.
+        public const string UnionKeyScript = nameof(UnionKeyScript);
 
         [DataMember]
         public Int32 UnionKeyIndex { get; set; }
