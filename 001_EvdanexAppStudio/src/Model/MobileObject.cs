@@ -45,10 +45,9 @@ namespace Evdanex.AppStudio.Model
 		public string tidName => tidDisplayName ?? Name;
 
 		/// <summary>
-		/// The name of the object a query or path refers to: text after the last '.' of a
-		/// "Schema.Object" name is not cut, since object names may hold dots themselves.
+		/// The object name of a system object ("System.LogOn", "System.Users", …).
 		/// </summary>
-		public static string GetName(MobileObject obj) => obj?.Name;
+		public static string GetName(MobileSystemObjectName systemName) => "System." + systemName;
 
 		[DataMember]
 		public int ObjectId { get; set; }
@@ -519,6 +518,18 @@ namespace Evdanex.AppStudio.Model
 		{
 			get => LazyInitializer.EnsureInitialized(ref _interactiveActions, () => new Dictionary<string, string>());
 			set => _interactiveActions = value;
+		}
+
+		/// <summary>
+		/// Runs the object's interactive action of that name (System.Creating, …) with the given
+		/// variables and returns its result; null when the object has no such action.
+		/// </summary>
+		public async Task<object> InvokeInteractiveActionAsync(string name, MobileHost mh, Dictionary<string, object> parameters)
+		{
+			if (name == null || !InteractiveActions.TryGetValue(name, out var content) || string.IsNullOrWhiteSpace(content))
+				return null;
+			var activity = Activities.Activity.Create(content);
+			return await new WorkflowApplication(mh, activity).RunAsync(parameters ?? new Dictionary<string, object>()).ConfigureAwait(false);
 		}
 		#endregion
 

@@ -54,6 +54,8 @@ namespace Evdanex.AppStudio.Model
 
 		#region // ViewTabs
 		public const string TabNameHeader = "Header";
+		// The name another version of the model gives the header tab.
+		public const string TAB_Header = TabNameHeader;
 		public const string TabNameColumnsSource = "ColumnsSource";
 
 		private bool _ViewTabsDisabled;
