@@ -54,6 +54,20 @@ namespace Evdanex.AppStudio.Model
 	}
 
 	/// <summary>
+	/// File formats of an edited image.
+	/// </summary>
+	[DataContract]
+	public enum MobileImageType
+	{
+		[EnumMember]
+		Jpeg,
+		[EnumMember]
+		Png,
+		[EnumMember]
+		Bmp,
+	}
+
+	/// <summary>
 	/// How a notification recipient is addressed in a message.
 	/// </summary>
 	[DataContract]

@@ -26,5 +26,10 @@ namespace Evdanex.AppStudio.Runtime.Model
     /// Height in pixels, resulting image would be resized and cropped to the specified Height.
     /// </summary>
     public int? Height { get; set; }
+
+    /// <summary>
+    /// Format of the resulting image file.
+    /// </summary>
+    public Evdanex.AppStudio.Model.MobileImageType Format { get; set; }
   }
 }
