@@ -436,7 +436,11 @@ namespace Evdanex.AppStudio.Model
         [EnumMember]
         LeftRight,
         [EnumMember]
-        Center, 
+        Center,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        None,
     }
     /// <summary>
     /// Enum Image i Location dla Picker na liście. 
@@ -453,6 +457,18 @@ namespace Evdanex.AppStudio.Model
         Near,
         [EnumMember]
         Far,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Center,
+        [EnumMember]
+        End,
+        [EnumMember]
+        None,
+        [EnumMember]
+        Start,
+        [EnumMember]
+        Top,
     }
 
     /// <summary>
@@ -577,6 +593,94 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         Icon,
+
+        // View types the client's views and pages name.
+        [EnumMember]
+        Default,
+        [EnumMember]
+        ContentInline,
+        [EnumMember]
+        Unknown,
+        [EnumMember]
+        Menu,
+        [EnumMember]
+        Drilldown,
+        [EnumMember]
+        Detail,
+        [EnumMember]
+        Action,
+        [EnumMember]
+        System,
+        [EnumMember]
+        ListView,
+        [EnumMember]
+        Layout,
+        [EnumMember]
+        Header,
+        [EnumMember]
+        SummaryView,
+        [EnumMember]
+        SummaryTileView,
+        [EnumMember]
+        MobileObjectView,
+        [EnumMember]
+        LogOnChange,
+        [EnumMember]
+        ListItem,
+        [EnumMember]
+        GridView,
+        [EnumMember]
+        Embedded,
+        [EnumMember]
+        ButtonsBarMenu,
+        [EnumMember]
+        ButtonsBar,
+        [EnumMember]
+        ZRibbon,
+        [EnumMember]
+        Window,
+        [EnumMember]
+        WORKFLOW,
+        [EnumMember]
+        Root,
+        [EnumMember]
+        RibbonObject,
+        [EnumMember]
+        RibbonNavigator,
+        [EnumMember]
+        ReferenceView,
+        [EnumMember]
+        ObjectList,
+        [EnumMember]
+        ObjectGrid,
+        [EnumMember]
+        MediaBar,
+        [EnumMember]
+        Map,
+        [EnumMember]
+        ItemDetailsExtended,
+        [EnumMember]
+        InteractiveEdit,
+        [EnumMember]
+        Input,
+        [EnumMember]
+        Home,
+        [EnumMember]
+        GridViewRowDesignerInEdit,
+        [EnumMember]
+        GridViewRowDesigner,
+        [EnumMember]
+        Grid,
+        [EnumMember]
+        GRIDCELL,
+        [EnumMember]
+        EDIT,
+        [EnumMember]
+        DetailsView,
+        [EnumMember]
+        Content,
+        [EnumMember]
+        BasicFilter,
     }
 
     /// <summary>
@@ -600,6 +704,16 @@ namespace Evdanex.AppStudio.Model
         TileNoPreview,
         [EnumMember]
         Schedule,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        DoubleTile,
+        [EnumMember]
+        External,
+        [EnumMember]
+        MetroTile,
+        [EnumMember]
+        SingleTile,
     }
 
     /// <summary>
@@ -637,6 +751,30 @@ namespace Evdanex.AppStudio.Model
         Binary = 9,
         [EnumMember]
         Guid = 10,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Image,
+        [EnumMember]
+        Int32,
+        [EnumMember]
+        Int64,
+        [EnumMember]
+        Location,
+        [EnumMember]
+        Logic,
+        [EnumMember]
+        Number,
+        [EnumMember]
+        Number64,
+        [EnumMember]
+        NumberDecimal,
+        [EnumMember]
+        NumberDouble,
+        [EnumMember]
+        SimpleString,
+        [EnumMember]
+        TextBox,
     }
 
     /// <summary>
@@ -670,6 +808,12 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         DataItem,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Content,
+        [EnumMember]
+        Object,
     }
 
     /// <summary>
@@ -729,7 +873,21 @@ namespace Evdanex.AppStudio.Model
         [EnumMember]
         Linux,
         [EnumMember]
-        WebPage
+        WebPage,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        MacOS,
+        [EnumMember]
+        UWP,
+        [EnumMember]
+        Web,
+        [EnumMember]
+        WebApp,
+        [EnumMember]
+        Windows10,
+        [EnumMember]
+        WindowsStore,
     }
 
     /// <summary>
@@ -1009,7 +1167,11 @@ namespace Evdanex.AppStudio.Model
         [EnumMember]
         ImageText,
         [EnumMember]
-        TextImage
+        TextImage,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        ImageAfter,
     }
 
     /// <summary>
@@ -1102,6 +1264,22 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         DeleteConfirmationRequired,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Blocked,
+        [EnumMember]
+        BlockedError,
+        [EnumMember]
+        CallError,
+        [EnumMember]
+        Collision,
+        [EnumMember]
+        DeletedPermanently,
+        [EnumMember]
+        Synchronizing,
+        [EnumMember]
+        Warning,
     }
 
     /// <summary>
@@ -1144,6 +1322,10 @@ namespace Evdanex.AppStudio.Model
         Temperature,
         [EnumMember]
         Amount,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Number,
     }
 
     /// <summary>
@@ -1181,6 +1363,10 @@ namespace Evdanex.AppStudio.Model
         Ean8,
         [EnumMember]
         Pwz,
+
+        // Values the client's views and pages name.
+        [EnumMember]
+        Phone,
     }
 
     /// <summary>

@@ -26,5 +26,19 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [System.Runtime.Serialization.EnumMemberAttribute]
         After,
+
+        // Values the client's views and pages name.
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Above,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Embedded,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Left,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        None,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Position1,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Right,
     }
 }

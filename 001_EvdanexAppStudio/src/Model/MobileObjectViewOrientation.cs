@@ -15,5 +15,13 @@ namespace Evdanex.AppStudio.Model
         Vertical = 1,
         [System.Runtime.Serialization.EnumMemberAttribute]
         Horizontal = 2,
+
+        // Values the client's views and pages name.
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Grid,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        Undefined,
+        [System.Runtime.Serialization.EnumMemberAttribute]
+        WrappedHorizontal,
     }
 }
