@@ -82,13 +82,13 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Spells out value in the given language. Any unit type other than Number or Currency
-        /// returns an empty string. Currency words are never requested here, so the currency id is
-        /// written as given.
+        /// Spells out value in the given language. Any unit type other than General (a plain
+        /// number) or Currency returns an empty string. Currency words are never requested here,
+        /// so the currency id is written as given.
         /// </summary>
         public static string GetWords(decimal value, UnitType uType, string uName, string language, bool fractionInText = false)
         {
-            if (uType == UnitType.Number)
+            if (uType == UnitType.General)
                 return TextGenerator.Create(language).NumberToText(value);
             else if (uType == UnitType.Currency)
                 return TextGenerator.Create(language).CurrencyToText(value, uName, fractionInText, false);
