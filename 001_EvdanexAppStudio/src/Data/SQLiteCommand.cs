@@ -71,11 +71,16 @@ namespace Evdanex.AppStudio.Data
             if (_connection == null)
                 throw new InvalidOperationException("SQLiteCommand.Connection is not set");
 
-            _command?.Dispose();
-            var cmd = _connection.InnerConnection.CreateCommand();
+            SqliteCommand cmd;
+            // The provider's connection keeps a list of its commands, which flows sharing the
+            // connection must not change at the same time.
+            lock (_connection.SyncRoot) {
+                _command?.Dispose();
+                cmd = _connection.InnerConnection.CreateCommand();
+                cmd.Transaction = (Transaction ?? _connection.CurrentTransaction)?.InnerTransaction;
+            }
             cmd.CommandTimeout = CommandTimeout;
             cmd.CommandType = CommandType;
-            cmd.Transaction = (Transaction ?? _connection.CurrentTransaction)?.InnerTransaction;
             cmd.CommandText = NumberPlaceholders(CommandText ?? "", out int placeholderCount);
 
             int positional = 0;
@@ -191,9 +196,11 @@ namespace Evdanex.AppStudio.Data
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) {
-                _command?.Dispose();
-                _command = null;
+            if (disposing && _command != null) {
+                lock (_connection.SyncRoot) {
+                    _command.Dispose();
+                    _command = null;
+                }
             }
             base.Dispose(disposing);
         }

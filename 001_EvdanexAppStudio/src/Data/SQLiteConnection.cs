@@ -36,6 +36,11 @@ namespace Evdanex.AppStudio.Data
 
         internal SqliteConnection InnerConnection => _connection;
 
+        /// <summary>
+        /// Taken while the provider's connection state changes (commands, transactions).
+        /// </summary>
+        internal object SyncRoot { get; } = new object();
+
         public bool IsOpened => _connection.State == ConnectionState.Open;
 
         public override string ConnectionString {
@@ -84,9 +89,11 @@ namespace Evdanex.AppStudio.Data
 
         protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
         {
-            var tr = new SQLiteTransaction(this, _connection.BeginTransaction(isolationLevel));
-            CurrentTransaction = tr;
-            return tr;
+            lock (SyncRoot) {
+                var tr = new SQLiteTransaction(this, _connection.BeginTransaction(isolationLevel));
+                CurrentTransaction = tr;
+                return tr;
+            }
         }
 
         protected override void Dispose(bool disposing)
@@ -118,14 +125,18 @@ namespace Evdanex.AppStudio.Data
 
         public override void Commit()
         {
-            _transaction.Commit();
-            Finish();
+            lock (_connection.SyncRoot) {
+                _transaction.Commit();
+                Finish();
+            }
         }
 
         public override void Rollback()
         {
-            _transaction.Rollback();
-            Finish();
+            lock (_connection.SyncRoot) {
+                _transaction.Rollback();
+                Finish();
+            }
         }
 
         private void Finish()
@@ -137,10 +148,12 @@ namespace Evdanex.AppStudio.Data
         protected override void Dispose(bool disposing)
         {
             if (disposing && _transaction != null) {
-                // Disposing an unfinished transaction rolls it back.
-                _transaction.Dispose();
-                _transaction = null;
-                Finish();
+                lock (_connection.SyncRoot) {
+                    // Disposing an unfinished transaction rolls it back.
+                    _transaction.Dispose();
+                    _transaction = null;
+                    Finish();
+                }
             }
             base.Dispose(disposing);
         }

@@ -20,8 +20,8 @@ namespace Evdanex.AppStudio.Runtime.Data
     /// Changes, SystemCalls, ExternalReferences, CommittedVersions, …) and one Object{id} table per
     /// model object with a p{id} column per persistent property, as Metadata numbers them. The
     /// object tables are created, and extended by the columns of new properties, whenever the
-    /// database is opened. All access runs through one connection under one lock, which a flow
-    /// that already holds it takes again without waiting.
+    /// database is opened. All access runs through one connection. Readers share it; writes and
+    /// transactions take one lock, which a flow that already holds it takes again without waiting.
     /// </summary>
     public class DatabaseSynchronizer
     {
@@ -40,6 +40,8 @@ namespace Evdanex.AppStudio.Runtime.Data
         private readonly SemaphoreSafe _lock = new SemaphoreSafe(1, 1);
         private readonly AsyncLocal<LockToken> _lockHolder = new AsyncLocal<LockToken>();
         private readonly AsyncLocal<Transaction> _currentTransaction = new AsyncLocal<Transaction>();
+        private readonly object _openSync = new object();
+        private TaskCompletionSource<bool> _schemaGate = CompletedGate();
 
         /// <summary>
         /// Guards the dictionary returned by GetDbCacheChangeInfoAsync.
@@ -211,13 +213,50 @@ namespace Evdanex.AppStudio.Runtime.Data
             return token.AcquireAsync(tryLock, name);
         }
 
-        public Task<IDisposable> CreateReadLockAsync(string name) => AsDisposableAsync(AcquireAsync(name));
-
-        public Task<IDisposable> CreateSchemaLockAsync() => AsDisposableAsync(AcquireAsync("Schema"));
-
-        private static async Task<IDisposable> AsDisposableAsync(Task<LockToken> lockTask)
+        /// <summary>
+        /// Readers share the connection with each other and with a running transaction (whose
+        /// work they see); they only wait while the schema is being created or the database
+        /// deleted.
+        /// </summary>
+        public async Task<IDisposable> CreateReadLockAsync(string name)
         {
-            return (IDisposable)await lockTask.ConfigureAwait(false) ?? NoLock.Instance;
+            var held = _lockHolder.Value;
+            if (held == null || !held.IsHeld)
+                await _schemaGate.Task.ConfigureAwait(false);
+            return NoLock.Instance;
+        }
+
+        /// <summary>
+        /// Excludes transactions, and new readers, until disposed.
+        /// </summary>
+        public Task<IDisposable> CreateSchemaLockAsync() => SchemaLockAsync(AcquireAsync("Schema"));
+
+        private async Task<IDisposable> SchemaLockAsync(Task<LockToken> lockTask)
+        {
+            var token = await lockTask.ConfigureAwait(false);
+            if (token == null)
+                return NoLock.Instance;
+            var gate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _schemaGate = gate;
+            return new SchemaLock(token, gate);
+        }
+
+        private sealed class SchemaLock : IDisposable
+        {
+            private readonly LockToken _token;
+            private readonly TaskCompletionSource<bool> _gate;
+
+            public SchemaLock(LockToken token, TaskCompletionSource<bool> gate)
+            {
+                _token = token;
+                _gate = gate;
+            }
+
+            public void Dispose()
+            {
+                _gate.TrySetResult(true);
+                _token.Dispose();
+            }
         }
 
         /// <summary>
@@ -248,21 +287,32 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<SQLiteConnection> GetConnectionAsync()
         {
-            using (await AcquireAsync("GetConnection").ConfigureAwait(false)) {
-                return await OpenAsync(false).ConfigureAwait(false);
-            }
+            return await OpenAsync(false).ConfigureAwait(false);
         }
 
+        private static TaskCompletionSource<bool> CompletedGate()
+        {
+            var gate = new TaskCompletionSource<bool>();
+            gate.SetResult(true);
+            return gate;
+        }
+
+        /// <summary>
+        /// Opens the connection on first use, creating the file only when asked to; the schema is
+        /// brought to the model on every first open.
+        /// </summary>
         private Task<SQLiteConnection> OpenAsync(bool create)
         {
-            if (_connection == null)
-                _connection = new SQLiteConnection(DatabasePath);
-            if (!_connection.IsOpened && (create || DatabaseExists)) {
-                bool isNew = !DatabaseExists;
-                _connection.Open();
-                CreateSchema(isNew);
+            lock (_openSync) {
+                if (_connection == null)
+                    _connection = new SQLiteConnection(DatabasePath);
+                if (!_connection.IsOpened && (create || DatabaseExists)) {
+                    bool isNew = !DatabaseExists;
+                    _connection.Open();
+                    CreateSchema(isNew);
+                }
+                return Task.FromResult(_connection);
             }
-            return Task.FromResult(_connection);
         }
 
         public async Task DatabaseCreateAsync()
@@ -274,7 +324,7 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task DatabaseDeleteAsync()
         {
-            using (await AcquireAsync("DatabaseDelete").ConfigureAwait(false)) {
+            using (await CreateSchemaLockAsync().ConfigureAwait(false)) {
                 CloseConnection();
                 ClearCache();
                 _lastNewSystemId = 0;
@@ -294,11 +344,10 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         private void CloseConnection()
         {
-            if (_connection != null) {
-                _connection.Dispose();
+            lock (_openSync) {
+                // Connections are not pooled, so the file is free once this one is closed.
+                _connection?.Dispose();
                 _connection = null;
-                // The provider keeps the file open while its handle is pooled; none is pooled, so
-                // the file can be deleted now.
             }
         }
 
@@ -422,20 +471,16 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task<long> GetDatabaseIdAsync()
         {
-            using (await AcquireAsync("GetDatabaseId").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return 0;
-                return Convert.ToInt64(GetInfo("DatabaseId") ?? 0L);
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return 0;
+            return Convert.ToInt64(GetInfo("DatabaseId") ?? 0L);
         }
 
         public async Task<bool> GetIsTemporaryDatabaseAsync()
         {
-            using (await AcquireAsync("GetIsTemporaryDatabase").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return false;
-                return Convert.ToInt64(GetInfo("IsTemporary") ?? 0L) != 0;
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return false;
+            return Convert.ToInt64(GetInfo("IsTemporary") ?? 0L) != 0;
         }
 
         /// <summary>
@@ -485,15 +530,13 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task<long> GetInvalidateTimestampAsync(int propertyId, int itemId)
         {
-            using (await AcquireAsync("GetInvalidateTimestamp").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return 0;
-                using (var cmd = _connection.CreateCommandWithParameters("SELECT [Timestamp] FROM [InvalidateTimestamps] WHERE [PropertyId]=? AND [ItemId]=?")) {
-                    cmd.Parameters[0].Value = propertyId;
-                    cmd.Parameters[1].Value = itemId;
-                    var v = cmd.ExecuteScalar();
-                    return v == null || v == DBNull.Value ? 0 : Convert.ToInt64(v);
-                }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return 0;
+            using (var cmd = _connection.CreateCommandWithParameters("SELECT [Timestamp] FROM [InvalidateTimestamps] WHERE [PropertyId]=? AND [ItemId]=?")) {
+                cmd.Parameters[0].Value = propertyId;
+                cmd.Parameters[1].Value = itemId;
+                var v = cmd.ExecuteScalar();
+                return v == null || v == DBNull.Value ? 0 : Convert.ToInt64(v);
             }
         }
 
@@ -521,14 +564,12 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<DataItemInfo> GetDataItemInfoAsync(int itemId, bool allowNull, string context)
         {
-            using (await AcquireAsync("GetDataItemInfo").ConfigureAwait(false)) {
-                DataItemInfo info = null;
-                if ((await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    info = ReadDataItemInfo(itemId);
-                if (info == null && !allowNull)
-                    throw MobileException.CreateDataItemNotFound(itemId, context);
-                return info;
-            }
+            DataItemInfo info = null;
+            if ((await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                info = ReadDataItemInfo(itemId);
+            if (info == null && !allowNull)
+                throw MobileException.CreateDataItemNotFound(itemId, context);
+            return info;
         }
 
         private DataItemInfo ReadDataItemInfo(int itemId)
@@ -551,17 +592,15 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task<List<int>> GetDataItemIdsAsync()
         {
-            using (await AcquireAsync("GetDataItemIds").ConfigureAwait(false)) {
-                var ids = new List<int>();
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return ids;
-                using (var cmd = _connection.CreateCommand("SELECT [Id] FROM [DataItems] ORDER BY [Id]"))
-                using (var dr = cmd.ExecuteReader()) {
-                    while (dr.Read())
-                        ids.Add(dr.GetInt32(0));
-                }
+            var ids = new List<int>();
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
                 return ids;
+            using (var cmd = _connection.CreateCommand("SELECT [Id] FROM [DataItems] ORDER BY [Id]"))
+            using (var dr = cmd.ExecuteReader()) {
+                while (dr.Read())
+                    ids.Add(dr.GetInt32(0));
             }
+            return ids;
         }
 
         /// <summary>
@@ -663,11 +702,9 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<DataItemChange> GetDataItemChangeAsync(int itemId)
         {
-            using (await AcquireAsync("GetDataItemChange").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return null;
-                return ReadChange(itemId);
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return null;
+            return ReadChange(itemId);
         }
 
         private DataItemChange ReadChange(int itemId)
@@ -754,18 +791,16 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<Dictionary<int, ChangeInfo>> GetDbCacheChangeInfoAsync()
         {
-            using (await AcquireAsync("GetDbCacheChangeInfo").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return new Dictionary<int, ChangeInfo>();
-                var cic = _cic;
-                if (cic == null) {
-                    cic = new Dictionary<int, ChangeInfo>();
-                    foreach (var ci in ReadChangeInfos(null))
-                        cic[ci.DataItemInfo.Id] = ci;
-                    _cic = cic;
-                }
-                return cic;
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return new Dictionary<int, ChangeInfo>();
+            var cic = _cic;
+            if (cic == null) {
+                cic = new Dictionary<int, ChangeInfo>();
+                foreach (var ci in ReadChangeInfos(null))
+                    cic[ci.DataItemInfo.Id] = ci;
+                _cic = cic;
             }
+            return cic;
         }
 
         private async Task RefreshChangeInfoAsync(int itemId)
@@ -854,17 +889,15 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task<DataItemVersion[]> GetCommittedVersionsAsync()
         {
-            using (await AcquireAsync("GetCommittedVersions").ConfigureAwait(false)) {
-                var list = new List<DataItemVersion>();
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return list.ToArray();
-                using (var cmd = _connection.CreateCommand("SELECT [ItemId],[ItemVersion] FROM [CommittedVersions] ORDER BY [ItemId]"))
-                using (var dr = cmd.ExecuteReader()) {
-                    while (dr.Read())
-                        list.Add(new DataItemVersion { ItemId = dr.GetInt32(0), ItemVersion = dr.GetInt32(1) });
-                }
+            var list = new List<DataItemVersion>();
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
                 return list.ToArray();
+            using (var cmd = _connection.CreateCommand("SELECT [ItemId],[ItemVersion] FROM [CommittedVersions] ORDER BY [ItemId]"))
+            using (var dr = cmd.ExecuteReader()) {
+                while (dr.Read())
+                    list.Add(new DataItemVersion { ItemId = dr.GetInt32(0), ItemVersion = dr.GetInt32(1) });
             }
+            return list.ToArray();
         }
 
         /// <summary>
@@ -895,12 +928,10 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<List<ExternalReference>> GetExternalReferencesAsync(int itemId)
         {
-            using (await AcquireAsync("GetExternalReferences").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return null;
-                var list = ReadExternalReferences("[ItemId]=?", itemId);
-                return list.Count > 0 ? list : null;
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return null;
+            var list = ReadExternalReferences("[ItemId]=?", itemId);
+            return list.Count > 0 ? list : null;
         }
 
         /// <summary>
@@ -908,27 +939,23 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<List<ExternalReference>> GetExternalReferencesToAsync(int referencedItemId)
         {
-            using (await AcquireAsync("GetExternalReferencesTo").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return null;
-                var list = ReadExternalReferences("[ReferencedItemId]=?", referencedItemId);
-                return list.Count > 0 ? list : null;
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return null;
+            var list = ReadExternalReferences("[ReferencedItemId]=?", referencedItemId);
+            return list.Count > 0 ? list : null;
         }
 
         public async Task<List<int>> GetExternalReferencedItemIdsAsync()
         {
-            using (await AcquireAsync("GetExternalReferencedItemIds").ConfigureAwait(false)) {
-                var ids = new List<int>();
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return ids;
-                using (var cmd = _connection.CreateCommand("SELECT DISTINCT [ReferencedItemId] FROM [ExternalReferences] ORDER BY [ReferencedItemId]"))
-                using (var dr = cmd.ExecuteReader()) {
-                    while (dr.Read())
-                        ids.Add(dr.GetInt32(0));
-                }
+            var ids = new List<int>();
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
                 return ids;
+            using (var cmd = _connection.CreateCommand("SELECT DISTINCT [ReferencedItemId] FROM [ExternalReferences] ORDER BY [ReferencedItemId]"))
+            using (var dr = cmd.ExecuteReader()) {
+                while (dr.Read())
+                    ids.Add(dr.GetInt32(0));
             }
+            return ids;
         }
 
         private List<ExternalReference> ReadExternalReferences(string where, int id)
@@ -987,11 +1014,9 @@ namespace Evdanex.AppStudio.Runtime.Data
 
         public async Task<SystemCall> GetSystemCallAsync(int id)
         {
-            using (await AcquireAsync("GetSystemCall").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return null;
-                return ReadSystemCalls("[Id]=?", id, null).FirstOrDefault();
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return null;
+            return ReadSystemCalls("[Id]=?", id, null).FirstOrDefault();
         }
 
         /// <summary>
@@ -999,11 +1024,9 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// </summary>
         public async Task<IList<SystemCall>> GetSystemCallsAsync(int itemId, bool? initial)
         {
-            using (await AcquireAsync("GetSystemCalls").ConfigureAwait(false)) {
-                if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
-                    return new List<SystemCall>();
-                return ReadSystemCalls("[ItemId]=?", itemId, initial);
-            }
+            if (!(await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                return new List<SystemCall>();
+            return ReadSystemCalls("[ItemId]=?", itemId, initial);
         }
 
         private List<SystemCall> ReadSystemCalls(string where, int id, bool? initial)
