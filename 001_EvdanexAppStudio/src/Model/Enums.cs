@@ -577,6 +577,10 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         Icon,
+
+        // Names another version of the model gives the same view types.
+        NewView = New,
+        EditView = Edit,
     }
 
     /// <summary>
@@ -637,6 +641,15 @@ namespace Evdanex.AppStudio.Model
         Binary = 9,
         [EnumMember]
         Guid = 10,
+
+        // Names another version of the model gives the same types.
+        String = Text,
+        Long = LongInteger,
+        Bool = Boolean,
+        Real = Double,
+        BinaryType = Binary,
+        TimeSpan = Time,
+        Int = Integer,
     }
 
     /// <summary>
@@ -1094,6 +1107,12 @@ namespace Evdanex.AppStudio.Model
         Light,
         [EnumMember]
         Dark,
+
+        // Names another version of the model gives the same modes.
+        Default = System,
+        Auto = System,
+        DarkMode = Dark,
+        DarkTheme = Dark,
     }
 
     /// <summary>
@@ -1173,5 +1192,12 @@ namespace Evdanex.AppStudio.Model
         View,
         [EnumMember]
         Edit,
+        // Names another version of the program gives to the scopes above.
+        None = ViewOrEdit,
+        All = ViewOrEdit,
+        Displaying = View,
+        ViewMode = View,
+        Editing = Edit,
+        EditMode = Edit,
     }
 }
