@@ -878,8 +878,6 @@ namespace Evdanex.AppStudio.Model
         Outer,
         [EnumMember]
         NotExists,
-        [EnumMember]
-        Exists,
     }
 
     /// <summary>
