@@ -26,15 +26,12 @@ namespace Evdanex.AppStudio.Platform.Extensions
 {
   internal partial class UserExperience : IUserExperience
   {
-    private static readonly Dictionary<SystemImage, MobileImage> StaticImages = new Dictionary<SystemImage, MobileImage>();
-    private static readonly Dictionary<SystemImage, MobileImage> StaticImagesDarkMode = new Dictionary<SystemImage, MobileImage>();
-
     public MobileImage GetSystemImage(SystemImage si)
     {
       MobileImage img;
       // The dictionary is chosen per call from the current colour mode, so switching theme changes
       // the result without clearing anything.
-      var images = Runtime.MobileHost.CurrentColorMode == ThemeColorMode.DarkMode ? StaticImagesDarkMode : StaticImages;
+      var images = Runtime.MobileHost.CurrentColorMode == ThemeColorMode.Dark ? StaticImagesDarkMode : StaticImages;
       images.TryGetValue(si, out img);
       // The name is written onto the shared cached instance, so every caller of the same
       // SystemImage sees the same object and name. A missing key yields null.
