@@ -865,6 +865,8 @@ namespace Evdanex.AppStudio.Model
         Outer,
         [EnumMember]
         NotExists,
+        [EnumMember]
+        Exists,
     }
 
     /// <summary>
