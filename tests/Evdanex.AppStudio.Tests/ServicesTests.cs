@@ -84,3 +84,194 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 }
+
+// The runtime services need the core they drive (MobileApplication, DataItem, LocalCache …) in
+// the normal build; until then, define MODEL_IN_BUILD to compile these tests.
+#if MODEL_IN_BUILD
+namespace Evdanex.AppStudio.Tests
+{
+    using System.Collections.Generic;
+    using System.Linq;
+    using System.Reactive.Subjects;
+    using Evdanex.AppStudio.Extensions;
+    using Evdanex.AppStudio.IO;
+    using Evdanex.AppStudio.Runtime;
+    using Evdanex.AppStudio.Runtime.Data;
+    using Evdanex.AppStudio.Runtime.Model;
+
+    /// <summary>
+    /// The user experience a program hands in, reduced to what the tests watch: prompts are
+    /// recorded and answered with <see cref="Answer"/>.
+    /// </summary>
+    internal sealed class RecordingUserExperience : IUserExperience
+    {
+        public List<MessagePromptSettings> Prompts { get; } = new List<MessagePromptSettings>();
+        public bool? Answer { get; set; }
+        public ApplicationService Service { get; set; }
+
+        public Task<bool?> ShowMessagePromptAsync(MessagePromptSettings mps)
+        {
+            Prompts.Add(mps);
+            return Task.FromResult(Answer);
+        }
+
+        public MobileImage GetSystemImage(SystemImage si) => null;
+        public Task<MobileImage> ConvertImageAsync(MobileImage img, string imageType, int newWidth = 0, int newHeight = 0, int quality = 100) => Task.FromResult(img);
+        public Task<byte[]> ConvertImageToBinaryAsync(SmartFile inputFile, string imageType, int newWidth = 0, int newHeight = 0, int quality = 100) => Task.FromResult<byte[]>(null);
+        public Task ConvertToMultiPageAsync(IEnumerable<string> inputFiles, string outputFile, string format) => Task.CompletedTask;
+        public void Navigate(NavigationTarget nd, QueryString qs = null) { }
+        public void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition = true) { }
+        public void LaunchFile(string path, string suggestedFileName, bool preview = false) { }
+        public void ShowLookup(DataItemProperty dip, ViewItemData vid, Filter criteria = null, string commitScript = null, string rollbackScript = null) { }
+        public Task SaveMultipleFilesAsync(IList<DataItemFile> files, bool compress, string suggestedZipFileName = null) => Task.CompletedTask;
+        public Task<string> ShowInputAsync(string message, string msgCommit = null, string msgCancel = null, bool isMultiline = false, MobileObjectType inputType = MobileObjectType.Text) => Task.FromResult<string>(null);
+        public Task<List<SmartFile>> PickMultipleFilesAsync(string[] contentTypes = null) => Task.FromResult<List<SmartFile>>(null);
+        public Task<SmartFile> PickSingleFileAsync(string[] contentTypes = null, string source = null) => Task.FromResult<SmartFile>(null);
+        public Task<SmartFile> PickSaveFileAsync(string suggestedFileName, ContentTypeInfo cti = null) => Task.FromResult<SmartFile>(null);
+        public void PhoneCall(string phoneNumber, string displayName) { }
+        public Task SendMessageAsync(Message message, EmailServerConfiguration serverConfiguration = null) => Task.CompletedTask;
+        public string GetFontsInfo() => "";
+        public void SetLanguage(string language) { }
+        public void OpenUri(Uri uri) { }
+        public void SetCursor(CursorType ct) { }
+        public Tuple<double, double> PointerPosition => Tuple.Create(0d, 0d);
+        public void ShowItems(List<DataItem> items) { }
+        public void SetWindowTitle(string title) { }
+        public Task<SmartFile> InvokeImageEditorAsync(ImageEditorSettings settings) => Task.FromResult<SmartFile>(null);
+        public void ShowFlyout(DataItem di, MobileObjectViewType viewType = MobileObjectViewType.View, string viewName = null) { }
+        public void CloseApplication() { }
+        public Task<SmartFile> ScanImageAsync(string format) => Task.FromResult<SmartFile>(null);
+        public Task<bool> GetIsTiffAsync(Stream data) => Task.FromResult(false);
+        public Subject<Barcode> StartKeyboardBarcodeScanner(bool isBatchMode) => new Subject<Barcode>();
+        public Task<Location> GetLastKnownLocationAsync() => Task.FromResult<Location>(null);
+        public Task<Location> GetLocationAsync(GeolocationAccuracy accuracy, TimeSpan timeout) => Task.FromResult<Location>(null);
+        public Task<int> GetLookupTotalCountAsync(DataItemProperty dip) => Task.FromResult(0);
+    }
+
+    [Collection("ApplicationServices")]
+    public sealed class OfflineServiceTests : IDisposable
+    {
+        private readonly List<string> _folders = new List<string>();
+
+        public void Dispose()
+        {
+            foreach (var f in _folders.Where(Directory.Exists))
+                Directory.Delete(f, true);
+        }
+
+        private static MobileApplication CreateApplication() => new MobileApplication
+        {
+            Id = Guid.Empty,
+            Name = "Notes",
+            Objects =
+            {
+                new MobileObject
+                {
+                    Name = "Note",
+                    Properties =
+                    {
+                        new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                        new MobileObjectProperty { Name = "Title", Type = MobileObjectType.Text },
+                    },
+                },
+            },
+        };
+
+        /// <summary>
+        /// Installs the application as the studio's offline workspace (no server) and opens it as
+        /// a page does, from the query string naming it.
+        /// </summary>
+        private async Task<ApplicationService> OpenAsync(string userName = null)
+        {
+            var controller = new Uri("https://localhost/");
+            userName ??= "tester-" + Guid.NewGuid().ToString("N");
+            var settings = SettingsContext.Current.GetApplication(controller, Guid.Empty, userName);
+            if (settings == null) {
+                SettingsContext.Current.InsertOrReplace(new ApplicationSettings {
+                    ControllerAddress = controller, Id = Guid.Empty, UserName = userName,
+                    AllowOffline = true, AllowOnline = false, IsOnline = false
+                });
+                settings = SettingsContext.Current.GetApplication(controller, Guid.Empty, userName);
+                Directory.CreateDirectory(settings.StoragePath);
+                _folders.Add(settings.StoragePath);
+                using (var fs = File.Create(ApplicationService.GetApplicationPath(settings)))
+                    await CreateApplication().SaveAsync(fs);
+            }
+            var qs = QueryString.Create().SetApplicationService(controller, Guid.Empty, userName);
+            return await ApplicationService.FromPageStateAsync(qs, null, true, false, "DataItemPage");
+        }
+
+        [Fact]
+        public async Task OfflineApplicationKeepsItsRecordsInItsLocalDatabase()
+        {
+            var service = await OpenAsync();
+            Assert.False(service.IsOnline);
+            Assert.Null(service.Connection);
+            var mh = service.MobileHost;
+
+            var note = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            await note.BeginEditAsync();
+            await note["Title"].SetValueAsync("first");
+            await note.EndEditAsync();
+
+            var read = await mh.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Note" });
+            Assert.Equal("first", await Assert.Single(read).GetStringAsync("Title"));
+            // The new record waits in the local changes for a synchronisation.
+            Assert.Equal(1, await mh.Data.GetChangesCountAsync());
+            Assert.Same(service, await OpenAsync(service.CurrentUserName));
+        }
+
+        [Fact]
+        public async Task RecordsOfAnOfflineApplicationOutliveItsService()
+        {
+            var service = await OpenAsync();
+            var user = service.CurrentUserName;
+            var note = await service.Application.GetObject("Note").CreateDataItemAsync(service.MobileHost);
+            await note.EditAsync(async di => await di["Title"].SetValueAsync("kept"));
+            var settings = service.GetApplicationSettings();
+            await service.DisposeAsync();
+
+            var reopened = await OpenAsync(user);
+            Assert.NotSame(service, reopened);
+            var read = await reopened.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Note" });
+            Assert.Equal("kept", await Assert.Single(read).GetStringAsync("Title"));
+            Assert.True(SettingsContext.Current.GetApplication(settings.LocalId).AllowOffline);
+        }
+
+        [Fact]
+        public async Task MessagesAndConfirmationsGoToTheUserExperience()
+        {
+            var service = await OpenAsync();
+            var ux = new RecordingUserExperience { Answer = true };
+            service.UserExperience = ux;
+            Assert.Same(service, ux.Service);
+            MobileTask.AllowShowMessage.Set();
+            var task = service.MobileHost.Task;
+
+            await task.ShowMessageAsync("Saved.");
+            var message = Assert.Single(ux.Prompts);
+            Assert.Equal("Saved.", message.Message);
+            Assert.True(Assert.Single(message.ActionItems).IsDefault);
+
+            Assert.True(await task.ConfirmAsync("Delete?", "Delete"));
+            var confirm = ux.Prompts[1];
+            Assert.Equal(new[] { "Delete", "Cancel" }, confirm.ActionItems.Select(a => a.Text));
+            Assert.True(confirm.ActionItems[0].IsDefault);
+            Assert.True(confirm.ActionItems[1].IsCancel);
+
+            ux.Answer = false;
+            Assert.False(await task.ConfirmAsync("Delete?"));
+            ux.Answer = null;
+            Assert.False(await task.ConfirmAsync("Delete?"));
+        }
+
+        [Fact]
+        public void ScreensShowTextsOfTheDefaultTranslations()
+        {
+            var tr = ApplicationService.Browser.Translator;
+            Assert.Equal("Save", tr["!Menu.Save"]);
+            Assert.Equal("Restoring sync database: 3, 7", tr["!Progress.RestoringSyncDatabase{counter,count}", 3, 7]);
+        }
+    }
+}
+#endif

@@ -107,7 +107,7 @@ namespace Evdanex.AppStudio.Runtime
                 CurrentUserName = settings.UserName,
                 IsCompleteApplication = true
             };
-            var path = service.GetApplicationPath();
+            var path = GetApplicationPath(settings);
             if (System.IO.File.Exists(path)) {
                 using (var s = System.IO.File.OpenRead(path)) {
                     service.Application = await MobileApplication.LoadAsync(s).ConfigureAwait(false);
@@ -410,6 +410,11 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         public string GetApplicationPath() => Path.Combine(StoragePath, ApplicationFileName);
+
+        /// <summary>
+        /// The file of an installed application's definition, in its storage folder.
+        /// </summary>
+        public static string GetApplicationPath(ApplicationSettings settings) => Path.Combine(settings.StoragePath, ApplicationFileName);
 
         public Task<Uri> GetApplicationLogoUriAsync(bool allowDownload)
         {
