@@ -11,6 +11,7 @@ namespace Evdanex.AppStudio.Extensions
         IDataLoader CurrentDataLoader { get; }
 
         bool IsSchedule { get; }
+        bool IsTileList { get; }
         IList<DataItemReference> SelectedItems { get; }
         IObjectItemViewModel SelectedObject { get; }
 

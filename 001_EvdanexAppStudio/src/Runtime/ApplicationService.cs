@@ -107,6 +107,7 @@ namespace Evdanex.AppStudio.Runtime
                 CurrentUserName = settings.UserName,
                 IsCompleteApplication = true
             };
+            service._whenIsOnlineChanged.OnNext(service._isOnline);
             var path = GetApplicationPath(settings);
             if (System.IO.File.Exists(path)) {
                 using (var s = System.IO.File.OpenRead(path)) {
