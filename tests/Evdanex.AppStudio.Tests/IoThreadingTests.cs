@@ -1,8 +1,16 @@
 using System;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.IO;
+using Evdanex.AppStudio.Security;
 using Evdanex.AppStudio.Threading;
 using Xunit;
 
@@ -133,6 +141,86 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal(bytes, File.ReadAllBytes(copy));
             sf.Dispose();
             Assert.False(File.Exists(copy));
+        }
+
+        [Fact]
+        public void PasswordHashVerifiesOnlyTheSamePassword()
+        {
+            var hash = Password.ComputeHash("s3cret!");
+            Assert.True(Password.VerifyHash("s3cret!", hash));
+            Assert.False(Password.VerifyHash("s3cret?", hash));
+            // A random salt makes two hashes of one password differ; both verify.
+            var hash2 = Password.ComputeHash("s3cret!");
+            Assert.NotEqual(hash, hash2);
+            Assert.True(Password.VerifyHash("s3cret!", hash2));
+            // A given salt gives a repeatable hash; a stored value that is not a hash is refused.
+            var salt = new byte[] { 1, 2, 3, 4, 5 };
+            Assert.Equal(SimpleHash.ComputeHash("a", "SHA256", salt), SimpleHash.ComputeHash("a", "SHA256", salt));
+            Assert.False(SimpleHash.VerifyHash("a", "SHA512", "not base64!"));
+            Assert.False(SimpleHash.VerifyHash("a", "SHA512", Convert.ToBase64String(new byte[10])));
+        }
+
+        [Fact]
+        public void XAdESSignatureCoversDocumentAndSignedProperties()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=Test Doctor", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using var cert = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+
+            var signed = Evdanex.AppStudio.Security.Signature.SignWithXAdES(cert, "<doc><item>1</item></doc>");
+
+            bool Verify(string xml)
+            {
+                var doc = new XmlDocument { PreserveWhitespace = true };
+                doc.LoadXml(xml);
+                var signedXml = new SignedXml(doc);
+                signedXml.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
+                return signedXml.CheckSignature(cert, true);
+            }
+
+            Assert.True(Verify(signed));
+            Assert.Contains("SignedProperties", signed);
+            Assert.Contains(Convert.ToBase64String(SHA256.HashData(cert.RawData)), signed);
+            Assert.False(Verify(signed.Replace("<item>1</item>", "<item>2</item>")));
+            Assert.False(Verify(signed.Replace("SigningTime>2", "SigningTime>1")));
+        }
+
+        [Fact]
+        public void SetRangeChangesOnlyWhatDiffersAndReportsRemovedItems()
+        {
+            var list = new ObservableCollection<string> { "a", "b", "c", "d", "b" };
+            var actions = new System.Collections.Generic.List<NotifyCollectionChangedAction>();
+            list.CollectionChanged += (s, e) => actions.Add(e.Action);
+
+            var result = list.SetRange(new[] { "d", "b", "e" });
+
+            Assert.Equal(new[] { "d", "b", "e" }, list);
+            Assert.Equal(new[] { "a", "b", "c" }, result.Removed.OrderBy(x => x));
+            Assert.Equal(new[] { "e" }, result.Added);
+            Assert.True(result.WasChange);
+            Assert.DoesNotContain(NotifyCollectionChangedAction.Reset, actions);
+
+            Assert.False(list.SetRange(new[] { "d", "b", "e" }).WasChange);
+        }
+
+        [Fact]
+        public void CollectionObserverFillsFollowsAndReportsTargetChanges()
+        {
+            var source = new ObservableCollection<int> { 1, 2 };
+            var target = new ObservableCollection<int> { 9 };
+            int targetChanges = 0;
+            using (source.RegisterCollectionObserver(target, true, true, (s, e) => targetChanges++))
+            {
+                Assert.Equal(new[] { 1, 2 }, target);
+                Assert.Equal(0, targetChanges);
+                source.Insert(1, 5);
+                source.Remove(1);
+                source.Move(0, 1);
+                Assert.Equal(source, target);
+                Assert.True(targetChanges >= 3);
+            }
+            source.Add(7);
+            Assert.DoesNotContain(7, target);
         }
 
         private sealed class ForwardOnlyStream : MemoryStream

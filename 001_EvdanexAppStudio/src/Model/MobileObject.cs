@@ -148,7 +148,7 @@ namespace Evdanex.AppStudio.Model
 		/// <summary>
 		/// The key properties in their primary-key order.
 		/// </summary>
-		public List<MobileObjectProperty> KeyProperties => Properties.Where(p => p.IsPrimaryKey).ToList();
+		public MobileObjectProperty[] KeyProperties => Properties.Where(p => p.IsPrimaryKey).ToArray();
 
 		/// <summary>
 		/// Looks a property up by name. With throwIfMissing a missing name is an error.
@@ -363,11 +363,23 @@ namespace Evdanex.AppStudio.Model
 			set => _subObjects = value;
 		}
 
-		public MobileSubObject GetSubObject(string name, bool throwIfMissing = false)
+		/// <summary>
+		/// The sub-object whose records are stored in this object's records, by the sub-object's
+		/// name.
+		/// </summary>
+		public MobileSubObject GetSubObject(string name)
 		{
-			var so = SubObjects.FirstOrDefault(s => s.Object?.Name == name);
-			if (so == null && throwIfMissing)
-				throw new ArgumentException($"Sub object '{name}' not found in object '{Name}'.", nameof(name));
+			return name == null ? null : SubObjects.FirstOrDefault(s => s.Object?.Name == name);
+		}
+
+		/// <summary>
+		/// The sub-object and its property binding (sub-object property name → property of this
+		/// object).
+		/// </summary>
+		public MobileSubObject GetSubObject(string name, out Dictionary<string, string> propertyBinding)
+		{
+			var so = GetSubObject(name);
+			propertyBinding = so?.PropertyBinding;
 			return so;
 		}
 
@@ -450,11 +462,14 @@ namespace Evdanex.AppStudio.Model
 		[DataMember]
 		public QueryConfiguration QueryConfiguration { get; set; }
 
-		private Dictionary<ServiceEnterpriseKind, object> _configurationsEnterprise;
+		private Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration> _configurationsEnterprise;
+		/// <summary>
+		/// The enterprise services the object is configured for, by kind.
+		/// </summary>
 		[DataMember]
-		public Dictionary<ServiceEnterpriseKind, object> ConfigurationsEnterprise
+		public Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration> ConfigurationsEnterprise
 		{
-			get => LazyInitializer.EnsureInitialized(ref _configurationsEnterprise, () => new Dictionary<ServiceEnterpriseKind, object>());
+			get => LazyInitializer.EnsureInitialized(ref _configurationsEnterprise, () => new Dictionary<ServiceEnterpriseKind, DocumentServiceConfiguration>());
 			set => _configurationsEnterprise = value;
 		}
 
@@ -542,7 +557,7 @@ namespace Evdanex.AppStudio.Model
 			var mp = GetPermissionObject(name, specialName);
 			if (enabled && mp == null)
 			{
-				mp = new MobilePermission { Name = name, SpecialName = specialName, ObjectName = this.Name };
+				mp = new MobilePermission { Name = name, SpecialName = specialName };
 				AvailablePermissions.Add(mp);
 			}
 			else if (!enabled && mp != null)
@@ -575,19 +590,24 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// Creates a new, not yet saved record of this object for the host. cacheInstance allows
-		/// the caller's record to be kept and reused with its default values; a fresh record is
-		/// always valid for it.
+		/// Creates a new, not yet saved record of this object for the host, with the default values
+		/// of its properties. cacheInstance allows the caller to keep and reuse the record with its
+		/// default values; a fresh record is always valid for it.
 		/// </summary>
-		public Task<DataItem> CreateDataItemAsync(bool cacheInstance = false, MobileHost mobileHost = null)
+		public async Task<DataItem> CreateDataItemAsync(bool cacheInstance = false, MobileHost mobileHost = null)
 		{
 			var di = new DataItem
 			{
 				MobileHost = mobileHost,
-				ObjectName = this.Name,
+				MobileObject = this,
 				IsCreated = true,
 			};
-			return Task.FromResult(di);
+			foreach (var dip in di.Properties)
+			{
+				if (!dip.Metadata.IsCalculated)
+					await dip.SetDefaultValueAsync(true).ConfigureAwait(false);
+			}
+			return di;
 		}
 
 		public Task<DataItem> CreateFilterItemAsync(MobileHost mobileHost)
@@ -604,10 +624,29 @@ namespace Evdanex.AppStudio.Model
 			var di = new DataItem
 			{
 				MobileHost = mobileHost,
-				ObjectName = this.Name,
+				MobileObject = this,
 				IsFilterItem = true,
 			};
 			return Task.FromResult(di);
+		}
+		#endregion
+
+		#region // Key filter
+		/// <summary>
+		/// The filter that finds the record of a key: each key value compared with its property;
+		/// a key without property names uses the key properties in order.
+		/// </summary>
+		public Filter GetFilterForKey(DataItemKey key)
+		{
+			var names = key.PropertyNames ?? KeyProperties.Select(p => p.Name).ToArray();
+			var filter = new Filter { Type = FilterType.And };
+			for (int i = 0; i < key.Values.Length && i < names.Length; i++)
+			{
+				filter.Conditions.Add(key.Values[i] == null
+					? new FilterCondition(names[i], FilterConditionOperator.Null)
+					: new FilterCondition(names[i], FilterConditionOperator.Equal, key.Values[i]));
+			}
+			return filter;
 		}
 		#endregion
 

@@ -19,7 +19,7 @@ namespace Evdanex.AppStudio.Runtime
   public partial class LocalCache : IDataCache, IDataFactory
   {
 
-    async Task<GetDataResult> IDataFactory.GetDataAsync(GetDataRequest request, string continuationToken, bool allowImport)
+    public async Task<GetDataResult> GetDataAsync(GetDataRequest request, string continuationToken, bool allowImport)
     {
       long? requestId = ApplicationService.WriteDataRequestToLog("OFFLINE", request, continuationToken);
       GetDataResult result = new GetDataResult();
@@ -176,7 +176,7 @@ namespace Evdanex.AppStudio.Runtime
 
                   indexToName = new Dictionary<int, string>();
                   result.ContinuationToken = await GetData_MainLoopAsync(request, result.Items, cmd, offset, totalTimeCounter, 
-                    r => GetData_ReadFromDataReaderAsync(allowImport, dq, queryBuilder, indexToName, r, queryBuilder.GetRowIdAsInt32(r), mapFilter)).ConfigureAwait(false);
+                    r => GetData_ReadFromDataReaderAsync(allowImport, dq, queryBuilder, indexToName, r, queryBuilder.GetRowIdAsInt32(r))).ConfigureAwait(false);
                 }
 
                 // When the main query is a union, rows come back with only a row id and a null

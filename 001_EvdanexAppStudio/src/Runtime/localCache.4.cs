@@ -21,7 +21,7 @@ namespace Evdanex.AppStudio.Runtime
 		/// makes no request. With download set, it only refreshes already synchronized items and
 		/// does not wait on other synchronizations.
 		/// </summary>
-		public async Task Synchronize(int[] itemIds, bool download = false)
+		public async Task SynchronizeAsync(int[] itemIds, bool download = false)
 		{
 			List<int> download_ids, naPotem;
 			using (Log.EnterMethod("Synchronize"))
@@ -221,7 +221,7 @@ namespace Evdanex.AppStudio.Runtime
 										}
 										if (change != null && change.FunctionArgumentItemId != 0)
                                         {
-											var pItem = await GetDataItemAsync(change.FunctionArgumentItemId, updateLastAccessTime: false).ConfigureAwait(false);
+											var pItem = await GetDataItemAsync(change.FunctionArgumentItemId).ConfigureAwait(false);
 											if (pItem.Version > 0)
 											{
 												items.Add(new DataItemVersion()

@@ -257,18 +257,18 @@ namespace Evdanex.AppStudio.Client.Views
 				// A change in a condition the style depends on triggers a full rebuild.
 				f.GetConditionalEventSummary()?.SubscribeToConditionChanged(DataItem, () => _dtaInvalidateView.Execute(), _sticker);
 
-				if (f.ViewItemData.VisibilityScope != ViewItemVisibilityScope.None && !f.IsDesignerInDesignView)
+				if (f.ViewItemData.VisibilityScope != ViewItemVisibilityScope.ViewOrEdit && !f.IsDesignerInDesignView)
 				{
 					var visible = true;
 					if (ViewType == MobileObjectViewType.Content)
 					{
-						if (f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Editing)
+						if (f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Edit)
 						{
 							visible = false;
 						}
 					}
 					else
-						if (ViewType.IsEditingType() && f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.Displaying)
+						if (ViewType.IsEditingType() && f.ViewItemData.VisibilityScope == ViewItemVisibilityScope.View)
 						{
 							visible = false;
 						}
@@ -706,10 +706,10 @@ namespace Evdanex.AppStudio.Client.Views
 										// A filter record carries ">=" and "<=" companion
 										// properties. When both exist, a From/To range pair is
 										// shown instead of one picker.
-										var dip = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.GreaterThanOrEqual), false);
+										var dip = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.GreaterEqual), false);
 										if (dip != null)
 										{
-											var dip2 = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.LessThanOrEqual), false);
+											var dip2 = f.DataItem.GetProperty(MobileObjectProperty.SetSystemFilterPrefix(f.Metadata.Name, FilterConditionOperator.LessEqual), false);
 											if (dip2 != null)
 											{
 												var fromView = HeaderedView.Create(BuildDatePicker(f.DataItem, dip, f.ViewItemData, _sticker, this),
