@@ -121,6 +121,30 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
+        /// All records of the query, read page by page (pageSize records a page, at most queryCount
+        /// records, -1 for all).
+        /// </summary>
+        public Task<List<DataItem>> GetAllDataAsync(MobileQuery mq, Dictionary<string, string> parameters = null, bool? online = null, Func<bool> isValid = null, int queryCount = -1, int pageSize = 100)
+        {
+            return IMobileDataExtensions.GetAllDataAsync(this, mq, parameters, online, isValid, queryCount, pageSize);
+        }
+
+        /// <summary>
+        /// All records under di along the navigation path (at most maxcount, -1 for all); with
+        /// refresh each is read again from the server.
+        /// </summary>
+        public async Task<List<DataItem>> GetChildrenAsync(DataItem di, NavigationPath nav, Dictionary<string, string> parameters = null, bool? online = null, int maxcount = -1, bool forceIsDirect = false, Filter filter = null, bool refresh = false, int pageSize = 100)
+        {
+            var children = await IMobileDataExtensions.GetChildrenAsync(this, di, nav, parameters, online, maxcount, forceIsDirect, filter, pageSize).ConfigureAwait(false);
+            if (refresh) {
+                foreach (var child in children) {
+                    await child.RefreshFromServerAsync().ConfigureAwait(false);
+                }
+            }
+            return children;
+        }
+
+        /// <summary>
         /// The parent record of di along the navigation path (the path of the parent's object that
         /// leads to di's object).
         /// </summary>
