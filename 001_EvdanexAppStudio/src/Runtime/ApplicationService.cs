@@ -869,7 +869,7 @@ namespace Evdanex.AppStudio.Runtime
                 var response = await SendLogOnAsync(credentials, LogOnType.Default).ConfigureAwait(false);
                 SessionId = response.SessionId;
                 CurrentUser = response.User;
-                var userName = response.User?.Name ?? await credentials.GetStringAsync("UserName").ConfigureAwait(false);
+                var userName = response.User?.Name ?? await credentials.GetStringAsync(Application.LogOnConfiguration.DataSource.UserNameParameterName).ConfigureAwait(false);
                 CurrentUserName = userName;
                 var settings = SettingsContext.Current.GetApplication(ControllerAddress, Application.Id, userName) ?? new ApplicationSettings {
                     ControllerAddress = ControllerAddress,
