@@ -820,23 +820,32 @@ namespace Evdanex.AppStudio.Runtime
         #region Log on
 
         /// <summary>
-        /// Loads the log-on application (from the server, or the one already held for an
-        /// offline application) and returns a new credentials record of its log-on object.
+        /// Loads the log-on application (from the extension the program registered for the
+        /// adapter, else from the server) and returns a new credentials record of its log-on
+        /// object; the adapter and worker the user logs on with go into its log-on data source.
         /// </summary>
         public async Task<DataItem> PrepareLogOnAsync(Guid applicationId, string adapterId, string workerAddress, string language)
         {
             LogOnState = LogOnState.SigningIn;
             if (Application == null || Application.Id != applicationId) {
-                if (Connection == null) {
-                    throw MobileException.CreateError("No connection for application " + applicationId);
+                var extension = ServiceProvider.Instance.GetServices<IApplicationExtensionFactory>(false)?.GetFromAdapterId(adapterId);
+                if (extension != null) {
+                    Application = await extension.GetLogOnApplicationAsync().ConfigureAwait(false);
                 }
-                Connection.StartConnectionMonitor();
-                Application = await Connection.GetLogOnApplicationAsync().ConfigureAwait(false);
+                else {
+                    if (Connection == null) {
+                        throw MobileException.CreateError("No connection for application " + applicationId);
+                    }
+                    Connection.StartConnectionMonitor();
+                    Application = await Connection.GetLogOnApplicationAsync().ConfigureAwait(false);
+                }
                 _translator = null;
             }
             Translator.InitializeFromCurrentCulture(language);
-            var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
-            var mo = Application.GetObject(objectName);
+            var dataSource = Application.LogOnConfiguration.DataSource;
+            if (adapterId != null) dataSource.AdapterId = adapterId;
+            if (workerAddress != null) dataSource.WorkerAddress = workerAddress;
+            var mo = Application.GetObject(dataSource.ObjectName);
             var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
             await RegisterExtraItemAsync(di).ConfigureAwait(false);
             LogOnState = LogOnState.SignedOut;
