@@ -159,8 +159,13 @@ namespace Evdanex.AppStudio.Tests
                 Directory.Delete(f, true);
         }
 
-        private static MobileApplication CreateApplication() => new MobileApplication
+        /// <summary>
+        /// One object, numbered as a published definition is (object and property ids).
+        /// </summary>
+        private static MobileApplication CreateApplication()
         {
+            var app = new MobileApplication
+            {
             Id = Guid.Empty,
             Name = "Notes",
             Objects =
@@ -175,7 +180,10 @@ namespace Evdanex.AppStudio.Tests
                     },
                 },
             },
-        };
+            };
+            _ = new Evdanex.AppStudio.Model.Database.Metadata(app, null);
+            return app;
+        }
 
         /// <summary>
         /// Installs the application as the studio's offline workspace (no server) and opens it as
