@@ -90,7 +90,7 @@ namespace Evdanex.AppStudio.Model.Activities
 			NavigationPath npPozycje = di.MobileObject.GetNavigationPath(isSprzedaz ? "FK_Sprzedaz_poz_Sprzedaz" : "FK_Zakupy_poz_Zakupy");
 
 			// At most 100 lines are read from the document.
-			foreach (DataItem child in await di.MobileHost.Data.GetChildrenAsync(di, npPozycje, maxcount: 100).ConfigureAwait(false))
+			foreach (DataItem child in await di.MobileHost.Data.GetChildrenAsync(di, npPozycje, count: 100).ConfigureAwait(false))
 			{
 				await child.GetReferencedDataItemAsync("Id_prod").ConfigureAwait(false);
 

@@ -84,7 +84,7 @@ namespace Evdanex.AppStudio.Model.Activities
 
                 var queued = new List<DataItem>();
 
-                MobileQuery q = diRoot.MobileObject.GetDefaultListView(context.MobileHost.Application)?.Query;
+                MobileQuery q = diRoot.MobileObject.GetDefaultListView()?.Query;
 
                 if (Name == "Tree")
                 {

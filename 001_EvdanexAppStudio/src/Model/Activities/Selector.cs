@@ -243,7 +243,7 @@ namespace Evdanex.AppStudio.Model.Activities
                                             return count >= 0 ? Math.Min(count, total) : total;
                                         }
                                         var list = await context.MobileHost.Data.GetChildrenAsync(di, childPath, parameters, isOnline,
-                                            ss.QueryCount, filter: ss.Filter, refresh: false, pageSize: _pageSize).ConfigureAwait(false);
+                                            ss.QueryCount, filter: ss.Filter, pageMaxCount: _pageSize).ConfigureAwait(false);
                                         var newList = await ProcessScheduleStateAsync(count, ss, list).ConfigureAwait(false);
                                         result.AddRange(newList);
                                         break;
@@ -299,7 +299,7 @@ namespace Evdanex.AppStudio.Model.Activities
         {
             var parameters = await GetQueryParametersAsync(context, ParameterPrefix).ConfigureAwait(false);
             var mobileObject = context.MobileHost.Application.GetObject(pp.Name, false);
-            var list = pp.Name2 == null ? mobileObject.GetDefaultListView(context.MobileHost.Application) : mobileObject.GetListView(pp.Name2);
+            var list = pp.Name2 == null ? mobileObject.GetDefaultListView() : mobileObject.GetListView(pp.Name2);
             if (list == null)
                 throw new Exception("Missing ListView");
 
@@ -310,7 +310,7 @@ namespace Evdanex.AppStudio.Model.Activities
                 q = q.Clone();
                 q.AddCriteria(ss.Filter);
             }
-            var res = await context.MobileHost.Data.GetAllDataAsync(q, parameters, isOnline, queryCount: ss.QueryCount, pageSize: _pageSize);
+            var res = await context.MobileHost.Data.GetAllDataAsync(q, parameters, isOnline, count: ss.QueryCount, pageMaxCount: _pageSize);
             return await ProcessScheduleStateAsync(count, ss, res).ConfigureAwait(false);
         }
 

@@ -66,7 +66,7 @@ namespace Evdanex.AppStudio.Model.Activities
 
 			// The record is linked only after all three inputs have passed their checks, so a
 			// missing input never leaves it half-updated.
-			await di.SetParentAsync(parent, path).ConfigureAwait(false);
+			await di.SetParentAsync(parent, parent.MobileObject?.GetNavigationPath(path)).ConfigureAwait(false);
 
 			return di;
 		}
