@@ -9,6 +9,7 @@ using Evdanex.AppStudio.Data;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Communication;
 using Evdanex.AppStudio.Model.Database;
+using Evdanex.AppStudio.Runtime.Serialization;
 using Evdanex.AppStudio.Threading;
 using Newtonsoft.Json;
 using NLog;
@@ -567,9 +568,33 @@ namespace Evdanex.AppStudio.Runtime.Data
             DataItemInfo info = null;
             if ((await OpenAsync(false).ConfigureAwait(false)).IsOpened)
                 info = ReadDataItemInfo(itemId);
+            if (info == null)
+                info = await ReadDelayedDataItemInfoAsync(itemId).ConfigureAwait(false);
             if (info == null && !allowNull)
                 throw MobileException.CreateDataItemNotFound(itemId, context);
             return info;
+        }
+
+        /// <summary>
+        /// An item the server sent but the database does not hold yet (delayed import) is known
+        /// by the header of its waiting record.
+        /// </summary>
+        private async Task<DataItemInfo> ReadDelayedDataItemInfoAsync(int itemId)
+        {
+            var wi = _service?.LocalCache?.DelayedImportCache?.GetSafeDelayedImportItems(itemId)?.LastOrDefault(w => !w.IsDeleted);
+            if (wi == null)
+                return null;
+            using (var ms = new MemoryStream(wi.Data, false))
+            using (var zin = await BinarySerializer.GetDeflateDecompressStreamAsync(ms).ConfigureAwait(false))
+            using (var br = new BinarySerializer.StructBinaryReader(zin)) {
+                return new DataItemInfo {
+                    Id = br.Read7BitEncodedInt32(),
+                    ObjectId = br.Read7BitEncodedInt32(),
+                    Version = br.Read7BitEncodedInt32(),
+                    Name = br.ReadString(),
+                    IsFilled = br.ReadBoolean(),
+                };
+            }
         }
 
         private DataItemInfo ReadDataItemInfo(int itemId)
