@@ -147,6 +147,9 @@ namespace Evdanex.AppStudio.Model
         }
         List<AttachmentConfiguration> _attachmentConfigurations;
 
+        // The name AttachmentConfigurations had in older definitions; the binary serializer maps it on reading.
+        public const string AttachmentBindings = nameof(AttachmentBindings);
+
         /// <summary>
         /// One rule for mapping addresses of one kind onto stored records. The same shape also
         /// describes BlockedSenders in EmailServiceConfiguration.
