@@ -84,7 +84,7 @@ namespace Evdanex.AppStudio.Model
 		public string TokenSecret { get; set; }
 
 		/// <summary>
-		/// Set while the definition comes from the server and must not be changed by the designer.
+		/// Marks a definition as fixed; the designer clears it when it opens a definition.
 		/// </summary>
 		[DataMember, DefaultValue(false)]
 		public bool IsDefinitionFixed { get; set; }
@@ -266,8 +266,8 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// Finds an image by name. Names of the form "@Name" are system images kept under that name
-		/// as well. With throwIfMissing a missing image is an error.
+		/// Finds an image by name; an empty name finds none. With throwIfMissing a missing image
+		/// is an error.
 		/// </summary>
 		public MobileImage GetImage(string name, bool throwIfMissing = true)
 		{
@@ -562,7 +562,7 @@ namespace Evdanex.AppStudio.Model
 		/// Writes the definition to the stream and returns the hash of what was written, which
 		/// GetMemoryHashAsync compares against to see whether anything changed since.
 		/// </summary>
-		public async Task<byte[]> SaveAsync(Stream stream, string password = null, bool compress = true, IProgress<int> progress = null)
+		public async Task<byte[]> SaveAsync(Stream stream, string password = null, bool compress = true, IProgress<byte> progress = null)
 		{
 			var data = await DataCryptor.SerializeAsync(this, password, compress).ConfigureAwait(false);
 			progress?.Report(50);
@@ -570,6 +570,24 @@ namespace Evdanex.AppStudio.Model
 			await stream.FlushAsync().ConfigureAwait(false);
 			progress?.Report(100);
 			return DataCryptor.ComputeHash(data);
+		}
+
+		/// <summary>
+		/// The name of the definition file in an exported bundle: the same file SaveAsync writes
+		/// and LoadAsync reads.
+		/// </summary>
+		public const string BundleDefinitionFileName = "application.mcapp";
+
+		/// <summary>
+		/// Exports the definition into a bundle folder (a folder or a zip archive). Inside an
+		/// archive the definition need not be compressed twice.
+		/// </summary>
+		public async Task ExportBundleAsync(IO.SmartFolder folder, bool compress)
+		{
+			using (var s = folder.CreateFile(BundleDefinitionFileName))
+			{
+				await SaveAsync(s, null, compress).ConfigureAwait(false);
+			}
 		}
 
 		public async Task<byte[]> GetMemoryHashAsync()

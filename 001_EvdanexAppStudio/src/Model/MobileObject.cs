@@ -316,16 +316,11 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// The list view named by the role configuration, else the default one, else the first.
+		/// The default list view: the named one, else the first; null when the object has none.
+		/// The object's own list views need no app, which callers pass as for navigation paths.
 		/// </summary>
-		public MobileObjectListView GetDefaultListView(string roleName = null)
+		public MobileObjectListView GetDefaultListView(MobileApplication app = null)
 		{
-			if (roleName != null)
-			{
-				var mt = GetMultiTenantConfiguration(roleName);
-				if (mt != null && mt.RoleView.TryGetValue(roleName, out var lvName) && GetListView(lvName) is MobileObjectListView lvRole)
-					return lvRole;
-			}
 			return GetListView(DefaultListViewName) ?? ListViews.FirstOrDefault();
 		}
 		#endregion
