@@ -107,7 +107,8 @@ namespace Evdanex.AppStudio.Runtime
                 CurrentUserName = settings.UserName,
                 IsCompleteApplication = true
             };
-            var path = service.GetApplicationPath();
+            service._whenIsOnlineChanged.OnNext(service._isOnline);
+            var path = GetApplicationPath(settings);
             if (System.IO.File.Exists(path)) {
                 using (var s = System.IO.File.OpenRead(path)) {
                     service.Application = await MobileApplication.LoadAsync(s).ConfigureAwait(false);
@@ -410,6 +411,11 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         public string GetApplicationPath() => Path.Combine(StoragePath, ApplicationFileName);
+
+        /// <summary>
+        /// The file of an installed application's definition, in its storage folder.
+        /// </summary>
+        public static string GetApplicationPath(ApplicationSettings settings) => Path.Combine(settings.StoragePath, ApplicationFileName);
 
         public Task<Uri> GetApplicationLogoUriAsync(bool allowDownload)
         {
@@ -814,23 +820,32 @@ namespace Evdanex.AppStudio.Runtime
         #region Log on
 
         /// <summary>
-        /// Loads the log-on application (from the server, or the one already held for an
-        /// offline application) and returns a new credentials record of its log-on object.
+        /// Loads the log-on application (from the extension the program registered for the
+        /// adapter, else from the server) and returns a new credentials record of its log-on
+        /// object; the adapter and worker the user logs on with go into its log-on data source.
         /// </summary>
         public async Task<DataItem> PrepareLogOnAsync(Guid applicationId, string adapterId, string workerAddress, string language)
         {
             LogOnState = LogOnState.SigningIn;
             if (Application == null || Application.Id != applicationId) {
-                if (Connection == null) {
-                    throw MobileException.CreateError("No connection for application " + applicationId);
+                var extension = ServiceProvider.Instance.GetServices<IApplicationExtensionFactory>(false)?.GetFromAdapterId(adapterId);
+                if (extension != null) {
+                    Application = await extension.GetLogOnApplicationAsync().ConfigureAwait(false);
                 }
-                Connection.StartConnectionMonitor();
-                Application = await Connection.GetLogOnApplicationAsync().ConfigureAwait(false);
+                else {
+                    if (Connection == null) {
+                        throw MobileException.CreateError("No connection for application " + applicationId);
+                    }
+                    Connection.StartConnectionMonitor();
+                    Application = await Connection.GetLogOnApplicationAsync().ConfigureAwait(false);
+                }
                 _translator = null;
             }
             Translator.InitializeFromCurrentCulture(language);
-            var objectName = Application.LogOnConfiguration.DataSource.ObjectName;
-            var mo = Application.GetObject(objectName);
+            var dataSource = Application.LogOnConfiguration.DataSource;
+            if (adapterId != null) dataSource.AdapterId = adapterId;
+            if (workerAddress != null) dataSource.WorkerAddress = workerAddress;
+            var mo = Application.GetObject(dataSource.ObjectName);
             var di = await mo.CreateDataItemAsync(MobileHost).ConfigureAwait(false);
             await RegisterExtraItemAsync(di).ConfigureAwait(false);
             LogOnState = LogOnState.SignedOut;
@@ -863,7 +878,7 @@ namespace Evdanex.AppStudio.Runtime
                 var response = await SendLogOnAsync(credentials, LogOnType.Default).ConfigureAwait(false);
                 SessionId = response.SessionId;
                 CurrentUser = response.User;
-                var userName = response.User?.Name ?? await credentials.GetStringAsync("UserName").ConfigureAwait(false);
+                var userName = response.User?.Name ?? await credentials.GetStringAsync(Application.LogOnConfiguration.DataSource.UserNameParameterName).ConfigureAwait(false);
                 CurrentUserName = userName;
                 var settings = SettingsContext.Current.GetApplication(ControllerAddress, Application.Id, userName) ?? new ApplicationSettings {
                     ControllerAddress = ControllerAddress,
