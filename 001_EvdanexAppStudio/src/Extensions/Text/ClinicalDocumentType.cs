@@ -14,6 +14,9 @@ namespace Evdanex.AppStudio.Extensions.Text
     {
         Recepta,
         Skierowanie,
-        ReceptaAnulowanie
+        ReceptaAnulowanie,
+        // Names another version of the program gives to the documents above.
+        MedicationPrescription = Recepta,
+        NullifyMedicationPrescription = ReceptaAnulowanie
     }
 }
