@@ -107,19 +107,27 @@ namespace Evdanex.AppStudio.Tests
     {
         public List<MessagePromptSettings> Prompts { get; } = new List<MessagePromptSettings>();
         public bool? Answer { get; set; }
+
+        /// <summary>
+        /// When set, answers in place of <see cref="Answer"/>, e.g. by running an entry's command
+        /// as a tap does.
+        /// </summary>
+        public Func<MessagePromptSettings, bool?> Respond { get; set; }
+
         public ApplicationService Service { get; set; }
 
         public Task<bool?> ShowMessagePromptAsync(MessagePromptSettings mps)
         {
             Prompts.Add(mps);
-            return Task.FromResult(Answer);
+            return Task.FromResult(Respond != null ? Respond(mps) : Answer);
         }
 
         public MobileImage GetSystemImage(SystemImage si) => null;
         public Task<MobileImage> ConvertImageAsync(MobileImage img, string imageType, int newWidth = 0, int newHeight = 0, int quality = 100) => Task.FromResult(img);
         public Task<byte[]> ConvertImageToBinaryAsync(SmartFile inputFile, string imageType, int newWidth = 0, int newHeight = 0, int quality = 100) => Task.FromResult<byte[]>(null);
         public Task ConvertToMultiPageAsync(IEnumerable<string> inputFiles, string outputFile, string format) => Task.CompletedTask;
-        public void Navigate(NavigationTarget nd, QueryString qs = null) { }
+        public List<Tuple<NavigationTarget, QueryString>> Navigations { get; } = new List<Tuple<NavigationTarget, QueryString>>();
+        public void Navigate(NavigationTarget nd, QueryString qs = null) => Navigations.Add(Tuple.Create(nd, qs));
         public void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition = true) { }
         public void LaunchFile(string path, string suggestedFileName, bool preview = false) { }
         public void ShowLookup(DataItemProperty dip, ViewItemData vid, Filter criteria = null, string commitScript = null, string rollbackScript = null) { }
@@ -177,7 +185,9 @@ namespace Evdanex.AppStudio.Tests
                     {
                         new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
                         new MobileObjectProperty { Name = "Title", Type = MobileObjectType.Text },
+                        new MobileObjectProperty { Name = "FilePath", Type = MobileObjectType.Text },
                     },
+                    FileBindings = { new FileBinding { Id = FileBinding.DefaultId, Path = "FilePath" } },
                 },
             },
             };
@@ -271,6 +281,60 @@ namespace Evdanex.AppStudio.Tests
             Assert.False(await task.ConfirmAsync("Delete?"));
             ux.Answer = null;
             Assert.False(await task.ConfirmAsync("Delete?"));
+        }
+
+        [Fact]
+        public async Task PagesFindTheServiceOfTheApplicationTheirQueryStringNames()
+        {
+            Assert.Same(ApplicationService.Browser, await ApplicationService.FromPageStateAsync(QueryString.Create(), null, true, false, "StartPage"));
+            var unknown = QueryString.Create().SetApplicationService(new Uri("https://localhost/"), Guid.NewGuid(), "nobody");
+            Assert.Null(await ApplicationService.FromPageStateAsync(unknown, null, true, false, "ListPage"));
+        }
+
+        [Fact]
+        public async Task AFileOfARecordIsKeptAsALocalCopy()
+        {
+            var service = await OpenAsync();
+            var mh = service.MobileHost;
+            var note = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            await note.BeginEditAsync();
+            await mh.Data.SetFileContentAsync(note, null, new byte[] { 1, 2, 3 }, "a.bin", "application/octet-stream");
+            await note.EndEditAsync();
+
+            var path = await note.GetStringAsync("FilePath");
+            Assert.StartsWith(service.StoragePath, path);
+            Assert.Equal(new byte[] { 1, 2, 3 }, await mh.Data.GetFileContentAsync(note));
+        }
+
+        [Fact]
+        public async Task DialogsChoicesAndErrorsAreAnsweredThroughTheUserExperience()
+        {
+            var service = await OpenAsync();
+            var ux = new RecordingUserExperience();
+            service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            var task = service.MobileHost.Task;
+
+            // A choice answers with the option whose entry the user took, null when none.
+            ux.Respond = p => { p.ActionItems[1].Command.Execute(null); return null; };
+            Assert.Equal("blue", await task.ChooseAsync("Colour?", new[] { "red", "blue" }));
+            ux.Respond = null;
+            Assert.Null(await task.ChooseAsync("Colour?", new[] { "red" }));
+
+            // A dialog opens the record's page and ends with the page's answer.
+            var note = await service.Application.GetObject("Note").CreateDataItemAsync(service.MobileHost);
+            var dialog = task.ShowDialogAsync(note, "Edit");
+            var (target, qs) = Assert.Single(ux.Navigations);
+            Assert.Equal(NavigationTarget.DataItem, target);
+            Assert.Equal("Edit", qs["ViewName"]);
+            Assert.Equal(note.Id, qs.GetItemId());
+            Assert.False(dialog.IsCompleted);
+            task.CompleteDialog(int.Parse(qs["DialogId"]), true);
+            Assert.True(await dialog);
+
+            // An error reaches the user as a message with its translated text.
+            await task.ShowExceptionAsync(MobileException.CreateUserError("Disk full"));
+            Assert.Equal("Disk full", ux.Prompts.Last().Message);
         }
 
         [Fact]
