@@ -14,7 +14,7 @@ namespace Evdanex.AppStudio.Tests
 {
     public class ServicesTests
     {
-        private static int GetFreePort()
+        internal static int GetFreePort()
         {
             var l = new TcpListener(IPAddress.Loopback, 0);
             l.Start();
@@ -154,6 +154,81 @@ namespace Evdanex.AppStudio.Tests
         public Task<Location> GetLastKnownLocationAsync() => Task.FromResult<Location>(null);
         public Task<Location> GetLocationAsync(GeolocationAccuracy accuracy, TimeSpan timeout) => Task.FromResult<Location>(null);
         public Task<int> GetLookupTotalCountAsync(DataItemProperty dip) => Task.FromResult(0);
+    }
+
+    public sealed class HubConnectionTests
+    {
+        /// <summary>
+        /// A client connection to a local hub; a re-log-on is counted and succeeds.
+        /// </summary>
+        private sealed class Client : WebSocketConnection
+        {
+            private readonly Uri _address;
+            public int LogOns;
+
+            public Client(Uri address) : base(true) { _address = address; }
+
+            protected override Task<Uri> OnGetConnectionMonitorAddressAsync(bool allowFromCache, CancellationToken ct) => Task.FromResult(_address);
+
+            protected override Task<bool> OnLogOnRequiredAsync(CancellationToken ct)
+            {
+                LogOns++;
+                return Task.FromResult(true);
+            }
+        }
+
+        /// <summary>
+        /// A hub on localhost whose n-th request is answered by answer(n, request); an
+        /// exception goes back as the error of the request.
+        /// </summary>
+        private static (HttpListener, Uri) StartHub(Func<int, object, object> answer)
+        {
+            var port = ServicesTests.GetFreePort();
+            var prefix = $"http://localhost:{port}/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            _ = Task.Run(async () => {
+                var ctx = await listener.GetContextAsync();
+                var ws = await ctx.AcceptWebSocketAsync(null);
+                var calls = 0;
+                var server = new WebSocketConnection(ws.WebSocket, true, prefix);
+                server.OnProcessRequestAsync = async wsr => {
+                    var req = await wsr.GetRequestObjectAsync();
+                    var reply = answer(++calls, req);
+                    if (reply is Exception ex) throw ex;
+                    await wsr.SendObjectAsync(reply);
+                };
+            });
+            return (listener, new Uri($"ws://localhost:{port}/hub"));
+        }
+
+        [Fact]
+        public async Task ARequestDeniedForAccessIsRepeatedAfterLoggingOnAgain()
+        {
+            var (listener, address) = StartHub((n, req) => n == 1 ? Runtime.MobileException.CreateAccessDenied() : (object)("pong:" + req));
+            using (listener) {
+                var client = new Client(address);
+                client.StartConnectionMonitor();
+                Assert.Equal("pong:ping", await client.InvokeAsync<string>("ping"));
+                Assert.Equal(1, client.LogOns);
+                client.StopConnectionMonitor();
+            }
+        }
+
+        [Fact]
+        public async Task ALogOnRequestDeniedForAccessFailsAtOnce()
+        {
+            var (listener, address) = StartHub((n, req) => Runtime.MobileException.CreateAccessDenied());
+            using (listener) {
+                var client = new Client(address);
+                client.StartConnectionMonitor();
+                var ex = await Assert.ThrowsAsync<Runtime.MobileException>(() => client.InvokeAsync<string>("logon", default, 0, false));
+                Assert.True(ex.IsAccessDenied);
+                Assert.Equal(0, client.LogOns);
+                client.StopConnectionMonitor();
+            }
+        }
     }
 
     [Collection("ApplicationServices")]
