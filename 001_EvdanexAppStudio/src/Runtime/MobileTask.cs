@@ -458,7 +458,7 @@ namespace Evdanex.AppStudio.Runtime
             qs.SetValue("Parent", parent?.Id ?? 0);
             qs.SetValue("ViewName", viewName);
             if (isForcePreviewExpanded) {
-                qs.SetValue("IsForcePreviewExpanded", "true");
+                qs.SetValue("IsForcePreviewExpanded", "1");
             }
             qs.SetValue("NavigationLocation", navigationLocation);
             qs.SetValue("ItemViewName", itemViewName);
