@@ -266,6 +266,9 @@ namespace Evdanex.AppStudio.Runtime
             }
             try {
                 var qs = QueryString.Create();
+                if (!di.IsPersistent) {
+                    await Service.RegisterExtraItemAsync(di).ConfigureAwait(false);
+                }
                 await qs.SetDataItemAsync(di).ConfigureAwait(false);
                 qs.SetValue("ViewName", viewName);
                 qs.SetValue("DialogId", id);
@@ -429,6 +432,10 @@ namespace Evdanex.AppStudio.Runtime
                     throw MobileException.CreateError("Item not found.");
                 }
                 var qs = QueryString.Create(queryString);
+                if (!di.IsPersistent) {
+                    // A record that exists only in memory is found by the page through its id.
+                    await Service.RegisterExtraItemAsync(di).ConfigureAwait(false);
+                }
                 await qs.SetDataItemAsync(di).ConfigureAwait(false);
                 if (diDialog != null) {
                     if (!diDialog.IsPersistent) {
