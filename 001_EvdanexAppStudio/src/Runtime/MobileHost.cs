@@ -504,6 +504,11 @@ namespace Evdanex.AppStudio.Runtime {
 
         public bool IsDesigned { get; protected set; }
 
+        /// <summary>
+        /// The application a designed host shows (its Application); null for other hosts.
+        /// </summary>
+        public MobileApplication GetDesignedApplication() => IsDesigned ? Application : null;
+
         private string _deviceId;
         public string DeviceId {
             get {
