@@ -13,6 +13,9 @@
  * root does not end in EOF: the parser stops where the expression ends, and the length it read
  * (RootContext.Stop) tells the caller where. StringInterpolation parses "{expression} text" that
  * way, and Expression.Validate rejects text left over.
+ *
+ * The parser is generated with visitor support (its contexts' Accept calls IExpressionVisitor);
+ * the visitor files compiled are the committed IExpressionVisitor.cs and ExpressionBaseVisitor.cs.
  */
 grammar Expression;
 
