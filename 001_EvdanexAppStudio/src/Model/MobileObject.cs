@@ -45,10 +45,9 @@ namespace Evdanex.AppStudio.Model
 		public string tidName => tidDisplayName ?? Name;
 
 		/// <summary>
-		/// The name of the object a query or path refers to: text after the last '.' of a
-		/// "Schema.Object" name is not cut, since object names may hold dots themselves.
+		/// The object name of a system object ("System.LogOn", "System.Users", …).
 		/// </summary>
-		public static string GetName(MobileObject obj) => obj?.Name;
+		public static string GetName(MobileSystemObjectName systemName) => "System." + systemName;
 
 		[DataMember]
 		public int ObjectId { get; set; }
@@ -520,6 +519,18 @@ namespace Evdanex.AppStudio.Model
 			get => LazyInitializer.EnsureInitialized(ref _interactiveActions, () => new Dictionary<string, string>());
 			set => _interactiveActions = value;
 		}
+
+		/// <summary>
+		/// Runs the object's interactive action of that name (System.Creating, …) with the given
+		/// variables and returns its result; null when the object has no such action.
+		/// </summary>
+		public async Task<object> InvokeInteractiveActionAsync(string name, MobileHost mh, Dictionary<string, object> parameters)
+		{
+			if (name == null || !InteractiveActions.TryGetValue(name, out var content) || string.IsNullOrWhiteSpace(content))
+				return null;
+			var activity = Activities.Activity.Create(content);
+			return await new WorkflowApplication(mh, activity).RunAsync(parameters ?? new Dictionary<string, object>()).ConfigureAwait(false);
+		}
 		#endregion
 
 		#region // Permissions
@@ -628,6 +639,21 @@ namespace Evdanex.AppStudio.Model
 				IsFilterItem = true,
 			};
 			return Task.FromResult(di);
+		}
+		#endregion
+
+		#region // Aggregates
+		/// <summary>
+		/// Whether an aggregate is computed by a query of the data source: the aggregated records
+		/// must be readable on their own, so not sub-records stored inside this object's records.
+		/// </summary>
+		public bool GetUseQueryAggregate(MobileApplication app, MobileObjectProperty.PropertyCalculationDefinition pcd)
+		{
+			if (pcd == null || !pcd.IsAggregate)
+				return false;
+			var finalName = GetNavigationPath(pcd.AggregatePath)?.GetFinalObjectInfo()?.Name;
+			var obj = finalName == null ? null : app?.GetObject(finalName, false);
+			return obj != null && obj.CanGetData && GetSubObject(obj.Name) == null;
 		}
 		#endregion
 
