@@ -1,7 +1,3 @@
-// The model classes (MobileApplication, MobileObject, MobileObjectView, MobileObjectProperty …)
-// compile only together with the runtime core they use (DataItem, MobileHost, LocalCache …).
-// Until that core is in the normal build, define MODEL_IN_BUILD to compile these tests.
-#if MODEL_IN_BUILD
 using System;
 using System.IO;
 using System.Linq;
@@ -207,4 +203,3 @@ namespace Evdanex.AppStudio.Tests
 		}
 	}
 }
-#endif

@@ -93,10 +93,10 @@ namespace Evdanex.AppStudio.Model
         /// Serialize object name and key values. A form "ObjectName:PropertyValue" or
         /// "ObjectName:PropertyValue1:PropertyValue2" will be returned.
         /// </summary>
-        public string GetSerializedValue(bool serializeObjectName)
+        public string GetSerializedValue(bool display)
         {
             var sb = new StringBuilder();
-            if (serializeObjectName)
+            if (display)
             {
                 // Escaping keeps ':' inside values from being read as a separator, e.g. "a:b"
                 // becomes "a%3Ab".

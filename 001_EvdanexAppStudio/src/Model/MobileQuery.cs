@@ -267,8 +267,18 @@ namespace Evdanex.AppStudio.Model
 		/// <param name="di2">second DataItem</param>
 		public async Task<int> CompareItemsAsync(DataItem di1, DataItem di2)
 		{
-			// Pairs where either value is null or not IComparable are skipped. Id is the final
-			// tie-breaker, so two different items never compare equal unless their Ids match.
+			// Id is the final tie-breaker, so two different items never compare equal unless their
+			// Ids match.
+			var comp = await CompareValuesAsync(di1, di2).ConfigureAwait(false);
+			return comp != 0 ? comp : di1.Id.CompareTo(di2.Id);
+		}
+
+		/// <summary>
+		/// Compares two DataItems by the values of the Orders only.
+		/// </summary>
+		private async Task<int> CompareValuesAsync(DataItem di1, DataItem di2)
+		{
+			// Pairs where either value is null or not IComparable are skipped.
 			foreach (var o in this.Orders)
 			{
 				var v1 = await di1.GetValueAsync(o.PropertyName).ConfigureAwait(false) as IComparable;
@@ -280,7 +290,7 @@ namespace Evdanex.AppStudio.Model
 				}
 			}
 
-			return di1.Id.CompareTo(di2.Id);
+			return 0;
 		}
 
 		/// <summary>
@@ -288,7 +298,9 @@ namespace Evdanex.AppStudio.Model
 		/// </summary>
 		/// <param name="items">Lista DataItems za processiranje</param>
 		/// <param name="sort">Define da li se lista i sortira ili ne</param>
-		public async Task<List<DataItem>> ProcessDataAsync(List<DataItem> items, bool sort = true)
+		/// <param name="isMemoryDataSet">Items held only in memory need not have their Ids set, so
+		/// where the orders tie they keep the order they were given in.</param>
+		public async Task<List<DataItem>> ProcessDataAsync(List<DataItem> items, bool sort = true, bool isMemoryDataSet = false)
 		{
 			var result = new List<DataItem>();
 			foreach (var di in items)
@@ -299,7 +311,7 @@ namespace Evdanex.AppStudio.Model
 				}
 			}
 			if (sort)
-				await result.SortAsync(this.CompareItemsAsync).ConfigureAwait(false);
+				await result.SortAsync(isMemoryDataSet ? (Func<DataItem, DataItem, Task<int>>)this.CompareValuesAsync : this.CompareItemsAsync).ConfigureAwait(false);
 			return result;
 		}
 
