@@ -224,7 +224,7 @@ namespace Evdanex.AppStudio.Model
                                         }
                                         else
                                         {
-                                            values[i] = new DataItemKey(join.LeftObjectName, [values[i]]).GetSerializedValue(display: true);
+                                            values[i] = new DataItemKey(join.LeftObjectName, [values[i]]).GetSerializedValue(true);
                                         }
                                     }
                                 }
@@ -251,7 +251,7 @@ namespace Evdanex.AppStudio.Model
                                             // only value.
                                             if (vk.Values.Length > 1)
                                             {
-                                                values[i] = vk.GetSerializedValue(display: false);
+                                                values[i] = vk.GetSerializedValue(false);
                                             }
                                             else
                                             {
@@ -277,7 +277,7 @@ namespace Evdanex.AppStudio.Model
                                         var key = DataItemKey.Deserialize("TMP:" + values[i]);
                                         if (key.Values.Length > 1)
                                         {
-                                            values[i] = key.GetSerializedValue(display: false);
+                                            values[i] = key.GetSerializedValue(false);
                                         }
                                         else
                                         {

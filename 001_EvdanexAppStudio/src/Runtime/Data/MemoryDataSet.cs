@@ -50,7 +50,7 @@ namespace Evdanex.AppStudio.Runtime.Data
                 throw new Exception($"Expected '{objectName}', but found '{invalidDataItem.ObjectName}'");
             }
 
-            _items = await query.ProcessDataAsync(_items, isMemoryDataSet: true).ConfigureAwait(false);
+            _items = await query.ProcessDataAsync(_items, true).ConfigureAwait(false);
 
             if (maxCount > 0)
             {
