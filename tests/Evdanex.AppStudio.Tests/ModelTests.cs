@@ -188,6 +188,51 @@ namespace Evdanex.AppStudio.Tests
 			AssertSameDefinition(app, loaded);
 		}
 
+		[Fact]
+		public async Task NewRecordHasTheObjectsPropertiesAndDefaults()
+		{
+			var app = CreateApplication();
+			var customer = app.GetObject("Customer");
+			var name = customer.GetProperty("Name");
+			name.DefaultValueSource = DefaultValueSource.Constant;
+			name.SerializedDefaultValue = "Anonymous";
+
+			var di = await customer.CreateDataItemAsync();
+
+			Assert.Same(customer, di.MobileObject);
+			Assert.True(di.IsCreated);
+			Assert.Equal(new[] { "Id", "Name" }, di.PropertyNames);
+			Assert.Equal("Anonymous", await di.GetStringAsync("Name"));
+		}
+
+		[Theory]
+		[InlineData("Platform:Android;Size:Small", "", true)]
+		[InlineData("Platform:Android;Size:Small", "Platform:Android", true)]
+		[InlineData("Platform:Android;Size:Small", "Platform:iOS", false)]
+		[InlineData("Platform:iOS;Size:Medium", "Platform:iOS;Size:Medium;Size:Large", true)]
+		[InlineData("Platform:iOS;Size:Small", "Platform:iOS;Size:Medium;Size:Large", false)]
+		[InlineData("Platform:iOS", "Platform:iOS;Size:Small", false)]
+		public void TailoringRuleNeedsEveryKeyWithOneOfItsValues(string frameProperties, string rule, bool expected)
+		{
+			Assert.Equal(expected, MobileApplication.IsTailoringRuleMatch(frameProperties, rule));
+		}
+
+		/// <summary>
+		/// The binary serializer reads the enums of definitions in older formats by name, through a
+		/// map from each value's name to the value, which fails when two names share one value.
+		/// </summary>
+		[Fact]
+		public void EveryEnumValueOfTheDefinitionHasOneName()
+		{
+			var enums = typeof(MobileApplication).Assembly.GetTypes()
+				.Where(t => t.IsEnum && (t.Namespace == typeof(MobileApplication).Namespace || t.DeclaringType?.Namespace == typeof(MobileApplication).Namespace) && !t.IsDefined(typeof(FlagsAttribute), false));
+			foreach (var type in enums)
+			{
+				var values = Enum.GetValues(type).Cast<object>().ToList();
+				Assert.True(values.Select(v => v.ToString()).Distinct().Count() == values.Count, type.FullName);
+			}
+		}
+
 		private static void AssertSameDefinition(MobileApplication expected, MobileApplication actual)
 		{
 			Assert.Equal(expected.Id, actual.Id);
