@@ -139,9 +139,6 @@ namespace Evdanex.AppStudio.Model
             set;
         }
 
-        // The name this member had in older definitions; the binary serializer maps it on reading.
-        public const string AttachmentBindings = nameof(AttachmentBindings);
-
         [DataMember]
         public List<AttachmentConfiguration> AttachmentConfigurations
         {
