@@ -115,15 +115,32 @@ namespace Evdanex.AppStudio.Tests
             return app;
         }
 
+        /// <summary>
+        /// An offline application installed for the user, with a storage folder of its own.
+        /// </summary>
+        private static ApplicationService InstallOffline(MobileApplication app, string userName)
+        {
+            var controller = new Uri("https://controller.test/");
+            SettingsContext.Current.InsertOrReplace(new ApplicationSettings {
+                ControllerAddress = controller,
+                Id = app.Id,
+                UserName = userName,
+                Name = app.Name,
+                IsOnline = false,
+                AllowOffline = true,
+            });
+            return new ApplicationService { Application = app, ControllerAddress = controller, CurrentUser = new MobileUser { Name = userName } };
+        }
+
         [Fact]
         public async Task LocalCacheWritesReadsChangesAndDeletesRecords()
         {
             var app = CreateModel();
-            var service = new ApplicationService { Application = app, CurrentUser = new MobileUser { Name = "ann" } };
+            var service = InstallOffline(app, "ann");
             var lc = service.LocalCache;
             var ds = lc.DatabaseSynchronizer;
-            if (ds.DatabaseExists)
-                await ds.DatabaseDeleteAsync();
+            Assert.Equal(Path.Combine(service.GetApplicationSettings().StoragePath, "data.sqlite3"), ds.DatabasePath);
+            Assert.False(ds.DatabaseExists);
             // An application without a server starts with an empty database built from its model.
             await service.SynchronizeAsync(null);
             Assert.True(ds.DatabaseExists);
@@ -208,11 +225,9 @@ namespace Evdanex.AppStudio.Tests
         public async Task ServerRecordsAreImportedExceptOverAPendingLocalChange()
         {
             var app = CreateModel();
-            var service = new ApplicationService { Application = app, CurrentUser = new MobileUser { Name = "bob" } };
+            var service = InstallOffline(app, "bob");
             var lc = service.LocalCache;
             var ds = lc.DatabaseSynchronizer;
-            if (ds.DatabaseExists)
-                await ds.DatabaseDeleteAsync();
             await service.SynchronizeAsync(null);
             var customer = app.GetObject("Customer");
 
