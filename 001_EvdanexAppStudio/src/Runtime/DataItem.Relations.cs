@@ -68,6 +68,15 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
+		/// Links the record to its parent along the parent's navigation path of that name.
+		/// </summary>
+		public Task SetParentAsync(DataItem parent, string navigationPathName, Dictionary<string, string> parameters = null)
+		{
+			var np = parent.GetNavigationPathOrThrow(navigationPathName);
+			return SetParentAsync(parent, np, parameters);
+		}
+
+		/// <summary>
 		/// True when the record (a child) holds the join values of the parent.
 		/// </summary>
 		public async Task<bool> IsMatchRelation1xNAsync(DataItem parent, NavigationPath np)
