@@ -329,7 +329,8 @@ namespace Evdanex.AppStudio.Runtime
 		public bool IsImmutable { get; set; }
 
 		/// <summary>
-		/// The record may not be edited (read-only object or no permission).
+		/// The record cannot be changed: it is immutable, or its object is a system object other
+		/// than a call or a filter (those the local cache does not modify).
 		/// </summary>
 		public bool IsReadOnly => IsImmutable || (MobileObject?.IsSystem == true && !IsFilterItem && MobileObject.SystemName != MobileSystemObjectName.Call && MobileObject.SystemName != MobileSystemObjectName.Filter);
 
