@@ -45,10 +45,9 @@ namespace Evdanex.AppStudio.Model
 		public string tidName => tidDisplayName ?? Name;
 
 		/// <summary>
-		/// The name of the object a query or path refers to: text after the last '.' of a
-		/// "Schema.Object" name is not cut, since object names may hold dots themselves.
+		/// The object name of a system object ("System.LogOn", "System.Users", …).
 		/// </summary>
-		public static string GetName(MobileObject obj) => obj?.Name;
+		public static string GetName(MobileSystemObjectName systemName) => "System." + systemName;
 
 		[DataMember]
 		public int ObjectId { get; set; }
@@ -317,16 +316,11 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// The list view named by the role configuration, else the default one, else the first.
+		/// The default list view: the named one, else the first; null when the object has none.
+		/// The object's own list views need no app, which callers pass as for navigation paths.
 		/// </summary>
-		public MobileObjectListView GetDefaultListView(string roleName = null)
+		public MobileObjectListView GetDefaultListView(MobileApplication app = null)
 		{
-			if (roleName != null)
-			{
-				var mt = GetMultiTenantConfiguration(roleName);
-				if (mt != null && mt.RoleView.TryGetValue(roleName, out var lvName) && GetListView(lvName) is MobileObjectListView lvRole)
-					return lvRole;
-			}
 			return GetListView(DefaultListViewName) ?? ListViews.FirstOrDefault();
 		}
 		#endregion
@@ -520,6 +514,18 @@ namespace Evdanex.AppStudio.Model
 			get => LazyInitializer.EnsureInitialized(ref _interactiveActions, () => new Dictionary<string, string>());
 			set => _interactiveActions = value;
 		}
+
+		/// <summary>
+		/// Runs the object's interactive action of that name (System.Creating, …) with the given
+		/// variables and returns its result; null when the object has no such action.
+		/// </summary>
+		public async Task<object> InvokeInteractiveActionAsync(string name, MobileHost mh, Dictionary<string, object> parameters)
+		{
+			if (name == null || !InteractiveActions.TryGetValue(name, out var content) || string.IsNullOrWhiteSpace(content))
+				return null;
+			var activity = Activities.Activity.Create(content);
+			return await new WorkflowApplication(mh, activity).RunAsync(parameters ?? new Dictionary<string, object>()).ConfigureAwait(false);
+		}
 		#endregion
 
 		#region // Permissions
@@ -628,6 +634,21 @@ namespace Evdanex.AppStudio.Model
 				IsFilterItem = true,
 			};
 			return Task.FromResult(di);
+		}
+		#endregion
+
+		#region // Aggregates
+		/// <summary>
+		/// Whether an aggregate is computed by a query of the data source: the aggregated records
+		/// must be readable on their own, so not sub-records stored inside this object's records.
+		/// </summary>
+		public bool GetUseQueryAggregate(MobileApplication app, MobileObjectProperty.PropertyCalculationDefinition pcd)
+		{
+			if (pcd == null || !pcd.IsAggregate)
+				return false;
+			var finalName = GetNavigationPath(pcd.AggregatePath)?.GetFinalObjectInfo()?.Name;
+			var obj = finalName == null ? null : app?.GetObject(finalName, false);
+			return obj != null && obj.CanGetData && GetSubObject(obj.Name) == null;
 		}
 		#endregion
 
