@@ -95,6 +95,7 @@ namespace Evdanex.AppStudio.Tests
     using System.Reactive.Subjects;
     using Evdanex.AppStudio.Extensions;
     using Evdanex.AppStudio.IO;
+    using Evdanex.AppStudio.Model.Communication;
     using Evdanex.AppStudio.Runtime;
     using Evdanex.AppStudio.Runtime.Data;
     using Evdanex.AppStudio.Runtime.Model;
@@ -228,6 +229,66 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal(0, client.LogOns);
                 client.StopConnectionMonitor();
             }
+        }
+    }
+
+    [Collection("ApplicationServices")]
+    public sealed class OnlineServiceTests
+    {
+        /// <summary>
+        /// A controller on localhost: GET api/applications/{id}/hubs names its hub, and the hub
+        /// (a WebSocket on the same port) answers requests with answer(request).
+        /// </summary>
+        private static (HttpListener, Uri) StartController(Func<object, object> answer)
+        {
+            var port = ServicesTests.GetFreePort();
+            var prefix = $"http://localhost:{port}/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            _ = Task.Run(async () => {
+                while (listener.IsListening) {
+                    HttpListenerContext ctx;
+                    try { ctx = await listener.GetContextAsync(); } catch { return; }
+                    if (ctx.Request.IsWebSocketRequest) {
+                        var ws = await ctx.AcceptWebSocketAsync(null);
+                        var hub = new WebSocketConnection(ws.WebSocket, true, prefix);
+                        hub.OnProcessRequestAsync = async wsr => await wsr.SendObjectAsync(answer(await wsr.GetRequestObjectAsync()));
+                        continue;
+                    }
+                    var body = Encoding.UTF8.GetBytes($"[{{\"Id\":\"hub\",\"Address\":\"ws://localhost:{port}/hub\"}}]");
+                    await ctx.Response.OutputStream.WriteAsync(body, 0, body.Length);
+                    ctx.Response.Close();
+                }
+            });
+            return (listener, new Uri(prefix));
+        }
+
+        [Fact]
+        public async Task LogOnStartsWithTheLogOnApplicationOfTheServer()
+        {
+            var appId = Guid.NewGuid();
+            var logOnApp = new MobileApplication {
+                Id = appId,
+                Name = "LogOn",
+                Objects = { new MobileObject { Name = "System.LogOn", Properties = { new MobileObjectProperty { Name = "UserName", Type = MobileObjectType.Text } } } },
+            };
+            GetApplicationRequest asked = null;
+            var (listener, controller) = StartController(req => { asked = req as GetApplicationRequest; return logOnApp; });
+            using (listener) {
+                var service = await ApplicationService.CreateAndInitializeAsync();
+                service.ControllerAddress = controller;
+                service.Connection.Configure(appId, "en");
+
+                var credentials = await service.PrepareLogOnAsync(appId, "~", "~", "en");
+
+                Assert.Equal(MobileApplicationTransformTarget.LogOn, asked.Target);
+                Assert.Equal(appId, service.Application.Id);
+                Assert.Equal("System.LogOn", credentials.ObjectName);
+                Assert.Same(credentials, await service.MobileHost.Data.GetDataItemAsync(credentials.Id));
+                service.Connection.StopConnectionMonitor();
+            }
+            File.Delete(Path.Combine(MobileHost.Configuration.StorageRootDirectory, $"hubinfo.{appId:D}.localhost.json"));
         }
     }
 
@@ -402,7 +463,8 @@ namespace Evdanex.AppStudio.Tests
             var (target, qs) = Assert.Single(ux.Navigations);
             Assert.Equal(NavigationTarget.DataItem, target);
             Assert.Equal("Edit", qs["ViewName"]);
-            Assert.Equal(note.Id, qs.GetItemId());
+            // The record exists only in memory: the page finds it by its id.
+            Assert.Same(note, await service.MobileHost.Data.GetDataItemAsync(qs.GetItemId()));
             Assert.False(dialog.IsCompleted);
             task.CompleteDialog(int.Parse(qs["DialogId"]), true);
             Assert.True(await dialog);

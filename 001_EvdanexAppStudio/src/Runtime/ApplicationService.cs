@@ -565,6 +565,8 @@ namespace Evdanex.AppStudio.Runtime
 
         public List<DataItem> EditingItems { get; } = new List<DataItem>();
 
+        private static int _lastExtraItemId;
+
         /// <summary>
         /// Registers a record that lives outside the data (a settings record, a dialog) so that
         /// reads by its id find it.
@@ -572,7 +574,8 @@ namespace Evdanex.AppStudio.Runtime
         public async Task RegisterExtraItemAsync(DataItem di)
         {
             if (di.Id == 0) {
-                DataItemCache.RegisterItemId(di);
+                // Extra items take negative ids, which no stored record has.
+                di.Id = Interlocked.Decrement(ref _lastExtraItemId);
             }
             await IsEditingAndExtraItemsAllowed.WaitAsync().ConfigureAwait(false);
             try {
