@@ -503,7 +503,7 @@ namespace Evdanex.AppStudio.Model.Activities
                         {
                             throw new Exception("Create ClinicalDocument must be run on the server");
                         }
-                        ClinicalDocumentType type = cfgService.Gateway == DocumentGateway.CezRecepta ? ClinicalDocumentType.MedicationPrescription : ClinicalDocumentType.NullifyMedicationPrescription;
+                        ClinicalDocumentType type = cfgService.Gateway == DocumentGateway.CezRecepta ? ClinicalDocumentType.Recepta : ClinicalDocumentType.ReceptaAnulowanie;
                         ClinicalDocumentWriter cdw = new ClinicalDocumentWriter(type);
                         await cdw.WriteDocumentAsync(cfg, di, index).ConfigureAwait(false);
                         xmlItems[index] = cdw.GetXml();
