@@ -18,6 +18,7 @@ using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
+using Tailor = Evdanex.AppStudio.Runtime.Tailor;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
 

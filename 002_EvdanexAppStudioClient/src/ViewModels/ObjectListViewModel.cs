@@ -23,7 +23,7 @@ using Xamarin.Forms;
 namespace Evdanex.AppStudio.Client.ViewModels
 {
 	[DataContract]
-	public partial class ObjectListViewModel : ViewModelBase, IDisposable, Extensions.IObjectListViewModel
+	public partial class ObjectListViewModel : ViewModelBase, IDisposable, AppStudio.Extensions.IObjectListViewModel
 	{
 		private ICommand _commandAdd;
 

@@ -17,7 +17,6 @@ using Evdanex.AppStudio.Client.Pages.Common;
 using System.Reactive.Linq;
 using Evdanex.AppStudio.Runtime.View;
 using System.Reactive.Subjects;
-using HorizontalAlignment = Evdanex.AppStudio.Model.HorizontalAlignment;
 using Evdanex.AppStudio.Client.Views.Internal;
 
 namespace Evdanex.AppStudio.Client.Views

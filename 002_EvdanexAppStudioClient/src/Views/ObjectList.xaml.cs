@@ -17,6 +17,7 @@ using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
+using Tailor = Evdanex.AppStudio.Runtime.Tailor;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Runtime.View;
 using Evdanex.AppStudio.Threading;

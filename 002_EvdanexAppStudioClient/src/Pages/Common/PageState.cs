@@ -10,6 +10,7 @@ using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
+using Tailor = Evdanex.AppStudio.Runtime.Tailor;
 using Evdanex.AppStudio.Runtime.Data;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Threading;

@@ -12,7 +12,6 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Threading;
 using Xamarin.Forms;
-using Command = Evdanex.AppStudio.Model.Command;
 
 namespace Evdanex.AppStudio.Client.Views.Common
 {

@@ -6,6 +6,7 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms;
+using Activity = Evdanex.AppStudio.Model.Activities.Activity;
 
 namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 {

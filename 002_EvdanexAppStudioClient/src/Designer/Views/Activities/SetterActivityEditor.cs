@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Xamarin.Forms;
 using Label = Evdanex.AppStudio.Client.Views.Label;
+using Setter = Evdanex.AppStudio.Model.Activities.Setter;
 
 namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 {
