@@ -14,9 +14,11 @@ namespace Evdanex.AppStudio.Model
     public class ViewItemNavigationPath : HeaderedViewItem, IViewItemNavigation
     {
         /// <summary>
-        /// The style of an item without one: a button.
+        /// The style of an item without one: a button, or a list when the item is an embedded
+        /// list (has a DataItemListViewHint).
         /// </summary>
-        public const string DefaultStyleName = "Button";
+        public const string ButtonStyleName = "Button";
+        public const string ListStyleName = "List";
 
         [DataMember]
         public string PathName { get; set; }
@@ -66,11 +68,19 @@ namespace Evdanex.AppStudio.Model
         }
 
         /// <summary>
-        /// The style the item is shown with: StyleName, or a button when none is set.
+        /// The style the item is shown with: StyleName, else a list for an embedded list and a
+        /// button for any other item.
         /// </summary>
         public string ActualStyleName
         {
-            get { return string.IsNullOrEmpty(StyleName) ? DefaultStyleName : StyleName; }
+            get
+            {
+                if (!string.IsNullOrEmpty(StyleName))
+                {
+                    return StyleName;
+                }
+                return this.GetViewHint<DataItemListViewHint>() != null ? ListStyleName : ButtonStyleName;
+            }
             set { StyleName = value; }
         }
 
@@ -151,7 +161,7 @@ namespace Evdanex.AppStudio.Model
         public ViewItemNavigationPath SetDefaultEmbeddedList(MobileObject obj, string viStyle)
         {
             StyleName = viStyle;
-            bool embedded = viStyle != null && viStyle != DefaultStyleName && !MobileObjectView.IsTileStyle(viStyle);
+            bool embedded = viStyle != null && viStyle != ButtonStyleName && !MobileObjectView.IsTileStyle(viStyle);
             if (embedded)
             {
                 this.GetViewHint<DataItemListViewHint>(true);
