@@ -265,6 +265,21 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains(("Local", 1), ages);
             Assert.Equal(SynchronizationState.RefreshRequired, (await ds.GetDataItemChangeAsync(local.Id)).SynchronizationState);
             Assert.Equal(0, (await ds.GetDataItemInfoAsync(local.Id, false, "test")).Version);
+
+            // An edit of the server's record keeps its version and the original values, which
+            // the upload compares with; deleting it then waits for synchronisation as a delete.
+            var server = items.Single(i => i.Id == 5);
+            await server.BeginEditAsync();
+            await server.SetValueAsync("Age", 51);
+            await server.EndEditAsync();
+            var edit = await ds.GetDataItemChangeAsync(5);
+            Assert.Equal(3, edit.Version);
+            Assert.Equal(1, edit.ClientVersion);
+            Assert.NotNull(edit.Original);
+            await server.DeleteAsync();
+            Assert.Equal(-1, (await ds.GetDataItemChangeAsync(5)).ClientVersion);
+            Assert.True((await ds.GetDbCacheChangeInfoAsync())[5].DataItemInfo.IsDeleted);
+            Assert.NotNull(await ds.GetDataItemInfoAsync(5, true, "test"));
         }
 
         [Fact]

@@ -873,11 +873,15 @@ namespace Evdanex.AppStudio.Runtime.Data
         }
 
         /// <summary>
-        /// Shows the item's pending change (or its absence) on the item.
+        /// Shows the item's pending change (or its absence) on the item: created here and not yet
+        /// on the server, updated, or deleted, and the state of its synchronisation.
         /// </summary>
         public async Task RefreshSynchronizationStateAsync(DataItem di)
         {
             var change = await GetDataItemChangeAsync(di.Id).ConfigureAwait(false);
+            di.IsDeleted = change?.ClientVersion == -1;
+            di.IsCreated = change != null && change.ClientVersion > 0 && change.Version == 0;
+            di.IsUpdated = change != null && change.ClientVersion > 0 && change.Version > 0;
             di.IsSynchronized = change == null;
             if (change == null)
                 di.SetSynchronizationState(SynchronizationState.Synchronized, null, true);
