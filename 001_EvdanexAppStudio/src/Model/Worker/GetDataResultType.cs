@@ -17,21 +17,23 @@ namespace Evdanex.AppStudio.Model.Worker {
         DataSetFromOffset=4,
 
         /// <summary>
+        /// Marks the result types from which on a result ends with EndOfData instead of a
+        /// continuation token; itself no result type.
+        /// </summary>
+        [EnumMember]
+        NewVersion = 5,
+
+        /// <summary>
         /// The first part of all data, read without paging; the next part continues at its size.
         /// </summary>
         [EnumMember]
-        AllDataFirstPartAvailableUnpaged = DataSetFromStart,
+        AllDataFirstPartAvailableUnpaged = 6,
 
         /// <summary>
         /// A part of all data read at an offset; the next part continues after it.
         /// </summary>
         [EnumMember]
-        AllDataFirstPartAvailablePagedWithOffset = DataSetFromOffset,
-
-        /// <summary>
-        /// From this value on, a result ends with EndOfData instead of a continuation token.
-        /// </summary>
-        NewVersion = DataSetFromStart
+        AllDataFirstPartAvailablePagedWithOffset = 7
     }
 
 }
