@@ -296,13 +296,30 @@ namespace Evdanex.AppStudio.Extensions
         /// Views that edit filter criteria rather than an item.
         /// </summary>
         public static bool IsFilterType(this MobileObjectViewType viewType)
-            => viewType == MobileObjectViewType.Filter || viewType == MobileObjectViewType.AdvancedFilter;
+            => viewType == MobileObjectViewType.Filter || viewType == MobileObjectViewType.AdvancedFilter || viewType == MobileObjectViewType.BasicFilter;
 
         /// <summary>
-        /// Views whose fields take input: new and edited items and filters.
+        /// Views whose fields take input: new and edited items (also the extended item details, a
+        /// workflow step opened for editing and a grid row edited in the designer), log-on input
+        /// and filters.
         /// </summary>
         public static bool IsEditingType(this MobileObjectViewType viewType)
-            => viewType == MobileObjectViewType.New || viewType == MobileObjectViewType.Edit || viewType.IsFilterType();
+        {
+            switch (viewType)
+            {
+                case MobileObjectViewType.New:
+                case MobileObjectViewType.Edit:
+                case MobileObjectViewType.EDIT:
+                case MobileObjectViewType.InteractiveEdit:
+                case MobileObjectViewType.ItemDetailsExtended:
+                case MobileObjectViewType.GridViewRowDesignerInEdit:
+                case MobileObjectViewType.Input:
+                case MobileObjectViewType.LogOnChange:
+                    return true;
+                default:
+                    return viewType.IsFilterType();
+            }
+        }
 
         #endregion
 
