@@ -146,6 +146,21 @@ namespace Evdanex.AppStudio.Tests
 		}
 
 		[Fact]
+		public void ViewItemOfAnUnknownPropertyIsAWarning()
+		{
+			var app = CreateApplication();
+			var item = new ViewItemData("Phone", 0, 1);
+			app.GetObject("Customer").Views[0].ViewTabs[0].ViewSections[0].ViewItems.Add(item);
+
+			var mav = app.Validate(null);
+
+			var finding = Assert.Single(mav.Items);
+			Assert.False(finding.IsError);
+			Assert.Same(item, finding.Object);
+			Assert.Equal(0, mav.ErrorsCount);
+		}
+
+		[Fact]
 		public void DuplicateObjectNamesAreReported()
 		{
 			var app = CreateApplication();

@@ -608,12 +608,17 @@ namespace Evdanex.AppStudio.Model
 				MobileObject = this,
 				IsCreated = true,
 			};
+			await SetDefaultValuesAsync(di).ConfigureAwait(false);
+			return di;
+		}
+
+		private static async Task SetDefaultValuesAsync(DataItem di)
+		{
 			foreach (var dip in di.Properties)
 			{
 				if (!dip.Metadata.IsCalculated)
 					await dip.SetDefaultValueAsync(true).ConfigureAwait(false);
 			}
-			return di;
 		}
 
 		public Task<DataItem> CreateFilterItemAsync(MobileHost mobileHost)
@@ -623,9 +628,9 @@ namespace Evdanex.AppStudio.Model
 
 		/// <summary>
 		/// Creates a filter record: a record of this object whose properties are the filter
-		/// properties.
+		/// properties, each at its default (the state CleanFilterAsync returns to).
 		/// </summary>
-		public Task<DataItem> CreateFilterItemAsync(bool cacheInstance, MobileHost mobileHost)
+		public async Task<DataItem> CreateFilterItemAsync(bool cacheInstance, MobileHost mobileHost)
 		{
 			var di = new DataItem
 			{
@@ -633,7 +638,8 @@ namespace Evdanex.AppStudio.Model
 				MobileObject = this,
 				IsFilterItem = true,
 			};
-			return Task.FromResult(di);
+			await SetDefaultValuesAsync(di).ConfigureAwait(false);
+			return di;
 		}
 		#endregion
 
@@ -679,8 +685,8 @@ namespace Evdanex.AppStudio.Model
 
 		#region // Validate
 		/// <summary>
-		/// Validates the object's properties, views and navigation paths; problems are reported
-		/// through mav.
+		/// Validates the object's properties, navigation paths, list views and the items of its
+		/// views; problems are reported through mav.
 		/// </summary>
 		public void Validate(MobileApplicationValidation mav)
 		{
@@ -715,6 +721,24 @@ namespace Evdanex.AppStudio.Model
 				{
 					if (lv.Query?.ObjectName != null)
 						mav.Application.GetObjectForValidate(lv.Query.ObjectName, vri => { vri.Object = lv; action(vri); });
+				}
+
+				// Views show nothing for items naming a property or path the object lacks, so
+				// these are warnings.
+				foreach (var view in Views)
+				{
+					var isFilter = view.ViewType.IsFilterType();
+					foreach (var vi in view.GetAllViewItems())
+					{
+						string missing = null;
+						if (vi is ViewItemData vid && vid.PropertyName != null
+							&& (isFilter ? GetFilterProperty(vid.PropertyName) ?? GetProperty(vid.PropertyName, false) : GetProperty(vid.PropertyName, false)) == null)
+							missing = vid.PropertyName;
+						else if (vi is ViewItemNavigationPath vinp && vinp.PathName != null && GetNavigationPath(vinp.PathName) == null)
+							missing = vinp.PathName;
+						if (missing != null)
+							action(new MobileApplicationValidationResultItem { IsError = false, Code = MobileApplicationValidationCode.Missing, Object = vi, Message = missing });
+					}
 				}
 			}
 			finally
