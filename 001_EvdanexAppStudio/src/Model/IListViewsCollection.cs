@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Evdanex.AppStudio.Model
 {
@@ -11,5 +12,13 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         MobileObjectViewType? DefaultViewType { get; set; }
         string DefaultViewName { get; set; }
+
+        /// <summary>
+        /// The default list view; app lets a collection fall back to the list views of the object
+        /// it leads to.
+        /// </summary>
+        MobileObjectListView GetDefaultListView(MobileApplication app);
+
+        MobileObjectListView GetListView(string name) => ListViews.FirstOrDefault(lv => lv.Name == name);
     }
 }
