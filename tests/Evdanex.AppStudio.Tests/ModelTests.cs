@@ -220,6 +220,25 @@ namespace Evdanex.AppStudio.Tests
 			Assert.Equal("Anonymous", await di.GetStringAsync("Name"));
 		}
 
+		[Fact]
+		public void RefreshFromTheDataSourceKeepsTheDesign()
+		{
+			var designed = CreateApplication();
+			var generated = CreateApplication();
+			generated.GetObject("Customer").Properties.Add(new MobileObjectProperty { Name = "Email", Type = MobileObjectType.Text });
+			generated.GetObject("Customer").Views.Clear();
+			generated.Objects.Add(new MobileObject { Name = "Invoice" });
+			var view = designed.GetObject("Customer").Views.Single();
+
+			Assert.True(designed.Refresh(generated, new[] { "Customer", "Invoice" }, addMissing: true, keepDesign: true));
+
+			var customer = designed.GetObject("Customer");
+			Assert.Equal(new[] { "Id", "Name", "Email" }, customer.Properties.Select(p => p.Name));
+			Assert.Same(view, customer.Views.Single());
+			Assert.NotNull(designed.GetObject("Invoice", false));
+			Assert.False(designed.Refresh(generated, new[] { "Customer" }, addMissing: true, keepDesign: true));
+		}
+
 		[Theory]
 		[InlineData("Platform:Android;Size:Small", "", true)]
 		[InlineData("Platform:Android;Size:Small", "Platform:Android", true)]

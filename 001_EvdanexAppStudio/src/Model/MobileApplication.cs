@@ -186,6 +186,48 @@ namespace Evdanex.AppStudio.Model
 			};
 		}
 
+		/// <summary>
+		/// Takes the named objects from a definition generated again from the data source. With
+		/// addMissing, objects this definition lacks are added. With keepDesign, objects it has
+		/// keep their design and only gain the properties they lack; without, they are replaced.
+		/// Returns whether anything changed.
+		/// </summary>
+		public bool Refresh(MobileApplication source, IEnumerable<string> objectNames, bool addMissing, bool keepDesign)
+		{
+			var changed = false;
+			foreach (var name in objectNames)
+			{
+				var src = source.GetObject(name, false);
+				if (src == null)
+					continue;
+				var dst = GetObject(name, false);
+				if (dst == null)
+				{
+					if (addMissing)
+					{
+						Objects.Add(DataCryptor.CloneUsingSerialization(src));
+						changed = true;
+					}
+				}
+				else if (!keepDesign)
+				{
+					Objects[Objects.IndexOf(dst)] = DataCryptor.CloneUsingSerialization(src);
+					changed = true;
+				}
+				else
+				{
+					foreach (var op in src.Properties.Where(p => dst.GetProperty(p.Name, false) == null).ToList())
+					{
+						dst.Properties.Add(DataCryptor.CloneUsingSerialization(op));
+						changed = true;
+					}
+				}
+			}
+			if (changed)
+				ClearCache();
+			return changed;
+		}
+
 		public MobileObject GetBuildApplicationSettingsObject()
 		{
 			return GetObject(MobileSystemObjectName.BuildApplicationSettings, false);
