@@ -183,5 +183,26 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal("N2", copied.Format);
             Assert.Equal("Short", copied.GetReferenceViewName("Customer"));
         }
+
+        [Fact]
+        public void ValidationReportsTheItemsWhosePropertyOrPathTheObjectLacks()
+        {
+            var obj = new MobileObject { Name = "Order" };
+            obj.Properties.Add(new MobileObjectProperty { Name = "Number" });
+            obj.NavigationPaths.Add(new NavigationPath { Name = "Lines" });
+            var mav = new MobileApplicationValidation(null) { Application = new MobileApplication(), MobileObject = obj };
+
+            new ViewItemData("Number").Validate(mav, false);
+            new ViewItemNavigationPath { PathName = "Lines" }.Validate(mav, false);
+            Assert.Empty(mav.Items);
+
+            var total = new ViewItemData("Total");
+            total.Validate(mav, false);
+            var notes = new ViewItemNavigationPath { PathName = "Notes" };
+            notes.Validate(mav, false);
+            Assert.Equal(new object[] { total, notes }, mav.Items.Select(i => i.Object).ToArray());
+            Assert.All(mav.Items, i => Assert.Equal(MobileApplicationValidationCode.Missing, i.Code));
+            Assert.All(mav.Items, i => Assert.Same(obj, i.ObjectRoot));
+        }
     }
 }

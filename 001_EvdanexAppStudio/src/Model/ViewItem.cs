@@ -23,6 +23,99 @@ namespace Evdanex.AppStudio.Model
         }
 
         /// <summary>
+        /// Translation id of the item's header (for a text item, of its text); null means the
+        /// kind's default header.
+        /// </summary>
+        [DataMember]
+        public string tidHeader { get; set; }
+
+        private MobileStyle _headerStyle;
+        [DataMember]
+        public MobileStyle HeaderStyle
+        {
+            get { return LazyInitializer.EnsureInitialized(ref _headerStyle, () => new MobileStyle()); }
+            set { _headerStyle = value; }
+        }
+
+        /// <summary>
+        /// The header id of the item alone: its tidHeader, else its caption (for a button, a
+        /// navigation or a file), else its name as a literal text.
+        /// </summary>
+        public string GetTidHeader()
+        {
+            if (!string.IsNullOrEmpty(tidHeader))
+            {
+                return tidHeader;
+            }
+            string caption = null;
+            switch (this)
+            {
+                case ViewItemButton vib: caption = vib.tidDisplayName; break;
+                case ViewItemNavigation vin: caption = vin.tidDisplayName; break;
+                case ViewItemNavigationPath vinp: caption = vinp.tidDisplayName; break;
+                case ViewItemFile vif: caption = vif.tidDisplayName; break;
+            }
+            if (!string.IsNullOrEmpty(caption))
+            {
+                return caption;
+            }
+            return Name == null ? null : "=" + Name;
+        }
+
+        /// <summary>
+        /// The item can be shown with a header (the kinds deriving from HeaderedViewItem).
+        /// </summary>
+        public virtual bool IsHeaderSupported => false;
+
+        /// <summary>
+        /// The header is shown unless a header hint places it nowhere (HeaderLocation.None).
+        /// </summary>
+        public bool IsHeaderVisible => this.GetViewHint<HeaderViewHint>()?.Location != HeaderLocation.None;
+
+        /// <summary>
+        /// The kind of the item.
+        /// </summary>
+        public MobileObjectViewItemType Type
+        {
+            get
+            {
+                switch (this)
+                {
+                    case ViewItemData _: return MobileObjectViewItemType.Data;
+                    case ViewItemButton _: return MobileObjectViewItemType.Button;
+                    case ViewItemNavigation _: return MobileObjectViewItemType.Navigation;
+                    case ViewItemNavigationPath _: return MobileObjectViewItemType.NavigationPath;
+                    case ViewItemText _: return MobileObjectViewItemType.Text;
+                    case ViewItemImage _: return MobileObjectViewItemType.Image;
+                    case ViewItemPartialView _: return MobileObjectViewItemType.PartialView;
+                    case ViewItemFile _: return MobileObjectViewItemType.File;
+                    default: return MobileObjectViewItemType.RichText;
+                }
+            }
+        }
+
+        /// <summary>
+        /// What the item shows, by its kind: the property, path, object, file binding, menu or
+        /// view name; null for a text or an image.
+        /// </summary>
+        public string Name
+        {
+            get
+            {
+                switch (this)
+                {
+                    case ViewItemData vid: return vid.PropertyName;
+                    case ViewItemNavigationPath vinp: return vinp.PathName;
+                    case ViewItemNavigation vin: return vin.ObjectName;
+                    case ViewItemFile vif: return vif.BindingName;
+                    case ViewItemButton vib: return vib.MenuName;
+                    case ViewItemPartialView vipv: return vipv.ViewName;
+                    default: return null;
+                }
+            }
+        }
+
+        /// <summary>
         /// Name of a style of the theme (or a "Tile:"/"Grid:" view style) the item is shown with.
         /// </summary>
         [DataMember]
@@ -97,6 +190,28 @@ namespace Evdanex.AppStudio.Model
                 return null;
             }
             return di?.MobileHost?.Translator[tidToolTip] ?? tidToolTip;
+        }
+
+        /// <summary>
+        /// Checks the item against the application (mav.Application) and the object of its view
+        /// (mav.MobileObject); problems are added to mav.Items. isFilter: the view is a filter
+        /// view, whose items may show the object's filter properties.
+        /// </summary>
+        public virtual void Validate(MobileApplicationValidation mav, bool isFilter)
+        {
+            Style.Validate(mav, this, nameof(Style));
+            HeaderStyle.Validate(mav, this, nameof(HeaderStyle));
+        }
+
+        /// <summary>
+        /// Reports a problem found by a validation of something the item refers to, as a problem
+        /// of the item.
+        /// </summary>
+        protected void AddValidationItem(MobileApplicationValidation mav, MobileApplicationValidationResultItem vri)
+        {
+            vri.Object = this;
+            vri.ObjectRoot = vri.ObjectRoot ?? mav.MobileObject;
+            mav.Items.Add(vri);
         }
 
         /// <summary>

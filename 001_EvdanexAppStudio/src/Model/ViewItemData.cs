@@ -280,6 +280,28 @@ namespace Evdanex.AppStudio.Model
         }
 
         /// <summary>
+        /// The item's style makes it read-only.
+        /// </summary>
+        public bool IsReadOnly => Style.IsReadOnly == true;
+
+        /// <summary>
+        /// The item is shown: its style does not hide it.
+        /// </summary>
+        public bool IsEnabled => Style.IsVisible != false;
+
+        /// <summary>
+        /// Also checks that the property exists: in the Settings object for a settings item, else
+        /// in the view's object (among its filter properties on a filter view).
+        /// </summary>
+        public override void Validate(MobileApplicationValidation mav, bool isFilter)
+        {
+            base.Validate(mav, isFilter);
+            DataStyle.Validate(mav, this, nameof(DataStyle));
+            var obj = IsSettings ? mav.Application?.GetObject(MobileSystemObjectName.Settings, false) : mav.MobileObject;
+            obj?.GetPropertyForValidate(PropertyName, vri => AddValidationItem(mav, vri), isFilter && !IsSettings);
+        }
+
+        /// <summary>
         /// Makes the item's style follow the property: a read-only (calculated, not always
         /// editable) property gives a read-only item unless the style says otherwise.
         /// </summary>

@@ -40,6 +40,16 @@ namespace Evdanex.AppStudio.Model
         public ViewItemNavigationPath ConvertedViewItemNavigationPath { get; set; }
 
         /// <summary>
+        /// Also checks that the application has the object, and the item's parameters.
+        /// </summary>
+        public override void Validate(MobileApplicationValidation mav, bool isFilter)
+        {
+            base.Validate(mav, isFilter);
+            mav.Application?.GetObjectForValidate(ObjectName, vri => AddValidationItem(mav, vri));
+            Parameters.Validate(mav, vri => AddValidationItem(mav, vri), isFilter);
+        }
+
+        /// <summary>
         /// The item's caption id: its own, else the object's list name, else the object's name as
         /// a literal text.
         /// </summary>

@@ -90,6 +90,23 @@ namespace Evdanex.AppStudio.Model
         public ViewItemNavigation ConvertedViewItemNavigation { get; set; }
 
         /// <summary>
+        /// Also checks that the view's object has the path, and the item's parameters.
+        /// </summary>
+        public override void Validate(MobileApplicationValidation mav, bool isFilter)
+        {
+            base.Validate(mav, isFilter);
+            if (mav.MobileObject != null && mav.MobileObject.GetNavigationPath(PathName) == null)
+            {
+                AddValidationItem(mav, new MobileApplicationValidationResultItem
+                {
+                    Code = MobileApplicationValidationCode.Missing,
+                    Message = PathName,
+                });
+            }
+            Parameters.Validate(mav, vri => AddValidationItem(mav, vri), isFilter);
+        }
+
+        /// <summary>
         /// The item's caption id: its own, else the path's, else the path's name as a literal text.
         /// </summary>
         public string GetActualTidDisplayName(NavigationPath np)

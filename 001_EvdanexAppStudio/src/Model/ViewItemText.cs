@@ -4,14 +4,12 @@ using System.Runtime.Serialization;
 namespace Evdanex.AppStudio.Model
 {
     /// <summary>
-    /// A fixed text (a label) of the view: tidHeader is the translation id of the text.
+    /// A fixed text (a label) of the view: tidHeader is the translation id of the text, which is
+    /// not shown as a header.
     /// </summary>
     [DataContract]
     public class ViewItemText : ViewItem
     {
-        [DataMember]
-        public string tidHeader { get; set; }
-
 
         [DataMember, DefaultValue(true)]
         public bool IsHeaderTextSelectionEnabled { get; set; } = true;
