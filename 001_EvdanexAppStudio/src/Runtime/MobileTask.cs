@@ -322,6 +322,8 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         private const string SystemActionDialogUpdate = "DialogUpdate";
+        private const string SystemActionCreateRelationCommit = "CreateDataItem.MxN.Commit";
+        private const string SystemActionCreateRelationRollback = "CreateDataItem.MxN.Rollback";
 
         /// <summary>
         /// Runs a system action built by MobileAction.BuildSystemAction ("Name=…&amp;…").
@@ -351,23 +353,21 @@ namespace Evdanex.AppStudio.Runtime
                         await di.EndEditAsync().ConfigureAwait(false);
                     }
                     return null;
-                case "System.Synchronize":
-                    await _mh.Data.SynchronizeAsync().ConfigureAwait(false);
-                    return null;
-                case "System.Home":
-                    NavigateToHome();
-                    return null;
-                case "System.Back":
-                    NavigateBack();
-                    return null;
-                case "System.Settings":
-                    NavigateToSettings();
-                    return null;
-                case "System.LogOff":
-                    _mh.LogOff();
-                    return null;
-                case "System.Print":
-                    _mh.PrintCurrentDataItem();
+                case SystemActionCreateRelationCommit:
+                case SystemActionCreateRelationRollback:
+                    // The link record of a new record of an M:N list, created before the new
+                    // record's page opened: kept when that page commits, dropped when it cancels.
+                    var relation = await _mh.Data.GetDataItemAsync(int.Parse(qs["id"])).ConfigureAwait(false);
+                    if (relation == null) return null;
+                    if (name == SystemActionCreateRelationCommit) {
+                        if (relation.IsEditing) await relation.EndEditAsync().ConfigureAwait(false);
+                    }
+                    else if (relation.IsEditing) {
+                        await relation.CancelEditAsync().ConfigureAwait(false);
+                    }
+                    else if (relation.IsPersistent) {
+                        await relation.DeleteAsync().ConfigureAwait(false);
+                    }
                     return null;
                 default:
                     throw MobileException.CreateError($"System action '{name}' not found.");
