@@ -90,9 +90,6 @@ namespace Evdanex.AppStudio.Tests
     }
 }
 
-// The runtime services need the core they drive (MobileApplication, DataItem, LocalCache …) in
-// the normal build; until then, define MODEL_IN_BUILD to compile these tests.
-#if MODEL_IN_BUILD
 namespace Evdanex.AppStudio.Tests
 {
     using System.Collections.Generic;
@@ -488,4 +485,3 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 }
-#endif
