@@ -365,6 +365,11 @@ namespace Evdanex.AppStudio.Runtime
             {
                 return;
             }
+            // Records created hidden (Creator "IsHidden") are kept out of the lists.
+            if (di.MobileHost?.ApplicationService?.IsItemHidden(di.Id) == true)
+            {
+                return;
+            }
 
             var hasCurrentPage = false;
             lock (_pageListCache)
