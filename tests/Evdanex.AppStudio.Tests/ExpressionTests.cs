@@ -1,7 +1,3 @@
-// The activities (Expression, Activity, Sequence, Setter …) compile only together with the runtime
-// core they use (DataItem, MobileHost, MobileData …). Until that core is in the normal build,
-// define ACTIVITIES_IN_BUILD to compile these tests.
-#if ACTIVITIES_IN_BUILD
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -173,4 +169,3 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 }
-#endif
