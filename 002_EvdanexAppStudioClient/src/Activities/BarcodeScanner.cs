@@ -78,14 +78,14 @@ namespace Evdanex.AppStudio.Client.Activities
                             MobileBarcodeScanningOptions options = null;
                             if (allowedFormats != null)
                             {
-                                var list = new List<BarcodeFormat>();
+                                var list = new List<ZXing.BarcodeFormat>();
                                 // Entries are trimmed and parsed case-sensitively; unknown names
                                 // are dropped. "QR_CODE, foo" gives only QR_CODE, and if every
                                 // entry is dropped the list is empty.
                                 foreach (var aFormat in allowedFormats.Split(','))
                                 {
                                     var format = aFormat.Trim();
-                                    if (!string.IsNullOrWhiteSpace(format) && Enum.TryParse(format, false, out BarcodeFormat barFormat))
+                                    if (!string.IsNullOrWhiteSpace(format) && Enum.TryParse(format, false, out ZXing.BarcodeFormat barFormat))
                                     {
                                         list.Add(barFormat);
                                     }
@@ -111,7 +111,7 @@ namespace Evdanex.AppStudio.Client.Activities
                             {
                                 return new Barcode()
                                 {
-                                    Format = result.BarcodeFormat,
+                                    Format = (Evdanex.AppStudio.Runtime.Model.BarcodeFormat)result.BarcodeFormat,
                                     Text = result.Text
                                 };
                             }
