@@ -54,6 +54,7 @@ namespace Evdanex.AppStudio.Client.Views
                     item.SetRowSpan(glh.RowSpan);
             }
 
+#if REPEATED_MEMBER // BuildViewItemAsync is built from DynamicView.Section.2.cs
             /// <summary>
             /// Internal items are built directly. Other items are first resolved through
             /// AsReference, and a referenced view becomes a nested DynamicView that gets a cloned
@@ -94,6 +95,7 @@ namespace Evdanex.AppStudio.Client.Views
                     return item;
                 }
             }
+#endif
 
             private DesignerItem CreateDesignerItem(ViewItem vi)
             {

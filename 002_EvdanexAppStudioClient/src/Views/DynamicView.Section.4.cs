@@ -17,6 +17,8 @@ using System.Linq;
 using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using Xamarin.Forms;
+using NavigationParameters = Evdanex.AppStudio.Model.NavigationPath;
+using ViewBuilderContext = Evdanex.AppStudio.Client.Builders.ViewBuilderCache;
 
 namespace Evdanex.AppStudio.Client.Views
 {
@@ -30,7 +32,7 @@ namespace Evdanex.AppStudio.Client.Views
             /// style and whether all data is loaded. It returns null when an on-demand section is
             /// built outside the designer.
             /// </summary>
-            async Task<View> BuildVisualTreeAsync(NavigationParameters np, ViewItemNavigationPath vi, ViewBuilderContext vbc, ViewSettings vs, Section viewSection, bool isOnDemand)
+            async Task<View> BuildViewItemNavigationPathEmbeddedListAsync(ViewItemNavigationPath vi, NavigationParameters np, ViewBuilderContext vbc, string sId, bool isOnDemand, ViewSettings vs, IViewSection viewSection)
             {
                 var mh = _di.MobileHost;
                 var isDesigned = mh.IsDesigned;

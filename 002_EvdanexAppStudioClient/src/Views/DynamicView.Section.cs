@@ -161,6 +161,7 @@ namespace Evdanex.AppStudio.Client.Views
         return v;
       }
 
+#if REPEATED_MEMBER // GridItem is built from DynamicView.Section.2.cs
       private class GridItem
       {
         public ViewBuilderCache ViewBuilderCache { get; set; }
@@ -169,6 +170,7 @@ namespace Evdanex.AppStudio.Client.Views
 
         public LayoutSettings LayoutSettings { get; set; }
       }
+#endif
     }
   }
 }
