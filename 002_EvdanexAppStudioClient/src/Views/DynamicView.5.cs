@@ -14,6 +14,8 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Threading;
+using MobileItem = Evdanex.AppStudio.Client.ViewModels.ItemViewModel;
+using MobileObjectViewTailoring = Evdanex.AppStudio.Runtime.Tailor;
 
 namespace Evdanex.AppStudio.Client.Views
 {
@@ -23,7 +25,7 @@ namespace Evdanex.AppStudio.Client.Views
 		/// Rebuilds Content from the current item, view type, name, forced view and settings. Any
 		/// exception is reported as an error message and never propagates to the caller.
 		/// </summary>
-		public async System.Threading.Tasks.Task OnDataItemChangedHandlerAsync()
+		public async System.Threading.Tasks.Task BuildViewAsync()
 		{
 			MobileItem item;
 			MobileObjectViewType viewType;
