@@ -233,15 +233,16 @@ namespace Evdanex.AppStudio.Model
 		public bool QuickFindOnChange { get; set; }
 
 		/// <summary>
-		/// Joins the display names of the named properties with the separator.
+		/// Joins the names of the selected properties, translated when a host is given, with the
+		/// separator (", " when none is given).
 		/// </summary>
-		public string GetPropertyListAsText(IEnumerable<string> propertyNames, MobileHost mh, string separator, bool isFilter)
+		public string GetPropertyListAsText(Func<MobileObject, IEnumerable<string>> selectPropertyNames, MobileHost mh, string separator, bool isFilter)
 		{
-			var names = propertyNames
-				.Select(n => isFilter ? GetFilterProperty(n) : GetProperty(n, false))
+			var names = (selectPropertyNames(this) ?? Enumerable.Empty<string>())
+				.Select(n => isFilter ? GetFilterProperty(n) ?? GetProperty(n, false) : GetProperty(n, false))
 				.Where(p => p != null)
-				.Select(p => mh?.Translator[p.tidDisplayName ?? p.Name] ?? p.Name);
-			return string.Join(separator, names);
+				.Select(p => mh == null ? p.Name : mh.Translator[p.tidDisplayName ?? p.Name]);
+			return string.Join(separator ?? ", ", names);
 		}
 		#endregion
 
@@ -263,17 +264,20 @@ namespace Evdanex.AppStudio.Model
 			return Views.FirstOrDefault(v => v.ViewType == type && v.Name == name && (subName == null || v.SubName == subName));
 		}
 
+		/// <summary>
+		/// The name of the first view of the type; null when it is unnamed or there is none.
+		/// </summary>
 		public string GetViewName(MobileObjectViewType type)
 		{
-			return GetView(type)?.Name;
+			return Views.FirstOrDefault(v => v.ViewType == type)?.Name;
 		}
 
 		/// <summary>
-		/// The New view, or the Edit view when the object has no New view of that name.
+		/// A new view of the type with the default layout for this object, not added to Views.
 		/// </summary>
-		public MobileObjectView GetNewView(string name = null)
+		public MobileObjectView GetNewView(MobileObjectViewType type)
 		{
-			return GetView(MobileObjectViewType.New, name) ?? GetView(MobileObjectViewType.Edit, name);
+			return CreateDefaultView(type);
 		}
 
 		public MobileObjectView CreateDefaultView(MobileObjectViewType type, string name = null)
@@ -283,10 +287,17 @@ namespace Evdanex.AppStudio.Model
 			return view;
 		}
 
-		public MobileObjectView AddView(MobileObjectViewType type, string name, string subName = null, bool addViewItems = true)
+		public MobileObjectView AddView(MobileObjectViewType type, string name)
 		{
-			var view = new MobileObjectView { ViewType = type, Name = name, SubName = subName };
-			view.SetDefaultView(this, addViewItems);
+			return AddView(type, null, null, name);
+		}
+
+		/// <summary>
+		/// Adds an empty view; the caller lays it out (SetDefaultView).
+		/// </summary>
+		public MobileObjectView AddView(MobileObjectViewType type, Filter itemSubTypeCriteria, string subName, string name)
+		{
+			var view = new MobileObjectView { ViewType = type, Name = name, SubName = subName, ItemSubTypeCriteria = itemSubTypeCriteria };
 			Views.Add(view);
 			return view;
 		}
@@ -537,6 +548,9 @@ namespace Evdanex.AppStudio.Model
 			set => _availablePermissions = value;
 		}
 
+		/// <summary>
+		/// The permissions of the object's records (the designer's name for AvailablePermissions).
+		/// </summary>
 		public List<MobilePermission> Permissions => AvailablePermissions;
 
 		public MobilePermission GetPermissionObject(MobilePermissionName name, string specialName)
