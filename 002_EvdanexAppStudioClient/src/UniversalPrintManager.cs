@@ -21,6 +21,8 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
 using Xamarin.Forms;
+using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
+using Picker = Evdanex.AppStudio.Client.Views.Picker;
 
 namespace Evdanex.AppStudio.Client
 {

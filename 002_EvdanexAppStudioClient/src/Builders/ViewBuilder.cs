@@ -33,6 +33,7 @@ namespace Evdanex.AppStudio.Client.Builders
         internal static Thickness Default_BorderThickness = new Thickness(2, 2, 2, 2);
         internal static Thickness Default_Margin = new Thickness(4, 4, 4, 4);
         internal static MobileSolidColorBrush EvdanexColorBrush { get; } = new MobileSolidColorBrush("#FF51ACCA");
+        internal static Color EvdanexColor { get; } = Color.FromHex("#FF51ACCA");
 
         public static void ConfigureEditorSize(View v)
         {

@@ -19,6 +19,9 @@ using Evdanex.AppStudio.Client.Views.Internal;
 using System.Text;
 using Evdanex.AppStudio.Client.Helpers;
 using System.Reactive;
+using Editor = Xamarin.Forms.Editor;
+using Entry = Xamarin.Forms.Entry;
+using Layout = Xamarin.Forms.Layout;
 
 namespace Evdanex.AppStudio.Client.Extensions
 {

@@ -7,6 +7,8 @@ using static Evdanex.AppStudio.Client.Extensions.ViewExtensions;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
+using Layout = Xamarin.Forms.Layout;
+using Label = Xamarin.Forms.Label;
 
 namespace Evdanex.AppStudio.Client.Helpers
 {

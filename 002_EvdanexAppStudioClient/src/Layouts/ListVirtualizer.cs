@@ -12,6 +12,8 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Threading;
 using TouchTracking;
 using Xamarin.Forms;
+using Editor = Xamarin.Forms.Editor;
+using Entry = Xamarin.Forms.Entry;
 
 namespace Evdanex.AppStudio.Client.Layouts
 {

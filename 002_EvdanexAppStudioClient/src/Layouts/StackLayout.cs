@@ -225,7 +225,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                                                width,
                                                childInfo.Size.Height);
 
-                    Layout.LayoutChildIntoBoundingRegion(childInfo.View, region);
+                    Xamarin.Forms.Layout.LayoutChildIntoBoundingRegion(childInfo.View, region);
                 }
             }
             else
@@ -239,7 +239,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                                                childInfo.Size.Width,
                                                height);
 
-                    Layout.LayoutChildIntoBoundingRegion(childInfo.View, region);
+                    Xamarin.Forms.Layout.LayoutChildIntoBoundingRegion(childInfo.View, region);
                 }
             }
         }

@@ -16,7 +16,7 @@ namespace Evdanex.AppStudio.Client.Pages
             InitializeComponent();
             // SetRoot needs the named elements, so it can only run after InitializeComponent has
             // created them.
-            PageState.SetRoot(Root, PageTitle, RootSeparator, RootSeparator2);
+            PageState.SetRoot(Root, PageTitle, new View[] { RootSeparator, RootSeparator2 });
         }
 
         public class ImageScannerPageState : PageState<ImagePage>

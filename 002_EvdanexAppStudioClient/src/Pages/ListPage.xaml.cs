@@ -41,7 +41,7 @@ namespace Evdanex.AppStudio.Client.Pages
             // already reach it.
             this.PageState = new ListPageState(this);
             this.InitializeComponent();
-            this.PageState.SetRoot(this.Root, null, this.RootFooterSeparator);
+            this.PageState.SetRoot(this.Root, null, new View[] { this.RootFooterSeparator });
             // Panels start hidden and fade in once the view model is bound, avoiding a flash of
             // unbound content.
             this.PanelFilterList.FadeInSafeInit();

@@ -27,7 +27,7 @@ namespace Evdanex.AppStudio.Client.Pages
 
             InitializeComponent();
 
-            PageState.SetRoot(Root, null, RootSeparator);
+            PageState.SetRoot(Root, null, new View[] { RootSeparator });
 
             PageTitle.Text = ApplicationManager.ApplicationName;
 

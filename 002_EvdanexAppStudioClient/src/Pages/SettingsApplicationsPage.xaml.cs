@@ -22,7 +22,7 @@ namespace Evdanex.AppStudio.Client.Pages
 			PageState = new SettingsApplicationsPageState(this);
 			InitializeComponent();
 			// Root and separator must exist, so this runs after InitializeComponent.
-			PageState.SetRoot(Root, null, RootSeparator);
+			PageState.SetRoot(Root, null, new View[] { RootSeparator });
 			// The title shows the application name until load replaces it with the translated
 			// heading.
 			PageTitle.Text = ApplicationManager.ApplicationName;

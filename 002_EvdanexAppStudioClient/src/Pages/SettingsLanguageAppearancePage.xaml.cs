@@ -23,7 +23,7 @@ namespace Evdanex.AppStudio.Client.Pages
 		{
 			PageState = new SettingsLanguageAppearancePageState(this);
 			InitializeComponent();
-			PageState.SetRoot(Root, null, RootSeparator);
+			PageState.SetRoot(Root, null, new View[] { RootSeparator });
 			PageTitle.Text = ApplicationManager.ApplicationName;
 		}
 

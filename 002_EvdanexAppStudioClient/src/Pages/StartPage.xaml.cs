@@ -28,7 +28,7 @@ namespace Evdanex.AppStudio.Client.Pages
 			this.InitializeComponent();
 
 			// Root page -> map all important elements
-			this.PageState.SetRoot(this.Root, null, this.RootSeparator);
+			this.PageState.SetRoot(this.Root, null, new View[] { this.RootSeparator });
 			this.PageTitle.Text = ApplicationManager.ApplicationName;
 		}
 

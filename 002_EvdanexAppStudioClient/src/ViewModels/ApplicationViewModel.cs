@@ -8,7 +8,6 @@ using TimeZoneConverter;
 using Evdanex.AppStudio.Extensions;
 using ZXing;
 using Evdanex.AppStudio.Threading;
-using static Evdanex.AppStudio.Runtime.Utils.StringsHelper;
 using Evdanex.AppStudio.Client.Extensions;
 
 namespace Evdanex.AppStudio.Client.ViewModels

@@ -9,7 +9,6 @@ using TimeZoneConverter;
 using Evdanex.AppStudio.Extensions;
 using ZXing;
 using Evdanex.AppStudio.Threading;
-using static Evdanex.AppStudio.Runtime.Utils.StringsHelper;
 using Evdanex.AppStudio.Client.Extensions;
 using System.Runtime.CompilerServices;
 using static Evdanex.AppStudio.Runtime.MobileHost;

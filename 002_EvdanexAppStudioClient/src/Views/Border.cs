@@ -13,6 +13,8 @@ namespace Evdanex.AppStudio.Client.Views
 {
     public partial class Border : ContentView
     {
+        private Color _borderColor;
+        private Color _lastBorderColor;
         private Thickness _borderThickness;
         private View _content;
         private readonly DelayedTaskAggregator _dtaInvalidateView;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Xamarin.Forms;
-using static Evdanex.AppStudio.Runtime.Globalization;
 using SkiaSharp;
 using Evdanex.AppStudio.Runtime;
 

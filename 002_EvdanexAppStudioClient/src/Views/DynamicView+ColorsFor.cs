@@ -7,6 +7,9 @@ namespace Evdanex.AppStudio.Client.Views
 	/// </summary>
 	public partial class DynamicView
 	{
+		private Color _backgroundColorFromMouseOver = Color.Default;
+		private Color _backgroundColorFromSelection = Color.Default;
+		private Color _backgroundColorFromStyle = Color.Default;
 		/// <summary>
 		/// Each of the three colour sources recomputes the shown background whenever it is set,
 		/// even to the same value.

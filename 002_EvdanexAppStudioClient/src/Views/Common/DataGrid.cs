@@ -772,30 +772,30 @@ namespace Evdanex.AppStudio.Client.Views.Common
             {
                 var changed = false;
 
-                // Fill alignment is turned into Start inside grid cells. The layout is cloned
+                // Stretch alignment is turned into Left/Top inside grid cells. The layout is cloned
                 // before the change so the shared style's layout is not modified, and it is cloned
                 // only once even when both axes change.
-                if (layout.VerticalAlignment == MobileStyleLayout.VerticalAlignmentEnum.Fill)
+                if (layout.VerticalAlignment == MobileStyleLayout.VerticalAlignmentEnum.Stretch)
                 {
                     layout = layout.Clone();
                     changed = true;
-                    layout.VerticalAlignment = MobileStyleLayout.VerticalAlignmentEnum.Start;
+                    layout.VerticalAlignment = MobileStyleLayout.VerticalAlignmentEnum.Top;
                 }
-                if (layout.HorizontalAlignment == MobileStyleLayout.HorizontalAlignmentEnum.Fill)
+                if (layout.HorizontalAlignment == MobileStyleLayout.HorizontalAlignmentEnum.Stretch)
                 {
                     if (!changed)
                     {
                         layout = layout.Clone();
                     }
-                    layout.HorizontalAlignment = MobileStyleLayout.HorizontalAlignmentEnum.Start;
+                    layout.HorizontalAlignment = MobileStyleLayout.HorizontalAlignmentEnum.Left;
                 }
             }
             else
             {
                 layout = new MobileStyleLayout
                 {
-                    VerticalAlignment = MobileStyleLayout.VerticalAlignmentEnum.Start,
-                    HorizontalAlignment = MobileStyleLayout.HorizontalAlignmentEnum.Start,
+                    VerticalAlignment = MobileStyleLayout.VerticalAlignmentEnum.Top,
+                    HorizontalAlignment = MobileStyleLayout.HorizontalAlignmentEnum.Left,
                 };
             }
 

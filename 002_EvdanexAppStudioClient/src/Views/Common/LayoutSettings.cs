@@ -193,7 +193,6 @@ namespace Evdanex.AppStudio.Client.Views.Common
             {
                 switch (layout.VerticalAlignment)
                 {
-                    case MobileStyleLayout.VerticalAlignmentEnum.Fill:
                     case MobileStyleLayout.VerticalAlignmentEnum.Stretch:
                         ss.RowHeight = GridLength.Star;
                         break;
@@ -203,7 +202,6 @@ namespace Evdanex.AppStudio.Client.Views.Common
                 }
                 switch (layout.HorizontalAlignment)
                 {
-                    case MobileStyleLayout.HorizontalAlignmentEnum.Fill:
                     case MobileStyleLayout.HorizontalAlignmentEnum.Stretch:
                         ss.ColumnWidth = GridLength.Star;
                         break;
