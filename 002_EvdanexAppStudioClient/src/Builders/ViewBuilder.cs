@@ -17,6 +17,8 @@ using static Evdanex.AppStudio.Runtime.Model.SystemSettings;
 using Evdanex.AppStudio.Client.Extensions;
 using Evdanex.AppStudio.Threading;
 using static Evdanex.AppStudio.Runtime.MobileHost;
+using Editor = Xamarin.Forms.Editor;
+using Entry = Xamarin.Forms.Entry;
 
 namespace Evdanex.AppStudio.Client.Builders
 {
@@ -34,6 +36,8 @@ namespace Evdanex.AppStudio.Client.Builders
         internal static Thickness Default_Margin = new Thickness(4, 4, 4, 4);
         internal static MobileSolidColorBrush EvdanexColorBrush { get; } = new MobileSolidColorBrush("#FF51ACCA");
         internal static Color EvdanexColor { get; } = Color.FromHex("#FF51ACCA");
+        /// <summary>The colour of the pages' separator lines.</summary>
+        internal static Color DefaultSeparatorColor { get; } = Color.FromHex("#CCCCCC");
 
         public static void ConfigureEditorSize(View v)
         {

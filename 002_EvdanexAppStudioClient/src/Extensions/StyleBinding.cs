@@ -9,6 +9,8 @@ using Evdanex.AppStudio.Client.Views.Internal;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Threading;
+using Editor = Xamarin.Forms.Editor;
+using Entry = Xamarin.Forms.Entry;
 
 namespace Evdanex.AppStudio.Client.Extensions
 {

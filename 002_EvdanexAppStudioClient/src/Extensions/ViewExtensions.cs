@@ -201,6 +201,14 @@ namespace Evdanex.AppStudio.Client.Extensions
             }
             return new GridLength(ViewBuilder.GetScaledValue(gl.Value, gl.IsSizeFixed));
         }
+        // Grid placement of a view inside a SmartGrid (or Grid), in the form the views call it.
+        public static void SetRow(this View v, int row) => Grid.SetRow(v, row);
+        public static void SetColumn(this View v, int column) => Grid.SetColumn(v, column);
+        public static void SetRowSpan(this View v, int rowSpan) => Grid.SetRowSpan(v, rowSpan);
+        public static void SetColumnSpan(this View v, int columnSpan) => Grid.SetColumnSpan(v, columnSpan);
+        public static void ConfigureEditorSize(this View v) => ViewBuilder.ConfigureEditorSize(v);
+        public static void ConfigureFontSize(this View v) => ViewBuilder.ConfigureFontSize(v);
+
         public static IDisposable SubscribeToSizeChangedEvent(this View fe, Action action)
         {
             return new WeakEvent<View, EventHandler, EventArgs>(

@@ -1023,6 +1023,32 @@ namespace Evdanex.AppStudio.Client.Layouts
             Children.Add(view);
         }
 
+        /// <summary>
+        /// Appends a row and puts the child added last into it, so children added one after
+        /// another with a row each stack downwards.
+        /// </summary>
+        public void AddRow(RowDefinition rd)
+        {
+            RowDefinitions.Add(rd);
+            if (Children.Count > 0)
+            {
+                Grid.SetRow(Children[Children.Count - 1], RowDefinitions.Count - 1);
+            }
+        }
+
+        public static void SetRow(View view, int row) => Grid.SetRow(view, row);
+        public static void SetColumn(View view, int column) => Grid.SetColumn(view, column);
+
+        /// <summary>
+        /// Attached flag of a child: whether it takes the size its cell gives it (true, the
+        /// default). Views that lay out media bars set it to false; the arrangement here does not
+        /// read it.
+        /// </summary>
+        public static readonly BindableProperty IsStrongLayoutProperty =
+            BindableProperty.CreateAttached("IsStrongLayout", typeof(bool), typeof(SmartGrid), true);
+        public static bool GetIsStrongLayout(BindableObject view) => (bool)view.GetValue(IsStrongLayoutProperty);
+        public static void SetIsStrongLayout(BindableObject view, bool value) => view.SetValue(IsStrongLayoutProperty, value);
+
         #region -- BackgroundView --
         private Color _backgroundColorFromMouseOver;
         /// <inheritdoc />

@@ -268,7 +268,7 @@ namespace Evdanex.AppStudio.Client.Views
 			RootMenu.IsHiddenWhenCollapsed = !isSmallFrameSize;
 			_whenIsMenuButtonVisibleChanged.OnNext(!isSmallFrameSize);
 		}
-		public async void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition, View preview = null)
+		public async void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition = false, View preview = null)
 		{
 			await ShowMenuAsync(menuItems, useTapPosition, preview).ConfigureAwait(false);
 		}
@@ -812,7 +812,7 @@ namespace Evdanex.AppStudio.Client.Views
 			}
 			public bool AllowClose { get; private set; }
 			public IObservable<bool> WhenClosed => _whenClosed;
-			public void Show(View v, bool allowClose, bool isFullScreen = false)
+			public void Show(View v, bool allowClose = true, bool isFullScreen = false)
 			{
 				PageState.Current?.SetPageVisible();
 				if (isFullScreen)

@@ -176,7 +176,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
         }
 
         /// <summary>
-        /// An explicit style layout alignment overrides the Auto flags. Fill or Stretch gives star
+        /// An explicit style layout alignment overrides the Auto flags. Stretch gives star
         /// sizing, anything else gives Auto. A star row height gives Vertical, a star column width
         /// gives Horizontal, both give Both, and neither leaves the orientation null.
         /// </summary>
