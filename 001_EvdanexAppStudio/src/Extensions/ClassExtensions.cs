@@ -266,6 +266,18 @@ namespace Evdanex.AppStudio.Extensions
             return new ActionDisposable(() => source.PropertyChanged -= handler);
         }
 
+        /// <summary>Calls <paramref name="action"/> whenever any of <paramref name="propertyNames"/> changes.</summary>
+        public static IDisposable SubscribeToPropertyChanged(this INotifyPropertyChanged source, string[] propertyNames, Action action)
+        {
+            PropertyChangedEventHandler handler = (s, e) =>
+            {
+                if (string.IsNullOrEmpty(e.PropertyName) || Array.IndexOf(propertyNames, e.PropertyName) >= 0)
+                    action();
+            };
+            source.PropertyChanged += handler;
+            return new ActionDisposable(() => source.PropertyChanged -= handler);
+        }
+
         public static IDisposable SubscribeToCollectionChanged(this INotifyCollectionChanged source, Action<NotifyCollectionChangedEventArgs> action)
         {
             NotifyCollectionChangedEventHandler handler = (s, e) => action(e);

@@ -68,6 +68,8 @@ namespace Evdanex.AppStudio.Model
             WordEllipsis = 3,
             [EnumMember]
             Clip = 4,
+            [EnumMember]
+            Elipsis = 5,
         }
 
         [DataContract]
@@ -81,6 +83,8 @@ namespace Evdanex.AppStudio.Model
             Wrap = 2,
             [EnumMember]
             WrapWholeWords = 3,
+            [EnumMember]
+            Elipsis = 4,
         }
 
         [DataContract]

@@ -76,7 +76,7 @@ namespace Evdanex.AppStudio.Client.Builders
             {
                 case FontSizeEnum.ExtraSmall: return 0.7d;
                 case FontSizeEnum.Small: return 0.85d;
-                case FontSizeEnum.Normal: return 1d;
+                case FontSizeEnum.Medium: return 1d;
                 case FontSizeEnum.Large: return 1.3d;
                 case FontSizeEnum.ExtraLarge: return 1.75d;
             }

@@ -287,7 +287,7 @@ namespace Evdanex.AppStudio.Client.Extensions
                         {
                             vEntry.FontSize = ViewBuilder.GetScaledValue(text.FontSize, text.IsFontSizeFixed);
                         }
-                        if (text.FontWeightName != MobileStyleText.FontWeightEnum.Undefined)
+                        if (text.FontWeightName != MobileStyleText.FontWeightEnum.Default)
                         {
                             var fontFamily = text.FontWeightName.ToFontFamily();
                             if (fontFamily != null)
@@ -329,7 +329,7 @@ namespace Evdanex.AppStudio.Client.Extensions
                         {
                             vEditor.FontSize = ViewBuilder.GetScaledValue(text.FontSize, text.IsFontSizeFixed);
                         }
-                        if (text.FontWeightName != MobileStyleText.FontWeightEnum.Undefined)
+                        if (text.FontWeightName != MobileStyleText.FontWeightEnum.Default)
                         {
                             var fontFamily = text.FontWeightName.ToFontFamily();
                             if (fontFamily != null)
@@ -351,7 +351,7 @@ namespace Evdanex.AppStudio.Client.Extensions
                             {
                                 picker.FontSize = ViewBuilder.GetScaledValue(text.FontSize, text.IsFontSizeFixed);
                             }
-                            if (text.FontWeightName != MobileStyleText.FontWeightEnum.Undefined)
+                            if (text.FontWeightName != MobileStyleText.FontWeightEnum.Default)
                             {
                                 picker.FontWeight = text.FontWeightName;
                                 var fontFamily = text.FontWeightName.ToFontFamily();
@@ -422,14 +422,14 @@ namespace Evdanex.AppStudio.Client.Extensions
         /// </summary>
         private static void ConfigureViewStyleForLabel(Xamarin.Forms.Label vLabel, MobileHost? mh, DataItem? di, MobileStyle ms, MobileStyleText? text)
         {
-            var textWrap = text?.TextWrapping ?? MobileStyleText.TextWrappingEnum.Undefined;
-            if (textWrap == MobileStyleText.TextWrappingEnum.Undefined)
+            var textWrap = text?.TextWrapping ?? MobileStyleText.TextWrappingEnum.Default;
+            if (textWrap == MobileStyleText.TextWrappingEnum.Default)
             {
                 textWrap = MobileStyleText.TextWrappingEnum.NoWrap;
             }
 
-            var textTrimming = text?.TextTrimming ?? MobileStyleText.TextTrimmingEnum.Undefined;
-            if (textTrimming == MobileStyleText.TextTrimmingEnum.Undefined)
+            var textTrimming = text?.TextTrimming ?? MobileStyleText.TextTrimmingEnum.Default;
+            if (textTrimming == MobileStyleText.TextTrimmingEnum.Default)
             {
                 textTrimming = MobileStyleText.TextTrimmingEnum.Clip;
             }
@@ -440,7 +440,7 @@ namespace Evdanex.AppStudio.Client.Extensions
                 {
                     vLabel.FontSize = ViewBuilder.GetScaledValue(text.FontSize, text.IsFontSizeFixed);
                 }
-                if (text.FontWeightName != MobileStyleText.FontWeightEnum.Undefined)
+                if (text.FontWeightName != MobileStyleText.FontWeightEnum.Default)
                 {
                     if (vLabel is Evdanex.AppStudio.Client.Views.Label mLabel)
                     {
@@ -487,10 +487,10 @@ namespace Evdanex.AppStudio.Client.Extensions
                         case MobileStyleText.TextTrimmingEnum.Clip:
                             vLabel.LineBreakMode = LineBreakMode.WordWrap;
                             break;
-                        case MobileStyleText.TextTrimmingEnum.WordElipsis:
+                        case MobileStyleText.TextTrimmingEnum.WordEllipsis:
                             vLabel.LineBreakMode = LineBreakMode.TailTruncation;
                             break;
-                        case MobileStyleText.TextTrimmingEnum.CharacterElipsis:
+                        case MobileStyleText.TextTrimmingEnum.CharacterEllipsis:
                             vLabel.LineBreakMode = LineBreakMode.TailTruncation;
                             break;
                         case MobileStyleText.TextTrimmingEnum.Elipsis:

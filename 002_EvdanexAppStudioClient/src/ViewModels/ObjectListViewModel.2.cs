@@ -977,7 +977,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
             }
         }
 
-        public bool SelectedItemsRemove(Runtime.DataItemReference dir, bool invokeSelectionChanged)
+        public bool SelectedItemsRemove(Runtime.DataItemReference dir, bool invokeSelectionChanged = true)
         {
             var result = false;
             if (dir != null)
@@ -1081,7 +1081,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
             return result;
         }
 
-        public async Task<bool> SelectedItemsAddAsync(Runtime.DataItem di, bool invokeSelectionChanged)
+        public async Task<bool> SelectedItemsAddAsync(Runtime.DataItem di, bool invokeSelectionChanged = true)
         {
             var addedItem = false;
             // The loading placeholder row triggers the next page instead of being selected.
@@ -1100,7 +1100,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
             return addedItem;
         }
 
-        public async Task<bool> SelectedItemsAddAsync(Runtime.DataItemReference dir, bool invokeSelectionChanged)
+        public async Task<bool> SelectedItemsAddAsync(Runtime.DataItemReference dir, bool invokeSelectionChanged = true)
         {
             var addedItem = false;
             // A duplicate is not added, and the incoming reference is disposed.

@@ -227,7 +227,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
          try
          {
             setSerializedState_Busy = true;
-            await SetStateInternalAsync(ssd).ConfigureAwait(false);
+            await FromListStateAsync(ssd).ConfigureAwait(false);
          }
          finally
          {
@@ -248,7 +248,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
             // Deserializing happens inside the lock and under the busy flag, so a failed decode
             // still releases both.
             var ssd = await DataCryptor.DeserializeAsync<SerializedStateData>(data, null).ConfigureAwait(false);
-            await SetStateInternalAsync(ssd).ConfigureAwait(false);
+            await FromListStateAsync(ssd).ConfigureAwait(false);
          }
          finally
          {
@@ -492,7 +492,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                   ObjectList.ClearNotSelectableSelection();
                _selectedView = value;
                if (!ObjectList.IsPreview)
-                  await SetSelectedView_Parameters(value, useParametersCache).ConfigureAwait(false);
+                  await RefreshParametersAsync(value, useParametersCache).ConfigureAwait(false);
             }
          }
 

@@ -2584,7 +2584,7 @@ namespace Evdanex.AppStudio.Client.Views
 			return result;
 		}
 
-		private static readonly Color DefaultInputBorderColor;
+		internal static readonly Color DefaultInputBorderColor;
 		public static double DefaultInputBorderSize = 1;
 		static DataBox()
 		{

@@ -223,7 +223,7 @@ namespace Evdanex.AppStudio.Client.Views
                     // subscriptions of the previous data item, so stale items no longer drive the
                     // sync buttons.
                     HideMoreFlyout();
-                    _sticker.Reset();
+                    Sticker.Reset(_sticker);
                     _spButtons.Children.Clear();
                     _movedToMore.Clear();
 

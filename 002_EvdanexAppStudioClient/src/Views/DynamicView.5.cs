@@ -72,7 +72,7 @@ namespace Evdanex.AppStudio.Client.Views
 
 				// Drops the subscriptions from the previous build, so callbacks tied to the old
 				// item no longer reach this view.
-				_sticker.Reset();
+				Sticker.Reset(_sticker);
 				DisposeEmbeddedLists();
 
 				View contentLoading = null;
@@ -469,6 +469,25 @@ namespace Evdanex.AppStudio.Client.Views
 
 				await SmartDispatcher.RunAsync( () => Messages.ShowError( errorMessage ) );
 			}
+		}
+
+		/// <summary>
+		/// The shown record changed in a way that may pick another view: the next build runs even
+		/// though the inputs look the same.
+		/// </summary>
+		private void OnWhenSingleDataItemChanged( DynamicView dv, DataItem di )
+		{
+			dv._diChanged = true;
+			dv._dtaInvalidateView.Execute();
+		}
+
+		/// <summary>
+		/// The frame's tailoring properties changed (size, orientation): the build compares them
+		/// with the last ones and rebuilds when they differ.
+		/// </summary>
+		private void OnWhenFramePropertiesChanged( DynamicView dv, string frameProperties )
+		{
+			dv._dtaInvalidateView.Execute();
 		}
 	}
 }

@@ -39,14 +39,14 @@ namespace Evdanex.AppStudio.Client.Views
             var menu = new System.Collections.Generic.List<ActionItem> {
               new ActionItem() { 
                 Text = vm.MobileHost.Translator["!Menu.Edit"], 
-                Image = vm.MobileHost.GetSystemImage(Extensions.SystemImage.Edit),
+                Image = vm.MobileHost.GetSystemImage(AppStudio.Extensions.SystemImage.Edit),
                 Command = DelegateCommand.CreateWeak((__) => {
                   vm.MobileHost.Task.NavigateToDataItem(filter);
                 }, true)
               },
               new ActionItem() {
                 Text = vm.MobileHost.Translator["!Menu.Clean"],
-                Image = vm.MobileHost.GetSystemImage(Extensions.SystemImage.Clean),
+                Image = vm.MobileHost.GetSystemImage(AppStudio.Extensions.SystemImage.Clean),
                 Command = DelegateCommand.CreateWeak(async (__) => {
                   // The icon switches back once CanUndo turns false after clearing.
                   await filter.CleanFilterAsync().ConfigureAwait(false);
@@ -63,9 +63,9 @@ namespace Evdanex.AppStudio.Client.Views
       }, false);
 
       var ui = ApplicationService.Browser.UserExperience;
-      this.filterEmpty.Image = ui.GetSystemImage(Extensions.SystemImage.FilterEmpty);
+      this.filterEmpty.Image = ui.GetSystemImage(AppStudio.Extensions.SystemImage.FilterEmpty);
       this.filterEmpty.Command = filterCommand;
-      this.filterFilled.Image = ui.GetSystemImage(Extensions.SystemImage.FilterFilled);
+      this.filterFilled.Image = ui.GetSystemImage(AppStudio.Extensions.SystemImage.FilterFilled);
       this.filterFilled.Command = filterCommand;
     }
   }

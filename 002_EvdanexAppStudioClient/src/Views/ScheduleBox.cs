@@ -157,7 +157,7 @@ namespace Evdanex.AppStudio.Client.Views
             var loader = _vm?.CurrentDataLoader;
             if (_binding == null || loader == null)
                 return;
-            await loader.LoadAllAsync().ConfigureAwait(false);
+            await loader.Items.LoadAllAsync().ConfigureAwait(false);
             var items = new List<CalendarItem>();
             foreach (var di in loader.Items.ToList())
             {
@@ -205,7 +205,6 @@ namespace Evdanex.AppStudio.Client.Views
                 _view = new FastCalendar(this, _binding, _vm);
             }
 
-            _view.SelectedDateTimeInterval = SelectedDateTimeInterval;
             ApplyTimeRange();
             Content = _view;
             FillView();

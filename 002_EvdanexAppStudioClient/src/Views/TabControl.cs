@@ -120,12 +120,12 @@ namespace Evdanex.AppStudio.Client.Views
 			var container = new SmartGrid();
 			var gTabs = new SmartGrid();
 			gTabs.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-			gTabs.ColumnDefinitions.Add(new ColumnDefinition { Width = tabPanelAlignment == TextAlignmentEnum.Justified ? GridLength.Star : scrollSettings.ColumnWidth});
+			gTabs.ColumnDefinitions.Add(new ColumnDefinition { Width = tabPanelAlignment == TextAlignmentEnum.Justify ? GridLength.Star : scrollSettings.ColumnWidth});
 			gTabs.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 			gTabs.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
 			MobileButton bTabLeft = null;
-			if (tabPanelAlignment != TextAlignmentEnum.Justified)
+			if (tabPanelAlignment != TextAlignmentEnum.Justify)
 			{
 				bTabLeft = new MobileButton
 				{
@@ -148,7 +148,7 @@ namespace Evdanex.AppStudio.Client.Views
 			_pTabs = new SmartGrid { IgnoreUnusedStarSize = true };
 			// The first test adds nothing: only Justified fills the width, and every other
 			// alignment starts at the left.
-			if (tabPanelAlignment != TextAlignmentEnum.Center && tabPanelAlignment == TextAlignmentEnum.Justified)
+			if (tabPanelAlignment != TextAlignmentEnum.Center && tabPanelAlignment == TextAlignmentEnum.Justify)
 			{
 				_pTabs.HorizontalOptions = LayoutOptions.Fill;
 			}
@@ -161,7 +161,7 @@ namespace Evdanex.AppStudio.Client.Views
 			gTabs.Children.Add(_pTabs);
 
 			MobileButton bTabRight = null;
-			if (tabPanelAlignment != TextAlignmentEnum.Justified)
+			if (tabPanelAlignment != TextAlignmentEnum.Justify)
 			{
 				bTabRight = new MobileButton
 				{
@@ -212,7 +212,7 @@ namespace Evdanex.AppStudio.Client.Views
 			{
 				// In Justified mode the scroll buttons are never created, so bTabLeft and
 				// bTabRight are null and must not be touched.
-				if (_tabPanelAlignment != TextAlignmentEnum.Justified)
+				if (_tabPanelAlignment != TextAlignmentEnum.Justify)
 				{
 					var showRightButton = false;
 					if (StartTab + 1 < _items.Count)
@@ -287,7 +287,7 @@ namespace Evdanex.AppStudio.Client.Views
 			}, true);
 			_dtaItemsVisibilityChange = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), () =>
 			{
-				if (_tabPanelAlignment != TextAlignmentEnum.Justified)
+				if (_tabPanelAlignment != TextAlignmentEnum.Justify)
 				{
 					var start = StartTab;
 					// After tabs are removed StartTab can point past the end; setting it reruns
@@ -526,7 +526,7 @@ namespace Evdanex.AppStudio.Client.Views
 			var g = p;
 			int row = 0, col = 0;
 			var star = GridLength.Auto;
-			if (_tabPanelAlignment == TextAlignmentEnum.Justified)
+			if (_tabPanelAlignment == TextAlignmentEnum.Justify)
 			{
 				star = GridLength.Star;
 			}
@@ -586,7 +586,7 @@ namespace Evdanex.AppStudio.Client.Views
 				ab.ContextCommandParameter = pp.ContextCommandParameter;
 			}
 			Xamarin.Forms.View vv;
-			if (_tabPanelAlignment != TextAlignmentEnum.Justified)
+			if (_tabPanelAlignment != TextAlignmentEnum.Justify)
 			{
 				// Without Justified, each box is wrapped in a grid so it keeps its natural width
 				// in an Auto column.

@@ -11,6 +11,7 @@ using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Tailor = Evdanex.AppStudio.Runtime.Tailor;
+using DependencyInjection = Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.Runtime.Data;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Threading;
@@ -1171,7 +1172,7 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 			await Task.Delay(500);
 			for(int i = 0; i < 5; i++)
 			{
-				View editor = dv.TryFindVisibleEditorChild();
+				View editor = dv.TryFindVisibleEditorChild() as View;
 
 				if (editor?.Focus() == true) 
 					break;

@@ -700,7 +700,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
             public bool IsSimple { get; set; }
         }
 
-        internal View BuildCell(DataItem di, ViewItem vi, Column c, bool isReadOnly)
+        internal View BuildCell(DataItem di, ViewItem vi, Column c, bool isReadOnly = true)
         {
             return BuildCell(di, vi, isReadOnly, _vs, c.Layout).View;
         }
