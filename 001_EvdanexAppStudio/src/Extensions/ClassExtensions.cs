@@ -10,13 +10,11 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using System.Xml.Linq;
 using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Weak;
 using SkiaSharp;
 
 namespace Evdanex.AppStudio.Extensions
@@ -452,13 +450,7 @@ namespace Evdanex.AppStudio.Extensions
 
         #endregion
 
-        #region Commands, archives and images
-
-        /// <summary>
-        /// A command that passes calls to <paramref name="command"/> but listens to its
-        /// CanExecuteChanged only weakly, so the command does not keep the users alive.
-        /// </summary>
-        public static ICommand ToWeakCommand(this ICommand command) => command == null ? null : new WeakCommandWrapper(command);
+        #region Archives and images
 
         /// <summary>
         /// The entry at <paramref name="relativePath"/> seen from the folder of

@@ -9,7 +9,7 @@ namespace Evdanex.AppStudio
     /// <summary>
     /// Extension methods on system types that every namespace of the application reaches.
     /// </summary>
-    public static partial class CommonExtensions
+    public static class CommonExtensions
     {
         /// <summary>
         /// Stack trace lines of the framework's own async and exception plumbing, which say nothing

@@ -121,23 +121,4 @@ namespace Evdanex.AppStudio.Model
 			}
 		}
 	}
-
-	public static class MobileObjectViewTypeExtensions
-	{
-		/// <summary>
-		/// Filter views edit a filter record and show the object's filter properties.
-		/// </summary>
-		public static bool IsFilterType(this MobileObjectViewType type)
-		{
-			return type == MobileObjectViewType.Filter || type == MobileObjectViewType.AdvancedFilter;
-		}
-
-		/// <summary>
-		/// Views that show their record for editing: New, Edit and the filter views.
-		/// </summary>
-		public static bool IsEditingType(this MobileObjectViewType type)
-		{
-			return type == MobileObjectViewType.New || type == MobileObjectViewType.Edit || type.IsFilterType();
-		}
-	}
 }
