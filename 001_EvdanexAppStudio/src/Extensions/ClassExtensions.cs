@@ -291,33 +291,14 @@ namespace Evdanex.AppStudio.Extensions
         #region View types
 
         /// <summary>
-        /// Views that edit filter criteria rather than an item.
+        /// Views that edit filter criteria rather than an item (<see cref="CommonExtensions.IsFilterType"/>).
         /// </summary>
-        public static bool IsFilterType(this MobileObjectViewType viewType)
-            => viewType == MobileObjectViewType.Filter || viewType == MobileObjectViewType.AdvancedFilter || viewType == MobileObjectViewType.BasicFilter;
+        public static bool IsFilterType(MobileObjectViewType viewType) => CommonExtensions.IsFilterType(viewType);
 
         /// <summary>
-        /// Views whose fields take input: new and edited items (also the extended item details, a
-        /// workflow step opened for editing and a grid row edited in the designer), log-on input
-        /// and filters.
+        /// Views whose fields take input (<see cref="CommonExtensions.IsEditingType"/>).
         /// </summary>
-        public static bool IsEditingType(this MobileObjectViewType viewType)
-        {
-            switch (viewType)
-            {
-                case MobileObjectViewType.New:
-                case MobileObjectViewType.Edit:
-                case MobileObjectViewType.EDIT:
-                case MobileObjectViewType.InteractiveEdit:
-                case MobileObjectViewType.ItemDetailsExtended:
-                case MobileObjectViewType.GridViewRowDesignerInEdit:
-                case MobileObjectViewType.Input:
-                case MobileObjectViewType.LogOnChange:
-                    return true;
-                default:
-                    return viewType.IsFilterType();
-            }
-        }
+        public static bool IsEditingType(MobileObjectViewType viewType) => CommonExtensions.IsEditingType(viewType);
 
         #endregion
 

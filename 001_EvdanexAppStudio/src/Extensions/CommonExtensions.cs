@@ -107,5 +107,34 @@ namespace Evdanex.AppStudio
             }
             return value;
         }
+
+        /// <summary>
+        /// Views that edit filter criteria rather than an item.
+        /// </summary>
+        public static bool IsFilterType(this Model.MobileObjectViewType viewType)
+            => viewType == Model.MobileObjectViewType.Filter || viewType == Model.MobileObjectViewType.AdvancedFilter || viewType == Model.MobileObjectViewType.BasicFilter;
+
+        /// <summary>
+        /// Views whose fields take input: new and edited items (also the extended item details, a
+        /// workflow step opened for editing and a grid row edited in the designer), log-on input
+        /// and filters.
+        /// </summary>
+        public static bool IsEditingType(this Model.MobileObjectViewType viewType)
+        {
+            switch (viewType)
+            {
+                case Model.MobileObjectViewType.New:
+                case Model.MobileObjectViewType.Edit:
+                case Model.MobileObjectViewType.EDIT:
+                case Model.MobileObjectViewType.InteractiveEdit:
+                case Model.MobileObjectViewType.ItemDetailsExtended:
+                case Model.MobileObjectViewType.GridViewRowDesignerInEdit:
+                case Model.MobileObjectViewType.Input:
+                case Model.MobileObjectViewType.LogOnChange:
+                    return true;
+                default:
+                    return viewType.IsFilterType();
+            }
+        }
     }
 }
