@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Extensions.Text;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
 using Xunit;
@@ -203,6 +205,59 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal(new object[] { total, notes }, mav.Items.Select(i => i.Object).ToArray());
             Assert.All(mav.Items, i => Assert.Equal(MobileApplicationValidationCode.Missing, i.Code));
             Assert.All(mav.Items, i => Assert.Same(obj, i.ObjectRoot));
+        }
+
+        /// <summary>
+        /// A host without an application service, with a translator of its own (literal "=" texts
+        /// are translated to themselves).
+        /// </summary>
+        private sealed class Host : MobileHost
+        {
+            private Translator _translator;
+            public override Translator Translator => _translator ??= new Translator(this);
+        }
+
+        [Fact]
+        public async Task SectionIsWrittenWithoutTheItemsHiddenWhileEmpty()
+        {
+            var mo = new MobileObject
+            {
+                Name = "Task",
+                Properties =
+                {
+                    new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                    new MobileObjectProperty { Name = "Title", Type = MobileObjectType.Text },
+                    new MobileObjectProperty { Name = "Place", Type = MobileObjectType.Text },
+                    new MobileObjectProperty { Name = "Note", Type = MobileObjectType.Text },
+                },
+            };
+            var mh = new Host();
+            var di = new DataItem { MobileHost = mh, MobileObject = mo };
+            await di.SetValueAsync("Title", "Buy milk");
+            var vs = new ViewSection();
+            vs.ViewItems.Add(new ViewItemData("Title") { tidHeader = "=Title:" });
+            vs.ViewItems.Add(new ViewItemData("Place") { tidHeader = "=Place:" });
+            vs.ViewItems.Add(new ViewItemData("Note") { tidHeader = "=Note:", IsHiddenWhenEmpty = true });
+            vs.ViewItems.Add(new ViewItemText { tidHeader = "=Done." });
+
+            async Task<string> WriteAsync()
+            {
+                var writer = new HtmlWriter(new HtmlWriter.Settings(mh) { RootElement = "div" });
+                await writer.WriteViewSectionAsync(di, vs);
+                return writer.ToString();
+            }
+
+            var html = await WriteAsync();
+            Assert.Contains("Title:", html);
+            Assert.Contains("Buy milk", html);
+            Assert.Contains("Place:", html);
+            Assert.Contains("Done.", html);
+            Assert.DoesNotContain("Note:", html);
+
+            await di.SetValueAsync("Note", "call Bob");
+            html = await WriteAsync();
+            Assert.Contains("Note:", html);
+            Assert.Contains("call Bob", html);
         }
     }
 }
