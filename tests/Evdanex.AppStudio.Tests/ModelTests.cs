@@ -146,6 +146,21 @@ namespace Evdanex.AppStudio.Tests
 		}
 
 		[Fact]
+		public void ViewItemOfAnUnknownPropertyIsAWarning()
+		{
+			var app = CreateApplication();
+			var item = new ViewItemData("Phone", 0, 1);
+			app.GetObject("Customer").Views[0].ViewTabs[0].ViewSections[0].ViewItems.Add(item);
+
+			var mav = app.Validate(null);
+
+			var finding = Assert.Single(mav.Items);
+			Assert.False(finding.IsError);
+			Assert.Same(item, finding.Object);
+			Assert.Equal(0, mav.ErrorsCount);
+		}
+
+		[Fact]
 		public void DuplicateObjectNamesAreReported()
 		{
 			var app = CreateApplication();
@@ -203,6 +218,25 @@ namespace Evdanex.AppStudio.Tests
 			Assert.True(di.IsCreated);
 			Assert.Equal(new[] { "Id", "Name" }, di.PropertyNames);
 			Assert.Equal("Anonymous", await di.GetStringAsync("Name"));
+		}
+
+		[Fact]
+		public void RefreshFromTheDataSourceKeepsTheDesign()
+		{
+			var designed = CreateApplication();
+			var generated = CreateApplication();
+			generated.GetObject("Customer").Properties.Add(new MobileObjectProperty { Name = "Email", Type = MobileObjectType.Text });
+			generated.GetObject("Customer").Views.Clear();
+			generated.Objects.Add(new MobileObject { Name = "Invoice" });
+			var view = designed.GetObject("Customer").Views.Single();
+
+			Assert.True(designed.Refresh(generated, new[] { "Customer", "Invoice" }, addMissing: true, keepDesign: true));
+
+			var customer = designed.GetObject("Customer");
+			Assert.Equal(new[] { "Id", "Name", "Email" }, customer.Properties.Select(p => p.Name));
+			Assert.Same(view, customer.Views.Single());
+			Assert.NotNull(designed.GetObject("Invoice", false));
+			Assert.False(designed.Refresh(generated, new[] { "Customer" }, addMissing: true, keepDesign: true));
 		}
 
 		[Theory]

@@ -10,6 +10,11 @@ using Evdanex.AppStudio.Net;
 using Newtonsoft.Json;
 using Xunit;
 
+// Tests of the runtime share process-wide state the program keeps once (SettingsContext.Current,
+// MobileHost.Configuration, the services of installed applications); the settings store is not
+// safe for parallel use, so test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Evdanex.AppStudio.Tests
 {
     public class ServicesTests
@@ -85,9 +90,6 @@ namespace Evdanex.AppStudio.Tests
     }
 }
 
-// The runtime services need the core they drive (MobileApplication, DataItem, LocalCache …) in
-// the normal build; until then, define MODEL_IN_BUILD to compile these tests.
-#if MODEL_IN_BUILD
 namespace Evdanex.AppStudio.Tests
 {
     using System.Collections.Generic;
@@ -483,4 +485,3 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 }
-#endif
