@@ -43,7 +43,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 // system image whose lookup throws is left out, so the list may hold fewer entries
                 // than the SystemImage enum.
                 _systemImages = (
-                    from n in typeof(SystemImage).GetEnumValues().OfType<SystemImage>()
+                    from n in typeof(SystemImage).GetEnumValues().OfType<SystemImage>().Distinct()
                     select ((Func<MobileImage>)(() =>
                     {
                         try { return ApplicationService.Browser.UserExperience.GetSystemImage(n); }
