@@ -190,10 +190,11 @@ namespace Evdanex.AppStudio.Tests
             Assert.True(di.IsPersistent);
             Assert.NotEqual(0, di.Id);
 
-            // A second service over the same database reads the record as a new instance.
+            // A second service over the same database reads the record from its local cache as a
+            // new instance.
             var service2 = CreateService(app, true);
             await service2.LocalCache.InitAsync();
-            var read = await service2.MobileHost.Data.GetDataItemAsync(await di.GetDataItemKeyAsync(), false);
+            var read = await service2.LocalCache.GetDataItemAsync(await di.GetDataItemKeyAsync());
             Assert.NotNull(read);
             Assert.NotSame(di, read);
             Assert.Equal("Eve", await read.GetStringAsync("Name"));
@@ -212,7 +213,7 @@ namespace Evdanex.AppStudio.Tests
             Assert.True(di.IsDeleted);
             var service3 = CreateService(app, true);
             await service3.LocalCache.InitAsync();
-            Assert.Null(await service3.MobileHost.Data.GetDataItemAsync(await di.GetDataItemKeyAsync(), false));
+            Assert.Null(await service3.LocalCache.GetDataItemAsync(await di.GetDataItemKeyAsync()));
         }
 
         [Fact]
@@ -287,6 +288,56 @@ namespace Evdanex.AppStudio.Tests
             di.SetSynchronizationState(SynchronizationState.Synchronized, null, true);
             Assert.Same(wait, await Task.WhenAny(wait, Task.Delay(TimeSpan.FromSeconds(10))));
             Assert.True(di.IsSynchronized);
+        }
+
+        [Fact]
+        public async Task SetParentGivesTheChildTheJoinValuesOfItsParent()
+        {
+            var app = CreateApplication();
+            var person = app.GetObject("Person");
+            person.Properties.Add(new MobileObjectProperty { Name = "TeamCode", Type = MobileObjectType.Text });
+            var team = new MobileObject { Name = "Team" };
+            team.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            var join = new MobileJoin { LeftObjectName = "Team", RightObjectName = "Person" };
+            join.PropertyJoins.Add(new PropertyJoin { LeftPropertyName = "Code", RightPropertyName = "TeamCode" });
+            team.NavigationPaths.Add(new NavigationPath { Name = "Members", Relation = new Relation { Join = join } });
+            app.Objects.Add(team);
+            var service = CreateService(app, false);
+
+            var red = await team.CreateDataItemAsync(service.MobileHost);
+            await red.SetValueAsync("Code", "RED");
+            var blue = await team.CreateDataItemAsync(service.MobileHost);
+            await blue.SetValueAsync("Code", "BLUE");
+            var member = await NewPersonAsync(service);
+
+            await member.SetParentAsync(red, "Members");
+
+            Assert.Equal("RED", await member.GetStringAsync("TeamCode"));
+            Assert.True(await red.IsMatchRelation1xNAsync(member, team.GetNavigationPath("Members")));
+            Assert.False(await blue.IsMatchRelation1xNAsync(member, team.GetNavigationPath("Members")));
+        }
+
+        [Fact]
+        public async Task AFilterCanBeUndoneWhileItHoldsCriteria()
+        {
+            var app = CreateApplication();
+            var person = app.GetObject("Person");
+            person.MakeFilterProperties();
+            var service = CreateService(app, false);
+            var filter = await person.CreateFilterItemAsync(service.MobileHost);
+
+            Assert.True(filter.IsFilterItem);
+            Assert.Equal(person.FilterProperties.Count, filter.Properties.Count);
+
+            filter.BeginFilterUpdate();
+            await filter.SetValueAsync("Name", "Ann");
+            Assert.False(filter.CanUndo);
+            await filter.EndFilterUpdateAsync();
+            Assert.True(filter.CanUndo);
+
+            await filter.CleanFilterAsync();
+            Assert.False(filter.CanUndo);
+            Assert.Null(await filter.GetStringAsync("Name"));
         }
 
         [Fact]

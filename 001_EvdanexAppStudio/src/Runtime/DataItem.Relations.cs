@@ -77,17 +77,18 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
-		/// True when the record (a child) holds the join values of the parent.
+		/// True when the child holds the join values of this record (its parent along the
+		/// one-to-many navigation path).
 		/// </summary>
-		public async Task<bool> IsMatchRelation1xNAsync(DataItem parent, NavigationPath np)
+		public async Task<bool> IsMatchRelation1xNAsync(DataItem child, NavigationPath np)
 		{
 			var join = np?.Relation?.Join;
-			if (parent == null || join == null)
+			if (child == null || join == null)
 				return false;
 			foreach (var pj in join.PropertyJoins)
 			{
-				var l = parent.GetProperty(pj.LeftPropertyName, false);
-				var r = GetProperty(pj.RightPropertyName, false);
+				var l = GetProperty(pj.LeftPropertyName, false);
+				var r = child.GetProperty(pj.RightPropertyName, false);
 				if (l == null || r == null)
 					return false;
 				if (!await r.ValueEqualsAsync(l, true, true).ConfigureAwait(false))
@@ -97,21 +98,21 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
-		/// True when an association record links the parent with the record (the child) along a
+		/// True when an association record links this record (the parent) with the child along a
 		/// many-to-many navigation path. The given association record is checked when passed;
 		/// otherwise the path's records are read.
 		/// </summary>
-		public async Task<bool> IsMatchRelationMxNAsync(DataItem parent, NavigationPath np, DataItem association)
+		public async Task<bool> IsMatchRelationMxNAsync(DataItem child, NavigationPath np, DataItem association)
 		{
 			var rel = np?.Relation;
-			if (parent == null || rel?.Join == null || rel.FurtherRelation?.Join == null)
+			if (child == null || rel?.Join == null || rel.FurtherRelation?.Join == null)
 				return false;
 			if (association != null)
-				return await IsAssociationOfAsync(association, parent, rel).ConfigureAwait(false);
-			var children = await MobileHost.Data.GetChildrenAsync(parent, np, null).ConfigureAwait(false);
-			foreach (var child in children)
+				return await child.IsAssociationOfAsync(association, this, rel).ConfigureAwait(false);
+			var children = await MobileHost.Data.GetChildrenAsync(this, np, null).ConfigureAwait(false);
+			foreach (var c in children)
 			{
-				if (ReferenceEquals(child, this) || child.Id != 0 && child.Id == Id)
+				if (ReferenceEquals(c, child) || c.Id != 0 && c.Id == child.Id)
 					return true;
 			}
 			return false;
