@@ -233,15 +233,16 @@ namespace Evdanex.AppStudio.Model
 		public bool QuickFindOnChange { get; set; }
 
 		/// <summary>
-		/// Joins the display names of the named properties with the separator.
+		/// Joins the names of the selected properties, translated when a host is given, with the
+		/// separator (", " when none is given).
 		/// </summary>
-		public string GetPropertyListAsText(IEnumerable<string> propertyNames, MobileHost mh, string separator, bool isFilter)
+		public string GetPropertyListAsText(Func<MobileObject, IEnumerable<string>> selectPropertyNames, MobileHost mh, string separator, bool isFilter)
 		{
-			var names = propertyNames
-				.Select(n => isFilter ? GetFilterProperty(n) : GetProperty(n, false))
+			var names = (selectPropertyNames(this) ?? Enumerable.Empty<string>())
+				.Select(n => isFilter ? GetFilterProperty(n) ?? GetProperty(n, false) : GetProperty(n, false))
 				.Where(p => p != null)
-				.Select(p => mh?.Translator[p.tidDisplayName ?? p.Name] ?? p.Name);
-			return string.Join(separator, names);
+				.Select(p => mh == null ? p.Name : mh.Translator[p.tidDisplayName ?? p.Name]);
+			return string.Join(separator ?? ", ", names);
 		}
 		#endregion
 
@@ -263,17 +264,20 @@ namespace Evdanex.AppStudio.Model
 			return Views.FirstOrDefault(v => v.ViewType == type && v.Name == name && (subName == null || v.SubName == subName));
 		}
 
+		/// <summary>
+		/// The name of the first view of the type; null when it is unnamed or there is none.
+		/// </summary>
 		public string GetViewName(MobileObjectViewType type)
 		{
-			return GetView(type)?.Name;
+			return Views.FirstOrDefault(v => v.ViewType == type)?.Name;
 		}
 
 		/// <summary>
-		/// The New view, or the Edit view when the object has no New view of that name.
+		/// A new view of the type with the default layout for this object, not added to Views.
 		/// </summary>
-		public MobileObjectView GetNewView(string name = null)
+		public MobileObjectView GetNewView(MobileObjectViewType type)
 		{
-			return GetView(MobileObjectViewType.New, name) ?? GetView(MobileObjectViewType.Edit, name);
+			return CreateDefaultView(type);
 		}
 
 		public MobileObjectView CreateDefaultView(MobileObjectViewType type, string name = null)
@@ -283,10 +287,17 @@ namespace Evdanex.AppStudio.Model
 			return view;
 		}
 
-		public MobileObjectView AddView(MobileObjectViewType type, string name, string subName = null, bool addViewItems = true)
+		public MobileObjectView AddView(MobileObjectViewType type, string name)
 		{
-			var view = new MobileObjectView { ViewType = type, Name = name, SubName = subName };
-			view.SetDefaultView(this, addViewItems);
+			return AddView(type, null, null, name);
+		}
+
+		/// <summary>
+		/// Adds an empty view; the caller lays it out (SetDefaultView).
+		/// </summary>
+		public MobileObjectView AddView(MobileObjectViewType type, Filter itemSubTypeCriteria, string subName, string name)
+		{
+			var view = new MobileObjectView { ViewType = type, Name = name, SubName = subName, ItemSubTypeCriteria = itemSubTypeCriteria };
 			Views.Add(view);
 			return view;
 		}
@@ -537,6 +548,9 @@ namespace Evdanex.AppStudio.Model
 			set => _availablePermissions = value;
 		}
 
+		/// <summary>
+		/// The permissions of the object's records (the designer's name for AvailablePermissions).
+		/// </summary>
 		public List<MobilePermission> Permissions => AvailablePermissions;
 
 		public MobilePermission GetPermissionObject(MobilePermissionName name, string specialName)
@@ -608,12 +622,17 @@ namespace Evdanex.AppStudio.Model
 				MobileObject = this,
 				IsCreated = true,
 			};
+			await SetDefaultValuesAsync(di).ConfigureAwait(false);
+			return di;
+		}
+
+		private static async Task SetDefaultValuesAsync(DataItem di)
+		{
 			foreach (var dip in di.Properties)
 			{
 				if (!dip.Metadata.IsCalculated)
 					await dip.SetDefaultValueAsync(true).ConfigureAwait(false);
 			}
-			return di;
 		}
 
 		public Task<DataItem> CreateFilterItemAsync(MobileHost mobileHost)
@@ -623,9 +642,9 @@ namespace Evdanex.AppStudio.Model
 
 		/// <summary>
 		/// Creates a filter record: a record of this object whose properties are the filter
-		/// properties.
+		/// properties, each at its default (the state CleanFilterAsync returns to).
 		/// </summary>
-		public Task<DataItem> CreateFilterItemAsync(bool cacheInstance, MobileHost mobileHost)
+		public async Task<DataItem> CreateFilterItemAsync(bool cacheInstance, MobileHost mobileHost)
 		{
 			var di = new DataItem
 			{
@@ -633,7 +652,8 @@ namespace Evdanex.AppStudio.Model
 				MobileObject = this,
 				IsFilterItem = true,
 			};
-			return Task.FromResult(di);
+			await SetDefaultValuesAsync(di).ConfigureAwait(false);
+			return di;
 		}
 		#endregion
 
@@ -679,8 +699,8 @@ namespace Evdanex.AppStudio.Model
 
 		#region // Validate
 		/// <summary>
-		/// Validates the object's properties, views and navigation paths; problems are reported
-		/// through mav.
+		/// Validates the object's properties, navigation paths, list views and the items of its
+		/// views; problems are reported through mav.
 		/// </summary>
 		public void Validate(MobileApplicationValidation mav)
 		{
@@ -715,6 +735,24 @@ namespace Evdanex.AppStudio.Model
 				{
 					if (lv.Query?.ObjectName != null)
 						mav.Application.GetObjectForValidate(lv.Query.ObjectName, vri => { vri.Object = lv; action(vri); });
+				}
+
+				// Views show nothing for items naming a property or path the object lacks, so
+				// these are warnings.
+				foreach (var view in Views)
+				{
+					var isFilter = view.ViewType.IsFilterType();
+					foreach (var vi in view.GetAllViewItems())
+					{
+						string missing = null;
+						if (vi is ViewItemData vid && vid.PropertyName != null
+							&& (isFilter ? GetFilterProperty(vid.PropertyName) ?? GetProperty(vid.PropertyName, false) : GetProperty(vid.PropertyName, false)) == null)
+							missing = vid.PropertyName;
+						else if (vi is ViewItemNavigationPath vinp && vinp.PathName != null && GetNavigationPath(vinp.PathName) == null)
+							missing = vinp.PathName;
+						if (missing != null)
+							action(new MobileApplicationValidationResultItem { IsError = false, Code = MobileApplicationValidationCode.Missing, Object = vi, Message = missing });
+					}
 				}
 			}
 			finally
