@@ -457,6 +457,20 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
+		/// Calls the action whenever one of the named properties of the record changes.
+		/// </summary>
+		public IDisposable SubscribeToPropertyChanged(string[] propertyNames, Action action)
+		{
+			PropertyChangedEventHandler h = (s, e) =>
+			{
+				if (Array.IndexOf(propertyNames, e.PropertyName) >= 0)
+					action();
+			};
+			PropertyChanged += h;
+			return Disposable.Create(() => PropertyChanged -= h);
+		}
+
+		/// <summary>
 		/// Calls the action whenever a value of the record changes (the indexer is raised).
 		/// </summary>
 		public IDisposable SubscribeToIndexerPropertyChanged(Action action)

@@ -169,11 +169,12 @@ namespace Evdanex.AppStudio.Runtime
 
 		/// <summary>
 		/// Sends a server function call for the record; the call is queued and synchronized with
-		/// the record.
+		/// the record. A call made while the record is not yet on the server is an initial one.
 		/// </summary>
 		public Task<MobileCall> BeginInvokeAsync(string name, string[] parameters)
 		{
-			return MobileHost.Data.BeginInvokeAsync(false, Id, name, parameters);
+			var isInitial = !IsPersistent || IsCreated && !IsSynchronized;
+			return MobileHost.Data.BeginInvokeAsync(isInitial, Id, name, parameters);
 		}
 	}
 }
