@@ -627,13 +627,17 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// The cached copy of a record read from a list, so that every page works on one instance.
+        /// The record to show for one read from a list: a record whose data waits in the delayed
+        /// import is imported into the local database first; otherwise the instance already in
+        /// memory, so that every page works on one instance. Null keeps the record as read.
         /// </summary>
         public async Task<DataItem> GetImportedDataItemAsync(DataItem di)
         {
             if (di.Id == 0) return null;
-            var cached = await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
-            return cached;
+            if (di.IsDelayedImport && _localCache != null) {
+                return await _localCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
+            }
+            return await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
         }
 
         public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
