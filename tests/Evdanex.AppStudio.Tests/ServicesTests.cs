@@ -327,6 +327,40 @@ namespace Evdanex.AppStudio.Tests
                     },
                     FileBindings = { new FileBinding { Id = FileBinding.DefaultId, Path = "FilePath" } },
                 },
+                new MobileObject
+                {
+                    Name = "Customer",
+                    Properties =
+                    {
+                        new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                        new MobileObjectProperty { Name = "Name", Type = MobileObjectType.Text },
+                    },
+                    NavigationPaths =
+                    {
+                        new NavigationPath
+                        {
+                            Name = "Orders",
+                            Relation = new Relation
+                            {
+                                Join = new MobileJoin
+                                {
+                                    LeftObjectName = "Customer",
+                                    RightObjectName = "Order",
+                                    PropertyJoins = { new PropertyJoin { LeftPropertyName = "Id", RightPropertyName = "CustomerId" } },
+                                },
+                            },
+                        },
+                    },
+                },
+                new MobileObject
+                {
+                    Name = "Order",
+                    Properties =
+                    {
+                        new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                        new MobileObjectProperty { Name = "CustomerId", Type = MobileObjectType.Integer },
+                    },
+                },
             },
             };
             _ = new Evdanex.AppStudio.Model.Database.Metadata(app, null);
@@ -375,6 +409,28 @@ namespace Evdanex.AppStudio.Tests
             // The new record waits in the local changes for a synchronisation.
             Assert.Equal(1, await mh.Data.GetChangesCountAsync());
             Assert.Same(service, await OpenAsync(service.CurrentUserName));
+        }
+
+        [Fact]
+        public async Task TheParentOfARecordIsFoundAlongTheNavigationPathOfItsObject()
+        {
+            var service = await OpenAsync();
+            var mh = service.MobileHost;
+            async Task<DataItem> SaveAsync(string objectName, params (string, object)[] values)
+            {
+                var di = await service.Application.GetObject(objectName).CreateDataItemAsync(mh);
+                await di.EditAsync(async d => { foreach (var (n, v) in values) await d[n].SetValueAsync(v); });
+                return di;
+            }
+            await SaveAsync("Customer", ("Id", 1), ("Name", "first"));
+            var second = await SaveAsync("Customer", ("Id", 2), ("Name", "second"));
+            var order = await SaveAsync("Order", ("Id", 10), ("CustomerId", 2));
+
+            var orders = service.Application.GetObject("Customer").GetNavigationPath("Orders");
+            var parent = await mh.Data.GetParentAsync(order, orders);
+            Assert.Equal("second", await parent.GetStringAsync("Name"));
+            Assert.Equal(second.Id, parent.Id);
+            Assert.Null(await mh.Data.GetParentAsync(order, null));
         }
 
         [Fact]
