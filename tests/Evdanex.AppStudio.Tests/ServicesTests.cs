@@ -234,6 +234,39 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 
+    /// <summary>
+    /// A list of records as a page shows it, with what workflows ask of it recorded.
+    /// </summary>
+    internal sealed class ListDouble : IObjectListViewModel, IDataLoader
+    {
+        public List<DataItem> Loaded { get; } = new List<DataItem>();
+        public List<object> Selected { get; } = new List<object>();
+        public int Reloads;
+
+        public IList<DataItem> Items => Loaded;
+        public IDataLoader CurrentDataLoader => this;
+        public IList<DataItemReference> SelectedItems { get; } = new List<DataItemReference>();
+        public void Select(object item) => Selected.Add(item);
+        public void Deselect(object item) => Selected.Remove(item);
+        public void Reload() => Reloads++;
+        public void ClearSelection() => Selected.Clear();
+        public Task SelectAllAsync() { Selected.AddRange(Loaded); return Task.CompletedTask; }
+        public Task<DataItem> CreateDataItemAsync() => Task.FromResult<DataItem>(null);
+        public Task UpdateAsync(DataItemProperty dip) => Task.CompletedTask;
+        public bool IsSchedule => false;
+        public bool IsTileList => false;
+        public IObjectItemViewModel SelectedObject => null;
+        public Task LoadAllItemsAsync() => Task.CompletedTask;
+        public Task LoadFromStartAsync() => Task.CompletedTask;
+        public MobileHost MobileHost => null;
+        public MobileQuery CurrentQuery => null;
+        public DataItemContract CurrentFilter => null;
+        public bool IsCurrentQueryOnline => false;
+        public bool IsPushMonitored => false;
+        public void AddToList(DataItem[] di) => Loaded.AddRange(di);
+        public void RemoveFromList(DataItem di) => Loaded.Remove(di);
+    }
+
     [Collection("ApplicationServices")]
     public sealed class OnlineServiceTests
     {
@@ -431,6 +464,29 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal("second", await parent.GetStringAsync("Name"));
             Assert.Equal(second.Id, parent.Id);
             Assert.Null(await mh.Data.GetParentAsync(order, null));
+        }
+
+        [Fact]
+        public async Task WorkflowsReachTheNamedListsOfThePage()
+        {
+            var service = await OpenAsync();
+            var mh = service.MobileHost;
+            var a = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            var b = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            var list = new ListDouble();
+            list.Loaded.AddRange(new[] { a, b });
+            list.SelectedItems.Add(new DataItemReference { DataItem = b });
+            mh.Data.RegisterList("Notes", list);
+
+            Assert.Equal(new[] { a, b }, await mh.Data.GetDataAsync("Notes", false));
+            Assert.Equal(new[] { b }, await mh.Data.GetDataAsync("Notes", true));
+            Assert.Equal(2, await mh.Data.DataActionAsync("Notes", "Count", null, null));
+            await mh.Data.DataActionAsync("Notes", "Reload", null, null);
+            await mh.Data.DataActionAsync("Notes", "Select", null, a);
+            Assert.Equal(1, list.Reloads);
+            Assert.Equal(new object[] { a }, list.Selected);
+            // A list no page shows has no records.
+            Assert.Empty(await mh.Data.GetDataAsync("Other", false));
         }
 
         [Fact]
