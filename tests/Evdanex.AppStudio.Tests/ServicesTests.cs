@@ -96,11 +96,40 @@ namespace Evdanex.AppStudio.Tests
     using System.Linq;
     using System.Reactive.Subjects;
     using Evdanex.AppStudio.Extensions;
+    using Evdanex.AppStudio.Extensions.DependencyInjection;
     using Evdanex.AppStudio.IO;
     using Evdanex.AppStudio.Model.Communication;
     using Evdanex.AppStudio.Runtime;
     using Evdanex.AppStudio.Runtime.Data;
     using Evdanex.AppStudio.Runtime.Model;
+
+    /// <summary>
+    /// The platform's configuration for tests of installed applications: a storage root of its
+    /// own under the temporary folder (settings store, application folders, hub caches). The
+    /// program reads it once, so the first test class to need it registers it.
+    /// </summary>
+    internal sealed class TemporaryStorageConfiguration : IConfiguration
+    {
+        public static void EnsureRegistered()
+        {
+            lock (typeof(TemporaryStorageConfiguration)) {
+                if (ServiceProvider.Instance.GetServices<IConfiguration>(false) == null)
+                    ServiceProvider.Instance.AddSingleton<IConfiguration>(new TemporaryStorageConfiguration());
+            }
+        }
+
+        public string StorageRootDirectory { get; } = Path.Combine(Path.GetTempPath(), "evdanex-services-" + Guid.NewGuid().ToString("N"));
+        public string DeviceId => "test-device";
+        public string DeviceName => "Test device";
+        public string StorageDocumentsDirectory => Path.Combine(StorageRootDirectory, "Documents");
+        public string ResourceDirectory => "";
+        public MobilePlatform Platform => MobilePlatform.WindowsDesktop;
+        public double RawPixelsPerViewPixel => 1d;
+        public bool IsControlKeyDown { get; set; }
+        public bool IsShiftKeyDown => false;
+        public QueryString Options { get; } = QueryString.Create();
+        public void SetOption(string name, string value) { }
+    }
 
     /// <summary>
     /// The user experience a program hands in, reduced to what the tests watch: prompts are
@@ -270,6 +299,8 @@ namespace Evdanex.AppStudio.Tests
     [Collection("ApplicationServices")]
     public sealed class OnlineServiceTests
     {
+        static OnlineServiceTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
         /// <summary>
         /// A controller on localhost: GET api/applications/{id}/hubs names its hub, and the hub
         /// (a WebSocket on the same port) answers requests with answer(request).
@@ -330,6 +361,8 @@ namespace Evdanex.AppStudio.Tests
     [Collection("ApplicationServices")]
     public sealed class OfflineServiceTests : IDisposable
     {
+        static OfflineServiceTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
         private readonly List<string> _folders = new List<string>();
 
         public void Dispose()
