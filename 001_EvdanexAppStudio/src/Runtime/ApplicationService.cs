@@ -131,6 +131,7 @@ namespace Evdanex.AppStudio.Runtime
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
             }
+            service.StartNotifications(false);
             return service;
         }
 
@@ -293,6 +294,7 @@ namespace Evdanex.AppStudio.Runtime
         private readonly HashSet<int> _hiddenItems = new HashSet<int>();
         private readonly List<IDataLoader> _offlineDataLoaders = new List<IDataLoader>();
         private MobileUser _currentUser;
+        private NotificationService _notificationService;
 
         public ApplicationService()
         {
@@ -912,6 +914,7 @@ namespace Evdanex.AppStudio.Runtime
                 if (HasLocalCache) {
                     await LocalCache.InitAsync().ConfigureAwait(false);
                 }
+                StartNotifications(true);
             }
             catch {
                 LogOnState = LogOnState.SignedOut;
@@ -1012,6 +1015,19 @@ namespace Evdanex.AppStudio.Runtime
 
         #endregion Synchronisation
 
+        /// <summary>
+        /// Starts the notifications the application configures (toasts of matching records) for
+        /// its user; a new start replaces the running one.
+        /// </summary>
+        private void StartNotifications(bool afterLogon)
+        {
+            _notificationService?.Dispose();
+            _notificationService = null;
+            if (Application?.NotificationConfigurations.Count > 0) {
+                _notificationService = new NotificationService(this, afterLogon);
+            }
+        }
+
         #region Dispose
 
         public async Task DisposeAsync()
@@ -1022,6 +1038,7 @@ namespace Evdanex.AppStudio.Runtime
             if (lc != null) {
                 await lc.DisposeAsync().ConfigureAwait(false);
             }
+            _notificationService?.Dispose();
             _connection?.Dispose();
             _dataItemCache?.Dispose();
             _mobileHost?.Dispose();
