@@ -30,11 +30,18 @@ namespace Evdanex.AppStudio.Runtime
         public const string MediaTypeImageJpeg = "image/jpeg";
 
         private readonly MobileHost _mh;
+        private FilePoolManager _pool;
+        private readonly Dictionary<int, IDisposable> _editedFiles = new Dictionary<int, IDisposable>();
 
         public MobileFile(MobileHost mh)
         {
             _mh = mh;
         }
+
+        /// <summary>
+        /// Watches the local copies of files being edited and uploads their changes.
+        /// </summary>
+        private FilePoolManager Pool => LazyInitializer.EnsureInitialized(ref _pool, () => new FilePoolManager(this));
 
         private ApplicationService Service => _mh.ApplicationService;
 
@@ -249,14 +256,19 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Opens the file for editing; changes to the local copy are uploaded when the file is
-        /// checked in or its changes are polled.
+        /// Opens the file for editing; changes to its local copy are polled and uploaded until the
+        /// file is checked in.
         /// </summary>
         public async Task EditAsync(DataItemFile dif)
         {
             await OpenAsync(dif).ConfigureAwait(false);
             if (dif.LockStatus == FileLockStatus.Ready) {
                 dif.LockStatus = FileLockStatus.CheckedOut;
+            }
+            lock (_editedFiles) {
+                if (!_editedFiles.ContainsKey(dif.Id)) {
+                    _editedFiles[dif.Id] = Pool.SubscribeToChange(dif);
+                }
             }
         }
 
@@ -286,6 +298,13 @@ namespace Evdanex.AppStudio.Runtime
         {
             await UploadAsync(dif).ConfigureAwait(false);
             dif.LockStatus = FileLockStatus.Ready;
+            IDisposable watch;
+            lock (_editedFiles) {
+                if (_editedFiles.TryGetValue(dif.Id, out watch)) {
+                    _editedFiles.Remove(dif.Id);
+                }
+            }
+            watch?.Dispose();
         }
 
         /// <summary>
