@@ -11,7 +11,7 @@ namespace Evdanex.AppStudio.Net
         /// Controller of the hosted service, used when the settings name none; the program can set
         /// another before the settings are first read.
         /// </summary>
-        public static Uri MicrosoftAzureAddress { get; set; } = new Uri("https://appstudio.evdanex.com/");
+        public static Uri MicrosoftAzureAddress { get; set; } = new Uri("https://appcontroller.example/");
 
         public static Uri GetMicrosoftAzureAddress() => MicrosoftAzureAddress;
     }
