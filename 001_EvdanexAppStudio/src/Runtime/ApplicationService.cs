@@ -904,8 +904,13 @@ namespace Evdanex.AppStudio.Runtime
                 AllowOnline = settings.AllowOnline;
                 AllowOffline = settings.AllowOffline;
                 SetIsOnline(true, "LogOn");
-                Application = await Connection.GetExecuteApplicationAsync().ConfigureAwait(false);
-                _translator = null;
+                // The server sends the application the user works with; without a newer one the
+                // application held stays.
+                var executeApplication = await Connection.GetExecuteApplicationAsync().ConfigureAwait(false);
+                if (executeApplication != null && executeApplication != Application) {
+                    Application = executeApplication;
+                    _translator = null;
+                }
                 IsCompleteApplication = true;
                 LogOnState = LogOnState.SignedIn;
                 lock (_services) {
