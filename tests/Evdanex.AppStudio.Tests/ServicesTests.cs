@@ -356,6 +356,39 @@ namespace Evdanex.AppStudio.Tests
             }
             File.Delete(Path.Combine(MobileHost.Configuration.StorageRootDirectory, $"hubinfo.{appId:D}.localhost.json"));
         }
+
+        [Fact]
+        public async Task ALogOnInstallsTheApplicationForItsUser()
+        {
+            var appId = Guid.NewGuid();
+            var app = new MobileApplication {
+                Id = appId,
+                Name = "Shop",
+                Objects = { new MobileObject { Name = "System.LogOn", Properties = { new MobileObjectProperty { Name = "UserName", Type = MobileObjectType.Text } } } },
+            };
+            var (listener, controller) = StartController(req => req is LogOnRequest logOn
+                ? new LogOnResponse { User = new MobileUser { Name = "ann" } }
+                : (object)app);
+            using (listener) {
+                var service = await ApplicationService.CreateAndInitializeAsync();
+                service.ControllerAddress = controller;
+                service.Connection.Configure(appId, "en");
+                var credentials = await service.PrepareLogOnAsync(appId, "~", "~", "en");
+                await credentials["UserName"].SetValueAsync("ann");
+
+                await service.LogOnAsync(credentials);
+
+                Assert.True(service.IsOnline);
+                Assert.Equal("ann", service.CurrentUserName);
+                var settings = SettingsContext.Current.GetApplication(controller, appId, "ann");
+                Assert.NotNull(settings.Credentials);
+                // Pages of the application find the service that logged on.
+                var qs = QueryString.Create().SetValue(service);
+                Assert.Same(service, await ApplicationService.FromPageStateAsync(qs, null, true, false, "ListPage"));
+                service.Connection.StopConnectionMonitor();
+            }
+            File.Delete(Path.Combine(MobileHost.Configuration.StorageRootDirectory, $"hubinfo.{appId:D}.localhost.json"));
+        }
     }
 
     [Collection("ApplicationServices")]
