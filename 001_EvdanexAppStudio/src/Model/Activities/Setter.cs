@@ -24,6 +24,21 @@ namespace Evdanex.AppStudio.Model.Activities
             set { SetSimpleProperty("Meta.ObjectName", value, MobileObjectType.Text); }
         }
 
+        /// <summary>
+        /// Where FileSource takes the file from: a file handed over by the system (a SmartFile
+        /// value), the device storage, or the document scanner.
+        /// </summary>
+        public enum FileSources
+        {
+            System,
+            Storage,
+            Scanner,
+        }
+
+        public bool? Editing => (bool?)GetSimpleProperty(nameof(Editing))?.Value;
+        public string FileSource => GetSimpleProperty(nameof(FileSource))?.SerializedValue;
+        public string Source => GetSimpleProperty(nameof(Source))?.SerializedValue;
+
         protected override IEnumerable<ActivityBinding> OnGetDefaultActivityBindings()
         {
             return base.OnGetDefaultActivityBindings().Union(new[] {
