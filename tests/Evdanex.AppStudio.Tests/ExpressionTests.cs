@@ -130,15 +130,27 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task TryCatchRunsCatchWithTheError()
+        public async Task TryCatchHandsTheErrorToTheFirstMatchingCatch()
         {
-            var json = @"{""Type"":""TryCatch"",""Name"":""error"",
+            // The first Catch names another exception type and is passed over; the second, with
+            // no type, matches. Both read the error from the variable of the TryCatch's Name.
+            var json = @"{""Type"":""Sequence"",""Activities"":[
+                {""Type"":""TryCatch"",""Name"":""error"",
+                 ""Try"":{""Type"":""Expression"",""Content"":""1 / 0""},
+                 ""Catch"":[
+                    {""Type"":""Catch"",""Name"":""error"",""ExceptionType"":""System.ArgumentException"",
+                     ""Activities"":{""Type"":""Expression"",""Content"":""'wrong'"",""Result"":""handledBy""}},
+                    {""Type"":""Catch"",""Name"":""error"",
+                     ""Activities"":{""Type"":""Expression"",""Content"":""'caught: ' + (error != null)"",""Result"":""handledBy""}}]},
+                {""Type"":""Expression"",""Content"":""handledBy""}]}";
+
+            Assert.Equal("caught: True", await new MobileHost().ExecuteWorkflowAsync(json));
+
+            // An error no Catch matches goes on to the caller.
+            var unhandled = @"{""Type"":""TryCatch"",""Name"":""error"",
                 ""Try"":{""Type"":""Expression"",""Content"":""1 / 0""},
-                ""Catch"":{""Type"":""Expression"",""Content"":""'caught: ' + (error != null)""}}";
-
-            var result = await new MobileHost().ExecuteWorkflowAsync(json);
-
-            Assert.Equal("caught: True", result);
+                ""Catch"":{""Type"":""Catch"",""Name"":""error"",""ExceptionType"":""System.ArgumentException""}}";
+            await Assert.ThrowsAnyAsync<Exception>(() => new MobileHost().ExecuteWorkflowAsync(unhandled));
         }
 
         [Fact]

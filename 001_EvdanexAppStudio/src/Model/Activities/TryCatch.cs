@@ -8,10 +8,13 @@ using NLog;
 namespace Evdanex.AppStudio.Model.Activities
 {
     /// <summary>
-    /// Runs Try; when it fails, the error goes to the variable Name and Catch runs instead, so the
-    /// workflow goes on (an empty Catch just ignores the error). A TryCatch can also report to a
-    /// task made by CreateTask: the steps handed to a page to run later (ShowLookup's Commit and
-    /// Cancel) are wrapped in one, and the caller awaits the task to learn when and how they ended.
+    /// Runs Try; when it fails, the error goes to the variable Name and the Catch steps handle it:
+    /// a Catch activity handles the errors it matches (read from the variable of its own Name, so
+    /// the same name), the first that matches runs and ends the search; any other step handles
+    /// every error. An error nothing handles goes on to the caller. A TryCatch can also report to
+    /// a task made by CreateTask: the steps handed to a page to run later (ShowLookup's Commit and
+    /// Cancel) are wrapped in one, and the caller awaits the task to learn when and how they
+    /// ended; the error is then the caller's, and is not thrown here again.
     /// </summary>
     [ActivityCategory(ActivityCategory.ControlFlow)]
     public class TryCatch : Activity
@@ -103,7 +106,20 @@ namespace Evdanex.AppStudio.Model.Activities
                 if (Name != null)
                     SetValue(Name, ex);
 
-                return await ExecuteAsync(PropertyNameCatch, context).ConfigureAwait(false);
+                var abCatch = GetActivityBinding(PropertyNameCatch);
+                if (abCatch != null)
+                {
+                    foreach (var activity in abCatch.Activities)
+                    {
+                        var result = await activity.ExecuteAsync(context).ConfigureAwait(false);
+                        if (!(activity is Catch) || result is true)
+                            return result;
+                    }
+                }
+
+                if (task != null)
+                    return null;
+                throw;
             }
         }
     }
