@@ -521,13 +521,21 @@ namespace Android.Media
 		public void Stop()
 		{
 			lock (_lock)
+			{
 				_started = false;
+				Monitor.PulseAll(_lock);
+			}
 		}
 
+		/// <summary>A free input buffer, waiting up to the timeout for one; -1 when none comes.</summary>
 		public int DequeueInputBuffer(long timeoutUs)
 		{
 			lock (_lock)
+			{
+				if (_started && _free.Count == 0 && timeoutUs != 0)
+					Monitor.Wait(_lock, timeoutUs < 0 ? Timeout.Infinite : (int)Math.Max(1, timeoutUs / 1000));
 				return _started && _free.Count > 0 ? _free.Dequeue() : -1;
+			}
 		}
 
 		public ByteBuffer GetInputBuffer(int index) => _buffers[index];
@@ -535,13 +543,19 @@ namespace Android.Media
 		public void QueueInputBuffer(int index, int offset, int size, long presentationTimeUs, MediaCodecBufferFlags flags)
 		{
 			lock (_lock)
+			{
 				_output.Enqueue((index, new BufferInfo { Offset = offset, Size = size, PresentationTimeUs = presentationTimeUs, Flags = flags }));
+				Monitor.PulseAll(_lock);
+			}
 		}
 
+		/// <summary>The next output buffer, waiting up to the timeout for one; -1 (try again later) when none comes.</summary>
 		public int DequeueOutputBuffer(BufferInfo info, long timeoutUs)
 		{
 			lock (_lock)
 			{
+				if (_started && _output.Count == 0 && timeoutUs != 0)
+					Monitor.Wait(_lock, timeoutUs < 0 ? Timeout.Infinite : (int)Math.Max(1, timeoutUs / 1000));
 				if (!_started || _output.Count == 0)
 					return -1; // INFO_TRY_AGAIN_LATER
 				var o = _output.Dequeue();
@@ -550,7 +564,10 @@ namespace Android.Media
 				info.PresentationTimeUs = o.Info.PresentationTimeUs;
 				info.Flags = o.Info.Flags;
 				if (o.Info.Size == 0)
+				{
 					_free.Enqueue(o.Index);
+					Monitor.PulseAll(_lock);
+				}
 				return o.Index;
 			}
 		}
@@ -562,7 +579,10 @@ namespace Android.Media
 		public void ReleaseOutputBuffer(int index, bool render)
 		{
 			lock (_lock)
+			{
 				_free.Enqueue(index);
+				Monitor.PulseAll(_lock);
+			}
 		}
 
 		public class BufferInfo : Java.Lang.Object

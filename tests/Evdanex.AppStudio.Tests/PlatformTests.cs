@@ -141,4 +141,78 @@ namespace Evdanex.AppStudio.Tests
             Assert.False(File.Exists(Path.Combine(_dir, "out.tif")));
         }
     }
+
+    public class MediaPlaybackTests
+    {
+        [Fact]
+        public async Task PlaysAWaveFileToTheAudioDevice()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "evdanex-audio-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // A minute of a 16-bit mono saw wave at 8 kHz (the player buffers many seconds
+                // before it starts).
+                var samples = new short[8000 * 60];
+                for (var i = 0; i < samples.Length; i++)
+                    samples[i] = (short)((i % 4000) * 8 - 16000);
+                var wav = Path.Combine(dir, "ramp.wav");
+                using (var w = new BinaryWriter(File.Create(wav)))
+                {
+                    w.Write(Encoding.ASCII.GetBytes("RIFF"));
+                    w.Write(36 + samples.Length * 2);
+                    w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                    w.Write(16);
+                    w.Write((short)1);
+                    w.Write((short)1);
+                    w.Write(8000);
+                    w.Write(16000);
+                    w.Write((short)2);
+                    w.Write((short)16);
+                    w.Write(Encoding.ASCII.GetBytes("data"));
+                    w.Write(samples.Length * 2);
+                    foreach (var x in samples)
+                        w.Write(x);
+                }
+                var recordings = Path.Combine(dir, "played");
+                Android.Media.AudioTrack.RecordingDirectory = recordings;
+
+                var player = new PlatformMediaManager().GetPlayer("test");
+                await player.LoadAsync(IO.SmartFile.CreateFromPath(wav));
+                Assert.Equal(8000, player.MediaInfo.SampleRate);
+                Assert.Equal(1, player.MediaInfo.ChannelCount);
+                player.ConfigureFilters(new Runtime.Media.IMediaFilter[0]);
+                // Loading queues a reset of the player's buffers; it must run before playing
+                // starts, or it waits on the decoder while the decoder waits on it.
+                await Task.Delay(500);
+                player.Play();
+                // The device plays in real time once the player has buffered enough.
+                byte[] played = null;
+                for (var wait = 0; wait < 300; wait++)
+                {
+                    await Task.Delay(100);
+                    var files = Directory.Exists(recordings) ? Directory.GetFiles(recordings) : new string[0];
+                    if (files.Length == 0)
+                        continue;
+                    using (var f = new FileStream(files[0], FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                    {
+                        played = new byte[f.Length];
+                        f.ReadExactly(played);
+                    }
+                    if (played.Length >= 44 + 4000 * 4)
+                        break;
+                }
+                player.Stop();
+                var count = played == null ? 0 : (played.Length - 44) / 4;
+                Assert.True(count >= 4000, "played " + count + " samples");
+                for (var i = 0; i < 4000; i++)
+                    Assert.Equal(Extensions.MediaPlayer.Pcm16ToFloat(samples[i]), BitConverter.ToSingle(played, 44 + i * 4));
+            }
+            finally
+            {
+                Android.Media.AudioTrack.RecordingDirectory = null;
+                Directory.Delete(dir, true);
+            }
+        }
+    }
 }
