@@ -1,7 +1,3 @@
-// The model classes (MobileApplication, MobileObject, MobileObjectView, MobileObjectProperty …)
-// compile only together with the runtime core they use (DataItem, MobileHost, LocalCache …).
-// Until that core is in the normal build, define MODEL_IN_BUILD to compile these tests.
-#if MODEL_IN_BUILD
 using System;
 using System.IO;
 using System.Linq;
@@ -150,6 +146,21 @@ namespace Evdanex.AppStudio.Tests
 		}
 
 		[Fact]
+		public void ViewItemOfAnUnknownPropertyIsAWarning()
+		{
+			var app = CreateApplication();
+			var item = new ViewItemData("Phone", 0, 1);
+			app.GetObject("Customer").Views[0].ViewTabs[0].ViewSections[0].ViewItems.Add(item);
+
+			var mav = app.Validate(null);
+
+			var finding = Assert.Single(mav.Items);
+			Assert.False(finding.IsError);
+			Assert.Same(item, finding.Object);
+			Assert.Equal(0, mav.ErrorsCount);
+		}
+
+		[Fact]
 		public void DuplicateObjectNamesAreReported()
 		{
 			var app = CreateApplication();
@@ -192,6 +203,70 @@ namespace Evdanex.AppStudio.Tests
 			AssertSameDefinition(app, loaded);
 		}
 
+		[Fact]
+		public async Task NewRecordHasTheObjectsPropertiesAndDefaults()
+		{
+			var app = CreateApplication();
+			var customer = app.GetObject("Customer");
+			var name = customer.GetProperty("Name");
+			name.DefaultValueSource = DefaultValueSource.Constant;
+			name.SerializedDefaultValue = "Anonymous";
+
+			var di = await customer.CreateDataItemAsync();
+
+			Assert.Same(customer, di.MobileObject);
+			Assert.True(di.IsCreated);
+			Assert.Equal(new[] { "Id", "Name" }, di.PropertyNames);
+			Assert.Equal("Anonymous", await di.GetStringAsync("Name"));
+		}
+
+		[Fact]
+		public void RefreshFromTheDataSourceKeepsTheDesign()
+		{
+			var designed = CreateApplication();
+			var generated = CreateApplication();
+			generated.GetObject("Customer").Properties.Add(new MobileObjectProperty { Name = "Email", Type = MobileObjectType.Text });
+			generated.GetObject("Customer").Views.Clear();
+			generated.Objects.Add(new MobileObject { Name = "Invoice" });
+			var view = designed.GetObject("Customer").Views.Single();
+
+			Assert.True(designed.Refresh(generated, new[] { "Customer", "Invoice" }, addMissing: true, keepDesign: true));
+
+			var customer = designed.GetObject("Customer");
+			Assert.Equal(new[] { "Id", "Name", "Email" }, customer.Properties.Select(p => p.Name));
+			Assert.Same(view, customer.Views.Single());
+			Assert.NotNull(designed.GetObject("Invoice", false));
+			Assert.False(designed.Refresh(generated, new[] { "Customer" }, addMissing: true, keepDesign: true));
+		}
+
+		[Theory]
+		[InlineData("Platform:Android;Size:Small", "", true)]
+		[InlineData("Platform:Android;Size:Small", "Platform:Android", true)]
+		[InlineData("Platform:Android;Size:Small", "Platform:iOS", false)]
+		[InlineData("Platform:iOS;Size:Medium", "Platform:iOS;Size:Medium;Size:Large", true)]
+		[InlineData("Platform:iOS;Size:Small", "Platform:iOS;Size:Medium;Size:Large", false)]
+		[InlineData("Platform:iOS", "Platform:iOS;Size:Small", false)]
+		public void TailoringRuleNeedsEveryKeyWithOneOfItsValues(string frameProperties, string rule, bool expected)
+		{
+			Assert.Equal(expected, MobileApplication.IsTailoringRuleMatch(frameProperties, rule));
+		}
+
+		/// <summary>
+		/// The binary serializer reads the enums of definitions in older formats by name, through a
+		/// map from each value's name to the value, which fails when two names share one value.
+		/// </summary>
+		[Fact]
+		public void EveryEnumValueOfTheDefinitionHasOneName()
+		{
+			var enums = typeof(MobileApplication).Assembly.GetTypes()
+				.Where(t => t.IsEnum && (t.Namespace == typeof(MobileApplication).Namespace || t.DeclaringType?.Namespace == typeof(MobileApplication).Namespace) && !t.IsDefined(typeof(FlagsAttribute), false));
+			foreach (var type in enums)
+			{
+				var values = Enum.GetValues(type).Cast<object>().ToList();
+				Assert.True(values.Select(v => v.ToString()).Distinct().Count() == values.Count, type.FullName);
+			}
+		}
+
 		private static void AssertSameDefinition(MobileApplication expected, MobileApplication actual)
 		{
 			Assert.Equal(expected.Id, actual.Id);
@@ -207,4 +282,3 @@ namespace Evdanex.AppStudio.Tests
 		}
 	}
 }
-#endif
