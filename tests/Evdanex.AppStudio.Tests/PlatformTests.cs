@@ -37,33 +37,48 @@ namespace Evdanex.AppStudio.Tests
     }
 
     [Collection(nameof(StorageRootCollection))]
-    public class ConfigurationTests
+    public class ConfigurationTests : IDisposable
     {
+        // On Linux the storage root (LocalApplicationData) is taken from XDG_DATA_HOME.
+        private readonly string _root = Path.Combine(Path.GetTempPath(), "evdanex-config-" + Guid.NewGuid().ToString("N"));
+        private readonly string _oldDataHome = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+
+        public ConfigurationTests()
+        {
+            Directory.CreateDirectory(_root);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _root);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _oldDataHome);
+            Android.Provider.Settings.Secure.Values.Clear();
+            Android.Provider.Settings.Global.Values.Clear();
+            Directory.Delete(_root, true);
+        }
+
         [Fact]
         public void KeepsAnOptionAndTheDeviceIdAcrossInstances()
         {
-            // On Linux the storage root (LocalApplicationData) is taken from XDG_DATA_HOME.
-            var root = Path.Combine(Path.GetTempPath(), "evdanex-config-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(root);
-            var old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
-            try
-            {
-                var first = new Configuration();
-                Assert.Equal(root, first.StorageRootDirectory);
-                Assert.Null(first.Options["Theme"]);
-                first.SetOption("Theme", "Dark mode");
+            var first = new Configuration();
+            Assert.Equal(_root, first.StorageRootDirectory);
+            Assert.Null(first.Options["Theme"]);
+            first.SetOption("Theme", "Dark mode");
 
-                var second = new Configuration();
-                Assert.Equal("Dark mode", second.Options["Theme"]);
-                Assert.Equal(first.DeviceId, second.DeviceId);
-                Assert.StartsWith("G", second.DeviceId);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("XDG_DATA_HOME", old);
-                Directory.Delete(root, true);
-            }
+            var second = new Configuration();
+            Assert.Equal("Dark mode", second.Options["Theme"]);
+            Assert.Equal(first.DeviceId, second.DeviceId);
+            Assert.StartsWith("G", second.DeviceId);
+        }
+
+        [Fact]
+        public void NamesTheDeviceByItsBluetoothNameThenItsDeviceNameThenTheMachine()
+        {
+            Assert.Equal(Environment.MachineName, new Configuration().DeviceName);
+            Android.Provider.Settings.Global.Values["device_name"] = "Pixel";
+            Assert.Equal("Pixel", new Configuration().DeviceName);
+            Android.Provider.Settings.Secure.Values["bluetooth_name"] = "Anna's phone";
+            Assert.Equal("Anna's phone", new Configuration().DeviceName);
         }
     }
 
@@ -213,6 +228,27 @@ namespace Evdanex.AppStudio.Tests
                 Android.Media.AudioTrack.RecordingDirectory = null;
                 Directory.Delete(dir, true);
             }
+        }
+    }
+
+    public class AuthServiceTests
+    {
+        [Fact]
+        public async Task ASignInThatDoesNotSucceedGivesNoTokenAndAnUnknownProviderThrows()
+        {
+            var auth = new AuthService();
+            Assert.Null(await auth.GetAccessTokenAsync(new Runtime.Model.AuthData { Provider = "google", ClientId = "id", ClientSecret = "secret" }));
+            Assert.Null(await auth.GetAccessTokenAsync(new Runtime.Model.AuthData
+            {
+                Provider = "OAuth1",
+                ClientId = "id",
+                ClientSecret = "secret",
+                RequestTokenUrl = "https://provider.example/request",
+                AuthorizeUrl = "https://provider.example/authorize",
+                AccessTokenUrl = "https://provider.example/access",
+            }));
+            var ex = await Assert.ThrowsAsync<Runtime.MobileException>(() => auth.GetAccessTokenAsync(new Runtime.Model.AuthData { Provider = "carrier-pigeon" }));
+            Assert.Contains("carrier-pigeon", ex.Message);
         }
     }
 }
