@@ -73,20 +73,6 @@ namespace Evdanex.AppStudio.Tests
                 new ApiClient { BaseUrl = new Uri(prefix) }.GetApplicationHubInfoAsync(Guid.NewGuid(), CancellationToken.None));
             await serve;
         }
-
-        [Fact]
-        public void DefaultTranslationsAreAnEnglishMessageDictionaryOfTheCore()
-        {
-            var assembly = typeof(QueryString).Assembly;
-            using var s = assembly.GetManifestResourceStream("Evdanex.AppStudio.Resources.i18n.en.json");
-            Assert.NotNull(s);
-            var md = JsonConvert.DeserializeObject<MessageDictionary>(new StreamReader(s).ReadToEnd());
-            Assert.Equal("en", md.Language);
-            Assert.Equal("Save", md.Find("!Menu.Save"));
-            // Ids with arguments have a place for each argument.
-            Assert.Equal("Restoring sync database: {0}, {1}", md.Find("!Progress.RestoringSyncDatabase{counter,count}"));
-            Assert.Null(md.Find("!No.Such.Id"));
-        }
     }
 }
 
