@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
-using Newtonsoft.Json;
 using Xunit;
 
 // Tests of the runtime share process-wide state the program keeps once (SettingsContext.Current,
