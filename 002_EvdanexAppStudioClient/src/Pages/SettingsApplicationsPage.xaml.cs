@@ -85,7 +85,7 @@ namespace Evdanex.AppStudio.Client.Pages
 							{
 								Text = Service.Translator["!ChangeCredentials"],
 								Image = Service.UserExperience.GetSystemImage(SystemImage.Account),
-								Command = DelegateCommand.CreateWeak(async _ => await Service.Connection.ReLogOnAsync(forceNotifyChange: true).ConfigureAwait(false))
+								Command = DelegateCommand.CreateWeak(async _ => await Service.Connection.ReLogOnAsync(isChangeCredentials: true).ConfigureAwait(false))
 							};
 							page.LayoutRoot.Children.Add(btnChangeCredentials);
 						}
