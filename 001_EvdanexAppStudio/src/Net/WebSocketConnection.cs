@@ -387,8 +387,8 @@ namespace Evdanex.AppStudio.Net
             if (_isClient)
             {
                 Log.Info($"Connecting: {uri}");
-                // Plain ws is allowed only for localhost.
-                if (uri.Host != "localhost" && uri.Scheme != "wss")
+                // Plain ws is allowed only for the local host (localhost, 127.0.0.1, ::1).
+                if (!uri.IsLoopback && uri.Scheme != "wss")
                     throw new InvalidOperationException($"Expected 'wss://'. Uri: {uri}");
 
                 var ws = new ClientWebSocket();

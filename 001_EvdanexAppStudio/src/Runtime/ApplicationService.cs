@@ -907,6 +907,11 @@ namespace Evdanex.AppStudio.Runtime
                 }
                 if (HasLocalCache) {
                     await LocalCache.InitAsync().ConfigureAwait(false);
+                    // The local database exists before the server is told its state; once told,
+                    // the connection's data cache is ready (ApplicationHubClient.InitDataCacheAsync).
+                    await SynchronizeAsync(null).ConfigureAwait(false);
+                    if (Connection != null && Connection.IsMonitorActive)
+                        await Connection.InitDataCacheAsync().ConfigureAwait(false);
                 }
             }
             catch {

@@ -1,0 +1,195 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Model.Database;
+using Evdanex.AppStudio.Runtime.Data;
+using Evdanex.AppStudio.Runtime.Serialization;
+using Evdanex.AppStudio.Security;
+using Newtonsoft.Json;
+
+namespace Evdanex.AppStudio.ControllerServer
+{
+    /// <summary>
+    /// A user of the stand-in, as users.json keeps it: the password only as its hash.
+    /// </summary>
+    public class ServerUser
+    {
+        public string Name { get; set; }
+        public string FullName { get; set; }
+        public string PasswordHash { get; set; }
+    }
+
+    /// <summary>
+    /// What the server knows of one client database (user, device, DatabaseId): the versions
+    /// the client has committed, the ids it chose for records it created, and how far it has
+    /// received the changes of others.
+    /// </summary>
+    public class ClientDatabase
+    {
+        public long DatabaseId { get; set; }
+        public Dictionary<int, int> CommittedVersions { get; } = new Dictionary<int, int>();
+        public Dictionary<int, int> ClientToServerId { get; } = new Dictionary<int, int>();
+        public Dictionary<int, int> ServerToClientId { get; } = new Dictionary<int, int>();
+        public long ChangeCursor { get; set; }
+
+        public int ToServerId(int clientId) => ClientToServerId.TryGetValue(clientId, out var id) ? id : clientId;
+        public int ToClientId(int serverId) => ServerToClientId.TryGetValue(serverId, out var id) ? id : serverId;
+    }
+
+    /// <summary>
+    /// The state of the stand-in: the application definition, the users, the records with their
+    /// versions and the client databases. One lock guards the records and client databases.
+    /// </summary>
+    public class ControllerStore
+    {
+        public const string ApplicationFileName = "application.mcapp";
+        public const string UsersFileName = "users.json";
+        public const string RecordsFileName = "records.json";
+
+        public MobileApplication Application { get; private set; }
+        public Metadata Metadata { get; private set; }
+        public Dictionary<string, ServerUser> Users { get; } = new Dictionary<string, ServerUser>(StringComparer.OrdinalIgnoreCase);
+
+        public SemaphoreSlim Lock { get; } = new SemaphoreSlim(1, 1);
+        public Dictionary<int, ServerRecord> Records { get; } = new Dictionary<int, ServerRecord>();
+        private readonly Dictionary<string, ClientDatabase> _databases = new Dictionary<string, ClientDatabase>();
+        private int _lastId;
+        private long _changeNumber;
+
+        /// <summary>
+        /// Loads the definition folder: the application file (as MobileApplication.LoadAsync
+        /// reads it), the users and the records the server starts with.
+        /// </summary>
+        public static async Task<ControllerStore> LoadAsync(string folder)
+        {
+            var store = new ControllerStore();
+            using (var s = File.OpenRead(Path.Combine(folder, ApplicationFileName)))
+                store.Application = await MobileApplication.LoadAsync(s).ConfigureAwait(false);
+            store.Metadata = new Metadata(store.Application, null);
+            foreach (var u in JsonConvert.DeserializeObject<ServerUser[]>(File.ReadAllText(Path.Combine(folder, UsersFileName))))
+                store.Users[u.Name] = u;
+            var recordsPath = Path.Combine(folder, RecordsFileName);
+            if (File.Exists(recordsPath))
+            {
+                var seed = JsonConvert.DeserializeObject<Dictionary<string, List<Dictionary<string, string>>>>(File.ReadAllText(recordsPath));
+                foreach (var kv in seed)
+                    foreach (var values in kv.Value)
+                        await store.AddRecordAsync(kv.Key, values).ConfigureAwait(false);
+            }
+            return store;
+        }
+
+        /// <summary>
+        /// A record made on the server side (seed data, or a change made on the stand-in), from
+        /// serialized values as the client's DataItemContract carries them.
+        /// </summary>
+        public async Task<ServerRecord> AddRecordAsync(string objectName, Dictionary<string, string> serializedValues)
+        {
+            var dic = new DataItemContract { ObjectName = objectName, SerializedValues = serializedValues };
+            var di = await dic.ToDataItemAsync(Application).ConfigureAwait(false);
+            byte[] bytes;
+            using (var mem = new MemoryStream())
+            {
+                using (var bw = new BinarySerializer.StructBinaryWriter(mem))
+                    await di.WriteToAsync(bw, Metadata).ConfigureAwait(false);
+                bytes = mem.ToArray();
+            }
+            await Lock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                using (var mem = new MemoryStream(bytes))
+                using (var br = new BinarySerializer.StructBinaryReader(mem))
+                {
+                    var r = ServerRecord.ReadHeader(br);
+                    r.ReadProperties(br, Metadata);
+                    r.Id = NewId();
+                    r.Version = 1;
+                    r.IsFilled = true;
+                    Touch(r);
+                    Records[r.Id] = r;
+                    return r;
+                }
+            }
+            finally
+            {
+                Lock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Sets values of a record on the server side (a change made on the stand-in); the
+        /// version goes up and clients receive it as a change.
+        /// </summary>
+        public async Task UpdateRecordAsync(int id, Dictionary<string, string> serializedValues)
+        {
+            var r = Records[id];
+            var mo = Metadata.GetObject(r.ObjectId).MobileObject;
+            var di = await new DataItemContract { ObjectName = mo.Name, SerializedValues = serializedValues }.ToDataItemAsync(Application).ConfigureAwait(false);
+            byte[] bytes;
+            using (var mem = new MemoryStream())
+            {
+                using (var bw = new BinarySerializer.StructBinaryWriter(mem))
+                    await di.WriteToAsync(bw, Metadata, true, serializedValues.Keys.ToList()).ConfigureAwait(false);
+                bytes = mem.ToArray();
+            }
+            await Lock.WaitAsync().ConfigureAwait(false);
+            try
+            {
+                using (var mem = new MemoryStream(bytes))
+                using (var br = new BinarySerializer.StructBinaryReader(mem))
+                {
+                    ServerRecord.ReadHeader(br);
+                    r.ReadProperties(br, Metadata);
+                }
+                r.Version++;
+                Touch(r);
+            }
+            finally
+            {
+                Lock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Server ids are counted from 1 below the range the client takes for the records it
+        /// creates (DatabaseSynchronizer.FirstNewSystemId), so the two never collide; 0 is never
+        /// given, it ends a run of records.
+        /// </summary>
+        public int NewId()
+        {
+            if (_lastId + 1 >= DatabaseSynchronizer.FirstNewSystemId)
+                throw new InvalidOperationException("Record ids exhausted");
+            return ++_lastId;
+        }
+
+        public void Touch(ServerRecord r) => r.ChangeNumber = ++_changeNumber;
+
+        public long ChangeNumber => _changeNumber;
+
+        /// <summary>
+        /// The client database of a user's device; the caller holds the lock.
+        /// </summary>
+        public ClientDatabase GetDatabase(string userName, string deviceId, long databaseId)
+        {
+            var key = $"{userName?.ToLowerInvariant()}:{deviceId}:{databaseId:X}";
+            if (!_databases.TryGetValue(key, out var db))
+                _databases[key] = db = new ClientDatabase { DatabaseId = databaseId };
+            return db;
+        }
+
+        public bool VerifyPassword(string userName, string password, out ServerUser user)
+        {
+            user = null;
+            if (userName == null || !Users.TryGetValue(userName, out var u))
+                return false;
+            if (!Password.VerifyHash(password, u.PasswordHash))
+                return false;
+            user = u;
+            return true;
+        }
+    }
+}

@@ -1,0 +1,80 @@
+// Stand-in for the platform's controller server, which is not part of this code: hub discovery
+// over HTTP (GET /api/applications/{id}/hubs, read by ApiClient.GetApplicationHubInfoAsync) and
+// the application hub, the multi-channel binary WebSocket of ApplicationHubClient, with log on,
+// the application definition, data reads and synchronisation of records. It uses the core's own
+// WebSocketConnection, contracts and BinarySerializer. Its definition folder holds the
+// application file, the users (passwords as hashes) and the records it starts with; records and
+// client databases live in memory.
+//   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080
+//   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Model.Api;
+using Evdanex.AppStudio.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+
+namespace Evdanex.AppStudio.ControllerServer
+{
+    public static class Program
+    {
+        public static async Task<int> Main(string[] args)
+        {
+            var i = Array.IndexOf(args, "--write-definition");
+            if (i >= 0)
+            {
+                await ShippedDefinition.WriteAsync(args.Length > i + 1 ? args[i + 1] : DefaultDefinitionFolder).ConfigureAwait(false);
+                return 0;
+            }
+            var d = Array.IndexOf(args, "--definition");
+            var folder = d >= 0 && args.Length > d + 1 ? args[d + 1] : DefaultDefinitionFolder;
+            var app = await CreateAsync(args, folder).ConfigureAwait(false);
+            await app.RunAsync().ConfigureAwait(false);
+            return 0;
+        }
+
+        public static string DefaultDefinitionFolder => Path.Combine(AppContext.BaseDirectory, "Definition");
+
+        /// <summary>
+        /// The server on the addresses of --urls, serving the definition folder; not started yet.
+        /// </summary>
+        public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder)
+        {
+            var store = await ControllerStore.LoadAsync(definitionFolder).ConfigureAwait(false);
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+            builder.Logging.SetMinimumLevel(LogLevel.Warning);
+            builder.Services.AddSingleton(store);
+            var app = builder.Build();
+            app.UseWebSockets();
+
+            // Discovery: the one hub of the application, on the address the client reached.
+            app.MapGet("/api/applications/{id:guid}/hubs", (Guid id, HttpRequest request) =>
+                id != store.Application.Id
+                    ? Results.NotFound()
+                    : Results.Json(new[] { new ApplicationHubInfo { Id = "hub", Address = $"ws://{request.Host}/hub" } }));
+
+            app.Map("/hub", async (HttpContext context) =>
+            {
+                if (!context.WebSockets.IsWebSocketRequest
+                    || !Guid.TryParse(context.Request.Query["id"], out var appId) || appId != store.Application.Id)
+                {
+                    context.Response.StatusCode = StatusCodes.Status400BadRequest;
+                    return;
+                }
+                var ws = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
+                using (var connection = new WebSocketConnection(ws, true, context.Request.Path + context.Request.QueryString))
+                {
+                    var session = new HubSession(store, connection, context.Request.Query["deviceId"].FirstOrDefault());
+                    connection.OnProcessRequestAsync = session.OnProcessRequestAsync;
+                    await connection.WhenClosed.WaitAsync().ConfigureAwait(false);
+                }
+            });
+            return app;
+        }
+    }
+}
