@@ -131,6 +131,7 @@ namespace Evdanex.AppStudio.Runtime
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
             }
+            service.StartNotifications(false);
             return service;
         }
 
@@ -293,6 +294,7 @@ namespace Evdanex.AppStudio.Runtime
         private readonly HashSet<int> _hiddenItems = new HashSet<int>();
         private readonly List<IDataLoader> _offlineDataLoaders = new List<IDataLoader>();
         private MobileUser _currentUser;
+        private NotificationService _notificationService;
 
         public ApplicationService()
         {
@@ -627,13 +629,17 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// The cached copy of a record read from a list, so that every page works on one instance.
+        /// The record to show for one read from a list: a record whose data waits in the delayed
+        /// import is imported into the local database first; otherwise the instance already in
+        /// memory, so that every page works on one instance. Null keeps the record as read.
         /// </summary>
         public async Task<DataItem> GetImportedDataItemAsync(DataItem di)
         {
             if (di.Id == 0) return null;
-            var cached = await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
-            return cached;
+            if (di.IsDelayedImport && _localCache != null) {
+                return await _localCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
+            }
+            return await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
         }
 
         public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
@@ -898,8 +904,13 @@ namespace Evdanex.AppStudio.Runtime
                 AllowOnline = settings.AllowOnline;
                 AllowOffline = settings.AllowOffline;
                 SetIsOnline(true, "LogOn");
-                Application = await Connection.GetExecuteApplicationAsync().ConfigureAwait(false);
-                _translator = null;
+                // The server sends the application the user works with; without a newer one the
+                // application held stays.
+                var executeApplication = await Connection.GetExecuteApplicationAsync().ConfigureAwait(false);
+                if (executeApplication != null && executeApplication != Application) {
+                    Application = executeApplication;
+                    _translator = null;
+                }
                 IsCompleteApplication = true;
                 LogOnState = LogOnState.SignedIn;
                 lock (_services) {
@@ -913,6 +924,7 @@ namespace Evdanex.AppStudio.Runtime
                     if (Connection != null && Connection.IsMonitorActive)
                         await Connection.InitDataCacheAsync().ConfigureAwait(false);
                 }
+                StartNotifications(true);
             }
             catch {
                 LogOnState = LogOnState.SignedOut;
@@ -1013,6 +1025,19 @@ namespace Evdanex.AppStudio.Runtime
 
         #endregion Synchronisation
 
+        /// <summary>
+        /// Starts the notifications the application configures (toasts of matching records) for
+        /// its user; a new start replaces the running one.
+        /// </summary>
+        private void StartNotifications(bool afterLogon)
+        {
+            _notificationService?.Dispose();
+            _notificationService = null;
+            if (Application?.NotificationConfigurations.Count > 0) {
+                _notificationService = new NotificationService(this, afterLogon);
+            }
+        }
+
         #region Dispose
 
         public async Task DisposeAsync()
@@ -1023,6 +1048,7 @@ namespace Evdanex.AppStudio.Runtime
             if (lc != null) {
                 await lc.DisposeAsync().ConfigureAwait(false);
             }
+            _notificationService?.Dispose();
             _connection?.Dispose();
             _dataItemCache?.Dispose();
             _mobileHost?.Dispose();
