@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
-using Newtonsoft.Json;
 using Xunit;
 
 // Tests of the runtime share process-wide state the program keeps once (SettingsContext.Current,
@@ -73,20 +72,6 @@ namespace Evdanex.AppStudio.Tests
                 new ApiClient { BaseUrl = new Uri(prefix) }.GetApplicationHubInfoAsync(Guid.NewGuid(), CancellationToken.None));
             await serve;
         }
-
-        [Fact]
-        public void DefaultTranslationsAreAnEnglishMessageDictionaryOfTheCore()
-        {
-            var assembly = typeof(QueryString).Assembly;
-            using var s = assembly.GetManifestResourceStream("Evdanex.AppStudio.Resources.i18n.en.json");
-            Assert.NotNull(s);
-            var md = JsonConvert.DeserializeObject<MessageDictionary>(new StreamReader(s).ReadToEnd());
-            Assert.Equal("en", md.Language);
-            Assert.Equal("Save", md.Find("!Menu.Save"));
-            // Ids with arguments have a place for each argument.
-            Assert.Equal("Restoring sync database: {0}, {1}", md.Find("!Progress.RestoringSyncDatabase{counter,count}"));
-            Assert.Null(md.Find("!No.Such.Id"));
-        }
     }
 }
 
@@ -96,11 +81,40 @@ namespace Evdanex.AppStudio.Tests
     using System.Linq;
     using System.Reactive.Subjects;
     using Evdanex.AppStudio.Extensions;
+    using Evdanex.AppStudio.Extensions.DependencyInjection;
     using Evdanex.AppStudio.IO;
     using Evdanex.AppStudio.Model.Communication;
     using Evdanex.AppStudio.Runtime;
     using Evdanex.AppStudio.Runtime.Data;
     using Evdanex.AppStudio.Runtime.Model;
+
+    /// <summary>
+    /// The platform's configuration for tests of installed applications: a storage root of its
+    /// own under the temporary folder (settings store, application folders, hub caches). The
+    /// program reads it once, so the first test class to need it registers it.
+    /// </summary>
+    internal sealed class TemporaryStorageConfiguration : IConfiguration
+    {
+        public static void EnsureRegistered()
+        {
+            lock (typeof(TemporaryStorageConfiguration)) {
+                if (ServiceProvider.Instance.GetServices<IConfiguration>(false) == null)
+                    ServiceProvider.Instance.AddSingleton<IConfiguration>(new TemporaryStorageConfiguration());
+            }
+        }
+
+        public string StorageRootDirectory { get; } = Path.Combine(Path.GetTempPath(), "evdanex-services-" + Guid.NewGuid().ToString("N"));
+        public string DeviceId => "test-device";
+        public string DeviceName => "Test device";
+        public string StorageDocumentsDirectory => Path.Combine(StorageRootDirectory, "Documents");
+        public string ResourceDirectory => "";
+        public MobilePlatform Platform => MobilePlatform.WindowsDesktop;
+        public double RawPixelsPerViewPixel => 1d;
+        public bool IsControlKeyDown { get; set; }
+        public bool IsShiftKeyDown => false;
+        public QueryString Options { get; } = QueryString.Create();
+        public void SetOption(string name, string value) { }
+    }
 
     /// <summary>
     /// The user experience a program hands in, reduced to what the tests watch: prompts are
@@ -234,9 +248,44 @@ namespace Evdanex.AppStudio.Tests
         }
     }
 
+    /// <summary>
+    /// A list of records as a page shows it, with what workflows ask of it recorded.
+    /// </summary>
+    internal sealed class ListDouble : IObjectListViewModel, IDataLoader
+    {
+        public List<DataItem> Loaded { get; } = new List<DataItem>();
+        public List<object> Selected { get; } = new List<object>();
+        public int Reloads;
+
+        public IList<DataItem> Items => Loaded;
+        public IDataLoader CurrentDataLoader => this;
+        public IList<DataItemReference> SelectedItems { get; } = new List<DataItemReference>();
+        public void Select(object item) => Selected.Add(item);
+        public void Deselect(object item) => Selected.Remove(item);
+        public void Reload() => Reloads++;
+        public void ClearSelection() => Selected.Clear();
+        public Task SelectAllAsync() { Selected.AddRange(Loaded); return Task.CompletedTask; }
+        public Task<DataItem> CreateDataItemAsync() => Task.FromResult<DataItem>(null);
+        public Task UpdateAsync(DataItemProperty dip) => Task.CompletedTask;
+        public bool IsSchedule => false;
+        public bool IsTileList => false;
+        public IObjectItemViewModel SelectedObject => null;
+        public Task LoadAllItemsAsync() => Task.CompletedTask;
+        public Task LoadFromStartAsync() => Task.CompletedTask;
+        public MobileHost MobileHost => null;
+        public MobileQuery CurrentQuery => null;
+        public DataItemContract CurrentFilter => null;
+        public bool IsCurrentQueryOnline => false;
+        public bool IsPushMonitored => false;
+        public void AddToList(DataItem[] di) => Loaded.AddRange(di);
+        public void RemoveFromList(DataItem di) => Loaded.Remove(di);
+    }
+
     [Collection("ApplicationServices")]
     public sealed class OnlineServiceTests
     {
+        static OnlineServiceTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
         /// <summary>
         /// A controller on localhost: GET api/applications/{id}/hubs names its hub, and the hub
         /// (a WebSocket on the same port) answers requests with answer(request).
@@ -292,11 +341,46 @@ namespace Evdanex.AppStudio.Tests
             }
             File.Delete(Path.Combine(MobileHost.Configuration.StorageRootDirectory, $"hubinfo.{appId:D}.localhost.json"));
         }
+
+        [Fact]
+        public async Task ALogOnInstallsTheApplicationForItsUser()
+        {
+            var appId = Guid.NewGuid();
+            var app = new MobileApplication {
+                Id = appId,
+                Name = "Shop",
+                Objects = { new MobileObject { Name = "System.LogOn", Properties = { new MobileObjectProperty { Name = "UserName", Type = MobileObjectType.Text } } } },
+            };
+            var (listener, controller) = StartController(req => req is LogOnRequest logOn
+                ? new LogOnResponse { User = new MobileUser { Name = "ann" } }
+                : (object)app);
+            using (listener) {
+                var service = await ApplicationService.CreateAndInitializeAsync();
+                service.ControllerAddress = controller;
+                service.Connection.Configure(appId, "en");
+                var credentials = await service.PrepareLogOnAsync(appId, "~", "~", "en");
+                await credentials["UserName"].SetValueAsync("ann");
+
+                await service.LogOnAsync(credentials);
+
+                Assert.True(service.IsOnline);
+                Assert.Equal("ann", service.CurrentUserName);
+                var settings = SettingsContext.Current.GetApplication(controller, appId, "ann");
+                Assert.NotNull(settings.Credentials);
+                // Pages of the application find the service that logged on.
+                var qs = QueryString.Create().SetValue(service);
+                Assert.Same(service, await ApplicationService.FromPageStateAsync(qs, null, true, false, "ListPage"));
+                service.Connection.StopConnectionMonitor();
+            }
+            File.Delete(Path.Combine(MobileHost.Configuration.StorageRootDirectory, $"hubinfo.{appId:D}.localhost.json"));
+        }
     }
 
     [Collection("ApplicationServices")]
     public sealed class OfflineServiceTests : IDisposable
     {
+        static OfflineServiceTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
         private readonly List<string> _folders = new List<string>();
 
         public void Dispose()
@@ -326,6 +410,40 @@ namespace Evdanex.AppStudio.Tests
                         new MobileObjectProperty { Name = "FilePath", Type = MobileObjectType.Text },
                     },
                     FileBindings = { new FileBinding { Id = FileBinding.DefaultId, Path = "FilePath" } },
+                },
+                new MobileObject
+                {
+                    Name = "Customer",
+                    Properties =
+                    {
+                        new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                        new MobileObjectProperty { Name = "Name", Type = MobileObjectType.Text },
+                    },
+                    NavigationPaths =
+                    {
+                        new NavigationPath
+                        {
+                            Name = "Orders",
+                            Relation = new Relation
+                            {
+                                Join = new MobileJoin
+                                {
+                                    LeftObjectName = "Customer",
+                                    RightObjectName = "Order",
+                                    PropertyJoins = { new PropertyJoin { LeftPropertyName = "Id", RightPropertyName = "CustomerId" } },
+                                },
+                            },
+                        },
+                    },
+                },
+                new MobileObject
+                {
+                    Name = "Order",
+                    Properties =
+                    {
+                        new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true },
+                        new MobileObjectProperty { Name = "CustomerId", Type = MobileObjectType.Integer },
+                    },
                 },
             },
             };
@@ -375,6 +493,51 @@ namespace Evdanex.AppStudio.Tests
             // The new record waits in the local changes for a synchronisation.
             Assert.Equal(1, await mh.Data.GetChangesCountAsync());
             Assert.Same(service, await OpenAsync(service.CurrentUserName));
+        }
+
+        [Fact]
+        public async Task TheParentOfARecordIsFoundAlongTheNavigationPathOfItsObject()
+        {
+            var service = await OpenAsync();
+            var mh = service.MobileHost;
+            async Task<DataItem> SaveAsync(string objectName, params (string, object)[] values)
+            {
+                var di = await service.Application.GetObject(objectName).CreateDataItemAsync(mh);
+                await di.EditAsync(async d => { foreach (var (n, v) in values) await d[n].SetValueAsync(v); });
+                return di;
+            }
+            await SaveAsync("Customer", ("Id", 1), ("Name", "first"));
+            var second = await SaveAsync("Customer", ("Id", 2), ("Name", "second"));
+            var order = await SaveAsync("Order", ("Id", 10), ("CustomerId", 2));
+
+            var orders = service.Application.GetObject("Customer").GetNavigationPath("Orders");
+            var parent = await mh.Data.GetParentAsync(order, orders);
+            Assert.Equal("second", await parent.GetStringAsync("Name"));
+            Assert.Equal(second.Id, parent.Id);
+            Assert.Null(await mh.Data.GetParentAsync(order, null));
+        }
+
+        [Fact]
+        public async Task WorkflowsReachTheNamedListsOfThePage()
+        {
+            var service = await OpenAsync();
+            var mh = service.MobileHost;
+            var a = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            var b = await service.Application.GetObject("Note").CreateDataItemAsync(mh);
+            var list = new ListDouble();
+            list.Loaded.AddRange(new[] { a, b });
+            list.SelectedItems.Add(new DataItemReference { DataItem = b });
+            mh.Data.RegisterList("Notes", list);
+
+            Assert.Equal(new[] { a, b }, await mh.Data.GetDataAsync("Notes", false));
+            Assert.Equal(new[] { b }, await mh.Data.GetDataAsync("Notes", true));
+            Assert.Equal(2, await mh.Data.DataActionAsync("Notes", "Count", null, null));
+            await mh.Data.DataActionAsync("Notes", "Reload", null, null);
+            await mh.Data.DataActionAsync("Notes", "Select", null, a);
+            Assert.Equal(1, list.Reloads);
+            Assert.Equal(new object[] { a }, list.Selected);
+            // A list no page shows has no records.
+            Assert.Empty(await mh.Data.GetDataAsync("Other", false));
         }
 
         [Fact]

@@ -10,13 +10,11 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Input;
 using System.Xml.Linq;
 using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.IO;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Runtime;
-using Evdanex.AppStudio.Runtime.Weak;
 using SkiaSharp;
 
 namespace Evdanex.AppStudio.Extensions
@@ -305,33 +303,14 @@ namespace Evdanex.AppStudio.Extensions
         #region View types
 
         /// <summary>
-        /// Views that edit filter criteria rather than an item.
+        /// Views that edit filter criteria rather than an item (<see cref="CommonExtensions.IsFilterType"/>).
         /// </summary>
-        public static bool IsFilterType(this MobileObjectViewType viewType)
-            => viewType == MobileObjectViewType.Filter || viewType == MobileObjectViewType.AdvancedFilter || viewType == MobileObjectViewType.BasicFilter;
+        public static bool IsFilterType(MobileObjectViewType viewType) => CommonExtensions.IsFilterType(viewType);
 
         /// <summary>
-        /// Views whose fields take input: new and edited items (also the extended item details, a
-        /// workflow step opened for editing and a grid row edited in the designer), log-on input
-        /// and filters.
+        /// Views whose fields take input (<see cref="CommonExtensions.IsEditingType"/>).
         /// </summary>
-        public static bool IsEditingType(this MobileObjectViewType viewType)
-        {
-            switch (viewType)
-            {
-                case MobileObjectViewType.New:
-                case MobileObjectViewType.Edit:
-                case MobileObjectViewType.EDIT:
-                case MobileObjectViewType.InteractiveEdit:
-                case MobileObjectViewType.ItemDetailsExtended:
-                case MobileObjectViewType.GridViewRowDesignerInEdit:
-                case MobileObjectViewType.Input:
-                case MobileObjectViewType.LogOnChange:
-                    return true;
-                default:
-                    return viewType.IsFilterType();
-            }
-        }
+        public static bool IsEditingType(MobileObjectViewType viewType) => CommonExtensions.IsEditingType(viewType);
 
         #endregion
 
@@ -464,13 +443,7 @@ namespace Evdanex.AppStudio.Extensions
 
         #endregion
 
-        #region Commands, archives and images
-
-        /// <summary>
-        /// A command that passes calls to <paramref name="command"/> but listens to its
-        /// CanExecuteChanged only weakly, so the command does not keep the users alive.
-        /// </summary>
-        public static ICommand ToWeakCommand(this ICommand command) => command == null ? null : new WeakCommandWrapper(command);
+        #region Archives and images
 
         /// <summary>
         /// The entry at <paramref name="relativePath"/> seen from the folder of
