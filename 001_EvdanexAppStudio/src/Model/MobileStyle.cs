@@ -474,7 +474,7 @@ namespace Evdanex.AppStudio.Model
                 await styleCode.CompileDynamicAsync(di, dip).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
-        public MobileStyleCode Prepare(MobileHost mh, bool isInput)
+        public MobileStyleCode Prepare(MobileHost mh, bool isInput = false)
         {
             return _processor.Prepare(this, mh, isInput);
         }

@@ -164,7 +164,7 @@ namespace Evdanex.AppStudio.Model
             return false;
         }
 
-        MobileStyle.ConditionalEventSummary GetConditionalEventSummary()
+        public MobileStyle.ConditionalEventSummary GetConditionalEventSummary()
         {
             var ces = new MobileStyle.ConditionalEventSummary();
             for (int i = 0; i < _styles.Count; i++)

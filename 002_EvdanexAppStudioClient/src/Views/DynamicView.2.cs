@@ -460,7 +460,7 @@ namespace Evdanex.AppStudio.Client.Views
                             {
                                 delayedShow = new CancellationTokenSource();
                                 _delayedShow = delayedShow;
-                                await Task.Delay(smt + span - utcNow, delayedShow.Token);
+                                await Task.Delay((smt + span - utcNow).Value, delayedShow.Token);
                             }
                         }
 

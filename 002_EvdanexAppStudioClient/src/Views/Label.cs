@@ -31,6 +31,11 @@ namespace Evdanex.AppStudio.Client.Views
             this.ConfigureFontSize();
         }
 
+        /// <summary>
+        /// Measures the label again, so a text that changed while it was hidden gets its size.
+        /// </summary>
+        public void ForceLayout() => InvalidateMeasure();
+
         public MobileStyleText.FontWeightEnum FontWeight
         {
             get

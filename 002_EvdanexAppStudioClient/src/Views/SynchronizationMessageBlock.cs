@@ -375,7 +375,7 @@ namespace Evdanex.AppStudio.Client.Views {
 							if (t_msg + delayTime > t_now) {
 								ds = new CancellationTokenSource();
 								delayedShow = ds;
-								await Task.Delay((t_msg + delayTime - t_now), ds.Token);
+								await Task.Delay((t_msg + delayTime - t_now).Value, ds.Token);
 							}
 						}
 						// A cancelled delay normally throws and lands in the empty catch. This
