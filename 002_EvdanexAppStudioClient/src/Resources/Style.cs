@@ -4,7 +4,7 @@ namespace Evdanex.AppStudio.Client.Resources
     /// Names of the style classes the section views put on their parts (<c>StyleClass</c>); the
     /// application resources may hold a style of each name.
     /// </summary>
-    public static class Style
+    public abstract class Style
     {
         public const string EditSectionButton = nameof(EditSectionButton);
         public const string GridContent = nameof(GridContent);

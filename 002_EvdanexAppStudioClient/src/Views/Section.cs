@@ -26,6 +26,9 @@ namespace Evdanex.AppStudio.Client.Views
     {
         public partial class Section : SmartContentView, IViewSection
         {
+            // The style class names: inside the view, the inherited Style property would hide the
+            // file's alias of the same name.
+            private new abstract class Style : Evdanex.AppStudio.Client.Resources.Style { }
             #region Members
 
             readonly DataItem _di;
