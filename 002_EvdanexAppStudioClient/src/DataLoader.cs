@@ -2261,7 +2261,7 @@ namespace Evdanex.AppStudio.Client
         /// page is loaded. ObjectList and ListView get StaticItems when Fill was used, otherwise
         /// Items. A Chart gets the view item's list view model.
         /// </summary>
-        public void Attach(View destination)
+        public void Attach(View destination = null)
         {
             try
             {
