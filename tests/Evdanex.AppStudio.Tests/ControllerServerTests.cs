@@ -20,27 +20,10 @@ namespace Evdanex.AppStudio.Tests
     /// The client's ApplicationService and ApplicationHubClient against the controller stand-in,
     /// run in this process on a free loopback port.
     /// </summary>
+    [Collection("ApplicationServices")]
     public sealed class ControllerServerTests : IAsyncLifetime
     {
-        private sealed class TestConfiguration : IConfiguration
-        {
-            public string DeviceId => "server-test-device";
-            public string DeviceName => "test";
-            public string StorageRootDirectory { get; } = Path.Combine(Path.GetTempPath(), "evdanex-root-" + Guid.NewGuid().ToString("N"));
-            public string StorageDocumentsDirectory => StorageRootDirectory;
-            public string ResourceDirectory => StorageRootDirectory;
-            public MobilePlatform Platform => MobilePlatform.WindowsDesktop;
-            public double RawPixelsPerViewPixel => 1;
-            public bool IsControlKeyDown { get; set; }
-            public bool IsShiftKeyDown => false;
-            public QueryString Options { get; } = QueryString.Create();
-            public void SetOption(string name, string value) => Options.SetValue(name, value);
-        }
-
-        static ControllerServerTests()
-        {
-            ServiceProvider.Instance.AddSingleton<IConfiguration>(new TestConfiguration());
-        }
+        static ControllerServerTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
         private WebApplication _server;
         private ControllerStore _store;
@@ -48,7 +31,6 @@ namespace Evdanex.AppStudio.Tests
 
         public async Task InitializeAsync()
         {
-            Directory.CreateDirectory(MobileHost.Configuration.StorageRootDirectory);
             _server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             _store = (ControllerStore)_server.Services.GetService(typeof(ControllerStore));
             await _server.StartAsync();

@@ -351,6 +351,8 @@ namespace Evdanex.AppStudio.Tests
                 Name = "Shop",
                 Objects = { new MobileObject { Name = "System.LogOn", Properties = { new MobileObjectProperty { Name = "UserName", Type = MobileObjectType.Text } } } },
             };
+            // Numbered as a saved definition is; the log-on creates the local database from it.
+            new Model.Database.Metadata(app, null);
             var (listener, controller) = StartController(req => req is LogOnRequest logOn
                 ? new LogOnResponse { User = new MobileUser { Name = "ann" } }
                 : (object)app);
