@@ -118,7 +118,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			{
 				// The command is weak, so it does not keep this item alive. If ShowSettings fails,
 				// the selection just set is undone so the highlight does not stay behind.
-				var actionBox = new Views.ActionBox() {  Content = _containerSelection, Command = DelegateCommand.CreateWeak(_ =>
+				var actionBox = new Client.Views.ActionBox() {  Content = _containerSelection, Command = DelegateCommand.CreateWeak(_ =>
 				{
 					try
 					{

@@ -14,8 +14,8 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 
 using Xamarin.Forms;
-using TextAlignment = Evdanex.AppStudio.Client.Views.TextAlignment;
-using Boolean = Evdanex.AppStudio.Client.Views.Boolean;
+using TextAlignment = Xamarin.Forms.TextAlignment;
+using Boolean = System.Boolean;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using Image = Evdanex.AppStudio.Client.Views.Image;

@@ -8,7 +8,7 @@ namespace Evdanex.AppStudio.Client.Designer
     using Client.Views;
     using Model;
     using Xamarin.Forms;
-    using static Views.Common.DataGrid;
+    using static Client.Views.Common.DataGrid;
 
     using ViewModels;
     using Extensions;

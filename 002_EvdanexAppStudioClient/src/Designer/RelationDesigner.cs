@@ -122,7 +122,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			var leftObj = DesignedApplication.GetObject(objName, false);
 			if (leftObj != null)
 			{
-				propertyNames = Views.Picker.CreateList(from prop in leftObj.Properties
+				propertyNames = Client.Views.Picker.CreateList(from prop in leftObj.Properties
 														where !onlyIsPersistent || prop.IsPersistent
 														select prop.Name);
 			}
@@ -366,9 +366,9 @@ namespace Evdanex.AppStudio.Client.Designer
 			}
 			// Adds names already used by the rows to the shared picker list, so a value missing
 			// from the object's properties can still be shown and selected.
-			Views.Picker.AppendToList(propNames, from prop in props
+			Client.Views.Picker.AppendToList(propNames, from prop in props
 												 select getName(prop), false);
-			var cb = Views.Picker.Create(propNames, null, null, null);
+			var cb = Client.Views.Picker.Create(propNames, null, null, null);
 			cb.HorizontalOptions = LayoutOptions.Fill;
 			cb.Margin = Builders.ViewBuilder.Default_Margin;
 			cb.TextColor = fontColor;
@@ -418,7 +418,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 		internal TreeViewItem BuildDesignJoinsView_Root(string leftObjectName, List<MobileJoin> joins, ObjectAlias[] aliases, string filterObjectName)
 		{
-			var lbl = new Views.Label { Text = MobileHost.Translator["!MobileJoins"], TextStyle = "Data" };
+			var lbl = new Client.Views.Label { Text = MobileHost.Translator["!MobileJoins"], TextStyle = "Data" };
 
 			var tviRoot = new TreeViewItem { IsLeafImageVisible = true, IsMeshVisible = true, IsExpanded = true };
 			if (IsReadOnly)
@@ -439,11 +439,11 @@ namespace Evdanex.AppStudio.Client.Designer
 					var flyout = RootFrame.Current.CreateFlyout(true);
 					var sp = new StackLayout { Orientation = StackOrientation.Horizontal };
 					var join_types = new[] { MobileHost.Translator["!MobileJoinType.Inner"], MobileHost.Translator["!MobileJoinType.NotExists"] };
-					var cbType = new Views.Picker { ItemsSource = join_types, SelectedIndex = 0 };
+					var cbType = new Client.Views.Picker { ItemsSource = join_types, SelectedIndex = 0 };
 					sp.Children.Add(cbType);
 					var objects = DesignedApplication.Objects.Where(o => !o.IsSystem).Select(o => o.Name).ToList();
 					objects.Sort();
-					var cb = new Views.Picker { ItemsSource = objects };
+					var cb = new Client.Views.Picker { ItemsSource = objects };
 					cb.SelectedIndexChanged += (s, e) =>
 						{
 							if (cb.SelectedItem is string objName)
@@ -486,7 +486,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 		private void BuildDesignJoinsView_Join(List<MobileJoin> joins, TreeViewItem tviRoot, MobileJoin mj, int poz, ObjectAlias[] aliases, string filterObjectName)
 		{
-			var tbHeader = new Views.Label { TextStyle = "Data" };
+			var tbHeader = new Client.Views.Label { TextStyle = "Data" };
 
 			void RefreshTitle()
 			{
@@ -495,7 +495,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			}
 			RefreshTitle();
 
-			var abHeader = new Views.ActionBox(null) { Content = tbHeader };
+			var abHeader = new Client.Views.ActionBox(null) { Content = tbHeader };
 			var tviJoinItem = new TreeViewItem { Header = abHeader, IsExpanded = true };
 
 			// The position comes from the caller, either the end of the tree or the order of the
@@ -628,12 +628,12 @@ namespace Evdanex.AppStudio.Client.Designer
 				}
 				const int iSize = 40;
 
-				var cbLeft = Views.Picker.Create(leftProperties, pj, "LeftPropertyName");
+				var cbLeft = Client.Views.Picker.Create(leftProperties, pj, "LeftPropertyName");
 				RegisterEditor(cbLeft);
 				cbLeft.Margin = new Thickness(0, 0, 0, 10);
 				cbLeft.HeightRequest = iSize;
 
-				var cbRight = Views.Picker.Create(rightProperties, pj, "RightPropertyName");
+				var cbRight = Client.Views.Picker.Create(rightProperties, pj, "RightPropertyName");
 				RegisterEditor(cbRight);
 				cbRight.Margin = new Thickness(0, 0, 0, 10);
 				cbRight.HeightRequest = iSize;
@@ -641,7 +641,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				pPropertyJoinsLeft.Children.Add(AppendPropertyJoins_CreateItem(showIsNullWeak, pj, cbLeft, true));
 				if (miArrow != null)
 				{
-					var image = new Views.Image { Source = miArrow, Margin = new Thickness(0, 0, 0, 10), HeightRequest = iSize, WidthRequest = iSize };
+					var image = new Client.Views.Image { Source = miArrow, Margin = new Thickness(0, 0, 0, 10), HeightRequest = iSize, WidthRequest = iSize };
 					pPropertyJoinsMiddle.Children.Add(image);
 				}
 				pPropertyJoinsRight.Children.Add(AppendPropertyJoins_CreateItem(showIsNullWeak, pj, cbRight, false));
@@ -671,7 +671,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			appendPropertyJoin(null);
 		}
 
-		private View AppendPropertyJoins_CreateItem(bool showIsNullWeak, PropertyJoin pj, Views.Picker cbLeft, bool isLeftSide)
+		private View AppendPropertyJoins_CreateItem(bool showIsNullWeak, PropertyJoin pj, Client.Views.Picker cbLeft, bool isLeftSide)
 		{
 			View item;
 			if (showIsNullWeak)
@@ -682,7 +682,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				g.Children.Add(cbLeft);
 				// One checkbox class serves both sides. isLeftSide decides whether it reads and
 				// writes IsLeftPropertyWeak or IsRightPropertyWeak.
-				var chbISNULL = new Views.CheckBox { Text = MobileHost.Translator["Reference.PropertyJoin.IsWeak"], TextStyle = "Data", BindingContext = pj.IsLeftPropertyWeak, Margin = new Thickness(4, 0, 0, 0), IsChecked = isLeftSide ? pj.IsLeftPropertyWeak : pj.IsRightPropertyWeak, IsEnabled = !IsReadOnly };
+				var chbISNULL = new Client.Views.CheckBox { Text = MobileHost.Translator["Reference.PropertyJoin.IsWeak"], TextStyle = "Data", BindingContext = pj.IsLeftPropertyWeak, Margin = new Thickness(4, 0, 0, 0), IsChecked = isLeftSide ? pj.IsLeftPropertyWeak : pj.IsRightPropertyWeak, IsEnabled = !IsReadOnly };
 				chbISNULL.WhenStateChanged.Subscribe(ch =>
 						{
 							if (isLeftSide)
@@ -734,11 +734,11 @@ namespace Evdanex.AppStudio.Client.Designer
 			{
 				rightPropertyNames = new List<string>();
 			}
-			var leftProperties = Views.Picker.CreateList(leftPropertyNames, false, null);
+			var leftProperties = Client.Views.Picker.CreateList(leftPropertyNames, false, null);
 
-			var rightProperties = Views.Picker.CreateList(rightPropertyNames, false, null);
+			var rightProperties = Client.Views.Picker.CreateList(rightPropertyNames, false, null);
 			// Extra valid names are appended to the right list only.
-			Views.Picker.AppendToList(rightProperties, rightValidPropertyNames, false);
+			Client.Views.Picker.AppendToList(rightProperties, rightValidPropertyNames, false);
 			return Tuple.Create(leftProperties, rightProperties);
 		}
 
@@ -748,9 +748,9 @@ namespace Evdanex.AppStudio.Client.Designer
 		/// </summary>
 		internal static void AddNewUsedProperties(List<PropertyJoin> propertyJoins, List<PickerItem<string>> leftProperties, List<PickerItem<string>> rightProperties)
 		{
-			Views.Picker.AppendToList(leftProperties, from i in propertyJoins
+			Client.Views.Picker.AppendToList(leftProperties, from i in propertyJoins
 													  select i.LeftPropertyName, false);
-			Views.Picker.AppendToList(rightProperties, from i in propertyJoins
+			Client.Views.Picker.AppendToList(rightProperties, from i in propertyJoins
 													   select i.RightPropertyName, false);
 		}
 	}

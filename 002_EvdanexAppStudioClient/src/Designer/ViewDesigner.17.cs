@@ -49,6 +49,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// </summary>
         /// <param name="spGateway">Gateway stack</param>
         /// <param name="cfg">Payment service configuration</param>
+#if REPEATED_MEMBER // AppendPaymentServiceConfigurationGateway is built from ViewDesigner.3.cs
         protected virtual void AppendPaymentServiceConfigurationGateway(StackLayout spGateway, PaymentServiceConfiguration cfg)
         {
             bool hasGateway(params PaymentGateway[] items) => items.Contains(cfg.Gateway);
@@ -60,7 +61,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 // A null text means nothing to flag, so no label is added.
                 if (value == null)
                     return false;
-                s.Children.Add(new Views.Label() { Text = MobileHost.Translator["!NotUsed"], TextColor = Color.Red });
+                s.Children.Add(new Client.Views.Label() { Text = MobileHost.Translator["!NotUsed"], TextColor = Color.Red });
                 return true;
             }
             var gatewayObjectName = PaymentConfiguration.GetGatewayObjectName(cfg.Gateway);
@@ -192,6 +193,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 }
             }
         }
+#endif
 
         /// <summary>
         /// Initialize view.

@@ -10,7 +10,7 @@ using System.Reactive.Linq;
 using System.Xml.Serialization;
 
 using Layouts = Evdanex.AppStudio.Client.Layouts;
-using Resx = Evdanex.AppStudio.Client.Properties;
+using Resx = Evdanex.AppStudio.Client.Resources;
 using Views = Evdanex.AppStudio.Client.Views;
 
 namespace Evdanex.AppStudio.Client.Designer
@@ -43,7 +43,7 @@ namespace Evdanex.AppStudio.Client.Designer
         #region Email
         private Xamarin.Forms.View BuildEmailServiceConfiguration(Model.EmailServiceConfiguration cfg)
         {
-            Views.TabControl tAttachments = null;
+            Client.Views.TabControl tAttachments = null;
 
             var sType = DesignedApplication.EmailServerConfigurations.FirstOrDefault(i => i.Id == cfg.EmailServerId)?.Type;
             // Only Smtp and Api servers get a fetch query and the success and failure actions.
@@ -100,7 +100,7 @@ namespace Evdanex.AppStudio.Client.Designer
             {
                 // The configuration tab is inserted at index 0 and selected, so it opens ahead of
                 // the query designer's own tabs.
-                tAttachments.Items.Insert(0, new Views.TabItem { Header = MobileHost.Translator["Object.EmailServiceConfiguration"], Content = () => { return sp; } });
+                tAttachments.Items.Insert(0, new Client.Views.TabItem { Header = MobileHost.Translator["Object.EmailServiceConfiguration"], Content = () => { return sp; } });
                 tAttachments.SelectedIndex = 0;
                 return tAttachments;
             }
@@ -110,7 +110,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         private Xamarin.Forms.View BuildEmailServerConfiguration(Model.EmailServerConfiguration cfg)
         {
-            Views.TabControl tAttachments = null;
+            Client.Views.TabControl tAttachments = null;
             if (cfg.Query != null)
                 tAttachments = new MobileQueryDesigner(MobileHost).BuildDesignMobileQueryView(cfg.Query, null, false);
 
@@ -197,7 +197,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
             if (tAttachments != null)
             {
-                tAttachments.Items.Insert(0, new Views.TabItem { Header = MobileHost.Translator["Object.EmailServerConfiguration"], Content = () => { return sp; } });
+                tAttachments.Items.Insert(0, new Client.Views.TabItem { Header = MobileHost.Translator["Object.EmailServerConfiguration"], Content = () => { return sp; } });
                 tAttachments.SelectedIndex = 0;
                 return tAttachments;
             }
@@ -216,18 +216,18 @@ namespace Evdanex.AppStudio.Client.Designer
 
             // A fixed 20-wide, zero-height border works as a horizontal spacer between the
             // logging, create and update columns.
-            spRoot.Children.Add(new Views.Border { WidthRequest = 20, HeightRequest = 0 });
+            spRoot.Children.Add(new Client.Views.Border { WidthRequest = 20, HeightRequest = 0 });
 
             var spCreate = new Layouts.StackLayout { Orientation = Xamarin.Forms.StackOrientation.Vertical };
             spRoot.Children.Add(spCreate);
-            spCreate.Children.Add(new Views.Border { Content = new Views.Label { Text = mh.Translator["Permission.Create"], TextStyle = "TabHeader" } });
+            spCreate.Children.Add(new Client.Views.Border { Content = new Client.Views.Label { Text = mh.Translator["Permission.Create"], TextStyle = "TabHeader" } });
             AppendHistoryEventEditor(spCreate, obj.HistoryCreateEventBinding, obj);
 
-            spRoot.Children.Add(new Views.Border { WidthRequest = 20, HeightRequest = 0 });
+            spRoot.Children.Add(new Client.Views.Border { WidthRequest = 20, HeightRequest = 0 });
 
             var spUpdate = new Layouts.StackLayout { Orientation = Xamarin.Forms.StackOrientation.Vertical };
             spRoot.Children.Add(spUpdate);
-            spUpdate.Children.Add(new Views.Border { Content = new Views.Label { Text = mh.Translator["Permission.Update"], TextStyle = "TabHeader" } });
+            spUpdate.Children.Add(new Client.Views.Border { Content = new Client.Views.Label { Text = mh.Translator["Permission.Update"], TextStyle = "TabHeader" } });
             AppendHistoryEventEditor(spUpdate, obj.HistoryUpdateEventBinding, obj);
 
             Action setContent = null;
@@ -344,7 +344,7 @@ namespace Evdanex.AppStudio.Client.Designer
             if (cfg.Query != null)
             {
                 var tAttachments = new MobileQueryDesigner(MobileHost).BuildDesignMobileQueryView(cfg.Query, null, false);
-                tAttachments.Items.Insert(0, new Views.TabItem { Header = MobileHost.Translator["Object.DocumentServiceConfiguration"], Content = () => { return spRoot; } });
+                tAttachments.Items.Insert(0, new Client.Views.TabItem { Header = MobileHost.Translator["Object.DocumentServiceConfiguration"], Content = () => { return spRoot; } });
                 tAttachments.SelectedIndex = 0;
                 return tAttachments;
             }
@@ -354,7 +354,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         private Xamarin.Forms.View BuildPaymentServiceConfiguration(Model.PaymentServiceConfiguration cfg)
         {
-            Views.TabControl tAttachments = null;
+            Client.Views.TabControl tAttachments = null;
             if (cfg.Query != null)
                 tAttachments = new MobileQueryDesigner(MobileHost).BuildDesignMobileQueryView(cfg.Query, null, false);
 
@@ -363,7 +363,7 @@ namespace Evdanex.AppStudio.Client.Designer
             setContentGateway = () =>
             {
                 spGateway.Children.Clear();
-                BuildPaymentServiceConfigurationForGateway(cfg, spGateway);
+                AppendPaymentServiceConfigurationGateway(spGateway, cfg);
             };
             // Fills the gateway section once before the picker is attached, so the current
             // gateway's fields are shown on first display.
@@ -378,7 +378,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
             if (tAttachments != null)
             {
-                tAttachments.Items.Insert(0, new Views.TabItem { Header = MobileHost.Translator["Object.PaymentServiceConfiguration"], Content = () => { return sp; } });
+                tAttachments.Items.Insert(0, new Client.Views.TabItem { Header = MobileHost.Translator["Object.PaymentServiceConfiguration"], Content = () => { return sp; } });
                 tAttachments.SelectedIndex = 0;
                 return tAttachments;
             }

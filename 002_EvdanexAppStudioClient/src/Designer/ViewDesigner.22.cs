@@ -156,6 +156,7 @@ namespace Evdanex.AppStudio.Client.Designer
 		}
 
 		#region Private helpers
+#if REPEATED_MEMBER // CreateButtonViewPreview is built from ViewDesigner.7.cs
 		private static MobileButton CreateButtonViewPreview(WeakReference<ViewDesigner> weakThis, WeakReference<ViewDesigner> weakViewDesigner, Border bView)
 		{
 			MobileButton bPreview = new MobileButton { VerticalOptions = LayoutOptions.Center };
@@ -185,6 +186,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				}
 			}; setSymbol(); return bPreview;
 		}
+#endif
 		#endregion
 	}
 }

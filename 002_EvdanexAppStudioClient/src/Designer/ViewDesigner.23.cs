@@ -66,7 +66,7 @@ namespace Evdanex.AppStudio.Client.Designer
       //IsRequired
       var bRequired = AppendBooleanEditor(p, metadata, nameof(MobileObjectProperty.IsRequired), "Property.ViewItem.IsRequired");
       // Required criteria
-      var bIsRequiredCriteria = new Views.MobileButton()
+      var bIsRequiredCriteria = new Client.Views.MobileButton()
       {
         Text = MobileHost.Translator["!Criteria"],
         Command = DelegateCommand.CreateWeak(async (d) =>

@@ -17,7 +17,9 @@ namespace Evdanex.AppStudio.Client.Designer
 {
     public partial class ViewDesigner : CommonDesigner
     {
+#if REPEATED_MEMBER // Parent is built from ViewDesigner.3.cs
         public ViewDesigner Parent { get; set; }
+#endif
 
         private void AppendDesignerSettings_ParametersDialog(Layout<View> p, MobileParametersSettings currentParameters, String pn, IViewItemParameters baseItem)
         {

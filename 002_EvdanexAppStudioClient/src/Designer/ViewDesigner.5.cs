@@ -29,7 +29,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// <param name="mov">MobileObjectView object reference</param>
         /// <param name="obj">Parent MobileObject object reference</param>
         private async void ShowDesignerSettings_ApplicationDisplayName(
-            MobileApplication app, Views.Border fe, 
+            MobileApplication app, Client.Views.Border fe, 
             MobileObjectView mov, MobileObject obj)
         {  try
             {

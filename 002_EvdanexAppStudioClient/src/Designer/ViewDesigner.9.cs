@@ -60,7 +60,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// the tab needs it.
         /// </summary>
         internal void AppendDesignerSettings_ThemePanel(Layout<View> p, MobileTheme theme) {
-            TabControl tc = new TabControl(MobileHost, new Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star });
+            TabControl tc = new TabControl(MobileHost, new Client.Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star });
             p.Children.Add(tc);
 
             tc.Items.Add(new TabItem {
@@ -277,7 +277,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// false and changes nothing when the target index falls outside the list. Only one of the
         /// three UI updates runs: moveAction first, then the tab control, then the grid.
         /// </summary>
-        private bool MoveTab(ViewTab vt, Views.TabControl tc, Views.TabItem ti, Grid grMain, int offset, Action<int, int> moveAction = null) {
+        private bool MoveTab(ViewTab vt, Client.Views.TabControl tc, Client.Views.TabItem ti, Grid grMain, int offset, Action<int, int> moveAction = null) {
             int ix = MobileObjectView.ViewTabs.IndexOf(vt);
             var nix = ix + offset;
             if(nix >= 0 && nix < MobileObjectView.ViewTabs.Count) {

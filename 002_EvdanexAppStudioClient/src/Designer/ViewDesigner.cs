@@ -51,7 +51,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         private async Task<View> BuildContentAuthenticationAsync(MobileApplication app, DataItem di)
         {
-            var tc = new TabControl(MobileHost, new Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, false, ItemLocation.Top, MobileStyleText.TextAlignmentEnum.Left);
+            var tc = new TabControl(MobileHost, new Client.Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, false, ItemLocation.Top, MobileStyleText.TextAlignmentEnum.Left);
             // Tab content is a factory, so each configuration view is built only when its tab
             // content is requested, not when this screen is built.
             var tiUser = new TabItem { Header = MobileHost.Translator["Tab.UserConfiguration"], Content = () => BuildUserConfigurationView(app) };
@@ -63,17 +63,17 @@ namespace Evdanex.AppStudio.Client.Designer
             gMain.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             // Layout of gMain: the Users and Roles tiles go in row 0 (columns 0 and 1), and the
             // log-on and re-log-on buttons go in row 1 below them.
-            var gUser = await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemNavigationPath { PathName = "Users", ImageName = "dreamstimemedium_21682334.JPG", Style = new MobileStyle { BasedOn = "Tile:Horizontal" } }, MobileObjectViewType.View);
+            var gUser = await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemNavigationPath { PathName = "Users", ImageName = "dreamstimemedium_21682334.JPG", Style = new MobileStyle { BasedOn = "Tile:Horizontal" } }, MobileObjectViewType.View);
             gMain.Children.Add(gUser);
-            var gRole = await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemNavigationPath { PathName = "Roles", ImageName = "dreamstimemedium_50831600.JPG", Style = new MobileStyle { BasedOn = "Tile:Horizontal" } }, MobileObjectViewType.View);
+            var gRole = await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemNavigationPath { PathName = "Roles", ImageName = "dreamstimemedium_50831600.JPG", Style = new MobileStyle { BasedOn = "Tile:Horizontal" } }, MobileObjectViewType.View);
             gRole.SetColumn(1);
             gMain.Children.Add(gRole);
-            var bLogOn = await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowLogOnView", tidDisplayName = "Button.ShowLogOnView" }, MobileObjectViewType.View);
+            var bLogOn = await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowLogOnView", tidDisplayName = "Button.ShowLogOnView" }, MobileObjectViewType.View);
             // The second row is added before bLogOn is placed in row 1.
             gMain.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             bLogOn.SetRow(1);
             gMain.Children.Add(bLogOn);
-            var bReLogOn = await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowReLogOnView", tidDisplayName = "Button.ShowReLogOnView" }, MobileObjectViewType.View);
+            var bReLogOn = await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowReLogOnView", tidDisplayName = "Button.ShowReLogOnView" }, MobileObjectViewType.View);
             bReLogOn.SetColumn(1);
             bReLogOn.SetRow(1);
             gMain.Children.Add(bReLogOn);
@@ -84,13 +84,13 @@ namespace Evdanex.AppStudio.Client.Designer
             // The welcome options are indented under their checkbox. Their enabled state follows
             // that checkbox through the subscription further down.
             pWelcomeConfig.Children.Add(CreateViewIndent(panelWelcomeConfig));
-            panelWelcomeConfig.Children.Add(await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowWelcomeView", tidDisplayName = "Button.ShowWelcomeView" }, MobileObjectViewType.View));
+            panelWelcomeConfig.Children.Add(await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowWelcomeView", tidDisplayName = "Button.ShowWelcomeView" }, MobileObjectViewType.View));
             var pPasswordRecoveryConfig = new StackLayout { Orientation = StackOrientation.Vertical };
             var cbIsPasswordRecoveryAllowed = AppendBooleanEditor(pPasswordRecoveryConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.IsPasswordRecoveryAllowed), "IsPasswordRecoveryAllowed", designTime: false);
             RegisterViewDefinitionTreeNode(pPasswordRecoveryConfig);
             var panelPasswordRecoveryConfig = new StackLayout { Orientation = StackOrientation.Vertical };
             pPasswordRecoveryConfig.Children.Add(CreateViewIndent(panelPasswordRecoveryConfig));
-            panelPasswordRecoveryConfig.Children.Add(await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowPasswordRecoveryView", tidDisplayName = "Button.ShowIsPasswordRecoveryAllowedView" }, MobileObjectViewType.View));
+            panelPasswordRecoveryConfig.Children.Add(await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowPasswordRecoveryView", tidDisplayName = "Button.ShowIsPasswordRecoveryAllowedView" }, MobileObjectViewType.View));
             // The password recovery message texts sit in the panel that is disabled while recovery
             // is not allowed.
             AppendTidEditor(panelPasswordRecoveryConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.tidPasswordRecoveryMessageSubject), "!Message.Subject", null);
@@ -144,7 +144,7 @@ namespace Evdanex.AppStudio.Client.Designer
             });
             gDynamicUsers.Children.Add(new SmartGrid
             {
-                Content = await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "UserTemplate", tidDisplayName = "Button.UserTemplate" }, MobileObjectViewType.View)
+                Content = await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "UserTemplate", tidDisplayName = "Button.UserTemplate" }, MobileObjectViewType.View)
             });
             // The registration checkbox lives inside gDynamicUsers. It is disabled together with
             // the whole dynamic-users indent when dynamic users are off.
@@ -154,7 +154,7 @@ namespace Evdanex.AppStudio.Client.Designer
             AppendBooleanEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.AutoLogonAfterRegistration), "AutoLogonAfterRegistration", designTime: false);
             AppendBooleanEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.UserMustChangePasswordAfterRegistration), "UserMustChangePasswordAfterRegistration", designTime: false);
             AppendBooleanEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.EmailMustBeUniqueAtRegistration), "EmailMustBeUniqueAtRegistration", designTime: false);
-            panelRegistrationConfig.Children.Add(await Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowRegistrationView", tidDisplayName = "Button.ShowIsRegistrationAllowedView" }, MobileObjectViewType.View));
+            panelRegistrationConfig.Children.Add(await Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = "ShowRegistrationView", tidDisplayName = "Button.ShowIsRegistrationAllowedView" }, MobileObjectViewType.View));
             AppendTidEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.tidRegistrationMessageSubject), "!Message.Subject", null);
             AppendTidEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.tidRegistrationMessageBody), "!Message.Body(app,user,password)", null);
             AppendTidEditor(panelRegistrationConfig, app.LogOnConfiguration, nameof(app.LogOnConfiguration.tidRegistrationConfirmation), "!Confirmation", null);

@@ -11,7 +11,7 @@ using Evdanex.AppStudio.Runtime;
 
 namespace Evdanex.AppStudio.Client.Designer.ViewModels
 {
-	internal class DesignerHeaderCollection
+	public class DesignerHeaderCollection
 	{
 		private readonly MobileObject moDesigner;
 		private readonly TabControl tc;

@@ -73,7 +73,7 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
         {
             public ViewSection ViewSection => Section.ViewSection;
 
-            internal Views.DynamicView.Section Section { get; set; }
+            internal Client.Views.DynamicView.Section Section { get; set; }
             public ViewTab ViewTab { get; set; }
             internal ObservableCollection<View> DesignerItems { get; set; }
             public SmartGrid Grid { get; set; }

@@ -1,0 +1,391 @@
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Runtime;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using CheckBox = Evdanex.AppStudio.Client.Views.CheckBox;
+using Picker = Evdanex.AppStudio.Client.Views.Picker;
+using Entry = Evdanex.AppStudio.Client.Views.Entry;
+
+namespace Evdanex.AppStudio.Client.Designer
+{
+    /// <summary>
+    /// Base of the designers: gives them the designer host, the designed application and host,
+    /// and the editors that bind one view to one property of a definition object. Every edit is
+    /// written into the object at once and marks the definition for saving.
+    /// </summary>
+    public class CommonDesigner
+    {
+        #region Constructors
+
+        public CommonDesigner(MobileHost mh)
+        {
+            MobileHost = mh;
+        }
+
+        #endregion
+
+        #region Properties
+
+        /// <summary>The host the designer runs in (its service is the DesignerService).</summary>
+        public MobileHost MobileHost { get; }
+
+        public DesignerService DesignerService => MobileHost?.ApplicationService as DesignerService;
+
+        public MobileApplication DesignedApplication => GetDesignedApplication(MobileHost);
+
+        public MobileHost DesignedHost => GetDesignedHost(MobileHost);
+
+        /// <summary>A definition opened read-only keeps every editor disabled.</summary>
+        public bool IsReadOnly => DesignerService?.IsReadOnly != false;
+
+        /// <summary>Raised after an editor has written a value into the definition.</summary>
+        public event Action MetaChanged;
+
+        #endregion
+
+        #region Static helpers
+
+        public static DesignerService GetDesignerService(MobileHost mh)
+        {
+            if (mh is DesignedHost dh)
+                return dh.ApplicationService as DesignerService;
+            return mh?.ApplicationService as DesignerService ?? DesignerService.Current;
+        }
+
+        public static MobileHost GetDesignedHost(MobileHost mh)
+        {
+            if (mh is DesignedHost)
+                return mh;
+            return GetDesignerService(mh)?.DesignedHost;
+        }
+
+        public static MobileApplication GetDesignedApplication(MobileHost mh) => GetDesignerService(mh)?.DesignedApplication;
+
+        /// <summary>Marks the definition of the host's designer service for saving.</summary>
+        public static void SaveChanges(MobileHost mh) => GetDesignerService(mh)?.MarkSaveChanges();
+
+        public static void SetFocus(VisualElement ve)
+        {
+            if (ve == null)
+                return;
+            Device.BeginInvokeOnMainThread(() => ve.Focus());
+        }
+
+        /// <summary>Wraps a view in a left-indented container, used for settings that belong to the one above.</summary>
+        public static View CreateViewIndent(View v)
+        {
+            return new ContentView { Padding = new Thickness(20, 0, 0, 0), Content = v };
+        }
+
+        public static Label AppendHeader(Layout<View> parent, string text, string style = "Header")
+        {
+            var l = new Label { Text = text, StyleId = style };
+            if (style == "Header" || style == "BoldData")
+                l.FontAttributes = FontAttributes.Bold;
+            parent?.Children.Add(l);
+            return l;
+        }
+
+        #endregion
+
+        #region Saving
+
+        public void SaveChanges()
+        {
+            SaveChanges(MobileHost);
+            FireMetaChanged();
+        }
+
+        public void FireMetaChanged() => MetaChanged?.Invoke();
+
+        #endregion
+
+        #region Editors
+
+        /// <summary>
+        /// Prepares an editor: a read-only definition disables it. <paramref name="keepEnabled"/>
+        /// leaves an editor that only reads (a filter, a search box) enabled.
+        /// </summary>
+        public void RegisterEditor(View editor, bool keepEnabled = false)
+        {
+            if (editor != null && !keepEnabled && IsReadOnly)
+                editor.IsEnabled = false;
+        }
+
+        string Label(string tid) => string.IsNullOrEmpty(tid) ? null : MobileHost.Translator[tid];
+
+        static PropertyInfo GetPropertyInfo(object target, string propertyName)
+        {
+            var pi = target?.GetType().GetProperty(propertyName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (pi == null && target != null)
+                throw new ArgumentException($"{target.GetType().Name} has no property {propertyName}", nameof(propertyName));
+            return pi;
+        }
+
+        static object ConvertTo(object value, Type t)
+        {
+            if (value == null)
+                return null;
+            var u = Nullable.GetUnderlyingType(t) ?? t;
+            if (u.IsInstanceOfType(value))
+                return value;
+            if (u.IsEnum)
+                return value is string s ? Enum.Parse(u, s) : Enum.ToObject(u, value);
+            return Convert.ChangeType(value, u, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Writes a value into the bound property and marks the definition for saving when it changed.</summary>
+        protected bool SetPropertyValue(object target, string propertyName, object value)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var v = ConvertTo(value, pi.PropertyType);
+            if (Equals(pi.GetValue(target), v))
+                return false;
+            pi.SetValue(target, v);
+            SaveChanges();
+            return true;
+        }
+
+        /// <summary>Adds the editor under its label (or alone, without a label).</summary>
+        protected View NewPropertyEditor(string tid, View editor)
+        {
+            var text = Label(tid);
+            if (text == null)
+                return editor;
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            sl.Children.Add(new Label { Text = text });
+            sl.Children.Add(editor);
+            return sl;
+        }
+
+        View Append(Layout<View> parent, string tid, View editor)
+        {
+            RegisterEditor(editor);
+            var v = NewPropertyEditor(tid, editor);
+            parent?.Children.Add(v);
+            return v;
+        }
+
+        public CheckBox AppendBooleanEditor(Layout<View> parent, object target, string propertyName, string tid = null, bool designTime = true)
+            => AppendBooleanEditor(parent, target, propertyName, tid, null, null, designTime);
+
+        public CheckBox AppendBooleanEditor(Layout<View> parent, object target, string propertyName, Action<bool?> actionChanged)
+            => AppendBooleanEditor(parent, target, propertyName, null, actionChanged, null, true);
+
+        /// <summary>
+        /// A check box bound to a bool (or bool?) property. A nullable property gets a three-state
+        /// box. <paramref name="actionChanged"/> gets each new state, <paramref name="changed"/>
+        /// runs after each change.
+        /// </summary>
+        public CheckBox AppendBooleanEditor(Layout<View> parent, object target, string propertyName, string tid, Action<bool?> actionChanged, Action changed, bool designTime)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var cb = new CheckBox
+            {
+                Text = Label(tid ?? propertyName),
+                IsThreeState = pi.PropertyType == typeof(bool?),
+                IsChecked = (bool?)pi.GetValue(target),
+            };
+            RegisterEditor(cb);
+            cb.WhenStateChanged.Subscribe(v =>
+            {
+                SetPropertyValue(target, propertyName, pi.PropertyType == typeof(bool) ? (object)(v == true) : v);
+                actionChanged?.Invoke(v);
+                changed?.Invoke();
+            });
+            parent?.Children.Add(cb);
+            return cb;
+        }
+
+        /// <summary>A text box bound to a string property.</summary>
+        public View AppendTextEditor(Layout<View> parent, object target, string propertyName, string tid, bool isMultiline = false, Action<string> changed = null, bool keepEnabled = false, bool isPassword = false, bool emptyIsNull = false)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            InputView tb = isMultiline
+                ? new Xamarin.Forms.Editor { AutoSize = EditorAutoSizeOption.TextChanges }
+                : new Entry { IsPassword = isPassword };
+            tb.SetValue(InputView.TextProperty, pi.GetValue(target)?.ToString());
+            tb.TextChanged += (s, e) =>
+            {
+                var text = e.NewTextValue;
+                if (emptyIsNull && string.IsNullOrEmpty(text))
+                    text = null;
+                if (SetPropertyValue(target, propertyName, text))
+                    changed?.Invoke(text);
+            };
+            RegisterEditor(tb, keepEnabled);
+            var v = NewPropertyEditor(tid, tb);
+            parent?.Children.Add(v);
+            return v;
+        }
+
+        /// <summary>
+        /// A text box for a translated text: shows the text of the property's translation id in
+        /// the designed application's current language and stores edits under that id, creating
+        /// the id on the first edit.
+        /// </summary>
+        public View AppendTidEditor(Layout<View> parent, object target, string propertyName, string tid, Action<string> changed = null)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var host = DesignedHost ?? MobileHost;
+            var current = (string)pi.GetValue(target);
+            var tb = new Entry { Text = current == null ? null : host.Translator[current] };
+            tb.TextChanged += (s, e) => { SetTranslatedText(target, propertyName, e.NewTextValue); changed?.Invoke(e.NewTextValue); };
+            return Append(parent, tid, tb);
+        }
+
+        /// <summary>Stores <paramref name="text"/> as the translation of the object's translation id property.</summary>
+        public void SetTranslatedText(object target, string propertyName, string text)
+        {
+            var app = DesignedApplication;
+            var pi = GetPropertyInfo(target, propertyName);
+            var tid = (string)pi.GetValue(target);
+            if (tid == null)
+            {
+                if (string.IsNullOrEmpty(text))
+                    return;
+                tid = app.CreateTranslationId();
+                pi.SetValue(target, tid);
+            }
+            var language = (DesignedHost ?? MobileHost).Translator.Language;
+            app.Localization.AddTranslation(language, tid, text ?? string.Empty);
+            SaveChanges();
+        }
+
+        /// <summary>A picker over <paramref name="values"/> bound to a property.</summary>
+        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, string path = null, bool required = false, bool isBinding = false, bool isMandatory = false, Action<object> onChange = null)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var list = Picker.CreateList(values ?? Enumerable.Empty<string>(), required || isMandatory);
+            var cb = Picker.Create(list);
+            cb.SetSelectedValue<string>(pi.GetValue(target)?.ToString(), true);
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+                if (SetPropertyValue(target, propertyName, string.IsNullOrEmpty(v) ? null : v))
+                    onChange?.Invoke(v);
+            };
+            return Append(parent, tid ?? path, cb);
+        }
+
+        /// <summary>A picker over the values of an enum property; names are translated with <paramref name="tidPrefix"/>.</summary>
+        public View AppendEnumEditor(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<dynamic, bool> isVisible = null, Action<object> actionChanged = null, bool designTime = true)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var enumType = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+            var values = Enum.GetValues(enumType).Cast<object>().Where(v => isVisible == null || isVisible(v)).ToList();
+            var list = Picker.CreateList(values, Nullable.GetUnderlyingType(pi.PropertyType) == null,
+                v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v], false);
+            var cb = Picker.Create(list, v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v]);
+            cb.SetSelectedValue<object>(pi.GetValue(target), true);
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+                if (SetPropertyValue(target, propertyName, v))
+                    actionChanged?.Invoke(v);
+            };
+            return Append(parent, tid, cb);
+        }
+
+        View AppendNumericEditor<T>(Layout<View> parent, object target, string propertyName, string tid, bool isNullable, T defaultValue, Action<Layout<View>> appendMore, Func<string, (bool ok, object value)> parse)
+        {
+            var pi = GetPropertyInfo(target, propertyName);
+            var value = pi.GetValue(target);
+            var tb = new Entry { Keyboard = Keyboard.Numeric, Text = value == null || Equals(value, defaultValue) && isNullable ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture) };
+            tb.TextChanged += (s, e) =>
+            {
+                if (string.IsNullOrWhiteSpace(e.NewTextValue))
+                {
+                    SetPropertyValue(target, propertyName, Nullable.GetUnderlyingType(pi.PropertyType) != null ? null : (object)defaultValue);
+                    return;
+                }
+                var r = parse(e.NewTextValue);
+                if (r.ok)
+                    SetPropertyValue(target, propertyName, r.value);
+            };
+            var v = Append(parent, tid, tb);
+            if (appendMore != null && parent != null)
+                appendMore(parent);
+            return v;
+        }
+
+        public View AppendNumericDoubleEditor(Layout<View> parent, object target, string propertyName, string tid, bool isNullable = false, double defaultValue = 0, Action<Layout<View>> appendMore = null)
+            => AppendNumericEditor(parent, target, propertyName, tid, isNullable, defaultValue, appendMore,
+                s => (double.TryParse(s, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.CurrentCulture, out var d), d));
+
+        public View AppendNumericIntegerEditor(Layout<View> parent, object target, string propertyName, string tid, bool isNullable = false, int defaultValue = 0, Action<Layout<View>> appendMore = null)
+            => AppendNumericEditor(parent, target, propertyName, tid, isNullable, defaultValue, appendMore,
+                s => (int.TryParse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out var i), i));
+
+        /// <summary>
+        /// Edits a parameter: its kind (a constant, a property of the object, a function) and the
+        /// value for that kind. <paramref name="values"/> offers a list of constants.
+        /// </summary>
+        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, List<string> values = null, Action delete = null, MobileObjectType[] types = null, string destinationObjectName = null, MobileObjectType[] parameterTypes = null, string currentObjectName = null, string tidMustBeValid = null, string tidIndirectQuestion = null)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            if (par == null)
+            {
+                parent?.Children.Add(NewPropertyEditor(tid, sl));
+                return sl;
+            }
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+            sl.Children.Add(row);
+            var kinds = new[] { MobileParameterType.Constant, MobileParameterType.DataItem, MobileParameterType.Function };
+            var kindList = Picker.CreateList(kinds, true, k => MobileHost.Translator["MobileParameterType." + k], false);
+            var cbKind = Picker.Create(kindList, k => MobileHost.Translator["MobileParameterType." + k]);
+            cbKind.SetSelectedValue<MobileParameterType>(par.Type, true);
+            RegisterEditor(cbKind);
+            row.Children.Add(cbKind);
+            var valueHost = new ContentView { HorizontalOptions = LayoutOptions.FillAndExpand };
+            row.Children.Add(valueHost);
+            if (delete != null)
+            {
+                var bDelete = new Button { Text = MobileHost.Translator["Delete"] };
+                bDelete.Clicked += (s, e) => delete();
+                RegisterEditor(bDelete);
+                row.Children.Add(bDelete);
+            }
+            void buildValue()
+            {
+                var p = new Xamarin.Forms.StackLayout();
+                switch (par.Type)
+                {
+                    case MobileParameterType.DataItem:
+                        var obj = DesignedApplication?.GetObject(currentObjectName ?? objectName);
+                        var allowed = types ?? parameterTypes;
+                        var names = obj?.Properties.Where(mp => allowed == null || allowed.Contains(mp.Type)).Select(mp => mp.Name) ?? Enumerable.Empty<string>();
+                        AppendPickerEditor(p, par, nameof(MobileParameter.PropertyName), names);
+                        break;
+                    case MobileParameterType.Function:
+                        AppendTextEditor(p, par, nameof(MobileParameter.Action), null, true, null, false, false, true);
+                        break;
+                    default:
+                        if (values != null)
+                            AppendPickerEditor(p, par, nameof(MobileParameter.Value), values);
+                        else
+                            AppendTextEditor(p, par, nameof(MobileParameter.Value), null, false, null, false, false, true);
+                        break;
+                }
+                valueHost.Content = p;
+            }
+            cbKind.SelectedIndexChanged += (s, e) =>
+            {
+                if (cbKind.SelectedIndex < 0)
+                    return;
+                par.Type = kindList[cbKind.SelectedIndex].Value;
+                SaveChanges();
+                buildValue();
+            };
+            buildValue();
+            parent?.Children.Add(NewPropertyEditor(tid, sl));
+            return sl;
+        }
+
+        #endregion
+    }
+}

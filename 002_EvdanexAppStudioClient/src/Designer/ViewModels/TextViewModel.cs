@@ -1,0 +1,32 @@
+using Evdanex.AppStudio.Runtime;
+using System;
+
+namespace Evdanex.AppStudio.Client.Designer.ViewModels
+{
+    /// <summary>
+    /// A text value that editors bind to, read from and written to its data context through the
+    /// two functions (e.g. an entry of a dictionary or a serialized value).
+    /// </summary>
+    public class TextViewModel : ViewModelBase
+    {
+        public Func<string> GetDataContextValue { get; set; }
+        public Action<string> SetDataContextValue { get; set; }
+
+        string _value;
+
+        public string Value
+        {
+            get => GetDataContextValue != null ? GetDataContextValue() : _value;
+            set
+            {
+                if (Value == value)
+                    return;
+                if (SetDataContextValue != null)
+                    SetDataContextValue(value);
+                else
+                    _value = value;
+                OnPropertyChanged();
+            }
+        }
+    }
+}
