@@ -387,5 +387,94 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         #endregion
+        #region Definition look-ups
+
+        /// <summary>The text of a translation id in the designed application, in the designer's language.</summary>
+        public string DesignedTranslate(string tid)
+            => DesignedApplication.Localization.Translate(tid, MobileHost.Translator.Language, null);
+
+        /// <summary>
+        /// The parameter settings of an item that takes parameters; settings are created on the
+        /// item when it has none and parameters are available. Null when there is nothing to set.
+        /// </summary>
+        public static MobileParametersSettings GetCurrentParametersFromAvailable(IViewItemParameters vip, List<MobileParameter> availableParameters)
+        {
+            if (vip == null)
+                return null;
+            if (vip.Parameters == null && availableParameters?.Count > 0)
+                vip.Parameters = new MobileParametersSettings();
+            return vip.Parameters;
+        }
+
+        #endregion
+
+        #region Navigation
+
+        /// <summary>Opens the designer page of a designed object.</summary>
+        public static async void NavigateToDesignedObject(MobileHost mh, string objectName)
+        {
+            try
+            {
+                var ds = GetDesignerService(mh);
+                var obj = ds?.DesignedApplication.GetObject(objectName, false);
+                if (obj == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(obj).ConfigureAwait(false);
+                mh.Task.NavigateToDataItem(di, null);
+            }
+            catch (Exception e)
+            {
+                mh.Task.ShowException(e);
+            }
+        }
+
+        #endregion
+
+        #region More editors
+
+        public Xamarin.Forms.StackLayout NewStackLayout() => new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+
+        public View AppendIntegerEditor(Layout<View> parent, object target, string propertyName, string tid)
+            => AppendNumericIntegerEditor(parent, target, propertyName, tid);
+
+        /// <summary>A picker of the names of the object's views of one type.</summary>
+        public View AppendViewNameEditor(Layout<View> parent, object target, string propertyName, MobileObject obj, MobileObjectViewType viewType, string tid, Action<object> onChange = null)
+        {
+            var names = obj?.Views.Where(v => v.ViewType == viewType).Select(v => v.Name) ?? Enumerable.Empty<string>();
+            return AppendPickerEditor(parent, target, propertyName, names, tid, onChange: onChange);
+        }
+
+        /// <summary>A picker of the names of the designed application's images.</summary>
+        public View AppendImageNameEditor(Layout<View> parent, object target, string propertyName, string tid, Action<object> onChange = null)
+        {
+            var names = DesignedApplication?.Images.Select(i => i.Name) ?? Enumerable.Empty<string>();
+            return AppendPickerEditor(parent, target, propertyName, names, tid, onChange: onChange);
+        }
+
+        /// <summary>
+        /// A row for one script of the designed application (an event, an action of a property,
+        /// menu or template item): its name, a preview of its text, and a button that opens the
+        /// script designer on the script's record.
+        /// </summary>
+        public async Task<View> AppendActionEditorAsync(Layout<View> parent, string name, string objectName = null, string propertyName = null, bool isInteractive = false, bool isFilterProperty = false, bool isMenu = false, bool isPath = false, bool showPreview = true)
+        {
+            var ds = DesignerService;
+            var di = await ds.Factory.ConvertScriptToDataItemAsync(name, objectName, propertyName, isInteractive, isFilterProperty, isMenu, isPath).ConfigureAwait(false);
+            var displayName = await di.GetStringAsync("DisplayName").ConfigureAwait(false);
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            var button = new Button { Text = displayName ?? name };
+            button.Clicked += (s, e) => MobileHost.Task.NavigateToDataItem(di, null);
+            row.Children.Add(button);
+            if (showPreview)
+            {
+                var preview = ActionDesigner.GetScriptTextPreview(DesignedApplication, name, objectName, propertyName, isInteractive, isFilterProperty, isMenu, isPath);
+                if (!string.IsNullOrEmpty(preview))
+                    row.Children.Add(new Label { Text = preview, LineBreakMode = LineBreakMode.TailTruncation });
+            }
+            await Device.InvokeOnMainThreadAsync(() => parent?.Children.Add(row)).ConfigureAwait(false);
+            return row;
+        }
+
+        #endregion
     }
 }

@@ -21,6 +21,25 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
             return await Factory.ConvertToDataItemAsync(obj.GetListView(await diKey.GetStringAsync("Name").ConfigureAwait(false)), itemPath).ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Renames the list view (the name must stay unique in its collection) and stores its
+        /// display name under its translation id.
+        /// </summary>
+        public override async Task InternalEndEditAsync(DataItem di)
+        {
+            if (!di.IsPersistent)
+                throw new NotSupportedException();
+            var lv = di.DataContext as MobileObjectListView;
+            var obj = (Service.DesignedApplication.GetTemplateItem(await di.GetStringAsync("ObjectName").ConfigureAwait(false), int.MaxValue)) as IListViewsCollection;
+            var name = await di.GetStringAsync("Name").ConfigureAwait(false);
+            var same = obj.GetListView(name);
+            if ((same != null) && (same != lv))
+                throw MobileException.CreateUserError("List view with that name already exists.", true);
+            lv.Name = name;
+            lv.tidDisplayName = await di.GetStringAsync("tidDisplayName").ConfigureAwait(false);
+            Service.DesignedApplication.ClearCache();
+        }
+
         public override async Task InternalDeleteAsync(DataItem di)
         {
             var obj = (Service.DesignedApplication.GetTemplateItem(await di.GetStringAsync("ObjectName").ConfigureAwait(false), int.MaxValue)) as IListViewsCollection;

@@ -24,5 +24,13 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
 			return Task.CompletedTask;
 		}
 
+		/// <summary>
+		/// Deletes nothing, as styles are read-only here.
+		/// </summary>
+		public override Task InternalDeleteAsync(DataItem di)
+		{
+			return Task.CompletedTask;
+		}
+
 	} // class
 } // namespace

@@ -13,7 +13,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 	/// <summary>
 	/// Action design box.
 	/// </summary>
-	public class ActionDesignBox : ContentView
+	public partial class ActionDesignBox : ContentView
 	{
 		/// <summary>
 		/// The mobile host.
