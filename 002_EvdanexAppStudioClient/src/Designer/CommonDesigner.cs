@@ -9,6 +9,9 @@ using Xamarin.Forms;
 using CheckBox = Evdanex.AppStudio.Client.Views.CheckBox;
 using Picker = Evdanex.AppStudio.Client.Views.Picker;
 using Entry = Evdanex.AppStudio.Client.Views.Entry;
+using Label = Evdanex.AppStudio.Client.Views.Label;
+using MobileButton = Evdanex.AppStudio.Client.Views.MobileButton;
+using Evdanex.AppStudio.Extensions;
 
 namespace Evdanex.AppStudio.Client.Designer
 {
@@ -83,9 +86,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         public static Label AppendHeader(Layout<View> parent, string text, string style = "Header")
         {
-            var l = new Label { Text = text, StyleId = style };
-            if (style == "Header" || style == "BoldData")
-                l.FontAttributes = FontAttributes.Bold;
+            var l = new Label { Text = text, TextStyle = style };
             parent?.Children.Add(l);
             return l;
         }
@@ -94,11 +95,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #region Saving
 
-        public void SaveChanges()
-        {
-            SaveChanges(MobileHost);
-            FireMetaChanged();
-        }
+        public void SaveChanges() => SaveChanges(MobileHost);
 
         public void FireMetaChanged() => MetaChanged?.Invoke();
 
@@ -428,6 +425,149 @@ namespace Evdanex.AppStudio.Client.Designer
             }
         }
 
+        /// <summary>Opens the designer page of a navigation path of a designed object.</summary>
+        public static async void NavigateToDesignedNavigationPath(MobileHost mh, string objectName, string pathName)
+        {
+            try
+            {
+                var ds = GetDesignerService(mh);
+                var np = ds?.DesignedApplication.GetObject(objectName, false)?.GetNavigationPath(pathName);
+                if (np == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(np).ConfigureAwait(false);
+                mh.Task.NavigateToDataItem(di, null);
+            }
+            catch (Exception e)
+            {
+                mh.Task.ShowException(e);
+            }
+        }
+
+        View CreateViewWithGoButton(View v, Action go)
+        {
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+            row.Children.Add(v);
+            row.Children.Add(new MobileButton
+            {
+                SystemImage = SystemImage.Forward,
+                IsSquare = true,
+                VerticalOptions = LayoutOptions.Center,
+                Command = DelegateCommand.CreateWeak(_ => go()),
+            });
+            return row;
+        }
+
+        /// <summary>The view followed by a button that opens the designer of the named object.</summary>
+        public View ShowDesignerSettings_CreateViewWithGoButtonToObject(View v, string objectName)
+            => string.IsNullOrEmpty(objectName) ? v : CreateViewWithGoButton(v, () => NavigateToDesignedObject(MobileHost, objectName));
+
+        public View ShowDesignerSettings_CreateViewWithGoButton(View v, MobileObject obj)
+            => ShowDesignerSettings_CreateViewWithGoButtonToObject(v, obj?.Name);
+
+        /// <summary>The view followed by a button that opens the designer of the object's navigation path.</summary>
+        public View ShowDesignerSettings_CreateViewWithGoButtonToNavigationPath(View v, string objectName, string pathName)
+            => string.IsNullOrEmpty(pathName) ? v : CreateViewWithGoButton(v, () => NavigateToDesignedNavigationPath(MobileHost, objectName, pathName));
+
+        #endregion
+
+        #region Lists
+
+        /// <summary>
+        /// Edits a list of the definition: each item is shown by <paramref name="createView"/>
+        /// with buttons to delete it, to move it (when <paramref name="canMove"/>) and to edit it
+        /// (when <paramref name="getEditSelector"/> gives an editor for the item); below the items
+        /// the selector from <paramref name="getSelector"/> and a button that adds its model.
+        /// <paramref name="onAdded"/> and <paramref name="onDeleted"/> run after each change.
+        /// </summary>
+        public void AppendGenericList<T>(Layout<View> parent, IList<T> list, string header, Func<T, View> createView, Func<ViewAndModel<T>> getSelector,
+            bool canMove = true, Action<T> onAdded = null, Action<T> onDeleted = null, Func<T, ViewAndModel<T>> getEditSelector = null)
+        {
+            var panel = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            if (header != null)
+                AppendHeader(panel, header, "Header");
+            var items = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            panel.Children.Add(items);
+            void changed()
+            {
+                SaveChanges();
+                FireMetaChanged();
+                fill();
+            }
+            MobileButton button(SystemImage image, Action action)
+            {
+                var b = new MobileButton { SystemImage = image, IsSquare = true, VerticalOptions = LayoutOptions.Center, Command = DelegateCommand.CreateWeak(_ => action()) };
+                RegisterEditor(b);
+                return b;
+            }
+            void fill()
+            {
+                items.Children.Clear();
+                for (int i = 0; i < list.Count; i++)
+                {
+                    var idx = i;
+                    var item = list[i];
+                    var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+                    var content = new ContentView { Content = createView(item), HorizontalOptions = LayoutOptions.FillAndExpand };
+                    row.Children.Add(content);
+                    if (getEditSelector != null)
+                        row.Children.Add(button(SystemImage.Edit, () =>
+                        {
+                            var editor = getEditSelector(item);
+                            if (editor == null)
+                                return;
+                            var edit = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+                            edit.Children.Add(editor.View);
+                            edit.Children.Add(button(SystemImage.Accept, () =>
+                            {
+                                var m = editor.GetModel();
+                                if (m != null)
+                                    list[idx] = m;
+                                changed();
+                            }));
+                            edit.Children.Add(button(SystemImage.Cancel, fill));
+                            content.Content = edit;
+                        }));
+                    if (canMove && idx > 0)
+                        row.Children.Add(button(SystemImage.ArrowUp, () =>
+                        {
+                            list.RemoveAt(idx);
+                            list.Insert(idx - 1, item);
+                            changed();
+                        }));
+                    if (canMove && idx < list.Count - 1)
+                        row.Children.Add(button(SystemImage.ArrowDown, () =>
+                        {
+                            list.RemoveAt(idx);
+                            list.Insert(idx + 1, item);
+                            changed();
+                        }));
+                    row.Children.Add(button(SystemImage.Delete, () =>
+                    {
+                        list.RemoveAt(idx);
+                        onDeleted?.Invoke(item);
+                        changed();
+                    }));
+                    items.Children.Add(row);
+                }
+                if (getSelector == null || IsReadOnly)
+                    return;
+                var selector = getSelector();
+                var add = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+                add.Children.Add(selector.View);
+                add.Children.Add(button(SystemImage.Add, () =>
+                {
+                    var m = selector.GetModel();
+                    if (m == null)
+                        return;
+                    list.Add(m);
+                    onAdded?.Invoke(m);
+                    changed();
+                }));
+                items.Children.Add(add);
+            }
+            fill();
+            parent?.Children.Add(panel);
+        }
         #endregion
 
         #region More editors
