@@ -253,8 +253,12 @@ namespace Evdanex.AppStudio.Client.Designer
             SaveChanges();
         }
 
-        /// <summary>A picker over <paramref name="values"/> bound to a property.</summary>
-        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, string path = null, bool required = false, bool isBinding = false, bool isMandatory = false, Action<object> onChange = null)
+        /// <summary>
+        /// A picker over <paramref name="values"/> bound to a property; a value missing from the
+        /// list stays shown (marked invalid). <paramref name="path"/> labels it when no tid is
+        /// given. A required or mandatory picker offers no empty entry.
+        /// </summary>
+        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, string path = null, Action<object> onChange = null, bool isBinding = false, bool required = false, bool isMandatory = false)
         {
             var pi = GetPropertyInfo(target, propertyName);
             var list = Picker.CreateList(values ?? Enumerable.Empty<string>(), required || isMandatory);
@@ -613,6 +617,24 @@ namespace Evdanex.AppStudio.Client.Designer
             }
             await Device.InvokeOnMainThreadAsync(() => parent?.Children.Add(row)).ConfigureAwait(false);
             return row;
+        }
+
+        /// <summary>
+        /// A picker of the application's object names (system objects left out); choosing one
+        /// passes its name to <paramref name="onSelected"/>.
+        /// </summary>
+        public View AppendDesignerSettings_ObjectName(Layout<View> parent, MobileApplication app, Action<string> onSelected)
+        {
+            var names = app.Objects.Where(o => !o.IsSystem).Select(o => o.Name);
+            var list = Picker.CreateList(names, false);
+            var cb = Picker.Create(list);
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+                if (!string.IsNullOrEmpty(v))
+                    onSelected(v);
+            };
+            return Append(parent, null, cb);
         }
 
         #endregion
