@@ -339,6 +339,29 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
+		/// Points the roles' permissions and refusals that name <paramref name="oldName"/> at the
+		/// renamed object.
+		/// </summary>
+		public void RepairPermissions(MobileObject obj, string oldName)
+		{
+			foreach (var mp in Roles.SelectMany(r => r.Permissions.Concat(r.Refusals)).Where(mp => mp.ObjectName == oldName))
+				mp.ObjectName = obj.Name;
+		}
+
+		/// <summary>
+		/// A record of the key's object that holds only the key's values.
+		/// </summary>
+		public async Task<DataItem> GetDataItemKeyFromValueAsync(DataItemKey key)
+		{
+			var obj = GetObject(key.ObjectName);
+			var di = await obj.CreateDataItemAsync(false, null).ConfigureAwait(false);
+			var names = key.PropertyNames ?? obj.KeyProperties.Select(kp => kp.Name).ToArray();
+			for (int i = 0; i < key.Values.Length; i++)
+				await di.GetProperty(names[i]).SetSerializedValueAsync(key.Values[i]).ConfigureAwait(false);
+			return di;
+		}
+
+		/// <summary>
 		/// A new translation id, unique in this application's dictionaries.
 		/// </summary>
 		public string CreateTranslationId()

@@ -486,7 +486,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         static string ExtractConditionValue(global::Evdanex.AppStudio.Model.Filter cr, string propName)
         {
-            return cr?.ExtractConditionValue(propName, FilterConditionOperator.Equals, true);
+            return cr?.ExtractConditionValue(propName, FilterConditionOperator.Equal, true);
         }
 
         static string[] ExtractConditionValues(global::Evdanex.AppStudio.Model.Filter cr, string propName)
@@ -499,7 +499,7 @@ namespace Evdanex.AppStudio.Client.Designer
             string[] value = null;
             // Equals gives the single first value and In gives all values. Any other operator
             // gives null, the same result as a missing condition.
-            if (condition.Operator == FilterConditionOperator.Equals)
+            if (condition.Operator == FilterConditionOperator.Equal)
             {
                 value = new[] { condition.Values[0] };
             }

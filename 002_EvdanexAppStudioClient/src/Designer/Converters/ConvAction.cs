@@ -15,13 +15,13 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
         public async override Task<DataItem> ToDataItemAsync(DataItem diKey)
         {
             ConvFactory factory = this.Factory;
-            string name = await diKey.GetStringAsync(nameof(MobileAction.Name)).ConfigureAwait(false);
-            string objectName = await diKey.GetStringAsync(nameof(MobileAction.ObjectName)).ConfigureAwait(false);
-            string propertyName = await diKey.GetStringAsync(nameof(MobileAction.PropertyName)).ConfigureAwait(false);
-            bool isInteractive = await diKey.GetBooleanAsync(nameof(MobileAction.IsInteractive)).ConfigureAwait(false);
-            bool isFilterProperty = await diKey.GetBooleanAsync(nameof(MobileAction.IsFilterProperty)).ConfigureAwait(false);
-            bool isMenu = await diKey.GetBooleanAsync(nameof(MobileAction.IsMenu)).ConfigureAwait(false);
-            bool isPath = await diKey.GetBooleanAsync(nameof(MobileAction.IsPath)).ConfigureAwait(false);
+            string name = await diKey.GetStringAsync("Name").ConfigureAwait(false);
+            string objectName = await diKey.GetStringAsync("ObjectName").ConfigureAwait(false);
+            string propertyName = await diKey.GetStringAsync("PropertyName").ConfigureAwait(false);
+            bool isInteractive = await diKey.GetBooleanAsync("IsInteractive").ConfigureAwait(false);
+            bool isFilterProperty = await diKey.GetBooleanAsync("IsFilterProperty").ConfigureAwait(false);
+            bool isMenu = await diKey.GetBooleanAsync("IsMenu").ConfigureAwait(false);
+            bool isPath = await diKey.GetBooleanAsync("IsPath").ConfigureAwait(false);
             // All seven key values are read before the factory call, so a key missing any of them
             // is resolved with that value's default rather than skipped.
             return await factory.ConvertScriptToDataItemAsync(name, objectName, propertyName, isInteractive, isFilterProperty, isMenu, isPath).ConfigureAwait(false);

@@ -16,8 +16,8 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
         {
             MobileApplication app = this.Service.DesignedApplication;
             // The path is looked up through its source object, then by name on that object.
-            MobileObject o = app.GetObject(await diKey.GetStringAsync(nameof(MobileNavigationPath.SourceObjectName)).ConfigureAwait(false), false);
-            return await this.Factory.ConvertToDataItemAsync(o.GetNavigationPath(await diKey.GetStringAsync(nameof(MobileNavigationPath.Name)).ConfigureAwait(false))).ConfigureAwait(false);
+            MobileObject o = app.GetObject(await diKey.GetStringAsync("SourceObjectName").ConfigureAwait(false), false);
+            return await this.Factory.ConvertToDataItemAsync(o.GetNavigationPath(await diKey.GetStringAsync("Name").ConfigureAwait(false))).ConfigureAwait(false);
         }
 
         #endregion

@@ -260,7 +260,7 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
             return di;
         }
 
-        internal async Task<AR.DataItem> ConvertToDataItemAsync(AM.MobileObjectProperty item, string MobileObjectName, bool isFilter)
+        internal async Task<AR.DataItem> ConvertToDataItemAsync(AM.MobileObjectProperty item, string MobileObjectName, bool isFilter = false)
         {
             AR.DataItem di = await GetObjectDataSourceDataItemAsync(item).ConfigureAwait(false);
             await di.SetValueAsync("ObjectName", MobileObjectName).ConfigureAwait(false);

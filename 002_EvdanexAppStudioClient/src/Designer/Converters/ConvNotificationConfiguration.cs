@@ -34,8 +34,8 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
                     IsOnline = true,
                     MaxCount = 15,
                     Query = new MobileQuery { ObjectName = objName },
-                    ToastType = NotificationToastType.NewCount,
-                    TriggerType = NotificationTriggerType.EstimatedCount
+                    ToastType = NotificationToastType.Bulk,
+                    TriggerType = NotificationTriggerType.New
                 };
                 items.Add(item);
 
