@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Forms.Forms of Xamarin.Forms.Platform.Android (the Android renderers):
-// the Android workload is not on this machine. Only the members the program calls.
+// the Android workload is not on this machine. Init sets the platform services of a headless
+// phone (HeadlessPlatform) in place of the renderers'. Only the members the program calls.
 namespace Xamarin.Forms
 {
 	public static class Forms
@@ -12,6 +13,8 @@ namespace Xamarin.Forms
 		public static void Init(Android.Content.Context activity, Android.OS.Bundle bundle)
 		{
 			Context = activity;
+			if (!IsInitialized)
+				Platform.Android.HeadlessPlatform.Initialize();
 			IsInitialized = true;
 		}
 	}

@@ -10,11 +10,6 @@ using Evdanex.AppStudio.Net;
 using Newtonsoft.Json;
 using Xunit;
 
-// Tests of the runtime share process-wide state the program keeps once (SettingsContext.Current,
-// MobileHost.Configuration, the services of installed applications); the settings store is not
-// safe for parallel use, so test classes run one after another.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Evdanex.AppStudio.Tests
 {
     public class ServicesTests

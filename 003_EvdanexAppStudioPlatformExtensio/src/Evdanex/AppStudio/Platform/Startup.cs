@@ -70,7 +70,7 @@ namespace Evdanex.AppStudio.Platform
 		/// Counts consecutive Ctrl+F12 presses; any other key resets the count. The third press in
 		/// a row opens the panel and restarts the count, so a fourth press starts over.
 		/// </summary>
-		private static void OnKeyDeveloperTools(bool ctrlF12) 
+		internal static void OnKeyDeveloperTools(bool ctrlF12) 
 		{
 			if (ctrlF12) 
 				licznikDevTools++;
@@ -378,8 +378,12 @@ namespace Evdanex.AppStudio.Platform
 			ApplicationManager.DefaultPackageName = "com.evdanexgroup.DDM9000";
 			ApplicationManager.DefaultApplicationName = "DDM9000v2018";
 			ApplicationManager.DefaultApplicationVersion = new Version("2019.0.278.0");
-			ApplicationManager.DefaultForcedControllerAddress = new Uri("https://appcontroller.example/");
-			ApplicationManager.DefaultForcedApplicationId = Guid.Parse("00000000-0000-0000-0000-000000000001");
+			// The start may point the program elsewhere: EVDANEX_CONTROLLER_ADDRESS and
+			// EVDANEX_FORCED_APPLICATION_ID override these values, and an empty one means none.
+			var controllerAddress = System.Environment.GetEnvironmentVariable("EVDANEX_CONTROLLER_ADDRESS") ?? "https://appcontroller.example/";
+			ApplicationManager.DefaultForcedControllerAddress = controllerAddress.Length > 0 ? new Uri(controllerAddress) : null;
+			var forcedApplicationId = System.Environment.GetEnvironmentVariable("EVDANEX_FORCED_APPLICATION_ID") ?? "00000000-0000-0000-0000-000000000001";
+			ApplicationManager.DefaultForcedApplicationId = forcedApplicationId.Length > 0 ? Guid.Parse(forcedApplicationId) : (Guid?)null;
 			var systemLanguage = "pl";
 			_appCenterAppSecret = "YOUR_APPCENTER_SECRET";
 
