@@ -43,10 +43,11 @@ namespace HeadlessDevice
 			var activity = await StartAsync(storage);
 			if (activity == null)
 				return 1;
+			activity.Finished += (_, __) => Event("the app was closed");
 			Console.WriteLine(Help);
 			await ShowAsync();
 			string line;
-			while ((line = Console.ReadLine()) != null)
+			while (!activity.IsFinishing && (line = Console.ReadLine()) != null)
 			{
 				line = line.Trim();
 				if (line == "quit")

@@ -84,15 +84,19 @@ namespace Xamarin.Forms.Platform.Android
 			return tcs.Task;
 		}
 
-		/// <summary>Completes once the UI thread has run everything queued so far and is idle.</summary>
+		/// <summary>
+		/// Completes once the UI thread has run everything queued so far and stayed idle for the
+		/// settle time, or after five seconds of work (an animation or a refresh loop keeps it busy).
+		/// </summary>
 		public static async Task WaitIdleAsync(TimeSpan settle)
 		{
+			var until = DateTime.UtcNow.AddSeconds(5);
 			do
 			{
 				await InvokeAsync(() => { });
 				await Task.Delay(settle);
 			}
-			while (_queue.Count > 0);
+			while (_queue.Count > 0 && DateTime.UtcNow < until);
 			await InvokeAsync(UpdateShownPage);
 		}
 

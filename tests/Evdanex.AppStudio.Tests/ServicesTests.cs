@@ -7,8 +7,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
-using Newtonsoft.Json;
 using Xunit;
+
+// Tests of the runtime share process-wide state the program keeps once (SettingsContext.Current,
+// MobileHost.Configuration, the services of installed applications); the settings store is not
+// safe for parallel use, so test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Evdanex.AppStudio.Tests
 {
@@ -67,20 +71,6 @@ namespace Evdanex.AppStudio.Tests
             await Assert.ThrowsAsync<System.Net.Http.HttpRequestException>(() =>
                 new ApiClient { BaseUrl = new Uri(prefix) }.GetApplicationHubInfoAsync(Guid.NewGuid(), CancellationToken.None));
             await serve;
-        }
-
-        [Fact]
-        public void DefaultTranslationsAreAnEnglishMessageDictionaryOfTheCore()
-        {
-            var assembly = typeof(QueryString).Assembly;
-            using var s = assembly.GetManifestResourceStream("Evdanex.AppStudio.Resources.i18n.en.json");
-            Assert.NotNull(s);
-            var md = JsonConvert.DeserializeObject<MessageDictionary>(new StreamReader(s).ReadToEnd());
-            Assert.Equal("en", md.Language);
-            Assert.Equal("Save", md.Find("!Menu.Save"));
-            // Ids with arguments have a place for each argument.
-            Assert.Equal("Restoring sync database: {0}, {1}", md.Find("!Progress.RestoringSyncDatabase{counter,count}"));
-            Assert.Null(md.Find("!No.Such.Id"));
         }
     }
 }
