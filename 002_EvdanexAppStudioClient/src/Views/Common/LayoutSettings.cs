@@ -176,7 +176,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
         }
 
         /// <summary>
-        /// An explicit style layout alignment overrides the Auto flags. Fill or Stretch gives star
+        /// An explicit style layout alignment overrides the Auto flags. Stretch gives star
         /// sizing, anything else gives Auto. A star row height gives Vertical, a star column width
         /// gives Horizontal, both give Both, and neither leaves the orientation null.
         /// </summary>
@@ -193,7 +193,6 @@ namespace Evdanex.AppStudio.Client.Views.Common
             {
                 switch (layout.VerticalAlignment)
                 {
-                    case MobileStyleLayout.VerticalAlignmentEnum.Fill:
                     case MobileStyleLayout.VerticalAlignmentEnum.Stretch:
                         ss.RowHeight = GridLength.Star;
                         break;
@@ -203,7 +202,6 @@ namespace Evdanex.AppStudio.Client.Views.Common
                 }
                 switch (layout.HorizontalAlignment)
                 {
-                    case MobileStyleLayout.HorizontalAlignmentEnum.Fill:
                     case MobileStyleLayout.HorizontalAlignmentEnum.Stretch:
                         ss.ColumnWidth = GridLength.Star;
                         break;
