@@ -317,7 +317,7 @@ namespace HeadlessDevice
 					return;
 			}
 			if (element is View view && view.GestureRecognizers.Any(g => g is TapGestureRecognizer || g is ClickGestureRecognizer)
-				|| element is Layout && ((IElementController)element).LogicalChildren.Any(c => c is Button b && string.IsNullOrEmpty(b.Text) && b.IsVisible))
+				|| ((IElementController)element).LogicalChildren.Any(c => c is Button b && string.IsNullOrEmpty(b.Text) && b.IsVisible))
 			{
 				AddTappable(string.Join(" ", Texts(element)), depth, () => Tap(element));
 				return;
