@@ -480,12 +480,12 @@ namespace Evdanex.AppStudio.Model
         }
 
         /// <summary>
-        /// Prepares both the normal and the input variant ahead of time.
+        /// Prepares both the normal and the input variant ahead of time, and returns the normal one.
         /// </summary>
-        public void Prepare(MobileHost mh)
+        public MobileStyleCode Prepare(MobileHost mh)
         {
-            Prepare(mh, false);
             Prepare(mh, true);
+            return Prepare(mh, false);
         }
 
         public void PrepareMerge(MobileStyle[] styles)

@@ -503,6 +503,12 @@ namespace Evdanex.AppStudio.Client.ViewModels
         public string ViewNameForEditing => (ViewItem as ViewItemNavigationPath)?.ViewNameForEditing;
         public bool IsInlineEditing { get; set; }
 
+        /// <summary>
+        /// The name of the parameter whose change last asked the list to reload (the quick find
+        /// field of the parent item sets it).
+        /// </summary>
+        public string LastPropertyChanged { get; set; }
+
         public bool IsInlineCreatingActive
         {
             get

@@ -183,10 +183,10 @@ namespace Evdanex.AppStudio.Client.Views
 
                             if (ItemHeaderAlign.Must(vi))
                             {
-                                view = new ItemHeaderAlignPort(mh, _di, vs.LayoutSettings, ItemHeaderAlign, view);
+                                view = new ItemHeaderAlignPort(mh, _di, vs.Layout, ItemHeaderAlign, view);
                             }
-                            view = HeaderedView.Create(view, mh.Translator[vi.tidHeader],
-                                vs.LayoutSettings,
+                            view = HeaderedView.Create(view, mh.Translator[vi.tidHeader], vi.GetViewBuilderCache(vs).HeaderViewHint_Location,
+                                vs.Layout,
                                 vi.Name,
                                 new StyleContext { DataItem = _di, Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header") });
 
@@ -791,8 +791,8 @@ namespace Evdanex.AppStudio.Client.Views
                                             // desired width as iconHeight. Each is then padded by
                                             // 8 for the media bar cell; for example, a desired
                                             // height of 32 gives a column width of 40.
-                                            var iconWidth = main.GetDesiredHeightRequest(viewSettings.LayoutSettings);
-                                            var iconHeight = main.GetDesiredWidthRequest(viewSettings.LayoutSettings);
+                                            var iconWidth = main.GetDesiredHeightRequest(viewSettings.Layout);
+                                            var iconHeight = main.GetDesiredWidthRequest(viewSettings.Layout);
                                             viewSettingsA.Layout = new LayoutSettings
                                             {
                                                 ColumnDefinition = new ColumnDefinition
