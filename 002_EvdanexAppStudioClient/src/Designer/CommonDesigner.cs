@@ -326,14 +326,15 @@ namespace Evdanex.AppStudio.Client.Designer
         /// Edits a parameter: its kind (a constant, a property of the object, a function) and the
         /// value for that kind. <paramref name="values"/> offers a list of constants.
         /// </summary>
-        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, List<string> values = null, Action delete = null, MobileObjectType[] types = null, string destinationObjectName = null, MobileObjectType[] parameterTypes = null, string currentObjectName = null, string tidMustBeValid = null, string tidIndirectQuestion = null)
+        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, IEnumerable<string> values = null, Func<Task<bool>> delete = null, MobileObjectType[] types = null, string destinationObjectName = null, MobileObjectType[] parameterTypes = null, string currentObjectName = null, string tidMustBeValid = null, string tidIndirectQuestion = null)
         {
             var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            // Parameters listed without a label are headed by their name.
+            var header = new Label { Text = Label(tid) ?? par?.Name };
+            var editorView = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0, Children = { header, sl } };
+            parent?.Children.Add(editorView);
             if (par == null)
-            {
-                parent?.Children.Add(NewPropertyEditor(tid, sl));
                 return sl;
-            }
             var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
             sl.Children.Add(row);
             var kinds = new[] { MobileParameterType.Constant, MobileParameterType.DataItem, MobileParameterType.Function };
@@ -347,7 +348,14 @@ namespace Evdanex.AppStudio.Client.Designer
             if (delete != null)
             {
                 var bDelete = new Button { Text = MobileHost.Translator["Delete"] };
-                bDelete.Clicked += (s, e) => delete();
+                bDelete.Clicked += async (s, e) =>
+                {
+                    // The caller confirms and removes the parameter from its list.
+                    if (!await delete())
+                        return;
+                    Device.BeginInvokeOnMainThread(() => parent?.Children.Remove(editorView));
+                    SaveChanges();
+                };
                 RegisterEditor(bDelete);
                 row.Children.Add(bDelete);
             }
@@ -383,7 +391,6 @@ namespace Evdanex.AppStudio.Client.Designer
                 buildValue();
             };
             buildValue();
-            parent?.Children.Add(NewPropertyEditor(tid, sl));
             return sl;
         }
 

@@ -202,7 +202,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 switch (viewName)
                 {
                     case nameof(MobileObjectView.View):
-                        return await this.BuildDesignViewViewAsync(
+                        return await this.BuildDesignViewAsync(
                             movDesigned, designedObject);
 
                     // The object's name is passed as the object the criteria are defined against;
@@ -921,7 +921,7 @@ namespace Evdanex.AppStudio.Client.Designer
                             var mo1 = maDesigned.GetObject(MobileSystemObjectName.StartView, false);
                             var mov = mo1?.GetView(MobileObjectViewType.View, null, null);
                             if (mov != null)
-                                return await this.BuildDesignViewViewAsync(mov, mo1);
+                                return await this.BuildDesignViewAsync(mov, mo1);
                             else
                                 return null;
                         }
