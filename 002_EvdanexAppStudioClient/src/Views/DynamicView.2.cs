@@ -223,7 +223,7 @@ namespace Evdanex.AppStudio.Client.Views
                     // subscriptions of the previous data item, so stale items no longer drive the
                     // sync buttons.
                     HideMoreFlyout();
-                    _sticker.Reset();
+                    Sticker.Reset(_sticker);
                     _spButtons.Children.Clear();
                     _movedToMore.Clear();
 
@@ -460,7 +460,7 @@ namespace Evdanex.AppStudio.Client.Views
                             {
                                 delayedShow = new CancellationTokenSource();
                                 _delayedShow = delayedShow;
-                                await Task.Delay(smt + span - utcNow, delayedShow.Token);
+                                await Task.Delay((smt + span - utcNow).Value, delayedShow.Token);
                             }
                         }
 
