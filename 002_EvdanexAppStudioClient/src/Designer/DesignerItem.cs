@@ -30,6 +30,8 @@ namespace Evdanex.AppStudio.Client.Designer
 		public View Preview { get; set; }
 		public string Header { get; set; }
 		public Thickness BorderThickness { get; set; }
+		/// <summary>Border colour of the preview, marking the item's designer state.</summary>
+		public Color Color { get; set; }
 		public Action ShowSettings { get; set; }
 		public ViewItem ViewItem { get; set; }
 		public ViewSection ViewSection { get; set; }

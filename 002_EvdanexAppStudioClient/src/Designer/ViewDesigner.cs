@@ -31,6 +31,8 @@ namespace Evdanex.AppStudio.Client.Designer
                                                                                ItemBorderThickness.Bottom - SelectedItemBorderWidth / 2.0);
         internal static Thickness DesignBorderThickness = new Thickness(1);
         internal static Thickness DesignPadding = new Thickness(0);
+        internal static Color DesignBorderColor = Color.LightGray;
+        internal static Color SelectedItemBorderColor = Color.DodgerBlue;
 
         internal Action<bool> DesignViewChanged = null;
         public static Action ActionSetQuickFindProperties;

@@ -7,6 +7,7 @@ using System.Linq;
 using Xamarin.Forms;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using Setter = Evdanex.AppStudio.Model.Activities.Setter;
+using CalendarItem = Evdanex.AppStudio.Runtime.CalendarItem;
 
 namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 {
