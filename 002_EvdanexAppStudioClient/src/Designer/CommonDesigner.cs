@@ -296,7 +296,10 @@ namespace Evdanex.AppStudio.Client.Designer
         {
             var pi = GetPropertyInfo(target, propertyName);
             var value = pi.GetValue(target);
-            var tb = new Entry { Keyboard = Keyboard.Numeric, Text = value == null || Equals(value, defaultValue) && isNullable ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture) };
+            // A nullable property is empty when null; a plain one marked nullable is empty while it
+            // holds its default (the "not set" value, e.g. NaN).
+            var isEmpty = value == null || isNullable && Nullable.GetUnderlyingType(pi.PropertyType) == null && Equals(value, defaultValue);
+            var tb = new Entry { Keyboard = Keyboard.Numeric, Text = isEmpty ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture) };
             tb.TextChanged += (s, e) =>
             {
                 if (string.IsNullOrWhiteSpace(e.NewTextValue))
@@ -584,6 +587,23 @@ namespace Evdanex.AppStudio.Client.Designer
         #region More editors
 
         public Xamarin.Forms.StackLayout NewStackLayout() => new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+
+        /// <summary>A numeric editor of a nullable property of type <typeparamref name="T"/>; clearing it sets null.</summary>
+        public View ShowDesignerSettings_NullableNumeric<T>(Layout<View> parent, object target, string propertyName, string tid, Action<Layout<View>> appendMore = null) where T : struct
+            => AppendNumericEditor(parent, target, propertyName, tid, true, default(T), appendMore, s =>
+            {
+                try
+                {
+                    return (true, Convert.ChangeType(s, typeof(T), System.Globalization.CultureInfo.CurrentCulture));
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    return (false, null);
+                }
+            });
+
+        public CheckBox AppendDesignerSettings_Bool(Layout<View> parent, object target, string propertyName, string tid)
+            => AppendBooleanEditor(parent, target, propertyName, tid);
 
         public View AppendIntegerEditor(Layout<View> parent, object target, string propertyName, string tid)
             => AppendNumericIntegerEditor(parent, target, propertyName, tid);
