@@ -457,6 +457,24 @@ namespace Evdanex.AppStudio.Client.Designer
             }
         }
 
+        /// <summary>Opens the designer page of a view of a designed object.</summary>
+        public async void NavigateToDesignedView(MobileObjectView mov)
+        {
+            try
+            {
+                var ds = DesignerService;
+                var obj = ds?.DesignedApplication.Objects.FirstOrDefault(o => o.Views.Contains(mov));
+                if (obj == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(mov, obj).ConfigureAwait(false);
+                MobileHost.Task.NavigateToDataItem(di, null);
+            }
+            catch (Exception e)
+            {
+                MobileHost.Task.ShowException(e);
+            }
+        }
+
         View CreateViewWithGoButton(View v, Action go)
         {
             var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
