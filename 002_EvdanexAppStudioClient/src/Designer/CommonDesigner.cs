@@ -296,7 +296,10 @@ namespace Evdanex.AppStudio.Client.Designer
         {
             var pi = GetPropertyInfo(target, propertyName);
             var value = pi.GetValue(target);
-            var tb = new Entry { Keyboard = Keyboard.Numeric, Text = value == null || Equals(value, defaultValue) && isNullable ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture) };
+            // A nullable property is empty when null; a plain one marked nullable is empty while it
+            // holds its default (the "not set" value, e.g. NaN).
+            var isEmpty = value == null || isNullable && Nullable.GetUnderlyingType(pi.PropertyType) == null && Equals(value, defaultValue);
+            var tb = new Entry { Keyboard = Keyboard.Numeric, Text = isEmpty ? null : Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture) };
             tb.TextChanged += (s, e) =>
             {
                 if (string.IsNullOrWhiteSpace(e.NewTextValue))
@@ -326,14 +329,15 @@ namespace Evdanex.AppStudio.Client.Designer
         /// Edits a parameter: its kind (a constant, a property of the object, a function) and the
         /// value for that kind. <paramref name="values"/> offers a list of constants.
         /// </summary>
-        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, List<string> values = null, Action delete = null, MobileObjectType[] types = null, string destinationObjectName = null, MobileObjectType[] parameterTypes = null, string currentObjectName = null, string tidMustBeValid = null, string tidIndirectQuestion = null)
+        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, IEnumerable<string> values = null, Func<Task<bool>> delete = null, MobileObjectType[] types = null, string destinationObjectName = null, MobileObjectType[] parameterTypes = null, string currentObjectName = null, string tidMustBeValid = null, string tidIndirectQuestion = null)
         {
             var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            // Parameters listed without a label are headed by their name.
+            var header = new Label { Text = Label(tid) ?? par?.Name };
+            var editorView = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0, Children = { header, sl } };
+            parent?.Children.Add(editorView);
             if (par == null)
-            {
-                parent?.Children.Add(NewPropertyEditor(tid, sl));
                 return sl;
-            }
             var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
             sl.Children.Add(row);
             var kinds = new[] { MobileParameterType.Constant, MobileParameterType.DataItem, MobileParameterType.Function };
@@ -347,7 +351,14 @@ namespace Evdanex.AppStudio.Client.Designer
             if (delete != null)
             {
                 var bDelete = new Button { Text = MobileHost.Translator["Delete"] };
-                bDelete.Clicked += (s, e) => delete();
+                bDelete.Clicked += async (s, e) =>
+                {
+                    // The caller confirms and removes the parameter from its list.
+                    if (!await delete())
+                        return;
+                    Device.BeginInvokeOnMainThread(() => parent?.Children.Remove(editorView));
+                    SaveChanges();
+                };
                 RegisterEditor(bDelete);
                 row.Children.Add(bDelete);
             }
@@ -383,7 +394,6 @@ namespace Evdanex.AppStudio.Client.Designer
                 buildValue();
             };
             buildValue();
-            parent?.Children.Add(NewPropertyEditor(tid, sl));
             return sl;
         }
 
@@ -444,6 +454,24 @@ namespace Evdanex.AppStudio.Client.Designer
             catch (Exception e)
             {
                 mh.Task.ShowException(e);
+            }
+        }
+
+        /// <summary>Opens the designer page of a view of a designed object.</summary>
+        public async void NavigateToDesignedView(MobileObjectView mov)
+        {
+            try
+            {
+                var ds = DesignerService;
+                var obj = ds?.DesignedApplication.Objects.FirstOrDefault(o => o.Views.Contains(mov));
+                if (obj == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(mov, obj).ConfigureAwait(false);
+                MobileHost.Task.NavigateToDataItem(di, null);
+            }
+            catch (Exception e)
+            {
+                MobileHost.Task.ShowException(e);
             }
         }
 
@@ -577,6 +605,23 @@ namespace Evdanex.AppStudio.Client.Designer
         #region More editors
 
         public Xamarin.Forms.StackLayout NewStackLayout() => new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+
+        /// <summary>A numeric editor of a nullable property of type <typeparamref name="T"/>; clearing it sets null.</summary>
+        public View ShowDesignerSettings_NullableNumeric<T>(Layout<View> parent, object target, string propertyName, string tid, Action<Layout<View>> appendMore = null) where T : struct
+            => AppendNumericEditor(parent, target, propertyName, tid, true, default(T), appendMore, s =>
+            {
+                try
+                {
+                    return (true, Convert.ChangeType(s, typeof(T), System.Globalization.CultureInfo.CurrentCulture));
+                }
+                catch (Exception e) when (e is FormatException || e is OverflowException)
+                {
+                    return (false, null);
+                }
+            });
+
+        public CheckBox AppendDesignerSettings_Bool(Layout<View> parent, object target, string propertyName, string tid)
+            => AppendBooleanEditor(parent, target, propertyName, tid);
 
         public View AppendIntegerEditor(Layout<View> parent, object target, string propertyName, string tid)
             => AppendNumericIntegerEditor(parent, target, propertyName, tid);
