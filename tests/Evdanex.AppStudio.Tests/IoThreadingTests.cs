@@ -149,6 +149,64 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public void SmartFileCreateStreamReplacesTheContentOnDiskAndInMemory()
+        {
+            using var inMemory = new SmartFile(new byte[] { 1, 2, 3, 4 }, "a.bin");
+            using (var s = inMemory.OpenStreamForCreate())
+            {
+                s.WriteByte(9);
+                // Until the stream is closed the old content stays.
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, inMemory.ReadBytes());
+            }
+            Assert.Equal(new byte[] { 9 }, inMemory.ReadBytes());
+
+            var path = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllBytes(path, new byte[] { 1, 2, 3, 4 });
+                using var onDisk = SmartFile.CreateFromPath(path);
+                using (var s = onDisk.OpenStreamForCreate())
+                    s.WriteByte(7);
+                Assert.Equal(new byte[] { 7 }, File.ReadAllBytes(path));
+            }
+            finally
+            {
+                File.Delete(path);
+            }
+        }
+
+        [Fact]
+        public void DictionaryDataEqualsComparesContentAndTakesNullForEmpty()
+        {
+            var a = new System.Collections.Generic.Dictionary<string, string> { ["x"] = "1", ["y"] = "2" };
+            Assert.True(a.DataEquals(new System.Collections.Generic.Dictionary<string, string> { ["y"] = "2", ["x"] = "1" }));
+            Assert.False(a.DataEquals(new System.Collections.Generic.Dictionary<string, string> { ["x"] = "1", ["y"] = "3" }));
+            Assert.False(a.DataEquals(new System.Collections.Generic.Dictionary<string, string> { ["x"] = "1", ["z"] = "2" }));
+            Assert.False(a.DataEquals(null));
+            System.Collections.Generic.Dictionary<string, string> none = null;
+            Assert.True(none.DataEquals(new System.Collections.Generic.Dictionary<string, string>()));
+            Assert.True(none.DataEquals(null));
+        }
+
+        [Fact]
+        public async Task CommandNotAllowingMultipleExecutionsIgnoresExecuteWhileRunning()
+        {
+            var runs = 0;
+            var gate = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var command = DelegateCommand.CreateWeak(async _ => { Interlocked.Increment(ref runs); await gate.Task; }, allowsMultipleExecutions: false);
+            command.Execute(null);
+            command.Execute(null);
+            Assert.Equal(1, runs);
+            gate.SetResult(true);
+            for (var i = 0; i < 100 && runs == 1; i++)
+            {
+                command.Execute(null);
+                await Task.Delay(10);
+            }
+            Assert.Equal(2, runs);
+        }
+
+        [Fact]
         public void PasswordHashVerifiesOnlyTheSamePassword()
         {
             var hash = Password.ComputeHash("s3cret!");

@@ -95,6 +95,26 @@ namespace Evdanex.AppStudio
         }
 
         /// <summary>
+        /// True when both dictionaries hold the same keys with equal values, whatever the order; a
+        /// null dictionary holds nothing, so it equals an empty one.
+        /// </summary>
+        public static bool DataEquals<TKey, TValue>(this IDictionary<TKey, TValue> a, IDictionary<TKey, TValue> b)
+        {
+            if (ReferenceEquals(a, b))
+                return true;
+            if ((a?.Count ?? 0) != (b?.Count ?? 0))
+                return false;
+            if (a == null || b == null)
+                return true;
+            foreach (var pair in a)
+            {
+                if (!b.TryGetValue(pair.Key, out var value) || !EqualityComparer<TValue>.Default.Equals(pair.Value, value))
+                    return false;
+            }
+            return true;
+        }
+
+        /// <summary>
         /// The value under the key, created with its parameterless constructor and stored when
         /// missing.
         /// </summary>

@@ -99,6 +99,54 @@ namespace Evdanex.AppStudio.IO
             }
         }
 
+        /// <summary>
+        /// Opens the file for new content, dropping the old: a file on disk is truncated; content
+        /// in memory is replaced by what was written once the returned stream is disposed.
+        /// </summary>
+        public Stream OpenStreamForCreate()
+        {
+            lock (_sync)
+            {
+                CheckDisposed();
+                if (Path != null)
+                    return new FileStream(Path, FileMode.Create, FileAccess.Write, FileShare.None);
+                return new ContentStream(this);
+            }
+        }
+
+        /// <summary>
+        /// Collects written bytes and makes them the content of the file when disposed.
+        /// </summary>
+        private sealed class ContentStream : MemoryStream
+        {
+            private SmartFile _file;
+
+            public ContentStream(SmartFile file)
+            {
+                _file = file;
+            }
+
+            protected override void Dispose(bool disposing)
+            {
+                var file = System.Threading.Interlocked.Exchange(ref _file, null);
+                if (disposing && file != null)
+                {
+                    var data = ToArray();
+                    lock (file._sync)
+                    {
+                        // A file disposed meanwhile has nowhere to keep the content.
+                        if (!file._isDisposed)
+                        {
+                            file._stream?.Dispose();
+                            file._stream = null;
+                            file._data = data;
+                        }
+                    }
+                }
+                base.Dispose(disposing);
+            }
+        }
+
         public byte[] ReadBytes()
         {
             lock (_sync)

@@ -4,8 +4,8 @@ using System.Runtime.Serialization;
 namespace Evdanex.AppStudio.Model
 {
 	/// <summary>
-	/// Settings of an edit view: the action that gives its title, and whether the page goes back
-	/// after a record was created.
+	/// Settings of an edit view: the action that gives its title, whether the page goes back
+	/// after a record was created, and the commit button.
 	/// </summary>
 	[DataContract]
 	public class EditViewHint : ViewHint
@@ -20,5 +20,11 @@ namespace Evdanex.AppStudio.Model
 
 		[DataMember, DefaultValue(false)]
 		public bool GoBackAfterCreate { get; set; }
+
+		/// <summary>
+		/// The look of the commit button; its display name replaces the default commit text.
+		/// </summary>
+		[DataMember]
+		public ButtonAppearance Commit { get; set; }
 	}
 }

@@ -80,6 +80,12 @@ namespace Evdanex.AppStudio.Model
 		[DataMember]
 		public string PrivacyPolicyUrl { get; set; }
 
+		/// <summary>
+		/// The help the log-on page offers when the application runs for the first time.
+		/// </summary>
+		[DataMember]
+		public string FirstRunHelp { get; set; }
+
 		[DataMember]
 		public string TokenSecret { get; set; }
 

@@ -112,9 +112,27 @@ namespace Evdanex.AppStudio.Runtime
         /// <param name="backgroundThread">Execute in background thread.</param>
         /// <param name="mh">MobileHost</param>
         /// <param name="canExecuteDel">Conditions function for executing the delegate.</param>
-        public static ICommand CreateWeak(Func<object, Task> actionAsync, bool backgroundThread = false, MobileHost mh = null, Func<object, bool> canExecuteDel = null)
+        /// <param name="allowsMultipleExecutions">False ignores an Execute that comes while a run is still going.</param>
+        public static ICommand CreateWeak(Func<object, Task> actionAsync, bool backgroundThread = false, MobileHost mh = null, Func<object, bool> canExecuteDel = null, bool allowsMultipleExecutions = true)
         {
+            if (!allowsMultipleExecutions)
+                actionAsync = SingleExecution(actionAsync);
             return Create(actionAsync, backgroundThread, mh, canExecuteDel).ToWeakCommand();
+        }
+
+        /// <summary>
+        /// Wraps the action so that a call made while an earlier call has not finished does nothing.
+        /// </summary>
+        private static Func<object, Task> SingleExecution(Func<object, Task> actionAsync)
+        {
+            var running = 0;
+            return async p =>
+            {
+                if (System.Threading.Interlocked.Exchange(ref running, 1) == 1)
+                    return;
+                try { await actionAsync(p).ConfigureAwait(false); }
+                finally { System.Threading.Volatile.Write(ref running, 0); }
+            };
         }
 
         /// <summary>
@@ -148,8 +166,22 @@ namespace Evdanex.AppStudio.Runtime
         /// <param name="mh">MobileHost</param>
         /// <param name="canExecuteDel">Conditions function for executing the delegate.</param>
         /// <param name="baseCommand">Inheritable command</param>
-        public static ICommand CreateWeak(Action<object> action, bool backgroundThread = false, MobileHost mh = null, Func<object, bool> canExecuteDel = null, ICommand baseCommand = null)
+        /// <param name="allowsMultipleExecutions">False ignores an Execute that comes while a run is still going.</param>
+        public static ICommand CreateWeak(Action<object> action, bool backgroundThread = false, MobileHost mh = null, Func<object, bool> canExecuteDel = null, ICommand baseCommand = null, bool allowsMultipleExecutions = true)
         {
+            if (!allowsMultipleExecutions)
+            {
+                var inner = action;
+                var running = 0;
+                action = p =>
+                {
+                    if (System.Threading.Interlocked.Exchange(ref running, 1) == 1)
+                        return;
+                    try { inner(p); }
+                    finally { System.Threading.Volatile.Write(ref running, 0); }
+                };
+            }
+
             // An explicit canExecuteDel takes precedence over baseCommand.CanExecute. The base
             // command's change events are still forwarded either way.
             if (baseCommand != null && canExecuteDel == null)

@@ -416,6 +416,21 @@ namespace Evdanex.AppStudio.Runtime
             }
         }
 
+        /// <summary>
+        /// Opens the page of the referenced record, read with this host when the reference does
+        /// not hold it yet.
+        /// </summary>
+        public async void NavigateToDataItem(DataItemReference dir)
+        {
+            try {
+                var di = dir == null ? null : await dir.GetDataItemAsync(_mh).ConfigureAwait(false);
+                NavigateToDataItem(di);
+            }
+            catch (Exception ex) {
+                ShowException(ex);
+            }
+        }
+
         public void NavigateToDataItem(DataItem di, string viewName)
         {
             NavigateToDataItem(di, null, viewName);

@@ -61,6 +61,7 @@ namespace Evdanex.AppStudio.Threading
         private long _signalTime;
         private bool _isExecuting;
         private bool _executeAgain;
+        private bool _immediateExecute;
 
         #endregion
 
@@ -372,9 +373,12 @@ namespace Evdanex.AppStudio.Threading
         public DelayedTaskAggregator(TimeSpan delay, Action action, bool uiThread) : this(delay, action, null, uiThread)
         { }
 
-        public DelayedTaskAggregator(TimeSpan delay, Action action, string queueName = null, bool uiThread = false)
+        /// <param name="immediateExecute">True runs an Execute that finds nothing pending at once;
+        /// only the calls that follow it wait for the delay.</param>
+        public DelayedTaskAggregator(TimeSpan delay, Action action, string queueName = null, bool uiThread = false, bool immediateExecute = false)
         {
             _action = action;
+            _immediateExecute = immediateExecute;
 
             Register(delay, queueName, uiThread);
         }
@@ -417,10 +421,13 @@ namespace Evdanex.AppStudio.Threading
             var freeSlots = 0;
             lock (CacheSignalled)
             {
+                var list = GetQueueList(_queueName);
+                if (_immediateExecute && _busyCount == 0)
+                    immediately = true;
+
                 // A signal time of zero is always due on the next loop pass.
                 _signalTime = immediately ? 0 : (DateTime.UtcNow + Delay).Ticks;
 
-                var list = GetQueueList(_queueName);
                 // Already queued: the new signal time applies and the busy count is not raised a
                 // second time.
                 if (list.Contains(_cacheItem))

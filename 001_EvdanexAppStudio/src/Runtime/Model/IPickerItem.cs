@@ -4,5 +4,6 @@ namespace Evdanex.AppStudio.Runtime.Model {
     /// </summary>
     public interface IPickerItem {
         object Value { get; }
+        string DisplayTextAndValidity { get; }
     }
 }
