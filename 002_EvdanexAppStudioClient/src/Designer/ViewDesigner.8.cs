@@ -13,7 +13,6 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Xamarin.Forms;
 using CheckBox = Evdanex.AppStudio.Client.Views.CheckBox;
-using DataItemImage = Evdanex.AppStudio.Model.DataItemImage;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 
