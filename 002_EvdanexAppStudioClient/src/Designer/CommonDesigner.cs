@@ -274,22 +274,40 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         /// <summary>A picker over the values of an enum property; names are translated with <paramref name="tidPrefix"/>.</summary>
-        public View AppendEnumEditor(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<dynamic, bool> isVisible = null, Action<object> actionChanged = null, bool designTime = true)
+        public View AppendEnumEditor(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<dynamic, bool> isVisible = null, Action actionChanged = null, bool designTime = true, Func<dynamic, string> displaySuffix = null, bool keepEnabled = false)
+            => AppendEnumEditor((Type)null, parent, target, propertyName, tid, tidPrefix, isVisible == null ? null : v => isVisible(v), actionChanged, displaySuffix == null ? null : v => displaySuffix(v), keepEnabled);
+
+        /// <summary>
+        /// A picker over the values of <typeparamref name="T"/> for a property of that enum or of its
+        /// name (a string property). <paramref name="isVisible"/> filters the values offered,
+        /// <paramref name="displaySuffix"/> adds to each translated name.
+        /// </summary>
+        public View AppendEnumEditor<T>(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<T, bool> isVisible = null, Action actionChanged = null, bool designTime = true, Func<T, string> displaySuffix = null, bool keepEnabled = false) where T : struct, Enum
+            => AppendEnumEditor(typeof(T), parent, target, propertyName, tid, tidPrefix, isVisible == null ? null : v => isVisible((T)v), actionChanged, displaySuffix == null ? null : v => displaySuffix((T)v), keepEnabled);
+
+        View AppendEnumEditor(Type enumType, Layout<View> parent, object target, string propertyName, string tid, string tidPrefix, Func<object, bool> isVisible, Action actionChanged, Func<object, string> displaySuffix, bool keepEnabled)
         {
             var pi = GetPropertyInfo(target, propertyName);
-            var enumType = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+            var propertyType = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+            enumType = enumType ?? propertyType;
+            // A string property holds the value's name; it (like a nullable enum) may stay empty.
+            var isName = propertyType == typeof(string);
             var values = Enum.GetValues(enumType).Cast<object>().Where(v => isVisible == null || isVisible(v)).ToList();
-            var list = Picker.CreateList(values, Nullable.GetUnderlyingType(pi.PropertyType) == null,
-                v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v], false);
-            var cb = Picker.Create(list, v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v]);
-            cb.SetSelectedValue<object>(pi.GetValue(target), true);
+            string text(object v) => (tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v]) + displaySuffix?.Invoke(v);
+            var list = Picker.CreateList(values, !isName && Nullable.GetUnderlyingType(pi.PropertyType) == null, text, false);
+            var cb = Picker.Create(list, text);
+            var current = pi.GetValue(target);
+            cb.SetSelectedValue<object>(isName && current is string name ? (Enum.TryParse(enumType, name, out var e) ? e : null) : current, true);
             cb.SelectedIndexChanged += (s, e) =>
             {
                 var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
                 if (SetPropertyValue(target, propertyName, v))
-                    actionChanged?.Invoke(v);
+                    actionChanged?.Invoke();
             };
-            return Append(parent, tid, cb);
+            RegisterEditor(cb, keepEnabled);
+            var view = NewPropertyEditor(tid, cb);
+            parent?.Children.Add(view);
+            return view;
         }
 
         View AppendNumericEditor<T>(Layout<View> parent, object target, string propertyName, string tid, bool isNullable, T defaultValue, Action<Layout<View>> appendMore, Func<string, (bool ok, object value)> parse)
