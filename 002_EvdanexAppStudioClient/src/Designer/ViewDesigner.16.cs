@@ -127,7 +127,7 @@ namespace Evdanex.AppStudio.Client.Designer
             History();
         }
 
-        public async Task<View> ServiceEnterpriseDocumentDesignerSettings(StackLayout sp, MobileObject obj)
+        public override async Task<View> ServiceEnterpriseDocumentDesignerSettings(StackLayout sp, MobileObject obj)
         {
             // The page is built only when a Document configuration exists and is a
             // DocumentServiceConfiguration. Otherwise null is returned and nothing is added.
