@@ -11,6 +11,7 @@ using Picker = Evdanex.AppStudio.Client.Views.Picker;
 using Entry = Evdanex.AppStudio.Client.Views.Entry;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using MobileButton = Evdanex.AppStudio.Client.Views.MobileButton;
+using Border = Evdanex.AppStudio.Client.Views.Border;
 using Evdanex.AppStudio.Extensions;
 
 namespace Evdanex.AppStudio.Client.Designer
@@ -698,6 +699,82 @@ namespace Evdanex.AppStudio.Client.Designer
                     onSelected(v);
             };
             return Append(parent, null, cb);
+        }
+
+        #endregion
+
+        #region Design elements
+
+        /// <summary>The frame colour of a design element in the given state; a plain element keeps the design border colour.</summary>
+        protected static Color GetDesignerStateColor(DesignerState state)
+        {
+            switch (state)
+            {
+                case DesignerState.Error:
+                    return Color.Red;
+                case DesignerState.Warning:
+                    return Color.Orange;
+                case DesignerState.Highlight:
+                case DesignerState.NotConfigured:
+                    return ViewDesigner.SelectedItemBorderColor;
+                default:
+                    return ViewDesigner.DesignBorderColor;
+            }
+        }
+
+        /// <summary>
+        /// One element of an object's design view (menu, ribbon, filter, tile, ...): the header
+        /// over the content, framed in the colour of its state. Tapping the frame runs
+        /// <paramref name="showSettings"/>. A preview's content takes no input, so a tap anywhere
+        /// on it reaches the frame; an interactive one (e.g. a menu of working buttons) keeps its own.
+        /// An element whose view is missing (null content) shows the header alone.
+        /// </summary>
+        protected View BuildViewDesignElement(string header, Color backgroundColor, DesignerState state, View content, Action showSettings, bool isContentInteractive)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            if (!string.IsNullOrEmpty(header))
+                sl.Children.Add(new Label { Text = header, TextStyle = "Header" });
+            if (content != null)
+            {
+                content.InputTransparent = !isContentInteractive;
+                sl.Children.Add(content);
+            }
+            var border = new Border
+            {
+                Content = sl,
+                BackgroundColor = backgroundColor,
+                BorderColor = GetDesignerStateColor(state),
+                BorderThickness = ViewDesigner.DesignBorderThickness,
+                Padding = ViewDesigner.DesignPadding,
+            };
+            if (showSettings != null)
+            {
+                var tap = new TapGestureRecognizer();
+                tap.Tapped += (s, e) => showSettings();
+                border.GestureRecognizers.Add(tap);
+            }
+            return border;
+        }
+
+        /// <summary>
+        /// A view item (or grid row/column) as the designer shows it: the header and the bound
+        /// name (e.g. the property) over the item, framed in the colour of its validation state.
+        /// </summary>
+        protected View BuildDesignerElement(View content, string header, string name, DesignerState state = DesignerState.None)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            var title = string.IsNullOrEmpty(name) ? header : string.IsNullOrEmpty(header) ? name : $"{header}: {name}";
+            if (!string.IsNullOrEmpty(title))
+                sl.Children.Add(new Label { Text = title, TextStyle = "Data" });
+            if (content != null)
+                sl.Children.Add(content);
+            return new Border
+            {
+                Content = sl,
+                BorderColor = GetDesignerStateColor(state),
+                BorderThickness = ViewDesigner.DesignBorderThickness,
+                Padding = ViewDesigner.DesignPadding,
+            };
         }
 
         #endregion
