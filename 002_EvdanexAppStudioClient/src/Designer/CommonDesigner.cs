@@ -703,6 +703,41 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #endregion
 
+        #region Optional editors
+
+        /// <summary>Whether a parameter holds a value, so its editor is shown even where the chosen option does not use it.</summary>
+        protected static bool IsParameterSet(Layout<View> parent, MobileParameter parameter) => parameter != null && !parameter.IsEmpty;
+
+        /// <summary>Whether a property-name setting holds a value, so its editor is shown even where the chosen option does not use it.</summary>
+        protected static bool IsPropertySet(Layout<View> parent, string propertyName) => !string.IsNullOrEmpty(propertyName);
+
+        #endregion
+
+        #region History
+
+        /// <summary>
+        /// Pickers that bind the fields of a history event (time, user, reason, device) to
+        /// properties of <paramref name="obj"/>, which the event fills when it is logged. Times take
+        /// date-time properties, the others text ones; an empty choice leaves a field unbound.
+        /// </summary>
+        public void AppendHistoryEventEditor(Layout<View> parent, HistoryEventBinding binding, MobileObject obj, bool showReason = true, bool showDeviceName = true)
+        {
+            List<string> names(MobileObjectType type) => obj.Properties.Where(p => p.Type == type).Select(p => p.Name).ToList();
+            var dates = names(MobileObjectType.DateTime);
+            var texts = names(MobileObjectType.Text);
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DateTimeUtc), dates, "HistoryEventBinding." + nameof(HistoryEventBinding.DateTimeUtc));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DateTime), dates, "HistoryEventBinding." + nameof(HistoryEventBinding.DateTime));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserName));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserFullName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserFullName));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserExternalName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserExternalName));
+            if (showReason)
+                AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.Reason), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.Reason));
+            if (showDeviceName)
+                AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DeviceName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.DeviceName));
+        }
+
+        #endregion
+
         #region Design elements
 
         /// <summary>The frame colour of a design element in the given state; a plain element keeps the design border colour.</summary>

@@ -19,6 +19,7 @@ namespace Evdanex.AppStudio.Client.Designer
     {
         private void AppendPaymentServiceConfigurationGateway(StackLayout sp, PaymentServiceConfiguration cfg)
         {
+            bool IsPaymentGateway(params PaymentGateway[] gateways) => gateways.Contains(cfg.Gateway);
             if(IsPaymentGateway(PaymentGateway.Dotpay))
             {
                 AppendHeader(sp, MobileHost.Translator["Payment.NotificationAddress"], "Header");
