@@ -344,6 +344,10 @@ namespace Evdanex.AppStudio.Client.Designer
             => AppendNumericEditor(parent, target, propertyName, tid, isNullable, defaultValue, appendMore,
                 s => (int.TryParse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out var i), i));
 
+        /// <summary>A parameter editor whose property choices are limited to <paramref name="allowedTypes"/> (the configuration editors name the types so).</summary>
+        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, MobileObjectType[] allowedTypes)
+            => AppendParameterEditor(parent, par, objectName, tid, types: allowedTypes);
+
         /// <summary>
         /// Edits a parameter: its kind (a constant, a property of the object, a function) and the
         /// value for that kind. <paramref name="values"/> offers a list of constants.
