@@ -199,8 +199,8 @@ namespace Evdanex.AppStudio.Client.Designer
             return cb;
         }
 
-        /// <summary>A text box bound to a string property.</summary>
-        public View AppendTextEditor(Layout<View> parent, object target, string propertyName, string tid, bool isMultiline = false, Action<string> changed = null, bool keepEnabled = false, bool isPassword = false, bool emptyIsNull = false)
+        /// <summary>A text box bound to a string property; <paramref name="changed"/> runs after each stored change.</summary>
+        public View AppendTextEditor(Layout<View> parent, object target, string propertyName, string tid, bool isMultiline = false, Action changed = null, bool keepEnabled = false, bool isPassword = false, bool emptyIsNull = false)
         {
             var pi = GetPropertyInfo(target, propertyName);
             InputView tb = isMultiline
@@ -213,7 +213,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 if (emptyIsNull && string.IsNullOrEmpty(text))
                     text = null;
                 if (SetPropertyValue(target, propertyName, text))
-                    changed?.Invoke(text);
+                    changed?.Invoke();
             };
             RegisterEditor(tb, keepEnabled);
             var v = NewPropertyEditor(tid, tb);

@@ -12,6 +12,7 @@ using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Views;
 using StackLayout = Evdanex.AppStudio.Client.Layouts.StackLayout;
 using Label = Evdanex.AppStudio.Client.Views.Label;
+using Picker = Xamarin.Forms.Picker;
 
 namespace Evdanex.AppStudio.Client.Designer
 {
@@ -37,7 +38,7 @@ namespace Evdanex.AppStudio.Client.Designer
     void BuildDesignDefaultValueSequenceView_Append(StackLayout sp, string objName, MobileObjectProperty mopDesigned, bool showAdvancedSettings = false)
     {
       var dvs = mopDesigned.DefaultValueSequence;
-      var spAdvanced = new StackLayout { Orientation = StackOrientation.Vertical, Margin = new Thickness(top: 20) };
+      var spAdvanced = new StackLayout { Orientation = StackOrientation.Vertical, Margin = new Thickness(0, 20, 0, 0) };
 
       // Get parent object and property
       var obj = DesignedApplication.GetObject(dvs.LookupObjectName ?? objName);
@@ -85,7 +86,7 @@ namespace Evdanex.AppStudio.Client.Designer
         if (!showAdvancedSettings)
         {
           spAdvanced.IsVisible = false;
-          var bShowAdvancedSettings = new MobileButton() { SystemImage = SystemImage.Edit, Text = MobileHost.Translator["!ShowAdvancedSettings"], Margin = new Thickness(top: 20) };
+          var bShowAdvancedSettings = new MobileButton() { SystemImage = SystemImage.Edit, Text = MobileHost.Translator["!ShowAdvancedSettings"], Margin = new Thickness(0, 20, 0, 0) };
           // The flag is captured by the lookup-edit callbacks, so a rebuild keeps the advanced
           // panel open once the user has revealed it.
           bShowAdvancedSettings.Command = DelegateCommand.CreateWeak(a =>

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Reactive.Subjects;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using Entry = Xamarin.Forms.Entry;
 
 namespace Evdanex.AppStudio.Client.Designer.Views
 {
