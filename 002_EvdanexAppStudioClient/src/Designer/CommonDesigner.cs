@@ -742,6 +742,16 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #endregion
 
+        #region Buttons
+
+        /// <summary>Marks a button that opens an optional part (criteria, conditional styles): an add sign while the part is missing, an edit sign once it exists.</summary>
+        public void ConfigureAddEditButton(MobileButton button, bool exists)
+        {
+            button.SystemImage = exists ? SystemImage.Edit : SystemImage.Add;
+        }
+
+        #endregion
+
         #region Design elements
 
         /// <summary>The frame colour of a design element in the given state; a plain element keeps the design border colour.</summary>

@@ -69,7 +69,7 @@ namespace Evdanex.AppStudio.Client.Designer {
             View btCreate;
 
             btCreate = new MobileButton() {
-                SystemImage = Extensions.SystemImage.SystemReplaceTextualWithIcon,
+                SystemImage = AppStudio.Extensions.SystemImage.SystemReplaceTextualWithIcon,
                 VerticalOptions = LayoutOptions.Center,
                 HorizontalOptions = LayoutOptions.Center,
                 Text = MobileHost.Translator["Criteria.Create"],

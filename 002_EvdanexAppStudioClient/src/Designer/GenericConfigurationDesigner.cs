@@ -50,7 +50,7 @@ namespace Evdanex.AppStudio.Client.Designer {
             View btCreate;
 
             btCreate = new MobileButton {
-                SystemImage = Extensions.SystemImage.SystemReplaceTextualWithIcon,
+                SystemImage = AppStudio.Extensions.SystemImage.SystemReplaceTextualWithIcon,
                 Text = _buttonCreateText,
                 Command = DelegateCommand.CreateWeak(_ => {
                     // IsConfigured is set only when it is currently false, so a setter with side
@@ -75,7 +75,7 @@ namespace Evdanex.AppStudio.Client.Designer {
             View btDelete;
 
             btDelete = new MobileButton {
-                SystemImage = Extensions.SystemImage.EditActionDeleteNavigationIcon,
+                SystemImage = AppStudio.Extensions.SystemImage.EditActionDeleteNavigationIcon,
                 Text = _buttonDeleteText,
                 Command = DelegateCommand.CreateWeak(async _ => {
                     // The section is cleared only after the user confirms. Cancelling leaves the

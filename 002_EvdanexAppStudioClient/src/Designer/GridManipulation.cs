@@ -39,7 +39,7 @@ namespace Evdanex.AppStudio.Client.Designer
         private List<View> Children { get; } = new List<View>();
 
         public GridManipulation(SmartGrid mainView, ViewSection viewSection, ViewDesigner vd)
-            : base(vd.MobileHost)
+            : base(vd.MobileHost, TouchActionButton.Left)
         {
             MainView = mainView;
             MainView.Effects.Add(TouchEffect);
