@@ -742,6 +742,81 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #endregion
 
+        #region Property name sets
+
+        /// <summary>
+        /// A check box per name of <paramref name="names"/>, ticked for those in
+        /// <paramref name="selected"/>; each change passes the ticked names, in the order of
+        /// <paramref name="names"/>, to <paramref name="onChanged"/> and marks the definition for
+        /// saving. A selected name no longer offered stays in the selection.
+        /// </summary>
+        public View AppendDesignerSettings_PropertyNames(Layout<View> parent, IEnumerable<string> names, string[] selected, Action<string[]> onChanged)
+        {
+            var offered = names.ToList();
+            var chosen = new HashSet<string>(selected ?? Array.Empty<string>());
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            foreach (var name in offered)
+            {
+                var cb = new CheckBox { Text = name, IsChecked = chosen.Contains(name) };
+                RegisterEditor(cb);
+                cb.WhenStateChanged.Subscribe(v =>
+                {
+                    if (v == true ? !chosen.Add(name) : !chosen.Remove(name))
+                        return;
+                    onChanged(offered.Where(chosen.Contains).Concat(chosen.Where(n => !offered.Contains(n))).ToArray());
+                    SaveChanges();
+                });
+                sl.Children.Add(cb);
+            }
+            parent?.Children.Add(sl);
+            return sl;
+        }
+
+        #endregion
+
+        #region Binding references
+
+        /// <summary>
+        /// One picker that binds <paramref name="reference"/> to a property of
+        /// <paramref name="obj"/> (those <paramref name="isPropertyAllowed"/> lets through), to one
+        /// of its navigation paths when <paramref name="allowRelation"/>, or to one of its file
+        /// (binary) properties when <paramref name="allowFile"/>. Choosing one clears the other two kinds,
+        /// so the reference holds a single binding; <paramref name="onChanged"/> runs after each change.
+        /// </summary>
+        public View AppendDesignerSettings_BindingReference(Layout<View> parent, MobileObject obj, BindingReference reference, bool allowRelation, bool allowFile, Action onChanged = null, Func<MobileObjectProperty, bool> isPropertyAllowed = null)
+        {
+            var options = obj.Properties.Where(p => isPropertyAllowed == null || isPropertyAllowed(p)).Select(p => (Kind: nameof(BindingReference.Property), Name: p.Name)).ToList();
+            if (allowRelation)
+                options.AddRange(obj.NavigationPaths.Select(np => (Kind: nameof(BindingReference.Relation), Name: np.Name)));
+            if (allowFile)
+                options.AddRange(obj.Properties.Where(p => p.Type == MobileObjectType.Binary).Select(p => (Kind: nameof(BindingReference.File), Name: p.Name)));
+            string text((string Kind, string Name) o) => o.Kind == nameof(BindingReference.Property) ? o.Name : $"{MobileHost.Translator["BindingReference." + o.Kind]}: {o.Name}";
+            var keys = options.Select(o => o.Kind + ":" + o.Name).ToList();
+            var list = Picker.CreateList(keys, false, k => text(options[keys.IndexOf(k)]));
+            var cb = Picker.Create(list, k => text(options[keys.IndexOf(k)]));
+            var kind = reference.GetDataType();
+            cb.SetSelectedValue<string>(kind == null ? null : kind + ":" + reference.GetDataValue(), true);
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var key = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+                var i = key == null ? -1 : keys.IndexOf(key);
+                var chosen = i < 0 ? default : options[i];
+                var property = chosen.Kind == nameof(BindingReference.Property) ? chosen.Name : null;
+                var relation = chosen.Kind == nameof(BindingReference.Relation) ? chosen.Name : null;
+                var file = chosen.Kind == nameof(BindingReference.File) ? chosen.Name : null;
+                if (reference.Property == property && reference.Relation == relation && reference.File == file)
+                    return;
+                reference.Property = property;
+                reference.Relation = relation;
+                reference.File = file;
+                SaveChanges();
+                onChanged?.Invoke();
+            };
+            return Append(parent, null, cb);
+        }
+
+        #endregion
+
         #region Buttons
 
         /// <summary>Marks a button that opens an optional part (criteria, conditional styles): an add sign while the part is missing, an edit sign once it exists.</summary>
