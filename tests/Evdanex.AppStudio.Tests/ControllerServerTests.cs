@@ -31,6 +31,10 @@ namespace Evdanex.AppStudio.Tests
 
         public async Task InitializeAsync()
         {
+            // The program's storage root exists on a device; the hub list is cached in it.
+            var root = MobileHost.Configuration.StorageRootDirectory;
+            if (!string.IsNullOrEmpty(root))
+                Directory.CreateDirectory(root);
             _server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             _store = (ControllerStore)_server.Services.GetService(typeof(ControllerStore));
             await _server.StartAsync();
@@ -109,6 +113,11 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal(1, held.Version);
                 Assert.Null(await service.LocalCache.DatabaseSynchronizer.GetDataItemChangeAsync(di.Id));
                 Assert.Equal(1, (await service.LocalCache.DatabaseSynchronizer.GetDataItemInfoAsync(di.Id, false, "test")).Version);
+
+                // Read back, the record keeps the id this client database chose for it.
+                var ids = (await service.Connection.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } }, null, false, false, cts.Token)).Items.Select(i => i.Id).ToList();
+                Assert.Contains(di.Id, ids);
+                Assert.DoesNotContain(held.Id, ids);
 
                 // A change made on the stand-in reaches the client on a refresh of the record,
                 // under the client's own id.
