@@ -217,8 +217,9 @@ namespace Evdanex.AppStudio.ControllerServer
             var type = request.Type;
             var result = new GetDataResult { TotalCount = type.HasFlag(GetDataRequestType.TotalCount) || isDataCache ? all.Length : -1 };
             DataItem[] page;
-            if (type == GetDataRequestType.TotalCount)
+            if (!type.HasFlag(GetDataRequestType.DataItems))
             {
+                // Count only (GetCount, Schema): no records.
                 page = new DataItem[0];
                 result.TotalCount = all.Length;
             }
