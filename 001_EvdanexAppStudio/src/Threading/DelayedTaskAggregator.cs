@@ -421,13 +421,14 @@ namespace Evdanex.AppStudio.Threading
             var freeSlots = 0;
             lock (CacheSignalled)
             {
-                var list = GetQueueList(_queueName);
+                // Nothing pending or running: an immediate aggregator runs this call at once.
                 if (_immediateExecute && _busyCount == 0)
                     immediately = true;
 
                 // A signal time of zero is always due on the next loop pass.
                 _signalTime = immediately ? 0 : (DateTime.UtcNow + Delay).Ticks;
 
+                var list = GetQueueList(_queueName);
                 // Already queued: the new signal time applies and the busy count is not raised a
                 // second time.
                 if (list.Contains(_cacheItem))
