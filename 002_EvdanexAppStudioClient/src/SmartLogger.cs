@@ -15,7 +15,7 @@ namespace Evdanex.AppStudio.Client
 
         public static void Initialize()
         {
-            StorageLogsDirectory = Path.Combine(ServiceProvider.Instance.GetServices<Extensions.IConfiguration>().StorageRootDirectory, "logs");
+            StorageLogsDirectory = Path.Combine(ServiceProvider.Instance.GetServices<Evdanex.AppStudio.Extensions.IConfiguration>().StorageRootDirectory, "logs");
             if (!Directory.Exists(StorageLogsDirectory))
             {
                 Directory.CreateDirectory(StorageLogsDirectory);
@@ -26,11 +26,9 @@ namespace Evdanex.AppStudio.Client
             {
                 FileName = Path.Combine(StorageLogsDirectory, "messages.log"),
                 ArchiveFileName = Path.Combine(StorageLogsDirectory, "messages.{#}.log"),
-                ArchiveNumbering = ArchiveNumberingMode.Sequence,
                 MaxArchiveFiles = 3,
                 ArchiveAboveSize = 3145728,
                 Layout = new SimpleLayout("${longdate}|${uppercase:${level}}|${logger}|${message}${onexception:${newline}${exception:format=Properties}}"),
-                ConcurrentWrites = true
             };
             var asyncTarget = new AsyncTargetWrapper("allfileasync", logTarget);
             config.AddTarget(asyncTarget);
@@ -39,10 +37,8 @@ namespace Evdanex.AppStudio.Client
             {
                 FileName = Path.Combine(StorageLogsDirectory, "print.log"),
                 ArchiveFileName = Path.Combine(StorageLogsDirectory, "print.{#}.log"),
-                ArchiveNumbering = ArchiveNumberingMode.Sequence,
                 MaxArchiveFiles = 3,
                 ArchiveAboveSize = 3145728,
-                ConcurrentWrites = true
             };
             var asyncPrintTarget = new AsyncTargetWrapper("printfileasync", printLogTarget);
             config.AddTarget(asyncPrintTarget);
@@ -51,10 +47,8 @@ namespace Evdanex.AppStudio.Client
             {
                 FileName = Path.Combine(StorageLogsDirectory, "data.log"),
                 ArchiveFileName = Path.Combine(StorageLogsDirectory, "data.{#}.log"),
-                ArchiveNumbering = ArchiveNumberingMode.Sequence,
                 MaxArchiveFiles = 3,
                 ArchiveAboveSize = 3145728,
-                ConcurrentWrites = true
             };
             var asyncDataTarget = new AsyncTargetWrapper("printdataasync", printDataLogTarget);
             config.AddTarget(asyncDataTarget);

@@ -176,7 +176,7 @@ namespace Evdanex.AppStudio.Client
                 var pContent = Picker.Create(pickerList);
                 // The default choice is all tabs when a record exists, otherwise the whole list,
                 // matching the entries appended above.
-                pContent.SetSelectedValue(di != null ? UniversalPrintManager.ContentTypeAllTabs : UniversalPrintManager.ContentTypeList);
+                pContent.SetSelectedValue<string>(di != null ? UniversalPrintManager.ContentTypeAllTabs : UniversalPrintManager.ContentTypeList);
                 mainStack.Children.Add(pContent);
                 pContent.Margin = new Thickness(0, 0, 0, 10);
 
@@ -190,7 +190,7 @@ namespace Evdanex.AppStudio.Client
                 var countList = new List<string> { "100", "200" }.Select(v => new PickerItem<string> { Value = v, DisplayText = v }).ToList();
 
                 var pCount = Picker.Create(countList);
-                pCount.SetSelectedValue("100");
+                pCount.SetSelectedValue<string>("100");
                 spCount.Children.Add(pCount);
                 pCount.Margin = new Thickness(0, 0, 0, 10);
 
@@ -218,7 +218,7 @@ namespace Evdanex.AppStudio.Client
                             // indicator is not hidden behind it.
                             f.Close();
                             await BuildHtmlFileAsync(mh, di, pContent.GetSelectedValue<string>(), int.Parse(pCount.GetSelectedValue<string>())).ConfigureAwait(false);
-                        }, owner: mh)
+                        }, mh: mh)
                 };
                 mainStack.Children.Add(bOK);
                 f.Show(new SmartGrid { BackgroundColor = MobileView.SystemBackgroundColor.GetColor(), Content = mainStack }, true, false);
@@ -379,7 +379,7 @@ namespace Evdanex.AppStudio.Client
                         hw.WriteHorizontalSeparator();
                     }
 
-                    await hw.WriteViewAsync(did, MobileObjectViewType.ListItem);
+                    await hw.WriteViewAsync(did, MobileObjectViewType.ListItem, null);
                     ++count;
 
                     // Progress reports the running number of entries written so far.

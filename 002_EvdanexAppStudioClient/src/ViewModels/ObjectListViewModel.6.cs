@@ -136,7 +136,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 			}
 		}
 		// Funkcija kojom se osvježavaju informacije u vezi selektiranih (odabranih) objekata.
-		private async Task UpdateSelectedObjects(bool includeRecordCount)
+		internal async Task CalcSelectedItemsActionsAsync(bool includeRecordCount)
 		{
 				ApplicationService service = this.MobileHost.ApplicationService;
 				List<DataItem> items = new List<DataItem>();

@@ -40,7 +40,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                 // A weak command, so the box does not keep the property and its host alive.
                 ib.Command = Runtime.DelegateCommand.CreateWeak(_ =>
                 {
-                    var flyout = PageState.Current.RootFrame.CreateFlyout(isDialog: true);
+                    var flyout = PageState.Current.RootFrame.CreateFlyout(nearCurrentView: false);
                     // A fresh panel is built on each open, so it reflects the current selection.
                     flyout.Show(BuildMultiSelectPanel(di_prop, onChange), true, false);
                 }, false, mhost);

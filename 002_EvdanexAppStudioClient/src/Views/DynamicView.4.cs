@@ -83,7 +83,7 @@ namespace Evdanex.AppStudio.Client.Views
                         await Task.CompletedTask; // DON'T REMOVE IT!
                         View child = GetHeaderedTabPart();
                         return _viewSettings.ViewDesigner.CreateDesignerBorder(item, child);
-                    }, 40, false, () => item.ViewDesigner.CreateDesignerMenu(ViewTab: ViewTab));
+                    }, 40, false, () => item.ViewDesigner.CreateDesignerMenu(vt: ViewTab));
                 }
                 else
                 {
@@ -228,7 +228,7 @@ namespace Evdanex.AppStudio.Client.Views
                         // content, so a renamed tab shows the current translation.
                         ti.Header = _di.MobileHost.Translator[vt.tidDisplayName];
                         return _vs.ViewDesigner.CreateDesignerBorder(item, newView);
-                    }, 40, false, () => item.ViewDesigner.CreateDesignerMenu(ViewTab: vt));
+                    }, 40, false, () => item.ViewDesigner.CreateDesignerMenu(vt: vt));
                 }
 
                 return base.OnCreateTabHeader(i, ti);
