@@ -1,3 +1,7 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Model;
 using Xunit;
@@ -52,6 +56,36 @@ namespace Evdanex.AppStudio.Tests
 
             hint.ColumnSpan = 2; // now reaches the star column
             Assert.Equal(ScrollOrientation.Vertical, ss.GetScrollOrientation(tab));
+        }
+        [Fact]
+        public void LoggerKeepsDataAndPrintLinesInTheirOwnFilesAndZipsTheLogs()
+        {
+            TemporaryStorageConfiguration.EnsureRegistered();
+            SmartLogger.Initialize();
+            try
+            {
+                NLog.LogManager.GetLogger("Data").Info("data line");
+                NLog.LogManager.GetLogger("Print").Info("print line");
+                NLog.LogManager.GetLogger("Sync").Info("info line");
+                NLog.LogManager.GetLogger("Sync").Debug("debug line");
+                NLog.LogManager.Flush();
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = null; // closes the files
+            }
+
+            string Read(string name) => File.ReadAllText(Path.Combine(SmartLogger.StorageLogsDirectory, name));
+            Assert.Contains("data line", Read("data.log"));
+            Assert.Contains("print line", Read("print.log"));
+            var messages = Read("messages.log");
+            Assert.Contains("INFO|Sync|info line", messages);
+            Assert.DoesNotContain("data line", messages);   // the Data and Print rules are final
+            Assert.DoesNotContain("print line", messages);
+            Assert.DoesNotContain("debug line", messages);  // below Info
+
+            using var zip = ZipFile.OpenRead(SmartLogger.GetLogs());
+            Assert.Equal(new[] { "data.log", "messages.log", "print.log" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
         }
     }
 }

@@ -306,11 +306,10 @@ namespace Evdanex.AppStudio.Client.ViewModels
                         if (_parameters == null || !_parameters.DataEquals(value) || value != null)
                         {
                             _parameters = value;
-                            // Assigning parameters reloads data only when a loader is attached;
-                            // forceShowAll false keeps the relation scoping.
+                            // Assigning parameters reloads data only when a loader is attached.
                             if (ObjectData.ObjectList.CurrentDataLoader != null)
                             {
-                                ObjectData.DoReload(forceShowAll: false);
+                                ObjectData.DoReload();
                             }
                         }
                     }

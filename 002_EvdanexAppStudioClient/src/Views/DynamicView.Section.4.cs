@@ -188,7 +188,7 @@ namespace Evdanex.AppStudio.Client.Views
                         feList = ch;
                         contentView = ch;
                         string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
-                        element = HeaderedView.Create(ch, mh.Translator[header], vbc.HeaderViewHint_Location, style: "Header",
+                        element = HeaderedView.Create(ch, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
                             context: new StyleContext()
                             {
                                 DataItem = _di,
@@ -443,7 +443,7 @@ namespace Evdanex.AppStudio.Client.Views
                             // because it adds more string by the fact it returns with "Singular, Plural".
                             // So we create the string directly.
                             string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
-                            element = HeaderedView.Create(gFS, mh.Translator[header], vbc.HeaderViewHint_Location, style: "Header",
+                            element = HeaderedView.Create(gFS, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
                                 context: new StyleContext()
                                 {
                                     DataItem = _di,
@@ -463,7 +463,7 @@ namespace Evdanex.AppStudio.Client.Views
                             contentView = lv;
 
                             string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
-                            element = HeaderedView.Create(feList, mh.Translator[header], vbc.HeaderViewHint_Location, style: "Header",
+                            element = HeaderedView.Create(feList, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
                                 context: new StyleContext()
                                 {
                                     DataItem = _di,
