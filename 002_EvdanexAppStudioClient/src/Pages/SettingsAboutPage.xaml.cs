@@ -122,7 +122,7 @@ namespace Evdanex.AppStudio.Client.Pages
                             await NavigateToStartPageAsync().ConfigureAwait(false);
                         }
                     }
-                }, allowsMultipleExecutions: true, mobileHost: host);
+                }, allowsMultipleExecutions: true, mh: host);
 
                 settingsPage.ButtonClearLogs.Image = Service.UserExperience.GetSystemImage(SystemImage.Delete);
                 settingsPage.ButtonClearLogs.Text = Service.Translator["!Logs.Clear"];

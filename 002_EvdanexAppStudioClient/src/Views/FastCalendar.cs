@@ -450,7 +450,7 @@ namespace Evdanex.AppStudio.Client.Views
                         bool isRV = ovi.IsRelation && oList.ShowAllData;
                         if (isRV)
                         {
-                            isRV = !await ovi.IsMatchForRelationAsync(item.ViewModel.DataItem)
+                            isRV = !await ovi.IsMatchForRelationAsync(item.ViewModel.DataItem, false)
                                 .ConfigureAwait(false);
                         }
 

@@ -209,7 +209,7 @@ namespace Evdanex.AppStudio.Client.Views
             if (StartDateTime <= now && now < EndDateTime)
             {
                 var x = GetTimeX(now, info);
-                DrawTimeLine(canvas, x, 0, 0, info.Height);
+                DrawTimeLine(canvas, x, 0, 0, 0, 0, info.Height);
             }
 
 

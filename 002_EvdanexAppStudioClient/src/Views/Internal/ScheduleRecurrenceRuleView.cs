@@ -41,12 +41,12 @@ namespace Evdanex.AppStudio.Client.Views.Internal
 		RecurrencePattern _rp;
 
 		/// <summary>
-		/// Returns an empty string for None without a translator lookup, so no "None" key is
-		/// needed.
+		/// Returns an empty string for a frequency the library does not define (Ical.Net 5 has no
+		/// None) without a translator lookup, so no "None" key is needed.
 		/// </summary>
 		string GetFrequencyText(Ical.Net.FrequencyType ft)
 		{
-			if (ft == Ical.Net.FrequencyType.None)
+			if (!Enum.IsDefined(typeof(Ical.Net.FrequencyType), ft))
 			{
 				return "";
 			}
