@@ -259,10 +259,13 @@ namespace Evdanex.AppStudio.Client.Designer
         /// list stays shown (marked invalid). <paramref name="path"/> labels it when no tid is
         /// given. A required or mandatory picker offers no empty entry.
         /// </summary>
-        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, string path = null, Action<object> onChange = null, bool isBinding = false, bool required = false, bool isMandatory = false)
+        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, Action<object> onChange = null, string path = null, bool required = false, bool isBinding = false, bool isMandatory = false)
+            => AppendPickerEditor(parent, target, propertyName, Picker.CreateList(values ?? Enumerable.Empty<string>(), required || isMandatory), tid, onChange, path);
+
+        /// <summary>A picker over prepared items (their own display texts) bound to a string property.</summary>
+        public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, List<Runtime.Model.PickerItem<string>> list, string tid, Action<object> onChange, string path = null)
         {
             var pi = GetPropertyInfo(target, propertyName);
-            var list = Picker.CreateList(values ?? Enumerable.Empty<string>(), required || isMandatory);
             var cb = Picker.Create(list);
             cb.SetSelectedValue<string>(pi.GetValue(target)?.ToString(), true);
             cb.SelectedIndexChanged += (s, e) =>
