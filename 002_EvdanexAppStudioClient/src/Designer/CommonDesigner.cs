@@ -262,6 +262,20 @@ namespace Evdanex.AppStudio.Client.Designer
         public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, IEnumerable<string> values, string tid = null, bool designTime = true, Action<object> onChange = null, string path = null, bool required = false, bool isBinding = false, bool isMandatory = false)
             => AppendPickerEditor(parent, target, propertyName, Picker.CreateList(values ?? Enumerable.Empty<string>(), required || isMandatory), tid, onChange, path);
 
+        /// <summary>A picker bound to no property: choosing a value passes it to <paramref name="onSelected"/> (e.g. to add it to a list).</summary>
+        public View AppendPickerEditor(Layout<View> parent, IEnumerable<string> values, Action<object> onSelected, bool isBinding = false)
+        {
+            var list = Picker.CreateList(values ?? Enumerable.Empty<string>(), false);
+            var cb = Picker.Create(list);
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+                if (!string.IsNullOrEmpty(v))
+                    onSelected(v);
+            };
+            return Append(parent, null, cb);
+        }
+
         /// <summary>A picker over prepared items (their own display texts) bound to a string property.</summary>
         public View AppendPickerEditor(Layout<View> parent, object target, string propertyName, List<Runtime.Model.PickerItem<string>> list, string tid, Action<object> onChange, string path = null)
         {

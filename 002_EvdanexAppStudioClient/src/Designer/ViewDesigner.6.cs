@@ -217,7 +217,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		/// Builds the fixed menu bar Print, Create, Update, Delete, More, then an optional
 		/// separator and full-screen toggle; buttons appear in insertion order.
 		/// </summary>
-		private View BuildDesignerForObject_ViewList_Menu(MobileObject moDesigner, DesignerHeaderCollection dhc, bool showFullScreen) {
+		private View BuildDesignerForObject_ViewList_Menu(MobileObject moDesigner, DesignerHeaderCollection dhc, bool showFullScreen = false) {
 			var pv = new StackLayout() {
 				Orientation = StackOrientation.Horizontal,
 				HorizontalOptions = LayoutOptions.End

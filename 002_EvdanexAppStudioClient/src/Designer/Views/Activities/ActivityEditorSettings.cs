@@ -15,8 +15,8 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
     /// </summary>
     public class ActivityEditorSettings
     {
-        public ActivityEditorSettings(string propertyName, ActivityEditor.AdvancedEditorType? advancedEditorType,
-            MobileObjectType type, MobileObjectType[] additionalTypes=null, ActivityVariableInfo sourceInfo=null)
+        public ActivityEditorSettings(string propertyName, ActivityEditor.AdvancedEditorType? advancedEditorType = null,
+            MobileObjectType type = MobileObjectType.Text, MobileObjectType[] additionalTypes=null, ActivityVariableInfo sourceInfo=null)
         {
             PropertyName = propertyName;
             AdvancedEditorType = advancedEditorType;
