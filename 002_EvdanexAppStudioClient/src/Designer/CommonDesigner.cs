@@ -224,15 +224,15 @@ namespace Evdanex.AppStudio.Client.Designer
         /// <summary>
         /// A text box for a translated text: shows the text of the property's translation id in
         /// the designed application's current language and stores edits under that id, creating
-        /// the id on the first edit.
+        /// the id on the first edit. <paramref name="placeholder"/> shows the text used while none is set.
         /// </summary>
-        public View AppendTidEditor(Layout<View> parent, object target, string propertyName, string tid, Action<string> changed = null)
+        public View AppendTidEditor(Layout<View> parent, object target, string propertyName, string tid, string placeholder = null)
         {
             var pi = GetPropertyInfo(target, propertyName);
             var host = DesignedHost ?? MobileHost;
             var current = (string)pi.GetValue(target);
-            var tb = new Entry { Text = current == null ? null : host.Translator[current] };
-            tb.TextChanged += (s, e) => { SetTranslatedText(target, propertyName, e.NewTextValue); changed?.Invoke(e.NewTextValue); };
+            var tb = new Entry { Text = current == null ? null : host.Translator[current], Placeholder = placeholder };
+            tb.TextChanged += (s, e) => SetTranslatedText(target, propertyName, e.NewTextValue);
             return Append(parent, tid, tb);
         }
 
