@@ -705,7 +705,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 			NavigationPath nav = SelectedObject.NavigationPath;
 
 			bool selectNewOrLink = false;
-			string objectLinkInfo = null;
+			NavigationPath.ObjectLinkInfo objectLinkInfo = null;
 			Relation rl = nav?.Relation;
 			if (rl != null)
 			{

@@ -2115,7 +2115,7 @@ namespace Evdanex.AppStudio.Client.Views
 					else if (!isReadOnly)
 					{
 						// U read-write modu je realizovano da se u image moze dodati slika
-						result.Source = UserExperience.GetSystemImage(Evdanex.AppStudio.Extensions.SystemImage.Add);
+						result.Source = f.MobileHost.GetSystemImage(Evdanex.AppStudio.Extensions.SystemImage.Add);
 					}
 				});
 			}

@@ -202,7 +202,7 @@ namespace Evdanex.AppStudio.Client.Views
                                     // The handler is attached to the data item and then called
                                     // once right away, so the read-only state applies at build
                                     // time and not only on the first change.
-                                    _di.PropertyChanged += IsReadOnlyPropertyChanged;
+                                    _di.PropertyChanged += (s, e) => IsReadOnlyPropertyChanged(s, e.PropertyName);
                                     IsReadOnlyPropertyChanged(_di, topViewItem.Name);
                                 }
                             }
@@ -213,7 +213,7 @@ namespace Evdanex.AppStudio.Client.Views
                             async void IsReadOnlyPropertyChanged(object sender, string pn)
                             {
                                 if (pn != topViewItem.Name) return;
-                                if (mh.UnderlyingSystem.PlatformType == PlatformType.Android)
+                                if (mh.Platform == MobilePlatform.Android)
                                 {
                                     await Task.Delay(100);
                                 }
@@ -244,7 +244,7 @@ namespace Evdanex.AppStudio.Client.Views
 
             internal static View BuildButton(ViewItemButton vib, DataItem di, ViewSettings vs, IViewItem vi = null)
             {
-                var v = BuildViewFromViewItem(vib, vs, di, container: null, createAsBinding: false, viewItem: vi);
+                var v = BuildViewFromViewItem(vib, vs, di, vi: vi);
 
                 if (string.IsNullOrEmpty(vib.MenuName) && vib.ImageName is null)
                 {
@@ -523,8 +523,8 @@ namespace Evdanex.AppStudio.Client.Views
 
                 if (isHeaderVisible)
                 {
-                    result = HeaderedView.Create(result, mh.Translator[vi.tidHeader],
-                        styleState: "Header",
+                    result = HeaderedView.Create(result, mh.Translator[vi.tidHeader], vi.GetViewBuilderCache(vs).HeaderViewHint_Location,
+                        styleName: "Header",
                         styleContext: new StyleContext
                         {
                             DataItem = di,
@@ -536,7 +536,7 @@ namespace Evdanex.AppStudio.Client.Views
                 // the style is always applied to a wrapper and never to the DynamicView itself.
                 if (result == view)
                 {
-                    result = SmartGrid.Create(children: result);
+                    result = SmartGrid.Create(content: result);
                 }
 
                 result.ApplyStyle(vi.Style.WithDesigner(vs.ViewDesigner), di);
@@ -695,7 +695,7 @@ namespace Evdanex.AppStudio.Client.Views
                                 // On Android the context menu is opened through the async variant,
                                 // posted to the main thread. On other platforms the synchronous
                                 // call is made directly.
-                                if (mh.UnderlyingSystem.PlatformType == PlatformType.Android)
+                                if (mh.Platform == MobilePlatform.Android)
                                 {
                                     global::Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                                     {
