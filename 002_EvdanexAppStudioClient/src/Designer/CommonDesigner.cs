@@ -11,6 +11,7 @@ using Picker = Evdanex.AppStudio.Client.Views.Picker;
 using Entry = Evdanex.AppStudio.Client.Views.Entry;
 using Label = Evdanex.AppStudio.Client.Views.Label;
 using MobileButton = Evdanex.AppStudio.Client.Views.MobileButton;
+using Border = Evdanex.AppStudio.Client.Views.Border;
 using Evdanex.AppStudio.Extensions;
 
 namespace Evdanex.AppStudio.Client.Designer
@@ -198,8 +199,8 @@ namespace Evdanex.AppStudio.Client.Designer
             return cb;
         }
 
-        /// <summary>A text box bound to a string property.</summary>
-        public View AppendTextEditor(Layout<View> parent, object target, string propertyName, string tid, bool isMultiline = false, Action<string> changed = null, bool keepEnabled = false, bool isPassword = false, bool emptyIsNull = false)
+        /// <summary>A text box bound to a string property; <paramref name="changed"/> runs after each stored change.</summary>
+        public View AppendTextEditor(Layout<View> parent, object target, string propertyName, string tid, bool isMultiline = false, Action changed = null, bool keepEnabled = false, bool isPassword = false, bool emptyIsNull = false)
         {
             var pi = GetPropertyInfo(target, propertyName);
             InputView tb = isMultiline
@@ -212,7 +213,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 if (emptyIsNull && string.IsNullOrEmpty(text))
                     text = null;
                 if (SetPropertyValue(target, propertyName, text))
-                    changed?.Invoke(text);
+                    changed?.Invoke();
             };
             RegisterEditor(tb, keepEnabled);
             var v = NewPropertyEditor(tid, tb);
@@ -274,22 +275,40 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         /// <summary>A picker over the values of an enum property; names are translated with <paramref name="tidPrefix"/>.</summary>
-        public View AppendEnumEditor(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<dynamic, bool> isVisible = null, Action<object> actionChanged = null, bool designTime = true)
+        public View AppendEnumEditor(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<dynamic, bool> isVisible = null, Action actionChanged = null, bool designTime = true, Func<dynamic, string> displaySuffix = null, bool keepEnabled = false)
+            => AppendEnumEditor((Type)null, parent, target, propertyName, tid, tidPrefix, isVisible == null ? null : v => isVisible(v), actionChanged, displaySuffix == null ? null : v => displaySuffix(v), keepEnabled);
+
+        /// <summary>
+        /// A picker over the values of <typeparamref name="T"/> for a property of that enum or of its
+        /// name (a string property). <paramref name="isVisible"/> filters the values offered,
+        /// <paramref name="displaySuffix"/> adds to each translated name.
+        /// </summary>
+        public View AppendEnumEditor<T>(Layout<View> parent, object target, string propertyName, string tid = null, string tidPrefix = null, Func<T, bool> isVisible = null, Action actionChanged = null, bool designTime = true, Func<T, string> displaySuffix = null, bool keepEnabled = false) where T : struct, Enum
+            => AppendEnumEditor(typeof(T), parent, target, propertyName, tid, tidPrefix, isVisible == null ? null : v => isVisible((T)v), actionChanged, displaySuffix == null ? null : v => displaySuffix((T)v), keepEnabled);
+
+        View AppendEnumEditor(Type enumType, Layout<View> parent, object target, string propertyName, string tid, string tidPrefix, Func<object, bool> isVisible, Action actionChanged, Func<object, string> displaySuffix, bool keepEnabled)
         {
             var pi = GetPropertyInfo(target, propertyName);
-            var enumType = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+            var propertyType = Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType;
+            enumType = enumType ?? propertyType;
+            // A string property holds the value's name; it (like a nullable enum) may stay empty.
+            var isName = propertyType == typeof(string);
             var values = Enum.GetValues(enumType).Cast<object>().Where(v => isVisible == null || isVisible(v)).ToList();
-            var list = Picker.CreateList(values, Nullable.GetUnderlyingType(pi.PropertyType) == null,
-                v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v], false);
-            var cb = Picker.Create(list, v => tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v]);
-            cb.SetSelectedValue<object>(pi.GetValue(target), true);
+            string text(object v) => (tidPrefix == null ? v.ToString() : MobileHost.Translator[tidPrefix + v]) + displaySuffix?.Invoke(v);
+            var list = Picker.CreateList(values, !isName && Nullable.GetUnderlyingType(pi.PropertyType) == null, text, false);
+            var cb = Picker.Create(list, text);
+            var current = pi.GetValue(target);
+            cb.SetSelectedValue<object>(isName && current is string name ? (Enum.TryParse(enumType, name, out var e) ? e : null) : current, true);
             cb.SelectedIndexChanged += (s, e) =>
             {
                 var v = cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
                 if (SetPropertyValue(target, propertyName, v))
-                    actionChanged?.Invoke(v);
+                    actionChanged?.Invoke();
             };
-            return Append(parent, tid, cb);
+            RegisterEditor(cb, keepEnabled);
+            var view = NewPropertyEditor(tid, cb);
+            parent?.Children.Add(view);
+            return view;
         }
 
         View AppendNumericEditor<T>(Layout<View> parent, object target, string propertyName, string tid, bool isNullable, T defaultValue, Action<Layout<View>> appendMore, Func<string, (bool ok, object value)> parse)
@@ -324,6 +343,10 @@ namespace Evdanex.AppStudio.Client.Designer
         public View AppendNumericIntegerEditor(Layout<View> parent, object target, string propertyName, string tid, bool isNullable = false, int defaultValue = 0, Action<Layout<View>> appendMore = null)
             => AppendNumericEditor(parent, target, propertyName, tid, isNullable, defaultValue, appendMore,
                 s => (int.TryParse(s, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.CurrentCulture, out var i), i));
+
+        /// <summary>A parameter editor whose property choices are limited to <paramref name="allowedTypes"/> (the configuration editors name the types so).</summary>
+        public View AppendParameterEditor(Layout<View> parent, MobileParameter par, string objectName, string tid, MobileObjectType[] allowedTypes)
+            => AppendParameterEditor(parent, par, objectName, tid, types: allowedTypes);
 
         /// <summary>
         /// Edits a parameter: its kind (a constant, a property of the object, a function) and the
@@ -680,6 +703,117 @@ namespace Evdanex.AppStudio.Client.Designer
                     onSelected(v);
             };
             return Append(parent, null, cb);
+        }
+
+        #endregion
+
+        #region Optional editors
+
+        /// <summary>Whether a parameter holds a value, so its editor is shown even where the chosen option does not use it.</summary>
+        protected static bool IsParameterSet(Layout<View> parent, MobileParameter parameter) => parameter != null && !parameter.IsEmpty;
+
+        /// <summary>Whether a property-name setting holds a value, so its editor is shown even where the chosen option does not use it.</summary>
+        protected static bool IsPropertySet(Layout<View> parent, string propertyName) => !string.IsNullOrEmpty(propertyName);
+
+        #endregion
+
+        #region History
+
+        /// <summary>
+        /// Pickers that bind the fields of a history event (time, user, reason, device) to
+        /// properties of <paramref name="obj"/>, which the event fills when it is logged. Times take
+        /// date-time properties, the others text ones; an empty choice leaves a field unbound.
+        /// </summary>
+        public void AppendHistoryEventEditor(Layout<View> parent, HistoryEventBinding binding, MobileObject obj, bool showReason = true, bool showDeviceName = true)
+        {
+            List<string> names(MobileObjectType type) => obj.Properties.Where(p => p.Type == type).Select(p => p.Name).ToList();
+            var dates = names(MobileObjectType.DateTime);
+            var texts = names(MobileObjectType.Text);
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DateTimeUtc), dates, "HistoryEventBinding." + nameof(HistoryEventBinding.DateTimeUtc));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DateTime), dates, "HistoryEventBinding." + nameof(HistoryEventBinding.DateTime));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserName));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserFullName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserFullName));
+            AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.UserExternalName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.UserExternalName));
+            if (showReason)
+                AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.Reason), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.Reason));
+            if (showDeviceName)
+                AppendPickerEditor(parent, binding, nameof(HistoryEventBinding.DeviceName), texts, "HistoryEventBinding." + nameof(HistoryEventBinding.DeviceName));
+        }
+
+        #endregion
+
+        #region Design elements
+
+        /// <summary>The frame colour of a design element in the given state; a plain element keeps the design border colour.</summary>
+        protected static Color GetDesignerStateColor(DesignerState state)
+        {
+            switch (state)
+            {
+                case DesignerState.Error:
+                    return Color.Red;
+                case DesignerState.Warning:
+                    return Color.Orange;
+                case DesignerState.Highlight:
+                case DesignerState.NotConfigured:
+                    return ViewDesigner.SelectedItemBorderColor;
+                default:
+                    return ViewDesigner.DesignBorderColor;
+            }
+        }
+
+        /// <summary>
+        /// One element of an object's design view (menu, ribbon, filter, tile, ...): the header
+        /// over the content, framed in the colour of its state. Tapping the frame runs
+        /// <paramref name="showSettings"/>. A preview's content takes no input, so a tap anywhere
+        /// on it reaches the frame; an interactive one (e.g. a menu of working buttons) keeps its own.
+        /// An element whose view is missing (null content) shows the header alone.
+        /// </summary>
+        protected View BuildViewDesignElement(string header, Color backgroundColor, DesignerState state, View content, Action showSettings, bool isContentInteractive)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            if (!string.IsNullOrEmpty(header))
+                sl.Children.Add(new Label { Text = header, TextStyle = "Header" });
+            if (content != null)
+            {
+                content.InputTransparent = !isContentInteractive;
+                sl.Children.Add(content);
+            }
+            var border = new Border
+            {
+                Content = sl,
+                BackgroundColor = backgroundColor,
+                BorderColor = GetDesignerStateColor(state),
+                BorderThickness = ViewDesigner.DesignBorderThickness,
+                Padding = ViewDesigner.DesignPadding,
+            };
+            if (showSettings != null)
+            {
+                var tap = new TapGestureRecognizer();
+                tap.Tapped += (s, e) => showSettings();
+                border.GestureRecognizers.Add(tap);
+            }
+            return border;
+        }
+
+        /// <summary>
+        /// A view item (or grid row/column) as the designer shows it: the header and the bound
+        /// name (e.g. the property) over the item, framed in the colour of its validation state.
+        /// </summary>
+        protected View BuildDesignerElement(View content, string header, string name, DesignerState state = DesignerState.None)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            var title = string.IsNullOrEmpty(name) ? header : string.IsNullOrEmpty(header) ? name : $"{header}: {name}";
+            if (!string.IsNullOrEmpty(title))
+                sl.Children.Add(new Label { Text = title, TextStyle = "Data" });
+            if (content != null)
+                sl.Children.Add(content);
+            return new Border
+            {
+                Content = sl,
+                BorderColor = GetDesignerStateColor(state),
+                BorderThickness = ViewDesigner.DesignBorderThickness,
+                Padding = ViewDesigner.DesignPadding,
+            };
         }
 
         #endregion
