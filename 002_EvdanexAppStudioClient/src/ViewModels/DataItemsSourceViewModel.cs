@@ -70,7 +70,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                     // GetDataAsync
                     var dane = await ObjectListViewModel.MobileHost.Data.GetDataAsync(
                         new Model.Worker.GetDataRequest { Query = mq },
-                        onDataAvaliable: null, useLocalData: online, skipControllerCheck: true).ConfigureAwait(false);
+                        online: online).ConfigureAwait(false);
                     // Items are added on the dispatcher because _Items is an ObservableCollection
                     // bound to the UI.
                     SmartDispatcher.BeginInvoke(async () =>

@@ -174,7 +174,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                             {
                                 if (par != null)
                                     parameters[par.Name] = await par.GetSerializedValueAsync(
-                                        MobileHost, parent: parent);
+                                        MobileHost, di: parent);
                                 if (ObjectList.IsDataLoaded)
                                     ObjectList.LoadData();
                             }));
