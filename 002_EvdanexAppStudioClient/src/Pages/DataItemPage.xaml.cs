@@ -6,6 +6,7 @@ using System;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Client.Views;
 using Xamarin.Essentials;
 using static Evdanex.AppStudio.Client.Views.DataBox;

@@ -185,7 +185,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 
 						foreach (MobileMenuItem mi in di.MobileObject.MenuItems)
 						{
-							if (mi.IsVisible == false || mi.MultipleMode == MobileMenuItem.MultipleModeEnum.None)
+							if (mi.IsVisible == false || mi.MultipleMode == MobileMenuItem.MultipleModeEnum.Disabled)
 								continue;
 							// Permission is checked per item, so one action may apply to only some
 							// of the selected records.
@@ -233,7 +233,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 							{
 								MultipleActionItem maiSysDeleteLocal = maiSysDelete = new MultipleActionItem(new MobileMenuItem()
 								{
-									MultipleMode = MobileMenuItem.MultipleModeEnum.ForceVisible,
+									MultipleMode = MobileMenuItem.MultipleModeEnum.EnabledForEach,
 									Action = new Expression() { Content = "di.Delete()" }.ToJson(false)
 								});
 								maiSysDeleteLocal.ActionItem = new ActionItem()

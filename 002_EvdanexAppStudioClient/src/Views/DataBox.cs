@@ -758,9 +758,9 @@ namespace Evdanex.AppStudio.Client.Views
 															{
 																var ri = f.Metadata.ReferenceInfo;
 																// Lookup references make the text read-only, so only
-																// the lookup button changes the value. Suggest
+																// the lookup button changes the value. LookupEditable
 																// references still allow typing.
-																if (ri != null && (ri.Type == MobileObjectProperty.ReferenceType.Lookup || ri.Type == MobileObjectProperty.ReferenceType.Suggest))
+																if (ri != null && (ri.Type == MobileObjectProperty.ReferenceType.Lookup || ri.Type == MobileObjectProperty.ReferenceType.LookupEditable))
 																{
 																	if (ri.Type == MobileObjectProperty.ReferenceType.Lookup)
 																	{

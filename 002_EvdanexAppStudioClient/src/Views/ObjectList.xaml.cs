@@ -649,7 +649,7 @@ namespace Evdanex.AppStudio.Client.Views
 
 				// U expand predhodno prodjemo kroz sva deca i ulancamo,
 				// tako da se ne proverava posle svakih 100m pomeranja
-				if (drillDownMode == DrillDownMode.Expand)
+				if (drillDownMode == DrillDownMode.ExpandableWithCheck)
 				{
 					SmartDispatcher.RunDetachedTask(() => ivm.CheckIsExpandable());
 				}
