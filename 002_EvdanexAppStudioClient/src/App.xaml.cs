@@ -298,7 +298,7 @@ namespace Evdanex.AppStudio.Client
 					var ds = new DataSource { WorkerAddress = remoteWorkerAddress, AdapterId = adapterId };
 
 					_ag = new ApplicationGenerator(service.Connection);
-					await _ag.Step1_DataSources_Async(null, null, remoteWorkerAddress, adapterId).ConfigureAwait(false);
+					await _ag.Step1_DataSources_Async(null, null, remoteWorkerAddress, adapterId, null).ConfigureAwait(false);
 					ds.AdapterApplication = _ag.MobileApplication;
 					var doda = await ds.AdapterApplication.GetObject(ds.AdapterApplication.LogOnConfiguration.DataSource.ObjectName).
 						CreateDataItemAsync(true, _currentDesignerService.MobileHost).ConfigureAwait(false);
@@ -562,7 +562,7 @@ namespace Evdanex.AppStudio.Client
 			_dialogCreateApplication = di;
 
 			_ag = new ApplicationGenerator(service.Connection);
-			await _ag.Step1_DataSources_Async(null, null, workerAddress, adapterId).ConfigureAwait(false);
+			await _ag.Step1_DataSources_Async(null, null, workerAddress, adapterId, null).ConfigureAwait(false);
 
 
 			var app = _ag.MobileApplication;
@@ -1069,7 +1069,7 @@ namespace Evdanex.AppStudio.Client
 									// The generator connects through the parent service's
 									// connection.
 									_ag = new ApplicationGenerator(service.ParentService.Connection);
-									await _ag.Step1_DataSources_Async(null, null, ds1.WorkerAddress, ds1.AdapterId).ConfigureAwait(false);
+									await _ag.Step1_DataSources_Async(null, null, ds1.WorkerAddress, ds1.AdapterId, service1.DesignedApplication).ConfigureAwait(false);
 
 									var app = _ag.MobileApplication;
 									var mo = app.GetObject(app.LogOnConfiguration.DataSource.ObjectName);

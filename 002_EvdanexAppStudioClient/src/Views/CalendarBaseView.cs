@@ -489,12 +489,14 @@ namespace Evdanex.AppStudio.Client.Views
             float textWidth = paint.MeasureText(text);
             if (textWidth > textMaxWidth)
             {
+                var font = paint.Font;
                 paint = paint.Clone();
                 // The text size is scaled down in proportion. For example, 120 px of text with a
-                // 60 px limit halves TextSize. The clone keeps the shared paint unchanged.
-                paint.TextSize = paint.TextSize * textMaxWidth / textWidth;
+                // 60 px limit halves the font size. The clone keeps the shared paint unchanged.
+                paint.Font.Size = font.Size * textMaxWidth / textWidth;
+                paint.Font.Embolden = font.Embolden;
             }
-            canvas.DrawText(text, x, y, paint);
+            canvas.DrawText(text, x, y, SKTextAlign.Left, paint.Font, paint);
         }
 
         protected static void DrawSelection(SKCanvas canvas, float x, float y, float w, float h)

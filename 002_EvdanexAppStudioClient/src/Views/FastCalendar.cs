@@ -828,18 +828,17 @@ namespace Evdanex.AppStudio.Client.Views
             _textPaint = new SKPaint
             {
                 Color = fg.ToSKColor(),
-                TextSize = (float) (MetricValue.ListItemFont.ToViewPixelsScaled() *
-                                    MobileHost.Configuration.RawPixelsPerViewPixel),
+                Font = { Size = (float) (MetricValue.ListItemFont.ToViewPixelsScaled() *
+                                    MobileHost.Configuration.RawPixelsPerViewPixel) },
                 IsAntialias = true
             };
 
             _textPaintBold = new SKPaint
             {
                 Color = fg.ToSKColor(),
-                TextSize = (float) (MetricValue.ListItemFont.ToViewPixelsScaled() *
-                                    MobileHost.Configuration.RawPixelsPerViewPixel),
-                IsAntialias = true,
-                FakeBoldText = true
+                Font = { Size = (float) (MetricValue.ListItemFont.ToViewPixelsScaled() *
+                                    MobileHost.Configuration.RawPixelsPerViewPixel), Embolden = true },
+                IsAntialias = true
             };
         }
 
@@ -916,7 +915,7 @@ namespace Evdanex.AppStudio.Client.Views
                 h += TimeSpan.FromHours(1);
                 int pos = GetTimePos(h) - 1;
                 int tpos = pos - _pxHourHeight / 2;
-                canvas.DrawText(txt, _pxTextMargin, tpos, _textPaint);
+                canvas.DrawText(txt, _pxTextMargin, tpos, SKTextAlign.Left, _textPaint.Font, _textPaint);
                 canvas.DrawLine(0, pos, _pxHourWidth, pos, PaintLine);
             }
 

@@ -167,7 +167,7 @@ namespace Evdanex.AppStudio.Client.Views
             _textPaint = new SKPaint()
             {
                 Color = AppStudio.Runtime.MobileView.SystemForegroundColor.GetColor(null).ToSKColor(),
-                TextSize = (float)(20 * AppStudio.Client.Builders.ViewBuilder.Scale * MobileHost.Configuration.RawPixelsPerViewPixel),
+                Font = { Size = (float)(20 * AppStudio.Client.Builders.ViewBuilder.Scale * MobileHost.Configuration.RawPixelsPerViewPixel) },
                 IsAntialias = true
             };
             _pxTextMargin = (int)(4 * MobileHost.Configuration.RawPixelsPerViewPixel);
