@@ -1343,10 +1343,10 @@ namespace Evdanex.AppStudio.Client
 
                             var ecex = MobileException.CreateException(ex, true);
 
-                            // On a NotImplemented assertion the list is reloaded from the start
+                            // On a RefreshRequired assertion the list is reloaded from the start
                             // after 3 s, unless this context was already cancelled by a newer
                             // load.
-                            if (ecex.IsAssertion(AssertionErrorType.NotImplemented))
+                            if (ecex.IsAssertion(AssertionErrorType.RefreshRequired))
                             {
                                 if (!dsc.CancellationToken.IsCancellationRequested) // To catch twice: Reload offline/online
                                     _dtaReloadAfterCancel.Execute();

@@ -48,6 +48,12 @@ namespace Evdanex.AppStudio.Model
 		public bool IsHiddenWhenEmpty { get; set; }
 
 		/// <summary>
+		/// The headers of the section's data items share one aligned column.
+		/// </summary>
+		[DataMember, DefaultValue(false)]
+		public bool AreItemHeadersAligned { get; set; }
+
+		/// <summary>
 		/// The section's layout of type T; with create a missing one is made and added.
 		/// </summary>
 		public T GetLayout<T>(bool create = false) where T : Layout, new()

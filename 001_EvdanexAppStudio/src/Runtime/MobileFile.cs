@@ -42,6 +42,7 @@ namespace Evdanex.AppStudio.Runtime
         /// Watches the local copies of files being edited and uploads their changes.
         /// </summary>
         private FilePoolManager Pool => LazyInitializer.EnsureInitialized(ref _pool, () => new FilePoolManager(this));
+        public FilePoolManager PoolManager => Pool;
 
         private ApplicationService Service => _mh.ApplicationService;
 

@@ -74,7 +74,7 @@ namespace Evdanex.AppStudio.Client.Pages
 						// The current-application view is built asynchronously, so it and the
 						// credentials button are appended after the two navigation buttons already
 						// shown.
-						var viewModel = await ApplicationViewModel.CreateAsync(settings, add: true);
+						var viewModel = await ApplicationViewModel.CreateAsync(settings, isKnownControllerVisible: true);
 						var current = viewModel.CreateView();
 
 						page.LayoutRoot.Children.Add(current);

@@ -665,7 +665,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
         {
             get
             {
-                return (ViewItem as ViewItemNavigationPath)?.ActualStyleName == Mobile.ListViewTypes.Schedule;
+                return (ViewItem as ViewItemNavigationPath)?.ActualStyleName == "Schedule";
             }
         }
 

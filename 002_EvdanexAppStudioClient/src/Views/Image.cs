@@ -306,7 +306,7 @@ namespace Evdanex.AppStudio.Client.Views
 
                 // Only multi-frame images animate, and only when AutoStartAnimation is on.
                 if (AutoStartAnimation && _painter.FrameCount > 1)
-                    _painter.StartAnimation();
+                    _painter.StartAnimation(true, true);
             }
 
             _painter.Paint(canvas, width, height);
