@@ -385,7 +385,7 @@ namespace Evdanex.AppStudio.Client
 						// On rejected credentials the generated application is transformed back
 						// and the wizard returns to Step1. IsDataSourceValid is still written
 						// below for both outcomes.
-						_ag.MobileApplication.Transform(MobileApplicationTransformTarget.Default, null, null);
+						_ag.MobileApplication.Transform(MobileApplicationTransformTarget.LogOn, null, null);
 
 						_dialogCreateApplication.Command[CommandId_CreateApplicationStep1].Execute(null); // back
 					}
