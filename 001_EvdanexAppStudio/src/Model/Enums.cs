@@ -775,6 +775,17 @@ namespace Evdanex.AppStudio.Model
         SimpleString,
         [EnumMember]
         TextBox,
+        // Types the designer's property and variable editors name.
+        [EnumMember]
+        Alias,
+        [EnumMember]
+        File,
+        [EnumMember]
+        JSON,
+        [EnumMember]
+        ObjectCollection,
+        [EnumMember]
+        MobileReference,
     }
 
     /// <summary>
@@ -814,6 +825,9 @@ namespace Evdanex.AppStudio.Model
         Content,
         [EnumMember]
         Object,
+        // A value taken from a dictionary; the designer's query parameters switch on it.
+        [EnumMember]
+        Dictionary,
     }
 
     /// <summary>
@@ -1149,6 +1163,17 @@ namespace Evdanex.AppStudio.Model
         Przelewy24,
         [EnumMember]
         Posnet,
+        // Gateways the designer's payment configuration names.
+        [EnumMember]
+        Mucke,
+        [EnumMember]
+        PayU,
+        [EnumMember]
+        MBank,
+        [EnumMember]
+        PayPal,
+        [EnumMember]
+        Monri,
     }
 
     /// <summary>

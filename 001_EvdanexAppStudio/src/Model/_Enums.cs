@@ -185,6 +185,11 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [EnumMember]
         Custom,
+        // Documents made from a data item, as text or PDF; the designer's document editor names them.
+        [EnumMember]
+        DataItem,
+        [EnumMember]
+        DataItemPdf,
     }
 
 	/// <summary>

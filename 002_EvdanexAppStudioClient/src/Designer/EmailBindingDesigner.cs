@@ -203,7 +203,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // screen. The editor below offers 0, 1 and 2.
             if (eb.Priority.IsEmpty)
             {
-                eb.Priority.Type = MobileParameterType.Numeric;
+                eb.Priority.Type = MobileParameterType.Constant;
                 eb.Priority.Value = "1";
             }
             AppendParameterEditor(spCols2, eb.Priority, obj.Name, "Email.Priority", new List<string> { "0", "1", "2" });

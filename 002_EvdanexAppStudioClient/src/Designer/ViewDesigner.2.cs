@@ -144,7 +144,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // the screen is built.
             if (cfg.IsSsl.IsEmpty)
             {
-                cfg.IsSsl.Type = Model.MobileParameterType.Value;
+                cfg.IsSsl.Type = Model.MobileParameterType.Constant;
                 cfg.IsSsl.Value = "0";
             }
 
@@ -153,7 +153,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
             if (cfg.IsStartTls.IsEmpty)
             {
-                cfg.IsStartTls.Type = Model.MobileParameterType.Value;
+                cfg.IsStartTls.Type = Model.MobileParameterType.Constant;
                 cfg.IsStartTls.Value = "0";
             }
 
@@ -163,7 +163,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // IsReadOnly, unlike IsSsl and IsStartTls, defaults to "1" when it is empty.
             if (cfg.IsReadOnly.IsEmpty)
             {
-                cfg.IsReadOnly.Type = Model.MobileParameterType.Value;
+                cfg.IsReadOnly.Type = Model.MobileParameterType.Constant;
                 cfg.IsReadOnly.Value = "1";
             }
 

@@ -35,7 +35,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     {
                         Conditions = {
                             new FilterCondition("ObjectName", moDesigner.Name),
-                            new FilterCondition("Type", FilterConditionOperator.EqualsIn, new string[] { "Text","Integer","LongInteger" }),
+                            new FilterCondition("Type", FilterConditionOperator.In, new string[] { "Text","Integer","LongInteger" }),
                             new FilterCondition("IsFilter", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, (object)false)),
                             new FilterCondition("IsVirtual", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, (object)false)),
                             new FilterCondition("IsPersistent", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, (object)true))

@@ -48,7 +48,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			RegisterWhenReturnedRefreshVariants(weakThis, bVariants, viewVariants, movDesigned, objDesigned);
 
 			StackLayout slButtons = new StackLayout { Orientation = StackOrientation.Vertical }; slButtons.Children.Add(bPreview); slButtons.Children.Add(bEdit); slButtons.Children.Add(bVariants);
-			if(movDesigned.ViewType == MobileObjectViewType.DetailView && objDesigned.IsSystem == false) //Na '-Detail' predlogo ne dodajam gumba za urejanje pogleda.
+			if(movDesigned.ViewType == MobileObjectViewType.Detail && objDesigned.IsSystem == false) //Na '-Detail' predlogo ne dodajam gumba za urejanje pogleda.
 			{
 				MobileButton bEditOpen = this.CreateButtonViewEdit(weakThis, objDesigned, movDesigned); slButtons.Children.Add(bEditOpen);
 			}
@@ -58,7 +58,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			Action<Border> click = null; Action<Border> onTitleTapped = null;
 			if(objDesigned.SystemName == MobileSystemObjectName.MobileProcess)
 			{
-				if(movDesigned.ViewType == MobileObjectViewType.DetailView)
+				if(movDesigned.ViewType == MobileObjectViewType.Detail)
 				{
 					click = tbBorder =>
 					{

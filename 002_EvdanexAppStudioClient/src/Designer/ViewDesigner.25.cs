@@ -186,7 +186,7 @@ namespace Evdanex.AppStudio.Client.Designer
                       p.Children.Add(ShowDesignerSettings_CreateViewWithGoButton(HeaderedView.Create(new Label() { Text = fObj.Name, TextStyle = "Data" }, MobileHost.Translator["Property.ViewItemNavigation.Object"]), fObj));
                   p.Children.Add(pViewName);
                   showViewName();
-                  AppendViewNameEditor(p, vi, nameof(ViewItemNavigationPath.ViewNameForCreating), fObj, MobileObjectViewType.Create, "Property.ViewItem.ViewNameForCreating");
+                  AppendViewNameEditor(p, vi, nameof(ViewItemNavigationPath.ViewNameForCreating), fObj, MobileObjectViewType.New, "Property.ViewItem.ViewNameForCreating");
                   AppendViewNameEditor(p, vi, nameof(ViewItemNavigationPath.ViewNameForEditing), fObj, MobileObjectViewType.Edit, "Property.ViewItem.ViewNameForEditing");
 
               };

@@ -67,7 +67,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 // instead of an empty one.
                 if (cfg.IsProduction.IsEmpty)
                 {
-                    cfg.IsProduction.Type = MobileParameterType.TRUE;
+                    cfg.IsProduction.Type = MobileParameterType.Constant;
                     cfg.IsProduction.Value = "0";
                 }
 
@@ -329,7 +329,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     {
                         return it == ViewItemDesignViewModel.ItemType.Button;
                     }
-                case MobileObjectViewType.Create:
+                case MobileObjectViewType.New:
                 case MobileObjectViewType.Form:
                     {
                         switch (it)

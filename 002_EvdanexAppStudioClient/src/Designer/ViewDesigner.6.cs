@@ -238,10 +238,10 @@ namespace Evdanex.AppStudio.Client.Designer {
 			menu.Command = DelegateCommand.CreateWeak((_) => {
 				// Create opens the NewForm view when the object defines one and falls back to the
 				// regular Form otherwise.
-				var fv = moDesigner.Views.FirstOrDefault(v => v.ViewType == MobileObjectViewType.NewForm);
+				var fv = moDesigner.Views.FirstOrDefault(v => v.ViewType == MobileObjectViewType.New);
 
 				if (fv != null)
-					NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.NewForm);
+					NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.New);
 				else
 					NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.Form);
 			});
@@ -335,8 +335,8 @@ namespace Evdanex.AppStudio.Client.Designer {
 			return BuildViewDesignElement("Tile", Color.White, DesignerState.None, fe, () => {
 				// Uses the "Tile" list view when present and otherwise a new list view from the
 				// object, so the settings panel always has a view to edit.
-				MobileObjectView mov = moDesigner.GetView(MobileObjectViewType.ViewList, "Tile");
-				if (mov == null) mov = moDesigner.GetNewView(MobileObjectViewType.ViewList);
+				MobileObjectView mov = moDesigner.GetView(MobileObjectViewType.List, "Tile");
+				if (mov == null) mov = moDesigner.GetNewView(MobileObjectViewType.List);
 				ReInitDesignerSettings();
 				ShowDesignerSettings_ObjectDisplayName(fe, mov, moDesigner);
 			}, false);
@@ -355,7 +355,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		{
 			// Uses the "Tile" list view, narrowed by viewName when given; clicking opens the
 			// ListItem view designer.
-			var v = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.ViewList, viewName);
+			var v = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.List, viewName);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.ViewList"], Color.White, DesignerState.None,
 			                              v, () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.ListItem), false);
 		}
@@ -376,7 +376,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileAsync(MobileObject moDesigner) {
-			var _a = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.ViewList);
+			var _a = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.List);
 			// Asks for a 5 by 8 size for the tile preview in the last row.
 			_a.HeightRequest = 5;
 			_a.WidthRequest = 8;
@@ -387,7 +387,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 			};
 
 			return BuildViewDesignElement("ViewList Tile", Color.White, DesignerState.None, _sl, 
-			                              () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.ViewList), 
+			                              () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.List), 
 			                              false);
 		}
 
@@ -410,8 +410,8 @@ namespace Evdanex.AppStudio.Client.Designer {
 			var tbName = new Label() { TextStyle = "Data" };
 			var tbSub = new Label() { TextStyle = "SubData" };
 			Action refresh = () => {
-				tbName.Text = moDesigner.GetViewName(MobileObjectViewType.ViewList);
-				tbSub.FormattedText = BuildToolbarPagesDesignerText(moDesigner, MobileObjectViewType.ViewList);
+				tbName.Text = moDesigner.GetViewName(MobileObjectViewType.List);
+				tbSub.FormattedText = BuildToolbarPagesDesignerText(moDesigner, MobileObjectViewType.List);
 			};
 			// Run once now so the labels have content before the first invalidation.
 			refresh();
@@ -490,7 +490,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 				(p) => {
 					// Second callback of the Appearance section; the final true is passed along
 					// with it to AddPropertySection.
-					AppendViewNameEditor(p, mov, "HeaderViewName", obj, MobileObjectViewType.ViewList, "Property.HeaderViewName");
+					AppendViewNameEditor(p, mov, "HeaderViewName", obj, MobileObjectViewType.List, "Property.HeaderViewName");
 					AppendDesignerSettings_StylePanel(p, mov.HeaderStyle, true, true);
 				}, true);
 			dsvf.AddPropertySection("!DesignerSettings.Properties.Layout", (p) => {

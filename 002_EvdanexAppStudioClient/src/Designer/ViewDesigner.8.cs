@@ -497,7 +497,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         actionName = null,
                         prefiks = null;
 
-                    var typ = MobileObjectViewType.TileView;
+                    var typ = MobileObjectViewType.Tile;
                     DataItem diAction = null;
 
                     var addTile = false;
@@ -537,7 +537,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
                     if (addTile)
                     {
-                        typ = MobileObjectViewType.TileView;
+                        typ = MobileObjectViewType.Tile;
                         prefiks = "Tile:";
                         tidDialog = "Dialog.NewTileStyle";
                         tidExists = "TileStyleAlreadyExists{1}";

@@ -72,7 +72,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 
 			// IsNull and IsNotNull are never offered; a null check is made by unticking "not null"
 			// on a value row instead.
-			_cbOperator = Picker.Create(Enum.GetValues(typeof(FilterConditionOperator)).Cast<FilterConditionOperator>().Where(o => o != FilterConditionOperator.Null && o != FilterConditionOperator.IsNotNull), null, null, true,
+			_cbOperator = Picker.Create(Enum.GetValues(typeof(FilterConditionOperator)).Cast<FilterConditionOperator>().Where(o => o != FilterConditionOperator.Null && o != FilterConditionOperator.NotNull), null, null, true,
 				o => o.GetDisplayText(mh), true);
 			_cbOperator.VerticalOptions = LayoutOptions.Center;
 			Grid.SetColumn(_cbOperator, 4);
@@ -464,7 +464,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 
 				vd.AppendPickerEditor(sl, fc, nameof(fc.PropertyName), orderedProperties.ToList(), "!PropertyName", false);
 
-				vd.AppendEnumEditor<FilterConditionOperator>(sl, fc, nameof(fc.Operator), "!FilterCondition.Operator", "!FilterCondition.Operator.", o => o != FilterConditionOperator.Null && o != FilterConditionOperator.IsNotNull,
+				vd.AppendEnumEditor<FilterConditionOperator>(sl, fc, nameof(fc.Operator), "!FilterCondition.Operator", "!FilterCondition.Operator.", o => o != FilterConditionOperator.Null && o != FilterConditionOperator.NotNull,
 					null, false, o => o.GetDisplaySuffix());
 
 				// Stays null when the operator takes no values; saveValues then clears all three

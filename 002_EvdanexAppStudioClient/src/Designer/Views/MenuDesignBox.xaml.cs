@@ -222,13 +222,13 @@ namespace Evdanex.AppStudio.Client.Designer.Views
                     // SpecialName equals the item name. Two items with the same name therefore
                     // share one permission.
                     var perm = obj.AvailablePermissions.FirstOrDefault(p =>
-                        p.Name == MobilePermissionName.MenuItem && p.SpecialName == mi.Name);
+                        p.Name == MobilePermissionName.Special && p.SpecialName == mi.Name);
 
                     if (perm == null)
                         obj.AvailablePermissions.Add(new MobilePermission
                         {
                             ObjectName = obj.Name,
-                            Name = MobilePermissionName.MenuItem,
+                            Name = MobilePermissionName.Special,
                             SpecialName = mi.Name
                         });
                 }

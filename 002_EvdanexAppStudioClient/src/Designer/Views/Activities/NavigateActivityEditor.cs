@@ -70,10 +70,10 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             var activityVariableInfo = GetActivityPropertyVariableInfo("Source");
             // Changing the path rebuilds the editor so the view-name choices below are recomputed
             // for the new target.
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.NavigatePath, MobileObjectType.SingleForm, null, activityVariableInfo) { InvalidateEditorOnChange = true} );
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.NavigatePath, MobileObjectType.Text, null, activityVariableInfo) { InvalidateEditorOnChange = true} );
 
 			AppendSimplePropertyBooleanEditor(pAdvanced, "IsForcePreviewExpanded");
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("NavigationLocation", null, MobileObjectType.SingleForm, null) { ValidValues = new string[] { "Top", "Hidden","LeftRight" } });
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("NavigationLocation", null, MobileObjectType.Text, null) { ValidValues = new string[] { "Top", "Hidden","LeftRight" } });
 
             var path1 = this.Activity.GetSimpleProperty("Path")?.SerializedValue;
             string[] validAppViewNames = null;
@@ -104,7 +104,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
            
             // When the source object is unknown, ValidValues stays null, leaving the choice
             // unrestricted.
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ViewName", null, MobileObjectType.SingleForm, null) { ValidValues = validAppViewNames });
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ViewName", null, MobileObjectType.Text, null) { ValidValues = validAppViewNames });
 
             
 
@@ -122,7 +122,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             // targets.
             if (!isNavigatingToForm)
             {
-                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ItemViewName", null, MobileObjectType.SingleForm, null) { ValidValues = validItemViewNames });
+                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ItemViewName", null, MobileObjectType.Text, null) { ValidValues = validItemViewNames });
             }
         }
 

@@ -76,30 +76,30 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 
             // Changing the action rebuilds the editor so that only that action's properties are
             // shown.
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.SingleForm, null) { ValidValues = Scheduler.ActionNames, InvalidateEditorOnChange = true
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Action", null, MobileObjectType.Text, null) { ValidValues = Scheduler.ActionNames, InvalidateEditorOnChange = true
             });
             switch (Activity.Action)
             {
                 case "CreateSlots":
                     // Only CalendarItem collections may be chosen as slot sources.
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.SingleForm, null) {InvalidateEditorOnChange = true,
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.Text, null) {InvalidateEditorOnChange = true,
                         OnGetIsVariableAllowed= vi=>vi.IsCollection && vi.SystemType == "CalendarItem" });
                     AppendSimplePropertyTextEditor(p, "ObjectName", ActivityEditor.AdvancedEditorType.ObjectName);
 
                     // Binding choices come from the ObjectName value, so they are computed when
                     // the editor is built.
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("BindingName", null, MobileObjectType.SingleForm, null) { ValidValues = GetBindingNames() });
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("BindingName", null, MobileObjectType.Text, null) { ValidValues = GetBindingNames() });
                     AppendSimplePropertyNumberEditor(p, "SlotDuration");
                     break;
                 case "RemoveOverlapped":
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.SingleForm, null)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Source", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.Text, null)
                     {
                         InvalidateEditorOnChange = true,
                         OnGetIsVariableAllowed = vi => vi.IsCollection && vi.SystemType == "CalendarItem"
                     });
                     // The mask must also be a CalendarItem collection; it names the slots that are
                     // removed from the source.
-                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Mask", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.SingleForm, null)
+                    AppendSimplePropertyEditor(p, new ActivityEditorSettings("Mask", ActivityEditor.AdvancedEditorType.Variable, MobileObjectType.Text, null)
                     {
                         InvalidateEditorOnChange = true,
                         OnGetIsVariableAllowed = vi => vi.IsCollection && vi.SystemType == "CalendarItem"

@@ -65,11 +65,11 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
            
             AppendSimplePropertyEditorVariableDataItem(p, "Source",true);
             var activityVariableInfo = GetActivityPropertyVariableInfo("Source");
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.SelectPath, MobileObjectType.SingleForm, null, activityVariableInfo) { InvalidateEditorOnChange = true});
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.SelectPath, MobileObjectType.Text, null, activityVariableInfo) { InvalidateEditorOnChange = true});
             AppendSimplePropertyTextEditor(p, "OfType", ActivityEditor.AdvancedEditorType.ObjectName,false);
             // Changing the binding rebuilds the editor so the start and end time bindings below
             // get created.
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings("ScheduleBinding", null, MobileObjectType.SingleForm, null) { ValidValues = GetScheduleBindings(),InvalidateEditorOnChange=true});
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings("ScheduleBinding", null, MobileObjectType.Text, null) { ValidValues = GetScheduleBindings(),InvalidateEditorOnChange=true});
 
             // A schedule binding needs start and end time bindings; any that are missing are
             // created, and the view is refreshed so they show up.

@@ -35,7 +35,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 			// Path choices depend on the parent variable's object, so Parent is read before the
 			// Path editor is built.
 			var validPathNames = GetValidNavigationPathNames(info);
-			AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", null, MobileObjectType.SingleForm, null, info) { ValidValues = validPathNames });
+			AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", null, MobileObjectType.Text, null, info) { ValidValues = validPathNames });
 
 		}
 
