@@ -96,6 +96,20 @@ namespace Evdanex.AppStudio.Model
 		public const string StyleName_Grid = "Grid";
 		public const string StyleName_GridView = "GridView";
 
+		/// <summary>Style names of a view item that shows another view (the chart and the list-like ones the designer gives their own panels).</summary>
+		public static class ViewStyleNames
+		{
+			public const string Chart = "Chart";
+			public const string List = "List";
+			public const string InlineList = "InlineList";
+			public const string Lookup = "Lookup";
+			public const string PaneSlider = "PaneSlider";
+			public const string PopupList = "PopupList";
+			public const string FileList = "FileList";
+			public const string DropDown = "DropDown";
+			public const string PageList = "PageList";
+		}
+
 		public string StyleName
 		{
 			get { return Style.BasedOn ?? StyleName_Grid; }

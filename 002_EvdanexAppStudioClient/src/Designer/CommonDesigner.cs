@@ -705,6 +705,34 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         /// <summary>
+        /// The row of a script bound by its path in the designed application (a configuration's
+        /// action): a button that opens the script designer on the script's record, made when the
+        /// button is tapped so the row can be built at once, and, with <paramref name="showOwn"/>,
+        /// a preview of the script's own text. The other flags choose entries of a script menu
+        /// (internal scripts, import, the XAML designer) this designer does not offer; they are
+        /// taken so the callers stand as written.
+        /// </summary>
+        public View AppendActionEditor(Layout<View> parent, string path, string objectName, string propertyName, bool XamlDesigner = true, bool showInternalScript = true, bool showOwn = true, bool showImport = true)
+        {
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical, Spacing = 0 };
+            var button = new Button { Text = MobileHost.Translator["Property." + propertyName] ?? propertyName };
+            button.Clicked += async (s, e) =>
+            {
+                var di = await DesignerService.Factory.ConvertScriptToDataItemAsync(path, objectName, propertyName, isPath: true);
+                MobileHost.Task.NavigateToDataItem(di, null);
+            };
+            row.Children.Add(button);
+            if (showOwn)
+            {
+                var preview = ActionDesigner.GetScriptTextPreview(DesignedApplication, path, objectName, propertyName, isPath: true);
+                if (!string.IsNullOrEmpty(preview))
+                    row.Children.Add(new Label { Text = preview, LineBreakMode = LineBreakMode.TailTruncation });
+            }
+            parent?.Children.Add(row);
+            return row;
+        }
+
+        /// <summary>
         /// A picker of the application's object names (system objects left out); choosing one
         /// passes its name to <paramref name="onSelected"/>.
         /// </summary>
