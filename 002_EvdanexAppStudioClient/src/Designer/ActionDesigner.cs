@@ -460,7 +460,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 variables.Add(new ActivityVariableInfo() { Name = "di", ObjectName = obj.Name, IsFilterDataItem = isFilter });
                 if (mi != null)
                 {
-                    if (mi.MultipleMode == MobileMenuItem.MultipleModeEnum.Multiple)
+                    if (mi.MultipleMode == MobileMenuItem.MultipleModeEnum.EnabledForAll)
                         variables.Add(new ActivityVariableInfo() { Name = "selectedItems", ObjectName = obj.Name, IsCollection = true });
                     if (mi.IsJavaScriptNotifyEnabled)
                         variables.Add(new ActivityVariableInfo() { Name = "jsArgs", Type = MobileObjectType.JSON });

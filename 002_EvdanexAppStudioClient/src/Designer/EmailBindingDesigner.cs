@@ -46,7 +46,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
             // Despite the name, this list holds only Text properties.
             var properties_TextNotDateTime = obj.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
-            var propertyNames = obj.Properties.Where(prop => !prop.IsVirtual && (prop.Type == MobileObjectType.Text || prop.Type == MobileObjectType.Numeric)).Select(prop => prop.Name).ToList();
+            var propertyNames = obj.Properties.Where(prop => !prop.IsVirtual && (prop.Type == MobileObjectType.Text || prop.Type == MobileObjectType.Number)).Select(prop => prop.Name).ToList();
             var properties_DateTime = obj.Properties.Where(prop => prop.Type == MobileObjectType.DateTime || prop.Type == MobileObjectType.Date).Select(prop => prop.Name).ToList();
             var properties_Reference = obj.Properties.Where(prop => prop.IsReference || prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
             var properties_Ref_NotVirtual = obj.Properties.Where(prop => !prop.IsVirtual && (prop.IsReference || prop.Type == MobileObjectType.Text)).Select(prop => prop.Name).ToList();

@@ -12,6 +12,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
     using ViewModels;
     using Extensions;
+    using AppStudio.Extensions;
 
     using Label = Client.Views.Label;
     using CheckBox = Client.Views.CheckBox;

@@ -68,7 +68,7 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
 						{
 							// A calendar tab also stays visible when the designer holds any
 							// schedule appointment view, whatever the current view type.
-							if (item.IsVisibleOnType.Contains(MobileObjectCollectionViewType.Calendar))
+							if (item.IsVisibleOnType.Contains(MobileObjectCollectionViewType.Schedule))
 							{
 								if (this.moDesigner.Views.Any(v =>
 									v.Name == "System.ScheduleAppointment"

@@ -132,7 +132,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 			string result = _mh.Translator[ViewItemData.GetPropertyTidHeader("!*", _obj.GetProperty(pn))];
 			if(result == pn)
 			{
-				foreach (var vt in new MobileObjectViewType[] { MobileObjectViewType.Normal, MobileObjectViewType.List })
+				foreach (var vt in new MobileObjectViewType[] { MobileObjectViewType.View, MobileObjectViewType.List })
 				{
 					var view = _obj.GetView(vt, null);
 					if (view != null)

@@ -1297,7 +1297,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 			ActionItem miValidator = sep.AddMenuItem(miFunctions, $"=Validator");
 			ActionItem miValidatorCreate = sep.AddMenuItem(miValidator, $"=Create …");
 			foreach (string name in Enum.GetValues(typeof(ValidatorType)).OfType<ValidatorType>()
-				.Where(vt => vt != ValidatorType.Default)
+				.Where(vt => vt != ValidatorType.None)
 				.Select(vt => vt.ToString())
 				.OrderBy(s => s))
 				sep.AddMenuItem(miValidatorCreate, $"={name}", $"Validator.Create('{name}')");

@@ -109,7 +109,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     case "PickSingleFile":
                         return new ActivityVariableInfo { SystemType = "SmartFile" };
                     case "Set":
-                        return new ActivityVariableInfo { Type = MobileObjectType.Data };                        
+                        return new ActivityVariableInfo { Type = MobileObjectType.Binary };                        
                 }
                 return base.GetResultInfo();
             }

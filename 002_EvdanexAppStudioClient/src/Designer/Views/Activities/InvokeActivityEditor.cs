@@ -44,7 +44,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 				case "Menu":
 					// For a collection source only menu items accepting one or one-or-more items
 					// qualify; for a single or unknown source every menu item does.
-					if (source != null) names = (from a in source.MenuItems where sourceVariable?.IsCollection == true && (a.MultipleMode == MobileMenuItem.MultipleModeEnum.One || a.MultipleMode == MobileMenuItem.MultipleModeEnum.OneOrMoreAndAny) || sourceVariable?.IsCollection != true select a.Name).ToArray();
+					if (source != null) names = (from a in source.MenuItems where sourceVariable?.IsCollection == true && (a.MultipleMode == MobileMenuItem.MultipleModeEnum.EnabledForEach || a.MultipleMode == MobileMenuItem.MultipleModeEnum.EnabledForAll) || sourceVariable?.IsCollection != true select a.Name).ToArray();
 					break;
 				case "Action":
 					// Without a Source variable the application's own actions are listed; with one

@@ -31,7 +31,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 			switch (Activity.Action)
 			{
 				case "GetFiltersEnabled":
-					return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { Type = MobileObjectType.Collection };
+					return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { Type = MobileObjectType.ObjectCollection };
 				case "GetFilter":
 					return new Evdanex.AppStudio.Runtime.ActivityVariableInfo() { SystemType = "IMediaFilter" };
 				case "GetOutputDevice":

@@ -34,7 +34,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 var activityPath = GetPropertyHeaderText("Path");
                 if (activityPath != null)
                 {
-                    var navigatePath = new ActivityPathProperty(activityPath);
+                    var navigatePath = new ActivityPathProperty(activityPath, sourceVariable == null);
                     res = navigatePath.GetAllowedQueryParameterNames(ViewDesigner.DesignedApplication, sourceVariable);
                 }
             }
@@ -90,7 +90,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     // Views without a name are dropped, and duplicates are removed and sorted so
                     // the choice list is stable.
                     validAppViewNames = sourceObject.Views
-                    .Where(v => (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.Browse || v.ViewType == MobileObjectViewType.Details) && v.Name != null)
+                    .Where(v => (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.View || v.ViewType == MobileObjectViewType.Detail) && v.Name != null)
                     .Select(v => v.Name)
                     .Distinct()
                     .OrderBy(v => v)
@@ -132,7 +132,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         /// </summary>
         private bool GetIsPathToForm(MobileObject sourceObject, string path)
         {
-            var finalPart =new ActivityPathProperty(path).Parts.FirstOrDefault();
+            var finalPart =new ActivityPathProperty(path, sourceObject == null).Parts.FirstOrDefault();
             if (finalPart == null)
                 return false;
 
@@ -151,7 +151,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         /// </summary>
         private MobileObject GetFinalObject(MobileObject sourceObject, string path)
         {
-            var finalPart = new ActivityPathProperty(path).Parts.FirstOrDefault();
+            var finalPart = new ActivityPathProperty(path, sourceObject == null).Parts.FirstOrDefault();
             if (finalPart == null)
                 return null;
 
