@@ -681,6 +681,9 @@ namespace Evdanex.AppStudio.Model
         Content,
         [EnumMember]
         BasicFilter,
+        // The view a chart takes its axis and series values from; the designer offers their names.
+        [EnumMember]
+        Chart,
     }
 
     /// <summary>
