@@ -28,7 +28,7 @@ namespace Evdanex.AppStudio.Client.Designer
       List<string> stringProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.Text)).Select(prop => prop.Name).ToList();
       // Both DateTime and DateTimeOffset properties are accepted for the validity dates.
       List<string> dateProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.DateTime || prop.Type == MobileObjectType.DateTimeOffset)).Select(prop => prop.Name).ToList();
-      List<string> byteArrayProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.ByteArray)).Select(prop => prop.Name).ToList();
+      List<string> byteArrayProps = obj.Properties.Where(prop => (prop.Type == MobileObjectType.Binary)).Select(prop => prop.Name).ToList();
 
       // Every field uses the same trailing arguments, so the ten editors differ only in property
       // name, candidate list and label key.

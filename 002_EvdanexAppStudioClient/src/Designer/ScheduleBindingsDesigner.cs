@@ -63,12 +63,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 "ScheduleBinding.IsAllDay", false);
 
             // Durations may come from TimeSpan properties or from numbers whose unit is
-            // milliseconds. Other numeric units are left out so an unrelated number can't be read
+            // a time (ms, s, …). Other numeric units are left out so an unrelated number can't be read
             // as a length of time.
             var propsNum = MobileObject.Properties
                 .Where(prop =>
                     prop.Type == MobileObjectType.Time ||
-                    prop.TypeInfoAsINumberTypeMetadata?.UnitType == UnitType.Milliseconds)
+                    prop.TypeInfoAsINumberTypeMetadata?.UnitType == UnitType.Time)
                 .Select(prop => prop.Name).OrderBy(prop => prop).ToList();
 
             AppendPickerEditor(panel, binding, nameof(ScheduleBinding.Duration),

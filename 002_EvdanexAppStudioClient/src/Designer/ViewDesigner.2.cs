@@ -49,7 +49,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // Only Smtp and Api servers get a fetch query and the success and failure actions.
             // When the server id matches no configured server, sType is null and the screen falls
             // back to the SavingAction branch with no query tab.
-            var hasFetchQuery = sType == Model.EmailServerType.Smtp || sType == Model.EmailServerType.Api;
+            var hasFetchQuery = sType == Model.EmailServerType.Smtp || sType == Model.EmailServerType.SmsApi;
             if (hasFetchQuery)
             {
                 // The fetch query is created lazily and written back onto the configuration, so
@@ -90,7 +90,7 @@ namespace Evdanex.AppStudio.Client.Designer
             if (sType == Model.EmailServerType.Imap)
                 AppendTextEditor(spAdvanced, cfg, "MailBoxes", "EmailService.MailBoxes", true, null);
 
-            if (sType == Model.EmailServerType.Imap || sType == Model.EmailServerType.Pop)
+            if (sType == Model.EmailServerType.Imap || sType == Model.EmailServerType.Pop3)
             {
                 CommonDesigner.AppendHeader(spAdvanced, MobileHost.Translator["EmailService.BlockedSenders"], "Header");
                 spAdvanced.Children.Add(new EmailBindingDesigner(MobileHost).BuildEmailBinding_BlockedSenders(null, cfg));
