@@ -684,6 +684,20 @@ namespace Evdanex.AppStudio.Model
         // The view a chart takes its axis and series values from; the designer offers their names.
         [EnumMember]
         Chart,
+        // Views the designer gives their own item lists: a post, the start view, an appointment
+        // card, the settings view and dashboards with their rows.
+        [EnumMember]
+        Post,
+        [EnumMember]
+        Start,
+        [EnumMember]
+        Card,
+        [EnumMember]
+        Settings,
+        [EnumMember]
+        Dashboard,
+        [EnumMember]
+        DashboardRow,
     }
 
     /// <summary>
