@@ -681,6 +681,23 @@ namespace Evdanex.AppStudio.Model
         Content,
         [EnumMember]
         BasicFilter,
+        // The view a chart takes its axis and series values from; the designer offers their names.
+        [EnumMember]
+        Chart,
+        // Views the designer gives their own item lists: a post, the start view, an appointment
+        // card, the settings view and dashboards with their rows.
+        [EnumMember]
+        Post,
+        [EnumMember]
+        Start,
+        [EnumMember]
+        Card,
+        [EnumMember]
+        Settings,
+        [EnumMember]
+        Dashboard,
+        [EnumMember]
+        DashboardRow,
     }
 
     /// <summary>
@@ -775,6 +792,17 @@ namespace Evdanex.AppStudio.Model
         SimpleString,
         [EnumMember]
         TextBox,
+        // Types the designer's property and variable editors name.
+        [EnumMember]
+        Alias,
+        [EnumMember]
+        File,
+        [EnumMember]
+        JSON,
+        [EnumMember]
+        ObjectCollection,
+        [EnumMember]
+        MobileReference,
     }
 
     /// <summary>
@@ -814,6 +842,9 @@ namespace Evdanex.AppStudio.Model
         Content,
         [EnumMember]
         Object,
+        // A value taken from a dictionary; the designer's query parameters switch on it.
+        [EnumMember]
+        Dictionary,
     }
 
     /// <summary>
@@ -1149,6 +1180,17 @@ namespace Evdanex.AppStudio.Model
         Przelewy24,
         [EnumMember]
         Posnet,
+        // Gateways the designer's payment configuration names.
+        [EnumMember]
+        Mucke,
+        [EnumMember]
+        PayU,
+        [EnumMember]
+        MBank,
+        [EnumMember]
+        PayPal,
+        [EnumMember]
+        Monri,
     }
 
     /// <summary>

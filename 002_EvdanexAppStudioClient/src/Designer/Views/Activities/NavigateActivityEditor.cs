@@ -34,7 +34,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                 var activityPath = GetPropertyHeaderText("Path");
                 if (activityPath != null)
                 {
-                    var navigatePath = new ActivityPathProperty(activityPath);
+                    var navigatePath = new ActivityPathProperty(activityPath, sourceVariable == null);
                     res = navigatePath.GetAllowedQueryParameterNames(ViewDesigner.DesignedApplication, sourceVariable);
                 }
             }
@@ -70,10 +70,10 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             var activityVariableInfo = GetActivityPropertyVariableInfo("Source");
             // Changing the path rebuilds the editor so the view-name choices below are recomputed
             // for the new target.
-            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.NavigatePath, MobileObjectType.SingleForm, null, activityVariableInfo) { InvalidateEditorOnChange = true} );
+            AppendSimplePropertyEditor(p, new ActivityEditorSettings("Path", ActivityEditor.AdvancedEditorType.NavigatePath, MobileObjectType.Text, null, activityVariableInfo) { InvalidateEditorOnChange = true} );
 
 			AppendSimplePropertyBooleanEditor(pAdvanced, "IsForcePreviewExpanded");
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("NavigationLocation", null, MobileObjectType.SingleForm, null) { ValidValues = new string[] { "Top", "Hidden","LeftRight" } });
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("NavigationLocation", null, MobileObjectType.Text, null) { ValidValues = new string[] { "Top", "Hidden","LeftRight" } });
 
             var path1 = this.Activity.GetSimpleProperty("Path")?.SerializedValue;
             string[] validAppViewNames = null;
@@ -90,7 +90,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     // Views without a name are dropped, and duplicates are removed and sorted so
                     // the choice list is stable.
                     validAppViewNames = sourceObject.Views
-                    .Where(v => (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.Browse || v.ViewType == MobileObjectViewType.Details) && v.Name != null)
+                    .Where(v => (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.View || v.ViewType == MobileObjectViewType.Detail) && v.Name != null)
                     .Select(v => v.Name)
                     .Distinct()
                     .OrderBy(v => v)
@@ -104,7 +104,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
            
             // When the source object is unknown, ValidValues stays null, leaving the choice
             // unrestricted.
-            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ViewName", null, MobileObjectType.SingleForm, null) { ValidValues = validAppViewNames });
+            AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ViewName", null, MobileObjectType.Text, null) { ValidValues = validAppViewNames });
 
             
 
@@ -122,7 +122,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             // targets.
             if (!isNavigatingToForm)
             {
-                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ItemViewName", null, MobileObjectType.SingleForm, null) { ValidValues = validItemViewNames });
+                AppendSimplePropertyEditor(pAdvanced, new ActivityEditorSettings("ItemViewName", null, MobileObjectType.Text, null) { ValidValues = validItemViewNames });
             }
         }
 
@@ -132,7 +132,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         /// </summary>
         private bool GetIsPathToForm(MobileObject sourceObject, string path)
         {
-            var finalPart =new ActivityPathProperty(path).Parts.FirstOrDefault();
+            var finalPart =new ActivityPathProperty(path, sourceObject == null).Parts.FirstOrDefault();
             if (finalPart == null)
                 return false;
 
@@ -151,7 +151,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         /// </summary>
         private MobileObject GetFinalObject(MobileObject sourceObject, string path)
         {
-            var finalPart = new ActivityPathProperty(path).Parts.FirstOrDefault();
+            var finalPart = new ActivityPathProperty(path, sourceObject == null).Parts.FirstOrDefault();
             if (finalPart == null)
                 return null;
 
