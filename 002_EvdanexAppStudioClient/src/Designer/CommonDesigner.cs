@@ -947,5 +947,19 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         #endregion
+
+        // @@ vd15 (integrator removes this line)
+
+        // @@ vd9 (integrator removes this line)
+
+        // @@ vdcore (integrator removes this line)
+
+        // @@ vd6 (integrator removes this line)
+
+        // @@ dsgn (integrator removes this line)
+
+        // @@ section (integrator removes this line)
+
+        // @@ dynview (integrator removes this line)
     }
 }
