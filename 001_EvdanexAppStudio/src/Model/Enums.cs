@@ -698,6 +698,11 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // The pages' own views: an image record's page and the parent shown above a list.
+        [EnumMember]
+        Image,
+        [EnumMember]
+        CollectionHeader,
     }
 
     /// <summary>
