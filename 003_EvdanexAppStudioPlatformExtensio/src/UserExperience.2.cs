@@ -196,6 +196,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                     ResizeClientEvent();
                 })
             };
+#if OTHER_VERSION // the rotate step treats MobileImage as raw pixels with int sizes, Reload() and a stream Source: another version's image
             var btnR = new MobileButton()
             {
                 IsSquare = true,
@@ -231,6 +232,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                     ResizeClientEvent();
                 })
             };
+#endif
             var btnCommit = new MobileButton()
             {
                 IsSquare = true,
@@ -244,7 +246,9 @@ namespace Evdanex.AppStudio.Platform.Extensions
             };
             panelButton.Children.Add(btnBack);
             panelButton.Children.Add(btnNext);
+#if OTHER_VERSION
             panelButton.Children.Add(btnR);
+#endif
             panelButton.Children.Add(btnCommit);
             Grid.SetColumnSpan(panelButton, gMain.ColumnDefinitions.Count);
             Grid.SetRow(panelButton, 3);

@@ -219,7 +219,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
             // Mode defaults to LogOn when absent; an unknown mode name makes Enum.Parse throw,
             // which the catch below swallows.
             var m = (LogonPage.LogonPageState.PageMode)Enum.Parse(typeof(LogonPage.LogonPageState.PageMode), qs?["Mode"] ?? "LogOn");
-            if (m == LogonPage.LogonPageState.PageMode.PasswordChange || m == LogonPage.LogonPageState.PageMode.PasswordReset)
+            if (m == LogonPage.LogonPageState.PageMode.PasswordChange || m == LogonPage.LogonPageState.PageMode.PasswordRecovery)
             {
               // Password change and reset reuse the current page's query string so its context
               // survives, with the stack-clearing flag removed.

@@ -156,5 +156,21 @@ namespace Evdanex.AppStudio
                     return viewType.IsFilterType();
             }
         }
+
+        /// <summary>
+        /// Completes the source as the task completes: with its result, its fault or its cancellation.
+        /// </summary>
+        public static void PipeTo<T>(this System.Threading.Tasks.Task<T> task, System.Threading.Tasks.TaskCompletionSource<T> tcs)
+        {
+            task.ContinueWith(t =>
+            {
+                if (t.IsCanceled)
+                    tcs.TrySetCanceled();
+                else if (t.IsFaulted)
+                    tcs.TrySetException(t.Exception.InnerExceptions);
+                else
+                    tcs.TrySetResult(t.Result);
+            }, System.Threading.Tasks.TaskContinuationOptions.ExecuteSynchronously);
+        }
     }
 }

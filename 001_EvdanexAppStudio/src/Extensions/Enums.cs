@@ -268,6 +268,7 @@ namespace Evdanex.AppStudio.Extensions
         Warning,
         WorkTimeOnly,
         XamarinList,
+        Theme,
         // Names another version of the program gives to the images above.
         Delete = EditingDelete,
         Cancel = CircledCancel,

@@ -703,6 +703,8 @@ namespace Evdanex.AppStudio.Model
         Image,
         [EnumMember]
         CollectionHeader,
+        [EnumMember]
+        Progress,
     }
 
     /// <summary>

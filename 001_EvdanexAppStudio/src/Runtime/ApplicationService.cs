@@ -398,6 +398,11 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
+        /// Id of the application in the local settings (its folder under Apps).
+        /// </summary>
+        public int ApplicationLocalId => _localId;
+
+        /// <summary>
         /// Storage folder of the application ({root}/Apps/{LocalId}); the browser and a service
         /// without installed settings use the storage root.
         /// </summary>

@@ -141,16 +141,13 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
-		/// SHA-256 of the serialized key (object name included), as hex.
+		/// SHA-256 of the serialized key (object name included).
 		/// </summary>
-		public async Task<string> GetKeyHashAsync()
+		public async Task<byte[]> GetKeyHashAsync()
 		{
 			var key = await GetDataItemKeyAsync().ConfigureAwait(false);
 			using (var sha = SHA256.Create())
-			{
-				var hash = sha.ComputeHash(Encoding.UTF8.GetBytes(key.GetSerializedValue(true)));
-				return string.Concat(hash.Select(b => b.ToString("x2")));
-			}
+				return sha.ComputeHash(Encoding.UTF8.GetBytes(key.GetSerializedValue(true)));
 		}
 
 		/// <summary>

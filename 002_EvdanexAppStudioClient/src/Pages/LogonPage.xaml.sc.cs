@@ -55,6 +55,7 @@ namespace Evdanex.AppStudio.Client.Pages
                 LogOn,
                 Registration,
                 PasswordRecovery,
+                PasswordChange,
             }
 
             public LogonPageState(LogonPage page, bool isFirstHelpVisible) : base(page)

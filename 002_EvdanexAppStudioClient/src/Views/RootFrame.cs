@@ -490,6 +490,29 @@ namespace Evdanex.AppStudio.Client.Views
 
 			return tsc.Task;
 		}
+		/// <summary>
+		/// Asks for a text: the message, an entry (an editor when multiline) and the commit and
+		/// cancel buttons. Gives the text typed on commit, null on cancel or close.
+		/// </summary>
+		public Task<string> ShowInputAsync(string message, string msgCommit = null, string msgCancel = null, bool isMultiline = false, MobileObjectType inputType = MobileObjectType.Text)
+		{
+			var tcs = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+			Flyout flyout = CreateFlyout(false);
+			var s = new Layouts.StackLayout { Orientation = StackOrientation.Vertical, Padding = 16, BackgroundColor = MobileView.SystemBackgroundColor.GetColor() };
+			s.Children.Add(new Label { Text = message, TextColor = MobileView.SystemForegroundColor.GetColor() });
+			var isNumber = inputType == MobileObjectType.Integer || inputType == MobileObjectType.LongInteger || inputType == MobileObjectType.Double || inputType == MobileObjectType.Decimal;
+			InputView input = isMultiline ? new Editor { AutoSize = EditorAutoSizeOption.TextChanges } : (InputView)new Entry();
+			input.Keyboard = isNumber ? Keyboard.Numeric : Keyboard.Default;
+			s.Children.Add(input);
+			var g = new WrapLayout { HorizontalOptions = LayoutOptions.Center };
+			g.Children.Add(new MobileButton { Text = msgCommit ?? _ps.Service.MobileHost.Translator["!Menu.OK"], BackgroundColor = GetButtonColor(true), Command = flyout.CreateCommand(() => tcs.TrySetResult(input.Text ?? string.Empty)) });
+			g.Children.Add(new MobileButton { Text = msgCancel ?? _ps.Service.MobileHost.Translator["!Menu.Cancel"], BackgroundColor = GetButtonColor(false), Command = flyout.CreateCommand(() => tcs.TrySetResult(null)) });
+			s.Children.Add(g);
+			flyout.WhenClosed.Subscribe(b => tcs.TrySetResult(null)).Stick(flyout);
+			flyout.Show(s, true);
+			input.Focus();
+			return tcs.Task;
+		}
 		private Color GetButtonColor(bool isDefault)
 		{
 			if (MobileHost.CurrentColorMode == ThemeColorMode.Dark)
