@@ -43,9 +43,10 @@ namespace Evdanex.AppStudio.Runtime
         public static Guid? StartupApplicationId { get; set; }
 
         /// <summary>
-        /// True when the program runs as the studio, whose start application is the empty id.
+        /// True when a studio on another machine started this client to run an application; its
+        /// host sets it. The start page then stays empty and the link it was given is opened.
         /// </summary>
-        public static bool RunFromAppStudio => StartupApplicationId == Guid.Empty;
+        public static bool RunFromAppStudio { get; set; }
 
         /// <summary>
         /// Service of the last log-on page, reused by the next one.

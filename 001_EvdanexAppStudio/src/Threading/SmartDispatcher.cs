@@ -69,7 +69,7 @@ namespace Evdanex.AppStudio.Threading
         public static void BeginInvoke(Func<Task> task, bool alwaysQueue = false)
         {
             BeginInvoke(
-                async () =>
+                (Action)(async () =>
                 {
                     try
                     {
@@ -79,7 +79,7 @@ namespace Evdanex.AppStudio.Threading
                     {
                         LogUserInterfaceError(ex);
                     }
-                }, alwaysQueue);
+                }), alwaysQueue);
         }
 
 

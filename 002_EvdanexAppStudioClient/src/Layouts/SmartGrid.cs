@@ -157,6 +157,14 @@ namespace Evdanex.AppStudio.Client.Layouts
 
         #region -- Public properties --
 
+        public SmartGrid()
+        {
+            RowDefinitions = new RowDefinitionCollection();
+            ColumnDefinitions = new ColumnDefinitionCollection();
+            RowDefinitions.ItemSizeChanged += RowColumnDefinitions_ItemSizeChanged;
+            ColumnDefinitions.ItemSizeChanged += RowColumnDefinitions_ItemSizeChanged;
+        }
+
         /// <summary>
         /// Gets a <see cref="RowDefinitionCollection"/> defining the rows of the <see cref="SmartGrid"/>.
         /// </summary>
