@@ -286,6 +286,30 @@ namespace Evdanex.AppStudio.Model
         public string AntiVirusMessage { get; set; }
 
         /// <summary>
+        /// The context menu of the record's file under this binding: open it, and while the
+        /// record is in edit, take a new file from the device's storage or remove it.
+        /// </summary>
+        public System.Collections.Generic.IList<Runtime.Model.ActionItem> GetPopupActions(DataItem di)
+        {
+            var mh = di.MobileHost;
+            var file = mh.Data.File;
+            Runtime.Model.ActionItem Item(string menuName, Func<Task> action, bool isVisible) => new Runtime.Model.ActionItem
+            {
+                Text = MobileMenuItem.GetDefaultTranslation(mh, menuName),
+                Image = MobileMenuItem.GetDefaultMenuIcon(mh, menuName),
+                MenuName = menuName,
+                IsVisible = isVisible,
+                Command = DelegateCommand.CreateWeak(_ => action(), true, mh)
+            };
+            return new System.Collections.Generic.List<Runtime.Model.ActionItem>
+            {
+                Item(MobileMenuItem.DefaultNameForOpen, async () => await file.OpenAsync(await di.GetFileAsync(this).ConfigureAwait(false)).ConfigureAwait(false), true),
+                Item(MobileMenuItem.DefaultNameForCreate, () => file.SetFileAsync(di, Id, "Storage"), di.IsEditing),
+                Item(MobileMenuItem.DefaultNameForDelete, () => file.DeleteFileAsync(di, Id), di.IsEditing),
+            };
+        }
+
+        /// <summary>
         /// Removes the check-out history entry, then clears the value named by CheckedOutToken on
         /// di.
         /// </summary>

@@ -529,6 +529,29 @@ namespace Evdanex.AppStudio.Model
 		}
 		#endregion
 
+		#region // Transform
+		/// <summary>
+		/// Prepares the definition for the side that will use it. The client sides (LogOn,
+		/// Execute, View) lose the server-side data of the log-on configuration and of every data
+		/// source (adapter payloads, stored credentials); Full, Worker and Bridge keep it. A given
+		/// user leaves only that user in Users; given object names leave only those objects.
+		/// </summary>
+		public void Transform(MobileApplicationTransformTarget target, MobileUser user, string[] objectNames)
+		{
+			if (target == MobileApplicationTransformTarget.LogOn || target == MobileApplicationTransformTarget.Execute || target == MobileApplicationTransformTarget.View)
+			{
+				LogOnConfiguration?.ClearDataForClient();
+				DataSource?.ClearDataForClient();
+				foreach (var ds in OtherDataSources)
+					ds.ClearDataForClient();
+			}
+			if (user != null)
+				Users = Users.Where(u => u == user).ToList();
+			if (objectNames != null)
+				Objects = Objects.Where(o => objectNames.Contains(o.Name)).ToList();
+		}
+		#endregion
+
 		#region // Validate
 		/// <summary>
 		/// Checks the whole definition: duplicate object names, then each object (its properties,

@@ -697,6 +697,24 @@ namespace Evdanex.AppStudio.Model
 		public bool IsTemplateKeyEqual(string key) => Uri.UnescapeDataString(key) == this.Name;
 		#endregion
 
+		#region // AutoRepair
+		/// <summary>
+		/// Validates the object against the application and runs the repairs its problems carry
+		/// (e.g. a reference to an object the application does not have is removed). Messages are
+		/// translated with the browser's host.
+		/// </summary>
+		public void AutoRepair(MobileApplication app)
+		{
+			var mav = new MobileApplicationValidation(Runtime.ApplicationService.Browser.MobileHost)
+			{
+				Application = app,
+				AutoRepair = true,
+			};
+			Validate(mav);
+			mav.AutoRepairAll();
+		}
+		#endregion
+
 		#region // Validate
 		/// <summary>
 		/// Validates the object's properties, navigation paths, list views and the items of its

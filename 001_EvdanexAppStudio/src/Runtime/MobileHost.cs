@@ -294,6 +294,16 @@ namespace Evdanex.AppStudio.Runtime {
 
         public IObservable<LogOnState> WhenLogOnStateChanged => ApplicationService.WhenLogOnStateChanged;
 
+        private readonly Subject<System.Reactive.Unit> _whenBackup = new Subject<System.Reactive.Unit>();
+
+        /// <summary>
+        /// Fires when the shown state changed (e.g. a list's selection), so the current page saves
+        /// its state again.
+        /// </summary>
+        public IObservable<System.Reactive.Unit> WhenBackup => _whenBackup;
+
+        public void FireBackup() => _whenBackup.OnNext(System.Reactive.Unit.Default);
+
         /// <summary>
         /// Does nothing when no application settings exist. Otherwise stored credentials are
         /// cleared and saved before navigating, and the logon page gets the application id and

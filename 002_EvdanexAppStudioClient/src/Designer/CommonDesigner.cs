@@ -961,5 +961,23 @@ namespace Evdanex.AppStudio.Client.Designer
         // @@ section (integrator removes this line)
 
         // @@ dynview (integrator removes this line)
+        /// <summary>
+        /// Opens the first record of a designer object (e.g. "MADS:DocumentServiceConfiguration")
+        /// that matches the criteria; nothing happens when none matches.
+        /// </summary>
+        public static async void NavigateTo(MobileHost mh, string objectName, Filter criteria)
+        {
+            try
+            {
+                var di = await mh.Data.GetDataItemAsync(new MobileQuery { ObjectName = objectName, Criteria = criteria }).ConfigureAwait(false);
+                if (di == null)
+                    return;
+                mh.Task.NavigateToDataItem(di, null);
+            }
+            catch (Exception e)
+            {
+                mh.Task.ShowException(e);
+            }
+        }
     }
 }

@@ -238,15 +238,15 @@ namespace Evdanex.AppStudio.Client.ViewModels
 											: MobileObjectCollectionViewType.List;
 						}
 
-						ObjectListViewModel listViewNav = value.LastDataItem?.OneListView;
+						MobileObjectListView listViewNav = nav?.GetDefaultListView(MobileHost.Application);
 
 						switch (actualCvt)
 						{
 							case MobileObjectCollectionViewType.List:
 								IsTileList = false;
-								IsTreeView = value.LastDataItem?.OneView is ViewItemTreeView
+								IsTreeView = value.SelectedView?.View?.TreeView != null
 									|| nav?.DrillDownNavigationPath != null
-									|| listViewNav?.IsTreeView == true;
+									|| listViewNav?.TreeView != null;
 								IsSchedule = false;
 								break;
 							case MobileObjectCollectionViewType.SingleTile:
@@ -728,9 +728,11 @@ namespace Evdanex.AppStudio.Client.ViewModels
 					selectNewOrLink = false;
 			}
 
+#if OTHER_VERSION // NavigationService.DoNavigationActionAsync(MobileActionNavigationTo { CreateOrLinkMode }): another version's create-or-link navigation; this version creates, linking M:N records through CreateDataItemAsync
 			if (selectNewOrLink)
 				await MobileHost.NavigationService.DoNavigationActionAsync(parent, new MobileActionNavigationTo { Parameter = nav, CreateOrLinkMode = true, }).ConfigureAwait(false);
 			else
+#endif
 			{
 				TapCreateCommandAction();
 			}

@@ -114,7 +114,9 @@ namespace Evdanex.AppStudio.Client.Views
             {
                 var mh = _di.MobileHost;
 
+#if OTHER_VERSION // Dispatcher.SuppressOfflineChecking: the offline checking of another version; this version checks nothing while building
                 using (Dispatcher.SuppressOfflineChecking())
+#endif
                 using (SuppressNotifyVisibility())
                 {
                     try
@@ -190,10 +192,12 @@ namespace Evdanex.AppStudio.Client.Views
                                 vi.Name,
                                 new StyleContext { DataItem = _di, Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header") });
 
+#if OTHER_VERSION // view.Set(MobileObjectViewItemChoice...): another version's view attachments; this version builds the designer item in Section.2's BuildViewItemAsync
                             if (mh.IsDesigned)
                             {
                                 view.Set(MobileObjectViewItemChoice.CustomDesignerItem, CreateDesignerItem(vi));
                             }
+#endif
 
                             if (topViewItem is { })
                             {
@@ -699,11 +703,11 @@ namespace Evdanex.AppStudio.Client.Views
                                 {
                                     global::Xamarin.Forms.Device.BeginInvokeOnMainThread(async () =>
                                     {
-                                        await mh.Task.ShowContextMenuAsync(fileBinding.PopupActions);
+                                        await mh.Task.ShowContextMenuAsync(fileBinding.GetPopupActions(di));
                                     });
                                     return;
                                 }
-                                mh.Task.ShowContextMenu(fileBinding.PopupActions);
+                                mh.Task.ShowContextMenu(fileBinding.GetPopupActions(di));
                             }, mh: mh);
                     }
 
@@ -717,9 +721,12 @@ namespace Evdanex.AppStudio.Client.Views
 
                 // In designer mode, no file state tracking is set up and the view is used as it
                 // is.
+#if OTHER_VERSION // the tracking below uses another version's per-record file binding (FileBinding.State/ReadReference/NotifyInDataItem/IsStateVisible) and media bar (ViewDesign, ViewMetadataInfo, MobileObjectView.Create); this version shows the view as it is
                 if (mh.IsDesigned)
                 {
+#endif
                     result.Content = view;
+#if OTHER_VERSION
                 }
                 else
                 {
@@ -871,6 +878,7 @@ namespace Evdanex.AppStudio.Client.Views
                         })
                         .Stick(result, false);
                 }
+#endif
 
                 return result;
             }

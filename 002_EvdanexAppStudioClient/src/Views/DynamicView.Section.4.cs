@@ -54,7 +54,7 @@ namespace Evdanex.AppStudio.Client.Views
                     // This subscription is attached before the on-demand exit below, so it is
                     // registered even when no view is built. It is tied to the view model's
                     // lifetime.
-                    _di[ohl.QuickFindPropertyName].SubscribeToValueChanged((value) => vm.LastPropertyChanged = nameof(NavigationParameters.QuickFindString), false).Stick(vm);
+                    _di[ohl.QuickFindPropertyName].SubscribeToValueChanged((value) => vm.LastPropertyChanged = nameof(ObjectListViewModel.QuickFindCriteria), false).Stick(vm);
                 }
 
                 // This is an optimization to reduce long-running PV in ExecuteAction...
@@ -183,17 +183,17 @@ namespace Evdanex.AppStudio.Client.Views
                     }
                     else if (isChart)
                     {
-                        var ch = new Chart() { Configuration = ohl.Chart };
+                        var ch = new Chart() { Configuration = ohl.Chart, ObjectListViewModel = vm };
 
                         feList = ch;
                         contentView = ch;
                         string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
                         element = HeaderedView.Create(ch, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
-                            context: new StyleContext()
+                            styleContext: new StyleContext()
                             {
                                 DataItem = _di,
                                 Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header")
-                            }, forceHeader: true);
+                            });
                     }
                     else
                     {
@@ -375,11 +375,11 @@ namespace Evdanex.AppStudio.Client.Views
                             {
                                 RibbonSettings =
                                 {
-                                    CommitCommand = DelegateCommand.CreateWeak(async obj => await lv.WakeupObjectListViewModelEditCommit(obj), true, mh),
+                                    CommitCommand = DelegateCommand.CreateWeak(async obj => await dg.EndEditAsync(), true, mh),
                                     CancelCommand = DelegateCommand.CreateWeak(async obj =>
                                     {
-                                        await vm.WakeupCancelInlineMaster();
-                                        await vm.CancelMasterEdit();
+                                        await vm.InlineCreatingCancelAsync();
+                                        await dg.CancelEditAsync();
                                     }, true, mh),
                                     IsCancelVisible = true,
                                     Alignment = LayoutAlignment.Start,
@@ -399,7 +399,7 @@ namespace Evdanex.AppStudio.Client.Views
                                 // A multiple selection clears the current item but does not change
                                 // the button's visibility here. The multi-select handler below
                                 // hides it.
-                                if (eventArgs.DesignationType == DataItemDesignationType.Multiple)
+                                if (eventArgs.DesignationType == DataItemSelectionMode.Multiple)
                                 {
                                     currentDataItem = null;
                                     return;
@@ -444,11 +444,11 @@ namespace Evdanex.AppStudio.Client.Views
                             // So we create the string directly.
                             string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
                             element = HeaderedView.Create(gFS, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
-                                context: new StyleContext()
+                                styleContext: new StyleContext()
                                 {
                                     DataItem = _di,
                                     Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header")
-                                }, forceHeader: true);
+                                });
                         }
                         else
                         {
@@ -464,11 +464,11 @@ namespace Evdanex.AppStudio.Client.Views
 
                             string header = vi.tidHeader ?? vi.GetActualTidDisplayName(np);
                             element = HeaderedView.Create(feList, mh.Translator[header], vbc.HeaderViewHint_Location, styleName: "Header",
-                                context: new StyleContext()
+                                styleContext: new StyleContext()
                                 {
                                     DataItem = _di,
                                     Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header")
-                                }, forceHeader: true);
+                                });
                         }
                     }
 

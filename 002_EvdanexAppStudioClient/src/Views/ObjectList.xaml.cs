@@ -34,6 +34,9 @@ namespace Evdanex.AppStudio.Client.Views
 			public DataItem DataItem { get; set; }
 
 			public bool IsInteractive { get; set; }
+
+			/// <summary>Multiple when the list selects several records at once.</summary>
+			public DataItemSelectionMode DesignationType { get; set; }
 		}
 
 		public MobileObjectViewType ViewType { get; set; } = MobileObjectViewType.Unknown;
@@ -2234,6 +2237,7 @@ namespace Evdanex.AppStudio.Client.Views
 		{
 			_whenDataItemSelected.OnNext(new DataItemSelectedArgs()
 			{
+				DesignationType = _vm?.IsMultiSelect == true ? DataItemSelectionMode.Multiple : DataItemSelectionMode.Single,
 				DataItem = di
 			});
 		}
@@ -2248,6 +2252,7 @@ namespace Evdanex.AppStudio.Client.Views
 
 			_whenDataItemSelected.OnNext(new DataItemSelectedArgs()
 			{
+				DesignationType = _vm?.IsMultiSelect == true ? DataItemSelectionMode.Multiple : DataItemSelectionMode.Single,
 				DataItem = di,
 				IsInteractive = isInteractive
 			});

@@ -139,7 +139,9 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 			return;
 		
 		p.SizeChanged -= Page_SizeChanged;
+		_backupSubscription?.Dispose();
 	}
+	private IDisposable _backupSubscription;
 	private void RegisterEventHandlers()
 	{
 		if (_wasRegisterEventHandlers)
@@ -152,6 +154,8 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 			return;
 		
 		p.SizeChanged += Page_SizeChanged;
+		// A backup asked by the host (e.g. a list's selection changed) saves the page's state again.
+		_backupSubscription = Service?.MobileHost.WhenBackup.Subscribe(_ => SmartDispatcher.RunDetachedTask(OnSaveStateAsync));
 		// Runs the size handler once right away, so Tailor gets the current bounds even if
 		// SizeChanged never fires again.
 		_dtaSizeChanged?.Execute(false);
