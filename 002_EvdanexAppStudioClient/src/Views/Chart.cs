@@ -64,7 +64,9 @@ namespace Evdanex.AppStudio.Client.Views
         private async Task ReloadAsync()
         {
             var config = Configuration;
-            var items = _objectListViewModel?.CurrentDataLoader?.Items?.ToList();
+            // A filled loader (the designer's preview records) holds its records as static items.
+            var dl = _objectListViewModel?.CurrentDataLoader;
+            var items = (dl?.StaticItems != null ? dl.StaticItems.Select(i => i.Item).OfType<DataItem>() : dl?.Items)?.ToList();
             if (config == null || items == null)
                 return;
             var series = config.Series;

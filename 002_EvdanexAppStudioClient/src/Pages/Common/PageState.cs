@@ -142,6 +142,14 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 		_backupSubscription?.Dispose();
 	}
 	private IDisposable _backupSubscription;
+	/// <summary>
+	/// A backup asked by the host (e.g. a list's selection changed) saves the page's state again.
+	/// </summary>
+	private Task BackupStateAsync()
+	{
+		Data = Data ?? new Dictionary<string, object>();
+		return OnSaveStateAsync();
+	}
 	private void RegisterEventHandlers()
 	{
 		if (_wasRegisterEventHandlers)
@@ -154,8 +162,7 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 			return;
 		
 		p.SizeChanged += Page_SizeChanged;
-		// A backup asked by the host (e.g. a list's selection changed) saves the page's state again.
-		_backupSubscription = Service?.MobileHost.WhenBackup.Subscribe(_ => SmartDispatcher.RunDetachedTask(OnSaveStateAsync));
+		_backupSubscription = Service?.MobileHost.WhenBackup.Subscribe(_ => SmartDispatcher.RunDetachedTask(BackupStateAsync));
 		// Runs the size handler once right away, so Tailor gets the current bounds even if
 		// SizeChanged never fires again.
 		_dtaSizeChanged?.Execute(false);
