@@ -36,7 +36,8 @@ namespace Evdanex.AppStudio.Client.Views
         public Chart()
         {
             Content = _canvas;
-            MinimumHeightRequest = 100;
+            // The drawing has no size of its own; a style can set another height.
+            HeightRequest = 200;
         }
 
         public ChartConfiguration Configuration { get; set; }
