@@ -953,6 +953,55 @@ namespace Evdanex.AppStudio.Client.Designer
         // @@ vd9 (integrator removes this line)
 
         // @@ vdcore (integrator removes this line)
+        #region MADS navigation
+
+        /// <summary>
+        /// Opens the designer record ("MADS:ObjectView") of a view of the designed object
+        /// <paramref name="objectName"/>, in the designer view <paramref name="viewName"/> (e.g.
+        /// "Condition"), or in its default view when null.
+        /// </summary>
+        public static async Task NavigateToMADSAsync(MobileHost mh, MobileObjectView mov, string objectName, string viewName = null)
+        {
+            try
+            {
+                var ds = GetDesignerService(mh);
+                var obj = ds?.DesignedApplication.GetObject(objectName, false);
+                if (obj == null || mov == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(mov, obj).ConfigureAwait(false);
+                mh.Task.NavigateToDataItem(di, viewName);
+            }
+            catch (Exception e)
+            {
+                mh.Task.ShowException(e);
+            }
+        }
+
+        public Task NavigateToMADSAsync(MobileObjectView mov, string objectName, string viewName = null)
+            => NavigateToMADSAsync(MobileHost, mov, objectName, viewName);
+
+        /// <summary>
+        /// Opens the designer record ("MADS:ObjectProperty") of a property (a filter property when
+        /// <paramref name="isFilter"/>) of the designed object <paramref name="objectName"/>, in
+        /// the designer view <paramref name="viewName"/> (e.g. "Dictionary", a "System.Dynamic:" view).
+        /// </summary>
+        public async Task NavigateToMADSAsync(string objectName, MobileObjectProperty property, bool isFilter, string viewName)
+        {
+            try
+            {
+                if (property == null)
+                    return;
+                var di = await DesignerService.Factory.ConvertToDataItemAsync(property, objectName, isFilter).ConfigureAwait(false);
+                MobileHost.Task.NavigateToDataItem(di, viewName);
+            }
+            catch (Exception e)
+            {
+                MobileHost.Task.ShowException(e);
+            }
+        }
+
+        #endregion
+
 
         // @@ vd6 (integrator removes this line)
 

@@ -621,5 +621,93 @@ namespace Evdanex.AppStudio.Client.Designer
                 }, dei.Preview,
                 () => CreateDesignerMenuForRulerItem(dei.Preview));
         }
+
+        /// <summary>The designed application's settings object, whose properties the settings items of views edit.</summary>
+        internal MobileObject GetDesignedSettingsObject() => DesignedApplication.GetObject(MobileSystemObjectName.Settings);
+
+        /// <summary>
+        /// A picker over <paramref name="values"/> (shown through <paramref name="displayText"/>)
+        /// bound to a string property of <paramref name="instance"/>; with
+        /// <paramref name="allowEditAdd"/>, followed by a button that edits the chosen value (enabled
+        /// while <paramref name="getAllowEdit"/> allows it) and one that adds a new value.
+        /// <paramref name="actionDependent"/> runs after each stored change; a required picker offers no empty entry.
+        /// </summary>
+        internal View AppendDesignerSettings_ComboBoxEditAdd(Layout<View> p, object instance, string propertyName, string tid, List<string> values,
+            Func<string, string> displayText, bool allowEditAdd, Func<string, bool> getAllowEdit, Action<string> actionEdit, Action actionAdd,
+            Action actionDependent, bool isRequired)
+        {
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+            var list = Client.Views.Picker.CreateList(values, isRequired, displayText);
+            var cb = Client.Views.Picker.Create(list, displayText);
+            cb.HorizontalOptions = LayoutOptions.FillAndExpand;
+            cb.SetSelectedValue<string>(instance.GetType().GetProperty(propertyName).GetValue(instance) as string, true, displayText);
+            RegisterEditor(cb);
+            row.Children.Add(cb);
+            string selected() => cb.SelectedIndex >= 0 ? list[cb.SelectedIndex].Value : null;
+            Client.Views.MobileButton bEdit = null;
+            if (allowEditAdd)
+            {
+                bEdit = new Client.Views.MobileButton { SystemImage = SystemImage.Edit, IsSquare = true, VerticalOptions = LayoutOptions.Center, Command = DelegateCommand.CreateWeak(_ => actionEdit?.Invoke(selected())) };
+                var bAdd = new Client.Views.MobileButton { SystemImage = SystemImage.Add, IsSquare = true, VerticalOptions = LayoutOptions.Center, Command = DelegateCommand.CreateWeak(_ => actionAdd?.Invoke()) };
+                RegisterEditor(bEdit);
+                RegisterEditor(bAdd);
+                row.Children.Add(bEdit);
+                row.Children.Add(bAdd);
+            }
+            void refreshEdit()
+            {
+                if (bEdit != null && !IsReadOnly)
+                    bEdit.IsEnabled = getAllowEdit?.Invoke(selected()) ?? true;
+            }
+            refreshEdit();
+            cb.SelectedIndexChanged += (s, e) =>
+            {
+                var v = selected();
+                if (SetPropertyValue(instance, propertyName, string.IsNullOrEmpty(v) ? null : v))
+                    actionDependent?.Invoke();
+                refreshEdit();
+            };
+            var view = NewPropertyEditor(tid, row);
+            p?.Children.Add(view);
+            return view;
+        }
+
+        /// <summary>
+        /// Edits a grid row height or column width: its kind (automatic, star share or given
+        /// size), its value (the share or the size) and, for a given size, whether it is fixed.
+        /// </summary>
+        internal View ShowDesignerSettings_GridLength(MobileGridLength mgl)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            var kinds = new[] { nameof(MobileGridLength.IsAuto), nameof(MobileGridLength.IsStar), nameof(MobileGridLength.IsSizeGiven) };
+            string text(string k) => MobileHost.Translator["MobileGridLength." + k];
+            var list = Client.Views.Picker.CreateList(kinds, true, text, false);
+            var cbKind = Client.Views.Picker.Create(list, text);
+            cbKind.SetSelectedValue<string>(mgl.IsAuto ? kinds[0] : mgl.IsStar ? kinds[1] : kinds[2], true, text);
+            RegisterEditor(cbKind);
+            sl.Children.Add(NewPropertyEditor("MobileGridLength", cbKind));
+            var pValue = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            AppendNumericDoubleEditor(pValue, mgl, nameof(MobileGridLength.Value), "MobileGridLength." + nameof(MobileGridLength.Value));
+            sl.Children.Add(pValue);
+            var cbFixed = AppendBooleanEditor(sl, mgl, nameof(MobileGridLength.IsSizeFixed), "MobileGridLength." + nameof(MobileGridLength.IsSizeFixed));
+            void showKind()
+            {
+                // An automatic length takes no value; only a given size can be fixed.
+                pValue.IsVisible = !mgl.IsAuto;
+                cbFixed.IsVisible = mgl.IsSizeGiven;
+            }
+            showKind();
+            cbKind.SelectedIndexChanged += (s, e) =>
+            {
+                if (cbKind.SelectedIndex < 0)
+                    return;
+                var k = list[cbKind.SelectedIndex].Value;
+                mgl.IsAuto = k == kinds[0];
+                mgl.IsStar = k == kinds[1];
+                SaveChanges();
+                showKind();
+            };
+            return sl;
+        }
     }
 }
