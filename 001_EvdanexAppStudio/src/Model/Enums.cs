@@ -698,6 +698,11 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // Report and pivot-table views, which the design view heads with their object's name.
+        [EnumMember]
+        ReportView,
+        [EnumMember]
+        PivotView,
     }
 
     /// <summary>

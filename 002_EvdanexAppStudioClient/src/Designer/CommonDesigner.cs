@@ -1002,6 +1002,52 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #endregion
 
+        /// <summary>
+        /// The header text of an item shown with a header; while none is set, the placeholder
+        /// shows the header the item takes by default (its caption or name).
+        /// </summary>
+        public View AppendHeader(Layout<View> parent, HeaderedViewItem hvi)
+        {
+            var tidDefault = string.IsNullOrEmpty(hvi.tidHeader) ? hvi.GetTidHeader() : null;
+            return AppendTidEditor(parent, hvi, nameof(ViewItem.tidHeader), "Property.ViewItem.Header", tidDefault == null ? null : DesignedTranslate(tidDefault));
+        }
+
+        /// <summary>
+        /// The scripts of the designed application (of the object <paramref name="objectName"/>
+        /// when given) that are not system events, each as a script row, and a box that names a
+        /// new script and adds its row; the script is stored once it is edited in its designer.
+        /// </summary>
+        public async Task AppendDesignerSettings_CustomScript(Layout<View> parent, string objectName = null)
+        {
+            var actions = objectName == null ? DesignedApplication.Actions : DesignedApplication.GetObject(objectName, false)?.Actions;
+            if (actions == null)
+                return;
+            var sl = NewStackLayout();
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+            var tb = new Entry { Placeholder = MobileHost.Translator["Script.New"], HorizontalOptions = LayoutOptions.FillAndExpand };
+            var bAdd = new MobileButton
+            {
+                SystemImage = SystemImage.Add,
+                IsSquare = true,
+                VerticalOptions = LayoutOptions.Center,
+                Command = DelegateCommand.CreateWeak(async _ =>
+                {
+                    var name = tb.Text?.Trim();
+                    if (string.IsNullOrEmpty(name))
+                        return;
+                    tb.Text = null;
+                    await AppendActionEditorAsync(sl, name, objectName);
+                }),
+            };
+            RegisterEditor(tb);
+            RegisterEditor(bAdd);
+            row.Children.Add(tb);
+            row.Children.Add(bAdd);
+            parent?.Children.Add(sl);
+            parent?.Children.Add(row);
+            foreach (var name in actions.Keys.Where(n => !n.StartsWith("System.")).OrderBy(n => n).ToList())
+                await AppendActionEditorAsync(sl, name, objectName);
+        }
 
         // @@ vd6 (integrator removes this line)
 

@@ -26,15 +26,15 @@ namespace Evdanex.AppStudio.Client.Designer
             switch (viewName)
             {
                 case FrameworkConstants.ViewNameEmailServerConfiguration:
-                    return BuildEmailServerConfiguration((Model.EmailServerConfiguration)di);
+                    return BuildEmailServerConfiguration((Model.EmailServerConfiguration)di.DataContext);
                 case FrameworkConstants.ViewNameEmailServiceConfiguration:
-                    return BuildEmailServiceConfiguration((Model.EmailServiceConfiguration)di);
+                    return BuildEmailServiceConfiguration((Model.EmailServiceConfiguration)di.DataContext);
                 case FrameworkConstants.ViewNameHistory:
-                    return BuildHistory(MobileHost, (Model.MobileObject)di, DesignedApplication);
+                    return BuildHistory(MobileHost, (Model.MobileObject)di.DataContext, DesignedApplication);
                 case FrameworkConstants.ViewNameDocumentServiceConfiguration:
-                    return BuildDocumentServiceConfiguration((Model.DocumentServiceConfiguration)di);
+                    return BuildDocumentServiceConfiguration((Model.DocumentServiceConfiguration)di.DataContext);
                 case FrameworkConstants.ViewNamePaymentServiceConfiguration:
-                    return BuildPaymentServiceConfiguration((Model.PaymentServiceConfiguration)di);
+                    return BuildPaymentServiceConfiguration((Model.PaymentServiceConfiguration)di.DataContext);
             }
 
             return null;
@@ -137,7 +137,7 @@ namespace Evdanex.AppStudio.Client.Designer
             }
 
             AppendParameterEditor(spAdvanced, cfg.Port, objName, "Email.Port",
-              allowedTypes: new[] { Model.MobileObjectType.Integer, Model.MobileObjectType.smallint });
+              allowedTypes: new[] { Model.MobileObjectType.Integer, Model.MobileObjectType.Int32 });
 
             // An empty IsSsl parameter is turned into a literal value of "0" before the editor
             // binds, so the editor never shows an unset boolean. This changes the model as soon as
@@ -187,7 +187,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 AppendPickerEditor(spAdvanced, cfg, nameof(Model.EmailServerConfiguration.Error), availableProperties, nameof(Model.EmailServerConfiguration.Error), false, null, null);
 
             AppendParameterEditor(spAdvanced, cfg.Timeout, objName, "Email.Timeout",
-              allowedTypes: new[] { Model.MobileObjectType.Integer, Model.MobileObjectType.smallint });
+              allowedTypes: new[] { Model.MobileObjectType.Integer, Model.MobileObjectType.Int32 });
 
             // The default-server switch appears only for an Smtp server that has no query object.
             if (objName == null && cfg.Type == Model.EmailServerType.Smtp)
@@ -259,7 +259,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     {
                         var spHistoryLogCreateTriggerProperty = new Layouts.StackLayout { Orientation = Xamarin.Forms.StackOrientation.Vertical };
                         spHistory.Children.Add(spHistoryLogCreateTriggerProperty);
-                        spHistoryLogCreateTriggerProperty.Children.Add(new Xamarin.Forms.Label { Text = mh.Translator["Permission.Create.Properties"], Style = mh.Style.GetStyle("TabHeader") as Xamarin.Forms.Style });
+                        spHistoryLogCreateTriggerProperty.Children.Add(new Client.Views.Label { Text = mh.Translator["Permission.Create.Properties"], TextStyle = "TabHeader" });
 
                         var availableProperties = designedApplication.GetObject(obj.Name)?.Properties.Select(prop => prop.Name).ToList();
 
@@ -288,11 +288,11 @@ namespace Evdanex.AppStudio.Client.Designer
                         AppendBooleanEditor(spHistory, obj.History, nameof(Model.History.LogUpdateAdditionalObjects), "Permission.LogAdditionalObjects.Update", null, new Action(() => { setContent(); }), true);
                         AppendBooleanEditor(spHistory, obj.History, nameof(Model.History.LogOldData), "Permission.LogOldData", null, new Action(() => { setContent(); }), true);
                         if (obj.History.LogOldData)
-                            AppendNumericEditor(spHistory, obj.History, nameof(Model.History.MaxOldDataSize), "Permission.MaxOldDataSize", 1, null, null);
+                            AppendNumericIntegerEditor(spHistory, obj.History, nameof(Model.History.MaxOldDataSize), "Permission.MaxOldDataSize");
 
                         var spHistoryLogUpdateTriggerProperty = new Layouts.StackLayout { Orientation = Xamarin.Forms.StackOrientation.Vertical };
                         spHistory.Children.Add(spHistoryLogUpdateTriggerProperty);
-                        spHistoryLogUpdateTriggerProperty.Children.Add(new Xamarin.Forms.Label { Text = mh.Translator["Permission.Update.Properties"], Style = mh.Style.GetStyle("TabHeader") as Xamarin.Forms.Style });
+                        spHistoryLogUpdateTriggerProperty.Children.Add(new Client.Views.Label { Text = mh.Translator["Permission.Update.Properties"], TextStyle = "TabHeader" });
 
                         var availableProperties = designedApplication.GetObject(obj.Name)?.Properties.Select(prop => prop.Name).ToList();
                         if (availableProperties != null)
@@ -350,6 +350,52 @@ namespace Evdanex.AppStudio.Client.Designer
             }
 
             return spRoot;
+        }
+
+        /// <summary>
+        /// The settings of the chosen document gateway: the credentials and switches, bound to
+        /// properties of the configuration's object or given as constants, the import interval,
+        /// the state and error properties, the certificates of the gateways that sign, and the
+        /// actions run after an import or export.
+        /// </summary>
+        private void BuildDocumentServiceConfigurationForGateway(Model.DocumentServiceConfiguration cfg, Layouts.StackLayout sp)
+        {
+            string objName = cfg.Query?.ObjectName;
+            var text = new[] { Model.MobileObjectType.Text };
+            AppendParameterEditor(sp, cfg.UserName, objName, "UserName", text);
+            AppendParameterEditor(sp, cfg.Password, objName, "Password", text);
+            AppendParameterEditor(sp, cfg.Token, objName, "Token", text);
+            AppendParameterEditor(sp, cfg.TokenSecret, objName, "TokenSecret", text);
+            if (cfg.IsImportEnabled)
+                AppendParameterEditor(sp, cfg.AllowImport, objName, "Document.AllowImport", new[] { Model.MobileObjectType.Boolean });
+            if (cfg.IsExportEnabled)
+                AppendParameterEditor(sp, cfg.AllowExport, objName, "Document.AllowExport", new[] { Model.MobileObjectType.Boolean });
+            AppendNumericIntegerEditor(sp, cfg, nameof(Model.DocumentServiceConfiguration.Interval), "Document.Interval");
+            // Only the gateways of the health and social services sign their requests with certificates.
+            if (cfg.Gateway == Model.DocumentGateway.CezRecepta || cfg.Gateway == Model.DocumentGateway.CezReceptaAnulowanie || cfg.Gateway == Model.DocumentGateway.CezSkierowanie || cfg.Gateway == Model.DocumentGateway.ZusZla)
+            {
+                AppendTextEditor(sp, cfg, nameof(Model.DocumentServiceConfiguration.CertificateTls), "Cez.Certificate.TLS", false, null, false, false, true);
+                AppendTextEditor(sp, cfg, nameof(Model.DocumentServiceConfiguration.CertificateWss), "Cez.Certificate.WSS", false, null, false, false, true);
+            }
+            var texts = DesignedApplication.GetObject(objName, false)?.Properties.Where(prop => prop.Type == Model.MobileObjectType.Text).Select(prop => prop.Name).ToList();
+            if (texts != null)
+            {
+                AppendPickerEditor(sp, cfg, nameof(Model.DocumentServiceConfiguration.State), texts, "ServiceState");
+                AppendPickerEditor(sp, cfg, nameof(Model.DocumentServiceConfiguration.Error), texts, nameof(Model.DocumentServiceConfiguration.Error));
+            }
+            // The action editors address the configuration by its position in the application's list.
+            var idx = DesignedApplication.DocumentServiceConfigurations.IndexOf(cfg);
+            if (idx < 0)
+                return;
+            var path = $"/{nameof(Model.MobileApplication.DocumentServiceConfigurations)}/{idx}";
+            AppendHeader(sp, MobileHost.Translator["Document.ImportedAction"], "Header");
+            AppendActionEditor(sp, path, objName, nameof(Model.DocumentServiceConfiguration.ImportedAction));
+            if (!cfg.IsExportEnabled)
+                return;
+            AppendHeader(sp, MobileHost.Translator["Document.ExportedAction"], "Header");
+            AppendActionEditor(sp, path, objName, nameof(Model.DocumentServiceConfiguration.ExportedAction));
+            AppendHeader(sp, MobileHost.Translator["Document.ExportFailureAction"], "Header");
+            AppendActionEditor(sp, path, objName, nameof(Model.DocumentServiceConfiguration.ExportFailureAction));
         }
 
         private Xamarin.Forms.View BuildPaymentServiceConfiguration(Model.PaymentServiceConfiguration cfg)

@@ -93,7 +93,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 			// The content border is built for every view type. It only gets a title row above it
 			// when a click action was chosen.
-			Border tbBorder = new Border { HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Fill }; View vContent = await vdDesigner.BuildViewAsync(); tbBorder.Content = vContent;
+			Border tbBorder = new Border { HorizontalOptions = LayoutOptions.Fill, VerticalOptions = LayoutOptions.Fill }; View vContent = await vdDesigner.InitializeVisualAsync(); tbBorder.Content = vContent;
 
 			if(click != null)
 			{
@@ -135,7 +135,7 @@ namespace Evdanex.AppStudio.Client.Designer
 						// never holds the stale view alongside the new one.
 						mobileBorder.Content = null;
 						Border tbReload = mobileBorder;
-						View vReload = await lviewDesigner.BuildViewAsync();
+						View vReload = await lviewDesigner.InitializeVisualAsync();
 						tbReload.Content = vReload;
 
 						// When the style supplies no background, the color is reset, otherwise the

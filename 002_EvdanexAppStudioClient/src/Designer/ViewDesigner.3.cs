@@ -114,6 +114,15 @@ namespace Evdanex.AppStudio.Client.Designer
 
                 StackLayout spPayment = new StackLayout() { Orientation = StackOrientation.Vertical };
                 MobileObject objPayment = DesignedApplication.GetObject(objName);
+                View GetPaymentView() => spPayment;
+                // The items and the notification are read from the object at the end of their
+                // relation from the payment object, or from the payment object itself.
+                MobileObject GetRelatedObject(string relation)
+                {
+                    var name = relation == null ? objName : objPayment?.GetNavigationPath(relation)?.GetFinalObjectInfo()?.Name;
+                    return name == null ? null : DesignedApplication.GetObject(name, false);
+                }
+                List<string> GetNames(MobileObject o, Func<MobileObjectProperty, bool> isOfType) => o.Properties.Where(isOfType).Select(prop => prop.Name).ToList();
 
                 // polaText is reused here for the payment object's text properties, so from this
                 // point the Link picker lists fields of the payment object rather than of the
@@ -222,6 +231,26 @@ namespace Evdanex.AppStudio.Client.Designer
                 if (IsPaymentGateway(PaymentGateway.Mucke, PaymentGateway.PayU))
                 {
                     StackLayout spPaymentItems = new StackLayout() { Orientation = StackOrientation.Vertical };
+                    void OnItemsRelationChanged(object relation) => FillPaymentItems();
+                    void FillPaymentItems()
+                    {
+                        spPaymentItems.Children.Clear();
+                        var po = GetRelatedObject(payment.ItemsRelation);
+                        if (po == null)
+                            return;
+                        var c = cfg.Items;
+                        var texts = GetNames(po, prop => prop.Type == MobileObjectType.Text);
+                        var amounts = GetNames(po, prop => prop.IsRealNumber);
+                        this.AppendPickerEditor(spPaymentItems, c, nameof(c.Name), texts, nameof(c.Name));
+                        this.AppendPickerEditor(spPaymentItems, c, nameof(c.Description), texts, nameof(c.Description));
+                        this.AppendPickerEditor(spPaymentItems, c, nameof(c.Amount), amounts, "Payment.Item.Amount");
+                        this.AppendParameterEditor(spPaymentItems, c.Unit, po.Name, "Property.UnitName", new[] { MobileObjectType.Text });
+                        this.AppendPickerEditor(spPaymentItems, c, nameof(c.UnitPrice), amounts, "Payment.Item.UnitPrice");
+                        // The letters are offered as sample VAT ids.
+                        this.AppendParameterEditor(spPaymentItems, c.VatId, po.Name, "Payment.Item.VatId", new[] { "A", "B", "C", "D", "E", "F", "G" }, null, new[] { MobileObjectType.Text, MobileObjectType.Double, MobileObjectType.Integer });
+                        this.AppendParameterEditor(spPaymentItems, c.Vat, po.Name, "Payment.Item.Vat", new[] { MobileObjectType.Text, MobileObjectType.Double, MobileObjectType.Integer, MobileObjectType.Decimal });
+                        FillPaymentDiscountSurcharge(spPaymentItems, c.DiscountSurcharge, po.Name);
+                    }
                     FillPaymentItems();
                     if (objPayment != null)
                     {
@@ -238,6 +267,34 @@ namespace Evdanex.AppStudio.Client.Designer
                 // Notification settings are built for every gateway, unlike the item section,
                 // which only Mucke and PayU get.
                 StackLayout spPaymentNotification = new StackLayout() { Orientation = StackOrientation.Vertical };
+                void OnNotificationRelationChanged(object relation) => FillPaymentNotification();
+                void FillPaymentNotification()
+                {
+                    spPaymentNotification.Children.Clear();
+                    var po = GetRelatedObject(payment.NotificationRelation);
+                    if (po == null)
+                        return;
+                    var n = cfg.PaymentNotification;
+                    var texts = GetNames(po, prop => prop.Type == MobileObjectType.Text);
+                    var numbers = GetNames(po, prop => prop.IsIntegerNumber);
+                    var amounts = GetNames(po, prop => prop.IsRealNumber);
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.ConfigurationId), texts, "Payment.ConfigurationId");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.AccountId), texts, IsPaymentGateway(PaymentGateway.Mucke) ? "Payment.CashRegisterId" : "AccountId");
+                    // Transaction ids are kept as text or as integers.
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.TransactionId), texts.Union(numbers), IsPaymentGateway(PaymentGateway.Mucke) ? "Payment.ReceiptNumber" : "Payment.TransactionId");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Date), GetNames(po, prop => prop.Type == MobileObjectType.Date || prop.Type == MobileObjectType.DateTime), "Payment.Date");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Type), numbers, "Payment.Type");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Status), numbers, "Payment.Status");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Amount), amounts, "Payment.Amount");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Currency), texts, "Property.UnitType.Currency");
+                    this.AppendPickerEditor(spPaymentNotification, n, nameof(n.Description), texts, "Payment.Description");
+                    if (IsPaymentGateway(PaymentGateway.Mucke))
+                    {
+                        this.AppendPickerEditor(spPaymentNotification, n, nameof(n.FormType), numbers, "Payment.FormType");
+                        this.AppendPickerEditor(spPaymentNotification, n, nameof(n.FormName), texts, "Payment.FormName");
+                    }
+                    this.AppendBooleanEditor(spPaymentNotification, n, nameof(n.AllowImportNotRelated), "Payment.Notification.AllowImportNotRelated");
+                }
                 FillPaymentNotification();
                 if (objPayment != null)
                 {
@@ -248,6 +305,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 spPayment.Children.Add(spPaymentNotification);
             }
         }
+
+        /// <summary>
+        /// Whether a property of the payment object can hold the id of a payment service
+        /// configuration (ids are texts), so the payment can name its gateway configuration.
+        /// </summary>
+        private static bool IsGatewayConfigurationProperty(MobileObjectProperty prop) => prop.Type == MobileObjectType.Text;
 
         /// <summary>
         /// Adds the discount or surcharge editors for a Mucke payment; each field may be bound to a
@@ -294,7 +357,7 @@ namespace Evdanex.AppStudio.Client.Designer
             {
                 // The preview shares this designer's data item so it renders with the same sample
                 // data.
-                result = await new ViewDesigner(MobileHost) { IsPreview = true, MobileObject = objDesigned, MobileObjectView = movDesigned, DataItem = DataItem }.BuildViewAsync();
+                result = await new ViewDesigner(MobileHost) { IsPreview = true, MobileObject = objDesigned, MobileObjectView = movDesigned, DataItem = DataItem }.InitializeVisualAsync();
             }
             return result;
         }

@@ -66,11 +66,11 @@ namespace Evdanex.AppStudio.Client.Designer
                         var diAction = await objSettings.CreateDataItemAsync(false, DesignedHost);
 
                         var fn1 = await MobileHost.Task.InputDialogAsync(MobileHost.Translator["Dialog.NewParametersView"],
-                        MobileHost.Translator["!Menu.Add"], null, false, MobileObjectType.ParameterView);
+                        MobileHost.Translator["!Menu.Add"], null, false, MobileObjectType.Text);
                         // A cancelled or empty name aborts without changes.
                         if (String.IsNullOrEmpty(fn1))
                             return;
-                        var vs = await diAction.GetViewAsync(MobileObjectViewType.Parameters, MobileParametersSettings.GetParametersFullViewName(baseItem, objectName, fn1), null);
+                        var vs = await diAction.GetViewAsync(MobileObjectViewType.Edit, MobileParametersSettings.GetParametersFullViewName(baseItem, objectName, fn1), null);
 
                         // The view is created only when no parameters view with that full name
                         // exists. Otherwise the user is told it already exists.
@@ -489,6 +489,21 @@ namespace Evdanex.AppStudio.Client.Designer
                     "ViewHint.GridLayoutHint", (sl, gl) => UpdateFrameContents(fe, vi), true, false);
         }
 
+
+        /// <summary>
+        /// Puts the frame of an item of the design grid in the cell and span its grid hint names;
+        /// the design grid keeps its first row and column for the ruler.
+        /// </summary>
+        private static void UpdateFrameContents(View fe, ViewItem vi)
+        {
+            var glh = vi.GetViewHint<GridLayoutHint>(false);
+            if (fe == null || glh == null)
+                return;
+            Grid.SetColumn(fe, glh.Column + 1);
+            Grid.SetRow(fe, glh.Row + 1);
+            Grid.SetColumnSpan(fe, Math.Max(1, glh.ColumnSpan));
+            Grid.SetRowSpan(fe, Math.Max(1, glh.RowSpan));
+        }
 
         internal void AppendHeader(Client.Designer.ViewModels.DesignerSettingsViewFragment dsvf, HeaderedViewItem hvi)
         {
