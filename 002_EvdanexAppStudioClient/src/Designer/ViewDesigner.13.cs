@@ -14,7 +14,7 @@ namespace Evdanex.AppStudio.Client.Designer
 	{
 		void AppendUserRoleConfiguration(SmartGrid vContent)
 		{
-			var app = MobileHost.Application;
+			var app = DesignedApplication;
 
 			// wrapper
 			UserRoleConfiguration getConfigUR()
@@ -62,7 +62,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 		void AppendRoleConfiguration(SmartGrid vContent)
 		{
-			var app = MobileHost.Application;
+			var app = DesignedApplication;
 
 			// wrapper
 			RoleConfiguration getConfigR()
@@ -104,7 +104,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			Action actionBeforeDelete = null)
 			where T : IConfigurationWithQuery, new()
 		{
-			var app = MobileHost.Application;
+			var app = DesignedApplication;
 
 			void buildRow()
 			{

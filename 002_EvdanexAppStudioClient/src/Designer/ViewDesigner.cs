@@ -7,6 +7,7 @@ using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
@@ -51,6 +52,7 @@ namespace Evdanex.AppStudio.Client.Designer
         };
 
 
+#if OTHER_VERSION // another version of the authentication screen: it registers its parts in the designer's view-definition tree and data tree (RegisterViewDefinitionTreeNode, DataTreeContainerView, UpdateContentViewLazily, gPermissions) and links the user template through MobileApplication.RemoveUserTemplateLink/LinkUserObject, none of which this tree has; the BuildContentAuthenticationAsync below is built
         private async Task<View> BuildContentAuthenticationAsync(MobileApplication app, DataItem di)
         {
             var tc = new TabControl(MobileHost, new Client.Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, false, ItemLocation.Top, MobileStyleText.TextAlignmentEnum.Left);
@@ -199,7 +201,9 @@ namespace Evdanex.AppStudio.Client.Designer
             }
             return tc;
         }       
+#endif
 
+#if OTHER_VERSION // another version of the user binding: GetProperties(action, ...) and BuildConfigurationWithQuery exist nowhere in this tree
         private View BuildUserConfigurationView(MobileApplication app)
         {
             return BuildConfigurationWithQuery(
@@ -304,7 +308,9 @@ namespace Evdanex.AppStudio.Client.Designer
                     }
                 });
         }
+#endif
 
+#if OTHER_VERSION // another version of the user-role binding, built on BuildConfigurationWithQuery; AppendUserRoleConfiguration (ViewDesigner.13) is this version's
         private View BuildUserRoleConfigurationView(MobileApplication app)
         {
             return BuildConfigurationWithQuery(
@@ -319,7 +325,9 @@ namespace Evdanex.AppStudio.Client.Designer
                     AppendParameterEditor(sp, config.Query.ObjectName, "Obj.Name", tidMustBeValid: "Identification.Error");
                 });
         }
+#endif
 
+#if OTHER_VERSION // another version of the role binding: RoleConfiguration.Id/IsAdmin and GetProperties(action, ...) exist nowhere here; AppendRoleConfiguration (ViewDesigner.13) is this version's
         private View BuildRoleConfigurationView(MobileApplication app)
         {
             return BuildConfigurationWithQuery(
@@ -343,7 +351,9 @@ namespace Evdanex.AppStudio.Client.Designer
                 },
                 null);
         }
+#endif
 
+#if OTHER_VERSION // another version of the configuration panel: it reports to the designer's tool windows and view-definition tree (UpdateToolWindows, RegisterViewDefinitionTreeNodes) and styles its buttons through ButtonStyle, Button.ImageIsPrivate and GetLabelStyle(FontStyles), none of which this tree has; AppendConfigurationRow (ViewDesigner.13) is this version's
         /// <summary>
         /// Shows an Add button while the config is null. Otherwise it shows a header with refresh
         /// and delete buttons followed by the editors that fillView adds. Every action rebuilds the
@@ -436,6 +446,74 @@ namespace Evdanex.AppStudio.Client.Designer
             // The first build. Later builds happen only from the Add, refresh and delete handlers.
             recreate_fillView();
             return vContent;
+        }
+#endif
+
+        /// <summary>
+        /// The designed application's "Authentication" view: on the first tab the log-on,
+        /// password-recovery and registration options with their messages and the buttons that
+        /// preview those views; then the bindings of users, of users' roles and of roles to
+        /// objects of the application (each built by AppendConfigurationRow).
+        /// </summary>
+        private async Task<View> BuildContentAuthenticationAsync(MobileApplication app, IHasDataItem hdi)
+        {
+            var di = (DataItem)hdi;
+            var lc = app.LogOnConfiguration;
+            var tc = new TabControl(MobileHost, new Client.Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, false, ItemLocation.Top, MobileStyleText.TextAlignmentEnum.Left);
+            var sp = new StackLayout { Orientation = StackOrientation.Vertical };
+            Task<View> button(string menuName, string tid) => Client.Views.DynamicView.Section.BuildItemViewAsync(di, new ViewItemButton { MenuName = menuName, tidDisplayName = tid }, MobileObjectViewType.View);
+            sp.Children.Add(await button("ShowLogOnView", "Button.ShowLogOnView"));
+            sp.Children.Add(await button("ShowReLogOnView", "Button.ShowReLogOnView"));
+            // Each group's settings sit indented under its switch and are enabled while it is on.
+            async Task<StackLayout> group(string propertyName, string menuName, string tidButton)
+            {
+                var panel = new StackLayout { Orientation = StackOrientation.Vertical };
+                var cb = AppendBooleanEditor(sp, lc, propertyName, propertyName, designTime: false);
+                sp.Children.Add(CreateViewIndent(panel));
+                panel.Children.Add(await button(menuName, tidButton));
+                panel.IsEnabled = cb.IsChecked == true;
+                cb.WhenStateChanged.Subscribe(v => panel.IsEnabled = v == true).Stick(panel);
+                return panel;
+            }
+            await group(nameof(lc.IsWelcomeVisible), "ShowWelcomeView", "Button.ShowWelcomeView");
+            var pRecovery = await group(nameof(lc.IsPasswordRecoveryAllowed), "ShowPasswordRecoveryView", "Button.ShowIsPasswordRecoveryAllowedView");
+            AppendTidEditor(pRecovery, lc, nameof(lc.tidPasswordRecoveryMessageSubject), "!Message.Subject", null);
+            AppendTidEditor(pRecovery, lc, nameof(lc.tidPasswordRecoveryMessageBody), "!Message.Body(app,user,password)", null);
+            AppendTidEditor(pRecovery, lc, nameof(lc.tidPasswordRecoveryConfirmation), "!Confirmation", null);
+            sp.Children.Add(await button("UserTemplate", "Button.UserTemplate"));
+            var pRegistration = await group(nameof(lc.IsRegistrationAllowed), "ShowRegistrationView", "Button.ShowIsRegistrationAllowedView");
+            AppendBooleanEditor(pRegistration, lc, nameof(lc.AutoLogonAfterRegistration), nameof(lc.AutoLogonAfterRegistration), designTime: false);
+            AppendBooleanEditor(pRegistration, lc, nameof(lc.UserMustChangePasswordAfterRegistration), nameof(lc.UserMustChangePasswordAfterRegistration), designTime: false);
+            AppendBooleanEditor(pRegistration, lc, nameof(lc.EmailMustBeUniqueAtRegistration), nameof(lc.EmailMustBeUniqueAtRegistration), designTime: false);
+            AppendTidEditor(pRegistration, lc, nameof(lc.tidRegistrationMessageSubject), "!Message.Subject", null);
+            AppendTidEditor(pRegistration, lc, nameof(lc.tidRegistrationMessageBody), "!Message.Body(app,user,password)", null);
+            AppendTidEditor(pRegistration, lc, nameof(lc.tidRegistrationConfirmation), "!Confirmation", null);
+            AppendTidEditor(pRegistration, lc, nameof(lc.tidErrorUserExists), null, MobileHost.Translator["Message{tid}", new object[] { MobileHost.Translator["!Error.User.Exists"] }]);
+            AppendTidEditor(pRegistration, lc, nameof(lc.tidErrorEmailExists), null, MobileHost.Translator["Message{tid}", new object[] { MobileHost.Translator["!Error.Email.Exists"] }]);
+
+            var gUser = new SmartGrid();
+            AppendConfigurationRow(gUser, () => lc.User, c => lc.User = c, s =>
+            {
+                var config = lc.User;
+                var objName = config.Query.ObjectName;
+                var names = app.GetObject(objName, false)?.Properties.Select(p => p.Name).ToList() ?? new List<string>();
+                AppendPickerEditor(s, config, nameof(config.Id), names, path: "Obj.User.Id", required: true);
+                AppendPickerEditor(s, config, nameof(config.Name), names, path: "Obj.User.Name", required: true);
+                AppendPickerEditor(s, config, nameof(config.PasswordHash), names, path: "Obj.User.PasswordHash", required: true);
+                AppendParameterEditor(s, config.FullName, objName, "Obj.User.FullName", new[] { MobileObjectType.Text });
+                AppendParameterEditor(s, config.Email, objName, nameof(config.Email), new[] { MobileObjectType.Text });
+                AppendParameterEditor(s, config.IsEnabled, objName, "Obj.User.IsEnabled", new[] { MobileObjectType.Boolean });
+                AppendParameterEditor(s, config.Roles, objName, "Obj.User.Roles", new[] { MobileObjectType.Text });
+            });
+            var gUserRole = new SmartGrid();
+            AppendUserRoleConfiguration(gUserRole);
+            var gRole = new SmartGrid();
+            AppendRoleConfiguration(gRole);
+            tc.Items.Add(new TabItem { Header = MobileHost.Translator["Tab.General"], Content = () => sp });
+            tc.Items.Add(new TabItem { Header = MobileHost.Translator["Tab.UserConfiguration"], Content = () => gUser });
+            tc.Items.Add(new TabItem { Header = MobileHost.Translator["Tab.UserRoleConfiguration"], Content = () => gUserRole });
+            tc.Items.Add(new TabItem { Header = MobileHost.Translator["Tab.RoleConfiguration"], Content = () => gRole });
+            return tc;
         }
 
         internal DesignerSettingsViewFragment GetDesignerSettingsViewFragment()
