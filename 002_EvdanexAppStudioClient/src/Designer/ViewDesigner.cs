@@ -455,9 +455,8 @@ namespace Evdanex.AppStudio.Client.Designer
         /// preview those views; then the bindings of users, of users' roles and of roles to
         /// objects of the application (each built by AppendConfigurationRow).
         /// </summary>
-        private async Task<View> BuildContentAuthenticationAsync(MobileApplication app, IHasDataItem hdi)
+        private async Task<View> BuildContentAuthenticationAsync(MobileApplication app, DataItem di)
         {
-            var di = (DataItem)hdi;
             var lc = app.LogOnConfiguration;
             var tc = new TabControl(MobileHost, new Client.Views.Common.LayoutSettings.ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, false, ItemLocation.Top, MobileStyleText.TextAlignmentEnum.Left);
             var sp = new StackLayout { Orientation = StackOrientation.Vertical };
