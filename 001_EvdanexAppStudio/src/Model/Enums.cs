@@ -705,6 +705,11 @@ namespace Evdanex.AppStudio.Model
         CollectionHeader,
         [EnumMember]
         Progress,
+        // Report and pivot-table views, which the design view heads with their object's name.
+        [EnumMember]
+        ReportView,
+        [EnumMember]
+        PivotView,
     }
 
     /// <summary>

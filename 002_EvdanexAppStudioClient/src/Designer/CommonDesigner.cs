@@ -953,6 +953,101 @@ namespace Evdanex.AppStudio.Client.Designer
         // @@ vd9 (integrator removes this line)
 
         // @@ vdcore (integrator removes this line)
+        #region MADS navigation
+
+        /// <summary>
+        /// Opens the designer record ("MADS:ObjectView") of a view of the designed object
+        /// <paramref name="objectName"/>, in the designer view <paramref name="viewName"/> (e.g.
+        /// "Condition"), or in its default view when null.
+        /// </summary>
+        public static async Task NavigateToMADSAsync(MobileHost mh, MobileObjectView mov, string objectName, string viewName = null)
+        {
+            try
+            {
+                var ds = GetDesignerService(mh);
+                var obj = ds?.DesignedApplication.GetObject(objectName, false);
+                if (obj == null || mov == null)
+                    return;
+                var di = await ds.Factory.ConvertToDataItemAsync(mov, obj).ConfigureAwait(false);
+                mh.Task.NavigateToDataItem(di, viewName);
+            }
+            catch (Exception e)
+            {
+                mh.Task.ShowException(e);
+            }
+        }
+
+        public Task NavigateToMADSAsync(MobileObjectView mov, string objectName, string viewName = null)
+            => NavigateToMADSAsync(MobileHost, mov, objectName, viewName);
+
+        /// <summary>
+        /// Opens the designer record ("MADS:ObjectProperty") of a property (a filter property when
+        /// <paramref name="isFilter"/>) of the designed object <paramref name="objectName"/>, in
+        /// the designer view <paramref name="viewName"/> (e.g. "Dictionary", a "System.Dynamic:" view).
+        /// </summary>
+        public async Task NavigateToMADSAsync(string objectName, MobileObjectProperty property, bool isFilter, string viewName)
+        {
+            try
+            {
+                if (property == null)
+                    return;
+                var di = await DesignerService.Factory.ConvertToDataItemAsync(property, objectName, isFilter).ConfigureAwait(false);
+                MobileHost.Task.NavigateToDataItem(di, viewName);
+            }
+            catch (Exception e)
+            {
+                MobileHost.Task.ShowException(e);
+            }
+        }
+
+        #endregion
+
+        /// <summary>
+        /// The header text of an item shown with a header; while none is set, the placeholder
+        /// shows the header the item takes by default (its caption or name).
+        /// </summary>
+        public View AppendHeader(Layout<View> parent, HeaderedViewItem hvi)
+        {
+            var tidDefault = string.IsNullOrEmpty(hvi.tidHeader) ? hvi.GetTidHeader() : null;
+            return AppendTidEditor(parent, hvi, nameof(ViewItem.tidHeader), "Property.ViewItem.Header", tidDefault == null ? null : DesignedTranslate(tidDefault));
+        }
+
+        /// <summary>
+        /// The scripts of the designed application (of the object <paramref name="objectName"/>
+        /// when given) that are not system events, each as a script row, and a box that names a
+        /// new script and adds its row; the script is stored once it is edited in its designer.
+        /// </summary>
+        public async Task AppendDesignerSettings_CustomScript(Layout<View> parent, string objectName = null)
+        {
+            var actions = objectName == null ? DesignedApplication.Actions : DesignedApplication.GetObject(objectName, false)?.Actions;
+            if (actions == null)
+                return;
+            var sl = NewStackLayout();
+            var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+            var tb = new Entry { Placeholder = MobileHost.Translator["Script.New"], HorizontalOptions = LayoutOptions.FillAndExpand };
+            var bAdd = new MobileButton
+            {
+                SystemImage = SystemImage.Add,
+                IsSquare = true,
+                VerticalOptions = LayoutOptions.Center,
+                Command = DelegateCommand.CreateWeak(async _ =>
+                {
+                    var name = tb.Text?.Trim();
+                    if (string.IsNullOrEmpty(name))
+                        return;
+                    tb.Text = null;
+                    await AppendActionEditorAsync(sl, name, objectName);
+                }),
+            };
+            RegisterEditor(tb);
+            RegisterEditor(bAdd);
+            row.Children.Add(tb);
+            row.Children.Add(bAdd);
+            parent?.Children.Add(sl);
+            parent?.Children.Add(row);
+            foreach (var name in actions.Keys.Where(n => !n.StartsWith("System.")).OrderBy(n => n).ToList())
+                await AppendActionEditorAsync(sl, name, objectName);
+        }
 
         // @@ vd6 (integrator removes this line)
 
