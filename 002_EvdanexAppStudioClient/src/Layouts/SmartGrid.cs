@@ -1036,6 +1036,15 @@ namespace Evdanex.AppStudio.Client.Layouts
             }
         }
 
+        /// <summary>
+        /// Empties the grid of its children; the row and column definitions stay, so the grid can
+        /// be filled again in the same tracks.
+        /// </summary>
+        public void Clear()
+        {
+            Children.Clear();
+        }
+
         public static void SetRow(View view, int row) => Grid.SetRow(view, row);
         public static void SetColumn(View view, int column) => Grid.SetColumn(view, column);
 

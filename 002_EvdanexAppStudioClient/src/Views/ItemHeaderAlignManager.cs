@@ -22,7 +22,7 @@ namespace Evdanex.AppStudio.Client.Views
             public int Column { get; set; }
         }
 
-        readonly Dictionary<ViewItemData, CacheItem> _cache = new Dictionary<ViewItemData, CacheItem>();
+        readonly Dictionary<object, CacheItem> _cache = new Dictionary<object, CacheItem>();
 
         /// <summary>
         /// Only grows: a header shrinking never lowers a column's minimum width.
@@ -42,7 +42,16 @@ namespace Evdanex.AppStudio.Client.Views
             // Headers without a GridLayoutHint are grouped under column 0.
             var column = vid.GetViewHint<GridLayoutHint>(false)?.Column ?? 0;
 
-            if (_cache.TryGetValue(vid, out var cacheItem))
+            RegisterHeader(vid, header, column);
+        }
+
+        /// <summary>
+        /// Registers the header of the item known by key (a ViewItemData, or the port of an item
+        /// that is not a data item) in the given grid column.
+        /// </summary>
+        internal void RegisterHeader(object key, View header, int column)
+        {
+            if (_cache.TryGetValue(key, out var cacheItem))
             {
                 // Re-registering the same view in the same column is ignored, avoiding duplicate
                 // size subscriptions.
@@ -50,7 +59,7 @@ namespace Evdanex.AppStudio.Client.Views
                     return;
             }
 
-            _cache[vid] = new CacheItem
+            _cache[key] = new CacheItem
             {
                 View = header,
                 Column = column
@@ -94,6 +103,17 @@ namespace Evdanex.AppStudio.Client.Views
 
             // Counts the header's current width immediately, without waiting for a size change.
             onSizeChanged(header);
+        }
+
+        /// <summary>
+        /// The header of an item other than a data item must join the alignment when it sits
+        /// beside the item (left or right), the headers DataBox aligns; headers above or below an
+        /// item keep their own width. The item's view then goes through an ItemHeaderAlignPort.
+        /// </summary>
+        public bool Must(ViewItem vi)
+        {
+            var location = vi?.GetViewHint<HeaderViewHint>()?.Location;
+            return location == HeaderLocation.Left || location == HeaderLocation.Right;
         }
     }
 }

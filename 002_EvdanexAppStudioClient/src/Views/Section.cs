@@ -104,7 +104,7 @@ namespace Evdanex.AppStudio.Client.Views
             {
                 try
                 {
-                    Content = await BuildSectionAsync();
+                    Content = await BuildSectionViewAsync();
                 }
                 catch (Exception exc)
                 {
@@ -114,6 +114,7 @@ namespace Evdanex.AppStudio.Client.Views
                 }
             }
 
+#if OTHER_VERSION // another version's section frame: ViewSection.EditCommand/HasHead/Actions*, SmartScroll, MobileLabel, GridView; this version builds with BuildSectionViewAsync
             async Task<View> BuildSectionAsync()
             {
                 //
@@ -674,6 +675,7 @@ namespace Evdanex.AppStudio.Client.Views
 
                 return gRoot;
             }
+#endif
         }
     }
 }
