@@ -26,9 +26,11 @@ namespace Evdanex.AppStudio.Client.Views
     {
         public partial class Section : SmartContentView, IViewSection
         {
+#if OTHER_VERSION // the style class names only BuildSectionAsync (another version) uses
             // The style class names: inside the view, the inherited Style property would hide the
             // file's alias of the same name.
             private new abstract class Style : Evdanex.AppStudio.Client.Resources.Style { }
+#endif
             #region Members
 
             readonly DataItem _di;
