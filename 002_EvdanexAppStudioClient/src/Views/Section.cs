@@ -26,9 +26,11 @@ namespace Evdanex.AppStudio.Client.Views
     {
         public partial class Section : SmartContentView, IViewSection
         {
+#if OTHER_VERSION // the style class names only BuildSectionAsync (another version) uses
             // The style class names: inside the view, the inherited Style property would hide the
             // file's alias of the same name.
             private new abstract class Style : Evdanex.AppStudio.Client.Resources.Style { }
+#endif
             #region Members
 
             readonly DataItem _di;
@@ -104,7 +106,7 @@ namespace Evdanex.AppStudio.Client.Views
             {
                 try
                 {
-                    Content = await BuildSectionAsync();
+                    Content = await BuildSectionViewAsync();
                 }
                 catch (Exception exc)
                 {
@@ -114,6 +116,7 @@ namespace Evdanex.AppStudio.Client.Views
                 }
             }
 
+#if OTHER_VERSION // another version's section frame: ViewSection.EditCommand/HasHead/Actions*, SmartScroll, MobileLabel, GridView; this version builds with BuildSectionViewAsync
             async Task<View> BuildSectionAsync()
             {
                 //
@@ -674,6 +677,7 @@ namespace Evdanex.AppStudio.Client.Views
 
                 return gRoot;
             }
+#endif
         }
     }
 }
