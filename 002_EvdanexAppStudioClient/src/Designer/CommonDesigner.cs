@@ -956,6 +956,28 @@ namespace Evdanex.AppStudio.Client.Designer
 
         // @@ vd6 (integrator removes this line)
 
+        /// <summary>
+        /// The list-view element of anything that holds list views (an object, a navigation path,
+        /// a reference): a picker of its default list view among its own list views, highlighted
+        /// while it has none. It is refilled whenever <paramref name="dhc"/> (may be null) is
+        /// invalidated.
+        /// </summary>
+        public View BuildDesignerForObject_ViewList_ListView(IListViewsCollection lvc, Client.Designer.ViewModels.DesignerHeaderCollection dhc)
+        {
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            void refresh()
+            {
+                sl.Children.Clear();
+                AppendPickerEditor(sl, lvc, nameof(IListViewsCollection.DefaultListViewName),
+                    lvc.ListViews.Select(lv => lv.Name).Where(n => n != null), "Property.DefaultListViewName");
+            }
+            refresh();
+            if (dhc != null)
+                dhc.Invalidated += (s, e) => refresh();
+            return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.List"], Color.WhiteSmoke,
+                lvc.ListViews.Count > 0 ? DesignerState.None : DesignerState.Highlight, sl, null, true);
+        }
+
         // @@ dsgn (integrator removes this line)
 
         // @@ section (integrator removes this line)

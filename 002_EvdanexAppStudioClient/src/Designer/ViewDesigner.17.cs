@@ -27,6 +27,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// <param name="tabbedPage">Tabbed page</param>
         /// <param name="stack">Stack</param>
         /// <param name="cfg">Payment service configuration</param>
+#if OTHER_VERSION // payment-gateway tab of another version: PaymentConfiguration.GetGatewayNames, AppendGroup, IsExpanded are found nowhere; nothing calls it
         protected virtual void AppendPaymentServiceConfigurationNotification(TabbedPage tabbedPage, StackLayout stack, PaymentServiceConfiguration cfg)
         {
             var spGateway = NewStackLayout();
@@ -43,6 +44,7 @@ namespace Evdanex.AppStudio.Client.Designer
             AppendPickerEditor(stack, cfg, "Gateway", PaymentConfiguration.GetGatewayNames(), "*", true, o => refresh(), null, true);
             tabbedPage.Children.Add(new ContentPage() { BackgroundColor = BackgroundColor, Title = MobileHost.Translator["Designer.Payment.Gateway"], Content = sp });
         }
+#endif
 
         /// <summary>
         /// Initialize payment notification and payment items of the selected gateway

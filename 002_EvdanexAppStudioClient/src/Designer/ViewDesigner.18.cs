@@ -21,7 +21,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// <returns>The new data item.</returns>
         /// <param name="obj">The mobile object, or <c>null</c>.</param>
         /// <param name="isFilter"><c>True</c> to create a filter item; otherwise <c>false</c>.</param>
-        async Task<DataItem> BuildDataItemForObject(MobileObject obj, bool isFilter)
+        internal async Task<DataItem> CreatePreviewDataItemAsync(MobileObject obj, bool isFilter = false)
         {
             var newItem = obj == null
                 ? await DesignedApplication.GetObject(MobileSystemObjectName.Any, false).CreateDataItemAsync(false, DesignedHost)
@@ -61,10 +61,10 @@ namespace Evdanex.AppStudio.Client.Designer
                             {
                                 // A property whose type has no case here keeps newValue null and
                                 // is left empty.
-                                case MobileObjectType.Integer16: case MobileObjectType.Integer32: newValue = 123; break;
-                                // Currency and Decimal both take the double 123.456, not a
+                                case MobileObjectType.Integer: case MobileObjectType.LongInteger: newValue = 123; break;
+                                // Double and Decimal both take the double 123.456, not a
                                 // decimal.
-                                case MobileObjectType.Currency: case MobileObjectType.Decimal: newValue = 123.456; break;
+                                case MobileObjectType.Double: case MobileObjectType.Decimal: newValue = 123.456; break;
                                 case MobileObjectType.Boolean: newValue = true; break;
                                 // Text fields show their own metadata name, so each sample value
                                 // tells which field it fills.
