@@ -698,6 +698,9 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // A calendar view; the designer draws its header with the date picker and its buttons.
+        [EnumMember]
+        Calendar,
     }
 
     /// <summary>

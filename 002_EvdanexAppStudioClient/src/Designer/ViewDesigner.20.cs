@@ -55,21 +55,23 @@ namespace Evdanex.AppStudio.Client.Designer
                 if (moDesigner.QuickFindPropertyNames.Contains((await qp.GetStringAsync("Name"))))
                     await dpQuickFind.AddReferenceToDataItemAsync(qp);
             }
-            // The closure captures dpQuickFind, so the selection made in the lookup is only
-            // written back to the object when the action runs, after the dialog closes.
+            // The lookup's command writes the chosen names to the object (App's
+            // SetQuickFindProperties handler) and then runs this action, which redraws the view.
             ActionSetQuickFindProperties = () =>
             {
-                moDesigner.QuickFindProperties = dpQuickFind;
+                OnDesignViewChanged(false);
             };
             // The command action carries the object name so the system command can route the
             // result back to this object.
             MobileHost.Task.ShowLookup(dpQuickFind, MobileAction.BuildSystemCommandAction("SetQuickFindProperties", moDesigner.Name));
         }
 
+#if OTHER_VERSION // opens a TableEdit view, a view type this model does not have; nothing calls it
         public void NavigateToDesignerEdit(MobileObject moDesigner)
         {
             NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.TableEdit, null);
         }
+#endif
 
         void PrepareDesignView(MobileObjectView mov, MobileObject obj, StackLayout p)
         {
@@ -89,7 +91,7 @@ namespace Evdanex.AppStudio.Client.Designer
             ));
             // Tab panel alignment is restricted to centered or stretched.
             AppendEnumEditor(p, mov, "TabPanelAlignment", "TabPanelAlignment", "TextAlignment.", new Func<MobileStyleText.TextAlignmentEnum, bool>(
-                l => l == MobileStyleText.TextAlignmentEnum.Center || l == MobileStyleText.TextAlignmentEnum.Stretch
+                l => l == MobileStyleText.TextAlignmentEnum.Center || l == MobileStyleText.TextAlignmentEnum.Justify
             ));
         }
 
@@ -112,9 +114,9 @@ namespace Evdanex.AppStudio.Client.Designer
             ConfigureAddEditButton(b, mov.ItemSubTypeCriteria != null);
             p.Children.Add(b);
 
-            // Conversion is offered only for editable object views that are not already pivot
-            // tables, so the map is never added twice from here.
-            if (!IsReadOnly && mov.ViewType == MobileObjectViewType.ObjectView && !mov.IsPivotTable)
+            // Conversion is offered only for editable grid-row views (the ones the model converts)
+            // that are not already pivot tables, so the columns tab is never added twice from here.
+            if (!IsReadOnly && mov.ViewType == MobileObjectViewType.GridRow && !mov.IsPivotTable)
             {
                 var bConvertToPivotTable = new MobileButton()
                 {
@@ -124,7 +126,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 };
                 bConvertToPivotTable.Command = DelegateCommand.CreateWeak((d) =>
                 {
-                    AddMOPropertyMap(mov.Name, PivotTableMap.Name);
+                    mov.ConvertToPivotTable(); OnDesignViewChanged();
                 });
                 p.Children.Add(bConvertToPivotTable);
             }
@@ -150,14 +152,14 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         /// <summary>
-        /// The edit view hints apply to edit and table views, and to list views only when no edit
-        /// or table view shares their name, so that such a view's hints are not duplicated.
+        /// The edit view hints apply to edit and form views, and to list views only when no edit
+        /// or form view shares their name, so that such a view's hints are not duplicated.
         /// </summary>
         void AppendDesignerSettings_PrepareDesignView(ViewItem vi, MobileObject obj, StackLayout p, MobileObjectView mov)
         {
-            //edit views, and list views without an edit view of the same name, get the edit view hints
-            if (mov.ViewType == MobileObjectViewType.Edit || mov.ViewType == MobileObjectViewType.Table
-                || (mov.ViewType == MobileObjectViewType.List && obj.Views.FirstOrDefault(v => v.Name == mov.Name && (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.Table)) == null))
+            //edit and form views, and list views without an edit or form view of the same name, get the edit view hints
+            if (mov.ViewType == MobileObjectViewType.Edit || mov.ViewType == MobileObjectViewType.Form
+                || (mov.ViewType == MobileObjectViewType.List && obj.Views.FirstOrDefault(v => v.Name == mov.Name && (v.ViewType == MobileObjectViewType.Edit || v.ViewType == MobileObjectViewType.Form)) == null))
             {
                 ShowDesignerSettings_ViewHintSettings<EditViewHint>(p, mov.ViewHints, "ViewHint.EditViewHint", (pvh, vh) =>
                   {

@@ -163,6 +163,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		/// Adds a section whose item reloads the system list editor for the current object and
 		/// filter when refreshed.
 		/// </summary>
+#if OTHER_VERSION // loads the system list editor through another version's API: moDesigner.Object/CurrentContext, LoadDesignerEditorAsync, AppendPropertyItem, DesignerItem.Designer
 		private void AddPropertySectionSystemToolbar(DesignerSettingsViewFragment dsvf, MobileObject moDesigner) {
 			dsvf.AddPropertySection("!DesignerSettings.SystemToolbar", (p) => {
 				AppendPropertyItem("!DesignerSettings.SystemToolbar.Configure", new DesignerItem() {
@@ -175,6 +176,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 				}, null, true);
 			}, null, false);
 		}
+#endif
 
 		/// <summary>
 		/// Shows the ribbon view's buttons, skipping the five standard commands that the menu bar
@@ -337,13 +339,13 @@ namespace Evdanex.AppStudio.Client.Designer {
 				// object, so the settings panel always has a view to edit.
 				MobileObjectView mov = moDesigner.GetView(MobileObjectViewType.List, "Tile");
 				if (mov == null) mov = moDesigner.GetNewView(MobileObjectViewType.List);
-				ReInitDesignerSettings();
+				HideSettings();
 				ShowDesignerSettings_ObjectDisplayName(fe, mov, moDesigner);
 			}, false);
 		}
 		
 		private async Task<View> BuildDesignerForObject_ViewList_FilterAsync(MobileObject moDesigner) {
-			var v = GetView<FiltersViewBuilder>(moDesigner.Object, "Filter", moDesigner.CurrentContext.Filter);
+			var v = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.Filter), moDesigner);
 			// Highlighted when no filter view is returned, marking a missing filter definition.
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.Filter"], Color.WhiteSmoke, 
 			                              (v != null ? DesignerState.None : DesignerState.Highlight), v, 
@@ -355,13 +357,13 @@ namespace Evdanex.AppStudio.Client.Designer {
 		{
 			// Uses the "Tile" list view, narrowed by viewName when given; clicking opens the
 			// ListItem view designer.
-			var v = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.List, viewName);
+			var v = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.List, "Tile", viewName), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.ViewList"], Color.White, DesignerState.None,
 			                              v, () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.ListItem), false);
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileHeaderAsync(MobileObject moDesigner) {
-			var sl = GetView<ViewListBuilder>(moDesigner.Object, "TileHeader", moDesigner.CurrentContext.Filter, MobileObjectViewType.TileHeader);
+			var sl = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.TileHeader), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.TileHeader"], Color.White, DesignerState.None, 
 				sl,
 				() => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.TileHeader), 
@@ -369,14 +371,14 @@ namespace Evdanex.AppStudio.Client.Designer {
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileMaximizedAsync(MobileObject moDesigner) {
-			var _sl = GetView<ViewListBuilder>(moDesigner.Object, "TileMaximized", moDesigner.CurrentContext.Filter, MobileObjectViewType.TileMaximized);
+			var _sl = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.TileMaximized), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.TileMaximized"], Color.White, DesignerState.None, _sl, 
 				() => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.TileMaximized), 
 				false);
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileAsync(MobileObject moDesigner) {
-			var _a = GetView<ViewListBuilder>(moDesigner.Object, "Tile", moDesigner.CurrentContext.Filter, MobileObjectViewType.List);
+			var _a = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.List, "Tile") ?? moDesigner.GetNewView(MobileObjectViewType.List), moDesigner);
 			// Asks for a 5 by 8 size for the tile preview in the last row.
 			_a.HeightRequest = 5;
 			_a.WidthRequest = 8;
@@ -392,7 +394,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileMinimizedAsync(MobileObject moDesigner) {
-			var _sl = GetView<ViewListBuilder>(moDesigner.Object, "TileMinimized", moDesigner.CurrentContext.Filter, MobileObjectViewType.TileMinimized);
+			var _sl = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.TileMinimized), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.TileMinimized"], Color.White, DesignerState.None, _sl, 
 				() => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.TileMinimized), 
 				false);
@@ -431,7 +433,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 		private View BuildDesignerForObject_ViewList_Search(MobileObject moDesigner) {
 			var sl = new SmartGrid();
 			var sb = new LasSearchBar();
-			(LayoutOptions horizontalOptions, Func<VisualElement, IList<MobileSearchProperty>, VisualElement > builderMethod) = RuntimeViewListBuilder.GetSearchPropertyFilter_BuildSearchControl_Configuration(MobileHost, moDesigner.QuickFindProperties);
+			LayoutOptions horizontalOptions = LayoutOptions.Fill;
 			sb.HorizontalOptions = horizontalOptions;
 			// The placeholder lists the quick-find property names, showing which fields the search
 			// covers.
@@ -472,6 +474,49 @@ namespace Evdanex.AppStudio.Client.Designer {
 				IsSquare = true
 			};
 			return BuildViewDesignElement(MobileHost.Translator["!Order"], Color.WhiteSmoke, DesignerState.None, btn, null, false);
+		}
+
+		/// <summary>
+		/// The settings of an object's list screen, opened by the button beside its preview: the
+		/// default list view, and a button that picks the quick-find properties its search box
+		/// covers. A change invalidates <paramref name="dhc"/>, which refreshes the preview.
+		/// </summary>
+		private void BuildDesignerSetting_ViewList(MobileObject moDesigner, DesignerHeaderCollection dhc) {
+			var dsvf = new DesignerSettingsViewFragment(this);
+			dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", p => {
+				p.Children.Add(BuildDesignerForObject_ViewList_ListView(moDesigner, null));
+				p.Children.Add(new MobileButton() {
+					Text = MobileHost.Translator["!Search"],
+					SystemImage = SystemImage.Search,
+					Command = DelegateCommand.CreateWeak(_ => ConfigureQuickFind(moDesigner))
+				});
+			});
+			BuildDesignerForObject_ShowSettings(dhc, dsvf.Element, MobileHost.Translator["Object.Object"]);
+		}
+
+		/// <summary>
+		/// The line under a view name in the object designer: the names of the object's views of
+		/// the type (the pages its toolbar switches between), the unnamed one as "Default".
+		/// </summary>
+		private FormattedString BuildToolbarPagesDesignerText(MobileObject moDesigner, MobileObjectViewType vt) {
+			var fs = new FormattedString();
+			fs.Spans.Add(new Span() {
+				Text = string.Join(", ", moDesigner.Views.Where(v => v.ViewType == vt).Select(v => v.Name ?? MobileHost.Translator["Default"]))
+			});
+			return fs;
+		}
+
+		/// <summary>
+		/// Opens the title settings of the object's list view (a new one while the object has
+		/// none) from a part of the list preview (<paramref name="element"/>, named by
+		/// <paramref name="header"/>): <paramref name="show"/> gets the view and a border showing
+		/// its title; every part opens the same panel.
+		/// </summary>
+		private void GrayOutComboboxDesignerSettings_ObjectDisplayName(View element, MobileObject moDesigner, string header, Action<Border, MobileObjectView> show) {
+			var mov = moDesigner.GetView(MobileObjectViewType.List) ?? moDesigner.GetNewView(MobileObjectViewType.List);
+			var fe = new Border();
+			AppendDesignViewFromObjectName(fe, mov, moDesigner);
+			show(fe, mov);
 		}
 
 		#endregion Object Designer

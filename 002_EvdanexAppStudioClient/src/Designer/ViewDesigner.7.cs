@@ -40,25 +40,27 @@ namespace Evdanex.AppStudio.Client.Designer
                 DesignerSettingsViewFragment dsvf = new DesignerSettingsViewFragment(this);
 
                 dsvf.AddPropertySection("!DesignerSettings.Properties.Appearance", p =>
-                    ShowDesignerSettings_MobileObjectViewStyle(p, mov, obj), p => ShowDesignerSettings_MobileObjectViewStyleAdvanced(p, mov, obj), true);
-                dsvf.AddPropertySection("!DesignerSettings.Properties.SelectedTab", p => ShowDesignerSettings_MobileObjectViewSubName(p, mov, obj));
-                dsvf.AddPropertySection("!DesignerSettings.Properties.Tab", p => ShowDesignerSettings_MobileObjectViewTab(p, mov, obj));
-                dsvf.AddPropertySection("!DesignerSettings.Properties.Layout", p => ShowDesignerSettings_MobileObjectViewLayout(p, mov, obj));
+                    PrepareDesignView(mov, obj, p), p => AppendDesignerSettings_PrepareDesignView(null, obj, p, mov), true);
+                dsvf.AddPropertySection("!DesignerSettings.Properties.SelectedTab", p => AppendSelectedTabStyleEditor(p, mov));
+                dsvf.AddPropertySection("!DesignerSettings.Properties.Tab", p => AppendTabStyleEditor(p, mov));
+                dsvf.AddPropertySection("!DesignerSettings.Properties.Layout", p => AppendViewStyleLayoutEditor(p, mov));
+#if OTHER_VERSION // the system toolbar section (ViewDesigner.6) uses another version's API
                 AddPropertySectionSystemToolbar(dsvf, obj);
+#endif
 
                 // The Interactions section is offered only for views of type Filter.
                 if (mov.ViewType == MobileObjectViewType.Filter)
-                    dsvf.AddPropertySection("!DesignerSettings.Properties.Interactions", p => ShowDesignerSettings_MobileObjectViewInteractions(p, mov, obj));
+                    dsvf.AddPropertySection("!DesignerSettings.Properties.Interactions", p => AppendMenuEditor(p, mov, obj));
                 // On system objects, the Miscellaneous section appears only for named variants,
                 // that is, when SubName is not null.
                 if (!obj.IsSystem || mov.SubName != null)
-                    dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", p => ShowDesignerSettings_MobileObjectViewMiscellaneous(p, mov, obj));
+                    dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", p => _ = AppendEditorsAsync(p, obj, mov));
 
                 // The data events are built in filter mode according to the view type.
                 Boolean isFilterProperty = mov.ViewType.IsFilterType();
                 await dsvf.AddEventsAsync(
                     p => AppendDesignerSettings_ObjectEventsAsync(p, mov, obj),
-                    p => AppendDesignerSettings_DataEventsAsync(p, mov.Data, isFilterProperty));
+                    p => AppendDesignerSettings_DataEventsAsync(p, obj, isFilterProperty));
 
                 DesignerItem di = new DesignerItem() { Header = MobileHost.Translator["Object.View"] };
 
@@ -108,6 +110,29 @@ namespace Evdanex.AppStudio.Client.Designer
         {
             get;
             set;
+        }
+
+        /// <summary>
+        /// Switches the designed view between design and preview and redraws it; nothing is saved,
+        /// as the switch is no design change.
+        /// </summary>
+        internal void OnPreviewDesignView(Boolean isPreview)
+        {
+            IsPreview = isPreview;
+            OnDesignViewChanged(false);
+        }
+
+        /// <summary>Runs <paramref name="f"/> on this designer; when it throws, <paramref name="fallback"/> is returned.</summary>
+        T SafeInvoke<T>(Func<ViewDesigner, T> f, T fallback)
+        {
+            try
+            {
+                return f(this);
+            }
+            catch (Exception)
+            {
+                return fallback;
+            }
         }
 
 		private static MobileButton CreateButtonViewPreview(WeakReference<ViewDesigner> weakThis, WeakReference<ViewDesigner> weakViewDesigner, Border bView)
@@ -288,12 +313,11 @@ namespace Evdanex.AppStudio.Client.Designer
                         // A cancelled or empty name creates nothing.
                         if (!String.IsNullOrEmpty(newActionName))
                         {
-                            using (var m = new Modelizer(this.MobileHost))
+                            // The new view is a copy of movDesigned, renamed by SubName.
                             {
-                                // GetRaw makes a new view from movDesigned, which is then renamed
-                                // by SubName. The new view is added before navigating, so GetView
+                                // The new view is added before navigating, so GetView
                                 // can find it by type, name and the new SubName.
-                                var newOV = m.GetRaw(movDesigned);
+                                var newOV = movDesigned.Clone();
 
                                 newOV.SubName = newActionName;
 
@@ -433,6 +457,35 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 
         #endregion
+        /// <summary>The events of a view: the actions run when it is shown and on a right tap, keyed by its template path.</summary>
+        private async Task AppendDesignerSettings_ObjectEventsAsync(StackLayout p, MobileObjectView mov, MobileObject obj)
+        {
+            AppendHeader(p, MobileHost.Translator["Actions.View"]);
+            await AppendActionEditorAsync(p, DesignedApplication.GetTemplatePath(mov), obj.Name, nameof(MobileObjectView.ShowAction), false, false, false, true, true);
+            await AppendActionEditorAsync(p, DesignedApplication.GetTemplatePath(mov), obj.Name, nameof(MobileObjectView.RightTapAction), false, false, false, true, true);
+        }
+
+        static readonly String[] DataEventNames = { "System.GetData", "System.Deleting", "System.Deleted", "System.Undoing", "System.Undone", "System.BeforeEdit", "System.BeginEdit",
+            "System.CancelEdit", "System.Validating", "System.Saving", "System.Saved", "System.FileUploading", "System.FileOpening" };
+
+        static readonly String[] InteractiveEventNames = { "Seen", "System.View", "System.NavigatingToEdit", "System.NavigatingBack", "System.Edit", "System.Deleting", "System.Delete",
+            "System.Undo", "System.Creating", "System.Creating.Finalize", "System.Canceled", "System.Saved", "System.MoveToDay" };
+
+        /// <summary>
+        /// The events of the object a view shows: its data events, then its interactive ones (a
+        /// name may stand in both groups, as a data and as an interactive script). A filter view
+        /// edits the events of the object's filter item.
+        /// </summary>
+        private async Task AppendDesignerSettings_DataEventsAsync(StackLayout p, MobileObject obj, Boolean isFilterProperty)
+        {
+            AppendHeader(p, MobileHost.Translator["Actions.Data"]);
+            foreach (String name in DataEventNames)
+                await AppendActionEditorAsync(p, name, obj.Name, null, false, isFilterProperty, false, false, true);
+            AppendHeader(p, MobileHost.Translator["Actions.Interactive"]);
+            foreach (String name in InteractiveEventNames)
+                await AppendActionEditorAsync(p, name, obj.Name, null, true, isFilterProperty, false, false, true);
+        }
+
         private Task AppendDesignerSettings_EventsAsync(DesignerSettingsViewFragment dsvf, ViewItem vi)
         {
 			return dsvf.AddEventsAsync(
