@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Runtime.Serialization;
 using System.Threading;
@@ -120,6 +121,38 @@ namespace Evdanex.AppStudio.Model
         /// </summary>
         [DataMember]
         public virtual string StyleName { get; set; }
+
+        /// <summary>
+        /// The style names this item can be given, sorted: the styles of the application's default
+        /// theme; a navigation (ViewItemNavigation, ViewItemNavigationPath) adds the tile styles
+        /// ("Tile:" and a tile view of the MobileTile object), and a navigation path its button and
+        /// list styles and the grid styles ("Grid:" and a grid view of the object its path from
+        /// <paramref name="obj"/> leads to). <paramref name="isNew"/> is taken so the callers stand
+        /// as written: a new item is offered the same list.
+        /// </summary>
+        public List<string> GetAvailableStyles(MobileApplication app, MobileObject obj, bool isNew)
+        {
+            var names = new List<string>();
+            var theme = app?.GetDefaultTheme();
+            if (theme != null)
+                names.AddRange(theme.Styles.Keys);
+            if (this is ViewItemNavigation || this is ViewItemNavigationPath)
+            {
+                var tiles = app?.GetObject(MobileSystemObjectName.MobileTile, false);
+                if (tiles != null)
+                    names.AddRange(tiles.Views.Where(v => v.ViewType == MobileObjectViewType.Tile && v.Name != null).Select(v => MobileObjectView.DefaultView_TilePrefix + v.Name));
+            }
+            if (this is ViewItemNavigationPath vinp)
+            {
+                names.Add(ViewItemNavigationPath.ButtonStyleName);
+                names.Add(ViewItemNavigationPath.ListStyleName);
+                var finalName = obj?.GetNavigationPath(vinp.PathName)?.GetFinalObjectInfo()?.Name;
+                var final = finalName == null ? null : app?.GetObject(finalName, false);
+                if (final != null)
+                    names.AddRange(final.Views.Where(v => v.ViewType == MobileObjectViewType.GridView && v.Name != null).Select(v => MobileObjectView.DefaultView_GridPrefix + v.Name));
+            }
+            return names.Distinct().OrderBy(n => n).ToList();
+        }
 
         private List<ViewHint> _viewHints;
         [DataMember]

@@ -333,23 +333,23 @@ namespace Evdanex.AppStudio.Client.Designer
                             MoveRight = DelegateCommand.Create(
                                 _ =>
                                 {
-                                    // The index is read when the command runs, not captured once,
-                                    // so it follows the item after earlier moves.
-                                    viewSection.MoveViewItemRight(dei.ViewItemLocation.ViewItemIndex);
+                                    // The item's place is looked up when the command runs, so it
+                                    // follows the item after earlier moves.
+                                    viewSection.MoveViewItemRight(dei.ViewItem);
                                     // The change is saved before FireMetaChanged is raised, so
                                     // listeners see the persisted state.
                                     SaveChanges();
                                     FireMetaChanged();
                                 },
-                                _ => viewSection.CanMoveViewItemRight(dei.ViewItemLocation.ViewItemIndex)),
+                                canExecuteDel: _ => viewSection.CanMoveViewItemRight(dei.ViewItem)),
                             MoveLeft = DelegateCommand.Create(
                                 _ =>
                                 {
-                                    viewSection.MoveViewItemLeft(dei.ViewItemLocation.ViewItemIndex);
+                                    viewSection.MoveViewItemLeft(dei.ViewItem);
                                     SaveChanges();
                                     FireMetaChanged();
                                 },
-                                _ => viewSection.CanMoveViewItemLeft(dei.ViewItemLocation.ViewItemIndex))
+                                canExecuteDel: _ => viewSection.CanMoveViewItemLeft(dei.ViewItem))
                         };
 
                         AppendPropertySection_Position(vda, dsvf);
@@ -358,20 +358,30 @@ namespace Evdanex.AppStudio.Client.Designer
 
                 // The assignments run in order and later ones win, so a tab overrides a section,
                 // which overrides a view item.
-                getMenuMore = GetMenuMoreViewItem;
+                getMenuMore = () => CreateDesignerMenu(dei.ViewItem);
             }
 
             if (dei.ViewSection != null)
             {
-                getMenuMore = GetMenuMoreViewSection;
+                getMenuMore = () => CreateDesignerMenu(dei.ViewSection);
             }
 
             if (dei.ViewTab != null)
             {
-                getMenuMore = GetMenuMoreViewTab;
+                getMenuMore = () => CreateDesignerMenu(dei.ViewTab);
             }
 
-            ShowSettings(dei.Header, dsvf.Element, OnDesignItemChanged, dei.Preview, getMenuMore);
+            ShowSettings(dei.Header, dsvf.Element, () => OnDesignItemChanged(dei), dei.Preview, getMenuMore);
+        }
+
+        /// <summary>
+        /// A change made in the settings panel of a designed element: the element's own preview is
+        /// redrawn (its refresh action), then the designed view is rebuilt and the definition saved.
+        /// </summary>
+        void OnDesignItemChanged(DesignerItem dei)
+        {
+            dei.RefreshAction?.Invoke();
+            OnDesignViewChanged();
         }
 
         void BuildDesignerForObject_ShowSettings(
@@ -720,7 +730,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     "Style.FontSize",
                     true,
                     0,
-                    fixEmbed: pEmbed =>
+                    appendMore: pEmbed =>
                     {
                         AppendBooleanEditor(pEmbed, mst, "IsFontSizeFixed", "Style.IsFontSizeFixed", false);
                     });
@@ -812,6 +822,24 @@ namespace Evdanex.AppStudio.Client.Designer
 
                     return dVertical;
                 });
+        }
+
+        /// <summary>
+        /// The colour editor (BrushDesignBox) of a brush property. A new brush is written to the
+        /// property; a colour changed in place in the brush the property holds is saved as well.
+        /// </summary>
+        internal View AppendBrushEditor(Layout<View> p, object target, MobileBrush current, string propertyName, string tid)
+        {
+            var bdb = new Views.BrushDesignBox(MobileHost) { MobileBrush = current };
+            bdb.WhenMobileBrushChanged.Subscribe(b =>
+            {
+                if (!SetPropertyValue(target, propertyName, b))
+                    SaveChanges();
+            }).Stick(bdb);
+            RegisterEditor(bdb);
+            var v = NewPropertyEditor(tid, bdb);
+            p.Children.Add(v);
+            return v;
         }
 
         internal void AppendDesignerSettings_StylePanel_Border(Layout<View> p, MobileStyle ms)
