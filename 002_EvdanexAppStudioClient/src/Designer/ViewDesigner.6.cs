@@ -355,9 +355,9 @@ namespace Evdanex.AppStudio.Client.Designer {
 
 		internal async Task<View> BuildDesignerForObject_ViewList_ListItemAsync(MobileObject moDesigner, string viewName = null)
 		{
-			// Uses the "Tile" list view, narrowed by viewName when given; clicking opens the
+			// Uses the list view named viewName, else the "Tile" list view; clicking opens the
 			// ListItem view designer.
-			var v = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.List, "Tile", viewName), moDesigner);
+			var v = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.List, viewName ?? "Tile"), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.ViewList"], Color.White, DesignerState.None,
 			                              v, () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.ListItem), false);
 		}
