@@ -710,6 +710,9 @@ namespace Evdanex.AppStudio.Model
         ReportView,
         [EnumMember]
         PivotView,
+        // A calendar view; the designer draws its header with the date picker and its buttons.
+        [EnumMember]
+        Calendar,
     }
 
     /// <summary>
