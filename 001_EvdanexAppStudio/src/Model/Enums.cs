@@ -698,6 +698,14 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // Views whose sections the designer lays out without the grid and list layout editors:
+        // the log-in view, and the master and master-detail views.
+        [EnumMember]
+        Login,
+        [EnumMember]
+        Master,
+        [EnumMember]
+        MasterDetail,
     }
 
     /// <summary>

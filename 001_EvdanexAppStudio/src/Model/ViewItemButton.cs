@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.Serialization;
 using Evdanex.AppStudio.Runtime;
 
@@ -7,7 +8,7 @@ namespace Evdanex.AppStudio.Model
     /// A button: runs its TapAction or opens the menu MenuName.
     /// </summary>
     [DataContract]
-    public class ViewItemButton : ViewItem
+    public class ViewItemButton : ViewItem, IImageContainer
     {
         [DataMember]
         public string MenuName { get; set; }
@@ -18,6 +19,22 @@ namespace Evdanex.AppStudio.Model
 
         [DataMember]
         public string ImageName { get; set; }
+
+        /// <summary>
+        /// Where the image stands beside the text, and its size (NaN: the image's own); Spacing
+        /// is the gap between image and text.
+        /// </summary>
+        [DataMember, DefaultValue(ItemLocation.Left)]
+        public ItemLocation ImageLocation { get; set; }
+
+        [DataMember]
+        public double ImageWidth { get; set; } = double.NaN;
+
+        [DataMember]
+        public double ImageHeight { get; set; } = double.NaN;
+
+        [DataMember]
+        public double Spacing { get; set; }
 
         /// <summary>
         /// The button's image from the application; null when it has none (or, with

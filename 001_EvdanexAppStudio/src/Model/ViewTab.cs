@@ -12,7 +12,7 @@ namespace Evdanex.AppStudio.Model
 	/// </summary>
 	[DataContract]
 	[DebuggerDisplay("ViewTab: {Name}")]
-	public class ViewTab
+	public class ViewTab : IImageContainer
 	{
 		[DataMember]
 		public string Name { get; set; }

@@ -952,6 +952,13 @@ namespace Evdanex.AppStudio.Client.Designer
 
         // @@ vd9 (integrator removes this line)
 
+        /// <summary>
+        /// The editor of an item's header text (for a text item, of its text): the text of its
+        /// translation id tidHeader in the designed application's language.
+        /// </summary>
+        public View AppendHeader(Layout<View> parent, ViewItem vi)
+            => AppendTidEditor(parent, vi, nameof(ViewItem.tidHeader), "Property.ViewItem.tidHeader");
+
         // @@ vdcore (integrator removes this line)
 
         // @@ vd6 (integrator removes this line)

@@ -28,6 +28,8 @@ namespace Evdanex.AppStudio.Client.Designer
 		void AppendDesignerSettings_ContextMenu(Layouts.StackLayout p, ViewItem vi, MobileObject obj)
 		{
 			var pLimit = new Layouts.StackLayout() { Orientation = StackOrientation.Vertical };
+			// The limit applies only while a context menu is chosen.
+			void valueFit() => pLimit.IsVisible = !string.IsNullOrEmpty(vi.ContextMenuName);
 			// The menu callback reruns valueFit whenever the menu name changes, and it is also
 			// called once right after to set the starting state.
 			AppendDesignerSettings_Menu(p, vi, nameof(ViewItem.ContextMenuName), obj, "Property.ViewItem.ContextMenuName", false, _ => valueFit());
@@ -73,6 +75,7 @@ namespace Evdanex.AppStudio.Client.Designer
 		}
 
 		#region Calculation
+#if OTHER_VERSION // reads the path picker's SelectedObject as a MobileObjectProperty with a NavigationType (another picker and property API); its only caller, ViewDesigner.24, is left out
 		void ShowDesignerSettings_FillCalcAggregate(Layout<View> p, ViewItemData vi, MobileObjectProperty.PropertyCalculationDefinition pcd, Action refill = null)
 		{
 			var dataObject = GetDataObject(vi);
@@ -189,6 +192,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 			AppendNumericIntegerEditor(p, pcd, nameof(MobileObjectProperty.PropertyCalculationDefinition.AutoRefreshInterval), "Calculation.AutoRefreshInterval", true);
 		}
+#endif
 		async Task ShowDesignerSettings_FillCalcObjectAsync(Layout<View> p, ViewItemData vid, MobileObjectProperty.PropertyCalculationDefinition pcd)
 		{
 			var dataObject = GetDataObject(vid);
@@ -201,6 +205,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			var p2 = AppendBooleanEditor(p, pcd, nameof(MobileObjectProperty.PropertyCalculationDefinition.IsReactive), "Calculation.IsReactive");
 			var pProperties = new Layouts.StackLayout();
 			p.Children.Add(CreateViewIndent(pProperties));
+			void valueIsReactive() => pProperties.IsVisible = pcd.IsReactive;
 			// Stick ties the subscription to the panel p.
 			p2.WhenStateChanged
 				.Subscribe(_ => valueIsReactive())
@@ -318,6 +323,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 		#region Reference view
 
+#if OTHER_VERSION // names the view for developers through MobileHost.PlatformSpecific, opens it through MobileHost.Navigator and deletes it through DeleteView(ViewItemReference, ...), none of them in this version; the one built follows
 		internal void AppendReferencedObjectStyle(Layout<View> pRefs, ViewItemData vi, MobileObject rObj)
 		{
 			var p = new SmartGrid();
@@ -403,6 +409,72 @@ namespace Evdanex.AppStudio.Client.Designer
 				p.Children.Add(bDelete);
 			}
 			Grid.SetRow(check8, 1); p.Children.Add(check8);
+		}
+#endif
+
+		/// <summary>
+		/// The reference view the item shows a record of <paramref name="rObj"/> with: a picker of
+		/// rObj's reference views (empty: the object's default one), a check box to use it also on
+		/// the item's lists, a button that opens the view in the designer (the default one after a
+		/// confirmation) and, when the definition is editable, one that deletes the chosen view.
+		/// </summary>
+		internal void AppendReferencedObjectStyle(Layout<View> pRefs, ViewItemData vi, MobileObject rObj)
+		{
+			var p = new SmartGrid();
+			p.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(1, GridUnitType.Star) });
+			p.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+			p.ColumnDefinitions.Add(new ColumnDefinition() { Width = GridLength.Auto });
+			p.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+			p.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+
+			var o8 = Picker.CreateList(rObj.Views.Where(v => v.ViewType == MobileObjectViewType.Reference && v.SubName == null && v.Name != null).Select(v => v.Name));
+			var cbObjectReferenceName = Picker.Create(o8);
+			cbObjectReferenceName.SetSelectedValue<string>(vi.GetReferenceViewName(rObj.Name), true);
+			cbObjectReferenceName.SelectedIndexChanged += (_, __) =>
+			{
+				vi.SetReferenceViewName(cbObjectReferenceName.GetSelectedValue<string>(), rObj.Name);
+				SaveChanges();
+			};
+			RegisterEditor(cbObjectReferenceName);
+			p.Children.Add(cbObjectReferenceName);
+
+			var check8 = new CheckBox() { Text = MobileHost.Translator["Dictionary.UseThisViewOnList"], IsChecked = vi.GetUseReferenceViewOnList(rObj.Name), IsEnabled = !IsReadOnly };
+			check8.WhenStateChanged.Subscribe(selected => { vi.SetUseReferenceViewOnList(rObj.Name, selected == true); SaveChanges(); }).Stick(check8);
+			Grid.SetRow(check8, 1); p.Children.Add(check8);
+
+			var bEdit = new MobileButton() { SystemImage = SystemImage.Code, VerticalOptions = LayoutOptions.Center };
+			bEdit.Command = DelegateCommand.CreateWeak(async _ =>
+			{
+				string refViewName = cbObjectReferenceName.GetSelectedValue<string>();
+				if (refViewName == null && !await MobileHost.Task.ConfirmAsync(MobileHost.Translator["Confirm.EditDefaultReference"], MobileHost.Translator["!Menu.Edit"]))
+					return;
+				var mov = rObj.GetView(MobileObjectViewType.Reference, refViewName);
+				if (mov != null)
+					NavigateToDesignedView(mov);
+			}, true);
+			Grid.SetColumn(bEdit, 1); Grid.SetRowSpan(bEdit, 2);
+			p.Children.Add(bEdit);
+
+			if (!IsReadOnly)
+			{
+				var bDelete = new MobileButton() { SystemImage = SystemImage.Clear, VerticalOptions = LayoutOptions.Center };
+				bDelete.Command = DelegateCommand.CreateWeak(_ =>
+				{
+					var mov = rObj.GetView(MobileObjectViewType.Reference, cbObjectReferenceName.GetSelectedValue<string>());
+					if (mov?.Name == null)
+						return;
+					rObj.Views.Remove(mov);
+					// The item then shows the object's default reference view.
+					o8.RemoveAll(i => i.Value == mov.Name);
+					cbObjectReferenceName.ItemsSource = null;
+					cbObjectReferenceName.ItemsSource = o8;
+					vi.SetReferenceViewName(null, rObj.Name);
+					SaveChanges();
+				}, true);
+				Grid.SetColumn(bDelete, 2); Grid.SetRowSpan(bDelete, 2);
+				p.Children.Add(bDelete);
+			}
+			pRefs.Children.Add(p);
 		}
 
 		async void DesignReferenceView(ViewItemData vi, MobileObject rObj, bool isEdit, string sName = null)
@@ -555,5 +627,47 @@ namespace Evdanex.AppStudio.Client.Designer
 
 
 		#endregion
+
+		/// <summary>
+		/// A picker of the names of <paramref name="obj"/>'s menus (with the built-in menu names
+		/// when <paramref name="includeDefaultNames"/>) bound to a menu-name property of
+		/// <paramref name="target"/>; <paramref name="onChange"/> gets each new name.
+		/// </summary>
+		View AppendDesignerSettings_Menu(Layout<View> p, object target, string propertyName, MobileObject obj, string tid, bool includeDefaultNames = false, Action<object> onChange = null)
+		{
+			var names = obj?.MenuItems.Where(mi => mi.Name != null).Select(mi => mi.Name) ?? Enumerable.Empty<string>();
+			if (includeDefaultNames)
+				names = names.Union(MobileMenuItem.DefaultNames);
+			return AppendPickerEditor(p, target, propertyName, names.Distinct(), tid, onChange: onChange);
+		}
+
+		/// <summary>
+		/// A picker over <paramref name="items"/> showing <paramref name="getValue"/>; a choice is
+		/// passed to <paramref name="setValue"/> (<paramref name="defaultValue"/> when cleared) and
+		/// rebuilds the indented details below it with <paramref name="appendDetails"/>, which
+		/// shows the editors the chosen value needs.
+		/// </summary>
+		View AppendPickerWithDetails<T>(Layout<View> p, List<PickerItem<T>> items, Func<T> getValue, Action<T> setValue, T defaultValue, Action<Layout<View>> appendDetails)
+		{
+			var cb = Picker.Create(items);
+			cb.SetSelectedValue<T>(getValue());
+			RegisterEditor(cb);
+			var pDetails = new Layouts.StackLayout() { Orientation = StackOrientation.Vertical };
+			void fillDetails()
+			{
+				pDetails.Children.Clear();
+				appendDetails?.Invoke(pDetails);
+			}
+			cb.SelectedIndexChanged += (_, __) =>
+			{
+				setValue(cb.SelectedIndex >= 0 ? items[cb.SelectedIndex].Value : defaultValue);
+				SaveChanges();
+				fillDetails();
+			};
+			fillDetails();
+			p.Children.Add(cb);
+			p.Children.Add(CreateViewIndent(pDetails));
+			return cb;
+		}
 	}
 }

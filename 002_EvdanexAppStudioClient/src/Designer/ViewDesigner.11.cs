@@ -20,6 +20,7 @@ namespace Evdanex.AppStudio.Client.Designer
 {
 	public partial class ViewDesigner : CommonDesigner
 	{
+#if OTHER_VERSION // file item of another model: an image, embedded file content (AppendFileContentEditor), IsShared and a MIMEType enum, none of them on this version's ViewItemFile; the one built follows
 		/// <summary>
 		/// Async void handlers have no caller to observe a failure, so every failure, including one
 		/// from the events section, is reported here and not rethrown.
@@ -56,6 +57,46 @@ namespace Evdanex.AppStudio.Client.Designer
 				MobileHost.Task.ShowException(ex);
 			}
 		}
+#endif
+
+		/// <summary>
+		/// Builds the file item dialog: appearance (style, caption, whether the file's state
+		/// shows), header, layout, the file binding of the object it shows and whether files can
+		/// be added, and events. Failures are shown here, as async void has no caller to see them.
+		/// </summary>
+		private async void ShowDesignerSettings(ViewItemFile vi, DesignerItem dei)
+		{
+			try
+			{
+				DesignerSettingsViewFragment dsvf = new DesignerSettingsViewFragment(this);
+				dsvf.AddPropertySection("!DesignerSettings.Properties.Appearance", delegate (StackLayout p)
+				{
+					AppendDesignerSettings_Style(p, vi, "StyleName");
+					AppendTidEditor(p, vi, "tidDisplayName", "Property.ViewItem.tidDisplayName");
+					AppendBooleanEditor(p, vi, "IsStateVisible", "File.IsStateVisible");
+				}, delegate (StackLayout p)
+				{
+					AppendDesignerSettings_StylePanel(p, vi.Style);
+					AppendLeaveOnEditView(p, vi);
+				});
+				AppendHeader(dsvf, vi);
+				dsvf.AddLayoutPropertySection(vi, dei.Preview);
+				dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", delegate (StackLayout p)
+				{
+					AppendPickerEditor(p, vi, "BindingName", MobileObject.FileBindings.Select(fb => fb.Id), "BindingName");
+					AppendBooleanEditor(p, vi, "IsAddingAllowed", "File.IsAddingAllowed");
+				}, null, true);
+
+				await AppendDesignerSettings_EventsAsync(dsvf, vi);
+
+				ShowDesignerSettings(dsvf, dei);
+			}
+			catch (Exception ex)
+			{
+				MobileHost.Task.ShowException(ex);
+			}
+		}
+
 		private async void ShowDesignerSettings(ViewItemImage vi, DesignerItem dei)
 		{
 			try
@@ -258,7 +299,9 @@ namespace Evdanex.AppStudio.Client.Designer
 
 				dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", delegate (StackLayout p)
 				{
+#if OTHER_VERSION // ExpandedNodeAction and its enum ViewPanelActions are not in this version's ViewItemNavigationPath
 					AppendEnumEditor<ViewPanelActions>(p, vi, "ExpandedNodeAction", "Property.ViewItemNavigationPath.ExpandedNodeAction");
+#endif
 					View v = HeaderedView.Create(cb, MobileHost.Translator["Property.ViewItemNavigationPath.PathName"], Model.HeaderLocation.Left, null, "Header", null, null, null, null, true, false);
 					p.Children.Add(ShowDesignerSettings_CreateViewWithGoButtonToObject(v, fObj?.Name));
 
@@ -329,7 +372,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			AppendViewNameEditor(sl, axis, "ViewName", obj, MobileObjectViewType.Chart, "Chart.ValueViewName");
 			AppendViewNameEditor(sl, axis, "HeaderViewName", obj, MobileObjectViewType.Chart, "Chart.HeaderViewName");
 
-			MobileObjectType[] parameterTypes = new[] { MobileObjectType.BooleanParameter, MobileObjectType.NumericParameter, MobileObjectType.DateTimeParameter, MobileObjectType.StringParameter, MobileObjectType.ImageParameter };
+			MobileObjectType[] parameterTypes = new[] { MobileObjectType.Boolean, MobileObjectType.Integer, MobileObjectType.LongInteger, MobileObjectType.Double, MobileObjectType.Decimal, MobileObjectType.DateTime, MobileObjectType.Text, MobileObjectType.Image };
 
 			// Minimum, maximum and interval are parameter bindings resolved against the designer's
 			// current object, while obj names the chart's data object.
@@ -348,7 +391,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			AppendHeader(p, MobileHost.Translator[tidHeader], "Header");
 			StackLayout sl = new StackLayout();
 			p.Children.Add(CreateViewIndent(sl));
-			AppendNumericDoubleEditor(sl, lineStyle, "Size", "Style.Size", true, 0, delegate (StackLayout p2)
+			AppendNumericDoubleEditor(sl, lineStyle, "Size", "Style.Size", true, 0, delegate (Layout<View> p2)
 			{
 				AppendBrushEditor(p2, lineStyle, lineStyle.Color, "Color", "Style.Foreground");
 			});

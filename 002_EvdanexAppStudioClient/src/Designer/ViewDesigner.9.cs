@@ -85,7 +85,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     // The style names are sorted once, when the tab is built. A style added to the
                     // theme later does not appear until the tab is rebuilt.
                     var pkStyles = Picker.Create(
-                            items: theme.Styles.Keys.OrderBy(k => k).ToList()
+                            validTexts: theme.Styles.Keys.OrderBy(k => k).ToList()
                             );
                     sl.Children.Add(pkStyles);
 
@@ -116,7 +116,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     StackLayout sl = new StackLayout();
 
                     var pkButtons = Picker.Create(
-                            items: MobileMenuItem.ButtonNames.OrderBy(k => k).ToList()
+                            validTexts: MobileMenuItem.ButtonNames.OrderBy(k => k).ToList()
                             );
                     sl.Children.Add(pkButtons);
 
@@ -262,7 +262,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     DesignerSettingsViewFragment dsvf = new DesignerSettingsViewFragment(this);
 
                     dsvf.AddPropertySection("!DesignerSettings.Properties.Appearance", (p) =>
-                        AppendDesignerSettings_Style(p, vt, "StyleName", null, null, null, null, false), (p) =>
+                        AppendImageContainerEditor(p, vt), (p) =>
                             AppendDesignerSettings_StylePanel(p, vt.Style, true, true), false);
                     ShowDesignerSettings(dsvf, dei);
                 });
@@ -553,6 +553,7 @@ namespace Evdanex.AppStudio.Client.Designer
             p.Children.Add(gImage);
         }
 
+#if OTHER_VERSION // data item dialog of another model: ExpressionType structure, validators (MobileObjectValidationView, CodeService), medical context, Label/Hidden/IsWriteable items, MobilePropertyType; the one built follows
         /// <summary>
         /// Builds the data item dialog. Sections that depend on metadata are left out when the
         /// property is not found on the data object, or on its filter properties in a filter view.
@@ -723,6 +724,102 @@ namespace Evdanex.AppStudio.Client.Designer
             } catch(Exception exc) {
                 MobileHost.Task.ShowException(exc);
             }
+        }
+#endif
+
+        /// <summary>
+        /// Builds the data item dialog: appearance, header, the bound property and how its value
+        /// is shown, the parameters of an aggregate calculation, the reference settings of a
+        /// reference property, layout and events. Sections that depend on the property are left
+        /// out when the data object (its filter properties in a filter view) does not have it.
+        /// </summary>
+        private async void ShowDesignerSettings(ViewItemData vi, DesignerItem dei) {
+            try {
+                DesignerSettingsViewFragment dsvf = new DesignerSettingsViewFragment(this);
+
+                MobileObject dataObject = GetDataObject(vi);
+                bool isFilter = GetIsFilter(vi);
+                List<string> listaPól = GetAvailableDataPropertyNames(vi);
+                var metadata = (isFilter ? dataObject.FilterProperties : dataObject.Properties).FirstOrDefault(mp => mp.Name == vi.PropertyName);
+
+                dsvf.AddPropertySection("!DesignerSettings.Properties.Appearance", (p) => {
+                    AppendDesignerSettings_Style(p, vi, "StyleName");
+                    AppendImageNameEditor(p, vi, "ImageName", "Property.ViewItem.Image");
+                    AppendTidEditor(p, vi, "tidToolTip", "Property.ViewItem.tidToolTip");
+                }, (p) => {
+                    AppendDesignerSettings_StylePanel(p, vi.Style);
+                    AppendLeaveOnEditView(p, vi);
+                    AppendDesignerSettings_ContextMenu(p, vi, dataObject);
+                }, false);
+
+                AppendHeader(dsvf, vi);
+
+                dsvf.AddPropertySection("!DesignerSettings.Properties.Data", (p) => {
+                    AppendPickerEditor(p, vi, "PropertyName", listaPól, "Property.ViewItemData.PropertyName");
+                    if(metadata != null)
+                        AppendDesignerSettings_Format(p, metadata, vi, "Format", "Property.ViewItemData.Format");
+                    AppendBooleanEditor(p, vi, "IsHiddenWhenEmpty", "Property.ViewItem.IsHiddenWhenEmpty");
+                    AppendBooleanEditor(p, vi, "IsTapActionWhenEmpty", "Property.ViewItemData.IsTapActionWhenEmpty");
+                    AppendBooleanEditor(p, vi, "IsDataTextSelectionEnabled", "Property.IsTextSelectionEnabled");
+                    if(metadata != null && metadata.Type == MobileObjectType.Binary)
+                        AppendBooleanEditor(p, vi, "IsDownloadingAllowed", "Property.ViewItem.IsDownloadingAllowed");
+                }, (p) => {
+                    AppendDesignerSettings_StylePanel(p, vi.DataStyle);
+                });
+
+                // Aggregate parameters apply only to items that are not settings items, whose
+                // calculation has an aggregate path resolving to a navigation path.
+                if(!vi.IsSettings && metadata != null) {
+                    string lpn = metadata.CalculationDefinition?.AggregatePath;
+                    if(lpn != null) {
+                        var ns = MobileObject.GetNavigationPath(lpn);
+                        if(ns != null)
+                            AddParametersPropertySection(dsvf, metadata.CalculationDefinition, ns.GetParameters(), false, dataObject.Name);
+                    }
+                }
+
+                // A reference property offers how its records are looked up and shown, and the
+                // reference view of each object it can refer to.
+                if(metadata != null && metadata.ReferenceInfo != null)
+                    dsvf.AddPropertySection("Reference", (p) => {
+                        AppendNumericIntegerEditor(p, vi, "FastLookupItemsCountLimit", "Property.ViewItem.FastLookupItemsCountLimit");
+                        AppendBooleanEditor(p, vi, "ShowReferencesInFastLookup", "Property.ViewItemData.ShowReferencesInFastLookup");
+                        AppendEnumEditor<MobileObjectViewOrientation>(p, vi, "ReferenceListOrientation", "Property.ViewItemData.ReferenceListOrientation", "MobileObjectViewOrientation.");
+                        foreach(var ro in metadata.ReferenceInfo.ReferencedObjects) {
+                            var rObj = DesignedApplication.GetObject(ro.ObjectName, false);
+                            if(rObj != null)
+                                AppendReferencedObjectStyle(p, vi, rObj);
+                        }
+                    }, (p) => {
+                        AppendBooleanEditor(p, vi, "IsReferenceNavigable", "Property.ViewItemData.IsReferenceNavigable");
+                        AppendBooleanEditor(p, vi, "IsReferenceDeletable", "Property.ViewItemData.IsReferenceDeletable");
+                        AppendBooleanEditor(p, vi, "IsReferenceInlineEditing", "Property.ViewItemData.IsReferenceInlineEditing");
+                        AppendTidEditor(p, vi, "tidReferenceHorizontalListSeparator", "Property.ViewItemData.tidReferenceHorizontalListSeparator");
+                    });
+
+                dsvf.AddLayoutPropertySection(vi, dei.Preview);
+
+                // Events
+                await AppendDesignerSettings_EventsAsync(dsvf, vi);
+
+                ShowDesignerSettings(dsvf, dei);
+            } catch(Exception exc) {
+                MobileHost.Task.ShowException(exc);
+            }
+        }
+
+        /// <summary>
+        /// The settings of a view section after its appearance: caption and name, whether it hides
+        /// when empty and aligns its items' headers, and its size and margins.
+        /// </summary>
+        internal void AppendDesignerSettings(DesignerSettingsViewFragment dsvf, ViewSection vs) {
+            dsvf.AddPropertySection("!DesignerSettings.Properties.Miscellaneous", (p) => {
+                AppendTidEditor(p, vs, nameof(ViewSection.tidDisplayName), "Property.ViewItem.tidDisplayName");
+                AppendTextEditor(p, vs, nameof(ViewSection.Name), "Property.ViewItem.Name");
+                AppendBooleanEditor(p, vs, nameof(ViewSection.AreItemHeadersAligned), "ViewSection.AreItemHeadersAligned");
+                AppendBooleanEditor(p, vs, nameof(ViewSection.IsHiddenWhenEmpty), "Property.ViewItem.IsHiddenWhenEmpty");
+            });
+            dsvf.AddPropertySection("!DesignerSettings.Properties.Layout", (p) => AppendStyleLayoutEditor(p, vs.Style));
         }
         #endregion
       }

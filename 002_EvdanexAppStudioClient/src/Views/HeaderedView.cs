@@ -46,7 +46,7 @@ namespace Evdanex.AppStudio.Client.Views
 
         public static View Create(View view,
                                          string header,
-                                         HeaderLocation hl,
+                                         HeaderLocation hl = HeaderLocation.Top,
                                          LayoutSettings ls = null,
                                          string styleName = "Header",
                                          StyleContext styleContext = null,

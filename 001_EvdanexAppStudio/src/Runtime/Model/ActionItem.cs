@@ -182,6 +182,7 @@ namespace Evdanex.AppStudio.Runtime.Model
             return new ActionItem {
                 Text = text ?? defaults.Text ?? vib.MenuName,
                 Image = vib.GetButtonImage(mh, true) ?? defaults.Image,
+                ImageLocation = vib.ImageLocation,
                 ToolTip = vib.tidToolTip != null ? mh.Translator[vib.tidToolTip] : null,
                 MenuName = vib.MenuName
             };

@@ -28,5 +28,13 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                 OnPropertyChanged();
             }
         }
+
+        /// <summary>Reads and writes the value as the string property <paramref name="propertyName"/> of <paramref name="dataContext"/>.</summary>
+        public void SetBinding(object dataContext, string propertyName)
+        {
+            var pi = dataContext.GetType().GetProperty(propertyName);
+            GetDataContextValue = () => (string)pi.GetValue(dataContext);
+            SetDataContextValue = v => pi.SetValue(dataContext, v);
+        }
     }
 }
