@@ -698,6 +698,11 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // The pages' own views: an image record's page and the parent shown above a list.
+        [EnumMember]
+        Image,
+        [EnumMember]
+        CollectionHeader,
         // Views whose sections the designer lays out without the grid and list layout editors:
         // the log-in view, and the master and master-detail views.
         [EnumMember]
