@@ -703,6 +703,8 @@ namespace Evdanex.AppStudio.Model
         Image,
         [EnumMember]
         CollectionHeader,
+        [EnumMember]
+        Progress,
         // Views whose sections the designer lays out without the grid and list layout editors:
         // the log-in view, and the master and master-detail views.
         [EnumMember]
