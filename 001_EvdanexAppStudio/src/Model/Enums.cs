@@ -713,6 +713,14 @@ namespace Evdanex.AppStudio.Model
         // A calendar view; the designer draws its header with the date picker and its buttons.
         [EnumMember]
         Calendar,
+        // Views whose sections the designer lays out without the grid and list layout editors:
+        // the log-in view, and the master and master-detail views.
+        [EnumMember]
+        Login,
+        [EnumMember]
+        Master,
+        [EnumMember]
+        MasterDetail,
     }
 
     /// <summary>
