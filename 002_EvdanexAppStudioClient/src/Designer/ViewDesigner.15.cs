@@ -31,10 +31,12 @@ namespace Evdanex.AppStudio.Client.Designer
         /// </summary>
         /// <param name="di">Data source.</param>
         /// <param name="viewName">Sub-view name.</param>
+        /// <param name="viewType">View type the parameter boxes are built for.</param>
         /// <returns>View.</returns>
         public async Task<View> BuildViewAsync(
-            IHasDataItem di,
-            string viewName)
+            DataItem di,
+            string viewName,
+            MobileObjectViewType viewType)
         {
             // Try IViewBuilder.
             if (viewName == nameof(View))
@@ -105,10 +107,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 // give null, meaning no panel.
                 switch (viewName)
                 {
+#if OTHER_VERSION // BuildContent_MobileObject_Collection: a collection-views builder found nowhere in this version
                     case nameof(MobileObject.CollectionViews):
                         return this.BuildContent_MobileObject_Collection(di, mo);
+#endif
 
-                    case nameof(MobileObject.Menu):
+                    case "Menu":
                         var menu = new Views.MenuDesignBox
                         {
                             MobileHost = this.MobileHost,
@@ -116,7 +120,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         };
                         // The handler does nothing, so the menu box has a subscriber but changes
                         // are not forwarded from here.
-                        menu.Changed += (s2, e2) => { Tuplet.NoOp(); };
+                        menu.Changed += (s2, e2) => { };
                         return menu;
 
                     case nameof(MobileObject.Permissions):
@@ -135,12 +139,12 @@ namespace Evdanex.AppStudio.Client.Designer
                             g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
                             var sp = new StackLayout { Orientation = StackOrientation.Vertical };
                             this.AppendBooleanEditor(
-                                container: sp,
-                                dataContext: mo,
+                                parent: sp,
+                                target: mo,
                                 propertyName: nameof(MobileObject.IsVisibleInLocalFilesList),
-                                localizationKey: "Obj.Object."
+                                tid: "Obj.Object."
                                     + nameof(MobileObject.IsVisibleInLocalFilesList),
-                                isExpertMode: false);
+                                designTime: false);
                             g.Children.Add(sp);
                             var control = new FileBindingsDesigner(
                                 this.MobileHost, mo).BuildTabBindings();
@@ -173,6 +177,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         return new MultiTenantObjectConfigurationDesigner(
                             this.MobileHost, mo).BuildTabBindings();
 
+#if OTHER_VERSION // MobileObject.Security and an IsPublic property, which this model's MobileObject does not have
                     // This name is the member name plus "-General", so it can only be requested as
                     // that composite string.
                     case nameof(MobileObject.Security) + "-General":
@@ -186,6 +191,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                 isExpertMode: false);
                             return sp;
                         }
+#endif
 
                     default:
                         return null;
@@ -201,18 +207,18 @@ namespace Evdanex.AppStudio.Client.Designer
                 var designedObject = this.DesignedApplication.GetObject(objectName, false);
                 switch (viewName)
                 {
-                    case nameof(MobileObjectView.View):
+                    case nameof(View):
                         return await this.BuildDesignViewAsync(
                             movDesigned, designedObject);
 
                     // The object's name is passed as the object the criteria are defined against;
                     // the filter is read and written through the two delegates, so edits land
                     // directly on the view.
-                    case nameof(MobileObjectView.Condition):
+                    case "Condition":
                         return new FilterDesigner(this.MobileHost, true).BuildDesignCriteriaView(
                             designedObject.Name, null,
-                            () => movDesigned.Condition,
-                            f => movDesigned.Condition = f, false);
+                            () => movDesigned.ItemSubTypeCriteria,
+                            f => movDesigned.ItemSubTypeCriteria = f, false);
 
                     default:
                         return null;
@@ -234,6 +240,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     g.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1d, GridUnitType.Star) });
                     g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1d, GridUnitType.Star) });
                     g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1d, GridUnitType.Star) });
+#if OTHER_VERSION // MobileApplication.CollectQueryLevels, MobileQuery.Name and Translate with a host: query-level naming of another version
                     // Show query name.
                     var tb = new Client.Views.Label
                     {
@@ -268,6 +275,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         }),
                     };
                     g.Children.Add(ab);
+#endif
                     var objectName = await di.GetStringAsync("ObjectName");
                     // Looked up with int.MaxValue as the level argument and cast to
                     // IListViewsCollection; a null result would fail at the DefaultListViewName
@@ -285,6 +293,7 @@ namespace Evdanex.AppStudio.Client.Designer
                             objectNameOfListView = omo.Name;
                     }
 
+#if OTHER_VERSION // MobileObjectListView.AddIsDefault/RemoveIsDefault: default list views kept on the list view in another version (here IListViewsCollection.DefaultListViewName)
                     // IsDefaultListView:
                     var cb = new Client.Views.CheckBox
                     {
@@ -303,6 +312,7 @@ namespace Evdanex.AppStudio.Client.Designer
                             molvDesigner.RemoveIsDefault(i.DefaultListViewName);
                     }).Stick(cb);
                     this.RegisterEditor(cb);
+#endif
 
                     // MobileObject = Query.FinalObject itself or dominated by FinalObject:
                     var finalObject = this.DesignedApplication.GetObject(
@@ -333,14 +343,14 @@ namespace Evdanex.AppStudio.Client.Designer
                             molvDesigner,
                             nameof(molvDesigner.IsFilterVisible),
                             "!Filter",
-                            isExpertMode: false);
+                            designTime: false);
                         checkBox.WhenStateChanged.Subscribe(b => show()).Stick(checkBox);
                         this.AppendViewNameEditor(
                             spFilterViewName,
                             molvDesigner,
                             nameof(molvDesigner.FilterViewName),
                             finalObject,
-                            MobileObjectViewType.Condition);
+                            MobileObjectViewType.Filter, null);
                         // Both view pickers list only views of the final object, of type Condition
                         // and List respectively.
                         this.AppendViewNameEditor(
@@ -361,6 +371,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     Grid.SetColumnSpan(t, 2);
                     g.Children.Add(t);
 
+#if OTHER_VERSION // PermissionsDesigner.BuildPermissions(MobileQuery): query permissions of another version (here the roles sit on the list view)
                     // MobileQueryPermission inside t as last tab:
                     t.Items.Add(new Client.Views.TabItem
                     {
@@ -368,6 +379,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         Content = () => new PermissionsDesigner(
                             this.MobileHost).BuildPermissions(molvDesigner.Query),
                     });
+#endif
                     return g;
                 }
 
@@ -384,7 +396,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 // receives it as given.
                 switch (viewName)
                 {
-                    case nameof(MobileObjectProperty.Dictionary):
+                    case "Dictionary":
                         var desImp = new DictionaryDesigner(this.MobileHost);
                         // IsFilter changes how the dictionary editor is built for the same
                         // property.
@@ -403,6 +415,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                 objectName, null, () => mopDesigned.IsRequiredCriteria,
                                 f => mopDesigned.IsRequiredCriteria = f, false);
 
+#if OTHER_VERSION // DesignerService.GetTemplateItemEx/CaptureTemplateItemEx, PicklistOption.ObjectName and a BuildDesignCriteriaView(po, ...) on ViewDesigner, found nowhere
                     default:
                         {
                             // >>> PicklistOption >>>
@@ -461,6 +474,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                     (po, f) => po.VisibilityCriteria = f);
                             return vw2;
                         }
+#endif
                 }
             }
 
@@ -492,8 +506,8 @@ namespace Evdanex.AppStudio.Client.Designer
                     // Main views: Name, View.List and/or Widget:
                     var sp = new StackLayout { Orientation = StackOrientation.Vertical };
                     g.Children.Add(sp);
-                    this.AppendTidEditor(sp, npDesigned, nameof(ViewItem.tidDisplayName),
-                        "Property." + nameof(ViewItem) + "." + nameof(ViewItem.tidDisplayName));
+                    this.AppendTidEditor(sp, npDesigned, nameof(NavigationPath.tidDisplayName),
+                        "Property." + nameof(ViewItem) + "." + nameof(NavigationPath.tidDisplayName));
                     sp.Children.Add(this.BuildDesignerForObject_ViewList_ListView(npDesigned, null));
                     this.AppendBooleanEditor(sp, npDesigned, nameof(NavigationPath.IsAggregation),
                         "Reference." + nameof(NavigationPath.IsAggregation), false);
@@ -518,6 +532,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                 dominatedBy, nameof(NavigationPath) + "." + nameof(NavigationPath.DominatedBy), false);
                         }
 
+#if OTHER_VERSION // Relation.NavigationPath, View.IsEnabledLogical, GroupConfiguration.TidHeader, Condition.IgnoreConditions/MaximalCount, CaptureDesignerState, ShowDesignerSettings_AppendTestItemConfiguration and an optional-item editor that stores nothing on check: another version's navigation-path rules
                         // DrillDown:
                         var objFinal = this.DesignedApplication.GetObject(
                             npDesigned.Relation.GetFinalObjectInfo()?.Name, false);
@@ -640,6 +655,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                         "ShowItems");
                                     return spDeleteRule;
                                 });
+#endif
                     }
 
                     // Relations of Relation:
@@ -656,6 +672,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     return null;
             }
 
+#if OTHER_VERSION // NotificationConfiguration.Configuration/tidDescription/IsUserNotFound/IsSubscribe/IsUnsubscribe/Mode: another version's e-mail notification (this model's NotificationConfiguration has none of them)
             // NotificationConfiguration:
             else if (di.DataContext is NotificationConfiguration ncDesigned)
             {
@@ -719,11 +736,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 else
                     return null;
             }
+#endif
 
             // EmailServerConfiguration:
             else if (di.DataContext is EmailServerConfiguration emailServerConfiguration)
             {
-                if (viewName == nameof(EmailServerConfiguration.Configuration))
+                if (viewName == "Configuration")
                 {
                     return this.BuildEmailServerConfiguration(emailServerConfiguration);
                 }
@@ -735,7 +753,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // EmailServiceConfiguration:
             else if (di.DataContext is EmailServiceConfiguration emailServiceConfiguration)
             {
-                if (viewName == nameof(EmailServiceConfiguration.Configuration))
+                if (viewName == "Configuration")
                 {
                     return this.BuildEmailServiceConfiguration(emailServiceConfiguration);
                 }
@@ -747,7 +765,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // PaymentServiceConfiguration:
             else if (di.DataContext is PaymentServiceConfiguration paymentServiceConfiguration)
             {
-                if (viewName == nameof(PaymentServiceConfiguration.Configuration))
+                if (viewName == "Configuration")
                 {
                     return this.BuildPaymentServiceConfiguration(paymentServiceConfiguration);
                 }
@@ -759,7 +777,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // DocumentServiceConfiguration:
             else if (di.DataContext is DocumentServiceConfiguration documentServiceConfiguration)
             {
-                if (viewName == nameof(DocumentServiceConfiguration.Configuration))
+                if (viewName == "Configuration")
                 {
                     return this.BuildDocumentServiceConfiguration(documentServiceConfiguration);
                 }
@@ -771,6 +789,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // MobileApplication can provide special sub-views:
             else if (di.DataContext is MobileApplication maDesigned)
             {
+#if OTHER_VERSION // Graphic, MobileHost.Graphics, CloneWithSize, DrawingToolkit, ImagePickerControl and CreateWeak(resetOtherCommands): another version's application graphics
                 // The part after the 6-character "Image:" prefix is the graphic name, for example
                 // "Image:!DefaultLogo" gives "!DefaultLogo".
                 if (viewName.StartsWith("Image:"))
@@ -912,9 +931,11 @@ namespace Evdanex.AppStudio.Client.Designer
                     HeaderLocation.Left);
                 }
 
-                else switch (viewName)
+                else
+#endif
+                switch (viewName)
                 {
-                    case nameof(MobileApplication.HomeView):
+                    case "HomeView":
                         {
                             // Home view is the View-type view of the start system object; if
                             // either is missing, no panel is shown.
@@ -926,19 +947,19 @@ namespace Evdanex.AppStudio.Client.Designer
                                 return null;
                         }
 
-                    case nameof(MobileApplication.Script):
+                    case "Script":
                         var vw2 = await new ActionDesigner(
                             this.MobileHost).BuildDesignScriptViewAsync(di);
                         return vw2;
 
-                    case nameof(MobileApplication.Style):
+                    case "Style":
                         return await new ConditionalStyleDesigner(
                             this.MobileHost).BuildDesignConditionalStyleViewAsync(di);
 
                     case "Authentication":
                         return await this.BuildContentAuthenticationAsync(maDesigned, di);
 
-                    case nameof(MobileApplication.Data):
+                    case "Data":
                         var sp = new StackLayout { Orientation = StackOrientation.Vertical };
                         this.AppendEnumEditor<SynchronizationConflictAction>(sp, maDesigned,
                             nameof(MobileApplication.SynchronizationConflictAction),
