@@ -351,7 +351,7 @@ namespace Evdanex.AppStudio.Client.Designer
                             nameof(molvDesigner.FilterViewName),
                             finalObject,
                             MobileObjectViewType.Filter, null);
-                        // Both view pickers list only views of the final object, of type Condition
+                        // Both view pickers list only views of the final object, of type Filter
                         // and List respectively.
                         this.AppendViewNameEditor(
                             spFilterViewName,
