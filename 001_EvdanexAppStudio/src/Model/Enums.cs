@@ -698,6 +698,12 @@ namespace Evdanex.AppStudio.Model
         Dashboard,
         [EnumMember]
         DashboardRow,
+        // Views a preview can be shown in besides View (the ShowPreview activity's editor offers
+        // their names).
+        [EnumMember]
+        Page,
+        [EnumMember]
+        Control,
     }
 
     /// <summary>
@@ -803,6 +809,9 @@ namespace Evdanex.AppStudio.Model
         ObjectCollection,
         [EnumMember]
         MobileReference,
+        // A date and time with its offset from UTC; certificate validity dates may be bound to it.
+        [EnumMember]
+        DateTimeOffset,
     }
 
     /// <summary>
@@ -1273,6 +1282,14 @@ namespace Evdanex.AppStudio.Model
         DenyAccess,
         [EnumMember]
         Online,
+        /// <summary>
+        /// The data source supplies the records, so their non-persistent properties too can be
+        /// filtered at the source; the AndBLL form also runs the business logic there.
+        /// </summary>
+        [EnumMember]
+        SyncDataSource,
+        [EnumMember]
+        SyncDataSourceAndBLL,
     }
 
     /// <summary>

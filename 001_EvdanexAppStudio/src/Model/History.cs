@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
+using System.Threading;
 
 namespace Evdanex.AppStudio.Model
 {
@@ -36,5 +38,28 @@ namespace Evdanex.AppStudio.Model
 		/// </summary>
 		[DataMember]
 		public int MaxOldDataSize { get; set; }
+
+		/// <summary>
+		/// The properties whose value in a new record has a creation logged; each item's Value
+		/// names one property.
+		/// </summary>
+		[DataMember]
+		public List<Api.MobileState> LogCreateTriggerProperties
+		{
+			get => LazyInitializer.EnsureInitialized(ref _logCreateTriggerProperties, () => new List<Api.MobileState>());
+			set => _logCreateTriggerProperties = value;
+		}
+		List<Api.MobileState> _logCreateTriggerProperties;
+
+		/// <summary>
+		/// The properties whose change has an update logged; each item's Value names one property.
+		/// </summary>
+		[DataMember]
+		public List<Api.MobileState> LogUpdateTriggerProperties
+		{
+			get => LazyInitializer.EnsureInitialized(ref _logUpdateTriggerProperties, () => new List<Api.MobileState>());
+			set => _logUpdateTriggerProperties = value;
+		}
+		List<Api.MobileState> _logUpdateTriggerProperties;
 	}
 }

@@ -228,7 +228,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 }
                 else if ((tm = item as MobileObjectProperty.TypeMetadata) != null)
                 {
-                    if (propertyName == nameof(MobileObjectProperty.TypeMetadata.ValidationAction))
+                    if (propertyName == nameof(tm.ValidationAction))
                         s = tm.ValidationAction;
                     if (s == null)
                         s = "";
@@ -437,7 +437,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 }
                 else if (tm != null)
                 {
-                    if (propertyName == nameof(MobileObjectProperty.TypeMetadata.ValidationAction))
+                    if (propertyName == nameof(tm.ValidationAction))
                         tm.ValidationAction = s;
                 }
                 else if (propReflection != null)

@@ -958,6 +958,70 @@ namespace Evdanex.AppStudio.Client.Designer
 
         // @@ dsgn (integrator removes this line)
 
+        /// <summary>
+        /// The parameters of a binary property's files, scoped by <paramref name="objectName"/>:
+        /// content type, file name (whole, without extension, extension) and image quality.
+        /// </summary>
+        public void AppendBinaryParametersEditor(Layout<View> parent, MobileObjectProperty.BinaryTypeMetadata binary, string objectName)
+        {
+            if (binary == null)
+                return;
+            AppendParameterEditor(parent, binary.ContentType, objectName, "ContentType", Evdanex.AppStudio.Net.ContentTypeInfo.KnownNames);
+            AppendParameterEditor(parent, binary.FileName, objectName, "Property.FileName");
+            AppendParameterEditor(parent, binary.FileNameWithoutExtension, objectName, "Property.FileNameWithoutExtension");
+            AppendParameterEditor(parent, binary.FileExtension, objectName, "Property.FileExtension");
+            AppendParameterEditor(parent, binary.Quality, objectName, "Property.Quality");
+        }
+
+        /// <summary>
+        /// The attachments of a document (an e-mail, a document): what is attached (a property,
+        /// navigation path or file of <paramref name="obj"/>), then one row per attachment
+        /// configuration (its name, its object and the binding of its body in that object), with
+        /// add and delete.
+        /// </summary>
+        public void AppendDesignerSettings_Attachments(Layout<View> parent, MobileObject obj, IDocumentWithAttachments document)
+        {
+            AppendHeader(parent, MobileHost.Translator["Email.Attachments"]);
+            AppendDesignerSettings_BindingReference(parent, obj, document.Attachments, true, true);
+            var sl = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Vertical };
+            parent.Children.Add(sl);
+            var objectNames = DesignedApplication.Objects.Select(o => o.Name).OrderBy(n => n).ToList();
+            void fill()
+            {
+                sl.Children.Clear();
+                foreach (var ac in document.AttachmentConfigurations.ToList())
+                {
+                    var row = new Xamarin.Forms.StackLayout { Orientation = StackOrientation.Horizontal };
+                    sl.Children.Add(row);
+                    AppendTextEditor(row, ac, nameof(AttachmentConfiguration.Name), "Name", false, null, false, false, true);
+                    // The body is bound within the chosen object, so choosing another rebuilds the rows.
+                    AppendPickerEditor(row, ac, nameof(AttachmentConfiguration.ObjectName), objectNames, "Object", true, _ => fill());
+                    var acObj = DesignedApplication.GetObject(ac.ObjectName, false);
+                    if (acObj != null)
+                        AppendDesignerSettings_BindingReference(row, acObj, ac.Body, false, true);
+                    var bDelete = new Button { Text = MobileHost.Translator["Delete"] };
+                    bDelete.Clicked += (s, e) =>
+                    {
+                        document.AttachmentConfigurations.Remove(ac);
+                        SaveChanges();
+                        fill();
+                    };
+                    RegisterEditor(bDelete);
+                    row.Children.Add(bDelete);
+                }
+                var bAdd = new Button { Text = MobileHost.Translator["!Menu.Add"] };
+                bAdd.Clicked += (s, e) =>
+                {
+                    document.AttachmentConfigurations.Add(new AttachmentConfiguration());
+                    SaveChanges();
+                    fill();
+                };
+                RegisterEditor(bAdd);
+                sl.Children.Add(bAdd);
+            }
+            fill();
+        }
+
         // @@ section (integrator removes this line)
 
         // @@ dynview (integrator removes this line)

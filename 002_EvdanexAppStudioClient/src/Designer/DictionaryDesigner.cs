@@ -365,9 +365,9 @@ namespace Evdanex.AppStudio.Client.Designer
 							grid.Children.Add(imgDirectionArrow);
 
 							// Properties result join
-							new RelationDesigner(MobileHost).AppendPropertyJoins(grid, row: 2, ro.ResultPropertyJoins, lrProps.Item1, lrProps.Item2, MobileHost.GetSystemImage(SystemImage.PointArrowRight), isFilter: false);
+							new RelationDesigner(MobileHost).AppendPropertyJoins(grid, row: 2, ro.ResultPropertyJoins, lrProps.Item1, lrProps.Item2, MobileHost.GetSystemImage(SystemImage.PointArrowRight), showIsNullWeak: false);
 							// Properties join
-							new RelationDesigner(MobileHost).AppendPropertyJoins(grid, row: 4, ro.PropertyJoins, lrProps.Item1, lrProps.Item2, MobileHost.GetSystemImage(SystemImage.PointArrowLeft), isFilter: true);
+							new RelationDesigner(MobileHost).AppendPropertyJoins(grid, row: 4, ro.PropertyJoins, lrProps.Item1, lrProps.Item2, MobileHost.GetSystemImage(SystemImage.PointArrowLeft), showIsNullWeak: true);
 
 							// Lookup
 							var lookup = new StackLayout { Orientation = StackOrientation.Vertical };
@@ -389,7 +389,7 @@ namespace Evdanex.AppStudio.Client.Designer
 								// Parameters are fetched lazily, so the criteria editor sees the
 								// current state of ro each time it asks.
 								return ro.GetParameters(leftObj, referencedObject);
-							}).BuildDesignCriteriaView(ro.ObjectName, null, () => ro.LookupCriteria, f => ro.LookupCriteria = f, showAdvancedView: false));
+							}).BuildDesignCriteriaView(ro.ObjectName, null, () => ro.LookupCriteria, f => ro.LookupCriteria = f));
 							// AllowEmptyKey is offered for collections, or when it is already set,
 							// so an existing true value can still be cleared.
 							if (allowMulti || ro.AllowEmptyKey)
@@ -488,7 +488,7 @@ namespace Evdanex.AppStudio.Client.Designer
 						mopDesigned.PicklistInfo = new MobileObjectProperty.PicklistMetadata();
 						BuildDesignDictionaryView_SetContent(result, objName, mopDesigned, isFilter);
 						SaveChanges();
-					}, allowOnlyOncePerEventHandler: false) };
+					}, allowsMultipleExecutions: true) };
 				p.Children.Add(btnCreatePicklist);
 
 				var btnCreateReference = new MobileButton { Text = MobileHost.Translator["Dictionary.CreateReference"], WidthRequest = 400,
@@ -497,7 +497,7 @@ namespace Evdanex.AppStudio.Client.Designer
 						mopDesigned.ReferenceInfo = new MobileObjectProperty.ReferenceMetadata();
 						BuildDesignDictionaryView_SetContent(result, objName, mopDesigned, isFilter);
 						SaveChanges();
-					}, allowOnlyOncePerEventHandler: false) };
+					}, allowsMultipleExecutions: true) };
 				Grid.SetRow(btnCreateReference, 2);
 				p.Children.Add(btnCreateReference);
 

@@ -58,7 +58,7 @@ namespace Evdanex.AppStudio.Client.Designer
         public View GetView(MobileHost designerHost)
         {
             // Tiles are read-only here: relations cannot be removed from a discovered path.
-            return new RelationDesigner(designerHost).BuildRelationTiles(null, Path.ToList(), allowRemoveRelation:false);
+            return new RelationDesigner(designerHost).BuildRelationTiles(null, Path.ToList(), showAdditionalSettings:false);
         }
 
     }

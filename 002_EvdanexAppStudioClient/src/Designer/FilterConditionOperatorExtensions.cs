@@ -14,6 +14,24 @@ namespace Evdanex.AppStudio.Client.Designer
             => mh.Translator["FilterCondition.Operator." + op];
 
         /// <summary>
+        /// What the operator picker shows after the operator's name: the comparison sign of a
+        /// plain comparison (" (=)", " (>=)", ...), nothing for the others.
+        /// </summary>
+        public static string GetDisplaySuffix(this FilterConditionOperator op)
+        {
+            switch (op)
+            {
+                case FilterConditionOperator.Equal: return " (=)";
+                case FilterConditionOperator.NotEqual: return " (<>)";
+                case FilterConditionOperator.GreaterThan: return " (>)";
+                case FilterConditionOperator.LessThan: return " (<)";
+                case FilterConditionOperator.GreaterEqual: return " (>=)";
+                case FilterConditionOperator.LessEqual: return " (<=)";
+                default: return string.Empty;
+            }
+        }
+
+        /// <summary>
         /// How many values a condition with this operator takes: none for operators that compare
         /// with a fixed or current thing (null, the current user, device or role, a named day,
         /// week, month or year), two for a range, any number (int.MaxValue) for a list, and one

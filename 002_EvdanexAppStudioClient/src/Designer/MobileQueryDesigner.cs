@@ -27,9 +27,9 @@ namespace Evdanex.AppStudio.Client.Designer
 			// Afterwards mq.Joins is always empty.
 			if (mq.Joins.Count > 0)   // Normalize to ONLY Filters
 			{
-				// A simple or quick-find criterion cannot carry joins, so it is wrapped in a new
+				// A quick-find criterion cannot carry joins, so it is wrapped in a new
 				// And filter first. A null criterion becomes an And filter with no children.
-				if (mq.Criteria == null || mq.Criteria.Type == FilterType.Simple || mq.Criteria.IsQuickFind)
+				if (mq.Criteria == null || mq.Criteria.IsQuickFind)
 				{
 					var f = new Filter { Type = FilterType.And };
 
@@ -51,7 +51,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			var objAlias = mq.GetObjectAlias(true);
 			var aliases = new ObjectAlias[] { objAlias };
 
-			var tabControl = new TabControl(MobileHost, new ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, itemLocation: ItemLocation.Top, textAlign: MobileStyleText.TextAlignmentEnum.Left);
+			var tabControl = new TabControl(MobileHost, new ScrollSettings { ColumnWidth = GridLength.Star, RowHeight = GridLength.Star }, tabPaneLocation: ItemLocation.Top, tabPanelAlignment: MobileStyleText.TextAlignmentEnum.Left);
 
 			tabControl.Items.Add(new TabItem
 			{

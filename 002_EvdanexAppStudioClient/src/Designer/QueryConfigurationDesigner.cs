@@ -84,8 +84,8 @@ namespace Evdanex.AppStudio.Client.Designer
             void RefreshVisibility()
             {
                 // Joins make sense only for a joined object, so the join list is hidden when the
-                // join type is None.
-                objJoinsPan.IsVisible = so.JoinType != QueryConfiguration.JoinType.None;
+                // join type is Union (the object starts a branch and joins nothing).
+                objJoinsPan.IsVisible = so.JoinType != QueryConfiguration.JoinType.Union;
             }
 
             AppendEnumEditor<QueryConfiguration.JoinType>(panJoinType, so, "JoinType", "JoinType", "JoinType.", null, RefreshVisibility);

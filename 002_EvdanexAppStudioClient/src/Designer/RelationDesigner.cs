@@ -448,9 +448,9 @@ namespace Evdanex.AppStudio.Client.Designer
 						{
 							if (cb.SelectedItem is string objName)
 							{
-								// The picker order matters: index 1 maps to NotExistsInner and any
+								// The picker order matters: index 1 maps to NotExists and any
 								// other index maps to Inner.
-								var newJoin = new MobileJoin { LeftObjectName = leftObjectName, RightObjectName = objName, Type = cbType.SelectedIndex == 1 ? MobileJoinType.NotExistsInner : MobileJoinType.Inner };
+								var newJoin = new MobileJoin { LeftObjectName = leftObjectName, RightObjectName = objName, Type = cbType.SelectedIndex == 1 ? MobileJoinType.NotExists : MobileJoinType.Inner };
 								// New aliases are generated so they do not collide with the
 								// aliases already in scope.
 								newJoin.GenerateAliases(aliases?.Select(a => a.Alias).ToList());

@@ -24,8 +24,7 @@ namespace Evdanex.AppStudio.Client.Designer
             AppendDesignerSettings_Style(p, vi, nameof(ViewItemFile.StyleName), null, null, null, null, false);
             AppendDesignerSettings_StylePanel(p, vi.Style);
             AppendLeaveOnEditView(p, vi);
-            // The only parameter values offered are "0" and "1".
-            AppendParameterEditor(p, vi.IsAddingAllowed, MobileObject.Name, "File.IsAddingAllowed", new[] { "0", "1" }.ToList());
+            AppendBooleanEditor(p, vi, nameof(vi.IsAddingAllowed), "File.IsAddingAllowed", false);
             AppendBooleanEditor(p, vi, nameof(vi.IsStateVisible), "File.IsStateVisible", false);
             AppendTidEditor(p, vi, nameof(vi.tidDisplayName), "Property.ViewItem.tidDisplayName");
             // Creating the optional partial view assigns a fresh ViewItemPartialView to vi, and
@@ -58,6 +57,7 @@ namespace Evdanex.AppStudio.Client.Designer
             AppendTextEditor(p, vi, nameof(ViewItemFile.BindingName), "BindingName", false);
         }
 
+#if OTHER_VERSION // MobileObject.GetFinalMobileObject, MobileObjectViewType.Detail_NoQuery, HeaderedView.Create(view, text); nothing calls it (ShowDesignerSettings(ViewItemNavigationPath) in .11 runs)
         //ViewItemNavigationPath
         private void ShowDesignerSettings_NavigationPath(StackLayout p, ViewItemNavigationPath vi)
         {
@@ -218,7 +218,9 @@ namespace Evdanex.AppStudio.Client.Designer
 
             ShowSimpleView();
         }
+#endif
 
+#if OTHER_VERSION // ChartType.Pie, MobileObjectType.Object_List_SimpleList/List_Simple/Search_Object, ViewItem.IsCreateAllowed, ListItemLocation.Left/Right, MobileObjectViewOrientation.Row; nothing calls it
         private void ShowDesignerSettings_DataItemListViewHint(StackLayout pvh, DataItemListViewHint vh, ViewItemNavigationPath vi)
         {
             // Chart settings are shown only for the "Chart" style. Every other style gets the list
@@ -351,5 +353,6 @@ namespace Evdanex.AppStudio.Client.Designer
 
 
         }
+#endif
     }
 }

@@ -210,7 +210,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 
 			// Drops the collection-changed subscription tied to the previous data collection, so a
 			// replaced collection no longer writes into ItemsSource or raises Changed.
-			_sticker.Reset();
+			Sticker.Reset(_sticker);
 			data.SubscribeToCollectionChanged(() => OnChanged()).Stick(_sticker);
 		}
 

@@ -877,7 +877,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 					// The StringInterpolation editor assumes this activity is a
 					// StringInterpolation; any other type throws on the cast.
 					string contentType = ((StringInterpolation) this.Activity).ContentType;
-					picker.SetSelectedValue(contentType);
+					picker.SetSelectedValue<string>(contentType);
 
 					void SetNewMenuContent()
 					{
@@ -907,7 +907,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 
 					picker.SelectedIndexChanged += (s, e) =>
 					{
-						contentType = picker.GetSelectedValue();
+						contentType = picker.GetSelectedValue<string>();
 						((StringInterpolation) this.Activity).ContentType = contentType;
 						onItemChanged();
 						SetNewMenuContent();
@@ -2087,7 +2087,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 			var isRequired = false;
 			if (settings != null)
 			{
-				isRequired = Activity.GetDefaultActivityBindings().FirstOrDefault(ab => ab.Name == settings.PropertyName)?.IsRequired ?? false;
+				isRequired = settings.IsRequired || (Activity.GetDefaultActivityBindings().FirstOrDefault(ab => ab.Name == settings.PropertyName)?.IsRequired ?? false);
 			}
 
 			if (isRequired || isBoolean)
@@ -2164,7 +2164,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 					ViewDesigner.AppendEnumEditor(
 						sl,
 						c, "Type", null, "Property.Type.",
-						t => validTypes == null || validTypes.Contains(t),
+						t => validTypes == null || validTypes.Contains((MobileObjectType)t),
 						() => onItemChanged(), true,
 						null, true);
 				}
@@ -2386,7 +2386,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 									}
 
 									Picker.InsertEmpty(li);
-									ViewDesigner.AppendPickerEditor(panelPropName2, ppCurrent, "Name2", li, "Property.ViewItem.ViewName");
+									ViewDesigner.AppendPickerEditor(panelPropName2, ppCurrent, "Name2", li, "Property.ViewItem.ViewName", null);
 								}, null, true);
 							panelPropParent.Children.Add(panelPropName2);
 
@@ -2443,9 +2443,9 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 		/// <summary>
 		/// Добавить редактор простого текстового свойства
 		/// </summary>
-		protected void AppendSimplePropertyTextEditor(Layout<View> p, string name, AdvancedEditorType? advancedEditorType = null, bool invalidateEditorOnChange = false)
+		protected void AppendSimplePropertyTextEditor(Layout<View> p, string name, AdvancedEditorType? advancedEditorType = null, bool invalidateEditorOnChange = false, bool required = false)
 		{
-			this.AppendSimplePropertyEditor(p, new ActivityEditorSettings(name, advancedEditorType, MobileObjectType.Text) { InvalidateEditorOnChange = invalidateEditorOnChange });
+			this.AppendSimplePropertyEditor(p, new ActivityEditorSettings(name, advancedEditorType, MobileObjectType.Text) { InvalidateEditorOnChange = invalidateEditorOnChange, IsRequired = required });
 		}
 		
 		/// <summary>
@@ -2548,8 +2548,8 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 		/// Добавить редактор простого свойства, выбирающего переменные типа DataItem, SelectedItems и InstanceDataItem
 		/// </summary>
 		/// <remarks>funcIsValid можно добавить, когда нужна расширенная фильтрация типов переменных</remarks>
-		protected void AppendSimplePropertyEditorVariable(Layout<View> p, string name, bool invalidateEditorOnChange = false, Func<ActivityVariableInfo, bool> funcIsValid = null)
-			=> this.AppendSimplePropertyEditor(p, new ActivityEditorSettings(name, AdvancedEditorType.Variable, MobileObjectType.Text) { InvalidateEditorOnChange = invalidateEditorOnChange, OnGetIsVariableAllowed = vi => funcIsValid == null || funcIsValid(vi) });
+		protected void AppendSimplePropertyEditorVariable(Layout<View> p, string name, bool invalidateEditorOnChange = false, Func<ActivityVariableInfo, bool> funcIsValid = null, bool required = false)
+			=> this.AppendSimplePropertyEditor(p, new ActivityEditorSettings(name, AdvancedEditorType.Variable, MobileObjectType.Text) { InvalidateEditorOnChange = invalidateEditorOnChange, IsRequired = required, OnGetIsVariableAllowed = vi => funcIsValid == null || funcIsValid(vi) });
 
 		/// <summary>
 		/// Проверить, что переменная активности по имени name всегда есть для {DataItem}, {SelectedItems}, {InstanceDataItem}

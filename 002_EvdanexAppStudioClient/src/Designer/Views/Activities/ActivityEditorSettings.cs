@@ -32,6 +32,12 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         public bool InvalidateEditorOnChange { get; set; }
 
         /// <summary>
+        /// When true, the value is required even where the activity's binding does not say so: it
+        /// gets a default at once and cannot be cleared.
+        /// </summary>
+        public bool IsRequired { get; set; }
+
+        /// <summary>
         /// When set, the field offers only these values.
         /// </summary>
         public string[] ValidValues { get; set; }

@@ -19,7 +19,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 
         protected override string OnCreateHeaderText()
         {
-            return Activity.GetHeaderText(MobileHost);
+            return Activity.GetHeaderText(MobileHost, true);
         }
 
         protected override void OnAppendEditor(Layout<View> p, Layout<View> pAdvanced)

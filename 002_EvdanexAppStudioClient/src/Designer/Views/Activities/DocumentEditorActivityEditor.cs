@@ -67,7 +67,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                     ValidValues = DocumentEditor.Actions,
                     InvalidateEditorOnChange = true
                 });
-                AppendSimplePropertyEditorVariable(p, "Source", required: true, filter: IsDataItem);
+                AppendSimplePropertyEditorVariable(p, "Source", required: true, funcIsValid: IsDataItem);
                 string[] lcValidDocumentServicesConfigurations = null;
                 var viSource = GetActivityPropertyVariableInfo("Source");
                 // When Source is a single data item, only configurations whose query targets that
@@ -96,7 +96,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
                             ValidValues = DocumentEditor.SignatureTypes,
                             InvalidateEditorOnChange = true
                         });
-                        AppendSimplePropertyEditorVariable(p, "CertificateSource", required: true, filter: IsDataItemCertificate);
+                        AppendSimplePropertyEditorVariable(p, "CertificateSource", required: true, funcIsValid: IsDataItemCertificate);
                         break;
                 }
             }
