@@ -999,7 +999,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     var acObj = DesignedApplication.GetObject(ac.ObjectName, false);
                     if (acObj != null)
                         AppendDesignerSettings_BindingReference(row, acObj, ac.Body, false, true);
-                    var bDelete = new Button { Text = MobileHost.Translator["Delete"] };
+                    var bDelete = new Button { Text = MobileHost.Translator["!Menu.Delete"] };
                     bDelete.Clicked += (s, e) =>
                     {
                         document.AttachmentConfigurations.Remove(ac);
