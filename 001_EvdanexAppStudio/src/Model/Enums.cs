@@ -721,6 +721,12 @@ namespace Evdanex.AppStudio.Model
         Master,
         [EnumMember]
         MasterDetail,
+        // Views a preview can be shown in besides View (the ShowPreview activity's editor offers
+        // their names).
+        [EnumMember]
+        Page,
+        [EnumMember]
+        Control,
     }
 
     /// <summary>
@@ -826,6 +832,9 @@ namespace Evdanex.AppStudio.Model
         ObjectCollection,
         [EnumMember]
         MobileReference,
+        // A date and time with its offset from UTC; certificate validity dates may be bound to it.
+        [EnumMember]
+        DateTimeOffset,
     }
 
     /// <summary>
@@ -1296,6 +1305,14 @@ namespace Evdanex.AppStudio.Model
         DenyAccess,
         [EnumMember]
         Online,
+        /// <summary>
+        /// The data source supplies the records, so their non-persistent properties too can be
+        /// filtered at the source; the AndBLL form also runs the business logic there.
+        /// </summary>
+        [EnumMember]
+        SyncDataSource,
+        [EnumMember]
+        SyncDataSourceAndBLL,
     }
 
     /// <summary>
