@@ -251,4 +251,32 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains("carrier-pigeon", ex.Message);
         }
     }
+
+    public class UserExperienceTests
+    {
+        [Fact]
+        public void GivesTheSystemIconOfTheColourModeFromTheClientsAssets()
+        {
+            _ = typeof(Client.App).Assembly; // the icons are the client's, loaded before the platform's services in the program
+            var ux = new UserExperience();
+            var mode = Runtime.MobileHost.CurrentColorMode;
+            try
+            {
+                Runtime.MobileHost.CurrentColorMode = Model.ThemeColorMode.Light;
+                var light = ux.GetSystemImage(Evdanex.AppStudio.Extensions.SystemImage.Error);
+                Runtime.MobileHost.CurrentColorMode = Model.ThemeColorMode.Dark;
+                var dark = ux.GetSystemImage(Evdanex.AppStudio.Extensions.SystemImage.Error);
+
+                Assert.EndsWith("UX.error_white_24dp.png", light.Source);
+                Assert.EndsWith("UX.error_black_24dp.png", dark.Source);
+                Assert.Equal("System.Error", dark.Name);
+                Assert.NotEmpty(light.Data); // read from the client's embedded icon
+                Assert.Null(ux.GetSystemImage(Evdanex.AppStudio.Extensions.SystemImage.Home)); // no icon of its own
+            }
+            finally
+            {
+                Runtime.MobileHost.CurrentColorMode = mode;
+            }
+        }
+    }
 }
