@@ -21,6 +21,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public string Name { get; set; }
         public string FullName { get; set; }
         public string PasswordHash { get; set; }
+        /// <summary>The names of the application's roles the user has.</summary>
+        public string[] Roles { get; set; }
     }
 
     /// <summary>

@@ -122,13 +122,16 @@ namespace Evdanex.AppStudio.ControllerServer
             if (!_store.VerifyPassword(userName, password, out var user))
             {
                 _user = null;
-                throw MobileException.CreateAccessDenied("!Error.LogOn.InvalidCredentials");
+                throw MobileException.CreateAccessDenied();
             }
             _user = user;
             _database = null;
+            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, AllowOfflineMode = true };
+            foreach (var roleName in user.Roles ?? new string[0])
+                mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
             return new LogOnResponse
             {
-                User = new MobileUser { Name = user.Name, FullName = user.FullName, AllowOfflineMode = true },
+                User = mobileUser,
                 ApplicationVersion = _store.Application.Version,
                 ModifiedDate = DateTime.UtcNow,
             };

@@ -19,6 +19,7 @@ namespace Evdanex.AppStudio.ControllerServer
         public static readonly Guid ApplicationId = new Guid("5d0c2a8e-3b7f-4f61-9a2c-71e4b8d0c6a1");
         public const string UserName = "demo";
         public const string UserPassword = "demo";
+        public const string UserRoleName = "User";
 
         public static MobileApplication CreateApplication()
         {
@@ -29,10 +30,19 @@ namespace Evdanex.AppStudio.ControllerServer
                 Properties =
                 {
                     new MobileObjectProperty { Name = "UserName", Type = MobileObjectType.Text },
-                    new MobileObjectProperty { Name = "Password", Type = MobileObjectType.Text },
+                    new MobileObjectProperty { Name = "Password", Type = MobileObjectType.Text, TypeInfo = new MobileObjectProperty.TextTypeMetadata { IsSecure = true } },
                     new MobileObjectProperty { Name = "System.Message", Type = MobileObjectType.Text },
                 },
             };
+            // The log-on page shows the credentials in the object's input view, laid out as the
+            // designer lays out a new view.
+            var logOnView = new MobileObjectView { ViewType = MobileObjectViewType.Input };
+            logOnView.SetDefaultView(logOn, false);
+            var logOnSection = logOnView.ViewTabs[0].ViewSections[0];
+            logOnSection.ViewItems.Add(Field("UserName", 0, 0));
+            logOnSection.ViewItems.Add(Field("Password", 0, 1));
+            logOnSection.ViewItems.Add(Field("System.Message", 0, 2));
+            logOn.Views.Add(logOnView);
 
             var customer = new MobileObject
             {
@@ -53,10 +63,11 @@ namespace Evdanex.AppStudio.ControllerServer
                     },
                 },
             };
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.View };
+            // A record page (DataItemPage) shows the record's summary view.
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
             var tab = view.CreateAndAddDefaultViewTab("Tab.Main");
-            tab.ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
-            tab.ViewSections[0].ViewItems.Add(new ViewItemData("City", 1, 0));
+            tab.ViewSections[0].ViewItems.Add(Field("Name", 0, 0));
+            tab.ViewSections[0].ViewItems.Add(Field("City", 1, 0));
             customer.Views.Add(view);
 
             var order = new MobileObject
@@ -82,17 +93,60 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Order" } } },
             };
+            var orderView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            orderView.SetDefaultView(order, false);
+            orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
+            orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Customer", 1, 0));
+            orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Amount", 0, 1));
+            order.Views.Add(orderView);
+
+            // The home page the application opens on: a button to the list of each object.
+            var home = new MobileObject
+            {
+                Name = MobileObject.GetName(MobileSystemObjectName.HomePage),
+                SystemName = MobileSystemObjectName.HomePage,
+                IsVirtual = true,
+            };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            homeView.SetDefaultView(home, false);
+            var homeSection = homeView.ViewTabs[0].ViewSections[0];
+            homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Customer", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
+            homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Order", ViewHints = { new GridLayoutHint { Column = 0, Row = 1 } } });
+            home.Views.Add(homeView);
 
             var app = new MobileApplication
             {
                 Id = ApplicationId,
                 Name = "Orders",
                 Version = new Version(1, 0),
-                Objects = { logOn, customer, order },
+                Objects = { logOn, home, customer, order },
             };
+            // The role of the shipped user: reads and changes customers and orders.
+            var role = new MobileUserRole { Name = UserRoleName };
+            foreach (var objectName in new[] { customer.Name, order.Name })
+                foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
+                    role.Permissions.Add(new MobilePermission { ObjectName = objectName, Name = permission });
+            app.Roles.Add(role);
+            // The English texts of the property and object names the views show.
+            var en = new MessageDictionary();
+            foreach (var (tid, text) in new[] { ("UserName", "User name"), ("Password", "Password"), ("System.Message", "Message"),
+                ("Name", "Name"), ("City", "City"), ("Number", "Number"), ("Customer", "Customer"), ("Amount", "Amount"),
+                ("Order", "Order"), ("Tab.Main", "Main") })
+                en.Items[tid] = text;
+            app.Localization.Messages["en"] = en;
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;
+        }
+
+        /// <summary>
+        /// A property shown at the grid position with its header above, as the designer places it.
+        /// </summary>
+        private static ViewItemData Field(string propertyName, int column, int row)
+        {
+            var vid = new ViewItemData(propertyName, column, row);
+            vid.ViewHints.Add(new HeaderViewHint { Location = HeaderLocation.Top });
+            return vid;
         }
 
         public static async Task WriteAsync(string folder)
@@ -100,7 +154,7 @@ namespace Evdanex.AppStudio.ControllerServer
             Directory.CreateDirectory(folder);
             using (var s = File.Create(Path.Combine(folder, ControllerStore.ApplicationFileName)))
                 await CreateApplication().SaveAsync(s).ConfigureAwait(false);
-            var users = new[] { new ServerUser { Name = UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(UserPassword) } };
+            var users = new[] { new ServerUser { Name = UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(UserPassword), Roles = new[] { UserRoleName } } };
             File.WriteAllText(Path.Combine(folder, ControllerStore.UsersFileName), JsonConvert.SerializeObject(users, Formatting.Indented));
             var records = new Dictionary<string, List<Dictionary<string, string>>>
             {

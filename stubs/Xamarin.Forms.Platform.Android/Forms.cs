@@ -15,6 +15,9 @@ namespace Xamarin.Forms
 			Context = activity;
 			if (!IsInitialized)
 				Platform.Android.HeadlessPlatform.Initialize();
+			// The accent colour of the activity's theme; the device's theme names none, so it is
+			// Android's holo blue, as Xamarin.Forms takes then.
+			Color.SetAccent(Color.FromHex("#ff33b5e5"));
 			IsInitialized = true;
 		}
 	}

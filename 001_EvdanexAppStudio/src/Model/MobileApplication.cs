@@ -147,7 +147,7 @@ namespace Evdanex.AppStudio.Model
 			return obj;
 		}
 
-		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = true)
+		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = false)
 		{
 			var obj = Objects.FirstOrDefault(o => o.SystemName == systemName);
 			if (obj == null && throwIfNotFound)
@@ -315,9 +315,9 @@ namespace Evdanex.AppStudio.Model
 
 		/// <summary>
 		/// Finds an image by name; an empty name finds none. With throwIfMissing a missing image
-		/// is an error.
+		/// is an error, else null.
 		/// </summary>
-		public MobileImage GetImage(string name, bool throwIfMissing = true)
+		public MobileImage GetImage(string name, bool throwIfMissing = false)
 		{
 			if (string.IsNullOrEmpty(name))
 				return null;

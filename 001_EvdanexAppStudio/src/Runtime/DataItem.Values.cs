@@ -60,9 +60,9 @@ namespace Evdanex.AppStudio.Runtime
 		}
 
 		/// <summary>
-		/// The property with the given name; a missing one throws unless throwIfMissing is false.
+		/// The property with the given name; a missing one is null, or throws when throwIfMissing is set.
 		/// </summary>
-		public DataItemProperty GetProperty(string name, bool throwIfMissing = true)
+		public DataItemProperty GetProperty(string name, bool throwIfMissing = false)
 		{
 			DataItemProperty dip = null;
 			if (name != null)
@@ -76,7 +76,7 @@ namespace Evdanex.AppStudio.Runtime
 			return dip;
 		}
 
-		public DataItemProperty this[string name] => GetProperty(name);
+		public DataItemProperty this[string name] => GetProperty(name, true);
 
 		public DataItemProperty this[string name, bool throwIfMissing] => GetProperty(name, throwIfMissing);
 
