@@ -69,6 +69,8 @@ namespace Evdanex.AppStudio.ControllerServer
             tab.ViewSections[0].ViewItems.Add(Field("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(Field("City", 1, 0));
             customer.Views.Add(view);
+            // A list row shows the key, laid out as the designer lays out a new list view.
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.List));
 
             var order = new MobileObject
             {
@@ -99,6 +101,7 @@ namespace Evdanex.AppStudio.ControllerServer
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Customer", 1, 0));
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Amount", 0, 1));
             order.Views.Add(orderView);
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.List));
 
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject

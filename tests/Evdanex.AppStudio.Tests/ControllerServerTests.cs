@@ -137,5 +137,37 @@ namespace Evdanex.AppStudio.Tests
                 service.Connection.StopConnectionMonitor();
             }
         }
+
+        [Fact]
+        public async Task LogOnInstallsTheApplicationThatOpensAgainFromItsSettings()
+        {
+            var (service, credentials) = await PrepareAsync();
+            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
+            await service.LogOnAsync(credentials);
+            // Installed: the settings of (controller, application, user) with the credentials,
+            // and the pushed definition in the application's own folder.
+            var settings = SettingsContext.Current.GetApplication(_controller, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            Assert.NotNull(settings.Credentials);
+            Assert.True(File.Exists(ApplicationService.GetApplicationPath(settings)));
+            await service.DisposeAsync();
+
+            // The next start opens it as a page does (home of the installed application): from
+            // the file, logged on again with the saved credentials by its own connection.
+            var qs = Net.QueryString.Create(null).SetApplicationService(_controller, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            var reopened = await ApplicationService.FromPageStateAsync(qs, null, true, false, "test");
+            try
+            {
+                Assert.NotSame(service, reopened);
+                Assert.Equal(_store.Application.Version, reopened.Application.Version);
+                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+                var cached = await reopened.Connection.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } }, null, false, true, cts.Token);
+                Assert.Equal(2, cached.Items.Count);
+                Assert.Equal(ShippedDefinition.UserName, reopened.CurrentUser.Name);
+            }
+            finally
+            {
+                reopened.Connection.StopConnectionMonitor();
+            }
+        }
     }
 }

@@ -131,6 +131,18 @@ namespace Evdanex.AppStudio.Runtime
             }
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
+                // Online, the connection logs on again with the saved credentials and tells the
+                // server the database state once connected; until then data-cache reads wait.
+                if (connection != null && service.IsOnline) {
+                    SmartDispatcher.RunDetachedTask(async () => {
+                        try {
+                            await connection.InitDataCacheAsync().ConfigureAwait(false);
+                        }
+                        catch (Exception ex) {
+                            service.MobileHost.Task.ShowException(ex);
+                        }
+                    });
+                }
             }
             service.StartNotifications(false);
             return service;
