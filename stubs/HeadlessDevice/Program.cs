@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.Views;
+using Evdanex.AppStudio.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
@@ -35,6 +36,8 @@ namespace HeadlessDevice
 		private static readonly object _lock = new object();
 		private static (string Question, TaskCompletionSource<string> Answer)? _request;
 		private static readonly List<string> _events = new List<string>();
+		private static readonly List<string> _left = new List<string>();
+		private static Page _printed;
 
 		public static async Task<int> Main(string[] args)
 		{
@@ -92,6 +95,15 @@ namespace HeadlessDevice
 		private static void ConnectDevice()
 		{
 			HeadlessPlatform.UnhandledException += ex => Event("error: " + ex);
+			HeadlessPlatform.PageLeaving += page =>
+			{
+				// A page already printed after the last input is not printed again.
+				if (page == _printed)
+					return;
+				var text = Screen.Read(page).Text;
+				lock (_lock)
+					_left.Add(text);
+			};
 			Android.Content.Context.ActivityStarted += intent => Event("opened in another app: " + intent);
 			Android.Widget.Toast.Shown += (text, _) => Event("toast: " + text);
 			Xamarin.Essentials.StandInDevice.UriOpened += uri => Event("opened in another app: " + uri);
@@ -196,10 +208,26 @@ namespace HeadlessDevice
 			return found[0];
 		}
 
-		/// <summary>Prints the screen, then what happened outside it and what the device is asked.</summary>
+		/// <summary>
+		/// Prints the screens shown since the last input that another page has replaced, the
+		/// screen, then what happened outside it and what the device is asked.
+		/// </summary>
 		public static async Task ShowAsync()
 		{
-			var screen = await HeadlessPlatform.InvokeAsync(() => Screen.Read().Text);
+			var screen = await HeadlessPlatform.InvokeAsync(() =>
+			{
+				_printed = HeadlessPlatform.ShownPage;
+				return Screen.Read().Text;
+			});
+			lock (_lock)
+			{
+				foreach (var left in _left)
+				{
+					Console.WriteLine("============ screen (then replaced) ============");
+					Console.Write(left);
+				}
+				_left.Clear();
+			}
 			Console.WriteLine("==================== screen ====================");
 			Console.Write(screen);
 			lock (_lock)
@@ -217,7 +245,8 @@ namespace HeadlessDevice
 	/// <summary>
 	/// The screen as text, read off the visual tree of the page shown (on the UI thread): the
 	/// page's title, labels, entries with their values, [buttons] (a button with no text of its
-	/// own is the texts around it, as on a composed button), list rows, and the alert or action
+	/// own is the texts around it, as on a composed button, or with none its tooltip or image's
+	/// name), list rows, and the alert or action
 	/// sheet open. It also keeps what can be tapped and typed into, by the text shown.
 	/// </summary>
 	public class Screen
@@ -232,10 +261,11 @@ namespace HeadlessDevice
 
 		private string _lastText = "";
 
-		public static Screen Read()
+		public static Screen Read(Page page = null)
 		{
 			var s = new Screen();
-			var page = HeadlessPlatform.ShownPage ?? HeadlessPlatform.FindShownPage();
+			var dialog = page == null ? HeadlessPlatform.OpenDialog : null;
+			page = page ?? HeadlessPlatform.ShownPage ?? HeadlessPlatform.FindShownPage();
 			if (page == null)
 			{
 				s._text.AppendLine("(no page shown)");
@@ -245,7 +275,7 @@ namespace HeadlessDevice
 			foreach (var item in page.ToolbarItems)
 				s.AddTappable(item.Text, 0, ((IMenuItemController)item).Activate);
 			s.Walk(page, 0);
-			switch (HeadlessPlatform.OpenDialog)
+			switch (dialog)
 			{
 				case AlertArguments alert:
 					s._text.AppendLine($"-- dialog: {alert.Title} --");
@@ -319,7 +349,8 @@ namespace HeadlessDevice
 			if (element is View view && view.GestureRecognizers.Any(g => g is TapGestureRecognizer || g is ClickGestureRecognizer)
 				|| ((IElementController)element).LogicalChildren.Any(c => c is Button b && string.IsNullOrEmpty(b.Text) && b.IsVisible))
 			{
-				AddTappable(string.Join(" ", Texts(element)), depth, () => Tap(element));
+				var texts = string.Join(" ", Texts(element));
+				AddTappable(texts.Length > 0 ? texts : ImageName(element), depth, () => Tap(element));
 				return;
 			}
 			foreach (var child in ((IElementController)element).LogicalChildren.ToList())
@@ -358,6 +389,20 @@ namespace HeadlessDevice
 			foreach (var child in ((IElementController)element).LogicalChildren)
 				foreach (var t in Texts(child))
 					yield return t;
+		}
+
+		/// <summary>
+		/// What an image-only button shows: its tooltip, else the name of its image (System.X for
+		/// a system image, also when the platform has no picture for it).
+		/// </summary>
+		private static string ImageName(Element element)
+		{
+			var button = element as Evdanex.AppStudio.Client.Views.MobileButton ?? element.Parent as Evdanex.AppStudio.Client.Views.MobileButton;
+			if (button == null)
+				return ((IElementController)element).LogicalChildren.Select(ImageName).FirstOrDefault(n => n != null);
+			if (!string.IsNullOrWhiteSpace(button.ToolTip))
+				return button.ToolTip;
+			return button.Image?.Name ?? (button.SystemImage != SystemImage.None ? "System." + button.SystemImage : null);
 		}
 
 		/// <summary>Taps an element: its own button with no text (a composed button), else its tap gestures.</summary>

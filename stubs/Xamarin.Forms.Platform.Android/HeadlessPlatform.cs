@@ -35,6 +35,9 @@ namespace Xamarin.Forms.Platform.Android
 		/// <summary>The alert or action sheet waiting for an answer (AlertArguments or ActionSheetArguments), or null.</summary>
 		public static object OpenDialog { get; private set; }
 
+		/// <summary>Raised on the UI thread when another page comes on top, with the page that was shown, as it still looks.</summary>
+		public static event Action<Page> PageLeaving;
+
 		/// <summary>Raised on the UI thread for a work item that throws, which would end the app on a phone.</summary>
 		public static event Action<Exception> UnhandledException;
 
@@ -159,6 +162,8 @@ namespace Xamarin.Forms.Platform.Android
 			if (page == _shownPage)
 				return;
 			var old = _shownPage;
+			if (old != null)
+				PageLeaving?.Invoke(old);
 			_shownPage = page;
 			old?.SendDisappearing();
 			if (page == null)

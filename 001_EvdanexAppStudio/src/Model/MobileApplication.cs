@@ -147,7 +147,11 @@ namespace Evdanex.AppStudio.Model
 			return obj;
 		}
 
-		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = true)
+		/// <summary>
+		/// The application's system object of that kind; null when it has none (callers such as
+		/// the tab control and the root menu test for it), unless throwIfNotFound.
+		/// </summary>
+		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = false)
 		{
 			var obj = Objects.FirstOrDefault(o => o.SystemName == systemName);
 			if (obj == null && throwIfNotFound)

@@ -33,9 +33,10 @@ namespace Evdanex.AppStudio.Runtime
         private static ApplicationService _browser;
 
         /// <summary>
-        /// The service of the start and settings pages: no application, no user, no local cache.
+        /// The service of the start and settings pages: an empty application (the settings page
+        /// reads its privacy policy and support address), no user, no local cache.
         /// </summary>
-        public static ApplicationService Browser => LazyInitializer.EnsureInitialized(ref _browser, () => new ApplicationService { IsBrowser = true, HasLocalCache = false });
+        public static ApplicationService Browser => LazyInitializer.EnsureInitialized(ref _browser, () => new ApplicationService { IsBrowser = true, HasLocalCache = false, Application = new MobileApplication() });
 
         /// <summary>
         /// Application opened at start; Guid.Empty when the studio itself starts (see RunFromAppStudio).
