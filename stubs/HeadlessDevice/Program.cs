@@ -333,7 +333,8 @@ namespace HeadlessDevice
 					Line(depth, sw.IsToggled ? "(on)" : "(off)");
 					return;
 				case Picker picker:
-					Line(depth, $"<{picker.Title}: {picker.SelectedItem}>");
+					// A picker shows its items by their display texts (Items).
+					Line(depth, $"<{picker.Title}: {(picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : picker.SelectedItem)}>");
 					return;
 				case ListView list:
 					WalkRows(list.ItemsSource, list.ItemTemplate, depth, (item, index) => list.NotifyRowTapped(index, null));
