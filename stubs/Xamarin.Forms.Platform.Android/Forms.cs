@@ -15,6 +15,8 @@ namespace Xamarin.Forms
 			Context = activity;
 			if (!IsInitialized)
 				Platform.Android.HeadlessPlatform.Initialize();
+			// The renderers take the theme's accent colour; a theme without one gets holo blue.
+			Color.SetAccent(Color.FromRgb(0x33, 0xB5, 0xE5));
 			IsInitialized = true;
 		}
 	}

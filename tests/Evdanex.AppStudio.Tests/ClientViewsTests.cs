@@ -1,11 +1,27 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using Evdanex.AppStudio.Client;
+using Evdanex.AppStudio.Client.Layouts;
+using Evdanex.AppStudio.Client.Pages;
+using Evdanex.AppStudio.Client.Pages.Common;
+using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.Client.Views.Common;
+using Evdanex.AppStudio.Extensions;
+using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Net;
+using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Data;
+using Evdanex.AppStudio.Threading;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 using GridLength = Xamarin.Forms.GridLength;
+using Label = Xamarin.Forms.Label;
 using ScrollOrientation = Xamarin.Forms.ScrollOrientation;
 
 namespace Evdanex.AppStudio.Tests
@@ -86,6 +102,230 @@ namespace Evdanex.AppStudio.Tests
 
             using var zip = ZipFile.OpenRead(SmartLogger.GetLogs());
             Assert.Equal(new[] { "data.log", "messages.log", "print.log" }, zip.Entries.Select(e => e.Name).OrderBy(n => n));
+        }
+    
+        // ---- The client's pages and views on the headless phone ----
+
+        /// <summary>
+        /// The program as the activity starts it, on the headless phone's UI thread: the services
+        /// the platform start registers for the views, then the App shown.
+        /// </summary>
+        private static class Phone
+        {
+            private static Task _started;
+
+            private sealed class Activity : FormsAppCompatActivity
+            {
+                public void Show(Xamarin.Forms.Application app) => LoadApplication(app);
+            }
+
+            public static Task StartAsync()
+            {
+                lock (typeof(Phone))
+                    return _started ??= StartCoreAsync();
+            }
+
+            private static async Task StartCoreAsync()
+            {
+                TemporaryStorageConfiguration.EnsureRegistered();
+                Evdanex.AppStudio.Startup.Initialize();
+                Forms.Init(new Android.App.Activity(), null);
+                var sp = ServiceProvider.Instance;
+                sp.AddFactory<IUserExperience>(() => new Evdanex.AppStudio.Platform.Extensions.UserExperience(), false);
+                sp.AddSingleton<IPrintManager, UniversalPrintManager>();
+                sp.AddSingleton<Evdanex.AppStudio.Extensions.IDispatcher>(new Evdanex.AppStudio.Platform.Extensions.Dispatcher());
+                SmartDispatcher.Initialize();
+                var activity = await HeadlessPlatform.InvokeAsync(() => new Activity());
+                await HeadlessPlatform.InvokeAsync(() => activity.Show(new App()));
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(200));
+            }
+
+            /// <summary>Opens a page as the program does, and waits until the page shown holds what is looked for.</summary>
+            public static async Task<T> NavigateAsync<TPage, T>(QueryString qs, Func<TPage, T> find) where TPage : Page, IPageWithState, new() where T : class
+            {
+                await StartAsync();
+                await HeadlessPlatform.InvokeAsync(() => PageState.Current.Navigate<TPage>(qs));
+                return await WaitForAsync(() => HeadlessPlatform.FindShownPage() is TPage p ? find(p) : null);
+            }
+
+            public static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
+            {
+                for (var i = 0; i < 100; i++)
+                {
+                    await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(50));
+                    var found = await HeadlessPlatform.InvokeAsync(find);
+                    if (found != null)
+                        return found;
+                }
+                throw new TimeoutException("The page never showed what the test looks for.");
+            }
+        }
+
+        private static IEnumerable<Element> Descendants(Element e)
+        {
+            var children = e is Xamarin.Forms.Layout layout ? layout.Children.Cast<Element>() : ((IElementController)e).LogicalChildren;
+            foreach (var c in children)
+            {
+                yield return c;
+                foreach (var d in Descendants(c))
+                    yield return d;
+            }
+        }
+
+        private static string[] Texts(Element e) => Descendants(e).OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+
+        /// <summary>
+        /// Installs the application as the log-on does: its settings, its definition in its
+        /// storage folder; the service the pages open for it keeps its local database.
+        /// </summary>
+        private static async Task<(QueryString Query, ApplicationService Service)> InstallAsync(MobileApplication app)
+        {
+            await Phone.StartAsync();
+            new Evdanex.AppStudio.Model.Database.Metadata(app, null);
+            var controller = new Uri("https://controller.test/");
+            SettingsContext.Current.InsertOrReplace(new ApplicationSettings
+            {
+                ControllerAddress = controller, Id = app.Id, UserName = "tester", Name = app.Name,
+                DescriptionHeader = app.Name, IsOnline = false, AllowOnline = false, AllowOffline = true,
+            });
+            var settings = SettingsContext.Current.GetApplication(controller, app.Id, "tester");
+            var path = ApplicationService.GetApplicationPath(settings);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var f = File.Create(path))
+                await app.SaveAsync(f);
+            var qs = QueryString.Create().SetApplicationService(controller, app.Id, "tester");
+            var service = await ApplicationService.FromPageStateAsync(qs, null, true, false, nameof(ClientViewsTests));
+            return (qs, service);
+        }
+
+        private static async Task<DataItem> StoreAsync(ApplicationService service, string objectName, params (string Name, object Value)[] values)
+        {
+            var di = await service.Application.GetObject(objectName).CreateDataItemAsync(service.MobileHost);
+            await di.BeginEditAsync();
+            foreach (var (name, value) in values)
+                await di.SetValueAsync(name, value);
+            await di.EndEditAsync();
+            return di;
+        }
+
+        [Fact]
+        public async Task StartPagePlacesEachInstalledApplicationAsATileOfTheWrapLayout()
+        {
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Tiles " + Guid.NewGuid().ToString("N").Substring(0, 6) };
+            await InstallAsync(app);
+
+            // As the settings page opens it: the list of applications, with no application opened.
+            var page = await Phone.NavigateAsync<StartPage, StartPage>(QueryString.Create("IsFromSettings=true"),
+                p => p.FindByName<WrapLayout>("ListApplications").Children.Any(t => Texts(t).Contains(app.Name)) ? p : null);
+
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var list = page.FindByName<WrapLayout>("ListApplications");
+                var tiles = list.Children.ToList();
+                Assert.Equal(SettingsContext.Current.Applications.Count(a => a.Id != Guid.Empty), tiles.Count);
+                // A phone holds one 400-wide tile a row: the wrap layout starts a row for each.
+                for (var i = 0; i < tiles.Count; i++)
+                    Assert.Equal(new Rectangle(0, i * 150, list.Width, 150), tiles[i].Bounds);
+
+                var tile = (SmartGrid)tiles.Single(t => Texts(t).Contains(app.Name));
+                var header = Descendants(tile).OfType<Label>().Single(l => l.Text == app.Name);
+                Assert.Equal(152, header.Bounds.X); // beside the 150-wide logo and the 2-wide gap
+                Assert.Contains("https://controller.test/", Texts(tile));
+                // The delete button lies over the tile's bottom right corner.
+                var delete = tile.Children.OfType<MobileButton>().Single();
+                Assert.Equal(new Rectangle(tile.Width - 48, 150 - 48, 48, 48), delete.Bounds);
+                Assert.False(page.FindByName<Label>("LabelEmpty").IsVisible);
+            });
+        }
+
+        [Fact]
+        public async Task DataItemPageShowsTheRecordInItsSummaryViewWithAHeaderAboveEachValue()
+        {
+            var person = new MobileObject { Name = "Person" };
+            person.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            person.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Full name", Type = MobileObjectType.Text });
+            person.Properties.Add(new MobileObjectProperty { Name = "Born", tidDisplayName = "=Born on", Type = MobileObjectType.Date });
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var tab = view.CreateAndAddDefaultViewTab("=Main");
+            tab.ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
+            tab.ViewSections[0].ViewItems.Add(new ViewItemData("Born", 0, 1));
+            person.Views.Add(view);
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "People", Objects = { person } };
+            var (qs, service) = await InstallAsync(app);
+            var di = await StoreAsync(service, "Person", ("Code", "P1"), ("Name", "Ann Lee"), ("Born", new DateTime(1990, 5, 17)));
+            await qs.SetDataItemAsync(di);
+
+            var boxes = await Phone.NavigateAsync<DataItemPage, DataBox[]>(qs, p =>
+            {
+                var b = Descendants(p.FindByName<SmartGrid>("ViewContainer")).OfType<DataBox>().ToArray();
+                return b.Length == 2 && b.All(x => Texts(x).Length == 2) ? b : null;
+            });
+
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var (name, born) = (boxes[0], boxes[1]);
+                Assert.Equal(new[] { "Full name", "Ann Lee" }, Texts(name));
+                Assert.Equal("Born on", Texts(born)[0]);
+                Assert.Contains("1990", Texts(born)[1]);
+                // Grid rows 0 and 1 of the section: one box under the other, each as wide as the view.
+                Assert.Equal(0, name.Bounds.Y);
+                Assert.Equal(name.Bounds.Bottom, born.Bounds.Y);
+                Assert.Equal(name.Bounds.Width, born.Bounds.Width);
+                foreach (var box in boxes)
+                {
+                    var labels = Descendants(box).OfType<Label>().ToArray();
+                    Assert.Equal(0, labels[0].Bounds.Y);                              // the header on top
+                    Assert.Equal(labels[0].Bounds.Bottom, labels[1].Bounds.Y);        // the value under it
+                }
+            });
+        }
+
+        [Fact]
+        public async Task ScheduleWeekViewPlacesEachRecordInItsDayColumnAtItsTime()
+        {
+            var meeting = new MobileObject { Name = "Meeting" };
+            meeting.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            meeting.Properties.Add(new MobileObjectProperty { Name = "Start", Type = MobileObjectType.DateTime });
+            meeting.Properties.Add(new MobileObjectProperty { Name = "End", Type = MobileObjectType.DateTime });
+            meeting.ScheduleBindings.Add(new ScheduleBinding { Id = ScheduleBinding.DefaultId, StartTime = "Start", EndTime = "End" });
+            meeting.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Meeting" } });
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Meetings", Objects = { meeting } };
+            var (qs, service) = await InstallAsync(app);
+            var monday = ScheduleBox.GetInterval(ScheduleViewType.Week, DateTime.Today).Start;
+            var meetings = new[]
+            {
+                (Code: "M1", Day: 0, Start: 9.0, Hours: 1.0),
+                (Code: "M2", Day: 2, Start: 13.0, Hours: 1.5),
+                (Code: "M3", Day: 4, Start: 8.0, Hours: 1.0),
+            };
+            foreach (var m in meetings)
+            {
+                var start = monday.AddDays(m.Day).AddHours(m.Start);
+                await StoreAsync(service, "Meeting", ("Code", m.Code), ("Start", start), ("End", start.AddHours(m.Hours)));
+            }
+            // A record of the week after is not in this week's view.
+            await StoreAsync(service, "Meeting", ("Code", "M4"), ("Start", monday.AddDays(7).AddHours(9)), ("End", monday.AddDays(7).AddHours(10)));
+
+            // The list of an object with a schedule binding shows its records in a schedule.
+            var box = await Phone.NavigateAsync<ListPage, ScheduleBox>(qs.SetValue("Name", "Meeting"), p => Descendants(p).OfType<ScheduleBox>().FirstOrDefault());
+            await HeadlessPlatform.InvokeAsync(() => box.ViewType = ScheduleViewType.Week);
+            var appointments = await Phone.WaitForAsync(() =>
+            {
+                var a = Descendants(box).OfType<ActionBox>().ToArray();
+                return a.Length == 3 && meetings.All(m => a.Any(x => Texts(x).Contains(m.Code))) ? a : null;
+            });
+
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var day = ((View)appointments[0].Parent).Width / 7;
+                foreach (var m in meetings)
+                {
+                    var a = appointments.Single(x => Texts(x).Contains(m.Code));
+                    Assert.InRange(a.Bounds.X, m.Day * day, (m.Day + 1) * day - a.Bounds.Width);
+                    Assert.Equal(m.Start * box.HourHeight, a.Bounds.Y);
+                    Assert.InRange(a.Bounds.Height, m.Hours * box.HourHeight - 2, m.Hours * box.HourHeight);
+                }
+            });
         }
     }
 }

@@ -147,7 +147,8 @@ namespace Evdanex.AppStudio.Model
 			return obj;
 		}
 
-		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = true)
+		/// <summary>The system object of that kind; null when the application has none, unless asked to throw.</summary>
+		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = false)
 		{
 			var obj = Objects.FirstOrDefault(o => o.SystemName == systemName);
 			if (obj == null && throwIfNotFound)

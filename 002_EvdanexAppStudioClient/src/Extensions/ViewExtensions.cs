@@ -856,9 +856,10 @@ namespace Evdanex.AppStudio.Client.Extensions
             }
             if (vbc == null)
             {
+                // An item without a header hint takes the hint's default place, Top.
                 vbc = new ViewBuilderCache
                 {
-                    HeaderViewHint_Location = HeaderLocation.None
+                    HeaderViewHint_Location = HeaderLocation.Top
                 };
                 item.ViewBuilderCache = vbc;
                 // For repeated hints of one kind the last one wins.

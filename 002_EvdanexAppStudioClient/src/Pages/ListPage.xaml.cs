@@ -317,7 +317,7 @@ namespace Evdanex.AppStudio.Client.Pages
                 p.ButtonPrevious.Image = MobileMenuItem.GetDefaultMenuIcon(this.Service.MobileHost, "@System.Previous");
                 p.ButtonNext.Image = MobileMenuItem.GetDefaultMenuIcon(this.Service.MobileHost, "@System.Next");
                 // A missing query value is read as "0", so the flag defaults to false.
-                IsForcePreviewExpanded = (bool)MobileObjectProperty.DeserializeValue(MobileObjectType.Logic, this.QueryString["IsForcePreviewExpanded"] ?? "0", null);
+                IsForcePreviewExpanded = (bool)MobileObjectProperty.DeserializeValue(MobileObjectType.Boolean, this.QueryString["IsForcePreviewExpanded"] ?? "0", null);
                 this.Page.MainView.IsSwipeEnabled = IsForcePreviewExpanded;
                 if (IsForcePreviewExpanded)
                 {

@@ -127,6 +127,9 @@ namespace Evdanex.AppStudio.Client.Views
 
             Content = layout;
             SizeChanged += OnSizeChanged;
+            // The items are placed by the content canvas's width, which the header sizes change
+            // after this view has its size.
+            _cvContent.SizeChanged += OnSizeChanged;
 
             // This aggregator is created after the first Execute on _dtaInvalidateView. That
             // callback reads only fields that are already set.

@@ -127,6 +127,10 @@ namespace Evdanex.AppStudio.Client.Views
 
                         switch (vi.Type)
                         {
+                            case MobileObjectViewItemType.Data:
+                                // A data item is built by the section's item builder, whose DataBox
+                                // carries the item's own header.
+                                return await BuildSectionItemAsync(vi, vs, allowNull);
                             case MobileObjectViewItemType.Button:
                                 {
                                     view = BuildButton((ViewItemButton)vi, _di, vs);

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
@@ -51,6 +52,9 @@ namespace Evdanex.AppStudio.Client.Views
             VerticalOptions = LayoutOptions.Fill;
             CreateView();
             FillData();
+            // The list sets its data loader after the box is built, and a new one on each reload.
+            if (vm != null)
+                Stick(vm.SubscribeToPropertyChanged(nameof(ObjectListViewModel.CurrentDataLoader), FillData));
         }
 
         public Color BackgroundAppointmentBrush { get; set; } = Color.FromRgb(0xDD, 0xEB, 0xF7);
