@@ -277,6 +277,14 @@ namespace Evdanex.AppStudio.Tests
                     Assert.Equal(0, labels[0].Bounds.Y);                              // the header on top
                     Assert.Equal(labels[0].Bounds.Bottom, labels[1].Bounds.Y);        // the value under it
                 }
+
+                // Beside the title, the ribbon of the record's actions: square buttons in a row.
+                var ribbon = HeadlessPlatform.FindShownPage().FindByName<SmartGrid>("RibbonContainerTop");
+                var actions = Descendants(ribbon).OfType<MobileButton>().Where(b => b.IsVisible && b.Width > 0).ToArray();
+                Assert.Contains("Edit", actions.SelectMany(Texts));
+                Assert.Contains("Delete", actions.SelectMany(Texts));
+                for (var i = 0; i < actions.Length; i++)
+                    Assert.Equal(new Rectangle(i * 48, 0, 48, 48), actions[i].Bounds);
             });
         }
 

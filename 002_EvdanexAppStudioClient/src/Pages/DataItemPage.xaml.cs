@@ -379,7 +379,7 @@ namespace Evdanex.AppStudio.Client.Pages
                         //Insert Commit and Cancel buttons
                         var editButtons = new DynamicView {
                             RibbonSettings = { CommitCommand = DelegateCommand.CreateWeak(_ => OnCommitEditAsync(), true, mh), CommitText = commitText, ViewNameForEditing = this._viewName },
-                            ViewType = MobileObjectViewType.ZRibbon,
+                            ViewType = MobileObjectViewType.Layout,
                             ViewName = _viewName,
                             DataItem = dialogItem,
                         };
