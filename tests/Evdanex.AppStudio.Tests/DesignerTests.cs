@@ -16,6 +16,8 @@ using Evdanex.AppStudio.Extensions.DependencyInjection;
 using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
+using Evdanex.AppStudio.Client;
+using Evdanex.AppStudio.Threading;
 
 namespace Evdanex.AppStudio.Tests
 {
@@ -54,8 +56,9 @@ namespace Evdanex.AppStudio.Tests
         }
 
         /// <summary>
-        /// The studio's application as far as the designer reads it: the record of the designed
-        /// application with the fields its converter fills.
+        /// The studio's application as far as the designer reads it: the records of the designed
+        /// application, its scripts and its views with the fields their converters fill; a view's
+        /// record shows the designer's panel of the view.
         /// </summary>
         private static MobileApplication CreateStudioApplication()
         {
@@ -77,8 +80,28 @@ namespace Evdanex.AppStudio.Tests
                             p("Copyright"), p("SupportEmail"), p("PrivacyPolicyUrl"), p("TokenSecret"), p("Language"), p("AvailableLanguages"),
                         },
                     },
+                    new MobileObject
+                    {
+                        Name = "MADS:Action",
+                        IsVirtual = true,
+                        Properties =
+                        {
+                            p("Name"), p("ObjectName"), p("PropertyName"), p("DisplayName"), p("ToolTip"), p("IsModified", MobileObjectType.Boolean),
+                            p("IsInteractive", MobileObjectType.Boolean), p("IsFilterProperty", MobileObjectType.Boolean), p("IsMenu", MobileObjectType.Boolean), p("IsPath", MobileObjectType.Boolean),
+                        },
+                    },
+                    new MobileObject
+                    {
+                        Name = "MADS:ObjectView",
+                        IsVirtual = true,
+                        Properties = { p("ObjectName"), p("Name"), p("SubName"), p("ViewType"), p("IsSystem", MobileObjectType.Boolean) },
+                    },
                 },
             };
+            // A view's record shows the designer of the view.
+            var designer = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            designer.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems.Add(new ViewItemPartialView { ViewName = "View", IsDesigner = true });
+            app.GetObject("MADS:ObjectView").Views.Add(designer);
             _ = new Evdanex.AppStudio.Model.Database.Metadata(app, null);
             return app;
         }
@@ -130,16 +153,30 @@ namespace Evdanex.AppStudio.Tests
         /// <summary>Shows the start page, so the designer has a current page to report its edits to.</summary>
         private static async Task ShowPageAsync()
         {
-            // The program's user experience, as the platform's start-up registers it.
-            if (ServiceProvider.Instance.GetServices<IUserExperience>(false) == null)
-                ServiceProvider.Instance.AddFactory<IUserExperience>(() => new Evdanex.AppStudio.Platform.Extensions.UserExperience(), false);
-            if (PageState.Current != null)
+            // The platform's services the pages use, as its start-up registers them (the tests
+            // keep their own storage).
+            var sp = ServiceProvider.Instance;
+            if (sp.GetServices<IUserExperience>(false) == null)
+                sp.AddFactory<IUserExperience>(() => new Evdanex.AppStudio.Platform.Extensions.UserExperience(), false);
+            if (sp.GetServices<IPrintManager>(false) == null)
+                sp.AddSingleton<IPrintManager, Evdanex.AppStudio.Client.UniversalPrintManager>();
+            if (sp.GetServices<Evdanex.AppStudio.Extensions.IDispatcher>(false) == null)
+            {
+                sp.AddSingleton<Evdanex.AppStudio.Extensions.IDispatcher>(new Evdanex.AppStudio.Platform.Extensions.Dispatcher());
+                SmartDispatcher.Initialize();
+            }
+            if (_activity != null)
                 return;
-            await new StudioActivity().PerformCreateAsync(null);
+            _activity = new StudioActivity();
+            await _activity.PerformCreateAsync(null);
             for (var i = 0; i < 100 && PageState.Current == null; i++)
                 await Task.Delay(50);
             Assert.NotNull(PageState.Current);
+            // The start page goes on to the page it opens first.
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(500));
         }
+
+        private static StudioActivity _activity;
 
         /// <summary>The activity the program is shown in, without the platform's start-up (the tests keep their own storage).</summary>
         private sealed class StudioActivity : FormsAppCompatActivity
@@ -151,8 +188,24 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
-        private static T Find<T>(Element root) where T : Element
-            => root is T t ? t : ((IElementController)root).LogicalChildren.Select(Find<T>).FirstOrDefault(e => e != null);
+        private static IEnumerable<T> All<T>(Element root) where T : Element
+            => (root is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(((IElementController)root).LogicalChildren.SelectMany(All<T>));
+
+        /// <summary>The tappable box on the page shown that shows the text.</summary>
+        private static Client.Views.ActionBox Box(string text)
+            => All<Client.Views.ActionBox>(HeadlessPlatform.FindShownPage()).First(b => All<Xamarin.Forms.Label>(b).Any(l => l.Text == text));
+
+        private static async Task TapAsync(string text)
+        {
+            await HeadlessPlatform.InvokeAsync(() => Box(text).Command.Execute(null));
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
+        }
+
+        /// <summary>The editor shown under the label with the text.</summary>
+        private static T Editor<T>(string label) where T : Element
+            => All<Xamarin.Forms.Layout<View>>(HeadlessPlatform.FindShownPage())
+                .First(l => l.Children.FirstOrDefault() is Xamarin.Forms.Label h && h.Text == label && l.Children.OfType<T>().Any())
+                .Children.OfType<T>().First();
 
         [Fact]
         public async Task EditsMadeInTheDesignersEditorsAreSavedToTheDefinitionFile()
@@ -164,29 +217,39 @@ namespace Evdanex.AppStudio.Tests
             using (var fs = File.Create(path))
                 await CreateDesignedApplication().SaveAsync(fs);
 
-            var ds = await DesignerService.CreateAsync(studio, path);
-            Assert.True(ds.IsSaveAllowed);
-            Assert.Equal("Shop", await ds.DataItemApplication.GetStringAsync("Name"));
+            // The program opens a definition file for design by navigating to it.
+            studio.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path));
+            for (var i = 0; i < 200 && !(PageState.Current?.Service is DesignerService); i++)
+                await Task.Delay(50);
+            var ds = Assert.IsType<DesignerService>(PageState.Current.Service);
+            Assert.IsType<DataItemPage.DataItemPageState>(PageState.Current);
             var customer = ds.DesignedApplication.GetObject("Customer");
-            var item = (ViewItemData)customer.GetView(MobileObjectViewType.Edit).ViewTabs[0].ViewSections[0].ViewItems[0];
+            var mov = customer.GetView(MobileObjectViewType.Edit);
 
-            await HeadlessPlatform.InvokeAsync(() =>
-            {
-                var vd = new ViewDesigner(ds.MobileHost);
-                var panel = new StackLayout();
-                var title = vd.AppendTidEditor(panel, customer, nameof(MobileObject.tidDisplayName), "Property.ViewItem.tidDisplayName");
-                Find<Entry>(title).Text = "Clients";
-                var hidden = vd.AppendBooleanEditor(panel, item, nameof(ViewItemData.IsHiddenWhenEmpty), "Property.ViewItem.IsHiddenWhenEmpty");
-                hidden.IsChecked = true;
-            });
-            await ds.SaveChangesAsync();
+            // The view's record shows the designed view; its title and its item open their settings.
+            await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, mov, customer.Name);
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
+            var tr = ds.MobileHost.Translator;
+            await TapAsync(tr["Placeholder.SetHeader"]);
+            await HeadlessPlatform.InvokeAsync(() => Editor<Entry>(tr["Property.ViewItem.tidDisplayName"]).Text = "Clients");
+            await TapAsync("Name: Name"); // the item: its header and its property
+            await HeadlessPlatform.InvokeAsync(() => All<Client.Views.CheckBox>(HeadlessPlatform.FindShownPage())
+                .Single(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]).IsChecked = true);
+
+            // Going back out of the designer saves the definition.
+            var written = File.GetLastWriteTimeUtc(path);
+            await _activity.PerformBackPressedAsync();
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
+            await _activity.PerformBackPressedAsync();
+            for (var i = 0; i < 100 && File.GetLastWriteTimeUtc(path) == written; i++)
+                await Task.Delay(50);
 
             MobileApplication saved;
             using (var fs = File.OpenRead(path))
                 saved = await MobileApplication.LoadAsync(fs);
-            var savedCustomer = saved.GetObject("Customer");
-            Assert.Equal("Clients", saved.Localization.Translate(savedCustomer.tidDisplayName, ds.DesignedHost.Translator.Language));
-            var savedItem = (ViewItemData)savedCustomer.GetView(MobileObjectViewType.Edit).ViewTabs[0].ViewSections[0].ViewItems[0];
+            var savedView = saved.GetObject("Customer").GetView(MobileObjectViewType.Edit);
+            Assert.Equal("Clients", saved.Localization.Translate(savedView.tidDisplayName, ds.DesignedHost.Translator.Language));
+            var savedItem = (ViewItemData)savedView.ViewTabs[0].ViewSections[0].ViewItems[0];
             Assert.True(savedItem.IsHiddenWhenEmpty);
         }
     }

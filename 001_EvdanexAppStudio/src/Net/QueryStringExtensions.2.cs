@@ -10,10 +10,13 @@ namespace Evdanex.AppStudio.Net
         /// <summary>
         /// Names the service's application (controller, application id, user), from which the
         /// target page finds or opens the service. The browser service has no application and
-        /// leaves the query string as it is.
+        /// leaves the query string as it is. A service run inside another one (the designer) is
+        /// found by its id among the registered services.
         /// </summary>
         public static QueryString SetValue(this QueryString qs, ApplicationService service)
         {
+            if (service?.ParentService != null)
+                return qs.SetValue("ServiceId", service.Id);
             if (service?.Application == null || service.IsBrowser)
                 return qs;
             return qs.SetApplicationService(service.ControllerAddress, service.Application.Id, service.CurrentUserName);

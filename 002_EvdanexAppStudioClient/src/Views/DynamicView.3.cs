@@ -153,7 +153,8 @@ namespace Evdanex.AppStudio.Client.Views
                                 break;
                             case MobileObjectViewItemType.PartialView:
                                 {
-                                    view = BuildPartialView((ViewItemPartialView)vi, _di, vs);
+                                    // A designer's partial view is the designer's panel of the record (Section.3).
+                                    view = ((ViewItemPartialView)vi).IsDesigner ? await BuildSectionItemAsync(vi, vs, allowNull) : BuildPartialView((ViewItemPartialView)vi, _di, vs);
                                 }
                                 break;
                             case MobileObjectViewItemType.File:

@@ -110,7 +110,7 @@ namespace Evdanex.AppStudio.Client.Views
 								// than the field.
 								var diLocal = _di;
 
-								void buildMainView()
+								async void buildMainView()
 								{
 									try
 									{
@@ -121,6 +121,12 @@ namespace Evdanex.AppStudio.Client.Views
 
 										if (mainViewVip != null)
 											mainViewVip.IsMainView = true;
+
+										// The designer builds the panel of the record's designed object.
+										var designerView = await vd.BuildViewAsync(diLocal, vip.ViewName, vip.ViewType);
+										mainView.Children.Clear();
+										if (designerView != null)
+											mainView.Children.Add(designerView);
 									}
 									catch (Exception ex)
 									{
