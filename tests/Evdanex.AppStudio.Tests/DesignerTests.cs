@@ -252,5 +252,30 @@ namespace Evdanex.AppStudio.Tests
             var savedItem = (ViewItemData)savedView.ViewTabs[0].ViewSections[0].ViewItems[0];
             Assert.True(savedItem.IsHiddenWhenEmpty);
         }
+
+        [Fact]
+        public async Task AReadOnlyDefinitionOpensWithItsEditorsDisabledAndIsNotWritten()
+        {
+            await ShowPageAsync();
+            var studio = await OpenStudioAsync();
+            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            _paths.Add(path);
+            using (var fs = File.Create(path))
+                await CreateDesignedApplication().SaveAsync(fs);
+            File.SetAttributes(path, FileAttributes.ReadOnly);
+            var bytes = File.ReadAllBytes(path);
+
+            var ds = await DesignerService.CreateAsync(studio, path);
+            Assert.True(ds.IsReadOnly);
+            Assert.False(ds.IsSaveAllowed);
+            var item = ds.DesignedApplication.GetObject("Customer").GetView(MobileObjectViewType.Edit).ViewTabs[0].ViewSections[0].ViewItems[0];
+            var box = await HeadlessPlatform.InvokeAsync(() => new ViewDesigner(ds.MobileHost).AppendBooleanEditor(new StackLayout(), item, nameof(ViewItemData.IsHiddenWhenEmpty)));
+            Assert.False(box.IsEnabled);
+
+            ((ViewItemData)item).IsHiddenWhenEmpty = true;
+            await ds.SaveChangesAsync();
+            Assert.Equal(bytes, File.ReadAllBytes(path));
+            File.SetAttributes(path, FileAttributes.Normal);
+        }
     }
 }
