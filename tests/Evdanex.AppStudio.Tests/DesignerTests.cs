@@ -82,6 +82,17 @@ namespace Evdanex.AppStudio.Tests
                     },
                     new MobileObject
                     {
+                        Name = "MADS:Object",
+                        IsVirtual = true,
+                        Properties =
+                        {
+                            p("ApplicationId", MobileObjectType.Guid), p("ObjectId", MobileObjectType.Integer), p("Name", MobileObjectType.Text), p("Type"),
+                            p("tidDisplayName"), p("DisplayName"), p("tidDisplayCollectionName"), p("DisplayCollectionName"),
+                            p("IsSystem", MobileObjectType.Boolean), p("IsVirtual", MobileObjectType.Boolean), p("System.Error"),
+                        },
+                    },
+                    new MobileObject
+                    {
                         Name = "MADS:Action",
                         IsVirtual = true,
                         Properties =
@@ -276,6 +287,38 @@ namespace Evdanex.AppStudio.Tests
             await ds.SaveChangesAsync();
             Assert.Equal(bytes, File.ReadAllBytes(path));
             File.SetAttributes(path, FileAttributes.Normal);
+        }
+
+        [Fact]
+        public async Task RenamingAnObjectInItsRecordRenamesItInTheSavedDefinition()
+        {
+            await ShowPageAsync();
+            var studio = await OpenStudioAsync();
+            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            _paths.Add(path);
+            var designed = CreateDesignedApplication();
+            designed.Objects.Add(new MobileObject { Name = "Order", Properties = { new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true } } });
+            designed.Roles.Add(new MobileUserRole { Name = "Sales", Permissions = { new MobilePermission { ObjectName = "Customer" } } });
+            using (var fs = File.Create(path))
+                await designed.SaveAsync(fs);
+
+            var ds = await DesignerService.CreateAsync(studio, path);
+            var records = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
+            Assert.Equal(new[] { "Customer", "Order" }, await Task.WhenAll(records.Select(r => r.GetStringAsync("Name"))));
+            var record = records[0];
+            // A name another object has is refused; the object keeps its own.
+            await Assert.ThrowsAsync<MobileException>(() => record.EditAsync(async di => await di["Name"].SetValueAsync("Order")));
+            Assert.NotNull(ds.DesignedApplication.GetObject("Customer", false));
+            await record.EditAsync(async di => await di["Name"].SetValueAsync("Client"));
+            await ds.SaveChangesAsync();
+
+            MobileApplication saved;
+            using (var fs = File.OpenRead(path))
+                saved = await MobileApplication.LoadAsync(fs);
+            Assert.Null(saved.GetObject("Customer", false));
+            Assert.NotNull(saved.GetObject("Client", false));
+            // The role's permissions follow the object's new name.
+            Assert.Equal("Client", saved.Roles.Single().Permissions.Single().ObjectName);
         }
     }
 }
