@@ -309,16 +309,20 @@ namespace Evdanex.AppStudio.Tests
             // A name another object has is refused; the object keeps its own.
             await Assert.ThrowsAsync<MobileException>(() => record.EditAsync(async di => await di["Name"].SetValueAsync("Order")));
             Assert.NotNull(ds.DesignedApplication.GetObject("Customer", false));
-            await record.EditAsync(async di => await di["Name"].SetValueAsync("Client"));
+            await record.EditAsync(async di => await di["Name"].SetValueAsync("Cl"));
             await ds.SaveChangesAsync();
+            // The file holds the shorter definition alone, nothing of the longer one before it.
+            var written = new MemoryStream();
+            await ds.DesignedApplication.SaveAsync(written);
+            Assert.Equal(written.ToArray(), File.ReadAllBytes(path));
 
             MobileApplication saved;
             using (var fs = File.OpenRead(path))
                 saved = await MobileApplication.LoadAsync(fs);
             Assert.Null(saved.GetObject("Customer", false));
-            Assert.NotNull(saved.GetObject("Client", false));
+            Assert.NotNull(saved.GetObject("Cl", false));
             // The role's permissions follow the object's new name.
-            Assert.Equal("Client", saved.Roles.Single().Permissions.Single().ObjectName);
+            Assert.Equal("Cl", saved.Roles.Single().Permissions.Single().ObjectName);
         }
     }
 }

@@ -216,7 +216,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 						// SaveAsync returns the new hash, so later change checks compare against
 						// what was actually written.
-						using (var fs = File.OpenWrite(_designedApplicationPath))
+						using (var fs = File.Create(_designedApplicationPath))
 							_lastAppHash = await h.SaveAsync(fs, null, true, _mobileTaskProgress?.GetSubProgress(20, 100)).ConfigureAwait(false);
 						tc.Mark("Saved");
 
