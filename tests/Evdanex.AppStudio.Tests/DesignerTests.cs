@@ -324,5 +324,26 @@ namespace Evdanex.AppStudio.Tests
             // The role's permissions follow the object's new name.
             Assert.Equal("Cl", saved.Roles.Single().Permissions.Single().ObjectName);
         }
+
+        [Fact]
+        public async Task AnApplicationsOwnScriptOpensInTheScriptDesigner()
+        {
+            await ShowPageAsync();
+            var studio = await OpenStudioAsync();
+            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            _paths.Add(path);
+            var designed = CreateDesignedApplication();
+            designed.Actions["Greet"] = new MobileAction("1");
+            using (var fs = File.Create(path))
+                await designed.SaveAsync(fs);
+
+            var ds = await DesignerService.CreateAsync(studio, path);
+            // The application's scripts are records of no object.
+            var script = Assert.Single(await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Action" }));
+            Assert.Equal("Greet", await script.GetStringAsync("Name"));
+            Assert.Null(await script.GetStringAsync("ObjectName"));
+            var panel = await await HeadlessPlatform.InvokeAsync(() => new ViewDesigner(ds.MobileHost).BuildViewAsync(script, "Script", MobileObjectViewType.View));
+            Assert.NotNull(panel);
+        }
     }
 }

@@ -139,10 +139,14 @@ namespace Evdanex.AppStudio.Model
 			set => _objects = value;
 		}
 
+		/// <summary>
+		/// The object of that name; a null name (no object, e.g. the owner of an application's
+		/// own script) gives null.
+		/// </summary>
 		public MobileObject GetObject(string name, bool throwIfNotFound = true)
 		{
 			var obj = name == null ? null : Objects.FirstOrDefault(o => o.Name == name);
-			if (obj == null && throwIfNotFound)
+			if (obj == null && name != null && throwIfNotFound)
 				throw new ArgumentException($"Object '{name}' not found in application '{Name}'.", nameof(name));
 			return obj;
 		}
