@@ -138,7 +138,9 @@ namespace Evdanex.AppStudio.Tests
                 },
             };
             var mov = new MobileObjectView { ViewType = MobileObjectViewType.Edit };
-            mov.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems.Add(new ViewItemData { PropertyName = "Name" });
+            var items = mov.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems;
+            items.Add(new ViewItemData { PropertyName = "Name" });
+            items.Add(new ViewItemButton { tidDisplayName = "=Call" });
             app.GetObject("Customer").Views.Add(mov);
             return app;
         }
@@ -246,6 +248,9 @@ namespace Evdanex.AppStudio.Tests
             await TapAsync("Name: Name"); // the item: its header and its property
             await HeadlessPlatform.InvokeAsync(() => All<Client.Views.CheckBox>(HeadlessPlatform.FindShownPage())
                 .Single(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]).IsChecked = true);
+            // A button's settings offer its menu and sub-menu.
+            await TapAsync("Call");
+            await HeadlessPlatform.InvokeAsync(() => Editor<Client.Views.Picker>(tr["Property.ViewItem.SubMenuName"]));
 
             // Going back out of the designer saves the definition.
             var written = File.GetLastWriteTimeUtc(path);

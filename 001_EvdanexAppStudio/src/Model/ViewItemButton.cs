@@ -16,6 +16,10 @@ namespace Evdanex.AppStudio.Model
         [DataMember]
         public string tidDisplayName { get; set; }
 
+        /// <summary>The menu set as the button's sub-menu in the designer.</summary>
+        [DataMember]
+        public string SubMenuName { get; set; }
+
 
         [DataMember]
         public string ImageName { get; set; }
