@@ -204,21 +204,31 @@ namespace Evdanex.AppStudio.Tests
         private static IEnumerable<T> All<T>(Element root) where T : Element
             => (root is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(((IElementController)root).LogicalChildren.SelectMany(All<T>));
 
-        /// <summary>The tappable box on the page shown that shows the text.</summary>
-        private static Client.Views.ActionBox Box(string text)
-            => All<Client.Views.ActionBox>(HeadlessPlatform.FindShownPage()).First(b => All<Xamarin.Forms.Label>(b).Any(l => l.Text == text));
+        /// <summary>What <paramref name="find"/> finds on the page shown once it is built (the designer builds in the background).</summary>
+        private static async Task<T> ShownAsync<T>(Func<Page, T> find) where T : class
+        {
+            for (var i = 0; ; i++)
+            {
+                var found = await HeadlessPlatform.InvokeAsync(() => find(HeadlessPlatform.FindShownPage()));
+                if (found != null || i == 100)
+                    return found ?? throw new InvalidOperationException("not shown");
+                await Task.Delay(100);
+            }
+        }
 
+        /// <summary>Taps the box on the page shown that shows the text.</summary>
         private static async Task TapAsync(string text)
         {
-            await HeadlessPlatform.InvokeAsync(() => Box(text).Command.Execute(null));
+            var box = await ShownAsync(p => All<Client.Views.ActionBox>(p).FirstOrDefault(b => All<Xamarin.Forms.Label>(b).Any(l => l.Text == text)));
+            await HeadlessPlatform.InvokeAsync(() => box.Command.Execute(null));
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
         }
 
         /// <summary>The editor shown under the label with the text.</summary>
-        private static T Editor<T>(string label) where T : Element
-            => All<Xamarin.Forms.Layout<View>>(HeadlessPlatform.FindShownPage())
-                .First(l => l.Children.FirstOrDefault() is Xamarin.Forms.Label h && h.Text == label && l.Children.OfType<T>().Any())
-                .Children.OfType<T>().First();
+        private static Task<T> EditorAsync<T>(string label) where T : Element
+            => ShownAsync(p => All<Xamarin.Forms.Layout<View>>(p)
+                .FirstOrDefault(l => l.Children.FirstOrDefault() is Xamarin.Forms.Label h && h.Text == label && l.Children.OfType<T>().Any())
+                ?.Children.OfType<T>().First());
 
         [Fact]
         public async Task EditsMadeInTheDesignersEditorsAreSavedToTheDefinitionFile()
@@ -244,13 +254,14 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
             var tr = ds.MobileHost.Translator;
             await TapAsync(tr["Placeholder.SetHeader"]);
-            await HeadlessPlatform.InvokeAsync(() => Editor<Entry>(tr["Property.ViewItem.tidDisplayName"]).Text = "Clients");
+            var title = await EditorAsync<Entry>(tr["Property.ViewItem.tidDisplayName"]);
+            await HeadlessPlatform.InvokeAsync(() => title.Text = "Clients");
             await TapAsync("Name: Name"); // the item: its header and its property
-            await HeadlessPlatform.InvokeAsync(() => All<Client.Views.CheckBox>(HeadlessPlatform.FindShownPage())
-                .Single(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]).IsChecked = true);
+            var hidden = await ShownAsync(p => All<Client.Views.CheckBox>(p).SingleOrDefault(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]));
+            await HeadlessPlatform.InvokeAsync(() => hidden.IsChecked = true);
             // A button's settings offer its menu and sub-menu.
             await TapAsync("Call");
-            await HeadlessPlatform.InvokeAsync(() => Editor<Client.Views.Picker>(tr["Property.ViewItem.SubMenuName"]));
+            await EditorAsync<Client.Views.Picker>(tr["Property.ViewItem.SubMenuName"]);
 
             // Going back out of the designer saves the definition.
             var written = File.GetLastWriteTimeUtc(path);
