@@ -334,6 +334,26 @@ namespace Evdanex.AppStudio.Tests
                     Assert.InRange(a.Bounds.Height, m.Hours * box.HourHeight - 2, m.Hours * box.HourHeight);
                 }
             });
+
+            // The month view has a column for each day of the month, the week after's record too.
+            await HeadlessPlatform.InvokeAsync(() => box.ViewType = ScheduleViewType.Month);
+            var first = new DateTime(monday.Year, monday.Month, 1);
+            var inMonth = meetings.Select(m => (m.Code, Date: monday.AddDays(m.Day))).Append((Code: "M4", Date: monday.AddDays(7)))
+                .Where(m => m.Date.Month == first.Month).ToArray();
+            var placed = await Phone.WaitForAsync(() =>
+            {
+                var a = Descendants(box).OfType<ActionBox>().ToArray();
+                return a.Length == inMonth.Length && inMonth.All(m => a.Any(x => Texts(x).Contains(m.Code))) ? a : null;
+            });
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var day = ((View)placed[0].Parent).Width / DateTime.DaysInMonth(first.Year, first.Month);
+                foreach (var m in inMonth)
+                {
+                    var a = placed.Single(x => Texts(x).Contains(m.Code));
+                    Assert.InRange(a.Bounds.X, (m.Date.Day - 1) * day, m.Date.Day * day - a.Bounds.Width);
+                }
+            });
         }
     }
 }

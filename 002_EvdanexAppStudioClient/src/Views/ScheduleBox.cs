@@ -219,7 +219,9 @@ namespace Evdanex.AppStudio.Client.Views
             if (!(_view is FastCalendar fc))
                 return;
             fc.StartDate = SelectedDateTimeInterval.Start;
-            fc.NumberOfDays = ViewType == ScheduleViewType.Month ? 7 : (int)(SelectedDateTimeInterval.End - SelectedDateTimeInterval.Start).TotalDays;
+            fc.NumberOfDays = (int)(SelectedDateTimeInterval.End - SelectedDateTimeInterval.Start).TotalDays;
+            // A day's width from the binding makes a wide view scroll; none fits the days in.
+            fc.SlotWidth = ParseInt(_binding?.SlotWidth?.Value, 0);
             var workStart = ParseTime(_binding?.WorkStartTime?.Value);
             var workEnd = ParseTime(_binding?.WorkEndTime?.Value);
             if (WorkTimeOnly && IsAllowedWorkTimeOnly && workStart != null && workEnd != null)
