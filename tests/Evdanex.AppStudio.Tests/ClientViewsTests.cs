@@ -249,7 +249,15 @@ namespace Evdanex.AppStudio.Tests
             var tab = view.CreateAndAddDefaultViewTab("=Main");
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Born", 0, 1));
+            var toFriends = new ViewItemNavigationPath { PathName = "Friends" };
+            toFriends.ViewHints.Add(new GridLayoutHint { Row = 2 });
+            tab.ViewSections[0].ViewItems.Add(toFriends);
             person.Views.Add(view);
+            person.NavigationPaths.Add(new NavigationPath
+            {
+                Name = "Friends", tidDisplayName = "=Friends",
+                ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Person" } } },
+            });
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "People", Objects = { person } };
             var (qs, service) = await InstallAsync(app);
             var di = await StoreAsync(service, "Person", ("Code", "P1"), ("Name", "Ann Lee"), ("Born", new DateTime(1990, 5, 17)));
@@ -277,6 +285,10 @@ namespace Evdanex.AppStudio.Tests
                     Assert.Equal(0, labels[0].Bounds.Y);                              // the header on top
                     Assert.Equal(labels[0].Bounds.Bottom, labels[1].Bounds.Y);        // the value under it
                 }
+                // Row 2: the navigation path to the related list, as a button across the view.
+                var path = ((SmartGrid)name.Parent).Children.OfType<MobileButton>().Single();
+                Assert.Contains("Friends", Texts(path));
+                Assert.Equal(new Rectangle(0, born.Bounds.Bottom, name.Bounds.Width, 48), path.Bounds);
 
                 // Beside the title, the ribbon of the record's actions: square buttons in a row.
                 var ribbon = HeadlessPlatform.FindShownPage().FindByName<SmartGrid>("RibbonContainerTop");

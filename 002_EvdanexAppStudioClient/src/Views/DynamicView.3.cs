@@ -128,8 +128,9 @@ namespace Evdanex.AppStudio.Client.Views
                         switch (vi.Type)
                         {
                             case MobileObjectViewItemType.Data:
-                                // A data item is built by the section's item builder, whose DataBox
-                                // carries the item's own header.
+                            case MobileObjectViewItemType.NavigationPath:
+                                // Data items and navigation paths are built by the section's item
+                                // builder (a DataBox with its own header; the path's tile, button or list).
                                 return await BuildSectionItemAsync(vi, vs, allowNull);
                             case MobileObjectViewItemType.Button:
                                 {
