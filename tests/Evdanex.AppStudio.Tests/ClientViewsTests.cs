@@ -213,29 +213,40 @@ namespace Evdanex.AppStudio.Tests
         {
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Tiles " + Guid.NewGuid().ToString("N").Substring(0, 6) };
             await InstallAsync(app);
+            await InstallAsync(new MobileApplication { Id = Guid.NewGuid(), Name = "Tiles too" });
 
-            // As the settings page opens it: the list of applications, with no application opened.
-            var page = await Phone.NavigateAsync<StartPage, StartPage>(QueryString.Create("IsFromSettings=true"),
-                p => p.FindByName<WrapLayout>("ListApplications").Children.Any(t => Texts(t).Contains(app.Name)) ? p : null);
-
-            await HeadlessPlatform.InvokeAsync(() =>
+            // On a tablet, as the settings page opens it: the list of applications, none opened.
+            HeadlessPlatform.ScreenSize = new Size(1280, 800);
+            try
             {
-                var list = page.FindByName<WrapLayout>("ListApplications");
-                var tiles = list.Children.ToList();
-                Assert.Equal(SettingsContext.Current.Applications.Count(a => a.Id != Guid.Empty), tiles.Count);
-                // A phone holds one 400-wide tile a row: the wrap layout starts a row for each.
-                for (var i = 0; i < tiles.Count; i++)
-                    Assert.Equal(new Rectangle(0, i * 150, list.Width, 150), tiles[i].Bounds);
+                var page = await Phone.NavigateAsync<StartPage, StartPage>(QueryString.Create("IsFromSettings=true"),
+                    p => p.FindByName<WrapLayout>("ListApplications").Children.Any(t => Texts(t).Contains(app.Name)) ? p : null);
 
-                var tile = (SmartGrid)tiles.Single(t => Texts(t).Contains(app.Name));
-                var header = Descendants(tile).OfType<Label>().Single(l => l.Text == app.Name);
-                Assert.Equal(152, header.Bounds.X); // beside the 150-wide logo and the 2-wide gap
-                Assert.Contains("https://controller.test/", Texts(tile));
-                // The delete button lies over the tile's bottom right corner.
-                var delete = tile.Children.OfType<MobileButton>().Single();
-                Assert.Equal(new Rectangle(tile.Width - 48, 150 - 48, 48, 48), delete.Bounds);
-                Assert.False(page.FindByName<Label>("LabelEmpty").IsVisible);
-            });
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    var list = page.FindByName<WrapLayout>("ListApplications");
+                    var tiles = list.Children.ToList();
+                    Assert.Equal(SettingsContext.Current.Applications.Count(a => a.Id != Guid.Empty), tiles.Count);
+                    // Each tile keeps its 400 x 150; the wrap layout puts as many in a row as fit.
+                    var perRow = (int)(list.Width / 400);
+                    Assert.Equal(3, perRow);
+                    for (var i = 0; i < tiles.Count; i++)
+                        Assert.Equal(new Rectangle(i % perRow * 400, i / perRow * 150, 400, 150), tiles[i].Bounds);
+
+                    var tile = (SmartGrid)tiles.Single(t => Texts(t).Contains(app.Name));
+                    var header = Descendants(tile).OfType<Label>().Single(l => l.Text == app.Name);
+                    Assert.Equal(152, header.Bounds.X); // beside the 150-wide logo and the 2-wide gap
+                    Assert.Contains("https://controller.test/", Texts(tile));
+                    // The delete button lies over the tile's bottom right corner.
+                    var delete = tile.Children.OfType<MobileButton>().Single();
+                    Assert.Equal(new Rectangle(400 - 48, 150 - 48, 48, 48), delete.Bounds);
+                    Assert.False(page.FindByName<Label>("LabelEmpty").IsVisible);
+                });
+            }
+            finally
+            {
+                HeadlessPlatform.ScreenSize = new Size(411, 731);
+            }
         }
 
         [Fact]

@@ -34,7 +34,11 @@ namespace Evdanex.AppStudio.Client.Layouts
             {
                 if (!child.IsVisible)
                     continue;
-                var size = child.Measure(width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request;
+                // A child takes its own width (a star-sized grid would take all it is offered);
+                // one wider than the row is measured again at the row's width.
+                var size = child.Measure(double.PositiveInfinity, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request;
+                if (size.Width > width)
+                    size = child.Measure(width, double.PositiveInfinity, MeasureFlags.IncludeMargins).Request;
                 if (x > 0 && x + size.Width > width)
                 {
                     x = 0;
