@@ -323,9 +323,9 @@ namespace Evdanex.AppStudio.Model
 
 		/// <summary>
 		/// Finds an image by name; an empty name finds none. With throwIfMissing a missing image
-		/// is an error.
+		/// is an error, else null.
 		/// </summary>
-		public MobileImage GetImage(string name, bool throwIfMissing = true)
+		public MobileImage GetImage(string name, bool throwIfMissing = false)
 		{
 			if (string.IsNullOrEmpty(name))
 				return null;
