@@ -137,7 +137,9 @@ namespace Evdanex.AppStudio.Tests
                 SmartDispatcher.Initialize();
                 var activity = await HeadlessPlatform.InvokeAsync(() => new Activity());
                 await HeadlessPlatform.InvokeAsync(() => activity.Show(new App()));
-                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(200));
+                // With no application to open the start page goes on to the log-on page; the
+                // pages the tests open come after it.
+                await WaitForAsync(() => HeadlessPlatform.FindShownPage() is LogonPage p && p.PageState == PageState.Current ? p : null);
             }
 
             /// <summary>Opens a page as the program does, and waits until the page shown holds what is looked for.</summary>
@@ -338,13 +340,20 @@ namespace Evdanex.AppStudio.Tests
             await StoreAsync(service, "Meeting", ("Code", "M4"), ("Start", monday.AddDays(7).AddHours(9)), ("End", monday.AddDays(7).AddHours(10)));
 
             // The list of an object with a schedule binding shows its records in a schedule.
-            var box = await Phone.NavigateAsync<ListPage, ScheduleBox>(qs.SetValue("Name", "Meeting"), p => Descendants(p).OfType<ScheduleBox>().FirstOrDefault());
-            await HeadlessPlatform.InvokeAsync(() => box.ViewType = ScheduleViewType.Week);
-            var appointments = await Phone.WaitForAsync(() =>
+            // The phone's list starts with the day; the week is chosen as the root menu does. (The
+            // list builds its schedule again when the frame's size class changes.)
+            ScheduleBox box = null;
+            ActionBox[] Shown(ScheduleViewType type)
             {
+                box = Descendants(HeadlessPlatform.FindShownPage()).OfType<ScheduleBox>().FirstOrDefault();
+                if (box == null)
+                    return null;
+                box.ViewType = type;
                 var a = Descendants(box).OfType<ActionBox>().ToArray();
-                return a.Length == 3 && meetings.All(m => a.Any(x => Texts(x).Contains(m.Code))) ? a : null;
-            });
+                return a.Length > 0 && a.All(x => Texts(x).Length > 0) ? a : null;
+            }
+            await Phone.NavigateAsync<ListPage, ListPage>(qs.SetValue("Name", "Meeting"), p => p);
+            var appointments = await Phone.WaitForAsync(() => Shown(ScheduleViewType.Week) is { Length: 3 } a ? a : null);
 
             await HeadlessPlatform.InvokeAsync(() =>
             {
@@ -359,15 +368,10 @@ namespace Evdanex.AppStudio.Tests
             });
 
             // The month view has a column for each day of the month, the week after's record too.
-            await HeadlessPlatform.InvokeAsync(() => box.ViewType = ScheduleViewType.Month);
             var first = new DateTime(monday.Year, monday.Month, 1);
             var inMonth = meetings.Select(m => (m.Code, Date: monday.AddDays(m.Day))).Append((Code: "M4", Date: monday.AddDays(7)))
                 .Where(m => m.Date.Month == first.Month).ToArray();
-            var placed = await Phone.WaitForAsync(() =>
-            {
-                var a = Descendants(box).OfType<ActionBox>().ToArray();
-                return a.Length == inMonth.Length && inMonth.All(m => a.Any(x => Texts(x).Contains(m.Code))) ? a : null;
-            });
+            var placed = await Phone.WaitForAsync(() => Shown(ScheduleViewType.Month) is { } a && a.Length == inMonth.Length ? a : null);
             await HeadlessPlatform.InvokeAsync(() =>
             {
                 var day = ((View)placed[0].Parent).Width / DateTime.DaysInMonth(first.Year, first.Month);

@@ -121,7 +121,8 @@ namespace Evdanex.AppStudio.Client.Views
             _scrollSynchronizer.RegisterScrollView(svRowHeader, ScrollSynchronizerType.RowHeader);
             _scrollSynchronizer.RegisterScrollView(_svContent, ScrollSynchronizerType.Content);
 
-            _dtaInvalidateView = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), OnInvalidateView);
+            // It sizes views and moves the items' views, so it runs on the UI thread.
+            _dtaInvalidateView = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), OnInvalidateView, true);
             // This first run sizes the headers and canvases once they are built.
             _dtaInvalidateView.Execute(false);
 
