@@ -482,7 +482,6 @@ namespace Evdanex.AppStudio.Tests
         {
             var service = await OpenAsync();
             Assert.False(service.IsOnline);
-            Assert.Null(service.Connection);
             var mh = service.MobileHost;
 
             var note = await service.Application.GetObject("Note").CreateDataItemAsync(mh);

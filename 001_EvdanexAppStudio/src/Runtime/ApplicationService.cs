@@ -532,12 +532,12 @@ namespace Evdanex.AppStudio.Runtime
         public bool IsOnlineAndStableLogOnState => IsOnline && LogOnState == LogOnState.SignedIn;
 
         /// <summary>
-        /// The connection to the application's server; an application with no server (offline,
-        /// not allowed online) has none.
+        /// The connection to the application's server; the browser service has none. An
+        /// application not allowed online has one that never goes online (the progress view reads it).
         /// </summary>
         public ApplicationHubClient Connection {
             get {
-                if (_connection == null && !IsBrowser && (AllowOnline || Application == null)) {
+                if (_connection == null && !IsBrowser) {
                     LazyInitializer.EnsureInitialized(ref _connection, () => new ApplicationHubClient(this));
                 }
                 return _connection;

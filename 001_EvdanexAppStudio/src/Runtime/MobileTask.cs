@@ -394,19 +394,25 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Opens the application's home page record (created fresh each time); the query string
+        /// Opens the home page record (created fresh each time) of the application the query
+        /// string names (a start page tile, an app link), else of this host's; the query string
         /// is kept, e.g. "ClearNavigationStack".
         /// </summary>
         public async void NavigateToHome(QueryString qs = null)
         {
             try {
-                var app = _mh.Application;
+                var (mh, service) = (_mh, Service);
+                if (qs?[QueryStringExtensions.ApplicationServiceApplicationId] != null) {
+                    service = await ApplicationService.FromPageStateAsync(qs, null, true, false, "DataItemPage").ConfigureAwait(false);
+                    mh = service?.MobileHost;
+                }
+                var app = mh?.Application;
                 var home = app?.GetObject(MobileSystemObjectName.HomePage, false);
                 if (home == null) {
                     throw MobileException.CreateError("Home page not found.");
                 }
-                var di = await home.CreateDataItemAsync(_mh).ConfigureAwait(false);
-                await Service.RegisterExtraItemAsync(di).ConfigureAwait(false);
+                var di = await home.CreateDataItemAsync(mh).ConfigureAwait(false);
+                await service.RegisterExtraItemAsync(di).ConfigureAwait(false);
                 qs = qs ?? QueryString.Create();
                 await qs.SetDataItemAsync(di).ConfigureAwait(false);
                 UserExperience.Navigate(NavigationTarget.DataItem, qs);
