@@ -213,29 +213,40 @@ namespace Evdanex.AppStudio.Tests
         {
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Tiles " + Guid.NewGuid().ToString("N").Substring(0, 6) };
             await InstallAsync(app);
+            await InstallAsync(new MobileApplication { Id = Guid.NewGuid(), Name = "Tiles too" });
 
-            // As the settings page opens it: the list of applications, with no application opened.
-            var page = await Phone.NavigateAsync<StartPage, StartPage>(QueryString.Create("IsFromSettings=true"),
-                p => p.FindByName<WrapLayout>("ListApplications").Children.Any(t => Texts(t).Contains(app.Name)) ? p : null);
-
-            await HeadlessPlatform.InvokeAsync(() =>
+            // On a tablet, as the settings page opens it: the list of applications, none opened.
+            HeadlessPlatform.ScreenSize = new Size(1280, 800);
+            try
             {
-                var list = page.FindByName<WrapLayout>("ListApplications");
-                var tiles = list.Children.ToList();
-                Assert.Equal(SettingsContext.Current.Applications.Count(a => a.Id != Guid.Empty), tiles.Count);
-                // A phone holds one 400-wide tile a row: the wrap layout starts a row for each.
-                for (var i = 0; i < tiles.Count; i++)
-                    Assert.Equal(new Rectangle(0, i * 150, list.Width, 150), tiles[i].Bounds);
+                var page = await Phone.NavigateAsync<StartPage, StartPage>(QueryString.Create("IsFromSettings=true"),
+                    p => p.FindByName<WrapLayout>("ListApplications").Children.Any(t => Texts(t).Contains(app.Name)) ? p : null);
 
-                var tile = (SmartGrid)tiles.Single(t => Texts(t).Contains(app.Name));
-                var header = Descendants(tile).OfType<Label>().Single(l => l.Text == app.Name);
-                Assert.Equal(152, header.Bounds.X); // beside the 150-wide logo and the 2-wide gap
-                Assert.Contains("https://controller.test/", Texts(tile));
-                // The delete button lies over the tile's bottom right corner.
-                var delete = tile.Children.OfType<MobileButton>().Single();
-                Assert.Equal(new Rectangle(tile.Width - 48, 150 - 48, 48, 48), delete.Bounds);
-                Assert.False(page.FindByName<Label>("LabelEmpty").IsVisible);
-            });
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    var list = page.FindByName<WrapLayout>("ListApplications");
+                    var tiles = list.Children.ToList();
+                    Assert.Equal(SettingsContext.Current.Applications.Count(a => a.Id != Guid.Empty), tiles.Count);
+                    // Each tile keeps its 400 x 150; the wrap layout puts as many in a row as fit.
+                    var perRow = (int)(list.Width / 400);
+                    Assert.Equal(3, perRow);
+                    for (var i = 0; i < tiles.Count; i++)
+                        Assert.Equal(new Rectangle(i % perRow * 400, i / perRow * 150, 400, 150), tiles[i].Bounds);
+
+                    var tile = (SmartGrid)tiles.Single(t => Texts(t).Contains(app.Name));
+                    var header = Descendants(tile).OfType<Label>().Single(l => l.Text == app.Name);
+                    Assert.Equal(152, header.Bounds.X); // beside the 150-wide logo and the 2-wide gap
+                    Assert.Contains("https://controller.test/", Texts(tile));
+                    // The delete button lies over the tile's bottom right corner.
+                    var delete = tile.Children.OfType<MobileButton>().Single();
+                    Assert.Equal(new Rectangle(400 - 48, 150 - 48, 48, 48), delete.Bounds);
+                    Assert.False(page.FindByName<Label>("LabelEmpty").IsVisible);
+                });
+            }
+            finally
+            {
+                HeadlessPlatform.ScreenSize = new Size(411, 731);
+            }
         }
 
         [Fact]
@@ -249,7 +260,15 @@ namespace Evdanex.AppStudio.Tests
             var tab = view.CreateAndAddDefaultViewTab("=Main");
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Born", 0, 1));
+            var toFriends = new ViewItemNavigationPath { PathName = "Friends" };
+            toFriends.ViewHints.Add(new GridLayoutHint { Row = 2 });
+            tab.ViewSections[0].ViewItems.Add(toFriends);
             person.Views.Add(view);
+            person.NavigationPaths.Add(new NavigationPath
+            {
+                Name = "Friends", tidDisplayName = "=Friends",
+                ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Person" } } },
+            });
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "People", Objects = { person } };
             var (qs, service) = await InstallAsync(app);
             var di = await StoreAsync(service, "Person", ("Code", "P1"), ("Name", "Ann Lee"), ("Born", new DateTime(1990, 5, 17)));
@@ -277,6 +296,10 @@ namespace Evdanex.AppStudio.Tests
                     Assert.Equal(0, labels[0].Bounds.Y);                              // the header on top
                     Assert.Equal(labels[0].Bounds.Bottom, labels[1].Bounds.Y);        // the value under it
                 }
+                // Row 2: the navigation path to the related list, as a button across the view.
+                var path = ((SmartGrid)name.Parent).Children.OfType<MobileButton>().Single();
+                Assert.Contains("Friends", Texts(path));
+                Assert.Equal(new Rectangle(0, born.Bounds.Bottom, name.Bounds.Width, 48), path.Bounds);
 
                 // Beside the title, the ribbon of the record's actions: square buttons in a row.
                 var ribbon = HeadlessPlatform.FindShownPage().FindByName<SmartGrid>("RibbonContainerTop");
@@ -332,6 +355,26 @@ namespace Evdanex.AppStudio.Tests
                     Assert.InRange(a.Bounds.X, m.Day * day, (m.Day + 1) * day - a.Bounds.Width);
                     Assert.Equal(m.Start * box.HourHeight, a.Bounds.Y);
                     Assert.InRange(a.Bounds.Height, m.Hours * box.HourHeight - 2, m.Hours * box.HourHeight);
+                }
+            });
+
+            // The month view has a column for each day of the month, the week after's record too.
+            await HeadlessPlatform.InvokeAsync(() => box.ViewType = ScheduleViewType.Month);
+            var first = new DateTime(monday.Year, monday.Month, 1);
+            var inMonth = meetings.Select(m => (m.Code, Date: monday.AddDays(m.Day))).Append((Code: "M4", Date: monday.AddDays(7)))
+                .Where(m => m.Date.Month == first.Month).ToArray();
+            var placed = await Phone.WaitForAsync(() =>
+            {
+                var a = Descendants(box).OfType<ActionBox>().ToArray();
+                return a.Length == inMonth.Length && inMonth.All(m => a.Any(x => Texts(x).Contains(m.Code))) ? a : null;
+            });
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var day = ((View)placed[0].Parent).Width / DateTime.DaysInMonth(first.Year, first.Month);
+                foreach (var m in inMonth)
+                {
+                    var a = placed.Single(x => Texts(x).Contains(m.Code));
+                    Assert.InRange(a.Bounds.X, (m.Date.Day - 1) * day, m.Date.Day * day - a.Bounds.Width);
                 }
             });
         }

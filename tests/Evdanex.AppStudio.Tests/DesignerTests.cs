@@ -138,7 +138,9 @@ namespace Evdanex.AppStudio.Tests
                 },
             };
             var mov = new MobileObjectView { ViewType = MobileObjectViewType.Edit };
-            mov.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems.Add(new ViewItemData { PropertyName = "Name" });
+            var items = mov.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems;
+            items.Add(new ViewItemData { PropertyName = "Name" });
+            items.Add(new ViewItemButton { tidDisplayName = "=Call" });
             app.GetObject("Customer").Views.Add(mov);
             return app;
         }
@@ -202,21 +204,31 @@ namespace Evdanex.AppStudio.Tests
         private static IEnumerable<T> All<T>(Element root) where T : Element
             => (root is T t ? new[] { t } : Enumerable.Empty<T>()).Concat(((IElementController)root).LogicalChildren.SelectMany(All<T>));
 
-        /// <summary>The tappable box on the page shown that shows the text.</summary>
-        private static Client.Views.ActionBox Box(string text)
-            => All<Client.Views.ActionBox>(HeadlessPlatform.FindShownPage()).First(b => All<Xamarin.Forms.Label>(b).Any(l => l.Text == text));
+        /// <summary>What <paramref name="find"/> finds on the page shown once it is built (the designer builds in the background).</summary>
+        private static async Task<T> ShownAsync<T>(Func<Page, T> find) where T : class
+        {
+            for (var i = 0; ; i++)
+            {
+                var found = await HeadlessPlatform.InvokeAsync(() => find(HeadlessPlatform.FindShownPage()));
+                if (found != null || i == 100)
+                    return found ?? throw new InvalidOperationException("not shown");
+                await Task.Delay(100);
+            }
+        }
 
+        /// <summary>Taps the box on the page shown that shows the text.</summary>
         private static async Task TapAsync(string text)
         {
-            await HeadlessPlatform.InvokeAsync(() => Box(text).Command.Execute(null));
+            var box = await ShownAsync(p => All<Client.Views.ActionBox>(p).FirstOrDefault(b => All<Xamarin.Forms.Label>(b).Any(l => l.Text == text)));
+            await HeadlessPlatform.InvokeAsync(() => box.Command.Execute(null));
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
         }
 
         /// <summary>The editor shown under the label with the text.</summary>
-        private static T Editor<T>(string label) where T : Element
-            => All<Xamarin.Forms.Layout<View>>(HeadlessPlatform.FindShownPage())
-                .First(l => l.Children.FirstOrDefault() is Xamarin.Forms.Label h && h.Text == label && l.Children.OfType<T>().Any())
-                .Children.OfType<T>().First();
+        private static Task<T> EditorAsync<T>(string label) where T : Element
+            => ShownAsync(p => All<Xamarin.Forms.Layout<View>>(p)
+                .FirstOrDefault(l => l.Children.FirstOrDefault() is Xamarin.Forms.Label h && h.Text == label && l.Children.OfType<T>().Any())
+                ?.Children.OfType<T>().First());
 
         [Fact]
         public async Task EditsMadeInTheDesignersEditorsAreSavedToTheDefinitionFile()
@@ -242,10 +254,14 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
             var tr = ds.MobileHost.Translator;
             await TapAsync(tr["Placeholder.SetHeader"]);
-            await HeadlessPlatform.InvokeAsync(() => Editor<Entry>(tr["Property.ViewItem.tidDisplayName"]).Text = "Clients");
+            var title = await EditorAsync<Entry>(tr["Property.ViewItem.tidDisplayName"]);
+            await HeadlessPlatform.InvokeAsync(() => title.Text = "Clients");
             await TapAsync("Name: Name"); // the item: its header and its property
-            await HeadlessPlatform.InvokeAsync(() => All<Client.Views.CheckBox>(HeadlessPlatform.FindShownPage())
-                .Single(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]).IsChecked = true);
+            var hidden = await ShownAsync(p => All<Client.Views.CheckBox>(p).SingleOrDefault(cb => cb.Text == tr["Property.ViewItem.IsHiddenWhenEmpty"]));
+            await HeadlessPlatform.InvokeAsync(() => hidden.IsChecked = true);
+            // A button's settings offer its menu and sub-menu.
+            await TapAsync("Call");
+            await EditorAsync<Client.Views.Picker>(tr["Property.ViewItem.SubMenuName"]);
 
             // Going back out of the designer saves the definition.
             var written = File.GetLastWriteTimeUtc(path);
@@ -309,16 +325,41 @@ namespace Evdanex.AppStudio.Tests
             // A name another object has is refused; the object keeps its own.
             await Assert.ThrowsAsync<MobileException>(() => record.EditAsync(async di => await di["Name"].SetValueAsync("Order")));
             Assert.NotNull(ds.DesignedApplication.GetObject("Customer", false));
-            await record.EditAsync(async di => await di["Name"].SetValueAsync("Client"));
+            await record.EditAsync(async di => await di["Name"].SetValueAsync("Cl"));
             await ds.SaveChangesAsync();
+            // The file holds the shorter definition alone, nothing of the longer one before it.
+            var written = new MemoryStream();
+            await ds.DesignedApplication.SaveAsync(written);
+            Assert.Equal(written.ToArray(), File.ReadAllBytes(path));
 
             MobileApplication saved;
             using (var fs = File.OpenRead(path))
                 saved = await MobileApplication.LoadAsync(fs);
             Assert.Null(saved.GetObject("Customer", false));
-            Assert.NotNull(saved.GetObject("Client", false));
+            Assert.NotNull(saved.GetObject("Cl", false));
             // The role's permissions follow the object's new name.
-            Assert.Equal("Client", saved.Roles.Single().Permissions.Single().ObjectName);
+            Assert.Equal("Cl", saved.Roles.Single().Permissions.Single().ObjectName);
+        }
+
+        [Fact]
+        public async Task AnApplicationsOwnScriptOpensInTheScriptDesigner()
+        {
+            await ShowPageAsync();
+            var studio = await OpenStudioAsync();
+            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            _paths.Add(path);
+            var designed = CreateDesignedApplication();
+            designed.Actions["Greet"] = new MobileAction("1");
+            using (var fs = File.Create(path))
+                await designed.SaveAsync(fs);
+
+            var ds = await DesignerService.CreateAsync(studio, path);
+            // The application's scripts are records of no object.
+            var script = Assert.Single(await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Action" }));
+            Assert.Equal("Greet", await script.GetStringAsync("Name"));
+            Assert.Null(await script.GetStringAsync("ObjectName"));
+            var panel = await await HeadlessPlatform.InvokeAsync(() => new ViewDesigner(ds.MobileHost).BuildViewAsync(script, "Script", MobileObjectViewType.View));
+            Assert.NotNull(panel);
         }
     }
 }

@@ -139,10 +139,14 @@ namespace Evdanex.AppStudio.Model
 			set => _objects = value;
 		}
 
+		/// <summary>
+		/// The object of that name; a null name (no object, e.g. the owner of an application's
+		/// own script) gives null.
+		/// </summary>
 		public MobileObject GetObject(string name, bool throwIfNotFound = true)
 		{
 			var obj = name == null ? null : Objects.FirstOrDefault(o => o.Name == name);
-			if (obj == null && throwIfNotFound)
+			if (obj == null && name != null && throwIfNotFound)
 				throw new ArgumentException($"Object '{name}' not found in application '{Name}'.", nameof(name));
 			return obj;
 		}
@@ -319,9 +323,9 @@ namespace Evdanex.AppStudio.Model
 
 		/// <summary>
 		/// Finds an image by name; an empty name finds none. With throwIfMissing a missing image
-		/// is an error.
+		/// is an error, else null.
 		/// </summary>
-		public MobileImage GetImage(string name, bool throwIfMissing = true)
+		public MobileImage GetImage(string name, bool throwIfMissing = false)
 		{
 			if (string.IsNullOrEmpty(name))
 				return null;
