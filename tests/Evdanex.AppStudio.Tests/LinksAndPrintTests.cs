@@ -145,6 +145,19 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AHomeLinkOpensTheHomePageOfTheApplicationItNamesNotOfThePageShown()
+        {
+            var (_, customer) = await InstallAsync();
+            var service = customer.MobileHost.ApplicationService;
+
+            PageState.NavigateToUri($"evdanex-app-studio://home/?controller={service.ControllerAddress}&appId={service.Application.Id}&username={service.CurrentUserName}");
+
+            var shown = await WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p && p.PageState is DataItemPage.DataItemPageState s && s.DialogItem != null ? s : null);
+            Assert.Same(service, shown.Service);
+            Assert.Equal(MobileSystemObjectName.HomePage, shown.DialogItem.MobileObject.SystemName);
+        }
+
+        [Fact]
         public async Task TheMenusPrintItemWritesTheRecordsPrintPageAndOpensItInAnotherApp()
         {
             var (qs, customer) = await InstallAsync();
