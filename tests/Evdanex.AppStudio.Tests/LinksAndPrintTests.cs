@@ -93,8 +93,8 @@ namespace Evdanex.AppStudio.Tests
             var customer = new MobileObject { Name = "Customer" };
             customer.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             customer.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Company", Type = MobileObjectType.Text });
-            // The record's page shows its summary view; printing writes its form view.
-            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.Form })
+            // The record's page shows its summary view, a list row its list item view; printing writes its form view (a list, its rows).
+            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.ListItem, MobileObjectViewType.Form })
             {
                 var view = new MobileObjectView { ViewType = type };
                 view.CreateAndAddDefaultViewTab("=Main").ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
