@@ -314,7 +314,7 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task ScheduleWeekViewPlacesEachRecordInItsDayColumnAtItsTime()
+        public async Task ScheduleBoxPlacesTheListsRecordsByDateInTheWeekMonthAndGanttViews()
         {
             var meeting = new MobileObject { Name = "Meeting" };
             meeting.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
@@ -343,12 +343,13 @@ namespace Evdanex.AppStudio.Tests
             // The phone's list starts with the day; the week is chosen as the root menu does. (The
             // list builds its schedule again when the frame's size class changes.)
             ScheduleBox box = null;
-            ActionBox[] Shown(ScheduleViewType type)
+            ActionBox[] Shown(ScheduleViewType type, bool gantt = false)
             {
                 box = Descendants(HeadlessPlatform.FindShownPage()).OfType<ScheduleBox>().FirstOrDefault();
                 if (box == null)
                     return null;
                 box.ViewType = type;
+                box.IsGanttChart = gantt;
                 var a = Descendants(box).OfType<ActionBox>().ToArray();
                 return a.Length > 0 && a.All(x => Texts(x).Length > 0) ? a : null;
             }
@@ -380,6 +381,22 @@ namespace Evdanex.AppStudio.Tests
                     var a = placed.Single(x => Texts(x).Contains(m.Code));
                     Assert.InRange(a.Bounds.X, (m.Date.Day - 1) * day, m.Date.Day * day - a.Bounds.Width);
                 }
+            });
+
+            // The month as a Gantt chart (as the root menu shows it): a row for each record, its
+            // bar from its start to its end on the month's time line.
+            var bars = await Phone.WaitForAsync(() => Shown(ScheduleViewType.Month, true) is { } a && a.Length == inMonth.Length ? a : null);
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var month = (first.AddMonths(1) - first).TotalHours;
+                var width = Descendants(box).OfType<GanttView>().Single().Width;
+                foreach (var m in meetings.Where(m => monday.AddDays(m.Day).Month == first.Month))
+                {
+                    var a = bars.Single(x => Texts(x).Contains(m.Code));
+                    Assert.Equal(width * ((monday.AddDays(m.Day) - first).TotalHours + m.Start) / month, a.Bounds.X, 6);
+                    Assert.Equal(width * m.Hours / month, a.Bounds.Width, 6);
+                }
+                Assert.Equal(bars.Length, bars.Select(b => b.Bounds.Y).Distinct().Count());
             });
         }
     }

@@ -216,6 +216,12 @@ namespace Evdanex.AppStudio.Client.Views
 
         private void ApplyTimeRange()
         {
+            if (_view is GanttView gv)
+            {
+                // The chart's bars span the selected days.
+                gv.StartDateTime = SelectedDateTimeInterval.Start;
+                gv.EndDateTime = SelectedDateTimeInterval.End;
+            }
             if (!(_view is FastCalendar fc))
                 return;
             fc.StartDate = SelectedDateTimeInterval.Start;
