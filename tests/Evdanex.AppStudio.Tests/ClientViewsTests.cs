@@ -254,7 +254,7 @@ namespace Evdanex.AppStudio.Tests
         [Fact]
         public async Task DataItemPageShowsTheRecordInItsSummaryViewWithAHeaderAboveEachValue()
         {
-            var person = new MobileObject { Name = "Person" };
+            var person = new MobileObject { Name = "Person", tidDisplayName = "=Person" };
             person.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             person.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Full name", Type = MobileObjectType.Text });
             person.Properties.Add(new MobileObjectProperty { Name = "Born", tidDisplayName = "=Born on", Type = MobileObjectType.Date });
@@ -303,7 +303,9 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Contains("Friends", Texts(path));
                 Assert.Equal(new Rectangle(0, born.Bounds.Bottom, name.Bounds.Width, 48), path.Bounds);
 
-                // Beside the title, the ribbon of the record's actions: square buttons in a row.
+                // The title names the object; beside it the ribbon of the record's actions: square
+                // buttons in a row.
+                Assert.Equal("Person", HeadlessPlatform.FindShownPage().FindByName<Label>("PageTitle").Text);
                 var ribbon = HeadlessPlatform.FindShownPage().FindByName<SmartGrid>("RibbonContainerTop");
                 var actions = Descendants(ribbon).OfType<MobileButton>().Where(b => b.IsVisible && b.Width > 0).ToArray();
                 Assert.Contains("Edit", actions.SelectMany(Texts));
