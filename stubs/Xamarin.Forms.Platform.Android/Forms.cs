@@ -15,9 +15,8 @@ namespace Xamarin.Forms
 			Context = activity;
 			if (!IsInitialized)
 				Platform.Android.HeadlessPlatform.Initialize();
-			// The accent colour of the activity's theme; the device's theme names none, so it is
-			// Android's holo blue, as Xamarin.Forms takes then.
-			Color.SetAccent(Color.FromHex("#ff33b5e5"));
+			// The renderers take the theme's accent colour; a theme without one gets holo blue.
+			Color.SetAccent(Color.FromRgb(0x33, 0xB5, 0xE5));
 			IsInitialized = true;
 		}
 	}

@@ -139,14 +139,22 @@ namespace Evdanex.AppStudio.Model
 			set => _objects = value;
 		}
 
+		/// <summary>
+		/// The object of that name; a null name (no object, e.g. the owner of an application's
+		/// own script) gives null.
+		/// </summary>
 		public MobileObject GetObject(string name, bool throwIfNotFound = true)
 		{
 			var obj = name == null ? null : Objects.FirstOrDefault(o => o.Name == name);
-			if (obj == null && throwIfNotFound)
+			if (obj == null && name != null && throwIfNotFound)
 				throw new ArgumentException($"Object '{name}' not found in application '{Name}'.", nameof(name));
 			return obj;
 		}
 
+		/// <summary>
+		/// The application's system object of that kind; null when it has none (callers such as
+		/// the tab control and the root menu test for it), unless throwIfNotFound.
+		/// </summary>
 		public MobileObject GetObject(MobileSystemObjectName systemName, bool throwIfNotFound = false)
 		{
 			var obj = Objects.FirstOrDefault(o => o.SystemName == systemName);

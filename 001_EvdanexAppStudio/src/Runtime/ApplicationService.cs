@@ -33,9 +33,10 @@ namespace Evdanex.AppStudio.Runtime
         private static ApplicationService _browser;
 
         /// <summary>
-        /// The service of the start and settings pages: no application, no user, no local cache.
+        /// The service of the start and settings pages: an empty application (the settings page
+        /// reads its privacy policy and support address), no user, no local cache.
         /// </summary>
-        public static ApplicationService Browser => LazyInitializer.EnsureInitialized(ref _browser, () => new ApplicationService { IsBrowser = true, HasLocalCache = false });
+        public static ApplicationService Browser => LazyInitializer.EnsureInitialized(ref _browser, () => new ApplicationService { IsBrowser = true, HasLocalCache = false, Application = new MobileApplication() });
 
         /// <summary>
         /// Application opened at start; Guid.Empty when the studio itself starts (see RunFromAppStudio).
@@ -543,12 +544,12 @@ namespace Evdanex.AppStudio.Runtime
         public bool IsOnlineAndStableLogOnState => IsOnline && LogOnState == LogOnState.SignedIn;
 
         /// <summary>
-        /// The connection to the application's server; an application with no server (offline,
-        /// not allowed online) has none.
+        /// The connection to the application's server; the browser service has none. An
+        /// application not allowed online has one that never goes online (the progress view reads it).
         /// </summary>
         public ApplicationHubClient Connection {
             get {
-                if (_connection == null && !IsBrowser && (AllowOnline || Application == null)) {
+                if (_connection == null && !IsBrowser) {
                     LazyInitializer.EnsureInitialized(ref _connection, () => new ApplicationHubClient(this));
                 }
                 return _connection;

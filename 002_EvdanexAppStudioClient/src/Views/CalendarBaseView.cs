@@ -121,12 +121,16 @@ namespace Evdanex.AppStudio.Client.Views
             _scrollSynchronizer.RegisterScrollView(svRowHeader, ScrollSynchronizerType.RowHeader);
             _scrollSynchronizer.RegisterScrollView(_svContent, ScrollSynchronizerType.Content);
 
-            _dtaInvalidateView = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), OnInvalidateView);
+            // It sizes views and moves the items' views, so it runs on the UI thread.
+            _dtaInvalidateView = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), OnInvalidateView, true);
             // This first run sizes the headers and canvases once they are built.
             _dtaInvalidateView.Execute(false);
 
             Content = layout;
             SizeChanged += OnSizeChanged;
+            // The items are placed by the content canvas's width, which the header sizes change
+            // after this view has its size.
+            _cvContent.SizeChanged += OnSizeChanged;
 
             // This aggregator is created after the first Execute on _dtaInvalidateView. That
             // callback reads only fields that are already set.

@@ -127,6 +127,11 @@ namespace Evdanex.AppStudio.Client.Views
 
                         switch (vi.Type)
                         {
+                            case MobileObjectViewItemType.Data:
+                            case MobileObjectViewItemType.NavigationPath:
+                                // Data items and navigation paths are built by the section's item
+                                // builder (a DataBox with its own header; the path's tile, button or list).
+                                return await BuildSectionItemAsync(vi, vs, allowNull);
                             case MobileObjectViewItemType.Button:
                                 {
                                     view = BuildButton((ViewItemButton)vi, _di, vs);
@@ -153,7 +158,8 @@ namespace Evdanex.AppStudio.Client.Views
                                 break;
                             case MobileObjectViewItemType.PartialView:
                                 {
-                                    view = BuildPartialView((ViewItemPartialView)vi, _di, vs);
+                                    // A designer's partial view is the designer's panel of the record (Section.3).
+                                    view = ((ViewItemPartialView)vi).IsDesigner ? await BuildSectionItemAsync(vi, vs, allowNull) : BuildPartialView((ViewItemPartialView)vi, _di, vs);
                                 }
                                 break;
                             case MobileObjectViewItemType.File:

@@ -8,6 +8,7 @@ using System.Windows.Input;
 using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views.Common;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Evdanex.AppStudio.Threading;
@@ -51,6 +52,9 @@ namespace Evdanex.AppStudio.Client.Views
             VerticalOptions = LayoutOptions.Fill;
             CreateView();
             FillData();
+            // The list sets its data loader after the box is built, and a new one on each reload.
+            if (vm != null)
+                Stick(vm.SubscribeToPropertyChanged(nameof(ObjectListViewModel.CurrentDataLoader), FillData));
         }
 
         public Color BackgroundAppointmentBrush { get; set; } = Color.FromRgb(0xDD, 0xEB, 0xF7);
@@ -212,10 +216,18 @@ namespace Evdanex.AppStudio.Client.Views
 
         private void ApplyTimeRange()
         {
+            if (_view is GanttView gv)
+            {
+                // The chart's bars span the selected days.
+                gv.StartDateTime = SelectedDateTimeInterval.Start;
+                gv.EndDateTime = SelectedDateTimeInterval.End;
+            }
             if (!(_view is FastCalendar fc))
                 return;
             fc.StartDate = SelectedDateTimeInterval.Start;
-            fc.NumberOfDays = ViewType == ScheduleViewType.Month ? 7 : (int)(SelectedDateTimeInterval.End - SelectedDateTimeInterval.Start).TotalDays;
+            fc.NumberOfDays = (int)(SelectedDateTimeInterval.End - SelectedDateTimeInterval.Start).TotalDays;
+            // A day's width from the binding makes a wide view scroll; none fits the days in.
+            fc.SlotWidth = ParseInt(_binding?.SlotWidth?.Value, 0);
             var workStart = ParseTime(_binding?.WorkStartTime?.Value);
             var workEnd = ParseTime(_binding?.WorkEndTime?.Value);
             if (WorkTimeOnly && IsAllowedWorkTimeOnly && workStart != null && workEnd != null)
