@@ -69,8 +69,11 @@ namespace Evdanex.AppStudio.ControllerServer
             tab.ViewSections[0].ViewItems.Add(Field("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(Field("City", 1, 0));
             customer.Views.Add(view);
-            // A list row shows the key, laid out as the designer lays out a new list view.
+            // A list row shows the key, laid out as the designer lays out a new list view; a new
+            // or edited record shows every property.
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.List));
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.New));
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Edit));
 
             var order = new MobileObject
             {
@@ -102,6 +105,8 @@ namespace Evdanex.AppStudio.ControllerServer
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Amount", 0, 1));
             order.Views.Add(orderView);
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.List));
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
 
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject
