@@ -110,7 +110,7 @@ namespace Evdanex.AppStudio.Tests
         /// The program as the activity starts it, on the headless phone's UI thread: the services
         /// the platform start registers for the views, then the App shown.
         /// </summary>
-        private static class Phone
+        internal static class Phone
         {
             private static Task _started;
 
@@ -163,7 +163,7 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
-        private static IEnumerable<Element> Descendants(Element e)
+        internal static IEnumerable<Element> Descendants(Element e)
         {
             var children = e is Xamarin.Forms.Layout layout ? layout.Children.Cast<Element>() : ((IElementController)e).LogicalChildren;
             foreach (var c in children)
@@ -174,13 +174,13 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
-        private static string[] Texts(Element e) => Descendants(e).OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
+        internal static string[] Texts(Element e) => Descendants(e).OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
 
         /// <summary>
         /// Installs the application as the log-on does: its settings, its definition in its
         /// storage folder; the service the pages open for it keeps its local database.
         /// </summary>
-        private static async Task<(QueryString Query, ApplicationService Service)> InstallAsync(MobileApplication app)
+        internal static async Task<(QueryString Query, ApplicationService Service)> InstallAsync(MobileApplication app)
         {
             await Phone.StartAsync();
             new Evdanex.AppStudio.Model.Database.Metadata(app, null);
@@ -200,7 +200,7 @@ namespace Evdanex.AppStudio.Tests
             return (qs, service);
         }
 
-        private static async Task<DataItem> StoreAsync(ApplicationService service, string objectName, params (string Name, object Value)[] values)
+        internal static async Task<DataItem> StoreAsync(ApplicationService service, string objectName, params (string Name, object Value)[] values)
         {
             var di = await service.Application.GetObject(objectName).CreateDataItemAsync(service.MobileHost);
             await di.BeginEditAsync();
