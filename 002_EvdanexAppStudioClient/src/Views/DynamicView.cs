@@ -144,8 +144,8 @@ namespace Evdanex.AppStudio.Client.Views
 			BackgroundColorFromSelection = Color.Default;
 			BackgroundColorFromStyle = Color.Default;
 			// The 5 ms delay merges bursts of Item, ViewType, ViewName and ViewSettings changes
-			// into one BuildViewAsync call.
-			_dtaInvalidateView = new DelayedTaskAggregator (TimeSpan.FromMilliseconds (5), BuildViewAsync);
+			// into one BuildViewAsync call, run on the UI thread (it builds the content views).
+			_dtaInvalidateView = new DelayedTaskAggregator (TimeSpan.FromMilliseconds (5), BuildViewAsync, true);
 		}
 
 		public ReferenceResolver ReferenceResolver { get; set; }
