@@ -93,6 +93,9 @@ namespace Evdanex.AppStudio.ControllerServer
         {
             var dic = new DataItemContract { ObjectName = objectName, SerializedValues = serializedValues };
             var di = await dic.ToDataItemAsync(Application).ConfigureAwait(false);
+            // Named from its key as the client names the records it makes; a list row without a
+            // row view shows the name.
+            await di.GenerateNameAsync().ConfigureAwait(false);
             byte[] bytes;
             using (var mem = new MemoryStream())
             {

@@ -85,6 +85,8 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Null(second.ContinuationToken);
                 var names = new[] { await first.Items[0].GetStringAsync("Name"), await second.Items.Single().GetStringAsync("Name") };
                 Assert.Equal(new[] { "Alpine Foods", "Baltic Tools" }, names.OrderBy(n => n));
+                // A record read online is named from its key (a list row without a row view shows it).
+                Assert.Equal(names[0], first.Items[0].Name);
 
                 // The data-cache read (a DataSync stream into the local database) waits for the
                 // database state sent after log on.

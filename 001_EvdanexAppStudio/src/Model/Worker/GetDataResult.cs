@@ -58,7 +58,12 @@ namespace Evdanex.AppStudio.Model.Worker
                 return;
             var items = new List<DataItem>(ItemContracts.Count);
             foreach (var dic in ItemContracts)
-                items.Add(await dic.ToDataItemAsync(application).ConfigureAwait(false));
+            {
+                // A contract carries no name; the record is named from its key, as a read reference is.
+                var di = await dic.ToDataItemAsync(application).ConfigureAwait(false);
+                await di.GenerateNameAsync().ConfigureAwait(false);
+                items.Add(di);
+            }
             Items = items;
             ItemContracts = null;
         }
