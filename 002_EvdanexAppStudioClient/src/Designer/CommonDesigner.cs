@@ -948,10 +948,6 @@ namespace Evdanex.AppStudio.Client.Designer
 
         #endregion
 
-        // @@ vd15 (integrator removes this line)
-
-        // @@ vd9 (integrator removes this line)
-
         /// <summary>
         /// The editor of an item's header text (for a text item, of its text): the text of its
         /// translation id tidHeader in the designed application's language.
@@ -959,7 +955,6 @@ namespace Evdanex.AppStudio.Client.Designer
         public View AppendHeader(Layout<View> parent, ViewItem vi)
             => AppendTidEditor(parent, vi, nameof(ViewItem.tidHeader), "Property.ViewItem.tidHeader");
 
-        // @@ vdcore (integrator removes this line)
         #region MADS navigation
 
         /// <summary>
@@ -1056,8 +1051,6 @@ namespace Evdanex.AppStudio.Client.Designer
                 await AppendActionEditorAsync(sl, name, objectName);
         }
 
-        // @@ vd6 (integrator removes this line)
-
         /// <summary>
         /// The list-view element of anything that holds list views (an object, a navigation path,
         /// a reference): a picker of its default list view among its own list views, highlighted
@@ -1079,8 +1072,6 @@ namespace Evdanex.AppStudio.Client.Designer
             return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.List"], Color.WhiteSmoke,
                 lvc.ListViews.Count > 0 ? DesignerState.None : DesignerState.Highlight, sl, null, true);
         }
-
-        // @@ dsgn (integrator removes this line)
 
         /// <summary>
         /// The parameters of a binary property's files, scoped by <paramref name="objectName"/>:
@@ -1146,9 +1137,6 @@ namespace Evdanex.AppStudio.Client.Designer
             fill();
         }
 
-        // @@ section (integrator removes this line)
-
-        // @@ dynview (integrator removes this line)
         /// <summary>
         /// Opens the first record of a designer object (e.g. "MADS:DocumentServiceConfiguration")
         /// that matches the criteria; nothing happens when none matches.
