@@ -203,5 +203,27 @@ namespace Evdanex.AppStudio.Tests
             });
             await ShownAsync<DataItemPage>(p => p != page && Texts(p).Contains("Acme Ltd"));
         }
+
+        [Fact]
+        public async Task TheMenusLocalChangesListTheRecordsNotYetSynchronized()
+        {
+            var app = CreateApplication("Changes");
+            // The system objects every application carries: the list of local changes, and calls.
+            app.Objects.Add(new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.LocalChange), SystemName = MobileSystemObjectName.LocalChange, IsVirtual = true });
+            app.Objects.Add(new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Call), SystemName = MobileSystemObjectName.Call, IsVirtual = true });
+            var (qs, service) = await InstallAsync(app);
+            var changed = await StoreAsync(service, "Customer", ("Code", "C1"), ("Name", "Acme Ltd"));
+            await qs.SetDataItemAsync(changed);
+            var page = await Phone.NavigateAsync<DataItemPage, DataItemPage>(qs, p => Texts(p).Contains("Acme Ltd") ? p : null);
+            // The side menu offers them while some are not synchronized.
+            var show = await Phone.WaitForAsync(() => Buttons(page, "Show local changes").SingleOrDefault());
+            await HeadlessPlatform.InvokeAsync(() => show.Command.Execute(null));
+
+            // A row for the changed record, shown by its name, not yet synchronized.
+            var list = await ShownAsync<ListPage>(p => Descendants(p).OfType<DynamicView>().Any(v => (v.BindingContext as DataItem)?.Id == changed.Id && Texts(v).Contains("C1")));
+            var item = await HeadlessPlatform.InvokeAsync(() => Descendants(list).OfType<DynamicView>().Select(v => v.BindingContext).OfType<DataItem>().Single());
+            Assert.Equal("Customer", item.ObjectName);
+            Assert.Equal(SynchronizationState.NotSynchronized, item.SynchronizationState);
+        }
     }
 }

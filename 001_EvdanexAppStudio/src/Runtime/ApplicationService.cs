@@ -919,6 +919,9 @@ namespace Evdanex.AppStudio.Runtime
                     _translator = null;
                 }
                 IsCompleteApplication = true;
+                // The start page and the settings show the application by its name and user.
+                settings.FillDescription(Translator, Application);
+                SettingsContext.Current.InsertOrReplace(settings);
                 LogOnState = LogOnState.SignedIn;
                 lock (_services) {
                     _services[_localId] = this;
