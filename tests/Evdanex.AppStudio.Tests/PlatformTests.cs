@@ -279,4 +279,45 @@ namespace Evdanex.AppStudio.Tests
             }
         }
     }
+
+    /// <summary>
+    /// The program's views on the headless phone's UI thread: what they build after a delay is
+    /// built there too, as Xamarin.Forms' layout (its one list of layouts to resolve) needs.
+    /// </summary>
+    public class UiThreadTests
+    {
+        [Fact]
+        public async Task ADynamicViewBuildsItsContentOnTheUiThread()
+        {
+            TemporaryStorageConfiguration.EnsureRegistered();
+            Xamarin.Forms.Forms.Init(new Android.App.Activity(), null);
+            var sp = Evdanex.AppStudio.Extensions.DependencyInjection.ServiceProvider.Instance;
+            if (sp.GetServices<Evdanex.AppStudio.Extensions.IDispatcher>(false) == null)
+            {
+                sp.AddSingleton<Evdanex.AppStudio.Extensions.IDispatcher>(new Dispatcher());
+                Evdanex.AppStudio.Threading.SmartDispatcher.Initialize();
+            }
+            var person = new Evdanex.AppStudio.Model.MobileObject { Name = "Person" };
+            person.Properties.Add(new Evdanex.AppStudio.Model.MobileObjectProperty { Name = "Code", Type = Evdanex.AppStudio.Model.MobileObjectType.Text, IsPrimaryKey = true });
+            var app = new Evdanex.AppStudio.Model.MobileApplication { Id = Guid.NewGuid(), Name = "People", Objects = { person } };
+            new Evdanex.AppStudio.Model.Database.Metadata(app, null);
+            var service = new Evdanex.AppStudio.Runtime.ApplicationService { Application = app, HasLocalCache = false };
+            var di = await person.CreateDataItemAsync(service.MobileHost);
+
+            // The view is given its record on the UI thread, as a page gives it; it builds its content 5 ms later.
+            var builtOnUiThread = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            await Xamarin.Forms.Platform.Android.HeadlessPlatform.InvokeAsync(() =>
+            {
+                var view = new Evdanex.AppStudio.Client.Views.DynamicView { ViewType = Evdanex.AppStudio.Model.MobileObjectViewType.SummaryView };
+                view.PropertyChanged += (_, e) =>
+                {
+                    if (e.PropertyName == nameof(Xamarin.Forms.ContentView.Content))
+                        builtOnUiThread.TrySetResult(Xamarin.Forms.Platform.Android.HeadlessPlatform.IsUiThread);
+                };
+                view.DataItem = di;
+            });
+
+            Assert.True(await builtOnUiThread.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+    }
 }
