@@ -401,5 +401,36 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal(bars.Length, bars.Select(b => b.Bounds.Y).Distinct().Count());
             });
         }
+
+        [Fact]
+        public async Task ListPageShowsEachRecordOnceInItsListView()
+        {
+            var product = new MobileObject { Name = "Product", tidDisplayName = "=Product" };
+            product.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            product.Properties.Add(new MobileObjectProperty { Name = "Price", tidDisplayName = "=Price", Type = MobileObjectType.Text });
+            // A list row is the record's List view: here its price alone (without it the row
+            // would fall back to the record's name, its code).
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.List };
+            view.CreateAndAddDefaultViewTab().ViewSections[0].ViewItems.Add(new ViewItemData("Price", 0, 0));
+            product.Views.Add(view);
+            product.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Product" } });
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Products", Objects = { product } };
+            var (qs, service) = await InstallAsync(app);
+            var prices = new[] { "1.50", "7.25", "3.10" };
+            for (var i = 0; i < prices.Length; i++)
+                await StoreAsync(service, "Product", ("Code", "P" + i), ("Price", prices[i]));
+
+            DynamicView[] Rows(ListPage p) => Descendants(p.FindByName<ObjectList>("itemListView")).OfType<DynamicView>().ToArray();
+            var rows = await Phone.NavigateAsync<ListPage, DynamicView[]>(qs.SetValue("Name", "Product"), p => Rows(p) is { Length: > 0 } r && r.All(x => Texts(x).Length > 0) ? r : null);
+            // The list's first page loads once: no second data set adds the rows again.
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(1));
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                rows = Rows((ListPage)HeadlessPlatform.FindShownPage());
+                Assert.Equal(prices.Length, rows.Length);
+                Assert.All(rows, r => Assert.Equal(MobileObjectViewType.List, r.ViewType));
+                Assert.Equal(prices.OrderBy(x => x), rows.Select(r => Texts(r).Single()).OrderBy(x => x));
+            });
+        }
     }
 }

@@ -39,7 +39,7 @@ namespace Evdanex.AppStudio.Client.Views
 			public DataItemSelectionMode DesignationType { get; set; }
 		}
 
-		public MobileObjectViewType ViewType { get; set; } = MobileObjectViewType.Unknown;
+		public MobileObjectViewType ViewType { get; set; } = MobileObjectViewType.List;
 
 		public DataGrid DataGrid { get; set; }
 
