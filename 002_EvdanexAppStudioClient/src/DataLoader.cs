@@ -1388,12 +1388,12 @@ namespace Evdanex.AppStudio.Client
                         lock (dsc)
                         {
                             // Offset paging keeps the position in Offset, not in a token. An
-                            // unpaged first part restarts the offset at its size, and a page at an
-                            // offset adds to it. For example, 15 rows unpaged give Offset 15, and
+                            // unpaged first part or the first page of a context restarts the list
+                            // and the offset at its size, and a later page at an offset adds to it. For example, 15 rows unpaged give Offset 15, and
                             // a further 15 rows give 30. EndOfData ends the paging.
                             if (dsc.IsOnline && (dane.Type == GetDataResultType.AllDataFirstPartAvailableUnpaged || dane.Type == GetDataResultType.AllDataFirstPartAvailablePagedWithOffset))
                             {
-                                isFromStart = dane.Type == GetDataResultType.AllDataFirstPartAvailableUnpaged;
+                                isFromStart = isFirst || dane.Type == GetDataResultType.AllDataFirstPartAvailableUnpaged;
 
                                 dsc.State = dane.EndOfData ? DataSourceState.Fetched : DataSourceState.Fetching;
                                 dsc.ContinuationToken = null;
