@@ -219,8 +219,8 @@ namespace Evdanex.AppStudio.Tests
             var show = await Phone.WaitForAsync(() => Buttons(page, "Show local changes").SingleOrDefault());
             await HeadlessPlatform.InvokeAsync(() => show.Command.Execute(null));
 
-            // A row for the changed record, shown by its name, not yet synchronized.
-            var list = await ShownAsync<ListPage>(p => Descendants(p).OfType<DynamicView>().Any(v => (v.BindingContext as DataItem)?.Id == changed.Id && Texts(v).Contains("C1")));
+            // A row for the changed record, shown in its List view, not yet synchronized.
+            var list = await ShownAsync<ListPage>(p => Descendants(p).OfType<DynamicView>().Any(v => (v.BindingContext as DataItem)?.Id == changed.Id && Texts(v).Contains("Acme Ltd")));
             var item = await HeadlessPlatform.InvokeAsync(() => Descendants(list).OfType<DynamicView>().Select(v => v.BindingContext).OfType<DataItem>().Single());
             Assert.Equal("Customer", item.ObjectName);
             Assert.Equal(SynchronizationState.NotSynchronized, item.SynchronizationState);
