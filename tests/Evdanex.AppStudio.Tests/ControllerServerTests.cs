@@ -87,6 +87,9 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal(new[] { "Alpine Foods", "Baltic Tools" }, names.OrderBy(n => n));
                 // A record read online is named from its key (a list row without a row view shows it).
                 Assert.Equal(names[0], first.Items[0].Name);
+                // A list shows it through its data context, with the service's host (its views translate).
+                using (var gdc = await GetDataContext.CreateAsync(service, first))
+                    Assert.Same(service.MobileHost, (await gdc.GetItemAsync(0)).MobileHost);
 
                 // The data-cache read (a DataSync stream into the local database) waits for the
                 // database state sent after log on.

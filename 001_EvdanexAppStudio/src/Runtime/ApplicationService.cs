@@ -650,7 +650,8 @@ namespace Evdanex.AppStudio.Runtime
         /// <summary>
         /// The record to show for one read from a list: a record whose data waits in the delayed
         /// import is imported into the local database first; otherwise the instance already in
-        /// memory, so that every page works on one instance. Null keeps the record as read.
+        /// memory, so that every page works on one instance; else the record as read, given this
+        /// service's host. Null (a record without id) keeps the record as read.
         /// </summary>
         public async Task<DataItem> GetImportedDataItemAsync(DataItem di)
         {
@@ -658,7 +659,10 @@ namespace Evdanex.AppStudio.Runtime
             if (di.IsDelayedImport && _localCache != null) {
                 return await _localCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
             }
-            return await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
+            var cached = await DataItemCache.GetDataItemAsync(di.Id).ConfigureAwait(false);
+            if (cached != null) return cached;
+            di.MobileHost = MobileHost;
+            return di;
         }
 
         public bool GetIsFastGetData(string objectName) => !IsOnline && _localCache != null;
