@@ -137,9 +137,11 @@ namespace Evdanex.AppStudio.Tests
                 SmartDispatcher.Initialize();
                 var activity = await HeadlessPlatform.InvokeAsync(() => new Activity());
                 await HeadlessPlatform.InvokeAsync(() => activity.Show(new App()));
-                // With no application to open the start page goes on to the log-on page; the
+                // The start page goes on to the page it opens first (with no application to open,
+                // the log-on page; else that of an application installed by another test); the
                 // pages the tests open come after it.
-                await WaitForAsync(() => HeadlessPlatform.FindShownPage() is LogonPage p && p.PageState == PageState.Current ? p : null);
+                await WaitForAsync(() => PageState.Current?.Service);
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(500));
             }
 
             /// <summary>Opens a page as the program does, and waits until the page shown holds what is looked for.</summary>

@@ -30,35 +30,8 @@ namespace Evdanex.AppStudio.Tests
     {
         static LinksAndPrintTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
-        private sealed class Activity : FormsAppCompatActivity
-        {
-            public void Show(Xamarin.Forms.Application app) => LoadApplication(app);
-        }
-
-        /// <summary>The services the platform start registers for the pages, and the App shown, unless another test showed it.</summary>
-        private static async Task StartAsync()
-        {
-            Evdanex.AppStudio.Startup.Initialize();
-            var sp = ServiceProvider.Instance;
-            if (sp.GetServices<IUserExperience>(false) == null)
-                sp.AddFactory<IUserExperience>(() => new Evdanex.AppStudio.Platform.Extensions.UserExperience(), false);
-            if (sp.GetServices<IPrintManager>(false) == null)
-                sp.AddSingleton<IPrintManager, UniversalPrintManager>();
-            if (sp.GetServices<Evdanex.AppStudio.Extensions.IDispatcher>(false) == null)
-            {
-                sp.AddSingleton<Evdanex.AppStudio.Extensions.IDispatcher>(new Evdanex.AppStudio.Platform.Extensions.Dispatcher());
-                SmartDispatcher.Initialize();
-            }
-            if (PageState.Current != null)
-                return;
-            Forms.Init(new Android.App.Activity(), null);
-            var activity = await HeadlessPlatform.InvokeAsync(() => new Activity());
-            await HeadlessPlatform.InvokeAsync(() => activity.Show(new App()));
-            for (var i = 0; i < 100 && PageState.Current?.Service == null; i++)
-                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(50));
-            // The start page goes on to the page it opens first.
-            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(500));
-        }
+        /// <summary>The program started on the headless phone, once for the tests that show pages.</summary>
+        private static Task StartAsync() => ClientViewsTests.Phone.StartAsync();
 
         private static IEnumerable<Element> Descendants(Element e)
         {
@@ -173,7 +146,8 @@ namespace Evdanex.AppStudio.Tests
             try
             {
                 // The side menu's print item.
-                await HeadlessPlatform.InvokeAsync(() => Descendants(page).OfType<MobileButton>().First(b => Texts(b).Contains("Print")).Command.Execute(null));
+                var print = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
+                await HeadlessPlatform.InvokeAsync(() => print.Command.Execute(null));
                 await WaitForAsync(() => started.Count > 0 ? started : null);
             }
             finally

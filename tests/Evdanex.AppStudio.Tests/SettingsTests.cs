@@ -171,6 +171,8 @@ namespace Evdanex.AppStudio.Tests
             await TapAsync(await ShownAsync<SettingsAboutPage>(p => Buttons(p, "Clear cache remove?").Any()), "Clear cache remove?");
             await ShownAsync<StartPage>(_ => true);
             Assert.False(File.Exists(database));
+            // The start page goes on to the log-on of an installed application (none was logged on).
+            await ShownAsync<LogonPage>(_ => true);
         }
 
         [Fact]
