@@ -146,8 +146,8 @@ namespace Evdanex.AppStudio.Tests
             try
             {
                 // The side menu's print item.
-                var print = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
-                await HeadlessPlatform.InvokeAsync(() => print.Command.Execute(null));
+                var printItem = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
+                await HeadlessPlatform.InvokeAsync(() => printItem.Command.Execute(null));
                 await WaitForAsync(() => started.Count > 0 ? started : null);
             }
             finally
