@@ -43,6 +43,15 @@ namespace Evdanex.AppStudio.ControllerServer
             logOnSection.ViewItems.Add(Field("Password", 0, 1));
             logOnSection.ViewItems.Add(Field("System.Message", 0, 2));
             logOn.Views.Add(logOnView);
+            // The re-logon dialog (Settings › Applications › Change credentials) shows the
+            // credentials record in its summary view, laid out as the input view.
+            var logOnDialogView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            logOnDialogView.SetDefaultView(logOn, false);
+            var logOnDialogSection = logOnDialogView.ViewTabs[0].ViewSections[0];
+            logOnDialogSection.ViewItems.Add(Field("UserName", 0, 0));
+            logOnDialogSection.ViewItems.Add(Field("Password", 0, 1));
+            logOnDialogSection.ViewItems.Add(Field("System.Message", 0, 2));
+            logOn.Views.Add(logOnDialogView);
 
             var customer = new MobileObject
             {
@@ -122,12 +131,17 @@ namespace Evdanex.AppStudio.ControllerServer
             homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Order", ViewHints = { new GridLayoutHint { Column = 0, Row = 1 } } });
             home.Views.Add(homeView);
 
+            // The system objects the side menu's "Show local changes" lists the changes waiting
+            // for synchronisation with, and the calls the local cache keeps apart.
+            var localChange = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.LocalChange), SystemName = MobileSystemObjectName.LocalChange, IsVirtual = true };
+            var call = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Call), SystemName = MobileSystemObjectName.Call, IsVirtual = true };
+
             var app = new MobileApplication
             {
                 Id = ApplicationId,
                 Name = "Orders",
                 Version = new Version(1, 0),
-                Objects = { logOn, home, customer, order },
+                Objects = { logOn, home, customer, order, localChange, call },
             };
             // The role of the shipped user: reads and changes customers and orders.
             var role = new MobileUserRole { Name = UserRoleName };
