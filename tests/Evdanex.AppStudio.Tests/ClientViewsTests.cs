@@ -154,7 +154,7 @@ namespace Evdanex.AppStudio.Tests
 
             public static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
             {
-                for (var i = 0; i < 100; i++)
+                for (var i = 0; i < 200; i++)
                 {
                     await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(50));
                     var found = await HeadlessPlatform.InvokeAsync(find);

@@ -18,6 +18,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using Label = Xamarin.Forms.Label;
+using static Evdanex.AppStudio.Tests.ClientViewsTests;
+using static Evdanex.AppStudio.Tests.ClientViewsTests.Phone;
 
 namespace Evdanex.AppStudio.Tests
 {
@@ -30,39 +32,12 @@ namespace Evdanex.AppStudio.Tests
     {
         static LinksAndPrintTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
-        /// <summary>The program started on the headless phone, once for the tests that show pages.</summary>
-        private static Task StartAsync() => ClientViewsTests.Phone.StartAsync();
-
-        private static IEnumerable<Element> Descendants(Element e)
-        {
-            var children = e is Xamarin.Forms.Layout layout ? layout.Children.Cast<Element>() : ((IElementController)e).LogicalChildren;
-            foreach (var c in children)
-            {
-                yield return c;
-                foreach (var d in Descendants(c))
-                    yield return d;
-            }
-        }
-
-        private static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
-        {
-            for (var i = 0; i < 200; i++)
-            {
-                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(50));
-                var found = await HeadlessPlatform.InvokeAsync(find);
-                if (found != null)
-                    return found;
-            }
-            throw new TimeoutException("The page never showed what the test looks for.");
-        }
-
         /// <summary>
         /// An application installed locally with one stored customer, as the log-on leaves it:
         /// its settings, its definition in its storage folder, its local database.
         /// </summary>
         private static async Task<(QueryString Query, DataItem Customer)> InstallAsync()
         {
-            await StartAsync();
             var customer = new MobileObject { Name = "Customer" };
             customer.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             customer.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Company", Type = MobileObjectType.Text });
@@ -80,29 +55,9 @@ namespace Evdanex.AppStudio.Tests
             home.Views.Add(homeView);
             customer.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Customer" } });
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Customers", Objects = { home, customer } };
-            new Evdanex.AppStudio.Model.Database.Metadata(app, null);
-            var controller = new Uri("https://controller.test/");
-            SettingsContext.Current.InsertOrReplace(new ApplicationSettings
-            {
-                ControllerAddress = controller, Id = app.Id, UserName = "tester", Name = app.Name,
-                DescriptionHeader = app.Name, IsOnline = false, AllowOnline = false, AllowOffline = true,
-            });
-            var settings = SettingsContext.Current.GetApplication(controller, app.Id, "tester");
-            var path = ApplicationService.GetApplicationPath(settings);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var f = File.Create(path))
-                await app.SaveAsync(f);
-            var qs = QueryString.Create().SetApplicationService(controller, app.Id, "tester");
-            var service = await ApplicationService.FromPageStateAsync(qs, null, true, false, nameof(LinksAndPrintTests));
-            var di = await service.Application.GetObject("Customer").CreateDataItemAsync(service.MobileHost);
-            await di.BeginEditAsync();
-            await di.SetValueAsync("Code", "C1");
-            await di.SetValueAsync("Name", "Acme Ltd");
-            await di.EndEditAsync();
-            return (qs, di);
+            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            return (qs, await ClientViewsTests.StoreAsync(service, "Customer", ("Code", "C1"), ("Name", "Acme Ltd")));
         }
-
-        private static string[] Texts(Element e) => Descendants(e).OfType<Label>().Select(l => l.Text).Where(t => !string.IsNullOrEmpty(t)).ToArray();
 
         [Fact]
         public async Task ADataItemLinkOpensTheRecordOfTheApplicationItNames()
