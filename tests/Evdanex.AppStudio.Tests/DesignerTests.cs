@@ -224,6 +224,16 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
         }
 
+        /// <summary>Writes the definition to a file of its own, removed after the test.</summary>
+        private async Task<string> WriteDefinitionAsync(MobileApplication designed)
+        {
+            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            _paths.Add(path);
+            using (var fs = File.Create(path))
+                await designed.SaveAsync(fs);
+            return path;
+        }
+
         /// <summary>The editor shown under the label with the text.</summary>
         private static Task<T> EditorAsync<T>(string label) where T : Element
             => ShownAsync(p => All<Xamarin.Forms.Layout<View>>(p)
@@ -235,10 +245,7 @@ namespace Evdanex.AppStudio.Tests
         {
             await ShowPageAsync();
             var studio = await OpenStudioAsync();
-            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            _paths.Add(path);
-            using (var fs = File.Create(path))
-                await CreateDesignedApplication().SaveAsync(fs);
+            var path = await WriteDefinitionAsync(CreateDesignedApplication());
 
             // The program opens a definition file for design by navigating to it.
             studio.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path));
@@ -285,10 +292,7 @@ namespace Evdanex.AppStudio.Tests
         {
             await ShowPageAsync();
             var studio = await OpenStudioAsync();
-            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            _paths.Add(path);
-            using (var fs = File.Create(path))
-                await CreateDesignedApplication().SaveAsync(fs);
+            var path = await WriteDefinitionAsync(CreateDesignedApplication());
             File.SetAttributes(path, FileAttributes.ReadOnly);
             var bytes = File.ReadAllBytes(path);
 
@@ -310,13 +314,10 @@ namespace Evdanex.AppStudio.Tests
         {
             await ShowPageAsync();
             var studio = await OpenStudioAsync();
-            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            _paths.Add(path);
             var designed = CreateDesignedApplication();
             designed.Objects.Add(new MobileObject { Name = "Order", Properties = { new MobileObjectProperty { Name = "Id", Type = MobileObjectType.Integer, IsPrimaryKey = true } } });
             designed.Roles.Add(new MobileUserRole { Name = "Sales", Permissions = { new MobilePermission { ObjectName = "Customer" } } });
-            using (var fs = File.Create(path))
-                await designed.SaveAsync(fs);
+            var path = await WriteDefinitionAsync(designed);
 
             var ds = await DesignerService.CreateAsync(studio, path);
             var records = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
@@ -346,12 +347,9 @@ namespace Evdanex.AppStudio.Tests
         {
             await ShowPageAsync();
             var studio = await OpenStudioAsync();
-            var path = Path.Combine(Path.GetTempPath(), "designed-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            _paths.Add(path);
             var designed = CreateDesignedApplication();
             designed.Actions["Greet"] = new MobileAction("1");
-            using (var fs = File.Create(path))
-                await designed.SaveAsync(fs);
+            var path = await WriteDefinitionAsync(designed);
 
             var ds = await DesignerService.CreateAsync(studio, path);
             // The application's scripts are records of no object.
