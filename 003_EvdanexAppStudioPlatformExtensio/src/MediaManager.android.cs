@@ -189,6 +189,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
                                         if (firstLoop)
                                         {
                                             extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
+                                            // The dequeued input buffer goes back to the codec empty.
+                                            codec.QueueInputBuffer(inBufIndex, 0, 0, 0, 0);
                                         }
                                         else
                                         {

@@ -238,7 +238,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                 IsSquare = true,
                 SystemImage = SystemImage.confirm,
                 Margin = new Thickness(0, 10, 0, 10),
-                Command = DelegateCommand.CreateWeak(c =>
+                Command = flyout.CreateCommand(c =>
                 {
                     // A Bmp format is labelled "jpeg". Other formats keep their enum name.
                     tcs.TrySetResult(new SmartFile(mi.Data, settings.Format == MobileImageType.Bmp ? "jpeg" : settings.Format.ToString()));

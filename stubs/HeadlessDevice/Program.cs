@@ -78,6 +78,8 @@ namespace HeadlessDevice
 			Directory.CreateDirectory(storage);
 			// .NET on Linux reads the app's data folder (LocalApplicationData) from XDG_DATA_HOME.
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.GetFullPath(storage));
+			// The phone's speaker: what plays is also written as WAV files to {storage}/audio.
+			Android.Media.AudioTrack.RecordingDirectory = Path.Combine(Path.GetFullPath(storage), "audio");
 			ConnectDevice();
 			var type = Type.GetType(ActivityTypeName);
 			if (type == null)

@@ -261,10 +261,10 @@ namespace Evdanex.AppStudio.Extensions
         {
             Source.FillOutputBuffer(buffer, buffer.Length);
             IMediaFilter[] filters;
+            // _filters stays null until ConfigureFilters is called; the sound then plays
+            // unfiltered.
             lock(_lockObject)
-                filters = _filters;
-            // This throws when no filters were configured, because _filters stays null until
-            // ConfigureFilters is called.
+                filters = _filters ?? new IMediaFilter[0];
             for (var i = 0; i < filters.Length; i++)
             {
                 var filter = filters[i];
