@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Client.Pages.Common;
+using Evdanex.AppStudio.Client.Views;
+using Evdanex.AppStudio.Extensions;
+using Evdanex.AppStudio.Extensions.DependencyInjection;
+using Evdanex.AppStudio.IO;
+using Evdanex.AppStudio.Platform.Extensions;
+using Evdanex.AppStudio.Runtime;
+using SkiaSharp;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace Evdanex.AppStudio.Tests
+{
+    public class MediaTests
+    {
+        [Fact]
+        public async Task AWorkflowPlaysAShortWaveFileWithNoFiltersAndGoesOn()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "evdanex-media-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                // One second of a 16-bit mono saw at 8 kHz: the player buffers many seconds, so
+                // the file loops many times before the first sound.
+                var samples = Enumerable.Range(0, 8000).Select(i => (short)((i % 400) * 80 - 16000)).ToArray();
+                var wav = Path.Combine(dir, "saw.wav");
+                using (var w = new BinaryWriter(File.Create(wav)))
+                {
+                    w.Write("RIFF".ToCharArray()); w.Write(36 + samples.Length * 2); w.Write("WAVEfmt ".ToCharArray());
+                    w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+                    w.Write("data".ToCharArray()); w.Write(samples.Length * 2);
+                    foreach (var s in samples)
+                        w.Write(s);
+                }
+                var recordings = Path.Combine(dir, "played");
+                Android.Media.AudioTrack.RecordingDirectory = recordings;
+                var sp = ServiceProvider.Instance;
+                if (sp.GetServices<MediaManager>(false) == null)
+                    sp.AddSingleton<MediaManager, PlatformMediaManager>();
+
+                var name = Guid.NewGuid().ToString("N");
+                var result = await new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Sequence"",""Activities"":[
+                    {""Type"":""Media"",""Action"":""Play"",""Name"":""" + name + @""",""Source"":{""Type"":""Expression"",""Content"":""f""}},
+                    {""Type"":""Expression"",""Content"":""'went on'""}]}",
+                    new Dictionary<string, object> { ["f"] = SmartFile.CreateFromPath(wav) }).WaitAsync(TimeSpan.FromSeconds(60));
+                Assert.Equal("went on", result);
+
+                // The device plays in real time: a second and a half is the file and its loop, unfiltered.
+                byte[] played = null;
+                for (var wait = 0; wait < 600 && (played == null || played.Length < 44 + 12000 * 4); wait++)
+                {
+                    await Task.Delay(100);
+                    var file = Directory.Exists(recordings) ? Directory.GetFiles(recordings).FirstOrDefault() : null;
+                    if (file != null)
+                        using (var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                        {
+                            played = new byte[f.Length];
+                            f.ReadExactly(played);
+                        }
+                }
+                await new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Media"",""Action"":""Stop"",""Name"":""" + name + @"""}");
+                Assert.True(played?.Length >= 44 + 12000 * 4, "played " + played?.Length + " bytes");
+                for (var i = 0; i < 12000; i++)
+                    Assert.Equal(MediaPlayer.Pcm16ToFloat(samples[i % 8000]), BitConverter.ToSingle(played, 44 + i * 4));
+            }
+            finally
+            {
+                Android.Media.AudioTrack.RecordingDirectory = null;
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public async Task AnImageEditorClosesOnConfirmAndHandsOnItsPicture()
+        {
+            await ClientViewsTests.Phone.StartAsync();
+            byte[] png;
+            using (var bmp = new SKBitmap(64, 48))
+            {
+                bmp.Erase(SKColors.Teal);
+                using (var data = bmp.Encode(SKEncodedImageFormat.Png, 100))
+                    png = data.ToArray();
+            }
+            var mh = await HeadlessPlatform.InvokeAsync(() => PageState.Current.Service.MobileHost);
+            var workflow = mh.ExecuteWorkflowAsync(
+                @"{""Type"":""ImageEditor"",""Source"":""img"",""IsInteractive"":{""Type"":""Expression"",""Content"":""true""}}",
+                new Dictionary<string, object> { ["img"] = new SmartFile(png, "picture.png") });
+
+            MobileButton Confirm() => ClientViewsTests.Descendants(HeadlessPlatform.FindShownPage()).OfType<MobileButton>()
+                .FirstOrDefault(b => b.SystemImage == SystemImage.confirm);
+            var confirm = await ClientViewsTests.Phone.WaitForAsync(Confirm);
+            await HeadlessPlatform.InvokeAsync(() => confirm.Command.Execute(null));
+
+            var edited = Assert.IsType<SmartFile>(await workflow.WaitAsync(TimeSpan.FromSeconds(30)));
+            Assert.Equal(png, edited.Data);
+            await ClientViewsTests.Phone.WaitForAsync(() => Confirm() == null ? "closed" : null);
+        }
+    }
+}
