@@ -51,6 +51,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public const string ApplicationFileName = "application.mcapp";
         public const string UsersFileName = "users.json";
         public const string RecordsFileName = "records.json";
+        /// <summary>The store kept across restarts: records, versions, client databases, last id.</summary>
+        public const string StoreFileName = "store.json";
 
         public MobileApplication Application { get; private set; }
         public Metadata Metadata { get; private set; }
@@ -61,12 +63,33 @@ namespace Evdanex.AppStudio.ControllerServer
         private readonly Dictionary<string, ClientDatabase> _databases = new Dictionary<string, ClientDatabase>();
         private int _lastId;
         private long _changeNumber;
+        private string _storePath;
+
+        /// <summary>
+        /// The store file's form: each record in its DataSync form (as ToBytes writes it) with
+        /// what that form lacks, and the client databases by key.
+        /// </summary>
+        private class StoreFile
+        {
+            public int LastId { get; set; }
+            public long ChangeNumber { get; set; }
+            public List<StoredRecord> Records { get; set; } = new List<StoredRecord>();
+            public Dictionary<string, ClientDatabase> Databases { get; set; } = new Dictionary<string, ClientDatabase>();
+        }
+
+        private class StoredRecord
+        {
+            public byte[] Data { get; set; }
+            public bool IsDeleted { get; set; }
+            public long ChangeNumber { get; set; }
+        }
 
         /// <summary>
         /// Loads the definition folder: the application file (as MobileApplication.LoadAsync
-        /// reads it), the users and the records the server starts with.
+        /// reads it), the users and the records the server starts with. With a data folder the
+        /// store is kept in its store file: read from it when there is one, written after each change.
         /// </summary>
-        public static async Task<ControllerStore> LoadAsync(string folder)
+        public static async Task<ControllerStore> LoadAsync(string folder, string dataFolder = null)
         {
             var store = new ControllerStore();
             using (var s = File.OpenRead(Path.Combine(folder, ApplicationFileName)))
@@ -74,15 +97,56 @@ namespace Evdanex.AppStudio.ControllerServer
             store.Metadata = new Metadata(store.Application, null);
             foreach (var u in JsonConvert.DeserializeObject<ServerUser[]>(File.ReadAllText(Path.Combine(folder, UsersFileName))))
                 store.Users[u.Name] = u;
+            var storePath = dataFolder == null ? null : Path.Combine(dataFolder, StoreFileName);
             var recordsPath = Path.Combine(folder, RecordsFileName);
-            if (File.Exists(recordsPath))
+            if (storePath != null && File.Exists(storePath))
+                store.Read(JsonConvert.DeserializeObject<StoreFile>(File.ReadAllText(storePath)));
+            else if (File.Exists(recordsPath))
             {
                 var seed = JsonConvert.DeserializeObject<Dictionary<string, List<Dictionary<string, string>>>>(File.ReadAllText(recordsPath));
                 foreach (var kv in seed)
                     foreach (var values in kv.Value)
                         await store.AddRecordAsync(kv.Key, values).ConfigureAwait(false);
             }
+            if (storePath != null)
+            {
+                Directory.CreateDirectory(dataFolder);
+                store._storePath = storePath;
+                store.Save();
+            }
             return store;
+        }
+
+        private void Read(StoreFile f)
+        {
+            _lastId = f.LastId;
+            _changeNumber = f.ChangeNumber;
+            foreach (var sr in f.Records)
+                using (var mem = new MemoryStream(sr.Data))
+                using (var br = new BinarySerializer.StructBinaryReader(mem))
+                {
+                    var r = ServerRecord.ReadHeader(br);
+                    r.ReadProperties(br, Metadata);
+                    r.IsDeleted = sr.IsDeleted;
+                    r.ChangeNumber = sr.ChangeNumber;
+                    Records[r.Id] = r;
+                }
+            foreach (var kv in f.Databases)
+                _databases[kv.Key] = kv.Value;
+        }
+
+        /// <summary>
+        /// Writes the store file (when the store has one); the caller holds the lock.
+        /// </summary>
+        public void Save()
+        {
+            if (_storePath == null)
+                return;
+            var f = new StoreFile { LastId = _lastId, ChangeNumber = _changeNumber, Databases = _databases };
+            foreach (var r in Records.Values)
+                f.Records.Add(new StoredRecord { Data = r.ToBytes(Metadata, r.Id), IsDeleted = r.IsDeleted, ChangeNumber = r.ChangeNumber });
+            File.WriteAllText(_storePath + ".tmp", JsonConvert.SerializeObject(f));
+            File.Move(_storePath + ".tmp", _storePath, true);
         }
 
         /// <summary>
@@ -116,6 +180,7 @@ namespace Evdanex.AppStudio.ControllerServer
                     r.IsFilled = true;
                     Touch(r);
                     Records[r.Id] = r;
+                    Save();
                     return r;
                 }
             }
@@ -152,6 +217,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 }
                 r.Version++;
                 Touch(r);
+                Save();
             }
             finally
             {

@@ -151,6 +151,7 @@ namespace Evdanex.AppStudio.ControllerServer
                     foreach (var s in cds.SynchronizationDatabase.Values.SelectMany(l => l))
                         db.CommittedVersions[s.Id] = s.Version;
                 _database = db;
+                _store.Save();
             }
             finally
             {
@@ -365,6 +366,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 var response = new WorkerSynchronizeResponse { Items = results.ToArray() };
                 if (refreshed.Count > 0)
                     response.RefreshedObjects = ToDataSyncBytes(db, refreshed);
+                _store.Save();
                 return response;
             }
             finally
@@ -446,6 +448,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 db.ChangeCursor = _store.ChangeNumber;
                 foreach (var (r, id) in changes)
                     db.CommittedVersions[id] = r.Version;
+                _store.Save();
                 return changes.Count == 0 ? null : ToDataSyncBytes(db, changes);
             }
             finally

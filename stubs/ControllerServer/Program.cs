@@ -3,9 +3,11 @@
 // the application hub, the multi-channel binary WebSocket of ApplicationHubClient, with log on,
 // the application definition, data reads and synchronisation of records. It uses the core's own
 // WebSocketConnection, contracts and BinarySerializer. Its definition folder holds the
-// application file, the users (passwords as hashes) and the records it starts with; records and
-// client databases live in memory.
+// application file, the users (passwords as hashes) and the records it starts with; records,
+// client databases and the last id given are kept in store.json of the data folder (--data, by
+// default the definition folder), so a restart keeps them.
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080
+//   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080 --data <folder>
 //   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
 using System;
 using System.IO;
@@ -33,7 +35,8 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             var d = Array.IndexOf(args, "--definition");
             var folder = d >= 0 && args.Length > d + 1 ? args[d + 1] : DefaultDefinitionFolder;
-            var app = await CreateAsync(args, folder).ConfigureAwait(false);
+            var data = Array.IndexOf(args, "--data");
+            var app = await CreateAsync(args, folder, data >= 0 && args.Length > data + 1 ? args[data + 1] : folder).ConfigureAwait(false);
             await app.RunAsync().ConfigureAwait(false);
             return 0;
         }
@@ -41,11 +44,12 @@ namespace Evdanex.AppStudio.ControllerServer
         public static string DefaultDefinitionFolder => Path.Combine(AppContext.BaseDirectory, "Definition");
 
         /// <summary>
-        /// The server on the addresses of --urls, serving the definition folder; not started yet.
+        /// The server on the addresses of --urls, serving the definition folder, keeping its store
+        /// in the data folder (in memory without one); not started yet.
         /// </summary>
-        public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder)
+        public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder, string dataFolder = null)
         {
-            var store = await ControllerStore.LoadAsync(definitionFolder).ConfigureAwait(false);
+            var store = await ControllerStore.LoadAsync(definitionFolder, dataFolder).ConfigureAwait(false);
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(store);
@@ -71,7 +75,8 @@ namespace Evdanex.AppStudio.ControllerServer
                 {
                     var session = new HubSession(store, connection, context.Request.Query["deviceId"].FirstOrDefault());
                     connection.OnProcessRequestAsync = session.OnProcessRequestAsync;
-                    await connection.WhenClosed.WaitAsync().ConfigureAwait(false);
+                    // Until the client closes, or the server stops (SIGTERM): then the connection is closed.
+                    await Task.WhenAny(connection.WhenClosed.WaitAsync(), Task.Delay(System.Threading.Timeout.Infinite, app.Lifetime.ApplicationStopping)).ConfigureAwait(false);
                 }
             });
             return app;

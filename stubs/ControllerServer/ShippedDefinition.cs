@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Database;
@@ -83,6 +84,38 @@ namespace Evdanex.AppStudio.ControllerServer
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.List));
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.New));
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Edit));
+            // Printing writes a record's form view, a list's rows through their list item view,
+            // and a workflow's Report "Print" the print view.
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.ListItem));
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Print));
+            // The list page's search finds customers by name or city; a second list view orders
+            // them by city and shows those with a city.
+            customer.QuickFindPropertyNames = new List<string> { "Name", "City" };
+            customer.IsOrderVisible = true;
+            customer.ListViews[0].tidDisplayName = "All";
+            customer.ListViews[0].Query.Criteria = Filter.CreateQuickFindCondition(customer, customer.QuickFindPropertyNames.ToArray());
+            customer.ListViews.Add(new MobileObjectListView
+            {
+                Name = "ByCity",
+                tidDisplayName = "ByCity",
+                Query = new MobileQuery
+                {
+                    ObjectName = "Customer",
+                    Criteria = Filter.CreateQuickFindCondition(customer, customer.QuickFindPropertyNames.ToArray(),
+                        new Filter { Conditions = { new FilterCondition("City", FilterConditionOperator.NotNull) } }),
+                    Orders = { new ViewOrder("City") },
+                },
+            });
+            // The customer's page leads to its orders: the path's relation joins the customer's
+            // name to the order's Customer reference.
+            customer.NavigationPaths[0].tidDisplayName = "Orders";
+            customer.NavigationPaths[0].Relation = new Relation
+            {
+                Name = "Orders",
+                Join = new MobileJoin { LeftObjectName = "Customer", RightObjectName = "Order", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "Customer" } } },
+            };
+            tab.ViewSections[0].ViewItems.Add(new ViewItemNavigationPath { PathName = "Orders", ViewHints = { new GridLayoutHint { Column = 0, Row = 1 } } });
 
             var order = new MobileObject
             {
@@ -116,6 +149,9 @@ namespace Evdanex.AppStudio.ControllerServer
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.List));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.ListItem));
+            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Print));
 
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject
@@ -141,6 +177,8 @@ namespace Evdanex.AppStudio.ControllerServer
                 Id = ApplicationId,
                 Name = "Orders",
                 Version = new Version(1, 0),
+                // The start page's tile shows it.
+                tidDisplayName = "Orders",
                 Objects = { logOn, home, customer, order, localChange, call },
             };
             // The role of the shipped user: reads and changes customers and orders.
@@ -153,7 +191,7 @@ namespace Evdanex.AppStudio.ControllerServer
             var en = new MessageDictionary();
             foreach (var (tid, text) in new[] { ("UserName", "User name"), ("Password", "Password"), ("System.Message", "Message"),
                 ("Name", "Name"), ("City", "City"), ("Number", "Number"), ("Customer", "Customer"), ("Amount", "Amount"),
-                ("Order", "Order"), ("Tab.Main", "Main") })
+                ("Order", "Order"), ("Tab.Main", "Main"), ("Orders", "Orders"), ("ByCity", "By city"), ("All", "All") })
                 en.Items[tid] = text;
             app.Localization.Messages["en"] = en;
             // Numbers objects and properties as the designer does when it saves the model.

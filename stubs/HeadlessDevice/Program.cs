@@ -24,7 +24,8 @@ namespace HeadlessDevice
 		private const string Help =
 @"Input (one a line):
   tap TEXT            tap the button, row or dialog button shown with TEXT ([TEXT] on the screen)
-  type FIELD = VALUE  type VALUE into the entry shown as FIELD (its placeholder or the text before it) and press Enter
+  type FIELD = VALUE  type VALUE into the entry shown as FIELD (its placeholder or the text before it) and press Enter;
+                      into a search bar, and search; a picker shown as <FIELD: …> picks its item VALUE
   back                press the back button
   key ctrl+f12        press a key (ctrl+f12, f12, enter, escape)
   link URI            open an app link
@@ -162,6 +163,13 @@ namespace HeadlessDevice
 							e.Text = value;
 							e.SendCompleted();
 						}
+						else if (entry is Picker picker)
+							picker.SelectedIndex = picker.Items.IndexOf(value);
+						else if (entry is SearchBar sb)
+						{
+							sb.Text = value;
+							((ISearchBarController)sb).OnSearchButtonPressed();
+						}
 						else
 						{
 							var editor = (Editor)entry;
@@ -255,7 +263,7 @@ namespace HeadlessDevice
 
 		public List<KeyValuePair<string, Action>> Tappables { get; } = new List<KeyValuePair<string, Action>>();
 
-		public List<KeyValuePair<string, InputView>> Entries { get; } = new List<KeyValuePair<string, InputView>>();
+		public List<KeyValuePair<string, View>> Entries { get; } = new List<KeyValuePair<string, View>>();
 
 		public string Text => _text.ToString();
 
@@ -317,11 +325,11 @@ namespace HeadlessDevice
 				case Button button:
 					AddTappable(button.Text, depth, ((IButtonController)button).SendClicked);
 					return;
-				case InputView input when input is Entry || input is Editor:
-					var placeholder = (input as Entry)?.Placeholder ?? (input as Editor)?.Placeholder;
+				case InputView input when input is Entry || input is Editor || input is SearchBar:
+					var placeholder = (input as Entry)?.Placeholder ?? (input as Editor)?.Placeholder ?? (input as SearchBar)?.Placeholder;
 					var name = !string.IsNullOrEmpty(placeholder) ? placeholder : _lastText;
-					Line(depth, $"<{name}: {((input as Entry)?.Text ?? (input as Editor)?.Text)}>");
-					Entries.Add(new KeyValuePair<string, InputView>(name ?? "", input));
+					Line(depth, $"<{name}: {((input as Entry)?.Text ?? (input as Editor)?.Text ?? (input as SearchBar)?.Text)}>");
+					Entries.Add(new KeyValuePair<string, View>(name ?? "", input));
 					return;
 				case Label label:
 					Line(depth, label.FormattedText?.ToString() ?? label.Text);
@@ -335,6 +343,7 @@ namespace HeadlessDevice
 				case Picker picker:
 					// A picker shows its items by their display texts (Items).
 					Line(depth, $"<{picker.Title}: {(picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : picker.SelectedItem)}>");
+					Entries.Add(new KeyValuePair<string, View>(picker.Title ?? "", picker));
 					return;
 				case ListView list:
 					WalkRows(list.ItemsSource, list.ItemTemplate, depth, (item, index) => list.NotifyRowTapped(index, null));

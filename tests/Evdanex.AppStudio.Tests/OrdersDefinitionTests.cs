@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Client.Pages;
+using Evdanex.AppStudio.Client.Views;
+using Evdanex.AppStudio.ControllerServer;
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Net;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+using static Evdanex.AppStudio.Tests.ClientViewsTests;
+using static Evdanex.AppStudio.Tests.ClientViewsTests.Phone;
+
+namespace Evdanex.AppStudio.Tests
+{
+    /// <summary>
+    /// The controller stand-in's shipped "Orders" as the jobs read it: printing a customer, and a
+    /// store that outlives a restart.
+    /// </summary>
+    [Collection("ApplicationServices")]
+    public sealed class OrdersDefinitionTests
+    {
+        static OrdersDefinitionTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
+        [Fact]
+        public async Task TheMenusPrintItemWritesACustomersValuesFromTheShippedFormView()
+        {
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            var customer = await StoreAsync(service, "Customer", ("Name", "Delta Mills"), ("City", "Ghent"));
+            await qs.SetDataItemAsync(customer);
+            var page = await NavigateAsync<DataItemPage, DataItemPage>(qs, p => Texts(p).Contains("Delta Mills") ? p : null);
+            await HeadlessPlatform.InvokeAsync(() => new ObriNo.Droid.MainActivity());
+            var started = new List<Android.Content.Intent>();
+            void onStarted(Android.Content.Intent i) => started.Add(i);
+            Android.Content.Context.ActivityStarted += onStarted;
+            try
+            {
+                var printItem = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
+                await HeadlessPlatform.InvokeAsync(() => printItem.Command.Execute(null));
+                await WaitForAsync(() => started.Count > 0 ? started : null);
+            }
+            finally
+            {
+                Android.Content.Context.ActivityStarted -= onStarted;
+            }
+
+            var html = File.ReadAllText(Path.Combine(service.StoragePath, "print.html"));
+            Assert.Contains("Delta Mills", html);
+            Assert.Contains("Ghent", html);
+        }
+
+        [Fact]
+        public async Task TheStoreKeepsItsRecordsAndLastIdAcrossARestart()
+        {
+            var data = Path.Combine(Path.GetTempPath(), "orders-store-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var store = await ControllerStore.LoadAsync(Program.DefaultDefinitionFolder, data);
+                var added = await store.AddRecordAsync("Customer", new Dictionary<string, string> { ["Name"] = "Echo Foods", ["City"] = "Oslo" });
+
+                var restarted = await ControllerStore.LoadAsync(Program.DefaultDefinitionFolder, data);
+                Assert.Equal(store.Records.Count, restarted.Records.Count);
+                Assert.Contains("Echo Foods", restarted.Records[added.Id].Values.Values);
+                Assert.Equal(added.Version, restarted.Records[added.Id].Version);
+                // An id is never handed out twice.
+                Assert.True(restarted.NewId() > added.Id);
+            }
+            finally
+            {
+                Directory.Delete(data, true);
+            }
+        }
+    }
+}
