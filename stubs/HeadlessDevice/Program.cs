@@ -25,6 +25,7 @@ namespace HeadlessDevice
 @"Input (one a line):
   tap TEXT            tap the button, row or dialog button shown with TEXT ([TEXT] on the screen)
   type FIELD = VALUE  type VALUE into the entry shown as FIELD (its placeholder or the text before it) and press Enter
+  pick TITLE = ITEM   pick ITEM in the picker shown as TITLE (its title or the text before it); tap TITLE lists its items
   back                press the back button
   key ctrl+f12        press a key (ctrl+f12, f12, enter, escape)
   link URI            open an app link
@@ -170,8 +171,20 @@ namespace HeadlessDevice
 						}
 					});
 					break;
+				case "pick":
+					var eqp = rest.IndexOf('=');
+					await HeadlessPlatform.InvokeAsync(() =>
+					{
+						var picker = Find(Screen.Read().Pickers, eqp >= 0 ? rest.Substring(0, eqp).Trim() : "", "no picker shown as").Value;
+						Screen.Pick(picker, eqp >= 0 ? rest.Substring(eqp + 1).Trim() : rest);
+					});
+					break;
 				case "back":
-					await activity.PerformBackPressedAsync();
+					// A picker's open list closes on back, as its dialog does.
+					if (Screen.OpenPicker != null)
+						Screen.OpenPicker = null;
+					else
+						await activity.PerformBackPressedAsync();
 					break;
 				case "key":
 					var keys = rest.ToLowerInvariant().Split('+');
@@ -246,8 +259,8 @@ namespace HeadlessDevice
 	/// The screen as text, read off the visual tree of the page shown (on the UI thread): the
 	/// page's title, labels, entries with their values, [buttons] (a button with no text of its
 	/// own is the texts around it, as on a composed button, or with none its tooltip or image's
-	/// name), list rows, and the alert or action
-	/// sheet open. It also keeps what can be tapped and typed into, by the text shown.
+	/// name), list rows, pickers, and the alert, action
+	/// sheet or picker's list open. It also keeps what can be tapped and typed into, by the text shown.
 	/// </summary>
 	public class Screen
 	{
@@ -256,6 +269,14 @@ namespace HeadlessDevice
 		public List<KeyValuePair<string, Action>> Tappables { get; } = new List<KeyValuePair<string, Action>>();
 
 		public List<KeyValuePair<string, InputView>> Entries { get; } = new List<KeyValuePair<string, InputView>>();
+
+		public List<KeyValuePair<string, Picker>> Pickers { get; } = new List<KeyValuePair<string, Picker>>();
+
+		/// <summary>The picker whose items are listed (tapped), until one is picked or back is pressed.</summary>
+		public static Picker OpenPicker { get; set; }
+
+		/// <summary>Where the tappables of the layer on top (behind the shade of an open menu or flyout) start.</summary>
+		private int _layer;
 
 		public string Text => _text.ToString();
 
@@ -275,6 +296,9 @@ namespace HeadlessDevice
 			foreach (var item in page.ToolbarItems)
 				s.AddTappable(item.Text, 0, ((IMenuItemController)item).Activate);
 			s.Walk(page, 0);
+			// An open menu or flyout covers the page: its own buttons come first.
+			s.MoveToFront(s._layer);
+			var walked = s.Tappables.Count;
 			switch (dialog)
 			{
 				case AlertArguments alert:
@@ -289,8 +313,36 @@ namespace HeadlessDevice
 					foreach (var b in sheet.Buttons.Concat(new[] { sheet.Destruction, sheet.Cancel }).Where(b => b != null))
 						s.AddTappable(b, 1, () => HeadlessPlatform.AnswerDialog(b == sheet.Cancel ? null : b));
 					break;
+				case null when s.Pickers.Any(p => p.Value == OpenPicker):
+					var picker = OpenPicker;
+					s._text.AppendLine($"-- picker: {s.Pickers.FirstOrDefault(p => p.Value == picker).Key} --");
+					foreach (var item in picker.Items.ToList())
+						s.AddTappable(item, 1, () => Pick(picker, item));
+					break;
 			}
+			// An alert, action sheet or picker's list covers the screen: its own buttons come first.
+			s.MoveToFront(walked);
 			return s;
+		}
+
+		private void MoveToFront(int index)
+		{
+			var covered = Tappables.GetRange(0, index);
+			Tappables.RemoveRange(0, index);
+			Tappables.AddRange(covered);
+		}
+
+		/// <summary>Picks the item shown as the text (the whole text, else a part of it), as a phone's picker does, and closes its list.</summary>
+		public static void Pick(Picker picker, string text)
+		{
+			var items = picker.Items.Select((item, i) => new KeyValuePair<string, int>(item, i)).ToList();
+			var found = items.FirstOrDefault(p => string.Equals(p.Key, text, StringComparison.OrdinalIgnoreCase));
+			if (found.Key == null)
+				found = items.FirstOrDefault(p => p.Key.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0);
+			if (found.Key == null)
+				throw new ArgumentException($"no item \"{text}\" in the picker; its items: {string.Join(", ", picker.Items)}");
+			OpenPicker = null;
+			picker.SelectedIndex = found.Value;
 		}
 
 		private void Line(int depth, string text)
@@ -333,8 +385,11 @@ namespace HeadlessDevice
 					Line(depth, sw.IsToggled ? "(on)" : "(off)");
 					return;
 				case Picker picker:
-					// A picker shows its items by their display texts (Items).
-					Line(depth, $"<{picker.Title}: {(picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : picker.SelectedItem)}>");
+					// A picker shows its items by their display texts (Items); tapped, it lists them.
+					var title = !string.IsNullOrEmpty(picker.Title) ? picker.Title : _lastText;
+					Line(depth, $"<{title}: {(picker.SelectedIndex >= 0 && picker.SelectedIndex < picker.Items.Count ? picker.Items[picker.SelectedIndex] : picker.SelectedItem)}>");
+					Pickers.Add(new KeyValuePair<string, Picker>(title ?? "", picker));
+					Tappables.Add(new KeyValuePair<string, Action>(title ?? "", () => OpenPicker = picker));
 					return;
 				case ListView list:
 					WalkRows(list.ItemsSource, list.ItemTemplate, depth, (item, index) => list.NotifyRowTapped(index, null));
@@ -347,7 +402,11 @@ namespace HeadlessDevice
 					});
 					return;
 			}
-			if (element is View view && view.GestureRecognizers.Any(g => g is TapGestureRecognizer || g is ClickGestureRecognizer)
+			// The shade of an open menu or flyout: what follows lies on top of the page.
+			if (element is VisualElement shade && shade.BackgroundColor == Evdanex.AppStudio.Client.Views.RootFrame.GlassColor)
+				_layer = Tappables.Count;
+			// A touch fires tap gestures and buttons, not clicks (a mouse's).
+			if (element is View view && view.GestureRecognizers.Any(g => g is TapGestureRecognizer)
 				|| ((IElementController)element).LogicalChildren.Any(c => c is Button b && string.IsNullOrEmpty(b.Text) && b.IsVisible))
 			{
 				var texts = string.Join(" ", Texts(element));
@@ -416,13 +475,8 @@ namespace HeadlessDevice
 				return;
 			}
 			var view = (View)element;
-			foreach (var g in view.GestureRecognizers.ToList())
-			{
-				if (g is TapGestureRecognizer tap)
-					tap.SendTapped(view);
-				else if (g is ClickGestureRecognizer click)
-					click.SendClicked(view, ButtonsMask.Primary);
-			}
+			foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+				tap.SendTapped(view);
 		}
 	}
 }

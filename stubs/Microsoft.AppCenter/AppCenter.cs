@@ -12,9 +12,24 @@ namespace Microsoft.AppCenter
 	{
 		internal static readonly Logger Log = LogManager.GetLogger("AppCenter");
 
+		/// <summary>The program starts App Center before it sets up its log: the record waits for the log.</summary>
 		public static void Start(string appSecret, params Type[] services)
 		{
-			Log.Info("AppCenter.Start: services {0}", string.Join(", ", services.Select(s => s.Name)));
+			var names = string.Join(", ", services.Select(s => s.Name));
+			if (LogManager.Configuration != null)
+			{
+				Log.Info("AppCenter.Start: services {0}", names);
+				return;
+			}
+			EventHandler<NLog.Config.LoggingConfigurationChangedEventArgs> logged = null;
+			logged = (_, e) =>
+			{
+				if (e.ActivatedConfiguration == null)
+					return;
+				LogManager.ConfigurationChanged -= logged;
+				Log.Info("AppCenter.Start: services {0}", names);
+			};
+			LogManager.ConfigurationChanged += logged;
 		}
 
 		internal static string Format(IDictionary<string, string> properties)

@@ -2,7 +2,10 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.ControllerServer;
 using Xunit;
 
 namespace Evdanex.AppStudio.Tests
@@ -12,18 +15,22 @@ namespace Evdanex.AppStudio.Tests
     /// ObriNo.Droid.MainActivity as Android would, in a process of its own, so the program's
     /// process-wide state (Xamarin.Forms' platform, the services Startup registers, the settings
     /// store) stays out of the other tests. The studio build (no forced application) is started
-    /// with no controller to reach and nothing installed, and driven by typed input.
+    /// with no controller to reach and nothing installed, and driven by typed input; Orders is
+    /// installed from the controller stand-in, run in this process.
     /// </summary>
     public sealed class StartTests : IDisposable
     {
         private const string ScreenEnd = "================================================";
 
         private readonly string _storage = Path.Combine(Path.GetTempPath(), "evdanex-start-" + Guid.NewGuid().ToString("N"));
-        private readonly BlockingCollection<string> _lines = new BlockingCollection<string>();
-        private readonly Process _device;
+        private BlockingCollection<string> _lines;
+        private Process _device;
 
-        public StartTests()
+        /// <summary>Starts the device on the storage folder: the studio build with no controller to reach, else the forced application of the controller.</summary>
+        private void Start(string controller = null, string applicationId = "")
         {
+            _lines = new BlockingCollection<string>();
+            var lines = _lines;
             var psi = new ProcessStartInfo("dotnet")
             {
                 RedirectStandardInput = true,
@@ -33,15 +40,15 @@ namespace Evdanex.AppStudio.Tests
             psi.ArgumentList.Add(DevicePath());
             psi.ArgumentList.Add("--storage");
             psi.ArgumentList.Add(_storage);
-            psi.Environment["EVDANEX_FORCED_APPLICATION_ID"] = "";
-            psi.Environment["EVDANEX_CONTROLLER_ADDRESS"] = $"http://127.0.0.1:{ServicesTests.GetFreePort()}/";
+            psi.Environment["EVDANEX_FORCED_APPLICATION_ID"] = applicationId;
+            psi.Environment["EVDANEX_CONTROLLER_ADDRESS"] = controller ?? $"http://127.0.0.1:{ServicesTests.GetFreePort()}/";
             _device = Process.Start(psi);
             _device.OutputDataReceived += (_, e) =>
             {
                 if (e.Data == null)
-                    _lines.CompleteAdding();
+                    lines.CompleteAdding();
                 else
-                    _lines.Add(e.Data);
+                    lines.Add(e.Data);
             };
             _device.BeginOutputReadLine();
         }
@@ -75,6 +82,18 @@ namespace Evdanex.AppStudio.Tests
             return ReadScreen();
         }
 
+        /// <summary>The last screen of what was printed.</summary>
+        private static string Last(string shown) => shown.Substring(shown.LastIndexOf("==== screen ====", StringComparison.Ordinal));
+
+        /// <summary>What the input printed and the screens after it, until the last shows the text.</summary>
+        private string SendUntil(string input, string text)
+        {
+            var all = Send(input);
+            for (var i = 0; i < 30 && !Last(all).Contains(text); i++)
+                all += Send("");
+            return all;
+        }
+
         /// <summary>The screens printed until one shows the text (the screen is asked for again meanwhile).</summary>
         private string WaitFor(string text)
         {
@@ -87,6 +106,7 @@ namespace Evdanex.AppStudio.Tests
         [Fact]
         public void TheStartPageShowsTheProgramAndHandsOnToTheLogOnWhenNothingIsInstalled()
         {
+            Start();
             var shown = WaitFor("# LogonPage");
 
             var start = shown.IndexOf("# StartPage", StringComparison.Ordinal);
@@ -95,11 +115,26 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains("DDM9000v2018", startPage); // the application's name, from the platform's settings
             Assert.Contains("[Design application]", startPage); // the studio build
             Assert.Contains("No applications installed locally", startPage);
+
+            // App Center is started before the log is set up; its record reaches the log.
+            var log = Path.Combine(_storage, "logs", "messages.log");
+            for (var i = 0; i < 60 && !ReadShared(log).Contains("AppCenter.Start: services Analytics, Crashes"); i++)
+                System.Threading.Thread.Sleep(500);
+            Assert.Contains("AppCenter.Start: services Analytics, Crashes", ReadShared(log));
+        }
+
+        private static string ReadShared(string path)
+        {
+            if (!File.Exists(path))
+                return "";
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
         }
 
         [Fact]
         public void TheMenuOpensSettingsAndAboutAndThreeCtrlF12OpenTheDeveloperTools()
         {
+            Start();
             WaitFor("# LogonPage");
 
             Assert.Contains("[Settings]", Send("tap System.Trigram"));
@@ -117,7 +152,73 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains("[Reload page]", Send("key ctrl+f12"));
         }
 
-        public void Dispose()
+        [Fact]
+        public void TheColourModeIsPickedAndKeptAfterARestart()
+        {
+            Start();
+            WaitFor("# LogonPage");
+            Send("tap System.Trigram");
+            Send("tap Settings");
+            Assert.Contains("<Color mode: System>", Last(SendUntil("tap Language and appearance", "<Color mode:")));
+
+            var listed = Send("tap Color mode");
+            Assert.Contains("-- picker: Color mode --", listed);
+            Assert.Contains("[Dark]", listed);
+            Assert.Contains("<Color mode: Dark>", Last(SendUntil("tap Dark", "<Color mode: Dark>")));
+
+            Quit();
+            Start();
+            WaitFor("# LogonPage");
+            Send("tap System.Trigram");
+            Send("tap Settings");
+            Assert.Contains("<Color mode: Dark>", Last(SendUntil("tap Language and appearance", "<Color mode:")));
+        }
+
+        [Fact]
+        public async Task AnInstalledApplicationsTileOpensItAndDeletingItIsConfirmedAndItsTileGoes()
+        {
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            try
+            {
+                var controller = server.Urls.First() + "/";
+                Start(controller, ShippedDefinition.ApplicationId.ToString());
+                WaitFor("<Password: >");
+                Send("type User name = demo");
+                SendUntil("type Password = demo", "[Customer]");
+                Quit();
+                Start(controller, ShippedDefinition.ApplicationId.ToString());
+                WaitFor("[Customer]");
+
+                void OpenStartPage()
+                {
+                    Send("tap System.Trigram");
+                    Send("tap Settings");
+                    Send("tap Applications");
+                    Assert.Contains("[User name: demo]", Last(SendUntil("tap Installed applications", "[User name: demo]")));
+                }
+                OpenStartPage();
+                Assert.Contains("[Customer]", Last(SendUntil("tap User name: demo", "[Customer]")));
+
+                OpenStartPage();
+                Assert.Contains("Delete?", Last(SendUntil("tap Delete", "Delete?")));
+                var shown = Send("tap Delete"); // the dialog's, not the tile's
+                for (var i = 0; i < 30 && Last(shown).Contains("[User name: demo]"); i++)
+                    shown = Send("");
+                Assert.DoesNotContain("[User name: demo]", Last(shown));
+
+                Quit();
+                Start(controller, ShippedDefinition.ApplicationId.ToString());
+                Assert.Contains("<Password: >", WaitFor("<Password: >")); // nothing installed: the log-on page
+            }
+            finally
+            {
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        private void Quit()
         {
             try
             {
@@ -128,6 +229,18 @@ namespace Evdanex.AppStudio.Tests
             finally
             {
                 _device.Dispose();
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (_device != null)
+                    Quit();
+            }
+            finally
+            {
                 try { Directory.Delete(_storage, true); } catch (IOException) { }
             }
         }

@@ -23,9 +23,14 @@ namespace Evdanex.AppStudio.Net
                 _ws?.Abort();
                 _ws?.Dispose();
             }
-            _channels.Dispose();
-            _runs.Dispose();
-            _additionalStreamHandlers.Dispose();
+            // A disposed channel leaves the connection under its lock (DestroyChannel), and the
+            // receiver ending on the abort takes that lock before the channels': the same order here.
+            lock (_lockConnection)
+            {
+                _channels.Dispose();
+                _runs.Dispose();
+                _additionalStreamHandlers.Dispose();
+            }
         }
 
         public void Dispose()

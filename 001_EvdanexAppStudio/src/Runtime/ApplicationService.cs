@@ -163,7 +163,7 @@ namespace Evdanex.AppStudio.Runtime
 
         /// <summary>
         /// Deletes the storage folder (local database, application file) of an installed
-        /// application; its open service is disposed first.
+        /// application and its entry in the settings; its open service is disposed first.
         /// </summary>
         public static async Task ClearCacheAsync(int localId)
         {
@@ -179,6 +179,7 @@ namespace Evdanex.AppStudio.Runtime
             if (Directory.Exists(path)) {
                 Directory.Delete(path, true);
             }
+            SettingsContext.Current.ClearApplication(localId);
         }
 
         /// <summary>
