@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -80,7 +81,13 @@ namespace Evdanex.AppStudio.ControllerServer
                 var seed = JsonConvert.DeserializeObject<Dictionary<string, List<Dictionary<string, string>>>>(File.ReadAllText(recordsPath));
                 foreach (var kv in seed)
                     foreach (var values in kv.Value)
+                    {
+                        // A date and time given as a span ("2.13:00:00") is that long after today's midnight.
+                        foreach (var p in store.Application.GetObject(kv.Key).Properties)
+                            if (p.Type == MobileObjectType.DateTime && values.TryGetValue(p.Name, out var v) && TimeSpan.TryParse(v, CultureInfo.InvariantCulture, out var fromToday))
+                                values[p.Name] = p.SerializeValue(DateTime.Today + fromToday);
                         await store.AddRecordAsync(kv.Key, values).ConfigureAwait(false);
+                    }
             }
             return store;
         }

@@ -117,6 +117,31 @@ namespace Evdanex.AppStudio.ControllerServer
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
 
+            // The deliveries of orders: a schedule binding on their start and end shows their
+            // list as a calendar (ScheduleBox); a list view lets the side menu switch back to a list.
+            var delivery = new MobileObject
+            {
+                Name = "Delivery",
+                tidDisplayName = "Delivery",
+                Properties =
+                {
+                    new MobileObjectProperty { Name = "Number", Type = MobileObjectType.Text, IsPrimaryKey = true },
+                    new MobileObjectProperty { Name = "Start", Type = MobileObjectType.DateTime },
+                    new MobileObjectProperty { Name = "End", Type = MobileObjectType.DateTime },
+                },
+                ScheduleBindings = { new ScheduleBinding { Id = ScheduleBinding.DefaultId, StartTime = "Start", EndTime = "End" } },
+                ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Delivery" } } },
+            };
+            var deliveryView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            deliveryView.SetDefaultView(delivery, false);
+            deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
+            deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Start", 0, 1));
+            deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("End", 0, 2));
+            delivery.Views.Add(deliveryView);
+            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.List));
+            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.New));
+            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.Edit));
+
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject
             {
@@ -156,6 +181,13 @@ namespace Evdanex.AppStudio.ControllerServer
                 ("Order", "Order"), ("Tab.Main", "Main") })
                 en.Items[tid] = text;
             app.Localization.Messages["en"] = en;
+            // The deliveries: a home page button, the user's permissions and their texts.
+            app.Objects.Add(delivery);
+            homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Delivery", ViewHints = { new GridLayoutHint { Column = 0, Row = 2 } } });
+            foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
+                role.Permissions.Add(new MobilePermission { ObjectName = delivery.Name, Name = permission });
+            foreach (var (tid, text) in new[] { ("Delivery", "Delivery"), ("Start", "Start"), ("End", "End") })
+                en.Items[tid] = text;
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;
@@ -189,6 +221,15 @@ namespace Evdanex.AppStudio.ControllerServer
                 {
                     new Dictionary<string, string> { ["Number"] = "A-1", ["Customer"] = "Alpine Foods", ["Amount"] = "120.5" },
                 },
+            };
+            // Deliveries from today on; their times are spans from today's midnight, which the
+            // store turns into dates when it loads them, so the calendar always shows them.
+            records["Delivery"] = new List<Dictionary<string, string>>
+            {
+                new Dictionary<string, string> { ["Number"] = "D-1", ["Start"] = "09:00:00", ["End"] = "11:00:00" },
+                new Dictionary<string, string> { ["Number"] = "D-2", ["Start"] = "2.13:00:00", ["End"] = "2.15:30:00" },
+                new Dictionary<string, string> { ["Number"] = "D-3", ["Start"] = "6.08:00:00", ["End"] = "6.10:00:00" },
+                new Dictionary<string, string> { ["Number"] = "D-4", ["Start"] = "13.10:00:00", ["End"] = "13.12:00:00" },
             };
             File.WriteAllText(Path.Combine(folder, ControllerStore.RecordsFileName), JsonConvert.SerializeObject(records, Formatting.Indented));
         }

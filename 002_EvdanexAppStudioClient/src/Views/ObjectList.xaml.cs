@@ -2125,6 +2125,8 @@ namespace Evdanex.AppStudio.Client.Views
 				}
 
 				ShowItemsContainer(true);
+				// Filled while the calendar hid it, at the size it had before: lays out its new content.
+				this.ItemsContainer.ForceLayout();
 			}
 			else
 			{

@@ -44,10 +44,15 @@ namespace Evdanex.AppStudio.Client.Views
             _vm = vm;
             _viewSettings = viewSettings;
             _binding = vm?.SelectedObject?.MobileObject?.GetScheduleBinding(ScheduleBinding.DefaultId);
-            _whenViewTypeChanged = new BehaviorSubject<ScheduleViewType>(isSmallScreen ? ScheduleViewType.Day : ScheduleViewType.Week);
+            // The list keeps the calendar's state (ScheduleState), so a box built again (after the
+            // list view, or on return to the page) shows what the last one showed.
+            var state = vm?.ScheduleState;
+            _whenViewTypeChanged = new BehaviorSubject<ScheduleViewType>(state != null && state.ViewType != ScheduleViewType.Auto ? state.ViewType : isSmallScreen ? ScheduleViewType.Day : ScheduleViewType.Week);
+            _whenIsGanttChartChanged.OnNext(state?.IsGanttChart ?? false);
+            _whenWorkTimeOnlyChanged.OnNext(state?.WorkTimeOnly ?? false);
             HourHeight = ParseInt(_binding?.HourHeight?.Value, 60);
             TimeScaleInterval = ParseInt(_binding?.TimeScaleInterval?.Value, 30);
-            SelectedDateTimeInterval = GetInterval(ViewType, DateTime.Today);
+            SelectedDateTimeInterval = GetInterval(ViewType, state?.SelectedDateTimeIntervalStart ?? DateTime.Today);
             HorizontalOptions = LayoutOptions.Fill;
             VerticalOptions = LayoutOptions.Fill;
             CreateView();
@@ -89,6 +94,7 @@ namespace Evdanex.AppStudio.Client.Views
                     return;
                 _whenViewTypeChanged.OnNext(value);
                 SelectedDateTimeInterval = GetInterval(value, SelectedDateTimeInterval.Start);
+                SaveState();
                 CreateView();
             }
         }
@@ -101,6 +107,7 @@ namespace Evdanex.AppStudio.Client.Views
                 if (IsGanttChart == value)
                     return;
                 _whenIsGanttChartChanged.OnNext(value);
+                SaveState();
                 CreateView();
             }
         }
@@ -118,8 +125,19 @@ namespace Evdanex.AppStudio.Client.Views
                 if (WorkTimeOnly == value)
                     return;
                 _whenWorkTimeOnlyChanged.OnNext(value);
+                SaveState();
                 ApplyTimeRange();
             }
+        }
+
+        private void SaveState()
+        {
+            if (_vm != null)
+                _vm.ScheduleState = new ObjectListViewModel.ScheduleStateData
+                {
+                    ViewType = ViewType, IsGanttChart = IsGanttChart, WorkTimeOnly = WorkTimeOnly,
+                    SelectedDateTimeIntervalStart = SelectedDateTimeInterval.Start, SelectedDateTimeIntervalEnd = SelectedDateTimeInterval.End,
+                };
         }
 
         /// <summary>
