@@ -195,7 +195,7 @@ namespace Evdanex.AppStudio.Tests
                     Send("tap System.Trigram");
                     Send("tap Settings");
                     Send("tap Applications");
-                    Assert.Contains("[User name: demo]", Last(SendUntil("tap Installed applications", "[User name: demo]")));
+                    Assert.Contains("[Orders User name: demo]", Last(SendUntil("tap Installed applications", "[Orders User name: demo]")));
                 }
                 OpenStartPage();
                 Assert.Contains("[Customer]", Last(SendUntil("tap User name: demo", "[Customer]")));
@@ -203,9 +203,9 @@ namespace Evdanex.AppStudio.Tests
                 OpenStartPage();
                 Assert.Contains("Delete?", Last(SendUntil("tap Delete", "Delete?")));
                 var shown = Send("tap Delete"); // the dialog's, not the tile's
-                for (var i = 0; i < 30 && Last(shown).Contains("[User name: demo]"); i++)
+                for (var i = 0; i < 30 && Last(shown).Contains("[Orders User name: demo]"); i++)
                     shown = Send("");
-                Assert.DoesNotContain("[User name: demo]", Last(shown));
+                Assert.DoesNotContain("[Orders User name: demo]", Last(shown));
 
                 Quit();
                 Start(controller, ShippedDefinition.ApplicationId.ToString());
