@@ -568,6 +568,10 @@ public partial class LocalCache : IDataCache, IDataFactory
 				}
 			}
 		}
+		// The records read wait in the delayed import until a list shows them
+		// (ApplicationService.GetImportedDataItemAsync imports them).
+		foreach (var di in pir.GetDataResult.Items)
+			di.IsDelayedImport = this.DelayedImportCache.Contains(di.Id);
 		return pir.GetDataResult;
 	}
 

@@ -47,14 +47,15 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Online requests go through the connection; offline ones (and every request of an
+        /// Online requests go through the connection, through the local cache's data cache unless
+        /// the request asks to go directly online; offline ones (and every request of an
         /// application without a connection) to the local cache.
         /// </summary>
         protected virtual async Task<GetDataResult> OnGetDataAsync(GetDataRequest request, string continuationToken, bool prvOnline, bool importAll, CancellationToken ct)
         {
             var service = Service;
             if (prvOnline && service.AllowOnline && service.Connection != null) {
-                return await service.Connection.GetDataAsync(request, continuationToken, service.IsPublicAccess, request.IsDataCache, ct).ConfigureAwait(false);
+                return await service.Connection.GetDataAsync(request, continuationToken, service.IsPublicAccess, request.IsDataCache || (service.HasLocalCache && !request.IsDirectOnline), ct).ConfigureAwait(false);
             }
             var localCache = service.LocalCache;
             if (localCache == null) {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
@@ -144,7 +145,8 @@ namespace Evdanex.AppStudio.Runtime.Model
         /// <summary>
         /// The entry of a ribbon button of a record: its text and image come from the button, or
         /// from the defaults of its menu name, and its command runs the record's menu item (or
-        /// the button's tap action).
+        /// the button's tap action). A system menu the object does not define runs the record's
+        /// own step (edit, delete after confirming, undo, the menu of more items).
         /// </summary>
         public static ActionItem Create(DataItem di, ViewItemButton vib, Settings settings)
         {
@@ -157,13 +159,47 @@ namespace Evdanex.AppStudio.Runtime.Model
                 }
                 else if (!string.IsNullOrEmpty(menuName)) {
                     if (settings?.IsPermissionRequired == true
-                        && !await mh.ApplicationService.HasSpecialPermissionDataItemAsync(di, menuName, settings.Parent, settings.NavigationPath).ConfigureAwait(false)) {
+                        && !await HasMenuPermissionAsync(mh.ApplicationService, di, menuName, settings).ConfigureAwait(false)) {
                         throw MobileException.CreateAccessDenied(mh.Translator["!Error.AccessDenied"]);
                     }
-                    await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
+                    if (di.GetMenuItem(menuName, false) != null) {
+                        await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
+                    }
+                    else if (menuName == MobileMenuItem.DefaultNameForUpdate) {
+                        await di.BeginEditAsync(true).ConfigureAwait(false);
+                    }
+                    else if (menuName == MobileMenuItem.DefaultNameForDelete) {
+                        if (await mh.Task.ConfirmAsync(mh.Translator["!Confirm.Delete"], mh.Translator["!Menu.Delete"]).ConfigureAwait(false)) {
+                            await di.DeleteAsync().ConfigureAwait(false);
+                        }
+                    }
+                    else if (menuName == MobileMenuItem.DefaultNameForUndo) {
+                        await di.UndoAsync().ConfigureAwait(false);
+                    }
+                    else if (menuName == MobileMenuItem.DefaultNameForMore) {
+                        mh.Task.ShowMenu(di, null);
+                    }
+                    else {
+                        await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
+                    }
                 }
             }, true, mh);
             return ai;
+        }
+
+        /// <summary>
+        /// The permission a menu needs: editing Update, deleting Delete, the object's own menus
+        /// their special permission; the other system menus need none.
+        /// </summary>
+        private static Task<bool> HasMenuPermissionAsync(ApplicationService service, DataItem di, string menuName, Settings settings)
+        {
+            if (menuName == MobileMenuItem.DefaultNameForUpdate)
+                return service.AllowEditDataItemAsync(di, false, settings.Parent, settings.NavigationPath);
+            if (menuName == MobileMenuItem.DefaultNameForDelete)
+                return service.AllowDeleteDataItemAsync(di, settings.Parent, settings.NavigationPath);
+            if (MobileMenuItem.ButtonNames.Contains(menuName))
+                return Task.FromResult(true);
+            return service.HasSpecialPermissionDataItemAsync(di, menuName, settings.Parent, settings.NavigationPath);
         }
 
         /// <summary>
