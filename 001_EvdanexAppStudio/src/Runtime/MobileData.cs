@@ -81,7 +81,13 @@ namespace Evdanex.AppStudio.Runtime
             }
             var localCache = service.LocalCache;
             if (localCache != null) {
-                return await localCache.GetDataItemAsync(id).ConfigureAwait(false);
+                // A record the local database no longer holds (deleted) is null to the callers.
+                try {
+                    return await localCache.GetDataItemAsync(id).ConfigureAwait(false);
+                }
+                catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound)) {
+                    return null;
+                }
             }
             return await service.DataItemCache.GetDataItemAsync(id).ConfigureAwait(false);
         }

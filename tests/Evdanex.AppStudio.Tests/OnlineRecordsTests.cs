@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.ControllerServer;
+using Evdanex.AppStudio.Extensions;
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Model.Worker;
+using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Model;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Evdanex.AppStudio.Tests
+{
+    /// <summary>
+    /// Records read online from the controller stand-in (in this process): opened, changed and
+    /// deleted from a record's ribbon and from workflows, each change reaching the stand-in.
+    /// </summary>
+    [Collection("ApplicationServices")]
+    public sealed class OnlineRecordsTests : IAsyncLifetime
+    {
+        static OnlineRecordsTests() => TemporaryStorageConfiguration.EnsureRegistered();
+
+        private WebApplication _server;
+        private ControllerStore _store;
+        private ApplicationService _service;
+
+        public async Task InitializeAsync()
+        {
+            Directory.CreateDirectory(MobileHost.Configuration.StorageRootDirectory);
+            _server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            _store = (ControllerStore)_server.Services.GetService(typeof(ControllerStore));
+            await _server.StartAsync();
+            _service = new ApplicationService { ControllerAddress = new Uri(_server.Urls.First() + "/") };
+            _service.Connection.Configure(ShippedDefinition.ApplicationId, "en");
+            var credentials = await _service.PrepareLogOnAsync(ShippedDefinition.ApplicationId, "~", "~", "en");
+            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
+            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
+            await _service.LogOnAsync(credentials);
+        }
+
+        public async Task DisposeAsync()
+        {
+            _service.Connection.StopConnectionMonitor();
+            await _server.StopAsync();
+            await _server.DisposeAsync();
+        }
+
+        /// <summary>A customer as a list reads it online (through its data context).</summary>
+        private async Task<DataItem> ReadOnlineAsync(string name)
+        {
+            using var gdc = await _service.MobileHost.Data.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } });
+            for (var i = 0; i < gdc.Count; i++)
+                if (await gdc.GetItemAsync(i) is DataItem di && await di.GetStringAsync("Name") == name)
+                    return di;
+            return null;
+        }
+
+        private ServerRecord Held(string value) => _store.Records.Values.SingleOrDefault(r => r.Values.Values.Contains(value));
+
+        private static async Task WaitForAsync(Func<bool> done)
+        {
+            for (var i = 0; i < 600 && !done(); i++)
+                await Task.Delay(50);
+            Assert.True(done());
+        }
+
+        [Fact]
+        public async Task ARowReadOnlineIsImportedAndOpensByItsId()
+        {
+            var di = await ReadOnlineAsync("Alpine Foods");
+            Assert.True(di.IsPersistent);
+            Assert.Same(di, await _service.MobileHost.Data.GetDataItemAsync(di.Id));
+        }
+
+        [Fact]
+        public async Task TheRibbonEditsAndDeletesARecordReadOnlineForTheUsersRole()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            ActionItem Button(string menuName) => ActionItem.Create(di, new ViewItemButton { MenuName = menuName }, new ActionItem.Settings { IsPermissionRequired = true });
+
+            // The role grants Update: Edit opens the record for editing; saved, it reaches the stand-in.
+            Button(MobileMenuItem.DefaultNameForUpdate).Command.Execute(null);
+            await WaitForAsync(() => di.IsEditing);
+            await di.SetValueAsync("City", "Tallinn");
+            await di.EndEditAsync();
+            await WaitForAsync(() => Held("Tallinn") != null);
+
+            // Delete (the role grants it) asks first; confirmed, the stand-in deletes the record.
+            var delete = Button(MobileMenuItem.DefaultNameForDelete);
+            delete.Command.Execute(null);
+            await WaitForAsync(() => Held("Tallinn").IsDeleted || ux.Prompts.Count > 1);
+            Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
+            GC.KeepAlive(delete);
+        }
+
+        /// <summary>A lookup that picks a value and commits, as the user would.</summary>
+        public class PickingLookup : DispatchProxy
+        {
+            protected override object Invoke(MethodInfo method, object[] args)
+            {
+                if (method.Name != nameof(IUserExperience.ShowLookup))
+                    return null;
+                var dip = (DataItemProperty)args[0];
+                _ = Task.Run(async () => {
+                    await dip.SetValueAsync("Bled");
+                    await dip.DataItem.ExecuteWorkflowAsync((string)args[3]);
+                });
+                return null;
+            }
+        }
+
+        [Fact]
+        public async Task WorkflowSetterShowLookupAndEraserActOnARecordReadOnline()
+        {
+            var di = await ReadOnlineAsync("Alpine Foods");
+            var mh = _service.MobileHost;
+            var scope = new Dictionary<string, object> { ["di"] = di };
+
+            await mh.ExecuteWorkflowAsync(@"{""Type"":""Setter"",""Name"":""di"",""$City"":""Linz""}", scope);
+            await WaitForAsync(() => Held("Linz") != null);
+
+            _service.UserExperience = DispatchProxy.Create<IUserExperience, PickingLookup>();
+            await mh.ExecuteWorkflowAsync(@"{""Type"":""ShowLookup"",""Name"":""di"",""PropertyName"":""City"",""Editing"":true}", scope);
+            await WaitForAsync(() => Held("Bled") != null);
+
+            await mh.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""di""}", scope);
+            await WaitForAsync(() => Held("Bled").IsDeleted);
+        }
+    }
+}
