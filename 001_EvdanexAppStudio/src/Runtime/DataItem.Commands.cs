@@ -15,12 +15,30 @@ namespace Evdanex.AppStudio.Runtime
 	{
 		/// <summary>
 		/// Runs workflow content with the record as "di" (and the view item as "vi"); the
-		/// caller's dictionary is copied, not changed.
+		/// caller's dictionary is copied, not changed. A system menu's name (the action of a menu
+		/// the object does not define) runs the record's own step: edit, delete after confirming,
+		/// undo, the menu of more items.
 		/// </summary>
 		public async Task<object> ExecuteWorkflowAsync(string content, Dictionary<string, object> parameters = null, DataItemProperty.ChangeContext changeContext = null, IViewItem viewItem = null)
 		{
 			if (string.IsNullOrEmpty(content) || MobileHost == null)
 				return null;
+			switch (content)
+			{
+				case MobileMenuItem.DefaultNameForUpdate:
+					await BeginEditAsync(true).ConfigureAwait(false);
+					return null;
+				case MobileMenuItem.DefaultNameForDelete:
+					if (await MobileHost.Task.ConfirmAsync(MobileHost.Translator["!Confirm.Delete"], MobileHost.Translator["!Menu.Delete"]).ConfigureAwait(false))
+						await DeleteAsync().ConfigureAwait(false);
+					return null;
+				case MobileMenuItem.DefaultNameForUndo:
+					await UndoAsync().ConfigureAwait(false);
+					return null;
+				case MobileMenuItem.DefaultNameForMore:
+					MobileHost.Task.ShowMenu(this, null);
+					return null;
+			}
 			var dic = parameters == null ? new Dictionary<string, object>() : new Dictionary<string, object>(parameters);
 			dic["di"] = this;
 			if (viewItem != null)

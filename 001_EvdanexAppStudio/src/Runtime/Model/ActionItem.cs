@@ -145,8 +145,7 @@ namespace Evdanex.AppStudio.Runtime.Model
         /// <summary>
         /// The entry of a ribbon button of a record: its text and image come from the button, or
         /// from the defaults of its menu name, and its command runs the record's menu item (or
-        /// the button's tap action). A system menu the object does not define runs the record's
-        /// own step (edit, delete after confirming, undo, the menu of more items).
+        /// the button's tap action).
         /// </summary>
         public static ActionItem Create(DataItem di, ViewItemButton vib, Settings settings)
         {
@@ -162,26 +161,7 @@ namespace Evdanex.AppStudio.Runtime.Model
                         && !await HasMenuPermissionAsync(mh.ApplicationService, di, menuName, settings).ConfigureAwait(false)) {
                         throw MobileException.CreateAccessDenied(mh.Translator["!Error.AccessDenied"]);
                     }
-                    if (di.GetMenuItem(menuName, false) != null) {
-                        await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
-                    }
-                    else if (menuName == MobileMenuItem.DefaultNameForUpdate) {
-                        await di.BeginEditAsync(true).ConfigureAwait(false);
-                    }
-                    else if (menuName == MobileMenuItem.DefaultNameForDelete) {
-                        if (await mh.Task.ConfirmAsync(mh.Translator["!Confirm.Delete"], mh.Translator["!Menu.Delete"]).ConfigureAwait(false)) {
-                            await di.DeleteAsync().ConfigureAwait(false);
-                        }
-                    }
-                    else if (menuName == MobileMenuItem.DefaultNameForUndo) {
-                        await di.UndoAsync().ConfigureAwait(false);
-                    }
-                    else if (menuName == MobileMenuItem.DefaultNameForMore) {
-                        mh.Task.ShowMenu(di, null);
-                    }
-                    else {
-                        await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
-                    }
+                    await di.InvokeMenuAsync(menuName).ConfigureAwait(false);
                 }
             }, true, mh);
             return ai;
