@@ -7,6 +7,7 @@
 // client databases live in memory.
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080
 //   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
+//   dotnet run --project stubs/ControllerServer -- --write-studio-definition <folder>   (rebuilds the studio's, StudioDefinition/)
 using System;
 using System.IO;
 using System.Linq;
@@ -31,6 +32,12 @@ namespace Evdanex.AppStudio.ControllerServer
                 await ShippedDefinition.WriteAsync(args.Length > i + 1 ? args[i + 1] : DefaultDefinitionFolder).ConfigureAwait(false);
                 return 0;
             }
+            i = Array.IndexOf(args, "--write-studio-definition");
+            if (i >= 0)
+            {
+                await StudioDefinition.WriteAsync(args.Length > i + 1 ? args[i + 1] : StudioDefinition.DefaultFolder).ConfigureAwait(false);
+                return 0;
+            }
             var d = Array.IndexOf(args, "--definition");
             var folder = d >= 0 && args.Length > d + 1 ? args[d + 1] : DefaultDefinitionFolder;
             var app = await CreateAsync(args, folder).ConfigureAwait(false);
@@ -46,6 +53,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder)
         {
             var store = await ControllerStore.LoadAsync(definitionFolder).ConfigureAwait(false);
+            // One store per application: the definition folder's and the studio's own (id Guid.Empty).
+            var stores = new[] { store, await ControllerStore.LoadAsync(StudioDefinition.DefaultFolder).ConfigureAwait(false) }.ToDictionary(s => s.Application.Id);
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(store);
@@ -54,14 +63,14 @@ namespace Evdanex.AppStudio.ControllerServer
 
             // Discovery: the one hub of the application, on the address the client reached.
             app.MapGet("/api/applications/{id:guid}/hubs", (Guid id, HttpRequest request) =>
-                id != store.Application.Id
+                !stores.ContainsKey(id)
                     ? Results.NotFound()
                     : Results.Json(new[] { new ApplicationHubInfo { Id = "hub", Address = $"ws://{request.Host}/hub" } }));
 
             app.Map("/hub", async (HttpContext context) =>
             {
                 if (!context.WebSockets.IsWebSocketRequest
-                    || !Guid.TryParse(context.Request.Query["id"], out var appId) || appId != store.Application.Id)
+                    || !Guid.TryParse(context.Request.Query["id"], out var appId) || !stores.TryGetValue(appId, out var appStore))
                 {
                     context.Response.StatusCode = StatusCodes.Status400BadRequest;
                     return;
@@ -69,7 +78,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 var ws = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
                 using (var connection = new WebSocketConnection(ws, true, context.Request.Path + context.Request.QueryString))
                 {
-                    var session = new HubSession(store, connection, context.Request.Query["deviceId"].FirstOrDefault());
+                    var session = new HubSession(appStore, connection, context.Request.Query["deviceId"].FirstOrDefault());
                     connection.OnProcessRequestAsync = session.OnProcessRequestAsync;
                     await connection.WhenClosed.WaitAsync().ConfigureAwait(false);
                 }

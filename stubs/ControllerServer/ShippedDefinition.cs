@@ -164,7 +164,7 @@ namespace Evdanex.AppStudio.ControllerServer
         /// <summary>
         /// A property shown at the grid position with its header above, as the designer places it.
         /// </summary>
-        private static ViewItemData Field(string propertyName, int column, int row)
+        internal static ViewItemData Field(string propertyName, int column, int row)
         {
             var vid = new ViewItemData(propertyName, column, row);
             vid.ViewHints.Add(new HeaderViewHint { Location = HeaderLocation.Top });

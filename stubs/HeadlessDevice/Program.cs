@@ -180,7 +180,7 @@ namespace HeadlessDevice
 					await activity.PerformKeyEventAsync(new KeyEvent(KeyEventActions.Up, code, keys.Contains("ctrl") ? MetaKeyStates.CtrlOn : MetaKeyStates.None));
 					break;
 				case "link":
-					await activity.PerformNewIntentAsync(new Intent(Intent.ActionView).SetDataAndType(Android.Net.Uri.Parse(rest), null));
+					await activity.PerformNewIntentAsync(new Intent(Intent.ActionView).SetDataAndType(Android.Net.Uri.Parse(rest), rest.StartsWith("file:") ? Evdanex.AppStudio.Net.ContentTypeInfo.GetContentTypesFromFileExtension(Path.GetExtension(rest))[0] : null));
 					break;
 				case "answer":
 				case "cancel":

@@ -3,6 +3,8 @@ using Android.OS;
 using Android.Views;
 using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Pages.Common;
+using Evdanex.AppStudio.Extensions;
+using Evdanex.AppStudio.Net;
 using Xamarin.Forms.Platform.Android;
 
 namespace ObriNo.Droid
@@ -10,7 +12,8 @@ namespace ObriNo.Droid
 	/// <summary>
 	/// The app's activity, the one the program is shown in. Current is the instance last created,
 	/// which the platform services start other apps and pickers from. It starts the program, and
-	/// hands on the keys pressed (three Ctrl+F12 open the developer tools) and the app links opened.
+	/// hands on the keys pressed (three Ctrl+F12 open the developer tools), the app links opened and the
+	/// definition files opened with it.
 	/// </summary>
 	public class MainActivity : FormsAppCompatActivity
 	{
@@ -35,7 +38,10 @@ namespace ObriNo.Droid
 		protected override void OnNewIntent(Intent intent)
 		{
 			base.OnNewIntent(intent);
-			if (intent?.Data != null)
+			// A definition file opened with the app opens for design in the current page's service.
+			if (intent?.Type == ContentTypeInfo.DataTypeEvdanexAppStudio)
+				PageState.Current.Service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", new System.Uri(intent.Data.ToString()).LocalPath));
+			else if (intent?.Data != null)
 				PageState.NavigateToUri(intent.Data.ToString());
 		}
 

@@ -1,0 +1,184 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Model.Database;
+using Evdanex.AppStudio.Security;
+using Newtonsoft.Json;
+
+namespace Evdanex.AppStudio.ControllerServer
+{
+    /// <summary>
+    /// Builds the folder of the studio's own application (id Guid.Empty, StudioDefinition/), the
+    /// controller's data that the studio build logs on to and designs definitions in: the log-on
+    /// object, a home page, the Translation records of the translation editor, the "MADS:" objects
+    /// the designer turns a definition into (with the record views whose designer panels it
+    /// shows, and the menu items whose commands App.CommandFactory_DataItemAction runs) and the
+    /// dialogs the designer opens; the shipped user in a studio role and the Translator role.
+    /// </summary>
+    public static class StudioDefinition
+    {
+        public const string UserRoleName = "Designer";
+        public const string TranslatorRoleName = "Translator";
+
+        public static string DefaultFolder => Path.Combine(AppContext.BaseDirectory, "StudioDefinition");
+
+        public static MobileApplication CreateApplication()
+        {
+            var logOn = new MobileObject
+            {
+                Name = "System.LogOn",
+                IsVirtual = true,
+                Properties = { P("UserName"), P("Password"), P("System.Message") },
+            };
+            logOn.Properties[1].TypeInfo = new MobileObjectProperty.TextTypeMetadata { IsSecure = true };
+            foreach (var type in new[] { MobileObjectViewType.Input, MobileObjectViewType.SummaryView })
+            {
+                var v = new MobileObjectView { ViewType = type };
+                v.SetDefaultView(logOn, false);
+                for (var i = 0; i < 3; i++)
+                    v.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(logOn.Properties[i].Name, 0, i));
+                logOn.Views.Add(v);
+            }
+
+            var home = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.HomePage), SystemName = MobileSystemObjectName.HomePage, IsVirtual = true };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            homeView.SetDefaultView(home, false);
+            homeView.ViewTabs[0].ViewSections[0].ViewItems.Add(new ViewItemNavigation { ObjectName = "Translation", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
+            home.Views.Add(homeView);
+
+            var translation = Mads("Translation", "*Id *Language Translation");
+            translation.tidDisplayName = "=Translation";
+            translation.IsVirtual = false;
+            translation.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Translation" } });
+
+            var app = new MobileApplication
+            {
+                Id = Guid.Empty,
+                Name = "Studio",
+                Version = new Version(1, 0),
+                Objects =
+                {
+                    logOn, home, translation,
+                    // A navigation item's parameters panel lists the designed application's settings.
+                    new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Settings), SystemName = MobileSystemObjectName.Settings, IsVirtual = true },
+                    Mads("MADS:Application", "*Id:Guid Name tidDescription Description BuildWarnings MajorVersion:Integer MinorVersion:Integer Copyright SupportEmail PrivacyPolicyUrl TokenSecret Language AvailableLanguages Objects>MADS:Object MissingRelatedObjects>MADS:MissingRelatedObject",
+                        "HomeView", "Script", "Style", "Authentication", "Data", "Themes"),
+                    Mads("MADS:Object", "ApplicationId:Guid ObjectId:Integer *Name Type tidDisplayName DisplayName tidDisplayCollectionName DisplayCollectionName IsSystem:Boolean IsVirtual:Boolean System.Error",
+                        "Menu", "Permissions", "History", "FileBindings", "EmailBinding", "ScheduleBindings", "LogBinding", "MapBinding", "CertificateBinding", "QueryConfiguration", "MultiTenant"),
+                    Mads("MADS:ObjectProperty", "*ObjectName PropertyId:Integer *Name Type IsPrimaryKey:Boolean *IsFilter:Boolean IsVirtual:Boolean IsPersistent:Boolean ExternalType",
+                        "Dictionary", "DefaultValueSequence", "IsRequiredCriteria"),
+                    Mads("MADS:ObjectView", "*ObjectName *Name *SubName *ViewType IsSystem:Boolean", "View", "Condition"),
+                    Mads("MADS:ObjectListView", "*ObjectName *Name tidDisplayName DisplayName", "Query"),
+                    Mads("MADS:Action", "*Name *ObjectName *PropertyName DisplayName ToolTip IsModified:Boolean *IsInteractive:Boolean *IsFilterProperty:Boolean *IsMenu:Boolean *IsPath:Boolean", "Script"),
+                    Mads("MADS:Style", "*Name", "Style"),
+                    Mads("MADS:Image", "ApplicationId:Guid *ParentName *Name TailoringRule"),
+                    Mads("MADS:User", "ApplicationId:Guid *Name FullName Email ExternalName"),
+                    Mads("MADS:Role", "ApplicationId:Guid *Name tidDescription IsEverythingPermitted:Boolean IsMultiTenantEnabled:Boolean IsFromDataSource:Boolean Permissions>MADS:Permission", "Permissions"),
+                    Mads("MADS:Permission", "*ObjectName *Name *SpecialName *IsEnabledAction:Boolean DisplayName", "Main"),
+                    Mads("MADS:UserRoleInGroup", "*UserName *RoleName"),
+                    Mads("MADS:NavigationPath", "*Name tidDisplayName DisplayName *SourceObjectName DestinationObjectName", "Relation"),
+                    Mads("MADS:DiscoveredNavigationPath", "*Name RelationName", "View"),
+                    Mads("MADS:MissingRelatedObject", "*Name Relations"),
+                    Mads("MADS:DataSource", "ApplicationId:Guid *Id WorkerAddress AdapterId MetadataTimestamp IsPublic:Boolean", "PersistentParameters"),
+                    Mads("MADS:NotificationConfiguration", "*Id:Integer Name ObjectName TriggerType ToastType Interval:Time"),
+                    Mads("MADS:EmailServerConfiguration", "*Id ObjectName Type", "Configuration"),
+                    Mads("MADS:EmailServiceConfiguration", "*Id:Integer EmailServerId MessageObjectName Interval:Time", "Configuration"),
+                    Mads("MADS:PaymentServiceConfiguration", "*Id GatewayObjectName PaymentObjectName", "Configuration"),
+                    Mads("MADS:DocumentServiceConfiguration", "*Id GatewayObjectName DocumentObjectName", "Configuration"),
+                    Mads("Dialog.Lookup", "ObjectName QuickFindProperties>MADS:ObjectProperty Properties>MADS:ObjectProperty FilterProperties>MADS:ObjectProperty"),
+                    Mads("Dialog.CreateNavigationPath", "RelationId SourceObjectName Name TemplateKey ViewItemStyle"),
+                },
+            };
+
+            // The application's record opens its objects; an object's record lists its views.
+            var application = app.GetObject("MADS:Application");
+            var main = application.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
+            main.Add(new ViewItemNavigation { ObjectName = "MADS:Object", ViewHints = { new GridLayoutHint { Row = main.Count } } });
+            // The designer's commands, run by the record (App.CommandFactory_DataItemAction).
+            Menu(application, "ShowLogOnView", "ShowReLogOnView", "ShowWelcomeView", "ShowPasswordRecoveryView", "ShowRegistrationView",
+                "UserTemplate", "ImportImages", "ExportToFile", "Validate", "SetCurrentDesignerService");
+            Menu(app.GetObject("MADS:ObjectView"), "CreateDefaultView", "CreateEmptyView");
+            Menu(app.GetObject("MADS:Image"), "ImportFromFile", "ExportToFile", "ImportImages");
+            var mo = app.GetObject("MADS:Object");
+            mo.NavigationPaths.Add(new NavigationPath
+            {
+                Name = "Views",
+                tidDisplayName = "=Views",
+                Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectView", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
+            });
+            var objectMain = mo.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
+            objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+
+            // The shipped user designs and translates.
+            var role = new MobileUserRole { Name = UserRoleName };
+            foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
+                role.Permissions.Add(new MobilePermission { ObjectName = translation.Name, Name = permission });
+            app.Roles.Add(role);
+            app.Roles.Add(new MobileUserRole { Name = TranslatorRoleName });
+            var en = new MessageDictionary();
+            foreach (var (tid, text) in new[] { ("UserName", "User name"), ("Password", "Password"), ("System.Message", "Message") })
+                en.Items[tid] = text;
+            app.Localization.Messages["en"] = en;
+            new Metadata(app, null);
+            return app;
+        }
+
+        private static MobileObjectProperty P(string name, MobileObjectType type = MobileObjectType.Text)
+            => new MobileObjectProperty { Name = name, Type = type };
+
+        /// <summary>
+        /// A virtual object with its properties ("Name", "Name:Type", "*Key", "Name>ReferencedObject"
+        /// for a list of references) and its record view: the key fields, then one tab per
+        /// designer panel; a list row shows the keys.
+        /// </summary>
+        private static MobileObject Mads(string name, string properties, params string[] panels)
+        {
+            var mo = new MobileObject { Name = name, tidDisplayName = "=" + name, IsVirtual = true };
+            foreach (var spec in properties.Split(' '))
+            {
+                var parts = spec.TrimStart('*').Split('>');
+                var typed = parts[0].Split(':');
+                var p = P(typed[0], typed.Length > 1 ? Enum.Parse<MobileObjectType>(typed[1]) : MobileObjectType.Text);
+                p.IsPrimaryKey = spec.StartsWith("*");
+                if (parts.Length > 1)
+                    p.ReferenceInfo = new MobileObjectProperty.ReferenceMetadata
+                    {
+                        IsMultiSelect = true,
+                        ReferencedObjects = { new MobileObjectProperty.ReferenceMetadata.ReferencedObject { ObjectName = parts[1], PropertyNames = new[] { "Name" } } },
+                    };
+                mo.Properties.Add(p);
+            }
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var items = view.CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;
+            foreach (var key in mo.Properties.Where(p => p.IsPrimaryKey))
+                items.Add(ShippedDefinition.Field(key.Name, 0, items.Count));
+            foreach (var panel in panels)
+                view.CreateAndAddDefaultViewTab("=" + panel).ViewSections[0].ViewItems.Add(new ViewItemPartialView { ViewName = panel, IsDesigner = true });
+            mo.Views.Add(view);
+            mo.Views.Add(mo.CreateDefaultView(MobileObjectViewType.List));
+            return mo;
+        }
+
+        /// <summary>Menu items that run the record's command of the same name, each shown as a button of its record view.</summary>
+        private static void Menu(MobileObject mo, params string[] commands)
+        {
+            var items = mo.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
+            foreach (var command in commands)
+            {
+                mo.MenuItems.Add(new MobileMenuItem { Name = command, tidDisplayName = "=" + command, Action = MobileAction.BuildSystemCommandAction(command) });
+                items.Add(new ViewItemButton { MenuName = command, ViewHints = { new GridLayoutHint { Row = items.Count } } });
+            }
+        }
+
+        public static async Task WriteAsync(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            using (var s = File.Create(Path.Combine(folder, ControllerStore.ApplicationFileName)))
+                await CreateApplication().SaveAsync(s).ConfigureAwait(false);
+            var users = new[] { new ServerUser { Name = ShippedDefinition.UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(ShippedDefinition.UserPassword), Roles = new[] { UserRoleName, TranslatorRoleName } } };
+            File.WriteAllText(Path.Combine(folder, ControllerStore.UsersFileName), JsonConvert.SerializeObject(users, Formatting.Indented));
+        }
+    }
+}
