@@ -108,11 +108,17 @@ namespace Evdanex.AppStudio.ControllerServer
                 tidDisplayName = "=Views",
                 Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectView", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
             });
-            var objectMain = mo.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
-            objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+            foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
+                objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
 
-            // The shipped user designs and translates.
+            // The shipped user reads the designer's records and runs their commands, and translates.
             var role = new MobileUserRole { Name = UserRoleName };
+            foreach (var o in app.Objects.Where(o => o.Name.StartsWith("MADS:")))
+            {
+                role.Permissions.Add(new MobilePermission { ObjectName = o.Name, Name = MobilePermissionName.Read });
+                foreach (var mi in o.MenuItems)
+                    role.Permissions.Add(new MobilePermission { ObjectName = o.Name, Name = MobilePermissionName.Special, SpecialName = mi.Name });
+            }
             foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
                 role.Permissions.Add(new MobilePermission { ObjectName = translation.Name, Name = permission });
             app.Roles.Add(role);
@@ -150,13 +156,17 @@ namespace Evdanex.AppStudio.ControllerServer
                     };
                 mo.Properties.Add(p);
             }
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
-            var items = view.CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;
-            foreach (var key in mo.Properties.Where(p => p.IsPrimaryKey))
-                items.Add(ShippedDefinition.Field(key.Name, 0, items.Count));
-            foreach (var panel in panels)
-                view.CreateAndAddDefaultViewTab("=" + panel).ViewSections[0].ViewItems.Add(new ViewItemPartialView { ViewName = panel, IsDesigner = true });
-            mo.Views.Add(view);
+            // The record page shows the summary view; a list shows its selected record in the header view.
+            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.Header })
+            {
+                var view = new MobileObjectView { ViewType = type };
+                var items = view.CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;
+                foreach (var key in mo.Properties.Where(p => p.IsPrimaryKey))
+                    items.Add(ShippedDefinition.Field(key.Name, 0, items.Count));
+                foreach (var panel in panels)
+                    view.CreateAndAddDefaultViewTab("=" + panel).ViewSections[0].ViewItems.Add(new ViewItemPartialView { ViewName = panel, IsDesigner = true });
+                mo.Views.Add(view);
+            }
             mo.Views.Add(mo.CreateDefaultView(MobileObjectViewType.List));
             return mo;
         }
@@ -164,11 +174,11 @@ namespace Evdanex.AppStudio.ControllerServer
         /// <summary>Menu items that run the record's command of the same name, each shown as a button of its record view.</summary>
         private static void Menu(MobileObject mo, params string[] commands)
         {
-            var items = mo.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
             foreach (var command in commands)
             {
                 mo.MenuItems.Add(new MobileMenuItem { Name = command, tidDisplayName = "=" + command, Action = MobileAction.BuildSystemCommandAction(command) });
-                items.Add(new ViewItemButton { MenuName = command, ViewHints = { new GridLayoutHint { Row = items.Count } } });
+                foreach (var items in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
+                    items.Add(new ViewItemButton { MenuName = command, ViewHints = { new GridLayoutHint { Row = items.Count } } });
             }
         }
 
