@@ -9,6 +9,7 @@
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080 --data <folder>
 //   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
+//   dotnet run --project stubs/ControllerServer -- --write-studio-definition <folder>   (rebuilds the studio's, StudioDefinition/)
 using System;
 using System.IO;
 using System.Linq;
@@ -33,6 +34,12 @@ namespace Evdanex.AppStudio.ControllerServer
                 await ShippedDefinition.WriteAsync(args.Length > i + 1 ? args[i + 1] : DefaultDefinitionFolder).ConfigureAwait(false);
                 return 0;
             }
+            i = Array.IndexOf(args, "--write-studio-definition");
+            if (i >= 0)
+            {
+                await StudioDefinition.WriteAsync(args.Length > i + 1 ? args[i + 1] : StudioDefinition.DefaultFolder).ConfigureAwait(false);
+                return 0;
+            }
             var d = Array.IndexOf(args, "--definition");
             var folder = d >= 0 && args.Length > d + 1 ? args[d + 1] : DefaultDefinitionFolder;
             var data = Array.IndexOf(args, "--data");
@@ -50,6 +57,9 @@ namespace Evdanex.AppStudio.ControllerServer
         public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder, string dataFolder = null)
         {
             var store = await ControllerStore.LoadAsync(definitionFolder, dataFolder).ConfigureAwait(false);
+            // One store per application: the definition folder's and the studio's own (id Guid.Empty,
+            // kept in memory).
+            var stores = new[] { store, await ControllerStore.LoadAsync(StudioDefinition.DefaultFolder).ConfigureAwait(false) }.ToDictionary(s => s.Application.Id);
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(store);
@@ -58,14 +68,14 @@ namespace Evdanex.AppStudio.ControllerServer
 
             // Discovery: the one hub of the application, on the address the client reached.
             app.MapGet("/api/applications/{id:guid}/hubs", (Guid id, HttpRequest request) =>
-                id != store.Application.Id
+                !stores.ContainsKey(id)
                     ? Results.NotFound()
                     : Results.Json(new[] { new ApplicationHubInfo { Id = "hub", Address = $"ws://{request.Host}/hub" } }));
 
             app.Map("/hub", async (HttpContext context) =>
             {
                 if (!context.WebSockets.IsWebSocketRequest
-                    || !Guid.TryParse(context.Request.Query["id"], out var appId) || appId != store.Application.Id)
+                    || !Guid.TryParse(context.Request.Query["id"], out var appId) || !stores.TryGetValue(appId, out var appStore))
                 {
                     context.Response.StatusCode = StatusCodes.Status400BadRequest;
                     return;
@@ -73,7 +83,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 var ws = await context.WebSockets.AcceptWebSocketAsync().ConfigureAwait(false);
                 using (var connection = new WebSocketConnection(ws, true, context.Request.Path + context.Request.QueryString))
                 {
-                    var session = new HubSession(store, connection, context.Request.Query["deviceId"].FirstOrDefault());
+                    var session = new HubSession(appStore, connection, context.Request.Query["deviceId"].FirstOrDefault());
                     connection.OnProcessRequestAsync = session.OnProcessRequestAsync;
                     // Until the client closes, or the server stops (SIGTERM): then the connection is closed.
                     await Task.WhenAny(connection.WhenClosed.WaitAsync(), Task.Delay(System.Threading.Timeout.Infinite, app.Lifetime.ApplicationStopping)).ConfigureAwait(false);
