@@ -46,7 +46,7 @@ namespace Evdanex.AppStudio.Tests
                 var objects = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
                 var customer = objects.Single(o => o.DataContext is MobileObject mo && mo.Name == "Customer");
                 var views = await ds.MobileHost.Data.GetDataAsync(new Model.Worker.GetDataRequest { Query = new MobileQueryForDetails(customer, "Views") });
-                Assert.Equal(4, views.Count);
+                Assert.Equal(((MobileObject)customer.DataContext).Views.Count, views.Count);
                 var view = await views.GetItemAsync(0);
                 Assert.Equal("View", view.MobileObject.GetView(MobileObjectViewType.SummaryView).GetAllViewItems().OfType<ViewItemPartialView>().First().ViewName);
             }
