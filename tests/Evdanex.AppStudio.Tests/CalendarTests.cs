@@ -55,8 +55,9 @@ namespace Evdanex.AppStudio.Tests
             await Menu("Week");
             await WaitShown(On(d => d >= week.Start && d < week.End));
             await Menu("Day");
-            await WaitShown(On(d => d == week.Start));
-            // The list toggle shows the rows, and a view chosen there shows the calendar again, each time.
+            await WaitShown(On(d => d == DateTime.Today));
+            // The list toggle shows the rows, and a view chosen there shows the calendar again, each time;
+            // each view holds today (from the month, the week of today, not that of the 1st).
             var month = On(d => d.Month == DateTime.Today.Month && d.Year == DateTime.Today.Year);
             for (var i = 0; i < 2; i++)
             {
@@ -64,6 +65,8 @@ namespace Evdanex.AppStudio.Tests
                 await Phone.WaitForAsync(() => Appointments().Length == 0 && days.Keys.All(Texts(HeadlessPlatform.FindShownPage()).Contains) ? days : null);
                 await Menu("Month");
                 await WaitShown(month);
+                await Menu("Week");
+                await WaitShown(On(d => d >= week.Start && d < week.End));
             }
 
             // Tapping an appointment opens its record's page.

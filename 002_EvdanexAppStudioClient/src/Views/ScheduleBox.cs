@@ -93,7 +93,9 @@ namespace Evdanex.AppStudio.Client.Views
                 if (ViewType == value)
                     return;
                 _whenViewTypeChanged.OnNext(value);
-                SelectedDateTimeInterval = GetInterval(value, SelectedDateTimeInterval.Start);
+                // The new view holds today when it is in view, else the first day shown.
+                var today = DateTime.Today;
+                SelectedDateTimeInterval = GetInterval(value, SelectedDateTimeInterval.IsIntersecting(today, today.AddDays(1)) ? today : SelectedDateTimeInterval.Start);
                 SaveState();
                 CreateView();
             }
