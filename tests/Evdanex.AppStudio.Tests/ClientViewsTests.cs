@@ -373,7 +373,7 @@ namespace Evdanex.AppStudio.Tests
             });
 
             // The month view has a column for each day of the month, the week after's record too.
-            var first = new DateTime(monday.Year, monday.Month, 1);
+            var first = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1); // the month of today, which the week shows
             var inMonth = meetings.Select(m => (m.Code, Date: monday.AddDays(m.Day))).Append((Code: "M4", Date: monday.AddDays(7)))
                 .Where(m => m.Date.Month == first.Month).ToArray();
             var placed = await Phone.WaitForAsync(() => Shown(ScheduleViewType.Month) is { } a && a.Length == inMonth.Length ? a : null);
