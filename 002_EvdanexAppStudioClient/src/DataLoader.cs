@@ -353,6 +353,7 @@ namespace Evdanex.AppStudio.Client
             {
                 Items.AddNewlyCreated(d);
             }
+            RecordCount += dis.Length;
 
             var view = AttachedDestination;
             if (view is ObjectList ol)
@@ -384,6 +385,7 @@ namespace Evdanex.AppStudio.Client
             if (ContainsItemId(id))
             {
                 _items?.RemoveDataItem(id);
+                RecordCount--;
             }
         }
 

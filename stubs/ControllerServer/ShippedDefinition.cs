@@ -26,6 +26,7 @@ namespace Evdanex.AppStudio.ControllerServer
             var logOn = new MobileObject
             {
                 Name = "System.LogOn",
+                SystemName = MobileSystemObjectName.LogOn,
                 IsVirtual = true,
                 Properties =
                 {
@@ -43,9 +44,9 @@ namespace Evdanex.AppStudio.ControllerServer
             logOnSection.ViewItems.Add(Field("Password", 0, 1));
             logOnSection.ViewItems.Add(Field("System.Message", 0, 2));
             logOn.Views.Add(logOnView);
-            // The re-logon dialog (Settings › Applications › Change credentials) shows the
-            // credentials record in its summary view, laid out as the input view.
-            var logOnDialogView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            // The re-logon dialog (Settings › Applications › Change credentials) edits the new
+            // credentials record in its new view, laid out as the input view.
+            var logOnDialogView = new MobileObjectView { ViewType = MobileObjectViewType.New };
             logOnDialogView.SetDefaultView(logOn, false);
             var logOnDialogSection = logOnDialogView.ViewTabs[0].ViewSections[0];
             logOnDialogSection.ViewItems.Add(Field("UserName", 0, 0));

@@ -40,8 +40,9 @@ namespace Evdanex.AppStudio
         }
 
         /// <summary>
-        /// Makes the exceptions written by the configured targets show their inner exceptions,
-        /// each in the format the layout asks for. Call it after setting LogManager.Configuration.
+        /// Makes the exceptions written by the configured targets show their type and message
+        /// before the format the layout asks for, and their inner exceptions in the same format.
+        /// Call it after setting LogManager.Configuration.
         /// </summary>
         public static void ConfigureExceptionFormat()
         {
@@ -57,11 +58,13 @@ namespace Evdanex.AppStudio
                     if (er.MaxInnerExceptionLevel == 0)
                     {
                         er.MaxInnerExceptionLevel = MaxInnerExceptionLevel;
+                        er.Format = "Type,Message," + er.Format;
                         er.InnerFormat = er.Format;
                     }
                 }
             }
-            LogManager.ReconfigExistingLoggers();
+            // Renderers read their formats when the configuration is applied, so it is applied again.
+            LogManager.Configuration = config;
         }
 
         /// <summary>

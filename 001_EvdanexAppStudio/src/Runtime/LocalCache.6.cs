@@ -89,6 +89,7 @@ namespace Evdanex.AppStudio.Runtime
                 }
               }
 
+              var countSql = "SELECT COUNT(*) FROM (" + sb + ")";
               if (limit != null)
                 sb.Append(" LIMIT ").Append(limit.Value).Append(" OFFSET ").Append(offset);
 
@@ -102,6 +103,13 @@ namespace Evdanex.AppStudio.Runtime
                   result.ContinuationToken = await GetData_MainLoopAsync(request, result.Items, cmd, offset, totalTimeCounter, 
                     async r => await DataItem.CreateAsync(r, MobileHost));
                 }
+                // The total is counted only on the first page, as for the standard query below.
+                if (request.Type.HasFlag(GetDataRequestType.TotalCount) && continuationToken == null)
+                  using (var cmd = dblck.CreateCommand())
+                  {
+                    cmd.CommandText = countSql;
+                    result.TotalCount = Convert.ToInt32(cmd.ExecuteScalar());
+                  }
               }
             }
             else

@@ -70,7 +70,8 @@ namespace Evdanex.AppStudio.Runtime
         public async Task ShowExceptionAsync(Exception ex)
         {
             if (ex == null) return;
-            var mex = ex as MobileException ?? MobileException.CreateException(ex);
+            var mex = ex as MobileException ?? (ex is ValidationException vex ? MobileException.CreateUserError(vex.GetMessage(_mh)) : MobileException.CreateException(ex));
+            if (mex.IsAssertion(AssertionErrorType.CancelledByUser)) return;
             Log.Error(ex, "ShowException");
             mex.TrackException(mobileHost: _mh);
             try {
@@ -266,6 +267,9 @@ namespace Evdanex.AppStudio.Runtime
             }
             try {
                 var qs = QueryString.Create();
+                if (!di.IsEditing) {
+                    await di.BeginEditAsync().ConfigureAwait(false);
+                }
                 if (!di.IsPersistent) {
                     await Service.RegisterExtraItemAsync(di).ConfigureAwait(false);
                 }

@@ -203,10 +203,10 @@ namespace Evdanex.AppStudio.Client.Layouts
                 list.InputTransparent = false;
             }
 
-            _dtaOnItemsSourceChanged = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), () => OnItemsSourceChanged());
+            _dtaOnItemsSourceChanged = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(100), () => OnItemsSourceChanged(), true);
 
             // 250 × 4 = 1000 ms. This is the catch-up run for calls throttled in FillChildren.
-            _dtaFillChildren = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(_fillChildrenTimeout* 4), () => FillChildren());
+            _dtaFillChildren = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(_fillChildrenTimeout* 4), () => FillChildren(), true);
 
             _dtaEditorFocus = new DelayedTaskAggregator(TimeSpan.FromSeconds(1), () => FocusEditor());
 
