@@ -154,7 +154,8 @@ namespace Evdanex.AppStudio.Tests
 
             public static async Task<T> WaitForAsync<T>(Func<T> find) where T : class
             {
-                for (var i = 0; i < 200; i++)
+                // A deadline rather than a count of waits, so that a loaded machine gets its time.
+                for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until;)
                 {
                     await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(50));
                     var found = await HeadlessPlatform.InvokeAsync(find);

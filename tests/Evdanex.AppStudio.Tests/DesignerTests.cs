@@ -182,7 +182,7 @@ namespace Evdanex.AppStudio.Tests
                 return;
             _activity = new StudioActivity();
             await _activity.PerformCreateAsync(null);
-            for (var i = 0; i < 100 && PageState.Current == null; i++)
+            for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && PageState.Current == null;)
                 await Task.Delay(50);
             Assert.NotNull(PageState.Current);
             // The start page goes on to the page it opens first.
@@ -207,10 +207,10 @@ namespace Evdanex.AppStudio.Tests
         /// <summary>What <paramref name="find"/> finds on the page shown once it is built (the designer builds in the background).</summary>
         private static async Task<T> ShownAsync<T>(Func<Page, T> find) where T : class
         {
-            for (var i = 0; ; i++)
+            for (var until = DateTime.UtcNow.AddSeconds(60); ;)
             {
                 var found = await HeadlessPlatform.InvokeAsync(() => find(HeadlessPlatform.FindShownPage()));
-                if (found != null || i == 100)
+                if (found != null || DateTime.UtcNow > until)
                     return found ?? throw new InvalidOperationException("not shown");
                 await Task.Delay(100);
             }
@@ -249,7 +249,7 @@ namespace Evdanex.AppStudio.Tests
 
             // The program opens a definition file for design by navigating to it.
             studio.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path));
-            for (var i = 0; i < 200 && !(PageState.Current?.Service is DesignerService); i++)
+            for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && !(PageState.Current?.Service is DesignerService);)
                 await Task.Delay(50);
             var ds = Assert.IsType<DesignerService>(PageState.Current.Service);
             Assert.IsType<DataItemPage.DataItemPageState>(PageState.Current);
@@ -275,7 +275,7 @@ namespace Evdanex.AppStudio.Tests
             await _activity.PerformBackPressedAsync();
             await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromMilliseconds(300));
             await _activity.PerformBackPressedAsync();
-            for (var i = 0; i < 100 && File.GetLastWriteTimeUtc(path) == written; i++)
+            for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && File.GetLastWriteTimeUtc(path) == written;)
                 await Task.Delay(50);
 
             MobileApplication saved;
