@@ -4,13 +4,18 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Evdanex.AppStudio.Client.Pages;
+using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.ControllerServer;
 using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Worker;
+using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Model;
 using Microsoft.AspNetCore.Builder;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
 
 namespace Evdanex.AppStudio.Tests
@@ -98,6 +103,23 @@ namespace Evdanex.AppStudio.Tests
             await WaitForAsync(() => Held("Tallinn").IsDeleted || ux.Prompts.Count > 1);
             Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
             GC.KeepAlive(delete);
+        }
+
+        [Fact]
+        public async Task OnThePhoneATappedRowShowsTheRibbonWhoseEditOpensTheRecordForEditing()
+        {
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            // A row is a composed button: its texts over a button of its own, which a touch fires.
+            var row = await ClientViewsTests.Phone.NavigateAsync<ListPage, Xamarin.Forms.Button>(qs.SetValue("Name", "Customer"),
+                p => ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Alpine Foods")));
+            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+
+            // The single panel shows the record with its ribbon; Edit opens its page with the edit view.
+            var edit = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(HeadlessPlatform.FindShownPage()).OfType<MobileButton>()
+                .FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForUpdate));
+            await HeadlessPlatform.InvokeAsync(() => edit.Command.Execute(null));
+            await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p
+                && ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Entry>().Any(e => e.Text == "Graz") ? p : null);
         }
 
         /// <summary>A lookup that picks a value and commits, as the user would.</summary>

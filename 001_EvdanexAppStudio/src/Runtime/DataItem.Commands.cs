@@ -16,8 +16,8 @@ namespace Evdanex.AppStudio.Runtime
 		/// <summary>
 		/// Runs workflow content with the record as "di" (and the view item as "vi"); the
 		/// caller's dictionary is copied, not changed. A system menu's name (the action of a menu
-		/// the object does not define) runs the record's own step: edit, delete after confirming,
-		/// undo, the menu of more items.
+		/// the object does not define) runs the record's own step: edit (shown on the record's
+		/// page), delete after confirming, undo, the menu of more items.
 		/// </summary>
 		public async Task<object> ExecuteWorkflowAsync(string content, Dictionary<string, object> parameters = null, DataItemProperty.ChangeContext changeContext = null, IViewItem viewItem = null)
 		{
@@ -26,7 +26,7 @@ namespace Evdanex.AppStudio.Runtime
 			switch (content)
 			{
 				case MobileMenuItem.DefaultNameForUpdate:
-					await BeginEditAsync(true).ConfigureAwait(false);
+					await InteractiveEdit(true).ConfigureAwait(false);
 					return null;
 				case MobileMenuItem.DefaultNameForDelete:
 					if (await MobileHost.Task.ConfirmAsync(MobileHost.Translator["!Confirm.Delete"], MobileHost.Translator["!Menu.Delete"]).ConfigureAwait(false))

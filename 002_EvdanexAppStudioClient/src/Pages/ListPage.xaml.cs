@@ -342,7 +342,7 @@ namespace Evdanex.AppStudio.Client.Pages
                 p.Header.IsVisible = !IsForcePreviewExpanded;
                 p.Ribbon = new DynamicView()
                 {
-                    ViewType = MobileObjectViewType.Ribbon,
+                    ViewType = MobileObjectViewType.Layout,
                 };
                 // Handheld frames place the ribbon in the footer below the item; others put it in
                 // the item header next to the title.
