@@ -1570,7 +1570,7 @@ namespace Evdanex.AppStudio.Client.Views
 													CancelCommand = DelegateCommand.CreateWeak(Cancel, false, mh),
 													IsCancelVisible = true
 												},
-												ViewType = MobileObjectViewType.Ribbon,
+												ViewType = MobileObjectViewType.Layout,
 												DataItem = di
 											};
 											ribbon.FadeInSafe(250);
