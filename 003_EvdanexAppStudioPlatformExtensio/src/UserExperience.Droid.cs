@@ -350,8 +350,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
     public async Task<SmartFile> PickSaveFileAsync(string suggestedFileName, ContentTypeInfo cti = null)
     {
-      await Task.CompletedTask.ConfigureAwait(false);
-      return null;
+      // The phone's file picker gives the path the file is written to; null when cancelled.
+      return await SmartDispatcher.RunAsync(() => PipeLines.GetSingleFile(cti == null ? null : new[] { cti.Name }, MainActivity.Current)).ConfigureAwait(false);
     }
 
     public async Task<SmartFile> PickSingleFileAsync(string[] contentTypes = null, string source = null)

@@ -2,11 +2,18 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.IO.Compression;
 using Evdanex.AppStudio.Client.Designer;
+using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.ControllerServer;
+using Evdanex.AppStudio.Extensions;
 using Evdanex.AppStudio.Model;
+using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
 using Xunit;
+using static Evdanex.AppStudio.Tests.ClientViewsTests;
 
 namespace Evdanex.AppStudio.Tests
 {
@@ -19,6 +26,18 @@ namespace Evdanex.AppStudio.Tests
     {
         static StudioTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
+        /// <summary>Demo logs on to the studio's application served by the stand-in.</summary>
+        private static async Task<ApplicationService> LogOnAsync(Microsoft.AspNetCore.Builder.WebApplication server)
+        {
+            var service = new ApplicationService { ControllerAddress = new Uri(server.Urls.First() + "/") };
+            service.Connection.Configure(Guid.Empty, "en");
+            var credentials = await service.PrepareLogOnAsync(Guid.Empty, "~", "~", "en");
+            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
+            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
+            await service.LogOnAsync(credentials);
+            return service;
+        }
+
         [Fact]
         public async Task DemoLogsOnToTheStudioAndADefinitionOpensForDesign()
         {
@@ -30,12 +49,7 @@ namespace Evdanex.AppStudio.Tests
             var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
             try
             {
-                var service = new ApplicationService { ControllerAddress = new Uri(server.Urls.First() + "/") };
-                service.Connection.Configure(Guid.Empty, "en");
-                var credentials = await service.PrepareLogOnAsync(Guid.Empty, "~", "~", "en");
-                await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-                await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-                await service.LogOnAsync(credentials);
+                var service = await LogOnAsync(server);
                 // The translation editor of the developer tools needs the Translator role.
                 Assert.True(service.CurrentUser.HasRole(StudioDefinition.TranslatorRoleName));
 
@@ -53,6 +67,73 @@ namespace Evdanex.AppStudio.Tests
             finally
             {
                 File.Delete(path);
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        [Fact]
+        public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
+        {
+            await Phone.StartAsync();
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            var service = await LogOnAsync(server);
+            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            var export = Path.ChangeExtension(path, ".zip");
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            var picked = Xamarin.Essentials.StandInDevice.PickFile;
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
+                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
+                var customer = ds.DesignedApplication.GetObject("Customer");
+                await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.Edit), customer.Name);
+                var tr = ds.MobileHost.Translator;
+                Client.Views.ActionBox Item() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).FirstOrDefault() == "Name: Name");
+                Entry ToolTip() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Layout<View>>()
+                    .FirstOrDefault(l => l.Children.FirstOrDefault() is Label h && h.Text == tr["Property.ViewItem.tidToolTip"] && l.Children.OfType<Entry>().Any())?.Children.OfType<Entry>().First();
+
+                // A setting changed in the item's panel redraws the designed view once; the panel
+                // of the redrawn item stays open.
+                var tapped = await Phone.WaitForAsync(Item);
+                await HeadlessPlatform.InvokeAsync(() => tapped.Command.Execute(null));
+                var toolTip = await Phone.WaitForAsync(ToolTip);
+                await HeadlessPlatform.InvokeAsync(() => toolTip.Text = "Customer name");
+                var redrawn = await Phone.WaitForAsync(() => Item() is { } b && b != tapped ? b : null);
+                await HeadlessPlatform.InvokeAsync(() => redrawn.Command.Execute(null));
+                await Phone.WaitForAsync(() => ToolTip()?.Text == "Customer name" ? "shown" : null);
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(3));
+                Assert.Same(redrawn, await HeadlessPlatform.InvokeAsync(Item));
+                Assert.Equal("Customer name", (await HeadlessPlatform.InvokeAsync(ToolTip))?.Text);
+
+                // ExportToFile asks the phone's picker where to write the bundle.
+                Xamarin.Essentials.StandInDevice.PickFile = _ => Task.FromResult(export);
+                await HeadlessPlatform.InvokeAsync(ds.NavigateToHome);
+                var button = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>()
+                    .FirstOrDefault(b => Texts(b).SequenceEqual(new[] { "ExportToFile" })) is { } m ? Descendants(m).OfType<Button>().First() : null);
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)button).SendClicked());
+                byte[] Bundle()
+                {
+                    try
+                    {
+                        using var zip = ZipFile.OpenRead(export);
+                        using var s = zip.GetEntry(MobileApplication.BundleDefinitionFileName).Open();
+                        using var copy = new MemoryStream();
+                        s.CopyTo(copy);
+                        return copy.ToArray();
+                    }
+                    catch (Exception) { return null; } // not written yet
+                }
+                var exported = await MobileApplication.LoadAsync(new MemoryStream(await Phone.WaitForAsync(Bundle)));
+                var item = exported.GetObject("Customer").GetView(MobileObjectViewType.Edit).GetAllViewItems().OfType<ViewItemData>().First(v => v.PropertyName == "Name");
+                Assert.Equal("Customer name", exported.Localization.Translate(item.tidToolTip, ds.DesignedHost.Translator.Language));
+            }
+            finally
+            {
+                Xamarin.Essentials.StandInDevice.PickFile = picked;
+                File.Delete(path);
+                File.Delete(export);
                 await server.StopAsync();
                 await server.DisposeAsync();
             }

@@ -376,12 +376,13 @@ namespace Evdanex.AppStudio.Client.Designer
 
         /// <summary>
         /// A change made in the settings panel of a designed element: the element's own preview is
-        /// redrawn (its refresh action), then the designed view is rebuilt and the definition saved.
+        /// redrawn (its refresh action), then the designed view is rebuilt; the editor has saved it
+        /// already (a save reports a change to the panel again).
         /// </summary>
         void OnDesignItemChanged(DesignerItem dei)
         {
             dei.RefreshAction?.Invoke();
-            OnDesignViewChanged();
+            OnDesignViewChanged(false);
         }
 
         void BuildDesignerForObject_ShowSettings(
