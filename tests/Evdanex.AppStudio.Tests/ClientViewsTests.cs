@@ -26,6 +26,7 @@ using ScrollOrientation = Xamarin.Forms.ScrollOrientation;
 
 namespace Evdanex.AppStudio.Tests
 {
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public class ClientViewsTests
     {
         private static MobileStyle Aligned(MobileStyleLayout.HorizontalAlignmentEnum h, MobileStyleLayout.VerticalAlignmentEnum v) =>

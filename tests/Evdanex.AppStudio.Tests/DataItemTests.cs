@@ -15,6 +15,7 @@ namespace Evdanex.AppStudio.Tests
     /// <summary>
     /// Records of a small model: typed values, editing, the local database and commands.
     /// </summary>
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public sealed class DataItemTests
     {
         /// <summary>

@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Evdanex.AppStudio.Tests
 {
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public sealed class LocalDatabaseTests : IDisposable
     {
         /// <summary>

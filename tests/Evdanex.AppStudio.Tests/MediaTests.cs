@@ -16,6 +16,7 @@ using Xunit;
 
 namespace Evdanex.AppStudio.Tests
 {
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public class MediaTests
     {
         [Fact]

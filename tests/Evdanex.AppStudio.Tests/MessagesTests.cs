@@ -22,6 +22,7 @@ namespace Evdanex.AppStudio.Tests
     /// The messages, counts and dialogs of the record and list pages on the headless phone, for an
     /// application installed locally (the helpers of ClientViewsTests start the phone and install it).
     /// </summary>
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public sealed class MessagesTests
     {
         /// <summary>An application with orders (an amount; new, summary and list row views, a list) and the local changes.</summary>

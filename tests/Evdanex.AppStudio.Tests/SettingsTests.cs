@@ -27,6 +27,7 @@ namespace Evdanex.AppStudio.Tests
     /// recent items and local changes, on the headless phone, for an application installed
     /// locally (the helpers of ClientViewsTests start the phone and install it).
     /// </summary>
+    [Collection("ApplicationServices")] // one phone and one storage configuration: these tests take turns
     public sealed class SettingsTests
     {
         /// <summary>An application with customers (a summary view, a list row view, a list).</summary>
