@@ -8,6 +8,7 @@ using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.ControllerServer;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
+using Evdanex.AppStudio.Runtime;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using static Evdanex.AppStudio.Tests.ClientViewsTests;
@@ -53,6 +54,49 @@ namespace Evdanex.AppStudio.Tests
             var html = File.ReadAllText(Path.Combine(service.StoragePath, "print.html"));
             Assert.Contains("Delta Mills", html);
             Assert.Contains("Ghent", html);
+        }
+
+        [Fact]
+        public async Task ACustomersOrdersAreItsOwnOnlineAndRelationAndSetParentMoveThem()
+        {
+            Directory.CreateDirectory(MobileHost.Configuration.StorageRootDirectory);
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            var store = (ControllerStore)server.Services.GetService(typeof(ControllerStore));
+            await server.StartAsync();
+            var service = new ApplicationService { ControllerAddress = new Uri(server.Urls.First() + "/") };
+            try
+            {
+                service.Connection.Configure(ShippedDefinition.ApplicationId, "en");
+                var credentials = await service.PrepareLogOnAsync(ShippedDefinition.ApplicationId, "~", "~", "en");
+                await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
+                await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
+                await service.LogOnAsync(credentials);
+                var mh = service.MobileHost;
+                var customers = await mh.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Customer" });
+                var alpine = customers.Single(c => c.GetStringAsync("Name").Result == "Alpine Foods");
+                var baltic = customers.Single(c => c.GetStringAsync("Name").Result == "Baltic Tools");
+                var orders = alpine.MobileObject.GetNavigationPath("Orders");
+
+                // The path's children read online are the customer's own orders.
+                var order = Assert.Single(await mh.Data.GetChildrenAsync(alpine, orders));
+                Assert.Empty(await mh.Data.GetChildrenAsync(baltic, orders));
+
+                // Relation links the order to another customer and unlinks it; SetParent sets it again.
+                ICollection<object> Held() => store.Records.Values.Single(r => r.Values.Values.Contains("A-1")).Values.Values;
+                var scope = new Dictionary<string, object> { ["o"] = order, ["a"] = alpine, ["b"] = baltic };
+                await mh.ExecuteWorkflowAsync(@"{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""b"",""Link"":""o""}", scope);
+                await WaitForAsync(() => Held().Contains("Baltic Tools") ? order : null);
+                await mh.ExecuteWorkflowAsync(@"{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""b"",""Unlink"":""o""}", scope);
+                await WaitForAsync(() => Held().Contains("Baltic Tools") ? null : order);
+                await mh.ExecuteWorkflowAsync(@"{""Type"":""SetParent"",""Name"":""o"",""Parent"":""a"",""Path"":""Orders""}", scope);
+                Assert.Equal("Alpine Foods", await order.GetStringAsync("Customer"));
+            }
+            finally
+            {
+                service.Connection.StopConnectionMonitor();
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
         }
 
         [Fact]

@@ -55,6 +55,11 @@ namespace Evdanex.AppStudio.Runtime
         {
             var service = Service;
             if (prvOnline && service.AllowOnline && service.Connection != null) {
+                // A details query goes out prepared: its parent's relation resolved into criteria,
+                // or the parent's join values in ParentContract.
+                if (request.Query is MobileQueryForDetails) {
+                    request.Query = await request.Query.GetPreparedQueryAsync(_mh, request.Filter).ConfigureAwait(false);
+                }
                 return await service.Connection.GetDataAsync(request, continuationToken, service.IsPublicAccess, request.IsDataCache || (service.HasLocalCache && !request.IsDirectOnline), ct).ConfigureAwait(false);
             }
             var localCache = service.LocalCache;
