@@ -87,8 +87,8 @@ namespace Evdanex.AppStudio.ControllerServer
             // Printing writes a record's form view, a list's rows through their list item view,
             // and a workflow's Report "Print" the print view.
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.ListItem));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Print));
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.ListItem));
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
             // The list page's search finds customers by name or city; a second list view orders
             // them by city and shows those with a city.
             customer.QuickFindPropertyNames = new List<string> { "Name", "City" };
@@ -150,8 +150,8 @@ namespace Evdanex.AppStudio.ControllerServer
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.ListItem));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Print));
+            order.Views.Add(FieldsView(order, MobileObjectViewType.ListItem));
+            order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
 
             // The deliveries of orders: a schedule binding on their start and end shows their
             // list as a calendar (ScheduleBox); a list view lets the side menu switch back to a list.
@@ -239,6 +239,18 @@ namespace Evdanex.AppStudio.ControllerServer
             var vid = new ViewItemData(propertyName, column, row);
             vid.ViewHints.Add(new HeaderViewHint { Location = HeaderLocation.Top });
             return vid;
+        }
+
+        /// <summary>
+        /// A view of the type showing every property side by side (the designer's default list
+        /// item and print views are empty).
+        /// </summary>
+        private static MobileObjectView FieldsView(MobileObject mo, MobileObjectViewType type)
+        {
+            var view = mo.CreateDefaultView(type);
+            for (var i = 0; i < mo.Properties.Count; i++)
+                view.ViewTabs[0].ViewSections[0].ViewItems.Add(Field(mo.Properties[i].Name, i, 0));
+            return view;
         }
 
         public static async Task WriteAsync(string folder)

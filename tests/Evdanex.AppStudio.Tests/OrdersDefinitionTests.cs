@@ -57,9 +57,27 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AWorkflowsPrintReportWritesACustomersValuesFromTheShippedPrintView()
+        {
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            var (_, service) = await ClientViewsTests.InstallAsync(app);
+            var customer = await StoreAsync(service, "Customer", ("Name", "Fjord Fish"), ("City", "Bergen"));
+
+            var html = (string)await service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Report"",""Name"":""Print"",""Root"":""c""}",
+                new Dictionary<string, object> { ["c"] = customer });
+            Assert.Contains("Fjord Fish", html);
+            Assert.Contains("Bergen", html);
+        }
+
+        [Fact]
         public async Task ACustomersOrdersAreItsOwnOnlineAndRelationAndSetParentMoveThem()
         {
-            Directory.CreateDirectory(MobileHost.Configuration.StorageRootDirectory);
+            var root = MobileHost.Configuration.StorageRootDirectory;
+            if (!string.IsNullOrEmpty(root))
+                Directory.CreateDirectory(root);
             var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             var store = (ControllerStore)server.Services.GetService(typeof(ControllerStore));
             await server.StartAsync();
