@@ -95,6 +95,10 @@ namespace Evdanex.AppStudio.Tests
     /// </summary>
     internal sealed class TemporaryStorageConfiguration : IConfiguration
     {
+        /// <summary>MobileHost keeps the first configuration it reads: this one, whichever test reads first.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void RegisterFirst() => EnsureRegistered();
+
         public static void EnsureRegistered()
         {
             lock (typeof(TemporaryStorageConfiguration)) {
