@@ -58,6 +58,8 @@ namespace Evdanex.AppStudio.ControllerServer
 
         public SemaphoreSlim Lock { get; } = new SemaphoreSlim(1, 1);
         public Dictionary<int, ServerRecord> Records { get; } = new Dictionary<int, ServerRecord>();
+        /// <summary>The content of records' files uploaded by clients, by the file's path.</summary>
+        public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, ClientDatabase> _databases = new Dictionary<string, ClientDatabase>();
         private int _lastId;
         private long _changeNumber;

@@ -73,6 +73,12 @@ namespace Evdanex.AppStudio.ControllerServer
                 case GetDataChangeRequest _:
                     await wsr.SendObjectAsync(await GetDataChangeAsync().ConfigureAwait(false)).ConfigureAwait(false);
                     break;
+                case GetApplicationDefinitionRequest gadr:
+                    await wsr.SendObjectAsync(StandInWorker.GetDefinition(gadr)).ConfigureAwait(false);
+                    break;
+                case MobileStream ms when ms.IsUpload:
+                    await UploadAsync(wsr, ms).ConfigureAwait(false);
+                    break;
                 default:
                     throw MobileException.CreateError("Unsupported request: " + (request?.GetType().Name ?? "null"));
             }
@@ -324,6 +330,31 @@ namespace Evdanex.AppStudio.ControllerServer
                         }
                 }
             }
+        }
+
+        #endregion
+
+        #region Files
+
+        /// <summary>
+        /// A record's file sent by the client (ApplicationHubClient.UploadStreamAsync): the
+        /// request is answered, then the content follows on the same channel; the store keeps it
+        /// by the file's path.
+        /// </summary>
+        private async Task UploadAsync(WebSocketRun wsr, MobileStream ms)
+        {
+            AssertLoggedOn();
+            if (ms.IsContentAttached)
+                wsr.RegisterContinuation(async content =>
+                {
+                    using (var mem = new MemoryStream())
+                    {
+                        await content.GetRequestStream().CopyToAsync(mem).ConfigureAwait(false);
+                        lock (_store.Files)
+                            _store.Files[ms.Path] = mem.ToArray();
+                    }
+                });
+            await wsr.SendObjectAsync(ms).ConfigureAwait(false);
         }
 
         #endregion

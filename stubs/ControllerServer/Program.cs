@@ -58,6 +58,7 @@ namespace Evdanex.AppStudio.ControllerServer
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(store);
+            builder.Services.AddSingleton(stores);
             var app = builder.Build();
             app.UseWebSockets();
 

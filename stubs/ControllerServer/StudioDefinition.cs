@@ -121,6 +121,7 @@ namespace Evdanex.AppStudio.ControllerServer
             foreach (var (tid, text) in new[] { ("UserName", "User name"), ("Password", "Password"), ("System.Message", "Message") })
                 en.Items[tid] = text;
             app.Localization.Messages["en"] = en;
+            StudioWizardDefinition.Add(app);
             new Metadata(app, null);
             return app;
         }
