@@ -41,9 +41,11 @@ namespace Evdanex.AppStudio.ControllerServer
                     foreach (var name in DemoCredentials.Keys)
                         logOn.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
                     logOn.GetProperty("Password").TypeInfo = new MobileObjectProperty.TextTypeMetadata { IsSecure = true };
+                    // The designer keeps a new record it edits by this id (DesignerData.BeginEditAsync).
+                    logOn.Properties.Add(new MobileObjectProperty { Name = "System.Id", Type = MobileObjectType.Integer });
                     var view = new MobileObjectView { ViewType = MobileObjectViewType.New };
                     view.SetDefaultView(logOn, false);
-                    foreach (var p in logOn.Properties)
+                    foreach (var p in logOn.Properties.Take(DemoCredentials.Count))
                         view.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(p.Name, 0, view.ViewTabs[0].ViewSections[0].ViewItems.Count));
                     logOn.Views.Add(view);
                     app.Objects.Add(logOn);
@@ -92,11 +94,12 @@ namespace Evdanex.AppStudio.ControllerServer
                     }
                     if (app.GetObject(home.Name, false) == null)
                         app.Objects.Add(home);
-                    new Metadata(app, null);
                     break;
                 default:
                     throw MobileException.CreateError("Unsupported application definition part: " + request.ApplicationDefinitionPart);
             }
+            // Numbers the objects and properties, and gives them their system properties.
+            new Metadata(app, null);
             return app;
         }
     }

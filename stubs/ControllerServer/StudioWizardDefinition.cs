@@ -34,17 +34,20 @@ namespace Evdanex.AppStudio.ControllerServer
                 ("AllowSelectObjects", MobileObjectType.Boolean), ("IsDataSourceValid", MobileObjectType.Boolean), ("IsValid", MobileObjectType.Boolean),
             })
                 dialog.Properties.Add(new MobileObjectProperty { Name = name, Type = type, IsPrimaryKey = name == "Name" });
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
-            view.SetDefaultView(dialog, false);
-            var items = view.ViewTabs[0].ViewSections[0].ViewItems;
-            foreach (var p in dialog.Properties)
-                items.Add(ShippedDefinition.Field(p.Name, 0, items.Count));
             foreach (var command in Commands)
-            {
                 dialog.MenuItems.Add(new MobileMenuItem { Name = command, tidDisplayName = "=" + command, Action = MobileAction.BuildSystemCommandAction(command) });
-                items.Add(new ViewItemButton { MenuName = command, ViewHints = { new GridLayoutHint { Row = items.Count } } });
+            // The new record is edited in its new view; the fields, then a button per command.
+            foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.SummaryView })
+            {
+                var view = new MobileObjectView { ViewType = type };
+                view.SetDefaultView(dialog, false);
+                var items = view.ViewTabs[0].ViewSections[0].ViewItems;
+                foreach (var p in dialog.Properties)
+                    items.Add(ShippedDefinition.Field(p.Name, 0, items.Count));
+                foreach (var command in Commands)
+                    items.Add(new ViewItemButton { MenuName = command, ViewHints = { new GridLayoutHint { Row = items.Count } } });
+                dialog.Views.Add(view);
             }
-            dialog.Views.Add(view);
 
             // The record of an application: its definition is the record's file (Path).
             var application = new MobileObject

@@ -73,6 +73,10 @@ namespace Evdanex.AppStudio.Tests
         public async Task CreatesAnApplicationFromTheWorkersDatabase()
         {
             var dialog = await OpenDialogAsync();
+            AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception.Message.Contains("System.Id")) Console.WriteLine("DEBUG " + Environment.StackTrace); };
+            await dialog.SetValueAsync("WorkerAddress", "demo");
+            await dialog.SetValueAsync("AdapterId", "PostgreSQL");
+            await dialog.InvokeMenuAsync("CreateApplication-Step1-DataSource");
         }
     }
 }

@@ -97,7 +97,8 @@ namespace Evdanex.AppStudio.Runtime {
 
         public virtual MobileApplication Application => ApplicationService?.Application;
 
-        public IDataFactory DataFactory => ApplicationService?.DataFactory;
+        // The designed application's records (a preview) are not records of the designer's data.
+        public IDataFactory DataFactory => IsDesigned ? null : ApplicationService?.DataFactory;
 
         #endregion Properties
 
