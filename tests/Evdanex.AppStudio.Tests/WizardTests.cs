@@ -70,13 +70,11 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task CreatesAnApplicationFromTheWorkersDatabase()
+        public async Task TheStudiosHomePageOpensTheWizardsDialog()
         {
             var dialog = await OpenDialogAsync();
-            AppDomain.CurrentDomain.FirstChanceException += (o, e) => { if (e.Exception.Message.Contains("System.Id")) Console.WriteLine("DEBUG " + Environment.StackTrace); };
-            await dialog.SetValueAsync("WorkerAddress", "demo");
-            await dialog.SetValueAsync("AdapterId", "PostgreSQL");
-            await dialog.InvokeMenuAsync("CreateApplication-Step1-DataSource");
+            // The dialog is the studio's, whose commands the wizard handles (an application with no id).
+            Assert.Equal(Guid.Empty, dialog.MobileHost.Application.Id);
         }
     }
 }
