@@ -524,6 +524,22 @@ public partial class LocalCache : IDataCache, IDataFactory
 		return fileBindingNames;
 	}
 
+	/// <summary>
+	/// Registers the record's file under the binding, so that its synchronisation uploads it.
+	/// </summary>
+	internal async Task RegisterFileBindingForDataItemAsync(int id, string bindingName)
+	{
+		if ((await GetRegisteredFileBindingsForDataItemAsync(id).ConfigureAwait(false)).Contains(bindingName))
+			return;
+		using (var cmd = (await this.DatabaseSynchronizer.GetConnectionAsync().ConfigureAwait(false)).CreateCommandWithParameters("INSERT INTO [FileReferences] ([Id],[ItemId],[BindingName]) VALUES (?,?,?)"))
+		{
+			cmd.Parameters[0].Value = id;
+			cmd.Parameters[1].Value = id;
+			cmd.Parameters[2].Value = bindingName;
+			cmd.ExecuteNonQuery();
+		}
+	}
+
 
 
 	/// <summary>

@@ -144,7 +144,8 @@ namespace Evdanex.AppStudio.Runtime
 
         /// <summary>
         /// Stores the content as the record's file under the binding: a local copy named after
-        /// the file, whose path goes into the binding's path property.
+        /// the file, whose path goes into the binding's path property; the record's
+        /// synchronisation uploads it.
         /// </summary>
         public async Task WriteAllBytesAsync(DataItem di, string bindingName, byte[] content, string fileName, string contentType)
         {
@@ -155,6 +156,9 @@ namespace Evdanex.AppStudio.Runtime
             var path = GetLocalCopyPath(di.Id, fileName);
             System.IO.File.WriteAllBytes(path, content);
             await di[fb.Path].SetValueAsync(path).ConfigureAwait(false);
+            if (Service.LocalCache != null) {
+                await Service.LocalCache.RegisterFileBindingForDataItemAsync(di.Id, fb.Id).ConfigureAwait(false);
+            }
         }
 
         /// <summary>
