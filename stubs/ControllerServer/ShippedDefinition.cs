@@ -197,6 +197,9 @@ namespace Evdanex.AppStudio.ControllerServer
             // for synchronisation with, and the calls the local cache keeps apart.
             var localChange = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.LocalChange), SystemName = MobileSystemObjectName.LocalChange, IsVirtual = true };
             var call = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Call), SystemName = MobileSystemObjectName.Call, IsVirtual = true };
+            // The navigator, whose tile view the customer form's "Orders" tile (Tile:App.Wide) shows.
+            var navigator = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Navigator), SystemName = MobileSystemObjectName.Navigator, IsVirtual = true };
+            navigator.Views.Add(navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide));
 
             var app = new MobileApplication
             {
@@ -205,7 +208,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 Version = new Version(1, 0),
                 // The start page's tile shows it.
                 tidDisplayName = "Orders",
-                Objects = { logOn, home, customer, order, localChange, call },
+                Objects = { logOn, home, customer, order, localChange, call, navigator },
             };
             // The role of the shipped user: reads and changes customers and orders.
             var role = new MobileUserRole { Name = UserRoleName };

@@ -73,6 +73,35 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheViewDesignerShowsTheFormsNavigationPathTileOfTheNavigatorsTileView()
+        {
+            await Phone.StartAsync();
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            var service = await LogOnAsync(server);
+            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
+                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
+                var customer = ds.DesignedApplication.GetObject("Customer");
+                await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.Form), customer.Name);
+                // The "Orders" item (style Tile:App.Wide) is built as a tile, or as a label
+                // holding the exception its build threw.
+                var box = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).FirstOrDefault() == "Orders: Orders"
+                    && (Texts(b).Length > 1 || Descendants(b).Any(e => e is Client.Views.DynamicView { ViewType: MobileObjectViewType.Tile }))));
+                Assert.Equal(new[] { "Orders: Orders" }, await HeadlessPlatform.InvokeAsync(() => Texts(box)));
+            }
+            finally
+            {
+                File.Delete(path);
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        [Fact]
         public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
         {
             await Phone.StartAsync();

@@ -340,13 +340,13 @@ namespace Evdanex.AppStudio.Client.Views
                 {
                     var tileName = MobileObjectView.GetViewNameFromTileStyle(vi.StyleName);
 
-                    // The tile's data item comes from the system menu object and is created and
+                    // The tile's data item comes from the navigator object and is created and
                     // filled on a background thread. Calculations are suspended before
                     // fillTileItem runs.
                     var diTile = await SmartDispatcher.RunBackgroundAsync(async () =>
                     {
                         var diTmp = await mh.Application.GetObject(
-                                MobileSystemObjectName.SystemMenu).CreateDataItemAsync(false, mh)
+                                MobileSystemObjectName.Navigator).CreateDataItemAsync(false, mh)
                             .ConfigureAwait(false);
 
                         diTmp.SuspendCalculations();
