@@ -102,6 +102,33 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheDesignersObjectListCountsItsRows()
+        {
+            await Phone.StartAsync();
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            var service = await LogOnAsync(server);
+            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
+                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
+                var objects = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => Texts(b).SequenceEqual(new[] { "MADS:Object" })));
+                await HeadlessPlatform.InvokeAsync(() => objects.Command.Execute(null));
+                var count = ds.DesignedApplication.Objects.Count.ToString();
+                var list = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p).Contains("System.Call") && (Texts(p).Contains("-1") || Texts(p).Contains(count)) ? p : null);
+                Assert.Contains(count, await HeadlessPlatform.InvokeAsync(() => Texts(list)));
+            }
+            finally
+            {
+                File.Delete(path);
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        [Fact]
         public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
         {
             await Phone.StartAsync();

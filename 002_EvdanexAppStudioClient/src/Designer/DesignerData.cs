@@ -473,12 +473,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 gdr.Items = items;
             }
 
-            // For a schema request the total is counted after filtering. A request that is only
-            // for the schema returns that count with no items.
-            if (request.Type.HasFlag(GetDataRequestType.Schema))
+            // For a request of the total count it is counted after filtering. A request that is
+            // only for the count returns it with no items.
+            if (request.Type.HasFlag(GetDataRequestType.TotalCount))
             {
                 gdr.TotalCount = gdr.Items.Count;
-                if (request.Type == GetDataRequestType.Schema) { gdr.Items.Clear(); }
+                if (request.Type == GetDataRequestType.TotalCount) { gdr.Items.Clear(); }
             }
 
             return gdr;
