@@ -199,6 +199,8 @@ namespace Evdanex.AppStudio.ControllerServer
             var call = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Call), SystemName = MobileSystemObjectName.Call, IsVirtual = true };
             // The navigator, whose tile view the customer form's "Orders" tile (Tile:App.Wide) shows.
             var navigator = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Navigator), SystemName = MobileSystemObjectName.Navigator, IsVirtual = true };
+            foreach (var name in new[] { "Name", "ShortName", "Description", "ImageName" })
+                navigator.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
             navigator.Views.Add(navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide));
 
             var app = new MobileApplication

@@ -91,7 +91,7 @@ namespace Evdanex.AppStudio.Tests
                 // holding the exception its build threw.
                 var box = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).FirstOrDefault() == "Orders: Orders"
                     && (Texts(b).Length > 1 || Descendants(b).Any(e => e is Client.Views.DynamicView { ViewType: MobileObjectViewType.Tile }))));
-                Assert.Equal(new[] { "Orders: Orders" }, await HeadlessPlatform.InvokeAsync(() => Texts(box)));
+                Assert.Contains(await HeadlessPlatform.InvokeAsync(() => Descendants(box).ToList()), e => e is Client.Views.DynamicView { ViewType: MobileObjectViewType.Tile });
             }
             finally
             {
@@ -119,6 +119,35 @@ namespace Evdanex.AppStudio.Tests
                 var count = ds.DesignedApplication.Objects.Count.ToString();
                 var list = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p).Contains("System.Call") && (Texts(p).Contains("-1") || Texts(p).Contains(count)) ? p : null);
                 Assert.Contains(count, await HeadlessPlatform.InvokeAsync(() => Texts(list)));
+            }
+            finally
+            {
+                File.Delete(path);
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        [Fact]
+        public async Task APropertysRecordShowsItsSequencePanelWhileItHasNoSequence()
+        {
+            await Phone.StartAsync();
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            var service = await LogOnAsync(server);
+            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
+                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
+                var customer = ds.DesignedApplication.GetObject("Customer");
+                await new CommonDesigner(ds.MobileHost).NavigateToMADSAsync(customer.Name, customer.GetProperty("City"), false, null);
+                // The record's DefaultValueSequence panel shows the sequence's editors, or the
+                // message of the exception its build threw.
+                var sequenceType = ds.MobileHost.Translator["SequenceType"];
+                var texts = await Phone.WaitForAsync(() => Texts(HeadlessPlatform.FindShownPage()) is { } t && (t.Contains(sequenceType) || t.Any(x => x.StartsWith("Error:"))) ? t : null);
+                Assert.Contains(sequenceType, texts);
             }
             finally
             {

@@ -27,6 +27,9 @@ namespace Evdanex.AppStudio.Client.Designer
     //-----------------------------------------------------------------
     internal View BuildDesignDefaultValueSequenceView(string objName, MobileObjectProperty mopDesigned)
     {
+      // The sequence is created on first use, so the editor never opens on null.
+      if (mopDesigned.DefaultValueSequence == null)
+        mopDesigned.DefaultValueSequence = mopDesigned.CreateDefaultValueSequence();
       // Fresh vertical container whose children are rebuilt in place when the lookup target
       // changes.
       var sp = new StackLayout { Orientation = StackOrientation.Vertical };
