@@ -1712,11 +1712,12 @@ namespace Evdanex.AppStudio.Client
                                 newList.AddRange(this);
                             }).ConfigureAwait(false);
 
-                            // With StartLocation Top the collection holds items in reverse order,
-                            // so the work is done in logical order and reversed back before
-                            // SetRange. For example, shown [c, b, a] plus page [d] becomes [a, b,
-                            // c, d] and is shown as [d, c, b, a], with the loading tag first.
-                            if (_dataLoader.StartLocation == ListItemLocation.Top)
+                            // With StartLocation End (the list starts at the bottom) the
+                            // collection holds items in reverse order, so the work is done in
+                            // logical order and reversed back before SetRange. For example, shown
+                            // [c, b, a] plus page [d] becomes [a, b, c, d] and is shown as [d, c,
+                            // b, a], with the loading tag first.
+                            if (_dataLoader.StartLocation == ListItemLocation.End)
                             {
                                 newList.Reverse();
                             }
@@ -1725,7 +1726,8 @@ namespace Evdanex.AppStudio.Client
                         lock (_newlyCreated)
                         {
                             // Walking backwards and inserting at 0 keeps newly created items in
-                            // the order they were added, at the logical start.
+                            // the order they were added, at the logical start; once merged they
+                            // are no longer pending, so a reload shows them in the query's order.
                             for (var i = _newlyCreated.Count - 1; i >= 0; i--)
                             {
                                 var di = _newlyCreated[i];
@@ -1734,6 +1736,7 @@ namespace Evdanex.AppStudio.Client
                                     newList.Insert(0, di);
                                 }
                             }
+                            _newlyCreated.Clear();
                         }
 
                         if (lista != null)
@@ -1775,7 +1778,7 @@ namespace Evdanex.AppStudio.Client
                             _dataLoader.IsEmpty = false;
                         }
 
-                        if (_dataLoader.StartLocation == ListItemLocation.Top)
+                        if (_dataLoader.StartLocation == ListItemLocation.End)
                         {
                             newList.Reverse();
                         }

@@ -90,6 +90,8 @@ namespace Evdanex.AppStudio.ControllerServer
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.ListItem));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
+            // An order's Customer reference is written through the customer's reference view.
+            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Reference));
             // The list page's search finds customers by name or city; a second list view orders
             // them by city and shows those with a city.
             customer.QuickFindPropertyNames = new List<string> { "Name", "City" };
