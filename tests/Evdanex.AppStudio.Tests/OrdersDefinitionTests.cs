@@ -57,6 +57,54 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheMenusPrintItemWritesAnOrdersCustomerThroughItsReferenceView()
+        {
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            await StoreAsync(service, "Customer", ("Name", "Kappa Paper"), ("City", "Turku"));
+            var order = await StoreAsync(service, "Order", ("Number", "K-7"), ("Customer", "Kappa Paper"));
+            await qs.SetDataItemAsync(order);
+            var page = await NavigateAsync<DataItemPage, DataItemPage>(qs, p => Texts(p).Contains("K-7") ? p : null);
+            await HeadlessPlatform.InvokeAsync(() => new ObriNo.Droid.MainActivity());
+            var started = new List<Android.Content.Intent>();
+            void onStarted(Android.Content.Intent i) => started.Add(i);
+            Android.Content.Context.ActivityStarted += onStarted;
+            try
+            {
+                var printItem = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
+                await HeadlessPlatform.InvokeAsync(() => printItem.Command.Execute(null));
+                await WaitForAsync(() => started.Count > 0 ? started : null);
+            }
+            finally
+            {
+                Android.Content.Context.ActivityStarted -= onStarted;
+            }
+
+            Assert.Contains("Kappa Paper", File.ReadAllText(Path.Combine(service.StoragePath, "print.html")));
+        }
+
+        [Fact]
+        public async Task TheCustomerListByCityShowsItsRowsInCityOrder()
+        {
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            await StoreAsync(service, "Customer", ("Name", "Oslo Oils"), ("City", "Oslo"));
+            await StoreAsync(service, "Customer", ("Name", "Bern Bikes"), ("City", "Bern"));
+            var list = await NavigateAsync<ListPage, ListPage>(qs.SetValue("Name", "Customer"), p => Texts(p).Contains("Oslo Oils") ? p : null);
+            var views = await WaitForAsync(() => Descendants(list).OfType<Xamarin.Forms.Picker>().FirstOrDefault(p => p.Items.Contains("By city")));
+            await HeadlessPlatform.InvokeAsync(() => views.SelectedIndex = views.Items.IndexOf("By city"));
+
+            // The rows stand in the list view's order, Bern before Oslo.
+            await WaitForAsync(() => Texts(list).Where(t => t.EndsWith("Bikes") || t.EndsWith("Oils")).SequenceEqual(new[] { "Bern Bikes", "Oslo Oils" }) ? list : null);
+        }
+
+        [Fact]
         public async Task AWorkflowsPrintReportWritesACustomersValuesFromTheShippedPrintView()
         {
             MobileApplication app;
