@@ -172,8 +172,9 @@ namespace Evdanex.AppStudio.Tests
             await TapAsync(await ShownAsync<SettingsAboutPage>(p => Buttons(p, "Clear cache remove?").Any()), "Clear cache remove?");
             await ShownAsync<StartPage>(_ => true);
             Assert.False(File.Exists(database));
-            // The start page goes on to the log-on of an installed application (none was logged on).
-            await ShownAsync<LogonPage>(_ => true);
+            // The start page goes on to an installed application (its log-on, or the home page of
+            // one another test logged on).
+            await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is { } p && !(p is StartPage) ? p : null);
         }
 
         [Fact]
