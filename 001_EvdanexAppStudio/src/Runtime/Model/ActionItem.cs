@@ -152,6 +152,10 @@ namespace Evdanex.AppStudio.Runtime.Model
             var mh = di.MobileHost;
             var ai = Create(mh, di.MobileObject, vib);
             var menuName = vib.MenuName;
+            // A menu the user may not run is not offered (the button follows IsVisible).
+            if (settings?.IsPermissionRequired == true && string.IsNullOrEmpty(vib.TapAction) && !string.IsNullOrEmpty(menuName)) {
+                HasMenuPermissionAsync(mh.ApplicationService, di, menuName, settings).ContinueWith(t => ai.IsVisible = t.Result, TaskContinuationOptions.OnlyOnRanToCompletion);
+            }
             ai.Command = DelegateCommand.CreateWeak(async _ => {
                 if (!string.IsNullOrEmpty(vib.TapAction)) {
                     await di.ExecuteWorkflowAsync(vib.TapAction).ConfigureAwait(false);
