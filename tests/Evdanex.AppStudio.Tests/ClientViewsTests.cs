@@ -276,6 +276,9 @@ namespace Evdanex.AppStudio.Tests
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Person" } } },
             });
             var app = new MobileApplication { Id = Guid.NewGuid(), Name = "People", Objects = { person } };
+            // The user may edit and delete, so the ribbon offers both.
+            app.Roles.Add(new MobileUserRole { Name = "Editor", Permissions = { new MobilePermission { ObjectName = "Person", Name = MobilePermissionName.Update }, new MobilePermission { ObjectName = "Person", Name = MobilePermissionName.Delete } } });
+            app.Users.Add(new MobileUser { Name = "tester", Roles = { new MobileUserRoleInGroup { RoleName = "Editor" } } });
             var (qs, service) = await InstallAsync(app);
             var di = await StoreAsync(service, "Person", ("Code", "P1"), ("Name", "Ann Lee"), ("Born", new DateTime(1990, 5, 17)));
             await qs.SetDataItemAsync(di);
