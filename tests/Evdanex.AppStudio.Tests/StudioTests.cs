@@ -38,6 +38,31 @@ namespace Evdanex.AppStudio.Tests
             return service;
         }
 
+        /// <summary>
+        /// Runs the body on the phone with a copy of Orders' definition opened for design, as the
+        /// activity opens a definition file, in the studio demo logged on to.
+        /// </summary>
+        private static async Task InDesignerAsync(Func<DesignerService, Task> body)
+        {
+            await Phone.StartAsync();
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            var service = await LogOnAsync(server);
+            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
+                await body(await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService));
+            }
+            finally
+            {
+                File.Delete(path);
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
         [Fact]
         public async Task DemoLogsOnToTheStudioAndADefinitionOpensForDesign()
         {
@@ -75,16 +100,8 @@ namespace Evdanex.AppStudio.Tests
         [Fact]
         public async Task TheViewDesignerShowsTheFormsNavigationPathTileOfTheNavigatorsTileView()
         {
-            await Phone.StartAsync();
-            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
-            await server.StartAsync();
-            var service = await LogOnAsync(server);
-            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
-            try
+            await InDesignerAsync(async ds =>
             {
-                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
-                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
                 var customer = ds.DesignedApplication.GetObject("Customer");
                 await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.Form), customer.Name);
                 // The "Orders" item (style Tile:App.Wide) is built as a tile, or as a label
@@ -92,55 +109,27 @@ namespace Evdanex.AppStudio.Tests
                 var box = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).FirstOrDefault() == "Orders: Orders"
                     && (Texts(b).Length > 1 || Descendants(b).Any(e => e is Client.Views.DynamicView { ViewType: MobileObjectViewType.Tile }))));
                 Assert.Contains(await HeadlessPlatform.InvokeAsync(() => Descendants(box).ToList()), e => e is Client.Views.DynamicView { ViewType: MobileObjectViewType.Tile });
-            }
-            finally
-            {
-                File.Delete(path);
-                await server.StopAsync();
-                await server.DisposeAsync();
-            }
+            });
         }
 
         [Fact]
         public async Task TheDesignersObjectListCountsItsRows()
         {
-            await Phone.StartAsync();
-            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
-            await server.StartAsync();
-            var service = await LogOnAsync(server);
-            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
-            try
+            await InDesignerAsync(async ds =>
             {
-                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
-                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
                 var objects = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => Texts(b).SequenceEqual(new[] { "MADS:Object" })));
                 await HeadlessPlatform.InvokeAsync(() => objects.Command.Execute(null));
                 var count = ds.DesignedApplication.Objects.Count.ToString();
                 var list = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p).Contains("System.Call") && (Texts(p).Contains("-1") || Texts(p).Contains(count)) ? p : null);
                 Assert.Contains(count, await HeadlessPlatform.InvokeAsync(() => Texts(list)));
-            }
-            finally
-            {
-                File.Delete(path);
-                await server.StopAsync();
-                await server.DisposeAsync();
-            }
+            });
         }
 
         [Fact]
         public async Task APropertysRecordShowsItsSequencePanelWhileItHasNoSequence()
         {
-            await Phone.StartAsync();
-            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
-            await server.StartAsync();
-            var service = await LogOnAsync(server);
-            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
-            try
+            await InDesignerAsync(async ds =>
             {
-                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
-                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
                 var customer = ds.DesignedApplication.GetObject("Customer");
                 await new CommonDesigner(ds.MobileHost).NavigateToMADSAsync(customer.Name, customer.GetProperty("City"), false, null);
                 // The record's DefaultValueSequence panel shows the sequence's editors, or the
@@ -148,30 +137,18 @@ namespace Evdanex.AppStudio.Tests
                 var sequenceType = ds.MobileHost.Translator["SequenceType"];
                 var texts = await Phone.WaitForAsync(() => Texts(HeadlessPlatform.FindShownPage()) is { } t && (t.Contains(sequenceType) || t.Any(x => x.StartsWith("Error:"))) ? t : null);
                 Assert.Contains(sequenceType, texts);
-            }
-            finally
-            {
-                File.Delete(path);
-                await server.StopAsync();
-                await server.DisposeAsync();
-            }
+            });
         }
 
         [Fact]
         public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
         {
-            await Phone.StartAsync();
-            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
-            await server.StartAsync();
-            var service = await LogOnAsync(server);
-            var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
-            var export = Path.ChangeExtension(path, ".zip");
-            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
+            var export = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".zip");
             var picked = Xamarin.Essentials.StandInDevice.PickFile;
             try
             {
-                await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
-                var ds = await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService);
+                await InDesignerAsync(async ds =>
+                {
                 var customer = ds.DesignedApplication.GetObject("Customer");
                 await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.Edit), customer.Name);
                 var tr = ds.MobileHost.Translator;
@@ -213,14 +190,12 @@ namespace Evdanex.AppStudio.Tests
                 var exported = await MobileApplication.LoadAsync(new MemoryStream(await Phone.WaitForAsync(Bundle)));
                 var item = exported.GetObject("Customer").GetView(MobileObjectViewType.Edit).GetAllViewItems().OfType<ViewItemData>().First(v => v.PropertyName == "Name");
                 Assert.Equal("Customer name", exported.Localization.Translate(item.tidToolTip, ds.DesignedHost.Translator.Language));
+                });
             }
             finally
             {
                 Xamarin.Essentials.StandInDevice.PickFile = picked;
-                File.Delete(path);
                 File.Delete(export);
-                await server.StopAsync();
-                await server.DisposeAsync();
             }
         }
     }
