@@ -17,7 +17,7 @@ using static Evdanex.AppStudio.Tests.ClientViewsTests.Phone;
 namespace Evdanex.AppStudio.Tests
 {
     /// <summary>
-    /// The controller stand-in's shipped "Orders" as the jobs read it: printing a customer, and a
+    /// The controller stand-in's shipped "Orders" as the jobs read it: printing, lists, a customer's orders, and a
     /// store that outlives a restart.
     /// </summary>
     [Collection("ApplicationServices")]
@@ -25,45 +25,20 @@ namespace Evdanex.AppStudio.Tests
     {
         static OrdersDefinitionTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
-        [Fact]
-        public async Task TheMenusPrintItemWritesACustomersValuesFromTheShippedFormView()
+        /// <summary>The shipped definition installed locally, as the log-on leaves it.</summary>
+        private static async Task<(QueryString Query, ApplicationService Service)> InstallShippedAsync()
         {
             MobileApplication app;
             using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
                 app = await MobileApplication.LoadAsync(s);
             app.Id = Guid.NewGuid();
-            var (qs, service) = await ClientViewsTests.InstallAsync(app);
-            var customer = await StoreAsync(service, "Customer", ("Name", "Delta Mills"), ("City", "Ghent"));
-            await qs.SetDataItemAsync(customer);
-            var page = await NavigateAsync<DataItemPage, DataItemPage>(qs, p => Texts(p).Contains("Delta Mills") ? p : null);
-            await HeadlessPlatform.InvokeAsync(() => new ObriNo.Droid.MainActivity());
-            var started = new List<Android.Content.Intent>();
-            void onStarted(Android.Content.Intent i) => started.Add(i);
-            Android.Content.Context.ActivityStarted += onStarted;
-            try
-            {
-                var printItem = await WaitForAsync(() => Descendants(page).OfType<MobileButton>().FirstOrDefault(b => Texts(b).Contains("Print")));
-                await HeadlessPlatform.InvokeAsync(() => printItem.Command.Execute(null));
-                await WaitForAsync(() => started.Count > 0 ? started : null);
-            }
-            finally
-            {
-                Android.Content.Context.ActivityStarted -= onStarted;
-            }
-
-            var html = File.ReadAllText(Path.Combine(service.StoragePath, "print.html"));
-            Assert.Contains("Delta Mills", html);
-            Assert.Contains("Ghent", html);
+            return await ClientViewsTests.InstallAsync(app);
         }
 
         [Fact]
         public async Task TheMenusPrintItemWritesAnOrdersCustomerThroughItsReferenceView()
         {
-            MobileApplication app;
-            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
-                app = await MobileApplication.LoadAsync(s);
-            app.Id = Guid.NewGuid();
-            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            var (qs, service) = await InstallShippedAsync();
             await StoreAsync(service, "Customer", ("Name", "Kappa Paper"), ("City", "Turku"));
             var order = await StoreAsync(service, "Order", ("Number", "K-7"), ("Customer", "Kappa Paper"));
             await qs.SetDataItemAsync(order);
@@ -83,17 +58,16 @@ namespace Evdanex.AppStudio.Tests
                 Android.Content.Context.ActivityStarted -= onStarted;
             }
 
-            Assert.Contains("Kappa Paper", File.ReadAllText(Path.Combine(service.StoragePath, "print.html")));
+            // The order's own values from its Form view, its customer's through the Reference view.
+            var html = File.ReadAllText(Path.Combine(service.StoragePath, "print.html"));
+            Assert.Contains("K-7", html);
+            Assert.Contains("Kappa Paper", html);
         }
 
         [Fact]
         public async Task TheCustomerListByCityShowsItsRowsInCityOrder()
         {
-            MobileApplication app;
-            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
-                app = await MobileApplication.LoadAsync(s);
-            app.Id = Guid.NewGuid();
-            var (qs, service) = await ClientViewsTests.InstallAsync(app);
+            var (qs, service) = await InstallShippedAsync();
             await StoreAsync(service, "Customer", ("Name", "Oslo Oils"), ("City", "Oslo"));
             await StoreAsync(service, "Customer", ("Name", "Bern Bikes"), ("City", "Bern"));
             var list = await NavigateAsync<ListPage, ListPage>(qs.SetValue("Name", "Customer"), p => Texts(p).Contains("Oslo Oils") ? p : null);
@@ -107,11 +81,7 @@ namespace Evdanex.AppStudio.Tests
         [Fact]
         public async Task AWorkflowsPrintReportWritesACustomersValuesFromTheShippedPrintView()
         {
-            MobileApplication app;
-            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
-                app = await MobileApplication.LoadAsync(s);
-            app.Id = Guid.NewGuid();
-            var (_, service) = await ClientViewsTests.InstallAsync(app);
+            var (_, service) = await InstallShippedAsync();
             var customer = await StoreAsync(service, "Customer", ("Name", "Fjord Fish"), ("City", "Bergen"));
 
             var html = (string)await service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Report"",""Name"":""Print"",""Root"":""c""}",
