@@ -160,8 +160,9 @@ namespace Evdanex.AppStudio.Client.Views
 
                     // The subscription sticks to the ribbon itself, not to the per-build sticker,
                     // so it lasts through rebuilds; the previous item's subscription is not
-                    // removed here.
-                    _dataItem?.SubscribeToPropertyChanged(nameof(DataItem.IsEditing), BuildContent).Stick(this);
+                    // removed here. IsEditing is raised on the thread that begins or ends the
+                    // edit, so the rebuild goes to the UI thread.
+                    _dataItem?.SubscribeToPropertyChanged(nameof(DataItem.IsEditing), () => SmartDispatcher.BeginInvoke(BuildContent)).Stick(this);
                 
                     BuildContent();
                 }
