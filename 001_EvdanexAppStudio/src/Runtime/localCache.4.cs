@@ -77,6 +77,7 @@ namespace Evdanex.AppStudio.Runtime
 						_syncLocks.Add(sLock);
 					}
 				}
+				var naPotemIds = naPotem.ToArray();
 				if (locks.Count > 0)
 				{
 					// Continuations run asynchronously so that SetResult, called while holding
@@ -348,10 +349,13 @@ namespace Evdanex.AppStudio.Runtime
 						sLock.Dispose();
 					}
 				}
-				// When some ids belonged to other synchronizations, this call returns only after
-				// they finish. OnAfterSynchronize is then left to those calls.
+				// When some ids belonged to other synchronizations, they are synchronized again
+				// once those finish, so a change made meanwhile is uploaded too.
 				if (kLock != null)
+				{
 					await kLock.Task.ConfigureAwait(false);
+					await SynchronizeAsync(naPotemIds).ConfigureAwait(false);
+				}
 				else
 					OnAfterSynchronize();
 			} /// using
