@@ -28,9 +28,10 @@ namespace Evdanex.AppStudio.Tests
             var (qs, service) = await ClientViewsTests.InstallAsync(store.Application);
             var di = await ClientViewsTests.StoreAsync(service, "Customer", ("Name", "Offline Co"), ("City", "Riga"));
             MobileButton Button(Func<MobileButton, bool> match) => ClientViewsTests.Descendants(HeadlessPlatform.FindShownPage()).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && match(b));
-            bool IsEdit(MobileButton b) => b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForUpdate;
+            // The ribbon is shown once its More button is (it needs no permission).
+            bool IsMore(MobileButton b) => b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForMore;
 
-            await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()), _ => Button(IsEdit));
+            await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()), _ => Button(IsMore));
             // The edit begins off the UI thread (as the ribbon's Edit workflow runs); the page's
             // ribbon shows Save, changed on the UI thread only.
             var offUiThread = new List<string>();

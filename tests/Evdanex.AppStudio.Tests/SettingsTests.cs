@@ -170,11 +170,10 @@ namespace Evdanex.AppStudio.Tests
             // Clearing the cache asks too, deletes the application's local database and goes to the start page.
             await TapAsync(page, "Clear cache");
             await TapAsync(await ShownAsync<SettingsAboutPage>(p => Buttons(p, "Clear cache remove?").Any()), "Clear cache remove?");
-            await ShownAsync<StartPage>(_ => true);
+            // The start page may hand on at once to an installed application (its log-on, or the
+            // home page of one another test logged on), so the page after it is waited for.
+            await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is { } p && !(p is SettingsAboutPage) && !(p is StartPage) ? p : null);
             Assert.False(File.Exists(database));
-            // The start page goes on to an installed application (its log-on, or the home page of
-            // one another test logged on).
-            await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is { } p && !(p is StartPage) ? p : null);
         }
 
         [Fact]
