@@ -1,3 +1,5 @@
+// Stand-in for the platform's worker, a server that reads a customer's database and is not part
+// of this code: the application definition parts of the studio's wizard, for one database.
 using System.Collections.Generic;
 using System.Linq;
 using Evdanex.AppStudio.Model;
