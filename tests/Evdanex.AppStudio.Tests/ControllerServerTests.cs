@@ -47,6 +47,18 @@ namespace Evdanex.AppStudio.Tests
             await _server.DisposeAsync();
         }
 
+        /// <summary>Demo logs on to the stand-in's application of that id, as the log-on page does.</summary>
+        internal static async Task<ApplicationService> LogOnAsDemoAsync(Uri controller, Guid appId)
+        {
+            var service = new ApplicationService { ControllerAddress = controller };
+            service.Connection.Configure(appId, "en");
+            var credentials = await service.PrepareLogOnAsync(appId, "~", "~", "en");
+            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
+            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
+            await service.LogOnAsync(credentials);
+            return service;
+        }
+
         private async Task<(ApplicationService Service, DataItem Credentials)> PrepareAsync()
         {
             var service = new ApplicationService { ControllerAddress = _controller };

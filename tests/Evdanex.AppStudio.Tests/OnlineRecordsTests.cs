@@ -39,12 +39,7 @@ namespace Evdanex.AppStudio.Tests
             _server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             _store = (ControllerStore)_server.Services.GetService(typeof(ControllerStore));
             await _server.StartAsync();
-            _service = new ApplicationService { ControllerAddress = new Uri(_server.Urls.First() + "/") };
-            _service.Connection.Configure(ShippedDefinition.ApplicationId, "en");
-            var credentials = await _service.PrepareLogOnAsync(ShippedDefinition.ApplicationId, "~", "~", "en");
-            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-            await _service.LogOnAsync(credentials);
+            _service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First() + "/"), ShippedDefinition.ApplicationId);
         }
 
         public async Task DisposeAsync()

@@ -99,14 +99,10 @@ namespace Evdanex.AppStudio.Tests
             var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             var store = (ControllerStore)server.Services.GetService(typeof(ControllerStore));
             await server.StartAsync();
-            var service = new ApplicationService { ControllerAddress = new Uri(server.Urls.First() + "/") };
+            ApplicationService service = null;
             try
             {
-                service.Connection.Configure(ShippedDefinition.ApplicationId, "en");
-                var credentials = await service.PrepareLogOnAsync(ShippedDefinition.ApplicationId, "~", "~", "en");
-                await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-                await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-                await service.LogOnAsync(credentials);
+                service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(server.Urls.First() + "/"), ShippedDefinition.ApplicationId);
                 var mh = service.MobileHost;
                 var customers = await mh.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Customer" });
                 var alpine = customers.Single(c => c.GetStringAsync("Name").Result == "Alpine Foods");
@@ -129,7 +125,7 @@ namespace Evdanex.AppStudio.Tests
             }
             finally
             {
-                service.Connection.StopConnectionMonitor();
+                service?.Connection.StopConnectionMonitor();
                 await server.StopAsync();
                 await server.DisposeAsync();
             }

@@ -46,12 +46,7 @@ namespace Evdanex.AppStudio.Tests
         public async Task TheHomePageOffersNoEditOrDeleteItsUserMayNotRun()
         {
             await StartAsync();
-            var service = new ApplicationService { ControllerAddress = _controller };
-            service.Connection.Configure(ShippedDefinition.ApplicationId, "en");
-            var credentials = await service.PrepareLogOnAsync(ShippedDefinition.ApplicationId, "~", "~", "en");
-            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-            await service.LogOnAsync(credentials);
+            var service = await ControllerServerTests.LogOnAsDemoAsync(_controller, ShippedDefinition.ApplicationId);
             await service.DisposeAsync();
             PageState.NavigateToUri($"evdanex-app-studio://home/?controller={_controller}&appId={ShippedDefinition.ApplicationId}&username={ShippedDefinition.UserName}");
 

@@ -26,18 +26,6 @@ namespace Evdanex.AppStudio.Tests
     {
         static StudioTests() => TemporaryStorageConfiguration.EnsureRegistered();
 
-        /// <summary>Demo logs on to the studio's application served by the stand-in.</summary>
-        private static async Task<ApplicationService> LogOnAsync(Microsoft.AspNetCore.Builder.WebApplication server)
-        {
-            var service = new ApplicationService { ControllerAddress = new Uri(server.Urls.First() + "/") };
-            service.Connection.Configure(Guid.Empty, "en");
-            var credentials = await service.PrepareLogOnAsync(Guid.Empty, "~", "~", "en");
-            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-            await service.LogOnAsync(credentials);
-            return service;
-        }
-
         /// <summary>
         /// Runs the body on the phone with a copy of Orders' definition opened for design, as the
         /// activity opens a definition file, in the studio demo logged on to.
@@ -47,7 +35,7 @@ namespace Evdanex.AppStudio.Tests
             await Phone.StartAsync();
             var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
             await server.StartAsync();
-            var service = await LogOnAsync(server);
+            var service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(server.Urls.First() + "/"), Guid.Empty);
             var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
             File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
             try
@@ -74,7 +62,7 @@ namespace Evdanex.AppStudio.Tests
             var path = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".mcapp");
             try
             {
-                var service = await LogOnAsync(server);
+                var service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(server.Urls.First() + "/"), Guid.Empty);
                 // The translation editor of the developer tools needs the Translator role.
                 Assert.True(service.CurrentUser.HasRole(StudioDefinition.TranslatorRoleName));
 

@@ -54,12 +54,7 @@ namespace Evdanex.AppStudio.Tests
         private async Task<DataItem> OpenDialogAsync()
         {
             await StartAsync();
-            var service = new ApplicationService { ControllerAddress = _controller };
-            service.Connection.Configure(Guid.Empty, "en");
-            var credentials = await service.PrepareLogOnAsync(Guid.Empty, "~", "~", "en");
-            await credentials.SetValueAsync("UserName", ShippedDefinition.UserName);
-            await credentials.SetValueAsync("Password", ShippedDefinition.UserPassword);
-            await service.LogOnAsync(credentials);
+            var service = await ControllerServerTests.LogOnAsDemoAsync(_controller, Guid.Empty);
             await service.DisposeAsync();
             PageState.NavigateToUri($"evdanex-app-studio://home/?controller={_controller}&appId={Guid.Empty}&username={ShippedDefinition.UserName}");
             var button = await WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p
