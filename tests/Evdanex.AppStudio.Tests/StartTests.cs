@@ -175,6 +175,25 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheMenuOpensSettingsFromTheLogOnPageOfAnApplicationFromTheController()
+        {
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            try
+            {
+                Start(server.Urls.First() + "/", ShippedDefinition.ApplicationId.ToString());
+                WaitFor("<Password: >");
+                Send("tap System.Trigram");
+                Assert.Contains("# SettingsPage", Last(SendUntil("tap Settings", "# SettingsPage")));
+            }
+            finally
+            {
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
+        [Fact]
         public async Task AnInstalledApplicationsTileOpensItAndDeletingItIsConfirmedAndItsTileGoes()
         {
             var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);

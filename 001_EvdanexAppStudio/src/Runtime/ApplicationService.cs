@@ -60,8 +60,9 @@ namespace Evdanex.AppStudio.Runtime
         /// The service of the application the page's query string names (controller, application
         /// id, user): an open one, or one opened from the installed application's settings. A
         /// query string naming no application gives Browser (the log-on page then creates its
-        /// own service). Null when the application is not installed, or when the page needs a
-        /// complete application and the service has only the log-on part.
+        /// own service). Null when the application is not installed (a settings page then runs in
+        /// the service of its open log-on page), or when the page needs a complete application and
+        /// the service has only the log-on part.
         /// </summary>
         public static async Task<ApplicationService> FromPageStateAsync(QueryString qs, Dictionary<string, object> data, bool isCompleteApplicationRequired, bool isSettingsPage, string pageName)
         {
@@ -74,6 +75,11 @@ namespace Evdanex.AppStudio.Runtime
             var settingsContext = SettingsContext.Current;
             var settings = settingsContext.GetApplication(controllerAddress != null ? new Uri(controllerAddress) : settingsContext.System.DefaultControllerAddress, Guid.Parse(appId), userName);
             if (settings == null) {
+                // The settings of an application open on its log-on page, not yet installed.
+                var logon = LastLogonService;
+                if (isSettingsPage && logon?.IsDisposed == false && logon.Application?.Id == Guid.Parse(appId)) {
+                    return logon;
+                }
                 Log.Warn($"FromPageState: no application settings for {controllerAddress}/{appId}/{userName}, page {pageName}");
                 return null;
             }
