@@ -48,7 +48,13 @@ namespace HeadlessDevice
 			var activity = await StartAsync(storage);
 			if (activity == null)
 				return 1;
-			activity.Finished += (_, __) => Event("the app was closed");
+			// The app closed shows at once: its process (this one) may end right after, as
+			// System.exit ends it on the phone.
+			activity.Finished += (_, __) =>
+			{
+				Event("the app was closed");
+				Print("(no page shown)" + Environment.NewLine);
+			};
 			Console.WriteLine(Help);
 			await ShowAsync();
 			string line;
@@ -65,7 +71,8 @@ namespace HeadlessDevice
 				{
 					Console.WriteLine("! " + ex.Message);
 				}
-				await ShowAsync();
+				if (!activity.IsFinishing)
+					await ShowAsync();
 			}
 			return 0;
 		}
@@ -240,6 +247,12 @@ namespace HeadlessDevice
 				_printed = HeadlessPlatform.ShownPage;
 				return Screen.Read().Text;
 			});
+			Print(screen);
+		}
+
+		/// <summary>Prints the screens replaced, the screen, then the events and what the device is asked.</summary>
+		private static void Print(string screen)
+		{
 			lock (_lock)
 			{
 				foreach (var left in _left)
@@ -248,18 +261,15 @@ namespace HeadlessDevice
 					Console.Write(left);
 				}
 				_left.Clear();
-			}
-			Console.WriteLine("==================== screen ====================");
-			Console.Write(screen);
-			lock (_lock)
-			{
+				Console.WriteLine("==================== screen ====================");
+				Console.Write(screen);
 				foreach (var e in _events)
 					Console.WriteLine("* " + e);
 				_events.Clear();
 				if (_request != null)
 					Console.WriteLine("? The device is asked to " + _request.Value.Question);
+				Console.WriteLine("================================================");
 			}
-			Console.WriteLine("================================================");
 		}
 	}
 
