@@ -22,6 +22,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public string Name { get; set; }
         public string FullName { get; set; }
         public string PasswordHash { get; set; }
+        /// <summary>The user's unique name outside the platform (MobileUser.ExternalName).</summary>
+        public string ExternalName { get; set; }
         /// <summary>The names of the application's roles the user has.</summary>
         public string[] Roles { get; set; }
     }
@@ -117,6 +119,13 @@ namespace Evdanex.AppStudio.ControllerServer
                         await store.AddRecordAsync(kv.Key, values).ConfigureAwait(false);
                     }
             }
+            // The development translation, in a store that has given no id yet: a Translation
+            // record per text of the default translations (en.json) and of the application's own.
+            if (store._lastId == 0 && store.Application.GetObject("Translation", false) != null)
+                foreach (var localization in new[] { MobileApplicationLocalization.Default, store.Application.Localization })
+                    foreach (var md in localization.Messages)
+                        foreach (var item in md.Value.Items)
+                            await store.AddRecordAsync("Translation", new Dictionary<string, string> { ["Id"] = item.Key, ["Language"] = md.Key, ["Translation"] = item.Value }).ConfigureAwait(false);
             if (storePath != null)
             {
                 Directory.CreateDirectory(dataFolder);

@@ -132,7 +132,7 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             _user = user;
             _database = null;
-            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, AllowOfflineMode = true };
+            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, ExternalName = user.ExternalName, AllowOfflineMode = true };
             foreach (var roleName in user.Roles ?? new string[0])
                 mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
             return new LogOnResponse

@@ -48,10 +48,19 @@ namespace Evdanex.AppStudio.ControllerServer
             homeView.ViewTabs[0].ViewSections[0].ViewItems.Add(new ViewItemNavigation { ObjectName = "Translation", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
             home.Views.Add(homeView);
 
-            var translation = Mads("Translation", "*Id *Language Translation");
+            // The translation editor's records (Startup's developer tools): a text of an id in a
+            // language, and who changed it when.
+            var translation = Mads("Translation", "*Id *Language Translation ModifiedBy:Integer ModifiedDate:DateTime");
             translation.tidDisplayName = "=Translation";
             translation.IsVirtual = false;
             translation.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Translation" } });
+            // The record page and header show every property below the keys; a new or edited
+            // record takes every property.
+            foreach (var view in translation.Views.Take(2))
+                for (var i = 2; i < translation.Properties.Count; i++)
+                    view.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(translation.Properties[i].Name, 0, i));
+            translation.Views.Add(translation.CreateDefaultView(MobileObjectViewType.New));
+            translation.Views.Add(translation.CreateDefaultView(MobileObjectViewType.Edit));
 
             var app = new MobileApplication
             {
@@ -127,6 +136,8 @@ namespace Evdanex.AppStudio.ControllerServer
             foreach (var (tid, text) in new[] { ("UserName", "User name"), ("Password", "Password"), ("System.Message", "Message") })
                 en.Items[tid] = text;
             app.Localization.Messages["en"] = en;
+            foreach (var (tid, text) in new[] { ("Id", "Id"), ("Language", "Language"), ("Translation", "Translation"), ("ModifiedBy", "Modified by"), ("ModifiedDate", "Modified date") })
+                en.Items[tid] = text;
             StudioWizardDefinition.Add(app);
             new Metadata(app, null);
             return app;
@@ -188,7 +199,9 @@ namespace Evdanex.AppStudio.ControllerServer
             Directory.CreateDirectory(folder);
             using (var s = File.Create(Path.Combine(folder, ControllerStore.ApplicationFileName)))
                 await CreateApplication().SaveAsync(s).ConfigureAwait(false);
-            var users = new[] { new ServerUser { Name = ShippedDefinition.UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(ShippedDefinition.UserPassword), Roles = new[] { UserRoleName, TranslatorRoleName } } };
+            var users = new[] { new ServerUser { Name = ShippedDefinition.UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(ShippedDefinition.UserPassword), Roles = new[] { UserRoleName, TranslatorRoleName },
+                // The translation editor writes it as the number of who changed a text.
+                ExternalName = "1" } };
             File.WriteAllText(Path.Combine(folder, ControllerStore.UsersFileName), JsonConvert.SerializeObject(users, Formatting.Indented));
         }
     }
