@@ -218,6 +218,62 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
+        [Fact]
+        public async Task ATextSavedInTheTranslationEditorShowsAtOnceAndAnotherDevicesDownloadReadsIt()
+        {
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, Program.DefaultDefinitionFolder);
+            await server.StartAsync();
+            try
+            {
+                var controller = server.Urls.First() + "/";
+                void LogOnToTheStudio()
+                {
+                    Start(controller);
+                    WaitFor("<Password: >");
+                    Send("type User name = demo");
+                    SendUntil("type Password = demo", "[Translation]");
+                }
+                void OpenTranslationTab()
+                {
+                    for (var i = 0; i < 3; i++)
+                        Send("key ctrl+f12");
+                    Send("tap Translation");
+                }
+                LogOnToTheStudio();
+                OpenTranslationTab();
+                Send("tap Find TranslationId");
+                Send("type TranslationId = !Menu.Settings");
+                Assert.Contains("<en: Settings>", Last(SendUntil("tap Find", "<en:")));
+                Send("type en = Preferences");
+                var saved = Send("tap Save");
+                for (var i = 0; i < 30 && Last(saved).Contains("[Save]"); i++)
+                    saved = Send("");
+                Send("back");
+                Send("tap System.Trigram");
+                Assert.Contains("Preferences", Last(SendUntil("tap Settings", "# SettingsPage")));
+
+                // Another device, with nothing of the first kept, reads the text from the stand-in.
+                Quit();
+                Directory.Delete(_storage, true);
+                LogOnToTheStudio();
+                Send("tap System.Trigram");
+                var shown = Last(SendUntil("tap Settings", "# SettingsPage"));
+                Assert.DoesNotContain("Preferences", shown);
+                for (var i = 0; i < 10 && !shown.Contains("Preferences"); i++)
+                {
+                    OpenTranslationTab();
+                    Send("tap Download whole development translation");
+                    shown = Last(SendUntil("tap Reload page", "# SettingsPage"));
+                }
+                Assert.Contains("Preferences", shown);
+            }
+            finally
+            {
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
+        }
+
         private void Quit()
         {
             try
