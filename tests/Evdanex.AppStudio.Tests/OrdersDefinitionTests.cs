@@ -132,6 +132,35 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ADocumentEditorWritesTheZusZlaDocumentOfACustomersOrders()
+        {
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            // The customer (a reference to itself) stands for each person of the document; its orders are its items.
+            var (customer, order) = (app.GetObject("Customer"), app.GetObject("Order"));
+            customer.Properties.Add(new MobileObjectProperty { Name = "Self", Type = MobileObjectType.Text, ReferenceInfo = order.GetProperty("Customer").ReferenceInfo });
+            foreach (var (mo, name, type) in new[] { (customer, "Since", MobileObjectType.DateTime), (customer, "Nip", MobileObjectType.Text), (order, "Position", MobileObjectType.Integer),
+                (order, "Since", MobileObjectType.DateTime), (order, "Ref", MobileObjectType.Text), (order, "Codes", MobileObjectType.Text), (order, "Xml", MobileObjectType.Text), (order, "XmlCopy", MobileObjectType.Text) })
+                mo.Properties.Add(new MobileObjectProperty { Name = name, Type = type });
+            var person = new EntityConfiguration { ExternalId = "Nip", FirstName = "Name", LastName = "City", NIP = "Nip", InsuranceCompany = "City", NumerPrawaWykonywaniaZawodu = "Nip", DateOfBirth = "Since" };
+            person.ContactConfiguration.HouseNo = "Nip";
+            app.DocumentServiceConfigurations.Add(new DocumentServiceConfiguration { Id = "Zla", Gateway = DocumentGateway.ZusZla, Document = new DocumentConfiguration {
+                Query = new MobileQuery { ObjectName = "Customer" }, Date = "Since", Recipient = "Self", Issuer = "Self", PersonAuthorizedToIssue = "Self", Payer = "Self", PlaceOfIssue = "Self",
+                RecipientConfiguration = person, IssuerConfiguration = person, PersonAuthorizedToIssueConfiguration = person, PayerConfiguration = person, SubjectPersonConfiguration = person, Items = "Orders",
+                ItemConfiguration = new DocumentItemConfiguration { Position = "Position", EffectiveDate = "Since", ExternalId = "Ref", Unit = "Codes", Document = "Xml", DocumentCopy = "XmlCopy" } } });
+            var (_, service) = await ClientViewsTests.InstallAsync(app);
+            var lima = await StoreAsync(service, "Customer", ("Name", "Lima Labs"), ("City", "Lublin"), ("Self", "Lima Labs"), ("Since", DateTime.Today), ("Nip", "5260001246"));
+            var l1 = await StoreAsync(service, "Order", ("Number", "L-1"), ("Customer", "Lima Labs"), ("Position", 1), ("Since", DateTime.Today), ("Ref", "Z1;Z2"), ("Codes", "A"));
+
+            await service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""DocumentEditor"",""Name"":""Zla"",""Action"":""Create"",""Source"":{""Type"":""Expression"",""Content"":""c""}}", new Dictionary<string, object> { ["c"] = lima });
+            var xml = await (await service.MobileHost.Data.GetDataItemAsync(l1.Id)).GetStringAsync("Xml");
+            Assert.StartsWith("<?xml", xml);
+            Assert.Contains("<p2>Lima Labs</p2><p3>Lublin</p3>", xml);
+        }
+
+        [Fact]
         public async Task TheStoreKeepsItsRecordsAndLastIdAcrossARestart()
         {
             var data = Path.Combine(Path.GetTempPath(), "orders-store-" + Guid.NewGuid().ToString("N"));

@@ -24,7 +24,7 @@ namespace Evdanex.AppStudio.Extensions.Text
                 OmitXmlDeclaration = false,
                 CheckCharacters = false,
                 Encoding = encoding,
-                ConformanceLevel = ConformanceLevel.Fragment
+                ConformanceLevel = ConformanceLevel.Document
             });
 
             XmlWriter.WriteStartDocument();
