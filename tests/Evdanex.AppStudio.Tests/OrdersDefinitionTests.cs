@@ -121,7 +121,7 @@ namespace Evdanex.AppStudio.Tests
                 await mh.ExecuteWorkflowAsync(@"{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""b"",""Unlink"":""o""}", scope);
                 await WaitForAsync(() => Held().Contains("Baltic Tools") ? null : order);
                 await mh.ExecuteWorkflowAsync(@"{""Type"":""SetParent"",""Name"":""o"",""Parent"":""a"",""Path"":""Orders""}", scope);
-                Assert.Equal("Alpine Foods", await order.GetStringAsync("Customer"));
+                await WaitForAsync(() => Held().Contains("Alpine Foods") ? order : null);
             }
             finally
             {

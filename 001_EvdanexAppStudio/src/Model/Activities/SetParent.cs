@@ -65,8 +65,9 @@ namespace Evdanex.AppStudio.Model.Activities
 			}
 
 			// The record is linked only after all three inputs have passed their checks, so a
-			// missing input never leaves it half-updated.
-			await di.SetParentAsync(parent, parent.MobileObject?.GetNavigationPath(path)).ConfigureAwait(false);
+			// missing input never leaves it half-updated. The link is saved as an edit of its own,
+			// unless the record is being edited already (e.g. inside a Creator), whose end saves it.
+			await di.EditAsync(d => d.SetParentAsync(parent, parent.MobileObject?.GetNavigationPath(path))).ConfigureAwait(false);
 
 			return di;
 		}
