@@ -89,6 +89,19 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AWorkflowsMessageAfterItsDialogShowsOnThePageUnderIt()
+        {
+            var (_, service) = await InstallAsync(CreateApplication("After"));
+            var done = service.MobileHost.ExecuteWorkflowAsync(@"[{""Type"":""ShowDialog"",""ObjectName"":""Order"",""Commit"":{""Type"":""ShowMessage"",""Message"":""Committed""}},{""Type"":""Expression"",""Content"":""'went on'""}]");
+            var page = await DialogShownAsync();
+            await TapAsync(page, "Save");
+            // Commit's message shows on the page the dialog leaves; answered, the workflow goes on.
+            var under = await Phone.WaitForAsync(() => PageState.Current != page.PageState && Texts(PageState.Current.RootFrame).Contains("Committed") ? PageState.Current : null);
+            await TapAsync(under.RootFrame, "OK");
+            Assert.Equal("went on", await done.WaitAsync(TimeSpan.FromSeconds(60)));
+        }
+
+        [Fact]
         public async Task ACancelledRequestShowsNoMessage()
         {
             var (_, service) = await InstallAsync(CreateApplication("Cancelled"));

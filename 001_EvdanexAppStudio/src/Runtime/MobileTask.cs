@@ -15,7 +15,7 @@ namespace Evdanex.AppStudio.Runtime
     /// <summary>
     /// The user-facing tasks of a host (MobileHost.Task): messages, confirmations, menus, lookups,
     /// dialogs, input and navigation. Everything is handed to the IUserExperience of the
-    /// application service; messages wait until the first page allows them
+    /// application service; messages wait until a page shown allows them
     /// (AllowShowMessage), navigation until the first page has loaded (SetAllowNavigate).
     /// </summary>
     public class MobileTask
@@ -23,16 +23,23 @@ namespace Evdanex.AppStudio.Runtime
         private static readonly Logger Log = LogManager.GetLogger("MobileTask");
 
         /// <summary>
-        /// Set by the first page once it is shown; messages asked for before that wait for it.
+        /// Set by a page once it is shown (reset while a page is left, see SetAllowNavigate);
+        /// messages asked for before that wait for it.
         /// </summary>
         public static AsyncManualResetEvent AllowShowMessage { get; } = new AsyncManualResetEvent(false);
 
         private static readonly AsyncManualResetEvent _allowNavigate = new AsyncManualResetEvent(false);
 
         /// <summary>
-        /// Called by a page once its state is loaded; navigations asked for before that wait for it.
+        /// Called by a page once its state is loaded (or by a navigation that went nowhere);
+        /// navigations asked for before that wait for it, and so do the messages asked for while a
+        /// page was being left (PageState.NavigateBack).
         /// </summary>
-        public static void SetAllowNavigate() => _allowNavigate.Set();
+        public static void SetAllowNavigate()
+        {
+            _allowNavigate.Set();
+            AllowShowMessage.Set();
+        }
 
         public static Task WhenAllowNavigateAsync() => _allowNavigate.WaitAsync();
 

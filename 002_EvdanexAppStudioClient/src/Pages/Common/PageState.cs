@@ -677,6 +677,8 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 	public void NavigateBack(bool fromBrokenPage = false)
 	{
 		Log.Info($"NavigateBack: {GetType().Name} '{QueryString}' fromBrokenPage:{fromBrokenPage}");
+		// What is shown next (e.g. after a dialog) waits for the page under this one.
+		MobileTask.AllowShowMessage.Reset();
 		
 		SmartDispatcher.RunDetachedTask(async () =>
 		{
