@@ -704,12 +704,12 @@ namespace Evdanex.AppStudio.Client
 							// nothing.
 							if (MobileObjectView.IsTileStyle(commandParameter))
 							{
-								mt = MobileObjectViewType.SummaryTileView;
+								mt = MobileObjectViewType.Tile;
 								viewName = MobileObjectView.GetViewNameFromTileStyle(commandParameter);
 							}
 							else if (MobileObjectView.IsGridStyle(commandParameter))
 							{
-								mt = MobileObjectViewType.ListView;
+								mt = MobileObjectViewType.GridRow;
 								viewName = MobileObjectView.GetViewNameFromGridStyle(commandParameter);
 							}
 
@@ -726,10 +726,10 @@ namespace Evdanex.AppStudio.Client
 
 						if ((commandId == "CreateTileStyle") || (commandId == "CreateGridStyle"))
 						{
-							var mi = MobileObjectViewType.SummaryTileView;
+							var mi = MobileObjectViewType.Tile;
 							if (commandId == "CreateGridStyle")
 							{
-								mi = MobileObjectViewType.ListView;
+								mi = MobileObjectViewType.GridRow;
 							}
 							var viewName = commandParameter;
 							// An empty parameter means the unnamed default view.
@@ -987,7 +987,7 @@ namespace Evdanex.AppStudio.Client
 							}
 							if (commandId == "ShowRegistrationView")
 							{
-								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.Users);
+								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.User);
 								mo.AutoRepair(service1.DesignedApplication);
 								var view = mo.GetView(MobileObjectViewType.New, null);
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
@@ -995,7 +995,7 @@ namespace Evdanex.AppStudio.Client
 							}
 							if (commandId == "ShowPasswordRecoveryView")
 							{
-								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.Users);
+								var mo = service1.DesignedApplication.GetObject(MobileSystemObjectName.User);
 								var view = mo.GetView(MobileObjectViewType.New, "PasswordRecovery");
 								var diView = await ds.Factory.ConvertToDataItemAsync(view, mo).ConfigureAwait(false);
 								diView.InteractiveView();
@@ -1227,7 +1227,7 @@ namespace Evdanex.AppStudio.Client
 									}
 									var sysObjs = new MobileSystemObjectName[]
 									{
-										MobileSystemObjectName.Users,
+										MobileSystemObjectName.User,
 										MobileSystemObjectName.RefreshDataService,
 										MobileSystemObjectName.SendFileService
 									};
@@ -1279,7 +1279,7 @@ namespace Evdanex.AppStudio.Client
 								// builds it.
 								if ((mov.ViewType == MobileObjectViewType.Edit) && createDefaultView)
                                 {
-                                    var v = obj.GetView(MobileObjectViewType.DetailsView, mov.Name);
+                                    var v = obj.GetView(MobileObjectViewType.Detail, mov.Name);
                                     if (v != null)
                                     {
 										v = v.CreateEditView(obj);

@@ -105,7 +105,7 @@ namespace Evdanex.AppStudio.Client {
                         // The view is opened only if the referenced object has a default view; a
                         // missing object or missing view does nothing.
                         var mo = mh.Application.GetObject(dir.Key.ObjectName);
-                        var view = mo?.GetView(MobileObjectViewType.Default);
+                        var view = mo?.GetView(MobileObjectViewType.View);
                         if (view != null) {
                             mh.Task.NavigateToDataItem(dir);
                         }

@@ -379,7 +379,7 @@ namespace Evdanex.AppStudio.Client
                         hw.WriteHorizontalSeparator();
                     }
 
-                    await hw.WriteViewAsync(did, MobileObjectViewType.ListItem, null);
+                    await hw.WriteViewAsync(did, MobileObjectViewType.List, null);
                     ++count;
 
                     // Progress reports the running number of entries written so far.

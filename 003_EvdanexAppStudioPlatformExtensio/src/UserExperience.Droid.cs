@@ -264,7 +264,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
               if (PageState.Current.Tailor.IsFramePropertyHandheld)
                 Service.MobileHost.Task.NavigateToDataItem(itm, vn);
               else
-                ShowFlyout(itm, MobileObjectViewType.Default, vn);
+                ShowFlyout(itm, MobileObjectViewType.View, vn);
             }).ConfigureAwait(false);
             break;
           default:

@@ -75,7 +75,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
             };
             // A record page (DataItemPage) shows the record's summary view.
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.View };
             var tab = view.CreateAndAddDefaultViewTab("Tab.Main");
             tab.ViewSections[0].ViewItems.Add(Field("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(Field("City", 1, 0));
@@ -88,7 +88,7 @@ namespace Evdanex.AppStudio.ControllerServer
             // Printing writes a record's form view, a list's rows through their list item view,
             // and a workflow's Report "Print" the print view.
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
-            customer.Views.Add(FieldsView(customer, MobileObjectViewType.ListItem));
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.List));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
             // An order's Customer reference is written through the customer's reference view.
             customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Reference));
@@ -143,7 +143,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Order" } } },
             };
-            var orderView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var orderView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             orderView.SetDefaultView(order, false);
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Customer", 1, 0));
@@ -153,7 +153,7 @@ namespace Evdanex.AppStudio.ControllerServer
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
-            order.Views.Add(FieldsView(order, MobileObjectViewType.ListItem));
+            order.Views.Add(FieldsView(order, MobileObjectViewType.List));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
 
             // The deliveries of orders: a schedule binding on their start and end shows their
@@ -171,7 +171,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 ScheduleBindings = { new ScheduleBinding { Id = ScheduleBinding.DefaultId, StartTime = "Start", EndTime = "End" } },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Delivery" } } },
             };
-            var deliveryView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var deliveryView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             deliveryView.SetDefaultView(delivery, false);
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Start", 0, 1));
@@ -188,7 +188,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 SystemName = MobileSystemObjectName.HomePage,
                 IsVirtual = true,
             };
-            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             homeView.SetDefaultView(home, false);
             var homeSection = homeView.ViewTabs[0].ViewSections[0];
             homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Customer", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });

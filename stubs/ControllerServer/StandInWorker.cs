@@ -86,7 +86,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 case ApplicationDefinitionPart.Final:
                     var shipped = ShippedDefinition.CreateApplication();
                     var home = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.HomePage), SystemName = MobileSystemObjectName.HomePage, IsVirtual = true };
-                    var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+                    var homeView = new MobileObjectView { ViewType = MobileObjectViewType.View };
                     homeView.SetDefaultView(home, false);
                     home.Views.Add(homeView);
                     foreach (var mo in app.Objects.Where(o => Tables.Contains(o.Name)))

@@ -33,7 +33,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 Properties = { P("UserName"), P("Password"), P("System.Message") },
             };
             logOn.Properties[1].TypeInfo = new MobileObjectProperty.TextTypeMetadata { IsSecure = true };
-            foreach (var type in new[] { MobileObjectViewType.Input, MobileObjectViewType.SummaryView })
+            foreach (var type in new[] { MobileObjectViewType.Input, MobileObjectViewType.View })
             {
                 var v = new MobileObjectView { ViewType = type };
                 v.SetDefaultView(logOn, false);
@@ -43,7 +43,7 @@ namespace Evdanex.AppStudio.ControllerServer
             }
 
             var home = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.HomePage), SystemName = MobileSystemObjectName.HomePage, IsVirtual = true };
-            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             homeView.SetDefaultView(home, false);
             homeView.ViewTabs[0].ViewSections[0].ViewItems.Add(new ViewItemNavigation { ObjectName = "Translation", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
             home.Views.Add(homeView);
@@ -158,7 +158,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 mo.Properties.Add(p);
             }
             // The record page shows the summary view; a list shows its selected record in the header view.
-            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.Header })
+            foreach (var type in new[] { MobileObjectViewType.View, MobileObjectViewType.Header })
             {
                 var view = new MobileObjectView { ViewType = type };
                 var items = view.CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;

@@ -37,7 +37,7 @@ namespace Evdanex.AppStudio.ControllerServer
             foreach (var command in Commands)
                 dialog.MenuItems.Add(new MobileMenuItem { Name = command, tidDisplayName = "=" + command, Action = MobileAction.BuildSystemCommandAction(command) });
             // The new record is edited in its new view; the fields, then a button per command.
-            foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.SummaryView })
+            foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.View })
             {
                 var view = new MobileObjectView { ViewType = type };
                 view.SetDefaultView(dialog, false);
@@ -76,7 +76,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 FileBindings = { new FileBinding { Path = "Path" } },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = ApplicationName } } },
             };
-            var appView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var appView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             appView.SetDefaultView(application, false);
             foreach (var p in application.Properties.Take(4))
                 appView.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(p.Name, 0, appView.ViewTabs[0].ViewSections[0].ViewItems.Count));

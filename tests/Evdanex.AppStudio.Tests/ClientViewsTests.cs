@@ -262,7 +262,7 @@ namespace Evdanex.AppStudio.Tests
             person.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             person.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Full name", Type = MobileObjectType.Text });
             person.Properties.Add(new MobileObjectProperty { Name = "Born", tidDisplayName = "=Born on", Type = MobileObjectType.Date });
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.View };
             var tab = view.CreateAndAddDefaultViewTab("=Main");
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(new ViewItemData("Born", 0, 1));

@@ -110,7 +110,7 @@ namespace Evdanex.AppStudio.Tests
                 },
             };
             // A view's record shows the designer of the view.
-            var designer = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var designer = new MobileObjectView { ViewType = MobileObjectViewType.View };
             designer.CreateAndAddDefaultViewTab().ViewSections.First().ViewItems.Add(new ViewItemPartialView { ViewName = "View", IsDesigner = true });
             app.GetObject("MADS:ObjectView").Views.Add(designer);
             _ = new Evdanex.AppStudio.Model.Database.Metadata(app, null);

@@ -42,7 +42,7 @@ namespace Evdanex.AppStudio.Tests
             customer.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             customer.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Company", Type = MobileObjectType.Text });
             // The record's page shows its summary view, a list row its list item view; printing writes its form view (a list, its rows).
-            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.ListItem, MobileObjectViewType.Form })
+            foreach (var type in new[] { MobileObjectViewType.View, MobileObjectViewType.List, MobileObjectViewType.Form })
             {
                 var view = new MobileObjectView { ViewType = type };
                 view.CreateAndAddDefaultViewTab("=Main").ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));
@@ -50,7 +50,7 @@ namespace Evdanex.AppStudio.Tests
             }
             // Its home page: a button to the customers' list.
             var home = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.HomePage), SystemName = MobileSystemObjectName.HomePage, IsVirtual = true };
-            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             homeView.CreateAndAddDefaultViewTab().ViewSections[0].ViewItems.Add(new ViewItemNavigation { ObjectName = "Customer", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
             home.Views.Add(homeView);
             customer.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Customer" } });

@@ -31,7 +31,7 @@ namespace Evdanex.AppStudio.Tests
             var order = new MobileObject { Name = "Order" };
             order.Properties.Add(new MobileObjectProperty { Name = "Number", Type = MobileObjectType.Text, IsPrimaryKey = true });
             order.Properties.Add(new MobileObjectProperty { Name = "Amount", Type = MobileObjectType.Decimal });
-            foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.SummaryView, MobileObjectViewType.List, MobileObjectViewType.ListItem })
+            foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.View, MobileObjectViewType.List })
             {
                 var view = new MobileObjectView { ViewType = type };
                 view.CreateAndAddDefaultViewTab("=Main").ViewSections[0].ViewItems.Add(new ViewItemData(type == MobileObjectViewType.New ? "Amount" : "Number", 0, 0));

@@ -308,7 +308,7 @@ namespace Evdanex.AppStudio.Tests
             var builtOnUiThread = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             await Xamarin.Forms.Platform.Android.HeadlessPlatform.InvokeAsync(() =>
             {
-                var view = new Evdanex.AppStudio.Client.Views.DynamicView { ViewType = Evdanex.AppStudio.Model.MobileObjectViewType.SummaryView };
+                var view = new Evdanex.AppStudio.Client.Views.DynamicView { ViewType = Evdanex.AppStudio.Model.MobileObjectViewType.View };
                 view.PropertyChanged += (_, e) =>
                 {
                     if (e.PropertyName == nameof(Xamarin.Forms.ContentView.Content))

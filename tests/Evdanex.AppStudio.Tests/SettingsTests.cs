@@ -36,7 +36,7 @@ namespace Evdanex.AppStudio.Tests
             var customer = new MobileObject { Name = "Customer" };
             customer.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
             customer.Properties.Add(new MobileObjectProperty { Name = "Name", tidDisplayName = "=Company", Type = MobileObjectType.Text });
-            foreach (var type in new[] { MobileObjectViewType.SummaryView, MobileObjectViewType.List, MobileObjectViewType.ListItem })
+            foreach (var type in new[] { MobileObjectViewType.View, MobileObjectViewType.List })
             {
                 var view = new MobileObjectView { ViewType = type };
                 view.CreateAndAddDefaultViewTab("=Main").ViewSections[0].ViewItems.Add(new ViewItemData("Name", 0, 0));

@@ -75,7 +75,7 @@ namespace Evdanex.AppStudio.Tests
                 var views = await ds.MobileHost.Data.GetDataAsync(new Model.Worker.GetDataRequest { Query = new MobileQueryForDetails(customer, "Views") });
                 Assert.Equal(((MobileObject)customer.DataContext).Views.Count, views.Count);
                 var view = await views.GetItemAsync(0);
-                Assert.Equal("View", view.MobileObject.GetView(MobileObjectViewType.SummaryView).GetAllViewItems().OfType<ViewItemPartialView>().First().ViewName);
+                Assert.Equal("View", view.MobileObject.GetView(MobileObjectViewType.View).GetAllViewItems().OfType<ViewItemPartialView>().First().ViewName);
             }
             finally
             {

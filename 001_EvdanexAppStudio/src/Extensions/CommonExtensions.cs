@@ -132,12 +132,11 @@ namespace Evdanex.AppStudio
         /// Views that edit filter criteria rather than an item.
         /// </summary>
         public static bool IsFilterType(this Model.MobileObjectViewType viewType)
-            => viewType == Model.MobileObjectViewType.Filter || viewType == Model.MobileObjectViewType.AdvancedFilter || viewType == Model.MobileObjectViewType.BasicFilter;
+            => viewType == Model.MobileObjectViewType.Filter || viewType == Model.MobileObjectViewType.AdvancedFilter;
 
         /// <summary>
-        /// Views whose fields take input: new and edited items (also the extended item details, a
-        /// workflow step opened for editing and a grid row edited in the designer), log-on input
-        /// and filters.
+        /// Views whose fields take input: new and edited items (also the extended item details and a
+        /// grid row edited in the designer), log-on input and filters.
         /// </summary>
         public static bool IsEditingType(this Model.MobileObjectViewType viewType)
         {
@@ -145,7 +144,6 @@ namespace Evdanex.AppStudio
             {
                 case Model.MobileObjectViewType.New:
                 case Model.MobileObjectViewType.Edit:
-                case Model.MobileObjectViewType.EDIT:
                 case Model.MobileObjectViewType.InteractiveEdit:
                 case Model.MobileObjectViewType.ItemDetailsExtended:
                 case Model.MobileObjectViewType.GridViewRowDesignerInEdit:

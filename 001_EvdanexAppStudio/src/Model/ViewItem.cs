@@ -125,7 +125,7 @@ namespace Evdanex.AppStudio.Model
         /// <summary>
         /// The style names this item can be given, sorted: the styles of the application's default
         /// theme; a navigation (ViewItemNavigation, ViewItemNavigationPath) adds the tile styles
-        /// ("Tile:" and a tile view of the MobileTile object), and a navigation path its button and
+        /// ("Tile:" and a tile view of the Navigator object), and a navigation path its button and
         /// list styles and the grid styles ("Grid:" and a grid view of the object its path from
         /// <paramref name="obj"/> leads to). <paramref name="isNew"/> is taken so the callers stand
         /// as written: a new item is offered the same list.
@@ -138,7 +138,7 @@ namespace Evdanex.AppStudio.Model
                 names.AddRange(theme.Styles.Keys);
             if (this is ViewItemNavigation || this is ViewItemNavigationPath)
             {
-                var tiles = app?.GetObject(MobileSystemObjectName.MobileTile, false);
+                var tiles = app?.GetObject(MobileSystemObjectName.Navigator, false);
                 if (tiles != null)
                     names.AddRange(tiles.Views.Where(v => v.ViewType == MobileObjectViewType.Tile && v.Name != null).Select(v => MobileObjectView.DefaultView_TilePrefix + v.Name));
             }
@@ -149,7 +149,7 @@ namespace Evdanex.AppStudio.Model
                 var finalName = obj?.GetNavigationPath(vinp.PathName)?.GetFinalObjectInfo()?.Name;
                 var final = finalName == null ? null : app?.GetObject(finalName, false);
                 if (final != null)
-                    names.AddRange(final.Views.Where(v => v.ViewType == MobileObjectViewType.GridView && v.Name != null).Select(v => MobileObjectView.DefaultView_GridPrefix + v.Name));
+                    names.AddRange(final.Views.Where(v => v.ViewType == MobileObjectViewType.GridRow && v.Name != null).Select(v => MobileObjectView.DefaultView_GridPrefix + v.Name));
             }
             return names.Distinct().OrderBy(n => n).ToList();
         }

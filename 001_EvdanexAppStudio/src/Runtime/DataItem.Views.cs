@@ -16,12 +16,12 @@ namespace Evdanex.AppStudio.Runtime
 		const string DynamicViewPrefix = "System.Dynamic:";
 
 		/// <summary>
-		/// The view type for the record's state: a plain or summary view (the record page's) of a
-		/// record being edited becomes the edit view, or the new view for a record not yet stored.
+		/// The view type for the record's state: the read view (the record page's) of a record
+		/// being edited becomes the edit view, or the new view for a record not yet stored.
 		/// </summary>
 		public MobileObjectViewType GetViewTypeFromState(MobileObjectViewType type, string viewName = null)
 		{
-			if ((type != MobileObjectViewType.View && type != MobileObjectViewType.SummaryView) || !_isEditing)
+			if (type != MobileObjectViewType.View || !_isEditing)
 				return type;
 			var editType = IsPersistent ? MobileObjectViewType.Edit : MobileObjectViewType.New;
 			if (MobileObject?.GetView(editType, viewName) != null || GetIsViewDynamic(editType, viewName))

@@ -937,9 +937,9 @@ namespace Evdanex.AppStudio.Client.Designer
                 {
                     case "HomeView":
                         {
-                            // Home view is the View-type view of the start system object; if
+                            // Home view is the View-type view of the home page object; if
                             // either is missing, no panel is shown.
-                            var mo1 = maDesigned.GetObject(MobileSystemObjectName.StartView, false);
+                            var mo1 = maDesigned.GetObject(MobileSystemObjectName.HomePage, false);
                             var mov = mo1?.GetView(MobileObjectViewType.View, null, null);
                             if (mov != null)
                                 return await this.BuildDesignViewAsync(mov, mo1);

@@ -347,7 +347,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         {
                             // After deletion the designer navigates back to the object's default
                             // view.
-                            NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.Default);
+                            NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.View);
                         }, null),
                         new LasDesignerFormSeparatorCommand(this, moDesigner, mce),
                         new LasDesignerFormFocusCommand(this, moDesigner, mce),

@@ -75,7 +75,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				}
 			}
 			else
-			if(movDesigned.ViewType == MobileObjectViewType.Edit || movDesigned.ViewType == MobileObjectViewType.ListView || movDesigned.ViewType == MobileObjectViewType.ReportView || movDesigned.ViewType == MobileObjectViewType.PivotView)
+			if(movDesigned.ViewType == MobileObjectViewType.Edit || movDesigned.ViewType == MobileObjectViewType.GridRow || movDesigned.ViewType == MobileObjectViewType.ReportView || movDesigned.ViewType == MobileObjectViewType.PivotView)
 			{
 				click = tbBorder =>
 				{

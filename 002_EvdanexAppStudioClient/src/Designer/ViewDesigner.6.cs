@@ -359,7 +359,7 @@ namespace Evdanex.AppStudio.Client.Designer {
 			// ListItem view designer.
 			var v = await BuildDesignPreviewAsync(moDesigner.GetView(MobileObjectViewType.List, viewName ?? "Tile"), moDesigner);
 			return BuildViewDesignElement(MobileHost.Translator["MobileObjectViewType.ViewList"], Color.White, DesignerState.None,
-			                              v, () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.ListItem), false);
+			                              v, () => NavigateToDesignedObjectView(moDesigner, MobileObjectViewType.List), false);
 		}
 
 		private async Task<View> BuildDesignerForObject_ViewList_TileHeaderAsync(MobileObject moDesigner) {

@@ -488,7 +488,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     {
                         diAction =
                             await DesignedApplication
-                                .GetObject(MobileSystemObjectName.MobileTile, false)
+                                .GetObject(MobileSystemObjectName.Navigator, false)
                                 .CreateDataItemAsync(false, DesignedHost);
                     }
                 }
@@ -520,7 +520,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         // navigation makes a tile style.
                         if (v.GetViewHint<DataItemListViewHint>(false) != null)
                         {
-                            typ = MobileObjectViewType.GridView;
+                            typ = MobileObjectViewType.GridRow;
                             prefiks = "Grid:";
                             tidDialog = "Dialog.NewGridStyle";
                             tidExists = "GridStyleAlreadyExists{1}";
@@ -554,7 +554,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         tidExists = "TileStyleAlreadyExists{1}";
                         actionName = "CreateTileStyle";
                         diAction = await DesignedApplication.GetObject(
-                                MobileSystemObjectName.MobileTile,
+                                MobileSystemObjectName.Navigator,
                                 false)
                             .CreateDataItemAsync(false, DesignedHost);
                     }

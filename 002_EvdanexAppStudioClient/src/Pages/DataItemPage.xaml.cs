@@ -271,7 +271,7 @@ namespace Evdanex.AppStudio.Client.Pages
                     // step.
                     _isDynamicPreview = _viewName?.StartsWith("System.Dynamic:RelatedActionPreviewNavigationPaths=") ?? false;
 
-                    var viewType = dialogItem.GetViewTypeFromState(MobileObjectViewType.SummaryView, _viewName);
+                    var viewType = dialogItem.GetViewTypeFromState(MobileObjectViewType.View, _viewName);
                     // Rebuilds only when the resolved view type changes. Repeated IsEditing
                     // notifications that map to the same view type leave the current ribbon and
                     // main view in place.
@@ -415,7 +415,7 @@ namespace Evdanex.AppStudio.Client.Pages
 
                     // "Seen" fires only for summary views of real records, and runs detached so a
                     // slow action does not hold up the view.
-                    if (viewType == MobileObjectViewType.SummaryView && di.IsFilterItem == false)
+                    if (viewType == MobileObjectViewType.View && di.IsFilterItem == false)
                     {
                         step = 110;
 

@@ -537,7 +537,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                     var rvn = vid.GetReferenceViewName(on);
                     return new ViewItemData.DataTemplateSettings()
                     {
-                        ViewType = MobileObjectViewType.ReferenceView,
+                        ViewType = MobileObjectViewType.Reference,
                         ViewName = rvn
                     };
                 }

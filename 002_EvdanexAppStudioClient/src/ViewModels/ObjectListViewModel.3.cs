@@ -678,7 +678,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 
          private async Task ConfigureFilterAsync(MobileObject obj)
          {
-            HasBasicFilter = obj.GetView(MobileObjectViewType.BasicFilter) != null;
+            HasBasicFilter = obj.GetView(MobileObjectViewType.Filter) != null;
             HasAdvancedFilter = obj.GetView(MobileObjectViewType.AdvancedFilter) != null;
             if (!HasBasicFilter && !HasAdvancedFilter)
                return;

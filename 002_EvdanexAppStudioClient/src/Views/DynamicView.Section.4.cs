@@ -218,7 +218,7 @@ namespace Evdanex.AppStudio.Client.Views
                         {
                             BindingContext = null, // So it doesn't inherit the global model's binding context
                             Layout = ohl.Layout,
-                            ViewType = MobileObjectViewType.ObjectList,
+                            ViewType = MobileObjectViewType.List,
                             ViewName = vi.ViewName,
                             ToolbarLocation = ribbonLocation,
                             StartLocation = startLocation,
@@ -237,7 +237,7 @@ namespace Evdanex.AppStudio.Client.Views
                             lv.IsMultipleItemsButtonVisible = true;
 
                             var gridViewName = MobileObjectView.GetViewNameFromGridStyle(vi.StyleName);
-                            var view = mo.GetView(MobileObjectViewType.ObjectGrid, gridViewName);
+                            var view = mo.GetView(MobileObjectViewType.GridRow, gridViewName);
                             // A grid style that names a view the object does not define fails the
                             // whole build.
                             if (view == null)
@@ -386,7 +386,7 @@ namespace Evdanex.AppStudio.Client.Views
                                     ObjectListViewModel = vm,
                                     ViewNameForEditing = vi.ViewNameForEditing
                                 },
-                                ViewType = MobileObjectViewType.RibbonObject,
+                                ViewType = MobileObjectViewType.Ribbon,
                                 HorizontalOptions = LayoutOptions.Fill,
                                 ViewName = gridViewName
                             };

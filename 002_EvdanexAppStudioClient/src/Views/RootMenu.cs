@@ -171,7 +171,7 @@ namespace Evdanex.AppStudio.Client.Views
             { // Home page, already has it's own menu.
                 return listaMenu;
             }
-            var myView = Service.Application.GetObject(MobileSystemObjectName.HomePage).GetView(MobileObjectViewType.Default);
+            var myView = Service.Application.GetObject(MobileSystemObjectName.HomePage).GetView(MobileObjectViewType.View);
             if (myView == null) return listaMenu;
 
             foreach (var tab in myView.ViewTabs)
@@ -405,7 +405,7 @@ namespace Evdanex.AppStudio.Client.Views
                             _flyoutProgress = fr.CreateFlyout(false);
                             var v = new DynamicView()
                             {
-                                ViewType = MobileObjectViewType.Default,
+                                ViewType = MobileObjectViewType.View,
                                 DataItem = pr.Data,
                                 MinimumWidthRequest = 320,
                                 Padding = 10D,
@@ -1210,7 +1210,7 @@ namespace Evdanex.AppStudio.Client.Views
             var o = vm.SelectedObject;
             var g = o?.MobileObject;
             if (mh == null || g == null) return;
-            var v = g.GetView(MobileObjectViewType.RibbonNavigator, "System.Navigator");
+            var v = g.GetView(MobileObjectViewType.Ribbon, "System.Navigator");
             if (v == null) return;
 
             var diParent = vm.Parent;

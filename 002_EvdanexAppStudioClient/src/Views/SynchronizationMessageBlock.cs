@@ -273,7 +273,7 @@ namespace Evdanex.AppStudio.Client.Views {
 			// DistinctBy keeps ToDictionary from throwing when a property appears in several view
 			// items. A missing object or view leaves ds null, and the default display name is
 			// used.
-			var ds = dm?.GetView(MobileObjectViewType.Default)?.GetAllViewItems()
+			var ds = dm?.GetView(MobileObjectViewType.View)?.GetAllViewItems()
 				.OfType<ViewItemData>()
 				.DistinctBy(i => i.PropertyName)
 				.ToDictionary(i => i.PropertyName);

@@ -76,7 +76,7 @@ namespace Evdanex.AppStudio.Client.Views
 		{
 			MobileStyle styleInit = null;
 			var theObject = _mh.Application.GetObject(MobileSystemObjectName.Tab);
-			var viewTab = theObject?.GetView(MobileObjectViewType.Default);
+			var viewTab = theObject?.GetView(MobileObjectViewType.View);
 			if (viewTab != null)
 			{
 				if (defaultStyleName == "TabHeader")

@@ -735,7 +735,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
                 // A workflow partial view opens in edit mode when the cell is editable.
                 if (vipv.ViewType == MobileObjectViewType.WORKFLOW && !isReadOnly)
                 {
-                    viewType = MobileObjectViewType.EDIT;
+                    viewType = MobileObjectViewType.Edit;
                 }
                 child = DynamicView.Section.BuildPartialView(vipv, di, vs, false, viewType);
             }
