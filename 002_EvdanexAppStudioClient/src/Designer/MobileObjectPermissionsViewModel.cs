@@ -30,9 +30,9 @@ namespace Evdanex.AppStudio.Client.Designer
         /// <summary>The row header (the role or the object).</summary>
         public string Name { get; }
 
-        /// <summary>Index of the object's available permission, or -1 when the object does not offer it.</summary>
+        /// <summary>Index of the object's available permission (named for the object, as a menu item's, or for none), or -1 when the object does not offer it.</summary>
         public int GetPermissionIdx(MobilePermissionName name, string specialName = null)
-            => _obj.AvailablePermissions.FindIndex(p => p.IsMatch(name, specialName));
+            => _obj.AvailablePermissions.FindIndex(p => p.IsMatch(name, specialName) || p.IsMatch(name, specialName, _obj.Name));
 
         /// <summary>Names of the object's special permissions.</summary>
         public IEnumerable<string> GetSpecialPermissions()
