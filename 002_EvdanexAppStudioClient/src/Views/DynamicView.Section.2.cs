@@ -141,7 +141,7 @@ namespace Evdanex.AppStudio.Client.Views
                         vbfg.BuildDesignGrid(gGrid, gridManipulation, rows.Count, columns.Count, elements, out toolbar, _viewSettings);
 
                         if (toolbar != null)
-                            _gSectionToolbar?.Children.Add(toolbar);
+                            (_gSectionToolbar = new Layouts.SmartGrid()).Children.Add(toolbar);
 
                         foreach (var element in elements)
                             gGrid.Children.Add(element);
@@ -171,7 +171,9 @@ namespace Evdanex.AppStudio.Client.Views
                     // pushes a value to this subject.
                     _whenLayoutCalculated.OnNext(layoutSettings);
 
-                    return gGrid;
+                    // In design view the designer's toolbar (the ruler toggle and the add box)
+                    // stands above the grid.
+                    return _gSectionToolbar == null ? gGrid : new StackLayout { Spacing = 0, Children = { _gSectionToolbar, gGrid } };
                 }
                 else
                 {
