@@ -135,6 +135,8 @@ namespace Evdanex.AppStudio.Client.Designer
 						// never holds the stale view alongside the new one.
 						mobileBorder.Content = null;
 						Border tbReload = mobileBorder;
+						// The preview toggle flips the outer designer's IsPreview; the inner one draws.
+						lviewDesigner.IsPreview = viewDesigner.IsPreview;
 						View vReload = await lviewDesigner.InitializeVisualAsync();
 						tbReload.Content = vReload;
 
