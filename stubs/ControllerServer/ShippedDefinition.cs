@@ -82,16 +82,16 @@ namespace Evdanex.AppStudio.ControllerServer
             customer.Views.Add(view);
             // A list row shows the key, laid out as the designer lays out a new list view; a new
             // or edited record shows every property.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.List));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.New));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Edit));
+            customer.CreateDefaultView(MobileObjectViewType.List);
+            customer.CreateDefaultView(MobileObjectViewType.New);
+            customer.CreateDefaultView(MobileObjectViewType.Edit);
             // Printing writes a record's form view, a list's rows through their list item view,
             // and a workflow's Report "Print" the print view.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
+            customer.CreateDefaultView(MobileObjectViewType.Form);
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.List));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
             // An order's Customer reference is written through the customer's reference view.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Reference));
+            customer.CreateDefaultView(MobileObjectViewType.Reference);
             // The list page's search finds customers by name or city; a second list view orders
             // them by city and shows those with a city.
             customer.QuickFindPropertyNames = new List<string> { "Name", "City" };
@@ -149,10 +149,10 @@ namespace Evdanex.AppStudio.ControllerServer
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Customer", 1, 0));
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Amount", 0, 1));
             order.Views.Add(orderView);
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.List));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
+            order.CreateDefaultView(MobileObjectViewType.List);
+            order.CreateDefaultView(MobileObjectViewType.New);
+            order.CreateDefaultView(MobileObjectViewType.Edit);
+            order.CreateDefaultView(MobileObjectViewType.Form);
             order.Views.Add(FieldsView(order, MobileObjectViewType.List));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
 
@@ -177,9 +177,9 @@ namespace Evdanex.AppStudio.ControllerServer
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Start", 0, 1));
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("End", 0, 2));
             delivery.Views.Add(deliveryView);
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.List));
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.New));
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.Edit));
+            delivery.CreateDefaultView(MobileObjectViewType.List);
+            delivery.CreateDefaultView(MobileObjectViewType.New);
+            delivery.CreateDefaultView(MobileObjectViewType.Edit);
 
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject
@@ -203,7 +203,7 @@ namespace Evdanex.AppStudio.ControllerServer
             var navigator = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Navigator), SystemName = MobileSystemObjectName.Navigator, IsVirtual = true };
             foreach (var name in new[] { "Name", "ShortName", "Description", "ImageName" })
                 navigator.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
-            navigator.Views.Add(navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide));
+            navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide);
 
             var app = new MobileApplication
             {
@@ -255,7 +255,7 @@ namespace Evdanex.AppStudio.ControllerServer
         /// </summary>
         private static MobileObjectView FieldsView(MobileObject mo, MobileObjectViewType type)
         {
-            var view = mo.CreateDefaultView(type);
+            var view = mo.GetNewView(type);
             for (var i = 0; i < mo.Properties.Count; i++)
                 view.ViewTabs[0].ViewSections[0].ViewItems.Add(Field(mo.Properties[i].Name, i, 0));
             return view;

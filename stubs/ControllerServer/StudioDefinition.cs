@@ -168,7 +168,7 @@ namespace Evdanex.AppStudio.ControllerServer
                     view.CreateAndAddDefaultViewTab("=" + panel).ViewSections[0].ViewItems.Add(new ViewItemPartialView { ViewName = panel, IsDesigner = true });
                 mo.Views.Add(view);
             }
-            mo.Views.Add(mo.CreateDefaultView(MobileObjectViewType.List));
+            mo.CreateDefaultView(MobileObjectViewType.List);
             return mo;
         }
 

@@ -81,7 +81,7 @@ namespace Evdanex.AppStudio.ControllerServer
             foreach (var p in application.Properties.Take(4))
                 appView.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(p.Name, 0, appView.ViewTabs[0].ViewSections[0].ViewItems.Count));
             application.Views.Add(appView);
-            application.Views.Add(application.CreateDefaultView(MobileObjectViewType.List));
+            application.CreateDefaultView(MobileObjectViewType.List);
             var image = new MobileObject
             {
                 Name = "Image",

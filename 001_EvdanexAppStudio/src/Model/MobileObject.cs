@@ -277,12 +277,17 @@ namespace Evdanex.AppStudio.Model
 		/// </summary>
 		public MobileObjectView GetNewView(MobileObjectViewType type)
 		{
-			return CreateDefaultView(type);
+			var view = new MobileObjectView { ViewType = type };
+			view.SetDefaultView(this);
+			return view;
 		}
 
+		/// <summary>
+		/// Adds a view of the type and name with the default layout for this object.
+		/// </summary>
 		public MobileObjectView CreateDefaultView(MobileObjectViewType type, string name = null)
 		{
-			var view = new MobileObjectView { ViewType = type, Name = name };
+			var view = AddView(type, name);
 			view.SetDefaultView(this);
 			return view;
 		}
