@@ -129,6 +129,72 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AMenuItemAddedToAnObjectIsGrantedInItsPermissionsPanel()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var objects = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
+                var customer = objects.Single(o => o.DataContext is MobileObject { Name: "Customer" });
+                Task<View> Panel(string name) => HeadlessPlatform.InvokeAsync(() => new ViewDesigner(ds.MobileHost).BuildViewAsync(customer, name, MobileObjectViewType.View)).Unwrap();
+                // The menu box adds the item named in its name box.
+                var menu = await Panel("Menu");
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    Descendants(menu).OfType<Entry>().First().Text = "Ship";
+                    Descendants(menu).OfType<Client.Views.MobileButton>().First().Command.Execute(null);
+                });
+                // The permissions panel offers its permission per role; checking it grants it.
+                var permissions = await Panel(nameof(MobileObject.Permissions));
+                var ship = await Phone.WaitForAsync(() => Descendants(permissions).OfType<Client.Views.CheckBox>().SingleOrDefault(c => c.Text == "Ship"));
+                await HeadlessPlatform.InvokeAsync(() => ship.IsChecked = true);
+                Assert.Contains(ds.DesignedApplication.Roles.Single().Permissions, p => p.ObjectName == "Customer" && p.SpecialName == "Ship");
+            });
+        }
+
+        [Fact]
+        public async Task TheSectionsAddBoxAddsANewPropertyToTheDesignedView()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var home = ds.DesignedApplication.GetObject(MobileSystemObjectName.HomePage);
+                await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, home.GetView(MobileObjectViewType.View), home.Name);
+                // The designer's toolbar stands above the section's grid; its add box asks for the
+                // name of a new property (the home page has none to offer).
+                var box = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Designer.Views.ViewItemDesignBox>().FirstOrDefault());
+                await HeadlessPlatform.InvokeAsync(() => Descendants(box).OfType<Client.Views.MobileButton>().First().Command.Execute(null));
+                var dialog = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Layout<View>>()
+                    .FirstOrDefault(l => l.Children.FirstOrDefault() is Label h && h.Text == ds.MobileHost.Translator["Dialog.NewProperty"] && l.Children.OfType<Entry>().Any()));
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    dialog.Children.OfType<Entry>().First().Text = "Motto";
+                    Descendants(dialog).OfType<Client.Views.MobileButton>().First().Command.Execute(null);
+                });
+                await Phone.WaitForAsync(() => home.GetView(MobileObjectViewType.View).GetAllViewItems().OfType<ViewItemData>().FirstOrDefault(i => i.PropertyName == "Motto"));
+                Assert.NotNull(home.GetProperty("Motto", false));
+            });
+        }
+
+        [Fact]
+        public async Task TileAndGridStylesCreatedByTheDesignerAreViewsOfferedToTheNavigationPath()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var app = ds.DesignedApplication;
+                // As an item's style box does: the tile object's record, resp. the record of the
+                // path's final object, runs the create command; it opens the new view's record.
+                foreach (var (obj, command, name) in new[] { (app.GetObject(MobileSystemObjectName.Navigator), "CreateTileStyle", "User.Red"), (app.GetObject("Order"), "CreateGridStyle", "Compact") })
+                {
+                    var di = await obj.CreateDataItemAsync(false, ds.DesignedHost);
+                    await HeadlessPlatform.InvokeAsync(() => di.Command[command].Execute(name));
+                    await Phone.WaitForAsync(() => (PageState.Current as Client.Pages.DataItemPage.DataItemPageState)?.DataItem?.DataContext is MobileObjectView v && v.Name == name ? v : null);
+                }
+                var styles = new ViewItemNavigationPath { PathName = "Orders" }.GetAvailableStyles(app, app.GetObject("Customer"), false);
+                Assert.Contains("Tile:User.Red", styles);
+                Assert.Contains("Grid:Compact", styles);
+            });
+        }
+
+        [Fact]
         public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
         {
             var export = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".zip");
