@@ -75,23 +75,23 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
             };
             // A record page (DataItemPage) shows the record's summary view.
-            var view = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var view = new MobileObjectView { ViewType = MobileObjectViewType.View };
             var tab = view.CreateAndAddDefaultViewTab("Tab.Main");
             tab.ViewSections[0].ViewItems.Add(Field("Name", 0, 0));
             tab.ViewSections[0].ViewItems.Add(Field("City", 1, 0));
             customer.Views.Add(view);
             // A list row shows the key, laid out as the designer lays out a new list view; a new
             // or edited record shows every property.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.List));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.New));
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Edit));
+            customer.CreateDefaultView(MobileObjectViewType.List);
+            customer.CreateDefaultView(MobileObjectViewType.New);
+            customer.CreateDefaultView(MobileObjectViewType.Edit);
             // Printing writes a record's form view, a list's rows through their list item view,
             // and a workflow's Report "Print" the print view.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Form));
-            customer.Views.Add(FieldsView(customer, MobileObjectViewType.ListItem));
+            customer.CreateDefaultView(MobileObjectViewType.Form);
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.List));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
             // An order's Customer reference is written through the customer's reference view.
-            customer.Views.Add(customer.CreateDefaultView(MobileObjectViewType.Reference));
+            customer.CreateDefaultView(MobileObjectViewType.Reference);
             // The list page's search finds customers by name or city; a second list view orders
             // them by city and shows those with a city.
             customer.QuickFindPropertyNames = new List<string> { "Name", "City" };
@@ -143,17 +143,17 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Order" } } },
             };
-            var orderView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var orderView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             orderView.SetDefaultView(order, false);
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Customer", 1, 0));
             orderView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Amount", 0, 1));
             order.Views.Add(orderView);
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.List));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.New));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Edit));
-            order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
-            order.Views.Add(FieldsView(order, MobileObjectViewType.ListItem));
+            order.CreateDefaultView(MobileObjectViewType.List);
+            order.CreateDefaultView(MobileObjectViewType.New);
+            order.CreateDefaultView(MobileObjectViewType.Edit);
+            order.CreateDefaultView(MobileObjectViewType.Form);
+            order.Views.Add(FieldsView(order, MobileObjectViewType.List));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
 
             // The deliveries of orders: a schedule binding on their start and end shows their
@@ -171,15 +171,15 @@ namespace Evdanex.AppStudio.ControllerServer
                 ScheduleBindings = { new ScheduleBinding { Id = ScheduleBinding.DefaultId, StartTime = "Start", EndTime = "End" } },
                 ListViews = { new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Delivery" } } },
             };
-            var deliveryView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var deliveryView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             deliveryView.SetDefaultView(delivery, false);
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Number", 0, 0));
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("Start", 0, 1));
             deliveryView.ViewTabs[0].ViewSections[0].ViewItems.Add(Field("End", 0, 2));
             delivery.Views.Add(deliveryView);
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.List));
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.New));
-            delivery.Views.Add(delivery.CreateDefaultView(MobileObjectViewType.Edit));
+            delivery.CreateDefaultView(MobileObjectViewType.List);
+            delivery.CreateDefaultView(MobileObjectViewType.New);
+            delivery.CreateDefaultView(MobileObjectViewType.Edit);
 
             // The home page the application opens on: a button to the list of each object.
             var home = new MobileObject
@@ -188,7 +188,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 SystemName = MobileSystemObjectName.HomePage,
                 IsVirtual = true,
             };
-            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.SummaryView };
+            var homeView = new MobileObjectView { ViewType = MobileObjectViewType.View };
             homeView.SetDefaultView(home, false);
             var homeSection = homeView.ViewTabs[0].ViewSections[0];
             homeSection.ViewItems.Add(new ViewItemNavigation { ObjectName = "Customer", ViewHints = { new GridLayoutHint { Column = 0, Row = 0 } } });
@@ -203,7 +203,7 @@ namespace Evdanex.AppStudio.ControllerServer
             var navigator = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Navigator), SystemName = MobileSystemObjectName.Navigator, IsVirtual = true };
             foreach (var name in new[] { "Name", "ShortName", "Description", "ImageName" })
                 navigator.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
-            navigator.Views.Add(navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide));
+            navigator.CreateDefaultView(MobileObjectViewType.Tile, MobileObjectView.DefaultView_Tile_App_Wide);
 
             var app = new MobileApplication
             {
@@ -255,7 +255,7 @@ namespace Evdanex.AppStudio.ControllerServer
         /// </summary>
         private static MobileObjectView FieldsView(MobileObject mo, MobileObjectViewType type)
         {
-            var view = mo.CreateDefaultView(type);
+            var view = mo.GetNewView(type);
             for (var i = 0; i < mo.Properties.Count; i++)
                 view.ViewTabs[0].ViewSections[0].ViewItems.Add(Field(mo.Properties[i].Name, i, 0));
             return view;
