@@ -119,6 +119,11 @@ namespace Evdanex.AppStudio.ControllerServer
                 Join = new MobileJoin { LeftObjectName = "Customer", RightObjectName = "Order", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "Customer" } } },
             };
             tab.ViewSections[0].ViewItems.Add(new ViewItemNavigationPath { PathName = "Orders", ViewHints = { new GridLayoutHint { Column = 0, Row = 1 } } });
+            // A list shows its selected record in the header view; the list's order panel offers
+            // the filter properties; a customer needs its name.
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.Header));
+            customer.MakeFilterProperties();
+            customer.GetProperty("Name").IsRequired = true;
 
             var order = new MobileObject
             {
@@ -155,6 +160,9 @@ namespace Evdanex.AppStudio.ControllerServer
             order.Views.Add(order.CreateDefaultView(MobileObjectViewType.Form));
             order.Views.Add(FieldsView(order, MobileObjectViewType.ListItem));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
+            order.Views.Add(FieldsView(order, MobileObjectViewType.Header));
+            order.MakeFilterProperties("Number");
+            order.MakeFilterProperties("Amount");
 
             // The deliveries of orders: a schedule binding on their start and end shows their
             // list as a calendar (ScheduleBox); a list view lets the side menu switch back to a list.
@@ -234,6 +242,11 @@ namespace Evdanex.AppStudio.ControllerServer
                 role.Permissions.Add(new MobilePermission { ObjectName = delivery.Name, Name = permission });
             foreach (var (tid, text) in new[] { ("Delivery", "Delivery"), ("Start", "Start"), ("End", "End") })
                 en.Items[tid] = text;
+            // The record a lookup page's state travels in (DataBox.LookupData).
+            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
+            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
+                bin.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
+            app.Objects.Add(bin);
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;

@@ -117,6 +117,30 @@ namespace Evdanex.AppStudio.Tests
                 && ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Entry>().Any(e => e.Text == "Graz") ? p : null);
         }
 
+        [Fact]
+        public async Task AnEditedOrdersCustomerLookupOpensItsPageWithBothListViewsAndThePickedCustomerReachesTheStandIn()
+        {
+            var order = (await _service.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Order" })).Single();
+            await order.BeginEditAsync();
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            await qs.SetDataItemAsync(order);
+            var lookup = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, ActionBox>(qs,
+                p => ClientViewsTests.Descendants(p).OfType<ActionBox>().FirstOrDefault(b => b.Command != null && ClientViewsTests.Texts(b).Contains("Alpine Foods")));
+            await HeadlessPlatform.InvokeAsync(() => lookup.Command.Execute(null));
+
+            // Customer has two list views, so the lookup opens its page, which offers both; a tapped row is picked.
+            var row = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p
+                && ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Picker>().Any(v => v.Items.SequenceEqual(new[] { "All", "By city" }))
+                ? ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Baltic Tools")) : null);
+            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+
+            // Back on the order's page, Save writes the picked customer to the stand-in.
+            var save = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p && ClientViewsTests.Texts(p).Contains("Baltic Tools")
+                ? ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => ClientViewsTests.Texts(b).Contains("Save")) : null);
+            await HeadlessPlatform.InvokeAsync(() => save.Command.Execute(null));
+            await WaitForAsync(() => Held("A-1").Values.Values.Contains("Baltic Tools"));
+        }
+
         /// <summary>A lookup that picks a value and commits, as the user would.</summary>
         public class PickingLookup : DispatchProxy
         {
