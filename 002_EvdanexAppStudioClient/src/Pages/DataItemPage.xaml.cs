@@ -475,8 +475,9 @@ namespace Evdanex.AppStudio.Client.Pages
 
                     if (_isDynamicPreview == false)
                     {
-                        // Back while editing cancels the edit and stays on the page.
-                        if (DialogItem?.IsEditing ?? false)
+                        // Back while editing cancels the edit and stays on the page; back on a
+                        // lookup page runs the lookup's cancel, which a workflow's ShowLookup awaits.
+                        if ((DialogItem?.IsEditing ?? false) || _lookupData != null)
                         {
                             await DialogContext.OnCancelAsync().ConfigureAwait(false);
                             return;
