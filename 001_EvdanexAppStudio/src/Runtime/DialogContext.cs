@@ -94,9 +94,6 @@ namespace Evdanex.AppStudio.Runtime
 
             if (CommitAction != null)
             {
-                // A lookup page's commit (DialogUpdate) runs after the picked value is written.
-                if (LookupUpdateTask != null)
-                    await LookupUpdateTask.Invoke().ConfigureAwait(false);
                 await ExecuteActionAsync(DataItem, DialogItem, CommitAction).ConfigureAwait(false);
                 NavigateBackAction();
             }

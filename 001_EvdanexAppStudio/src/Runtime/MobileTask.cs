@@ -311,8 +311,8 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// The commit action of a lookup page: it runs the commit script of the property and, for
-        /// a record that was not being edited, saves the record after it.
+        /// The commit action of a lookup page: it writes the picked value, runs the commit script of
+        /// the property and, for a record that was not being edited, saves the record after it.
         /// </summary>
         public string BuildSystemAction_DialogUpdate(string propertyName, string commitScript, bool isEditing)
         {
@@ -349,6 +349,10 @@ namespace Evdanex.AppStudio.Runtime
                     return null;
                 case SystemActionDialogUpdate:
                     if (di == null) throw MobileException.CreateError("System action without a record: " + name);
+                    // The lookup page's list (diDialog) writes the picked value first.
+                    if (variables.TryGetValue("diDialog", out var lookup) && lookup is IObjectListViewModel list) {
+                        await list.UpdateAsync(di[qs["Property"]]).ConfigureAwait(false);
+                    }
                     var commit = qs["Commit"];
                     if (commit != null) {
                         await di.ExecuteWorkflowAsync(commit, variables).ConfigureAwait(false);
