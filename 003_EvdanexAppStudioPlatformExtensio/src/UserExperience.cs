@@ -24,7 +24,9 @@ namespace Evdanex.AppStudio.Platform.Extensions
             {SystemImage.Add, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.add_white_24dp.png") },
             {SystemImage.Inspect, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.pageview_white_24dp.png") },
             {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_white_24dp.png") },
-            {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_white_24dp.png") }
+            {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_white_24dp.png") },
+            {SystemImage.MeasureStepFront, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_upward_white_24dp.png") },
+            {SystemImage.MeasureStepBack, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_downward_white_24dp.png") }
         };
         /// <summary>
         /// Entries mirror StaticImages key for key and differ only in the icon file's colour. Add
@@ -38,7 +40,9 @@ namespace Evdanex.AppStudio.Platform.Extensions
             {SystemImage.Add, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.add_black_24dp.png") },
             {SystemImage.Inspect, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.pageview_black_24dp.png") },
             {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_black_24dp.png") },
-            {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_black_24dp.png") }
+            {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_black_24dp.png") },
+            {SystemImage.MeasureStepFront, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_upward_black_24dp.png") },
+            {SystemImage.MeasureStepBack, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_downward_black_24dp.png") }
         };
     }
 }
