@@ -85,10 +85,9 @@ namespace Evdanex.AppStudio.ControllerServer
             customer.CreateDefaultView(MobileObjectViewType.List);
             customer.CreateDefaultView(MobileObjectViewType.New);
             customer.CreateDefaultView(MobileObjectViewType.Edit);
-            // Printing writes a record's form view, a list's rows through their list item view,
-            // and a workflow's Report "Print" the print view.
+            // Printing writes a record's form view, a list's rows through their list view, and a
+            // workflow's Report "Print" the print view.
             customer.CreateDefaultView(MobileObjectViewType.Form);
-            customer.Views.Add(FieldsView(customer, MobileObjectViewType.List));
             customer.Views.Add(FieldsView(customer, MobileObjectViewType.Print));
             // An order's Customer reference is written through the customer's reference view.
             customer.CreateDefaultView(MobileObjectViewType.Reference);
@@ -119,6 +118,11 @@ namespace Evdanex.AppStudio.ControllerServer
                 Join = new MobileJoin { LeftObjectName = "Customer", RightObjectName = "Order", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "Customer" } } },
             };
             tab.ViewSections[0].ViewItems.Add(new ViewItemNavigationPath { PathName = "Orders", ViewHints = { new GridLayoutHint { Column = 0, Row = 1 } } });
+            // A list shows its selected record in the header view; the list's order panel offers
+            // the filter properties; a customer needs its name.
+            customer.Views.Add(FieldsView(customer, MobileObjectViewType.Header));
+            customer.MakeFilterProperties();
+            customer.GetProperty("Name").IsRequired = true;
 
             var order = new MobileObject
             {
@@ -153,8 +157,10 @@ namespace Evdanex.AppStudio.ControllerServer
             order.CreateDefaultView(MobileObjectViewType.New);
             order.CreateDefaultView(MobileObjectViewType.Edit);
             order.CreateDefaultView(MobileObjectViewType.Form);
-            order.Views.Add(FieldsView(order, MobileObjectViewType.List));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
+            order.Views.Add(FieldsView(order, MobileObjectViewType.Header));
+            order.MakeFilterProperties("Number");
+            order.MakeFilterProperties("Amount");
 
             // The deliveries of orders: a schedule binding on their start and end shows their
             // list as a calendar (ScheduleBox); a list view lets the side menu switch back to a list.
@@ -234,6 +240,11 @@ namespace Evdanex.AppStudio.ControllerServer
                 role.Permissions.Add(new MobilePermission { ObjectName = delivery.Name, Name = permission });
             foreach (var (tid, text) in new[] { ("Delivery", "Delivery"), ("Start", "Start"), ("End", "End") })
                 en.Items[tid] = text;
+            // The record a lookup page's state travels in (DataBox.LookupData).
+            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
+            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
+                bin.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
+            app.Objects.Add(bin);
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;
