@@ -365,8 +365,9 @@ namespace Evdanex.AppStudio.ControllerServer
         /// <summary>
         /// Applies the client's package (LocalCache.Synchronize): per entry the client version
         /// (-1 = delete) and the record; new records get a server id, kept in the id map of the
-        /// client database. The reply carries per record the new version, and as
-        /// RefreshedObjects the asked-for records and what others changed since.
+        /// client database. The reply carries per record the new version (or, for a change
+        /// based on an old version, a RefreshRequired assertion), and as RefreshedObjects the
+        /// asked-for and refused records and what others changed since.
         /// </summary>
         private async Task<WorkerSynchronizeResponse> SynchronizeAsync(WorkerSynchronizeRequest req)
         {
@@ -389,7 +390,7 @@ namespace Evdanex.AppStudio.ControllerServer
                         }
 
                 var refreshed = new List<(ServerRecord Record, int Id)>();
-                foreach (var id in req.RefreshIds ?? new int[0])
+                foreach (var id in (req.RefreshIds ?? new int[0]).Concat(results.Where(x => x.Exception?.Assertion == AssertionErrorType.RefreshRequired).Select(x => x.ItemId)))
                     if (_store.Records.TryGetValue(db.ToServerId(id), out var r))
                         refreshed.Add((r, id));
                 refreshed.AddRange(ChangesSince(db).Where(c => !refreshed.Any(x => x.Id == c.Id)));
@@ -423,6 +424,8 @@ namespace Evdanex.AppStudio.ControllerServer
                 }
                 else if (!_store.Records.TryGetValue(db.ToServerId(upload.Id), out r) || r.IsDeleted)
                     throw MobileException.CreateAssertionError(AssertionErrorType.NotFound, "Record not found: " + upload.Id);
+                else if (upload.Version != 0 && upload.Version < r.Version)
+                    throw MobileException.CreateAssertionError(AssertionErrorType.RefreshRequired, "Record changed on the server: " + upload.Id);
 
                 if (clientVersion == -1)
                     r.IsDeleted = true;

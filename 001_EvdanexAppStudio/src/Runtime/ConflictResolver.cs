@@ -85,7 +85,8 @@ namespace Evdanex.AppStudio.Runtime
                     } finally {
                         lc.DatabaseSynchronizer._cicLock.Release();
                     }
-                    var known = lc.DelayedImportCache.GetKnownVersions().ToDictionary(v => v.ItemId, v => v.ItemVersion);
+                    // Several versions may wait under one id; the newest counts.
+                    var known = lc.DelayedImportCache.GetKnownVersions().GroupBy(v => v.ItemId).ToDictionary(g => g.Key, g => g.Max(v => v.ItemVersion));
                     foreach (var ci in changes) {
                         if (known.TryGetValue(ci.DataItemInfo.Id, out var serverVersion) && serverVersion > ci.DataItemInfo.Version)
                             await ((IDataCache)lc).AssertItemNotChangedAsync(ci.DataItemInfo.Id).ConfigureAwait(false);
@@ -128,7 +129,9 @@ namespace Evdanex.AppStudio.Runtime
             using (var ms = new MemoryStream(wi.Data, false))
             using (var zin = await BinarySerializer.GetDeflateDecompressStreamAsync(ms).ConfigureAwait(false))
             using (var br = new BinarySerializer.StructBinaryReader(zin)) {
-                return await DataItem.ReadFromAsync(br, lc.Metadata).ConfigureAwait(false);
+                var di = await DataItem.ReadFromAsync(br, lc.Metadata).ConfigureAwait(false);
+                di.MobileHost = lc.MobileHost;
+                return di;
             }
         }
 

@@ -473,6 +473,7 @@ namespace Evdanex.AppStudio.Client.Views
                             switch (di.AggregatedSynchronizationState)
                             {
                                 case SynchronizationState.Error:
+                                case SynchronizationState.RefreshRequired:
                                 case SynchronizationState.Collision:
                                 case SynchronizationState.Warning:
                                     _showSyncError = true;

@@ -69,6 +69,7 @@ namespace Evdanex.AppStudio.Client.Views {
 						await OnDataItemErrorAsync(di).ConfigureAwait(false);
 						break;
 					}
+					case SynchronizationState.RefreshRequired:
 					case SynchronizationState.BlockedError: {
 						if (autoOnError) return;
 						await OnDataItemRefreshAsync(di, fePlacement).ConfigureAwait(false);
