@@ -10,6 +10,7 @@ using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Data;
 using Evdanex.AppStudio.Runtime.Serialization;
+using Evdanex.AppStudio.Security;
 
 namespace Evdanex.AppStudio.ControllerServer
 {
@@ -112,10 +113,23 @@ namespace Evdanex.AppStudio.ControllerServer
                 throw MobileException.CreateError("Unsupported application target: " + gar.Target);
             AssertLoggedOn();
             // The definition is pushed on a channel of the server (ApplicationInfo, then the
-            // application) before the request itself is answered.
+            // application) before the request itself is answered. It goes out for the user: its
+            // Users hold that user with the roles, which the device reads when it starts offline.
             if (isNewer)
+            {
+                var execute = DataCryptor.CloneUsingSerialization(app);
+                execute.Users = new List<MobileUser> { ToMobileUser(_user) };
                 using (var ch = _connection.CreateChannel())
-                    await ch.InvokeAsync<object>(app, wsr.CancellationToken).ConfigureAwait(false);
+                    await ch.InvokeAsync<object>(execute, wsr.CancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        private static MobileUser ToMobileUser(ServerUser user)
+        {
+            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, AllowOfflineMode = true };
+            foreach (var roleName in user.Roles ?? new string[0])
+                mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
+            return mobileUser;
         }
 
         private LogOnResponse LogOn(LogOnRequest lor)
@@ -132,12 +146,9 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             _user = user;
             _database = null;
-            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, AllowOfflineMode = true };
-            foreach (var roleName in user.Roles ?? new string[0])
-                mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
             return new LogOnResponse
             {
-                User = mobileUser,
+                User = ToMobileUser(user),
                 ApplicationVersion = _store.Application.Version,
                 ModifiedDate = DateTime.UtcNow,
             };

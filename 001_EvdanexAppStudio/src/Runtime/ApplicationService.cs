@@ -132,17 +132,18 @@ namespace Evdanex.AppStudio.Runtime
             }
             if (service.HasLocalCache) {
                 await service.LocalCache.InitAsync().ConfigureAwait(false);
-                // Online, the connection logs on again with the saved credentials and tells the
-                // server the database state once connected; until then data-cache reads wait.
-                if (connection != null && service.IsOnline) {
-                    SmartDispatcher.RunDetachedTask(async () => {
+                // Online (at once, or once switched online), the connection logs on again with the
+                // saved credentials and tells the server the database state once connected; until
+                // then data-cache reads wait.
+                if (connection != null) {
+                    service.WhenIsOnlineChanged.Where(online => online).Take(1).Subscribe(_ => SmartDispatcher.RunDetachedTask(async () => {
                         try {
                             await connection.InitDataCacheAsync().ConfigureAwait(false);
                         }
                         catch (Exception ex) {
                             service.MobileHost.Task.ShowException(ex);
                         }
-                    });
+                    }));
                 }
             }
             service.StartNotifications(false);

@@ -361,7 +361,9 @@ namespace Evdanex.AppStudio.Runtime
 
 		/// <summary>
 		/// A record read by a command query of the local database: the columns become values of a
-		/// record of the command's object (or of a record of name/value pairs).
+		/// record of the command's object (or of a record of name/value pairs). A row of the
+		/// database's own items (Id and ObjectId, as the local changes list them) is the stored
+		/// record itself.
 		/// </summary>
 		public static async Task<DataItem> CreateAsync(DbDataReader reader, MobileHost mh)
 		{
@@ -371,6 +373,8 @@ namespace Evdanex.AppStudio.Runtime
 				var name = reader.GetName(i);
 				if (string.Equals(name, "ObjectName", StringComparison.OrdinalIgnoreCase) && !reader.IsDBNull(i))
 					di.ObjectName = reader.GetString(i);
+				if (string.Equals(name, "ObjectId", StringComparison.OrdinalIgnoreCase))
+					return await mh.ApplicationService.LocalCache.GetDataItemAsync(Convert.ToInt32(reader["Id"]), false).ConfigureAwait(false);
 			}
 			for (var i = 0; i < reader.FieldCount; i++)
 			{
