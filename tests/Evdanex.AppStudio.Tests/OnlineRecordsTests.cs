@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Client.Pages;
+using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.ControllerServer;
 using Evdanex.AppStudio.Extensions;
@@ -50,9 +51,9 @@ namespace Evdanex.AppStudio.Tests
         }
 
         /// <summary>A customer as a list reads it online (through its data context).</summary>
-        private async Task<DataItem> ReadOnlineAsync(string name)
+        private async Task<DataItem> ReadOnlineAsync(string name, ApplicationService service = null)
         {
-            using var gdc = await _service.MobileHost.Data.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } });
+            using var gdc = await (service ?? _service).MobileHost.Data.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } });
             for (var i = 0; i < gdc.Count; i++)
                 if (await gdc.GetItemAsync(i) is DataItem di && await di.GetStringAsync("Name") == name)
                     return di;
@@ -66,6 +67,73 @@ namespace Evdanex.AppStudio.Tests
             for (var i = 0; i < 600 && !done(); i++)
                 await Task.Delay(50);
             Assert.True(done());
+        }
+
+        private static async Task EditAsync(DataItem di, string name, string value)
+        {
+            await di.BeginEditAsync();
+            await di.SetValueAsync(name, value);
+            await di.EndEditAsync();
+        }
+
+        [Fact]
+        public async Task AChangeBasedOnAnOldVersionIsAConflictThatUploadSettlesAndChangesOfOtherFieldsMerge()
+        {
+            // A second device: demo through another address of the stand-in, with its own local database.
+            var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
+            try
+            {
+                var mine = await ReadOnlineAsync("Baltic Tools");
+                var theirs = await ReadOnlineAsync("Baltic Tools", other);
+                await EditAsync(theirs, "City", "Vilnius");
+                await WaitForAsync(() => Held("Vilnius") != null);
+
+                // The same field changed here on the old version: the stand-in refuses it, and the
+                // record shows the conflict with the server's copy; Upload keeps the change here.
+                await EditAsync(mine, "City", "Tallinn");
+                await WaitForAsync(() => mine.SynchronizationState == SynchronizationState.RefreshRequired);
+                var resolver = _service.ConflictResolver;
+                var server = await resolver.GetConflictedServerDataItemAsync(mine, true);
+                Assert.Equal("Vilnius", await server.GetStringAsync("City"));
+                Assert.False(await resolver.TryAutomaticMergeAsync(mine, server));
+                resolver.ResolvePush(mine);
+                await WaitForAsync(() => Held("Tallinn") != null);
+
+                // Another field changed there on its now old version merges with the server's.
+                await EditAsync(theirs, "Name", "Baltic Tools Ltd");
+                await WaitForAsync(() => Held("Baltic Tools Ltd")?.Values.Values.Contains("Tallinn") == true);
+            }
+            finally
+            {
+                other.Connection.StopConnectionMonitor();
+            }
+        }
+
+        [Fact]
+        public async Task ChangesMadeOfflineOutliveARestartAndGoOutOnceSwitchedOnline()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            _service.SetIsOnline(false, "Manual");
+            await EditAsync(di, "City", "Tallinn");
+            await _service.DisposeAsync();
+
+            // The next start opens the home page offline, with its buttons.
+            var controller = _server.Urls.First() + "/";
+            await ClientViewsTests.Phone.StartAsync();
+            PageState.NavigateToUri($"evdanex-app-studio://home/?controller={controller}&appId={ShippedDefinition.ApplicationId}&username={ShippedDefinition.UserName}");
+            await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p
+                && ClientViewsTests.Descendants(p).OfType<MobileButton>().Any(b => b.Text == "Customer") ? p : null);
+            var qs = QueryString.Create().SetApplicationService(new Uri(controller), ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            _service = await ApplicationService.FromPageStateAsync(qs, null, true, false, "test");
+            Assert.False(_service.IsOnline);
+
+            // The local changes list the record.
+            await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.SetValue("Name", "System.LocalChange"),
+                p => ClientViewsTests.Descendants(p).OfType<DynamicView>().Any(v => (v.BindingContext as DataItem)?.Id == di.Id) ? p : null);
+
+            // Switched online, it logs on again and sends the change.
+            _service.SetIsOnline(true, "Manual");
+            await WaitForAsync(() => Held("Tallinn") != null);
         }
 
         [Fact]

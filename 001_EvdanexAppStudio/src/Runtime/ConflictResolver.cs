@@ -189,6 +189,9 @@ namespace Evdanex.AppStudio.Runtime
             di.Version = serverItem.Version;
             lc.DelayedImportCache.Remove(di.Id);
             await ds.RefreshSynchronizationStateAsync(di).ConfigureAwait(false);
+            // The merged change goes out as a saved one does.
+            if (_service.IsOnline)
+                di.Synchronize();
             return true;
         }
 
