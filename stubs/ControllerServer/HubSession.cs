@@ -10,6 +10,7 @@ using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
 using Evdanex.AppStudio.Runtime.Data;
 using Evdanex.AppStudio.Runtime.Serialization;
+using Evdanex.AppStudio.Security;
 
 namespace Evdanex.AppStudio.ControllerServer
 {
@@ -112,10 +113,23 @@ namespace Evdanex.AppStudio.ControllerServer
                 throw MobileException.CreateError("Unsupported application target: " + gar.Target);
             AssertLoggedOn();
             // The definition is pushed on a channel of the server (ApplicationInfo, then the
-            // application) before the request itself is answered.
+            // application) before the request itself is answered. It goes out for the user: its
+            // Users hold that user with the roles, which the device reads when it starts offline.
             if (isNewer)
+            {
+                var execute = DataCryptor.CloneUsingSerialization(app);
+                execute.Users = new List<MobileUser> { ToMobileUser(_user) };
                 using (var ch = _connection.CreateChannel())
-                    await ch.InvokeAsync<object>(app, wsr.CancellationToken).ConfigureAwait(false);
+                    await ch.InvokeAsync<object>(execute, wsr.CancellationToken).ConfigureAwait(false);
+            }
+        }
+
+        private static MobileUser ToMobileUser(ServerUser user)
+        {
+            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, ExternalName = user.ExternalName, AllowOfflineMode = true };
+            foreach (var roleName in user.Roles ?? new string[0])
+                mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
+            return mobileUser;
         }
 
         private LogOnResponse LogOn(LogOnRequest lor)
@@ -132,12 +146,9 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             _user = user;
             _database = null;
-            var mobileUser = new MobileUser { Name = user.Name, FullName = user.FullName, ExternalName = user.ExternalName, AllowOfflineMode = true };
-            foreach (var roleName in user.Roles ?? new string[0])
-                mobileUser.Roles.Add(new MobileUserRoleInGroup { RoleName = roleName });
             return new LogOnResponse
             {
-                User = mobileUser,
+                User = ToMobileUser(user),
                 ApplicationVersion = _store.Application.Version,
                 ModifiedDate = DateTime.UtcNow,
             };
@@ -365,8 +376,9 @@ namespace Evdanex.AppStudio.ControllerServer
         /// <summary>
         /// Applies the client's package (LocalCache.Synchronize): per entry the client version
         /// (-1 = delete) and the record; new records get a server id, kept in the id map of the
-        /// client database. The reply carries per record the new version, and as
-        /// RefreshedObjects the asked-for records and what others changed since.
+        /// client database. The reply carries per record the new version (or, for a change
+        /// based on an old version, a RefreshRequired assertion), and as RefreshedObjects the
+        /// asked-for and refused records and what others changed since.
         /// </summary>
         private async Task<WorkerSynchronizeResponse> SynchronizeAsync(WorkerSynchronizeRequest req)
         {
@@ -389,7 +401,7 @@ namespace Evdanex.AppStudio.ControllerServer
                         }
 
                 var refreshed = new List<(ServerRecord Record, int Id)>();
-                foreach (var id in req.RefreshIds ?? new int[0])
+                foreach (var id in (req.RefreshIds ?? new int[0]).Concat(results.Where(x => x.Exception?.Assertion == AssertionErrorType.RefreshRequired).Select(x => x.ItemId)))
                     if (_store.Records.TryGetValue(db.ToServerId(id), out var r))
                         refreshed.Add((r, id));
                 refreshed.AddRange(ChangesSince(db).Where(c => !refreshed.Any(x => x.Id == c.Id)));
@@ -423,6 +435,8 @@ namespace Evdanex.AppStudio.ControllerServer
                 }
                 else if (!_store.Records.TryGetValue(db.ToServerId(upload.Id), out r) || r.IsDeleted)
                     throw MobileException.CreateAssertionError(AssertionErrorType.NotFound, "Record not found: " + upload.Id);
+                else if (upload.Version != 0 && upload.Version < r.Version)
+                    throw MobileException.CreateAssertionError(AssertionErrorType.RefreshRequired, "Record changed on the server: " + upload.Id);
 
                 if (clientVersion == -1)
                     r.IsDeleted = true;
