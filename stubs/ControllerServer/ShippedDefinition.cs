@@ -234,6 +234,27 @@ namespace Evdanex.AppStudio.ControllerServer
                 role.Permissions.Add(new MobilePermission { ObjectName = delivery.Name, Name = permission });
             foreach (var (tid, text) in new[] { ("Delivery", "Delivery"), ("Start", "Start"), ("End", "End") })
                 en.Items[tid] = text;
+            // What the designer's panels and commands open: the settings, whose edit views hold a
+            // navigation item's parameters; the log-on object's welcome (New "Welcome") and
+            // re-log-on (Edit) views; the users object with its registration (New) and password
+            // recovery (New "PasswordRecovery") views and the template of a registered user; and
+            // the data source RefreshApplication reads again through the worker, with its stored
+            // credentials.
+            app.Objects.Add(new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.Settings), SystemName = MobileSystemObjectName.Settings, IsVirtual = true });
+            logOn.AddView(MobileObjectViewType.New, new Filter(), "Welcome", null).SetDefaultView(logOn);
+            logOn.AddView(MobileObjectViewType.Edit, null).SetDefaultView(logOn);
+            var user = new MobileObject { Name = MobileObject.GetName(MobileSystemObjectName.User), SystemName = MobileSystemObjectName.User, IsVirtual = true };
+            foreach (var name in new[] { "Name", "FullName", "Email", "Password" })
+                user.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
+            user.GetProperty("Password").TypeInfo = new MobileObjectProperty.TextTypeMetadata { IsSecure = true };
+            user.AddView(MobileObjectViewType.New, null).SetDefaultView(user);
+            user.AddView(MobileObjectViewType.New, "PasswordRecovery").SetDefaultView(user);
+            app.Objects.Add(user);
+            app.UserTemplate = new MobileUser { Name = MobileUser.TemplateUserName, IsTemplate = true, Roles = { new MobileUserRoleInGroup { RoleName = UserRoleName } } };
+            app.DataSource = new DataSource { Id = "Database", WorkerAddress = "demo", AdapterId = "PostgreSQL", ObjectName = StandInWorker.LogOnObjectName };
+            app.DataSource.AddPersistentParameterNames(StandInWorker.DemoCredentials.Keys.ToArray());
+            foreach (var kv in StandInWorker.DemoCredentials)
+                app.DataSource.PersistentParameters.SerializedValues[kv.Key] = kv.Value;
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;

@@ -110,6 +110,19 @@ namespace Evdanex.AppStudio.ControllerServer
             });
             foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
                 objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+            // The application's record also runs RefreshApplication (the data source read again
+            // through the worker) and ImportImagesFromServer, and opens its images; an object's
+            // record lists its properties, each property's record shows its panels.
+            Menu(application, "RefreshApplication", "ImportImagesFromServer");
+            main.Add(new ViewItemNavigation { ObjectName = "MADS:Image", ViewHints = { new GridLayoutHint { Row = main.Count } } });
+            mo.NavigationPaths.Add(new NavigationPath
+            {
+                Name = "Properties",
+                tidDisplayName = "=Properties",
+                Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectProperty", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
+            });
+            foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
+                objectMain.Add(new ViewItemNavigationPath { PathName = "Properties", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
 
             // The shipped user reads the designer's records and runs their commands, and translates.
             var role = new MobileUserRole { Name = UserRoleName };
@@ -121,6 +134,23 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
                 role.Permissions.Add(new MobilePermission { ObjectName = translation.Name, Name = permission });
+            // Adding, changing and deleting the designed application's objects, views and properties:
+            // a record is edited in its new and edit views (its keys and the kind the designer's
+            // converter reads: Type, IsPrimaryKey, IsVirtual, IsPersistent), and DesignerData keeps
+            // a new one by its System.Id meanwhile.
+            foreach (var name in new[] { "MADS:Object", "MADS:ObjectView", "MADS:ObjectProperty" })
+            {
+                var added = app.GetObject(name);
+                foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.Edit })
+                {
+                    var items = added.AddView(type, null).CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;
+                    foreach (var p in added.Properties.Where(p => p.IsPrimaryKey || new[] { "Type", "IsPrimaryKey", "IsVirtual", "IsPersistent" }.Contains(p.Name)))
+                        items.Add(ShippedDefinition.Field(p.Name, 0, items.Count));
+                }
+                added.Properties.Add(P("System.Id", MobileObjectType.Integer));
+                foreach (var permission in new[] { MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
+                    role.Permissions.Add(new MobilePermission { ObjectName = name, Name = permission });
+            }
             app.Roles.Add(role);
             app.Roles.Add(new MobileUserRole { Name = TranslatorRoleName });
             var en = new MessageDictionary();

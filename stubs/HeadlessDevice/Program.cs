@@ -23,7 +23,7 @@ namespace HeadlessDevice
 
 		private const string Help =
 @"Input (one a line):
-  tap TEXT            tap the button, row or dialog button shown with TEXT ([TEXT] on the screen)
+  tap TEXT            tap the button, row or dialog button shown with TEXT ([TEXT] on the screen); TEXT #N the Nth of them
   type FIELD = VALUE  type VALUE into the entry shown as FIELD (its placeholder or the text before it) and press Enter;
                       into a search bar, and search
   pick TITLE = ITEM   pick ITEM in the picker shown as TITLE (its title or the text before it); tap TITLE lists its items
@@ -221,6 +221,11 @@ namespace HeadlessDevice
 
 		private static KeyValuePair<string, T> Find<T>(List<KeyValuePair<string, T>> items, string text, string notFound)
 		{
+			// "TEXT #N" is the Nth of several shown as TEXT.
+			var nth = System.Text.RegularExpressions.Regex.Match(text, @"^(.+) #(\d+)$");
+			if (nth.Success)
+				return items.Where(p => string.Equals(p.Key, nth.Groups[1].Value, StringComparison.OrdinalIgnoreCase)).ElementAtOrDefault(int.Parse(nth.Groups[2].Value) - 1) is var n && n.Key != null
+					? n : throw new ArgumentException($"{notFound} \"{text}\"");
 			var found = items.Where(p => string.Equals(p.Key, text, StringComparison.OrdinalIgnoreCase)).ToList();
 			if (found.Count == 0)
 				found = items.Where(p => p.Key.IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
