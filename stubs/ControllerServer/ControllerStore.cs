@@ -54,6 +54,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public const string RecordsFileName = "records.json";
         /// <summary>The store kept across restarts: records, versions, client databases, last id.</summary>
         public const string StoreFileName = "store.json";
+        /// <summary>The folder of the definition's images, which the studio's ImportImagesFromServer offers.</summary>
+        public const string ImagesFolderName = "images";
 
         public MobileApplication Application { get; private set; }
         public Metadata Metadata { get; private set; }
@@ -100,6 +102,10 @@ namespace Evdanex.AppStudio.ControllerServer
             store.Metadata = new Metadata(store.Application, null);
             foreach (var u in JsonConvert.DeserializeObject<ServerUser[]>(File.ReadAllText(Path.Combine(folder, UsersFileName))))
                 store.Users[u.Name] = u;
+            // The definition's images are kept as files by their path ("images/NAME").
+            if (Directory.Exists(Path.Combine(folder, ImagesFolderName)))
+                foreach (var file in Directory.GetFiles(Path.Combine(folder, ImagesFolderName)))
+                    store.Files[ImagesFolderName + "/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
             var storePath = dataFolder == null ? null : Path.Combine(dataFolder, StoreFileName);
             var recordsPath = Path.Combine(folder, RecordsFileName);
             if (storePath != null && File.Exists(storePath))

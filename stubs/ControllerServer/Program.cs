@@ -1,7 +1,8 @@
 // Stand-in for the platform's controller server, which is not part of this code: hub discovery
 // over HTTP (GET /api/applications/{id}/hubs, read by ApiClient.GetApplicationHubInfoAsync) and
 // the application hub, the multi-channel binary WebSocket of ApplicationHubClient, with log on,
-// the application definition, data reads and synchronisation of records. It uses the core's own
+// the application definition, data reads and synchronisation of records, and the images of a
+// definition folder's images/ (GET /api/applications/{id}/images/{name}). It uses the core's own
 // WebSocketConnection, contracts and BinarySerializer. Its definition folder holds the
 // application file, the users (passwords as hashes) and the records it starts with; records,
 // client databases and the last id given are kept in store.json of the data folder (--data, by
@@ -11,6 +12,7 @@
 //   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
 //   dotnet run --project stubs/ControllerServer -- --write-studio-definition <folder>   (rebuilds the studio's, StudioDefinition/)
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -72,6 +74,23 @@ namespace Evdanex.AppStudio.ControllerServer
                 !stores.ContainsKey(id)
                     ? Results.NotFound()
                     : Results.Json(new[] { new ApplicationHubInfo { Id = "hub", Address = $"ws://{request.Host}/hub" } }));
+
+            // The images of an application's definition (ImportImagesFromServer downloads them by
+            // their Uri); once the server knows its address, each is an Image record with its Uri.
+            app.MapGet("/api/applications/{id:guid}/" + ControllerStore.ImagesFolderName + "/{name}", (Guid id, string name) =>
+                stores.TryGetValue(id, out var s) && s.Files.TryGetValue(ControllerStore.ImagesFolderName + "/" + name, out var bytes)
+                    ? Results.Bytes(bytes, ContentTypeInfo.GetContentTypesFromFileExtension(Path.GetExtension(name)).FirstOrDefault())
+                    : Results.NotFound());
+            app.Lifetime.ApplicationStarted.Register(() =>
+            {
+                foreach (var s in stores.Values.Where(s => s.Application.GetObject("Image", false) != null))
+                    foreach (var path in s.Files.Keys.Where(k => k.StartsWith(ControllerStore.ImagesFolderName + "/")).ToList())
+                        s.AddRecordAsync("Image", new Dictionary<string, string>
+                        {
+                            ["Name"] = Path.GetFileName(path),
+                            ["Uri"] = $"{app.Urls.First().TrimEnd('/')}/api/applications/{s.Application.Id}/{path}",
+                        }).GetAwaiter().GetResult();
+            });
 
             app.Map("/hub", async (HttpContext context) =>
             {

@@ -6,6 +6,7 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Security;
 using Newtonsoft.Json;
+using SkiaSharp;
 
 namespace Evdanex.AppStudio.ControllerServer
 {
@@ -220,6 +221,15 @@ namespace Evdanex.AppStudio.ControllerServer
                 await CreateApplication().SaveAsync(s).ConfigureAwait(false);
             var users = new[] { new ServerUser { Name = ShippedDefinition.UserName, FullName = "Demo User", PasswordHash = Password.ComputeHash(ShippedDefinition.UserPassword), Roles = new[] { UserRoleName, TranslatorRoleName } } };
             File.WriteAllText(Path.Combine(folder, ControllerStore.UsersFileName), JsonConvert.SerializeObject(users, Formatting.Indented));
+            // The images ImportImagesFromServer offers: two plain coloured squares.
+            Directory.CreateDirectory(Path.Combine(folder, ControllerStore.ImagesFolderName));
+            foreach (var (name, color) in new[] { ("Red.png", SKColors.Firebrick), ("Blue.png", SKColors.SteelBlue) })
+                using (var bitmap = new SKBitmap(32, 32))
+                using (var s = File.Create(Path.Combine(folder, ControllerStore.ImagesFolderName, name)))
+                {
+                    bitmap.Erase(color);
+                    bitmap.Encode(s, SKEncodedImageFormat.Png, 100);
+                }
         }
     }
 }
