@@ -1143,7 +1143,7 @@ namespace Evdanex.AppStudio.Client
 													// Objects already in the designed application are
 													// preselected, and every non-system object is
 													// offered.
-													if (DesignerService.Current.DesignedApplication.GetObject(obj.Name) != null)
+													if (DesignerService.Current.DesignedApplication.GetObject(obj.Name, false) != null)
 													{
 														await diObjects.AddReferenceToDataItemAsync(item).ConfigureAwait(false);
 													}
