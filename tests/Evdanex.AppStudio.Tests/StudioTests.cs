@@ -129,6 +129,45 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ANavigationItemsSettingsOpenAndItsParametersViewIsCreated()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var home = ds.DesignedApplication.GetObject(MobileSystemObjectName.HomePage);
+                var view = home.GetView(MobileObjectViewType.SummaryView);
+                await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, view, home.Name);
+                var item = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).FirstOrDefault()?.StartsWith("Customer:") == true));
+                await HeadlessPlatform.InvokeAsync(() => item.Command.Execute(null));
+                // The item's panel shows its parameters, or the message of the exception its build threw.
+                var parameters = ds.MobileHost.Translator["Property.ViewItem.ParameterViewName"];
+                var texts = await Phone.WaitForAsync(() => Texts(HeadlessPlatform.FindShownPage()) is { } t && (t.Contains(parameters) || t.Any(x => x.StartsWith("Error:"))) ? t : null);
+                Assert.Contains(parameters, texts);
+
+                // The panel's add creates the item's parameters view in the settings and opens it for design.
+                var name = MobileParametersSettings.GetParametersFullViewName(view.GetAllViewItems().OfType<ViewItemNavigation>().First(), null, "Filter");
+                var settings = await ds.DesignedApplication.GetObject(MobileSystemObjectName.Settings).CreateDataItemAsync(false, ds.DesignedHost);
+                await HeadlessPlatform.InvokeAsync(() => settings.Command["CreateParametersView"].Execute(name));
+                await Phone.WaitForAsync(() => Texts(HeadlessPlatform.FindShownPage()).Contains(name) ? "opened" : null);
+            });
+        }
+
+        [Fact]
+        public async Task RefreshApplicationReadsTheDataSourceAgainThroughTheWorker()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                // A column of the database that the design lost comes back with the refresh.
+                var customer = ds.DesignedApplication.GetObject("Customer");
+                customer.Properties.Remove(customer.GetProperty("City"));
+                await HeadlessPlatform.InvokeAsync(() => ds.DataItemApplication.Command["RefreshApplication"].Execute(null));
+                // The lookup of the re-read objects commits with its refresh button.
+                var commit = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => b.SystemImage == SystemImage.Refresh));
+                await HeadlessPlatform.InvokeAsync(() => commit.Command.Execute(null));
+                await Phone.WaitForAsync(() => customer.GetProperty("City", false));
+            });
+        }
+
+        [Fact]
         public async Task AnItemsSettingChangedInTheViewDesignerStaysOpenAndIsExportedToThePickedFile()
         {
             var export = Path.Combine(Path.GetTempPath(), "studio-" + Guid.NewGuid().ToString("N") + ".zip");
