@@ -65,6 +65,8 @@ namespace Evdanex.AppStudio.ControllerServer
         public Dictionary<int, ServerRecord> Records { get; } = new Dictionary<int, ServerRecord>();
         /// <summary>The content of records' files uploaded by clients, by the file's path.</summary>
         public Dictionary<string, byte[]> Files { get; } = new Dictionary<string, byte[]>();
+        /// <summary>The images of the definition folder's images/, by their file name.</summary>
+        public Dictionary<string, byte[]> Images { get; } = new Dictionary<string, byte[]>();
         private readonly Dictionary<string, ClientDatabase> _databases = new Dictionary<string, ClientDatabase>();
         private int _lastId;
         private long _changeNumber;
@@ -102,10 +104,9 @@ namespace Evdanex.AppStudio.ControllerServer
             store.Metadata = new Metadata(store.Application, null);
             foreach (var u in JsonConvert.DeserializeObject<ServerUser[]>(File.ReadAllText(Path.Combine(folder, UsersFileName))))
                 store.Users[u.Name] = u;
-            // The definition's images are kept as files by their path ("images/NAME").
             if (Directory.Exists(Path.Combine(folder, ImagesFolderName)))
                 foreach (var file in Directory.GetFiles(Path.Combine(folder, ImagesFolderName)))
-                    store.Files[ImagesFolderName + "/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+                    store.Images[Path.GetFileName(file)] = File.ReadAllBytes(file);
             var storePath = dataFolder == null ? null : Path.Combine(dataFolder, StoreFileName);
             var recordsPath = Path.Combine(folder, RecordsFileName);
             if (storePath != null && File.Exists(storePath))

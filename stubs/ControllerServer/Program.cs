@@ -78,17 +78,17 @@ namespace Evdanex.AppStudio.ControllerServer
             // The images of an application's definition (ImportImagesFromServer downloads them by
             // their Uri); once the server knows its address, each is an Image record with its Uri.
             app.MapGet("/api/applications/{id:guid}/" + ControllerStore.ImagesFolderName + "/{name}", (Guid id, string name) =>
-                stores.TryGetValue(id, out var s) && s.Files.TryGetValue(ControllerStore.ImagesFolderName + "/" + name, out var bytes)
+                stores.TryGetValue(id, out var s) && s.Images.TryGetValue(name, out var bytes)
                     ? Results.Bytes(bytes, ContentTypeInfo.GetContentTypesFromFileExtension(Path.GetExtension(name)).FirstOrDefault())
                     : Results.NotFound());
             app.Lifetime.ApplicationStarted.Register(() =>
             {
-                foreach (var s in stores.Values.Where(s => s.Application.GetObject("Image", false) != null))
-                    foreach (var path in s.Files.Keys.Where(k => k.StartsWith(ControllerStore.ImagesFolderName + "/")).ToList())
+                foreach (var s in stores.Values)
+                    foreach (var name in s.Images.Keys)
                         s.AddRecordAsync("Image", new Dictionary<string, string>
                         {
-                            ["Name"] = Path.GetFileName(path),
-                            ["Uri"] = $"{app.Urls.First().TrimEnd('/')}/api/applications/{s.Application.Id}/{path}",
+                            ["Name"] = name,
+                            ["Uri"] = $"{app.Urls.First().TrimEnd('/')}/api/applications/{s.Application.Id}/{ControllerStore.ImagesFolderName}/{name}",
                         }).GetAwaiter().GetResult();
             });
 
