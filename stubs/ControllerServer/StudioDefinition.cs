@@ -6,6 +6,7 @@ using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Security;
 using Newtonsoft.Json;
+using SkiaSharp;
 
 namespace Evdanex.AppStudio.ControllerServer
 {
@@ -59,8 +60,8 @@ namespace Evdanex.AppStudio.ControllerServer
             foreach (var view in translation.Views.Take(2))
                 for (var i = 2; i < translation.Properties.Count; i++)
                     view.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(translation.Properties[i].Name, 0, i));
-            translation.Views.Add(translation.CreateDefaultView(MobileObjectViewType.New));
-            translation.Views.Add(translation.CreateDefaultView(MobileObjectViewType.Edit));
+            translation.CreateDefaultView(MobileObjectViewType.New);
+            translation.CreateDefaultView(MobileObjectViewType.Edit);
 
             var app = new MobileApplication
             {
@@ -119,6 +120,19 @@ namespace Evdanex.AppStudio.ControllerServer
             });
             foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
                 objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+            // The application's record also runs RefreshApplication (the data source read again
+            // through the worker) and ImportImagesFromServer, and opens its images; an object's
+            // record lists its properties, each property's record shows its panels.
+            Menu(application, "RefreshApplication", "ImportImagesFromServer");
+            main.Add(new ViewItemNavigation { ObjectName = "MADS:Image", ViewHints = { new GridLayoutHint { Row = main.Count } } });
+            mo.NavigationPaths.Add(new NavigationPath
+            {
+                Name = "Properties",
+                tidDisplayName = "=Properties",
+                Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectProperty", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
+            });
+            foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
+                objectMain.Add(new ViewItemNavigationPath { PathName = "Properties", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
 
             // The shipped user reads the designer's records and runs their commands, and translates.
             var role = new MobileUserRole { Name = UserRoleName };
@@ -130,6 +144,23 @@ namespace Evdanex.AppStudio.ControllerServer
             }
             foreach (var permission in new[] { MobilePermissionName.Read, MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
                 role.Permissions.Add(new MobilePermission { ObjectName = translation.Name, Name = permission });
+            // Adding, changing and deleting the designed application's objects, views and properties:
+            // a record is edited in its new and edit views (its keys and the kind the designer's
+            // converter reads: Type, IsPrimaryKey, IsVirtual, IsPersistent), and DesignerData keeps
+            // a new one by its System.Id meanwhile.
+            foreach (var name in new[] { "MADS:Object", "MADS:ObjectView", "MADS:ObjectProperty" })
+            {
+                var added = app.GetObject(name);
+                foreach (var type in new[] { MobileObjectViewType.New, MobileObjectViewType.Edit })
+                {
+                    var items = added.AddView(type, null).CreateAndAddDefaultViewTab("=" + name).ViewSections[0].ViewItems;
+                    foreach (var p in added.Properties.Where(p => p.IsPrimaryKey || new[] { "Type", "IsPrimaryKey", "IsVirtual", "IsPersistent" }.Contains(p.Name)))
+                        items.Add(ShippedDefinition.Field(p.Name, 0, items.Count));
+                }
+                added.Properties.Add(P("System.Id", MobileObjectType.Integer));
+                foreach (var permission in new[] { MobilePermissionName.Create, MobilePermissionName.Update, MobilePermissionName.Delete })
+                    role.Permissions.Add(new MobilePermission { ObjectName = name, Name = permission });
+            }
             app.Roles.Add(role);
             app.Roles.Add(new MobileUserRole { Name = TranslatorRoleName });
             var en = new MessageDictionary();
@@ -203,6 +234,15 @@ namespace Evdanex.AppStudio.ControllerServer
                 // The translation editor writes it as the number of who changed a text.
                 ExternalName = "1" } };
             File.WriteAllText(Path.Combine(folder, ControllerStore.UsersFileName), JsonConvert.SerializeObject(users, Formatting.Indented));
+            // The images ImportImagesFromServer offers: two plain coloured squares.
+            Directory.CreateDirectory(Path.Combine(folder, ControllerStore.ImagesFolderName));
+            foreach (var (name, color) in new[] { ("Red.png", SKColors.Firebrick), ("Blue.png", SKColors.SteelBlue) })
+                using (var bitmap = new SKBitmap(32, 32))
+                using (var s = File.Create(Path.Combine(folder, ControllerStore.ImagesFolderName, name)))
+                {
+                    bitmap.Erase(color);
+                    bitmap.Encode(s, SKEncodedImageFormat.Png, 100);
+                }
         }
     }
 }
