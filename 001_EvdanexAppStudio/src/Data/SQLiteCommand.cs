@@ -57,11 +57,22 @@ namespace Evdanex.AppStudio.Data
 
         public override void Prepare() => GetCommand().Prepare();
 
-        public override int ExecuteNonQuery() => GetCommand().ExecuteNonQuery();
+        public override int ExecuteNonQuery() => Execute(c => c.ExecuteNonQuery());
 
-        public override object ExecuteScalar() => GetCommand().ExecuteScalar();
+        public override object ExecuteScalar() => Execute(c => c.ExecuteScalar());
 
-        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => GetCommand().ExecuteReader(behavior);
+        protected override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) => Execute(c => c.ExecuteReader(behavior));
+
+        /// <summary>
+        /// Builds and runs the command under the connection's lock, so a transaction that another
+        /// flow sharing the connection begins or ends meanwhile cannot leave it outside (the
+        /// provider refuses a command not in the connection's pending transaction).
+        /// </summary>
+        private T Execute<T>(Func<SqliteCommand, T> run)
+        {
+            lock ((object)_connection?.SyncRoot ?? this)
+                return run(GetCommand());
+        }
 
         /// <summary>
         /// Builds the provider's command from the current text and parameters.
