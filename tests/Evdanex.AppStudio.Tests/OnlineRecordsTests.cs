@@ -150,5 +150,31 @@ namespace Evdanex.AppStudio.Tests
             await mh.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""di""}", scope);
             await WaitForAsync(() => Held("Bled").IsDeleted);
         }
+
+        /// <summary>A record of the object created by a workflow's Creator with the Setter values.</summary>
+        private Task<object> CreateAsync(string objectName, string values) => _service.MobileHost.ExecuteWorkflowAsync(
+            @"{""Type"":""Creator"",""Name"":""n"",""ObjectName"":""" + objectName + @""",""Activities"":[{""Type"":""Setter"",""Name"":""n""," + values + "}]}");
+
+        [Fact]
+        public async Task ARecordJustCreatedAndAtOnceSetErasedOrLinkedReachesTheStandInSo()
+        {
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            var scope = new Dictionary<string, object> { ["b"] = await ReadOnlineAsync("Baltic Tools") };
+            // A race with the creation's upload: a few rounds.
+            for (var i = 0; i < 3; i++)
+            {
+                scope["c"] = await CreateAsync("Customer", $@"""$Name"":""Nord {i}"",""$City"":""Oslo""");
+                await _service.MobileHost.ExecuteWorkflowAsync($@"{{""Type"":""Setter"",""Name"":""c"",""$City"":""Bydgoszcz {i}""}}", scope);
+                scope["e"] = await CreateAsync("Customer", $@"""$Name"":""Erased {i}""");
+                await _service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""e""}", scope);
+                scope["o"] = await CreateAsync("Order", $@"""$Number"":""R-{i}""");
+                await _service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""b"",""Link"":""o""}", scope);
+                await WaitForAsync(() => Held($"Bydgoszcz {i}") != null && Held($"R-{i}")?.Values.Values.Contains("Baltic Tools") == true);
+                await WaitForAsync(() => Held($"Erased {i}")?.IsDeleted != false);
+            }
+            Assert.Empty(ux.Prompts);
+        }
     }
 }

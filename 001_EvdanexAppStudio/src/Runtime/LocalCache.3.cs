@@ -6,6 +6,7 @@ using System.Dynamic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 
@@ -311,6 +312,8 @@ namespace Evdanex.AppStudio.Runtime
 
                     DataItem originalItem = orm;
 
+                    using var created = await HoldCreatedAsync(item).ConfigureAwait(false);
+
                     using (await this.DatabaseSynchronizer.CreateReadLockAsync("Delete").ConfigureAwait(continueOnCapturedContext: false))
                     {
                         DataItemChange dbChange = await this.DatabaseSynchronizer.GetDataItemChangeAsync(item.Id).ConfigureAwait(continueOnCapturedContext: false);
@@ -397,6 +400,32 @@ namespace Evdanex.AppStudio.Runtime
 
                 await FinalizeItemChangeAsync(item, sync).ConfigureAwait(false);
             }
+        }
+
+        /// <summary>
+        /// A record created here is deleted after a running upload of its creation (then on the
+        /// server too, by a deletion of its own); otherwise its id is held while it is deleted, so
+        /// that no upload of it starts meanwhile.
+        /// </summary>
+        private async Task<IDisposable> HoldCreatedAsync(DataItem item)
+        {
+            while (item.IsCreated)
+            {
+                SynchronizeLock[] running;
+                lock (_syncLocks)
+                {
+                    running = _syncLocks.Where(l => l.Contains(item.Id)).ToArray();
+                    if (running.Length == 0)
+                    {
+                        var hold = new SynchronizeLock(new List<int> { item.Id });
+                        _syncLocks.Add(hold);
+                        return Disposable.Create(() => { lock (_syncLocks) _syncLocks.Remove(hold); hold.Dispose(); });
+                    }
+                }
+                foreach (var sl in running)
+                    await sl.IsReady.ConfigureAwait(false);
+            }
+            return null;
         }
 
         /// <summary>

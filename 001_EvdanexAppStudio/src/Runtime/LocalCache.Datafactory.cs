@@ -287,8 +287,10 @@ namespace Evdanex.AppStudio.Runtime
                     else
                     {
                         // A cached item is reloaded when asked to, or when it is not filled and is
-                        // either at version 0 or not persistent.
-                        if (refreshFromLocalCache || ((!di.IsFilled) && ((di.Version == 0) || (!di.IsPersistent))))
+                        // either at version 0 or not persistent. A record created here and not
+                        // uploaded yet is not: its row was written from it, and a reload would undo
+                        // an edit begun meanwhile (e.g. a workflow's Setter right after its Creator).
+                        if (refreshFromLocalCache || ((!di.IsFilled) && !di.IsCreated && ((di.Version == 0) || (!di.IsPersistent))))
                         {
                             loadFromDatabase = true;
                             isUpdate = true;
