@@ -176,5 +176,26 @@ namespace Evdanex.AppStudio.Tests
             }
             Assert.Empty(ux.Prompts);
         }
+
+        [Fact]
+        public async Task AnOrderCreatedAndEditedOfflineReachesTheStandInWithItsLastValuesOnGoingOnline()
+        {
+            var mh = _service.MobileHost;
+            async Task<DataItem> SaveAsync(DataItem di, params (string Name, object Value)[] values)
+            {
+                await di.BeginEditAsync();
+                foreach (var (name, value) in values)
+                    await di.SetValueAsync(name, value);
+                await di.EndEditAsync();
+                return di;
+            }
+            mh.SetIsOnline(false, "test");
+            // The order of a customer also created offline is sent first as created, then its edit.
+            var customer = await SaveAsync(await _service.Application.GetObject("Customer").CreateDataItemAsync(false, mh), ("Name", "Gamma"));
+            var order = await SaveAsync(await _service.Application.GetObject("Order").CreateDataItemAsync(false, mh), ("Number", "D-200"), ("Customer", customer), ("Amount", 75m));
+            await SaveAsync(order, ("Amount", 80m));
+            mh.SetIsOnline(true, "test");
+            await WaitForAsync(() => Held("D-200")?.Values.Values.Contains(80.00m) == true);
+        }
     }
 }

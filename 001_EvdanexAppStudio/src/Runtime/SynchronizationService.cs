@@ -634,6 +634,7 @@ namespace Evdanex.AppStudio.Runtime
 							foreach (var pi in doSync)
 							{
 								bool finalizeResult = true;
+								bool isChangeLeft = false;
 								try
 								{
 									var di = await GetSafeDataItemAsync(pi.ItemId, false).ConfigureAwait(false);
@@ -644,6 +645,9 @@ namespace Evdanex.AppStudio.Runtime
 									{ // Still the same version
 										finalizeResult = false;
 									}
+									// A later change than the one uploaded (an edit of a record
+									// created offline, sent after its creation) is planned again.
+									isChangeLeft = di?.IsSynchronized == false;
 								}
 								catch (Exception ex)
 								{
@@ -675,6 +679,8 @@ namespace Evdanex.AppStudio.Runtime
 								{
 									_planUploadAllowManipulation.Release();
 								}
+								if (finalizeResult && isChangeLeft)
+									AddToPlanUpload(pi.ItemId);
 							}
 							// Any success triggers an immediate new pass, because dependants may
 							// now be allowed. With no success, only delayed items cause a retry,
