@@ -197,5 +197,27 @@ namespace Evdanex.AppStudio.Tests
             mh.SetIsOnline(true, "test");
             await WaitForAsync(() => Held("D-200")?.Values.Values.Contains(80.00m) == true);
         }
+
+        [Fact]
+        public async Task ARecordAddedOnThisDeviceShowsAnotherDevicesChangeAfterRefresh()
+        {
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            var mh = _service.MobileHost;
+            // [System.Add] opens the new record's page, which saves it.
+            var order = await _service.Application.GetObject("Order").CreateDataItemAsync(false, mh);
+            await order.BeginEditAsync(false);
+            mh.Task.NavigateToDataItem(order);
+            await WaitForAsync(() => ux.Navigations.Count > 0);
+            await order.SetValueAsync("Number", "C-100");
+            await order.SetValueAsync("Amount", 250.50m);
+            await order.EndEditAsync();
+            await WaitForAsync(() => Held("C-100")?.Version == 1);
+            await WaitForAsync(() => order.IsSynchronized);
+
+            await _store.UpdateRecordAsync(Held("C-100").Id, new Dictionary<string, string> { ["Amount"] = "300" });
+            await order.RefreshFromServerAsync(true, true);
+            Assert.Equal(300m, await (await mh.Data.GetDataItemAsync(order.Id)).GetValueAsync("Amount"));
+        }
     }
 }

@@ -458,8 +458,17 @@ namespace Evdanex.AppStudio.Runtime
                 }
                 var qs = QueryString.Create(queryString);
                 if (!di.IsPersistent) {
-                    // A record that exists only in memory is found by the page through its id.
-                    await Service.RegisterExtraItemAsync(di).ConfigureAwait(false);
+                    // A record that exists only in memory is found by the page through its id;
+                    // once saved it is read from the data (and its later copies from the server).
+                    var service = Service;
+                    await service.RegisterExtraItemAsync(di).ConfigureAwait(false);
+                    IDisposable saved = null;
+                    saved = di.SubscribeToPropertyChanged(nameof(DataItem.IsPersistent), () => {
+                        if (di.IsPersistent) {
+                            saved.Dispose();
+                            SmartDispatcher.RunDetachedTask(() => service.UnregisterExtraItemAsync(di.Id));
+                        }
+                    });
                 }
                 await qs.SetDataItemAsync(di).ConfigureAwait(false);
                 if (diDialog != null) {
