@@ -570,6 +570,10 @@ namespace Evdanex.AppStudio.Runtime.Data
                 info = ReadDataItemInfo(itemId);
             if (info == null)
                 info = await ReadDelayedDataItemInfoAsync(itemId).ConfigureAwait(false);
+            // An import (another read of the item) may have committed it and dropped it from the
+            // delayed import between the two looks.
+            if (info == null && (await OpenAsync(false).ConfigureAwait(false)).IsOpened)
+                info = ReadDataItemInfo(itemId);
             if (info == null && !allowNull)
                 throw MobileException.CreateDataItemNotFound(itemId, context);
             return info;
