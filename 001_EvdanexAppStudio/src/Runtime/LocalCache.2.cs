@@ -366,6 +366,9 @@ namespace Evdanex.AppStudio.Runtime
                 // refresh state only when first read
                 if (allowImport)
                 {
+                    // The import deleted the record (deleted on the server): it is no row.
+                    if (!di.IsPersistent)
+                        return null;
                     if (mo == null)
                         mo = di.MobileObject;
                     await GetDataItem_LoadStateFromDatabaseAsync(itemId, mo, di).ConfigureAwait(false);
