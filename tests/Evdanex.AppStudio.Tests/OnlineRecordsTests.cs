@@ -156,7 +156,7 @@ namespace Evdanex.AppStudio.Tests
             @"{""Type"":""Creator"",""Name"":""n"",""ObjectName"":""" + objectName + @""",""Activities"":[{""Type"":""Setter"",""Name"":""n""," + values + "}]}");
 
         [Fact]
-        public async Task ARecordJustCreatedAndAtOnceSetErasedOrLinkedReachesTheStandInSo()
+        public async Task ARecordJustCreatedThenAtOnceSetErasedOrLinkedByAWorkflowReachesTheStandIn()
         {
             var ux = new RecordingUserExperience { Answer = true };
             _service.UserExperience = ux;

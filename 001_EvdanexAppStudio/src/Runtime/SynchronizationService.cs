@@ -564,7 +564,17 @@ namespace Evdanex.AppStudio.Runtime
 					// meanwhile stay New until the next pass.
 					foreach (var pi in toValidate)
 					{
-						DataItem dItem = await _lc.GetDataItemAsync(pi.ItemId).ConfigureAwait(false);
+						DataItem dItem;
+						try
+						{
+							dItem = await _lc.GetDataItemAsync(pi.ItemId).ConfigureAwait(false);
+						}
+						catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound))
+						{ // Deleted since the look above (a record just created, erased at once): the
+						  // next pass drops it.
+							pi.State = PlanItemState.NotValid;
+							continue;
+						}
 						if (await IsSynchronizationAllowedAsync(dItem, planDeadLockDetector).ConfigureAwait(false))
 						{
 							pi.State = dItem.IsSynchronizationDelayed ? PlanItemState.Delayed : PlanItemState.Valid;
