@@ -242,5 +242,74 @@ namespace Evdanex.AppStudio.Tests
             await mh.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""di""}", scope);
             await WaitForAsync(() => Held("Bled").IsDeleted);
         }
+
+        /// <summary>A record of the object created by a workflow's Creator with the Setter values.</summary>
+        private Task<object> CreateAsync(string objectName, string values) => _service.MobileHost.ExecuteWorkflowAsync(
+            @"{""Type"":""Creator"",""Name"":""n"",""ObjectName"":""" + objectName + @""",""Activities"":[{""Type"":""Setter"",""Name"":""n""," + values + "}]}");
+
+        [Fact]
+        public async Task ARecordJustCreatedThenAtOnceSetErasedOrLinkedByAWorkflowReachesTheStandIn()
+        {
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            var scope = new Dictionary<string, object> { ["b"] = await ReadOnlineAsync("Baltic Tools") };
+            // A race with the creation's upload: a few rounds.
+            for (var i = 0; i < 3; i++)
+            {
+                scope["c"] = await CreateAsync("Customer", $@"""$Name"":""Nord {i}"",""$City"":""Oslo""");
+                await _service.MobileHost.ExecuteWorkflowAsync($@"{{""Type"":""Setter"",""Name"":""c"",""$City"":""Bydgoszcz {i}""}}", scope);
+                scope["e"] = await CreateAsync("Customer", $@"""$Name"":""Erased {i}""");
+                await _service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""e""}", scope);
+                scope["o"] = await CreateAsync("Order", $@"""$Number"":""R-{i}""");
+                await _service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""b"",""Link"":""o""}", scope);
+                await WaitForAsync(() => Held($"Bydgoszcz {i}") != null && Held($"R-{i}")?.Values.Values.Contains("Baltic Tools") == true);
+                await WaitForAsync(() => Held($"Erased {i}")?.IsDeleted != false);
+            }
+            Assert.Empty(ux.Prompts);
+        }
+
+        [Fact]
+        public async Task AnOrderCreatedAndEditedOfflineReachesTheStandInWithItsLastValuesOnGoingOnline()
+        {
+            var mh = _service.MobileHost;
+            async Task<DataItem> SaveAsync(DataItem di, params (string Name, object Value)[] values)
+            {
+                await di.BeginEditAsync();
+                foreach (var (name, value) in values)
+                    await di.SetValueAsync(name, value);
+                await di.EndEditAsync();
+                return di;
+            }
+            mh.SetIsOnline(false, "test");
+            // The order of a customer also created offline is sent first as created, then its edit.
+            var customer = await SaveAsync(await _service.Application.GetObject("Customer").CreateDataItemAsync(false, mh), ("Name", "Gamma"));
+            var order = await SaveAsync(await _service.Application.GetObject("Order").CreateDataItemAsync(false, mh), ("Number", "D-200"), ("Customer", customer), ("Amount", 75m));
+            await SaveAsync(order, ("Amount", 80m));
+            mh.SetIsOnline(true, "test");
+            await WaitForAsync(() => Held("D-200")?.Values.Values.Contains(80.00m) == true);
+        }
+
+        [Fact]
+        public async Task ARecordAddedOnThisDeviceShowsAnotherDevicesChangeAfterRefresh()
+        {
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            var mh = _service.MobileHost;
+            // [System.Add] opens the new record's page, which saves it.
+            var order = await _service.Application.GetObject("Order").CreateDataItemAsync(false, mh);
+            await order.BeginEditAsync(false);
+            mh.Task.NavigateToDataItem(order);
+            await WaitForAsync(() => ux.Navigations.Count > 0);
+            await order.SetValueAsync("Number", "C-100");
+            await order.SetValueAsync("Amount", 250.50m);
+            await order.EndEditAsync();
+            await WaitForAsync(() => Held("C-100")?.Version == 1);
+            await WaitForAsync(() => order.IsSynchronized);
+
+            await _store.UpdateRecordAsync(Held("C-100").Id, new Dictionary<string, string> { ["Amount"] = "300" });
+            await order.RefreshFromServerAsync(true, true);
+            Assert.Equal(300m, await (await mh.Data.GetDataItemAsync(order.Id)).GetValueAsync("Amount"));
+        }
     }
 }

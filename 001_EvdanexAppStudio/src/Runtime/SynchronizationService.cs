@@ -564,7 +564,17 @@ namespace Evdanex.AppStudio.Runtime
 					// meanwhile stay New until the next pass.
 					foreach (var pi in toValidate)
 					{
-						DataItem dItem = await _lc.GetDataItemAsync(pi.ItemId).ConfigureAwait(false);
+						DataItem dItem;
+						try
+						{
+							dItem = await _lc.GetDataItemAsync(pi.ItemId).ConfigureAwait(false);
+						}
+						catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound))
+						{ // Deleted since the look above (a record just created, erased at once): the
+						  // next pass drops it.
+							pi.State = PlanItemState.NotValid;
+							continue;
+						}
 						if (await IsSynchronizationAllowedAsync(dItem, planDeadLockDetector).ConfigureAwait(false))
 						{
 							pi.State = dItem.IsSynchronizationDelayed ? PlanItemState.Delayed : PlanItemState.Valid;
@@ -634,6 +644,7 @@ namespace Evdanex.AppStudio.Runtime
 							foreach (var pi in doSync)
 							{
 								bool finalizeResult = true;
+								bool isChangeLeft = false;
 								try
 								{
 									var di = await GetSafeDataItemAsync(pi.ItemId, false).ConfigureAwait(false);
@@ -644,6 +655,9 @@ namespace Evdanex.AppStudio.Runtime
 									{ // Still the same version
 										finalizeResult = false;
 									}
+									// A later change than the one uploaded (an edit of a record
+									// created offline, sent after its creation) is planned again.
+									isChangeLeft = di?.IsSynchronized == false;
 								}
 								catch (Exception ex)
 								{
@@ -675,6 +689,8 @@ namespace Evdanex.AppStudio.Runtime
 								{
 									_planUploadAllowManipulation.Release();
 								}
+								if (finalizeResult && isChangeLeft)
+									AddToPlanUpload(pi.ItemId);
 							}
 							// Any success triggers an immediate new pass, because dependants may
 							// now be allowed. With no success, only delayed items cause a retry,
