@@ -102,6 +102,21 @@ namespace Evdanex.AppStudio.ControllerServer
                 },
             };
 
+            // Dialog.Lookup's lists offer the properties of its object (the add box's AddProperties),
+            // resp. its filter properties (AddFilterProperties).
+            foreach (var p in app.GetObject("Dialog.Lookup").Properties.Where(p => p.IsReference))
+            {
+                var ro = p.ReferenceInfo.ReferencedObjects[0];
+                ro.PropertyJoins.Add(new PropertyJoin { LeftPropertyName = "ObjectName", RightPropertyName = "ObjectName" });
+                ro.LookupCriteria = new Filter { Conditions = { new FilterCondition("IsFilter", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, p.Name == "FilterProperties")) } };
+            }
+
+            // The record a lookup page's state travels in (DataBox.LookupData), as in Orders.
+            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
+            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
+                bin.Properties.Add(P(name));
+            app.Objects.Add(bin);
+
             // The application's record opens its objects; an object's record lists its views.
             var application = app.GetObject("MADS:Application");
             var main = application.Views[0].ViewTabs[0].ViewSections[0].ViewItems;
