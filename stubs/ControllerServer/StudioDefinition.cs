@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
+using Activities = Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Model.Database;
 using Evdanex.AppStudio.Security;
 using Newtonsoft.Json;
@@ -89,7 +90,7 @@ namespace Evdanex.AppStudio.ControllerServer
                     Mads("MADS:Permission", "*ObjectName *Name *SpecialName *IsEnabledAction:Boolean DisplayName", "Main"),
                     Mads("MADS:UserRoleInGroup", "*UserName *RoleName"),
                     Mads("MADS:NavigationPath", "*Name tidDisplayName DisplayName *SourceObjectName DestinationObjectName", "Relation"),
-                    Mads("MADS:DiscoveredNavigationPath", "*Name RelationName", "View"),
+                    Mads("MADS:DiscoveredNavigationPath", "*Name RelationName SourceObjectName DestinationObjectName", "View"),
                     Mads("MADS:MissingRelatedObject", "*Name Relations"),
                     Mads("MADS:DataSource", "ApplicationId:Guid *Id WorkerAddress AdapterId MetadataTimestamp IsPublic:Boolean", "PersistentParameters"),
                     Mads("MADS:NotificationConfiguration", "*Id:Integer Name ObjectName TriggerType ToastType Interval:Time"),
@@ -98,7 +99,7 @@ namespace Evdanex.AppStudio.ControllerServer
                     Mads("MADS:PaymentServiceConfiguration", "*Id GatewayObjectName PaymentObjectName", "Configuration"),
                     Mads("MADS:DocumentServiceConfiguration", "*Id GatewayObjectName DocumentObjectName", "Configuration"),
                     Mads("Dialog.Lookup", "ObjectName QuickFindProperties>MADS:ObjectProperty Properties>MADS:ObjectProperty FilterProperties>MADS:ObjectProperty"),
-                    Mads("Dialog.CreateNavigationPath", "RelationId SourceObjectName Name TemplateKey ViewItemStyle"),
+                    Mads("Dialog.CreateNavigationPath", "SourceObjectName DestinationObjectName RelationId Name TemplateKey ViewItemStyle"),
                 },
             };
 
@@ -111,6 +112,41 @@ namespace Evdanex.AppStudio.ControllerServer
                 ro.LookupCriteria = new Filter { Conditions = { new FilterCondition("IsFilter", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, p.Name == "FilterProperties")) } };
             }
 
+            // The add box's new navigation path runs MADS:NavigationPath's System.Creating (variables
+            // sourceObjectName, templateKey, viewItemStyle): Dialog.CreateNavigationPath, shown
+            // read-only (the designer's data edits MADS records only), takes the destination object
+            // and the name typed, then its RelationId lookup offers the paths the designer finds to
+            // it (MADS:DiscoveredNavigationPath); the lookup's commit runs CreateNavigationPath on
+            // the dialog (its "di"; the workflow names it "dialog").
+            var createPath = app.GetObject("Dialog.CreateNavigationPath");
+            createPath.GetProperty("RelationId").ReferenceInfo = new MobileObjectProperty.ReferenceMetadata
+            {
+                ReferencedObjects =
+                {
+                    new MobileObjectProperty.ReferenceMetadata.ReferencedObject
+                    {
+                        ObjectName = "MADS:DiscoveredNavigationPath", PropertyNames = new[] { "Name" },
+                        PropertyJoins = { new PropertyJoin { LeftPropertyName = "SourceObjectName", RightPropertyName = "SourceObjectName" }, new PropertyJoin { LeftPropertyName = "DestinationObjectName", RightPropertyName = "DestinationObjectName" } },
+                    },
+                },
+            };
+            var init = new Activities.Setter { Name = "dialog" };
+            foreach (var (property, variable) in new[] { ("SourceObjectName", "sourceObjectName"), ("TemplateKey", "templateKey"), ("ViewItemStyle", "viewItemStyle") })
+                init.AddItem(Activities.Setter.PropertyPrefix + property, new Activities.Expression { Content = variable });
+            foreach (var property in new[] { "DestinationObjectName", "Name" })
+            {
+                var input = new Activities.ShowInput();
+                input.AddItem("Message", property);
+                init.AddItem(Activities.Setter.PropertyPrefix + property, input);
+            }
+            var lookup = new Activities.ShowLookup { Name = "dialog" };
+            lookup.AddItem("PropertyName", "RelationId");
+            lookup.AddItem("Commit", Activities.Activity.Create(MobileAction.BuildSystemCommandAction("CreateNavigationPath")));
+            var showDialog = new Activities.ShowDialog { Name = "dialog" };
+            showDialog.SetSimpleProperty("ObjectName", createPath.Name);
+            showDialog.AddItem("IsReadOnly", Activities.Constant.Create(MobileObjectType.Boolean, true));
+            showDialog.AddItems("Init", new Activities.Activity[] { init, lookup });
+            app.GetObject("MADS:NavigationPath").InteractiveActions["System.Creating"] = showDialog.ToJson();
             // The record a lookup page's state travels in (DataBox.LookupData), as in Orders.
             var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
             foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })

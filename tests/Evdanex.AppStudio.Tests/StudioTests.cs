@@ -175,6 +175,40 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheSectionsAddBoxAddsANewNavigationPathThroughItsDialog()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var customer = ds.DesignedApplication.GetObject("Customer");
+                await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.View), customer.Name);
+                // The add box's pickers: a navigation path, a new one.
+                var box = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Designer.Views.ViewItemDesignBox>().FirstOrDefault());
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    var pickers = Descendants(box).OfType<Picker>().ToList();
+                    pickers[0].SelectedItem = pickers[0].ItemsSource.Cast<Client.Designer.ViewModels.ViewItemDesignViewModel.ItemTypeWrapper>().Single(w => w.It == Client.Designer.ViewModels.ViewItemDesignViewModel.ItemType.NavigationPath);
+                    pickers[1].SelectedIndex = 0;
+                    Descendants(box).OfType<Client.Views.MobileButton>().First().Command.Execute(null);
+                });
+                // Its dialog asks for the destination object and the name, then offers the paths found to it.
+                foreach (var (message, answer) in new[] { ("DestinationObjectName", "Order"), ("Name", "CustomerOrders") })
+                {
+                    var input = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Layout<View>>()
+                        .FirstOrDefault(l => l.Children.FirstOrDefault() is Label h && h.Text == message && l.Children.OfType<Entry>().Any()));
+                    await HeadlessPlatform.InvokeAsync(() =>
+                    {
+                        input.Children.OfType<Entry>().First().Text = answer;
+                        Descendants(input).OfType<Client.Views.MobileButton>().First().Command.Execute(null);
+                    });
+                }
+                var row = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.ActionBox>().FirstOrDefault(b => b.Command != null && Texts(b).Contains("Customer&Name=Order&Customer")));
+                await HeadlessPlatform.InvokeAsync(() => row.Command.Execute(row.CommandParameter));
+                await Phone.WaitForAsync(() => customer.GetView(MobileObjectViewType.View).GetAllViewItems().OfType<ViewItemNavigationPath>().FirstOrDefault(i => i.PathName == "CustomerOrders"));
+                Assert.Equal("Order", customer.GetNavigationPath("CustomerOrders").GetFinalObjectInfo().Name);
+            });
+        }
+
+        [Fact]
         public async Task TileAndGridStylesCreatedByTheDesignerAreViewsOfferedToTheNavigationPath()
         {
             await InDesignerAsync(async ds =>
