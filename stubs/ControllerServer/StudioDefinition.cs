@@ -163,27 +163,26 @@ namespace Evdanex.AppStudio.ControllerServer
             Menu(app.GetObject("MADS:ObjectView"), "CreateDefaultView", "CreateEmptyView");
             Menu(app.GetObject("MADS:Image"), "ImportFromFile", "ExportToFile", "ImportImages");
             var mo = app.GetObject("MADS:Object");
-            mo.NavigationPaths.Add(new NavigationPath
+            // An object's record lists the object's records of another MADS object (its views, its
+            // properties), joined by the object's name.
+            void AddObjectPath(string name, string objectName)
             {
-                Name = "Views",
-                tidDisplayName = "=Views",
-                Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectView", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
-            });
-            foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
-                objectMain.Add(new ViewItemNavigationPath { PathName = "Views", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+                mo.NavigationPaths.Add(new NavigationPath
+                {
+                    Name = name,
+                    tidDisplayName = "=" + name,
+                    Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = objectName, PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
+                });
+                foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
+                    objectMain.Add(new ViewItemNavigationPath { PathName = name, ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+            }
+            AddObjectPath("Views", "MADS:ObjectView");
             // The application's record also runs RefreshApplication (the data source read again
             // through the worker) and ImportImagesFromServer, and opens its images; an object's
             // record lists its properties, each property's record shows its panels.
             Menu(application, "RefreshApplication", "ImportImagesFromServer");
             main.Add(new ViewItemNavigation { ObjectName = "MADS:Image", ViewHints = { new GridLayoutHint { Row = main.Count } } });
-            mo.NavigationPaths.Add(new NavigationPath
-            {
-                Name = "Properties",
-                tidDisplayName = "=Properties",
-                Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = "MADS:ObjectProperty", PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
-            });
-            foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
-                objectMain.Add(new ViewItemNavigationPath { PathName = "Properties", ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
+            AddObjectPath("Properties", "MADS:ObjectProperty");
 
             // The shipped user reads the designer's records and runs their commands, and translates.
             var role = new MobileUserRole { Name = UserRoleName };
