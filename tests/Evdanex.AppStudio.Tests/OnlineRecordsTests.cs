@@ -137,6 +137,27 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AfterTheCacheIsClearedTheRecordsComeOnceIntoTheNewDatabaseAlsoAfterARestart()
+        {
+            var created = await _service.Application.GetObject("Customer").CreateDataItemAsync(false, _service.MobileHost);
+            await EditAsync(created, "Name", "Repro Ltd");
+            await WaitForAsync(() => Held("Repro Ltd") != null && created.IsSynchronized);
+            await _service.ClearCacheAsync();
+            Assert.NotNull(await ReadOnlineAsync("Repro Ltd"));
+
+            // The next start logs on with the new database and reads them again; offline, the local list holds each once.
+            _service.Connection.StopConnectionMonitor();
+            await _service.DisposeAsync();
+            _service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First() + "/"), ShippedDefinition.ApplicationId);
+            Assert.NotNull(await ReadOnlineAsync("Repro Ltd"));
+            _service.SetIsOnline(false, "test");
+            var names = new List<string>();
+            foreach (var di in await _service.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Customer" }))
+                names.Add(await di.GetStringAsync("Name"));
+            Assert.Single(names, "Repro Ltd");
+        }
+
+        [Fact]
         public async Task ARowReadOnlineIsImportedAndOpensByItsId()
         {
             var di = await ReadOnlineAsync("Alpine Foods");

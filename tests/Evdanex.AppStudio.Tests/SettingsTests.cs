@@ -167,13 +167,13 @@ namespace Evdanex.AppStudio.Tests
             await TapAsync(await ShownAsync<SettingsAboutPage>(p => Buttons(p, "Delete").Any()), "Delete");
             await Phone.WaitForAsync(() => File.Exists(Path.Combine(logs, "settings-test.log")) ? null : logs);
 
-            // Clearing the cache asks too, deletes the application's local database and goes to the start page.
+            // Clearing the cache asks too, replaces the application's local database by an empty one and goes to the start page.
             await TapAsync(page, "Clear cache");
             await TapAsync(await ShownAsync<SettingsAboutPage>(p => Buttons(p, "Clear cache remove?").Any()), "Clear cache remove?");
             // The start page may hand on at once to an installed application (its log-on, or the
             // home page of one another test logged on), so the page after it is waited for.
             await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is { } p && !(p is SettingsAboutPage) && !(p is StartPage) ? p : null);
-            Assert.False(File.Exists(database));
+            Assert.Empty(await service.LocalCache.DatabaseSynchronizer.GetDataItemIdsAsync());
         }
 
         [Fact]

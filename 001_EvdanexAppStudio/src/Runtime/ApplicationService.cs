@@ -725,7 +725,9 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Deletes this application's local database and memory caches.
+        /// Deletes this application's local database and memory caches. A new database is made
+        /// at once and, online, the server told its state, as at log-on: until then the server
+        /// gives the records the ids of the deleted one.
         /// </summary>
         public async Task ClearCacheAsync()
         {
@@ -735,6 +737,10 @@ namespace Evdanex.AppStudio.Runtime
             if (lc != null) {
                 await lc.DeleteDatabaseAsync().ConfigureAwait(false);
                 await lc.DisposeAsync().ConfigureAwait(false);
+                await LocalCache.InitAsync().ConfigureAwait(false);
+                await SynchronizeAsync(null).ConfigureAwait(false);
+                if (Connection != null && Connection.IsMonitorActive)
+                    await Connection.InitDataCacheAsync().ConfigureAwait(false);
             }
         }
 
