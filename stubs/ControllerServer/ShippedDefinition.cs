@@ -240,11 +240,7 @@ namespace Evdanex.AppStudio.ControllerServer
                 role.Permissions.Add(new MobilePermission { ObjectName = delivery.Name, Name = permission });
             foreach (var (tid, text) in new[] { ("Delivery", "Delivery"), ("Start", "Start"), ("End", "End") })
                 en.Items[tid] = text;
-            // The record a lookup page's state travels in (DataBox.LookupData).
-            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
-            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
-                bin.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
-            app.Objects.Add(bin);
+            app.Objects.Add(Bin());
             // What the designer's panels and commands open: the settings, whose edit views hold a
             // navigation item's parameters; the log-on object's welcome (New "Welcome") and
             // re-log-on (Edit) views; the users object with its registration (New) and password
@@ -269,6 +265,17 @@ namespace Evdanex.AppStudio.ControllerServer
             // Numbers objects and properties as the designer does when it saves the model.
             new Metadata(app, null);
             return app;
+        }
+
+        /// <summary>
+        /// The record a lookup page's state travels in (DataBox.LookupData).
+        /// </summary>
+        internal static MobileObject Bin()
+        {
+            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
+            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
+                bin.Properties.Add(new MobileObjectProperty { Name = name, Type = MobileObjectType.Text });
+            return bin;
         }
 
         /// <summary>

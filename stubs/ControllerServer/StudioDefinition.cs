@@ -147,11 +147,8 @@ namespace Evdanex.AppStudio.ControllerServer
             showDialog.AddItem("IsReadOnly", Activities.Constant.Create(MobileObjectType.Boolean, true));
             showDialog.AddItems("Init", new Activities.Activity[] { init, lookup });
             app.GetObject("MADS:NavigationPath").InteractiveActions["System.Creating"] = showDialog.ToJson();
-            // The record a lookup page's state travels in (DataBox.LookupData), as in Orders.
-            var bin = new MobileObject { Name = "System.Bin", IsVirtual = true };
-            foreach (var name in new[] { "Name", "Data", "AllowClean", "Property", "Header" })
-                bin.Properties.Add(P(name));
-            app.Objects.Add(bin);
+            // The record a lookup page's state travels in, as in Orders.
+            app.Objects.Add(ShippedDefinition.Bin());
 
             // The application's record opens its objects; an object's record lists its views.
             var application = app.GetObject("MADS:Application");
