@@ -63,6 +63,9 @@ namespace Evdanex.AppStudio.ControllerServer
                     view.ViewTabs[0].ViewSections[0].ViewItems.Add(ShippedDefinition.Field(translation.Properties[i].Name, 0, i));
             translation.CreateDefaultView(MobileObjectViewType.New);
             translation.CreateDefaultView(MobileObjectViewType.Edit);
+            // A text needs its id and language (the client's required-field check refuses a record without).
+            translation.GetProperty("Id").IsRequired = true;
+            translation.GetProperty("Language").IsRequired = true;
 
             var app = new MobileApplication
             {
@@ -160,6 +163,8 @@ namespace Evdanex.AppStudio.ControllerServer
             Menu(app.GetObject("MADS:ObjectView"), "CreateDefaultView", "CreateEmptyView");
             Menu(app.GetObject("MADS:Image"), "ImportFromFile", "ExportToFile", "ImportImages");
             var mo = app.GetObject("MADS:Object");
+            // A new object needs its name, as Orders' customer does.
+            mo.GetProperty("Name").IsRequired = true;
             // An object's record lists the object's records of another MADS object (its views, its
             // properties), joined by the object's name.
             void AddObjectPath(string name, string objectName)
