@@ -159,8 +159,10 @@ namespace Evdanex.AppStudio.ControllerServer
             order.CreateDefaultView(MobileObjectViewType.Form);
             order.Views.Add(FieldsView(order, MobileObjectViewType.Print));
             order.Views.Add(FieldsView(order, MobileObjectViewType.Header));
+            // The list's order panel offers the filter properties, Number and Amount.
             order.MakeFilterProperties("Number");
             order.MakeFilterProperties("Amount");
+            order.IsOrderVisible = true;
 
             // The deliveries of orders: a schedule binding on their start and end shows their
             // list as a calendar (ScheduleBox); a list view lets the side menu switch back to a list.
