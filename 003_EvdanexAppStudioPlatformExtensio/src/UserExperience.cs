@@ -23,7 +23,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
             {SystemImage.Delete, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.delete_forever_white_24dp.png") },
             {SystemImage.Add, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.add_white_24dp.png") },
             {SystemImage.Inspect, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.pageview_white_24dp.png") },
-            {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_white_24dp.png") },
+            {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_white_24dp.svg") },
             {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_white_24dp.png") },
             {SystemImage.MeasureStepFront, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_upward_white_24dp.png") },
             {SystemImage.MeasureStepBack, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_downward_white_24dp.png") }
@@ -39,7 +39,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
             {SystemImage.Delete, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.delete_forever_black_24dp.png") },
             {SystemImage.Add, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.add_black_24dp.png") },
             {SystemImage.Inspect, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.pageview_black_24dp.png") },
-            {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_black_24dp.png") },
+            {SystemImage.Edit, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.edit_black_24dp.svg") },
             {SystemImage.Cancel, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.open_with_black_24dp.png") },
             {SystemImage.MeasureStepFront, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_upward_black_24dp.png") },
             {SystemImage.MeasureStepBack, new MobileImage(ImageType.Url, "Evdanex.AppStudio.Client.Assets.UX.arrow_downward_black_24dp.png") }
