@@ -114,6 +114,29 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ANewObjectsPropertiesOpenInTheSameSession()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                async Task Tap(Func<Client.Views.MobileButton, bool> which)
+                {
+                    var button = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => b.IsVisible && b.Command != null && which(b)));
+                    await HeadlessPlatform.InvokeAsync(() => button.Command.Execute(null));
+                }
+                // The objects' list adds an object: the new record's page, its Name, Done.
+                await Tap(b => Texts(b).SequenceEqual(new[] { "MADS:Object" }));
+                await Tap(b => b.Image?.Name == "System.Add");
+                var record = await Phone.WaitForAsync(() => (PageState.Current as Client.Pages.DataItemPage.DataItemPageState)?.DataItem is { ObjectName: "MADS:Object", IsEditing: true } di ? di : null);
+                await record.SetValueAsync("Name", "Supplier");
+                await Tap(b => Texts(b).SequenceEqual(new[] { ds.MobileHost.Translator["!Menu.Done"] }));
+                // Its record's Properties open the list of its properties, found by its id.
+                await Tap(b => Texts(b).SequenceEqual(new[] { "Properties" }));
+                var texts = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p) is { } t && (t.Contains("Properties") || t.Any(x => x.StartsWith("Error: DataItem not found"))) ? t : null);
+                Assert.Contains("Properties", texts);
+            });
+        }
+
+        [Fact]
         public async Task APropertysRecordShowsItsSequencePanelWhileItHasNoSequence()
         {
             await InDesignerAsync(async ds =>

@@ -471,15 +471,19 @@ namespace Evdanex.AppStudio.Runtime
                 if (!di.IsPersistent) {
                     // A record that exists only in memory is found by the page through its id;
                     // once saved it is read from the data (and its later copies from the server).
+                    // The designer's data finds its records only by their registration, so there a
+                    // saved record stays registered.
                     var service = Service;
                     await service.RegisterExtraItemAsync(di).ConfigureAwait(false);
-                    IDisposable saved = null;
-                    saved = di.SubscribeToPropertyChanged(nameof(DataItem.IsPersistent), () => {
-                        if (di.IsPersistent) {
-                            saved.Dispose();
-                            SmartDispatcher.RunDetachedTask(() => service.UnregisterExtraItemAsync(di.Id));
-                        }
-                    });
+                    if (!_mh.IsDesigner) {
+                        IDisposable saved = null;
+                        saved = di.SubscribeToPropertyChanged(nameof(DataItem.IsPersistent), () => {
+                            if (di.IsPersistent) {
+                                saved.Dispose();
+                                SmartDispatcher.RunDetachedTask(() => service.UnregisterExtraItemAsync(di.Id));
+                            }
+                        });
+                    }
                 }
                 await qs.SetDataItemAsync(di).ConfigureAwait(false);
                 if (diDialog != null) {
