@@ -110,6 +110,25 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ARecordDeletedOnAnotherDeviceLeavesRecentItemsOnceItsDeleteIsDownloaded()
+        {
+            var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
+            try
+            {
+                var mine = await ReadOnlineAsync("Baltic Tools");
+                _service.AddRecentItem(mine);
+                await (await ReadOnlineAsync("Baltic Tools", other)).DeleteAsync();
+                await WaitForAsync(() => Held("Baltic Tools").IsDeleted);
+                await _service.LocalCache.SynchronizationService.SynchronizeAsync(mine.Id, upload: false, download: true);
+                Assert.Empty(await _service.GetRecentItemsAsync(25));
+            }
+            finally
+            {
+                other.Connection.StopConnectionMonitor();
+            }
+        }
+
+        [Fact]
         public async Task ChangesMadeOfflineOutliveARestartAndGoOutOnceSwitchedOnline()
         {
             var di = await ReadOnlineAsync("Baltic Tools");

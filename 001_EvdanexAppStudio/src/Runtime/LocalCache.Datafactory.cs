@@ -324,13 +324,14 @@ namespace Evdanex.AppStudio.Runtime
         /// Copies name, fill state and version from the item row and registers the item with this
         /// cache. For Call objects it also fills the item from its system call row and writes that
         /// row back. IsPersistent is set only after everything succeeds, so a failure here leaves
-        /// the item non-persistent. dbItem is used without a null check, so the row must exist.
+        /// the item non-persistent. dbItem is used without a null check, so the row must exist; a
+        /// missing row (deleted by an import) throws before the item is registered.
         /// </summary>
         private async Task GetDataItem_LoadStateFromDatabaseAsync(int itemId, MobileObject mo, DataItem di)
         {
-            _dataItemCache.RegisterItemId(di);
-
             DataItemInfo dbItem = await DatabaseSynchronizer.GetDataItemInfoAsync(itemId, false, "GetDataItem_LoadStateFromDatabaseAsync").ConfigureAwait(false);
+
+            _dataItemCache.RegisterItemId(di);
 
             di.Name = dbItem.Name;
             di.IsFilled = dbItem.IsFilled;
