@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Pages.Common;
 using Evdanex.AppStudio.Client.Views;
@@ -331,6 +332,50 @@ namespace Evdanex.AppStudio.Tests
             await _store.UpdateRecordAsync(Held("C-100").Id, new Dictionary<string, string> { ["Amount"] = "300" });
             await order.RefreshFromServerAsync(true, true);
             Assert.Equal(300m, await (await mh.Data.GetDataItemAsync(order.Id)).GetValueAsync("Amount"));
+        }
+
+        [Fact]
+        public async Task ARecordThatRefersToItselfIsReadAndImportedOncePerChange()
+        {
+            // The ZUS ZLA configuration of OrdersDefinitionTests, served: a customer whose Self (a
+            // reference to a customer) is its own name.
+            var folder = Path.Combine(MobileHost.Configuration.StorageRootDirectory, "self-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            MobileApplication app;
+            using (var s = File.OpenRead(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName)))
+                app = await MobileApplication.LoadAsync(s);
+            app.Id = Guid.NewGuid();
+            app.GetObject("Customer").Properties.Add(new MobileObjectProperty { Name = "Self", Type = MobileObjectType.Text, ReferenceInfo = app.GetObject("Order").GetProperty("Customer").ReferenceInfo });
+            using (var s = File.Create(Path.Combine(folder, ControllerStore.ApplicationFileName)))
+                await app.SaveAsync(s);
+            File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.UsersFileName), Path.Combine(folder, ControllerStore.UsersFileName));
+            File.WriteAllText(Path.Combine(folder, ControllerStore.RecordsFileName), @"{""Customer"":[{""Name"":""Lima Labs"",""Self"":""Lima Labs""}]}");
+            var server = await Program.CreateAsync(new[] { "--urls", "http://127.0.0.1:0" }, folder);
+            await server.StartAsync();
+            SmartLogger.Initialize();
+            var log = Path.Combine(SmartLogger.StorageLogsDirectory, "messages.log");
+            var start = File.Exists(log) ? new FileInfo(log).Length : 0;
+            ApplicationService service = null;
+            try
+            {
+                service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(server.Urls.First() + "/"), app.Id);
+                var lima = await ReadOnlineAsync("Lima Labs", service);
+
+                // Read from a list, it is imported once; its reference to itself does not read it again and again.
+                await Task.Delay(3000);
+                NLog.LogManager.Flush();
+                using var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+                reader.BaseStream.Position = start;
+                var imports = reader.ReadToEnd().Split('\n').Count(l => l.Contains($"-> DelayedImport id: {lima.Id},"));
+                Assert.InRange(imports, 1, 2);
+            }
+            finally
+            {
+                NLog.LogManager.Configuration = null; // closes the files
+                service?.Connection.StopConnectionMonitor();
+                await server.StopAsync();
+                await server.DisposeAsync();
+            }
         }
     }
 }

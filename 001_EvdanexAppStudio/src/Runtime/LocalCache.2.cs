@@ -744,6 +744,14 @@ namespace Evdanex.AppStudio.Runtime
             {
                 if (!DelayedImportCache.Contains(itemId))
                     return false;
+                // The version the instance in memory holds is not imported again: its import
+                // recalculates its references, and resolving them reads it from the server again.
+                var held = await _dataItemCache.GetDataItemAsync(itemId).ConfigureAwait(false);
+                if (held != null && held.IsPersistent && held.IsFilled && DelayedImportCache.GetSafeDelayedImportItems(itemId)?.All(w => !w.IsDeleted && w.ItemVersion == held.Version) == true)
+                {
+                    DelayedImportCache.Remove(itemId);
+                    return false;
+                }
 
                 using (var tc = new TimeCounter("DelayedImport",LogLevel.Info,false,Log, 
                     $"id: {itemId}, useReadLock: {useReadLock}, itemNotChanged: {itemNotChanged}",6000))  
