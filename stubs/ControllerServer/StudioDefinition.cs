@@ -115,9 +115,10 @@ namespace Evdanex.AppStudio.ControllerServer
             // The add box's new navigation path runs MADS:NavigationPath's System.Creating (variables
             // sourceObjectName, templateKey, viewItemStyle): Dialog.CreateNavigationPath, shown
             // read-only (the designer's data edits MADS records only), takes the destination object
-            // and the name typed, then its RelationId lookup offers the paths the designer finds to
-            // it (MADS:DiscoveredNavigationPath); the lookup's commit runs CreateNavigationPath on
-            // the dialog (its "di"; the workflow names it "dialog").
+            // and the name typed; its page, once shown ("Seen"), offers in its RelationId lookup the
+            // paths the designer finds to it (MADS:DiscoveredNavigationPath); the lookup's commit
+            // runs CreateNavigationPath on the dialog (its "di"), and its commit and cancel close
+            // the page (a read-only ShowDialog opens its page only after Init).
             var createPath = app.GetObject("Dialog.CreateNavigationPath");
             createPath.GetProperty("RelationId").ReferenceInfo = new MobileObjectProperty.ReferenceMetadata
             {
@@ -139,13 +140,21 @@ namespace Evdanex.AppStudio.ControllerServer
                 input.AddItem("Message", property);
                 init.AddItem(Activities.Setter.PropertyPrefix + property, input);
             }
-            var lookup = new Activities.ShowLookup { Name = "dialog" };
+            Activities.Activity Back()
+            {
+                var back = new Activities.Navigate();
+                back.AddItem("Path", "//Back");
+                return back;
+            }
+            var lookup = new Activities.ShowLookup { Name = "di" };
             lookup.AddItem("PropertyName", "RelationId");
-            lookup.AddItem("Commit", Activities.Activity.Create(MobileAction.BuildSystemCommandAction("CreateNavigationPath")));
+            lookup.AddItems("Commit", new[] { Activities.Activity.Create(MobileAction.BuildSystemCommandAction("CreateNavigationPath")), Back() });
+            lookup.AddItem("Cancel", Back());
+            createPath.InteractiveActions["Seen"] = lookup.ToJson();
             var showDialog = new Activities.ShowDialog { Name = "dialog" };
             showDialog.SetSimpleProperty("ObjectName", createPath.Name);
             showDialog.AddItem("IsReadOnly", Activities.Constant.Create(MobileObjectType.Boolean, true));
-            showDialog.AddItems("Init", new Activities.Activity[] { init, lookup });
+            showDialog.AddItem("Init", init);
             app.GetObject("MADS:NavigationPath").InteractiveActions["System.Creating"] = showDialog.ToJson();
             // The record a lookup page's state travels in, as in Orders.
             app.Objects.Add(ShippedDefinition.Bin());

@@ -205,6 +205,9 @@ namespace Evdanex.AppStudio.Tests
                 await HeadlessPlatform.InvokeAsync(() => row.Command.Execute(row.CommandParameter));
                 await Phone.WaitForAsync(() => customer.GetView(MobileObjectViewType.View).GetAllViewItems().OfType<ViewItemNavigationPath>().FirstOrDefault(i => i.PathName == "CustomerOrders"));
                 Assert.Equal("Order", customer.GetNavigationPath("CustomerOrders").GetFinalObjectInfo().Name);
+                // The dialog's page closed with the commit: the view's page is on top.
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(1));
+                await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Designer.Views.ViewItemDesignBox>().FirstOrDefault());
             });
         }
 
