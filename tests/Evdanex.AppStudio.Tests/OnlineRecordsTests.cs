@@ -291,6 +291,19 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnOrderLinkedAndAtOnceUnlinkedByAWorkflowHasNoCustomerOnTheStandIn()
+        {
+            // A race with the uploads of the creation and of the link: a few rounds.
+            for (var i = 0; i < 3; i++)
+            {
+                var scope = new Dictionary<string, object> { ["p"] = await CreateAsync("Customer", $@"""$Name"":""Rel Co {i}"""), ["o"] = await CreateAsync("Order", $@"""$Number"":""RL-{i}""") };
+                await _service.MobileHost.ExecuteWorkflowAsync(@"[{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""p"",""Link"":""o""},{""Type"":""Relation"",""Name"":""Orders"",""Parent"":""p"",""Unlink"":""o""}]", scope);
+                await WaitForAsync(() => ((DataItem)scope["o"]).IsSynchronized && Held($"RL-{i}") != null);
+                Assert.DoesNotContain($"Rel Co {i}", Held($"RL-{i}").Values.Values);
+            }
+        }
+
+        [Fact]
         public async Task AnOrderCreatedAndEditedOfflineReachesTheStandInWithItsLastValuesOnGoingOnline()
         {
             var mh = _service.MobileHost;

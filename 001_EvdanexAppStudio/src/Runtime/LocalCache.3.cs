@@ -84,8 +84,8 @@ namespace Evdanex.AppStudio.Runtime
                 {
                     // The change row is only removed when the server confirmed the same client
                     // version this change still carries; a newer local edit made during the round
-                    // trip keeps the row and only adopts the server version, so it is sent again
-                    // later.
+                    // trip keeps the row and adopts the server version and, as its original, the
+                    // record as sent, so it is sent again later as a change from that.
                     using (var t = await _lc.DatabaseSynchronizer.BeginTransactionAsync("Commit", false).ConfigureAwait(continueOnCapturedContext: false))
                     {
                         if (this.DataItemChange.ClientVersion == this.DataItemSynchronizationResult.ClientVersion)
@@ -95,6 +95,7 @@ namespace Evdanex.AppStudio.Runtime
                         else
                         {
                             this.DataItemChange.Version = this.DataItemSynchronizationResult.Version;
+                            this.DataItemChange.Original = this.DataItemChange.Sent ?? this.DataItemChange.Original;
                             await _lc.DatabaseSynchronizer.InsertOrUpdateDataItemChangeAsync(this.DataItemChange).ConfigureAwait(continueOnCapturedContext:false);
                         }
                         t.Commit();

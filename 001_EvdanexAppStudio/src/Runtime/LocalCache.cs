@@ -629,12 +629,14 @@ public partial class LocalCache : IDataCache, IDataFactory
 						DataItemInfo info = await DatabaseSynchronizer.GetDataItemInfoAsync(item.ItemId, false, "SynchronizePreparePackageForDataItemAsync").ConfigureAwait(false);
 						Synchronize_WriteDataItemHeader(bw, info);
 						mem.Write(item.Original, 0, item.Original.Length);
+						item.Sent = item.Original;
 					}
 					else
 					{
 						bw.Write7BitEncodedInt32(item.ClientVersion);
 						var original = await GetDataItemAsync(item.ItemId).ConfigureAwait(false);
 						await original.WriteToAsync(bw, Metadata).ConfigureAwait(false);
+						item.Sent = await original.GetPropertiesAsByteArrayAsync(p => p.Metadata.IsPersistent).ConfigureAwait(false);
 					}
 				}
 				else
@@ -659,6 +661,7 @@ public partial class LocalCache : IDataCache, IDataFactory
 						}
 					}
 					await newDi.WriteToAsync(bw, Metadata, false, zmienione).ConfigureAwait(false);
+					item.Sent = await newDi.GetPropertiesAsByteArrayAsync(p => p.Metadata.IsPersistent).ConfigureAwait(false);
 				}
 			}
 			else if (item.ClientVersion == -1) // item.ClientVersion == -1 (dakle brisanje instance)

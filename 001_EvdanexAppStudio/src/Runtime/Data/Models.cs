@@ -26,6 +26,11 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// Serialized record as it was before the change was made.
         /// </summary>
         public byte[] Original { get; set; }
+        /// <summary>
+        /// The record as last packaged for the server (in memory only); once the server confirms
+        /// that package while a newer local change waits, it is the server's copy: the Original.
+        /// </summary>
+        public byte[] Sent { get; set; }
 
         public SynchronizationState SynchronizationState { get; set; }
         public string SynchronizationMessage { get; set; }
