@@ -129,10 +129,17 @@ namespace Evdanex.AppStudio.Tests
                 var record = await Phone.WaitForAsync(() => (PageState.Current as Client.Pages.DataItemPage.DataItemPageState)?.DataItem is { ObjectName: "MADS:Object", IsEditing: true } di ? di : null);
                 await record.SetValueAsync("Name", "Supplier");
                 await Tap(b => Texts(b).SequenceEqual(new[] { ds.MobileHost.Translator["!Menu.Done"] }));
-                // Its record's Properties open the list of its properties, found by its id.
+                // Its record's Properties open the list of its properties, found by its id, under
+                // the record's name.
                 await Tap(b => Texts(b).SequenceEqual(new[] { "Properties" }));
-                var texts = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p) is { } t && (t.Contains("Properties") || t.Any(x => x.StartsWith("Error: DataItem not found"))) ? t : null);
+                var texts = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p) is { } t && (t.Contains("Properties") && t.Any(x => x == "Supplier" || x.StartsWith("Error: view not found")) || t.Any(x => x.StartsWith("Error: DataItem not found"))) ? t : null);
                 Assert.Contains("Properties", texts);
+                Assert.Contains("Supplier", texts);
+                // Back on the objects' list, the new object is listed.
+                await HeadlessPlatform.InvokeAsync(() => PageState.Current.NavigateBack());
+                await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() as Client.Pages.DataItemPage);
+                await HeadlessPlatform.InvokeAsync(() => PageState.Current.NavigateBack());
+                await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p).Contains("Supplier") ? p : null);
             });
         }
 

@@ -621,9 +621,13 @@ namespace Evdanex.AppStudio.Client.Designer
             }
             var converter = GetConverter(item.ObjectName);
             await converter.InternalEndEditAsync(item).ConfigureAwait(false);
+            // Named from its keys as a stored record is, so a list's header shows it.
+            await item.GenerateNameAsync().ConfigureAwait(false);
             if (!item.IsPersistent)
             {
                 converter.Factory.Register(item);
+                // The lists showing its object take it in when they are shown again.
+                ListRefreshService.Instance.Notify(ListRefreshService.NotifyType.Added, item, false);
             }
 
             // Every successful end of an edit marks the designed application as needing to be
