@@ -856,6 +856,7 @@ namespace Evdanex.AppStudio.Client
 										vs.ViewItems.Add(evi);
 									}
 								}).ConfigureAwait(false);
+								ViewDesigner.ActionAddProperties?.Invoke();
 							}
 						}
 

@@ -37,6 +37,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
         internal Action<bool> DesignViewChanged = null;
         public static Action ActionSetQuickFindProperties;
+        public static Action ActionAddProperties;
 
         protected static readonly List<string> actionStyles = new List<string>
         {

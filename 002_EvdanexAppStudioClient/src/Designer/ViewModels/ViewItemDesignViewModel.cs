@@ -476,6 +476,9 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                         }
 
                         string currentTemplatePath = _vd.DesignedApplication.GetTemplatePath(loc.ViewSection);
+                        // The lookup's command adds the picked items (App's AddProperties handler)
+                        // and then runs this action, which redraws the view.
+                        ViewDesigner.ActionAddProperties = () => _vd.OnDesignViewChanged(false);
                         _vd.MobileHost.Task.ShowLookup(diProp, MobileAction.BuildSystemCommandAction("Add" + propName, currentTemplatePath));
                     }
                 }
