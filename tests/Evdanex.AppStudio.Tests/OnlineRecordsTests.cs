@@ -120,7 +120,7 @@ namespace Evdanex.AppStudio.Tests
                 _service.AddRecentItem(mine);
                 await (await ReadOnlineAsync("Baltic Tools", other)).DeleteAsync();
                 await WaitForAsync(() => Held("Baltic Tools").IsDeleted);
-                await _service.LocalCache.SynchronizationService.SynchronizeAsync(mine.Id, upload: false, download: true);
+                await _service.MobileHost.Data.SynchronizeAsync();
                 Assert.Empty(await _service.GetRecentItemsAsync(25));
             }
             finally

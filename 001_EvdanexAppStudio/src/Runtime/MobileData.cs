@@ -366,6 +366,9 @@ namespace Evdanex.AppStudio.Runtime
                 return;
             }
             await localCache.SynchronizationService.SynchronizeAsync().ConfigureAwait(false);
+            // Then the changes other devices made since the last call are taken in.
+            if (_mh.IsOnline && Service.Connection != null)
+                await localCache.ImportRefreshedObjectsAsync(await Service.Connection.GetDataChangeAsync(CancellationToken.None).ConfigureAwait(false)).ConfigureAwait(false);
         }
 
         /// <summary>
