@@ -37,6 +37,8 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
                 await SetDataAsync(di, p, true).ConfigureAwait(false);
                 obj.Properties.Add(p);
                 di.DataContext = p;
+                // Keyed as the listed properties are (not a filter property), so its list finds it.
+                await di.SetValueAsync("IsFilter", false).ConfigureAwait(false);
             }
             else
             {
