@@ -135,6 +135,15 @@ namespace Evdanex.AppStudio.Tests
                 var texts = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p) is { } t && (t.Contains("Properties") && t.Any(x => x == "Supplier" || x.StartsWith("Error: view not found")) || t.Any(x => x.StartsWith("Error: DataItem not found"))) ? t : null);
                 Assert.Contains("Properties", texts);
                 Assert.Contains("Supplier", texts);
+                // A property added there is listed once its record goes back to the list.
+                await Tap(b => b.Image?.Name == "System.Add");
+                var property = await Phone.WaitForAsync(() => (PageState.Current as Client.Pages.DataItemPage.DataItemPageState)?.DataItem is { ObjectName: "MADS:ObjectProperty", IsEditing: true } di ? di : null);
+                await property.SetValueAsync("Name", "Phone");
+                await property.SetValueAsync("Type", "Text");
+                await Tap(b => Texts(b).SequenceEqual(new[] { ds.MobileHost.Translator["!Menu.Done"] }));
+                await Phone.WaitForAsync(() => property.IsEditing ? null : HeadlessPlatform.FindShownPage() as Client.Pages.DataItemPage);
+                await HeadlessPlatform.InvokeAsync(() => PageState.Current.NavigateBack());
+                await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p).Contains("Phone") ? p : null);
                 // Back on the objects' list, the new object is listed.
                 await HeadlessPlatform.InvokeAsync(() => PageState.Current.NavigateBack());
                 await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() as Client.Pages.DataItemPage);
