@@ -175,14 +175,14 @@ namespace Evdanex.AppStudio.ControllerServer
             // A new object needs its name, as Orders' customer does.
             mo.GetProperty("Name").IsRequired = true;
             // An object's record lists the object's records of another MADS object (its views, its
-            // properties), joined by the object's name.
-            void AddObjectPath(string name, string objectName)
+            // properties, not its filter properties), joined by the object's name.
+            void AddObjectPath(string name, string objectName, Filter criteria = null)
             {
                 mo.NavigationPaths.Add(new NavigationPath
                 {
                     Name = name,
                     tidDisplayName = "=" + name,
-                    Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = objectName, PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } } } },
+                    Relation = new Relation { Join = new MobileJoin { LeftObjectName = mo.Name, RightObjectName = objectName, PropertyJoins = { new PropertyJoin { LeftPropertyName = "Name", RightPropertyName = "ObjectName" } }, Criteria = criteria } },
                 });
                 foreach (var objectMain in mo.Views.Take(2).Select(v => v.ViewTabs[0].ViewSections[0].ViewItems))
                     objectMain.Add(new ViewItemNavigationPath { PathName = name, ViewHints = { new GridLayoutHint { Row = objectMain.Count } } });
@@ -193,7 +193,7 @@ namespace Evdanex.AppStudio.ControllerServer
             // record lists its properties, each property's record shows its panels.
             Menu(application, "RefreshApplication", "ImportImagesFromServer");
             main.Add(new ViewItemNavigation { ObjectName = "MADS:Image", ViewHints = { new GridLayoutHint { Row = main.Count } } });
-            AddObjectPath("Properties", "MADS:ObjectProperty");
+            AddObjectPath("Properties", "MADS:ObjectProperty", new Filter { Conditions = { new FilterCondition("IsFilter", MobileObjectProperty.SerializeValue(MobileObjectType.Boolean, false)) } });
 
             // The shipped user reads the designer's records and runs their commands, and translates.
             var role = new MobileUserRole { Name = UserRoleName };

@@ -153,6 +153,22 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnObjectsPropertiesListLeavesOutItsFilterProperties()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var objects = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
+                var customer = objects.Single(o => o.DataContext is MobileObject { Name: "Customer" });
+                await HeadlessPlatform.InvokeAsync(() => ds.MobileHost.Task.NavigateToDataItem(customer, null));
+                var properties = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => b.IsVisible && b.Command != null && Texts(b).SequenceEqual(new[] { "Properties" })));
+                await HeadlessPlatform.InvokeAsync(() => properties.Command.Execute(null));
+                // Customer's City stands once: its filter property City is not listed with it.
+                var texts = await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is Client.Pages.ListPage p && Texts(p) is { } t && t.Contains("Properties") && t.Contains("City") ? t : null);
+                Assert.Single(texts, "City");
+            });
+        }
+
+        [Fact]
         public async Task APropertysRecordShowsItsSequencePanelWhileItHasNoSequence()
         {
             await InDesignerAsync(async ds =>
