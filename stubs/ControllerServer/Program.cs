@@ -6,7 +6,7 @@
 // WebSocketConnection, contracts and BinarySerializer. Its definition folder holds the
 // application file, the users (passwords as hashes) and the records it starts with; records,
 // client databases and the last id given are kept in store.json of the data folder (--data, by
-// default the definition folder), so a restart keeps them.
+// default the definition folder; the studio's in its Studio/ folder), so a restart keeps them.
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080
 //   dotnet run --project stubs/ControllerServer -- --urls http://127.0.0.1:5080 --data <folder>
 //   dotnet run --project stubs/ControllerServer -- --write-definition <folder>   (rebuilds the shipped definition)
@@ -53,15 +53,16 @@ namespace Evdanex.AppStudio.ControllerServer
         public static string DefaultDefinitionFolder => Path.Combine(AppContext.BaseDirectory, "Definition");
 
         /// <summary>
-        /// The server on the addresses of --urls, serving the definition folder, keeping its store
+        /// The server on the addresses of --urls, serving the definition folder, keeping its stores
         /// in the data folder (in memory without one); not started yet.
         /// </summary>
         public static async Task<WebApplication> CreateAsync(string[] args, string definitionFolder, string dataFolder = null)
         {
             var store = await ControllerStore.LoadAsync(definitionFolder, dataFolder).ConfigureAwait(false);
             // One store per application: the definition folder's and the studio's own (id Guid.Empty,
-            // kept in memory).
-            var stores = new[] { store, await ControllerStore.LoadAsync(StudioDefinition.DefaultFolder).ConfigureAwait(false) }.ToDictionary(s => s.Application.Id);
+            // kept in the data folder's Studio/).
+            var studio = await ControllerStore.LoadAsync(StudioDefinition.DefaultFolder, dataFolder == null ? null : Path.Combine(dataFolder, "Studio")).ConfigureAwait(false);
+            var stores = new[] { store, studio }.ToDictionary(s => s.Application.Id);
             var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Logging.SetMinimumLevel(LogLevel.Warning);
             builder.Services.AddSingleton(store);
@@ -76,7 +77,8 @@ namespace Evdanex.AppStudio.ControllerServer
                     : Results.Json(new[] { new ApplicationHubInfo { Id = "hub", Address = $"ws://{request.Host}/hub" } }));
 
             // The images of an application's definition (ImportImagesFromServer downloads them by
-            // their Uri); once the server knows its address, each is an Image record with its Uri.
+            // their Uri); once the server knows its address, each is an Image record with its Uri (a
+            // record kept from an earlier start is given the address of this one).
             app.MapGet("/api/applications/{id:guid}/" + ControllerStore.ImagesFolderName + "/{name}", (Guid id, string name) =>
                 stores.TryGetValue(id, out var s) && s.Images.TryGetValue(name, out var bytes)
                     ? Results.Bytes(bytes, ContentTypeInfo.GetContentTypesFromFileExtension(Path.GetExtension(name)).FirstOrDefault())
@@ -85,11 +87,19 @@ namespace Evdanex.AppStudio.ControllerServer
             {
                 foreach (var s in stores.Values)
                     foreach (var name in s.Images.Keys)
-                        s.AddRecordAsync("Image", new Dictionary<string, string>
+                    {
+                        var values = new Dictionary<string, string>
                         {
                             ["Name"] = name,
                             ["Uri"] = $"{app.Urls.First().TrimEnd('/')}/api/applications/{s.Application.Id}/{ControllerStore.ImagesFolderName}/{name}",
-                        }).GetAwaiter().GetResult();
+                        };
+                        var image = s.Metadata.GetObject("Image");
+                        var kept = s.Records.Values.FirstOrDefault(r => r.ObjectId == image.Id && (string)r.Values[image.GetProperty("Name").Id] == name);
+                        if (kept == null)
+                            s.AddRecordAsync("Image", values).GetAwaiter().GetResult();
+                        else if ((string)kept.Values[image.GetProperty("Uri").Id] != values["Uri"])
+                            s.UpdateRecordAsync(kept.Id, values).GetAwaiter().GetResult();
+                    }
             });
 
             app.Map("/hub", async (HttpContext context) =>
