@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -423,6 +424,8 @@ namespace Evdanex.AppStudio.ControllerServer
             var result = new DataItemSynchronizationResult { ItemId = upload.Id, BaseVersion = upload.Version, ClientVersion = clientVersion };
             try
             {
+                if (clientVersion != -1)
+                    AssertKeyFree(db.ToServerId(upload.Id), upload);
                 ServerRecord r;
                 if (upload.Version == 0 && !db.ClientToServerId.ContainsKey(upload.Id))
                 {
@@ -457,6 +460,23 @@ namespace Evdanex.AppStudio.ControllerServer
                 result.Exception = MobileException.CreateException(ex).GetMobileExceptionContract();
             }
             return result;
+        }
+
+        /// <summary>
+        /// Refuses a record (new, or changed over the server's record of that id) whose key
+        /// another live record of its object holds: the platform's server keeps a key to one
+        /// record, and the client counts on it (ClientDatabaseState.Validate); the caller holds the lock.
+        /// </summary>
+        private void AssertKeyFree(int serverId, ServerRecord upload)
+        {
+            var mo = _store.Metadata.GetObject(upload.ObjectId).MobileObject;
+            var keys = mo.KeyProperties;
+            _store.Records.TryGetValue(serverId, out var held);
+            object Value(ServerRecord r, int pid) => r != null && r.Values.TryGetValue(pid, out var v) ? v : null;
+            var values = keys.Select(p => upload.Values.ContainsKey(p.PropertyId) ? upload.Values[p.PropertyId] : Value(held, p.PropertyId)).ToArray();
+            if (keys.Length > 0 && _store.Records.Values.Any(r => r.Id != serverId && !r.IsDeleted && r.ObjectId == upload.ObjectId
+                && keys.Select((p, i) => StructuralComparisons.StructuralEqualityComparer.Equals(Value(r, p.PropertyId), values[i])).All(same => same)))
+                throw MobileException.CreateConflict("Key", $"{mo.Name} {string.Join(", ", values)} already exists");
         }
 
         /// <summary>

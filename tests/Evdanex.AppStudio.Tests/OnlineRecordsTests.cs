@@ -178,6 +178,27 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ASecondRecordWithAKeyAnotherRecordHoldsIsRefusedAndTheNextStartReadsTheList()
+        {
+            // A new customer named as one the stand-in holds, and an order with a held number: the
+            // stand-in refuses each (the record shows the error), and holds the key once.
+            foreach (var (objectName, key, value) in new[] { ("Customer", "Name", "Alpine Foods"), ("Order", "Number", "A-1") })
+            {
+                var di = await _service.Application.GetObject(objectName).CreateDataItemAsync(false, _service.MobileHost);
+                await EditAsync(di, key, value);
+                await WaitForAsync(() => di.SynchronizationState == SynchronizationState.Error);
+                Assert.Equal($"{objectName} {value} already exists", di.SynchronizationMessage);
+                Assert.Single(_store.Records.Values, r => r.ObjectId == _store.Metadata.GetObject(objectName).Id && r.Values.Values.Contains(value));
+            }
+
+            // The next start logs on with the same local database and reads the list.
+            _service.Connection.StopConnectionMonitor();
+            await _service.DisposeAsync();
+            _service = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First() + "/"), ShippedDefinition.ApplicationId);
+            Assert.NotNull(await ReadOnlineAsync("Baltic Tools"));
+        }
+
+        [Fact]
         public async Task ARowReadOnlineIsImportedAndOpensByItsId()
         {
             var di = await ReadOnlineAsync("Alpine Foods");
