@@ -311,6 +311,26 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ARecordErasedByAWorkflowWhileAListReadsItStaysErasedOnTheDevice()
+        {
+            var c = (DataItem)await CreateAsync("Customer", @"""$Name"":""Erase Co""");
+            await WaitForAsync(() => Held("Erase Co") != null && c.IsSynchronized);
+            // A list reads it online (its import waits while the list holds it); a workflow erases it and the
+            // delete is committed; the list's older copy, read then, does not bring it back, neither offline.
+            using (var gdc = await _service.MobileHost.Data.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } }))
+            {
+                await _service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Eraser"",""Name"":""c""}", new Dictionary<string, object> { ["c"] = c });
+                await WaitForAsync(() => Held("Erase Co").IsDeleted && !c.IsPersistent);
+                Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(c.Id));
+            }
+            _service.SetIsOnline(false, "test");
+            var names = new List<string>();
+            foreach (var di in await _service.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "Customer" }))
+                names.Add(await di.GetStringAsync("Name"));
+            Assert.DoesNotContain("Erase Co", names);
+        }
+
+        [Fact]
         public async Task AnOrderLinkedAndAtOnceUnlinkedByAWorkflowHasNoCustomerOnTheStandIn()
         {
             // A race with the uploads of the creation and of the link: a few rounds.

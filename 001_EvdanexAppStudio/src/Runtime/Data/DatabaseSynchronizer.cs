@@ -636,7 +636,8 @@ namespace Evdanex.AppStudio.Runtime.Data
         /// Writes the item's row, inside the caller's transaction. Returns true when the item is
         /// new (its object row is to be inserted), false when it exists (to be updated), and null
         /// when the record is not to be applied: a server record of an item with a pending local
-        /// change, or older than the stored one, or a deletion (done here).
+        /// change, or older than the stored one (or than the committed version of one deleted
+        /// here), or a deletion (done here).
         /// </summary>
         public async Task<bool?> ImportDataItemTransactionalAsync(DataItemInfo dataItemInfo, bool serverSource, bool isDelete = false)
         {
@@ -654,6 +655,15 @@ namespace Evdanex.AppStudio.Runtime.Data
                     return null;
                 }
                 if (existing == null) {
+                    // A record deleted here is not brought back by a server record read before its
+                    // delete was committed.
+                    using (var cmd = _connection.CreateCommandWithParameters("SELECT [ItemVersion] FROM [CommittedVersions] WHERE [ItemId]=?")) {
+                        cmd.Parameters[0].Value = id;
+                        if (serverSource && Convert.ToInt32(cmd.ExecuteScalar()) > dataItemInfo.Version) {
+                            Log.Debug("Import of item {0} skipped: committed version > {1}", id, dataItemInfo.Version);
+                            return null;
+                        }
+                    }
                     using (var cmd = _connection.CreateCommandWithParameters("INSERT INTO [DataItems] ([Id],[ObjectId],[Name],[Version],[IsFilled]) VALUES (?,?,?,?,?)")) {
                         cmd.Parameters[0].Value = id;
                         cmd.Parameters[1].Value = dataItemInfo.ObjectId;
