@@ -157,6 +157,29 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task OfflineTheSideMenusSynchronizeSendsTheChangesOverAShortConnectionAndStaysOffline()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            var mh = _service.MobileHost;
+            mh.SetIsOnline(false, "Manual");
+            await EditAsync(di, "City", "Tallinn");
+
+            // As the side menu's [Synchronize: 1] does: Connect, then the synchronisation.
+            Assert.True(await mh.Task.ConfirmShortConnectionAsync());
+            await mh.Data.SynchronizeAsync();
+            Assert.NotNull(Held("Tallinn"));
+            Assert.Equal(new[] { "Short connection?" }, ux.Prompts.Select(p => p.Message));
+
+            // The connection idle, the application is offline again.
+            for (var until = DateTime.UtcNow.AddSeconds(120); _service.IsOnline && DateTime.UtcNow < until;)
+                await Task.Delay(100);
+            Assert.False(_service.IsOnline);
+        }
+
+        [Fact]
         public async Task AfterTheCacheIsClearedTheRecordsComeOnceIntoTheNewDatabaseAlsoAfterARestart()
         {
             var created = await _service.Application.GetObject("Customer").CreateDataItemAsync(false, _service.MobileHost);

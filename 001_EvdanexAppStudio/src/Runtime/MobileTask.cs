@@ -140,14 +140,33 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// An offline application asks before connecting for one operation.
+        /// An offline application asks before connecting for one operation: Connect switches it
+        /// online for the operation the caller runs next, and offline again once the open
+        /// connection has carried no message for five seconds.
         /// </summary>
-        public Task<bool> ConfirmShortConnectionAsync()
+        public async Task<bool> ConfirmShortConnectionAsync()
         {
             if (_mh.IsOnline) {
-                return Task.FromResult(true);
+                return true;
             }
-            return ConfirmAsync(Translator["!Confirm.ShortConnection"], Translator["!Menu.Connect"]);
+            if (!await ConfirmAsync(Translator["!Confirm.ShortConnection"], Translator["!Menu.Connect"]).ConfigureAwait(false)) {
+                return false;
+            }
+            _mh.SetIsOnline(true, "ShortConnection");
+            var connection = _mh.ApplicationService.Connection;
+            SmartDispatcher.RunDetachedTask(async () => {
+                var last = ulong.MaxValue;
+                while (_mh.IsOnline) {
+                    await Task.Delay(TimeSpan.FromSeconds(5)).ConfigureAwait(false);
+                    var count = connection.SentMessagesMeter.Count + connection.ReceivedMessagesMeter.Count;
+                    if (connection.IsOpen && count == last) {
+                        _mh.SetIsOnline(false, "ShortConnection");
+                        break;
+                    }
+                    last = count;
+                }
+            });
+            return true;
         }
 
         /// <summary>
