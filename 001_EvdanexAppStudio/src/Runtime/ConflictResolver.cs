@@ -100,7 +100,8 @@ namespace Evdanex.AppStudio.Runtime
         /// <summary>
         /// The server's copy of an item with a local change, when it is newer than the version the
         /// change is based on; null when there is no conflict. With download set, a copy the
-        /// device does not hold yet is asked of the server first.
+        /// device does not hold yet is asked of the server first; it waits in the delayed import,
+        /// as importing it here would wait on the item's lock the caller may hold.
         /// </summary>
         public async Task<DataItem> GetConflictedServerDataItemAsync(DataItem di, bool download)
         {
@@ -109,23 +110,30 @@ namespace Evdanex.AppStudio.Runtime
             if (change == null)
                 return null;
 
-            var serverItem = await ReadDelayedServerItemAsync(lc, di.Id).ConfigureAwait(false);
+            var serverItem = await ReadDelayedServerItemAsync(lc, di).ConfigureAwait(false);
             if (serverItem == null && download && _service.IsOnline) {
                 var response = await _service.Connection.SynchronizeAsync(new WorkerSynchronizeRequest { RefreshIds = new[] { di.Id } }, CancellationToken.None).ConfigureAwait(false);
                 if (response != null)
-                    await lc.ImportRefreshedObjectsAsync(response.RefreshedObjects).ConfigureAwait(false);
-                serverItem = await ReadDelayedServerItemAsync(lc, di.Id).ConfigureAwait(false);
+                    await lc.ImportRefreshedObjectsAsync(response.RefreshedObjects, false).ConfigureAwait(false);
+                serverItem = await ReadDelayedServerItemAsync(lc, di).ConfigureAwait(false);
             }
             if (serverItem == null || serverItem.Version <= change.Version)
                 return null;
             return serverItem;
         }
 
-        private static async Task<DataItem> ReadDelayedServerItemAsync(LocalCache lc, int itemId)
+        private static async Task<DataItem> ReadDelayedServerItemAsync(LocalCache lc, DataItem local)
         {
-            var wi = lc.DelayedImportCache.GetSafeDelayedImportItems(itemId)?.Where(w => !w.IsDeleted).OrderBy(w => w.ItemVersion).LastOrDefault();
+            var wi = lc.DelayedImportCache.GetSafeDelayedImportItems(local.Id)?.OrderBy(w => w.ItemVersion).LastOrDefault();
             if (wi == null)
                 return null;
+            // A record deleted on the server comes without data: its copy is an empty one, marked deleted.
+            if (wi.IsDeleted) {
+                var deleted = await local.MobileObject.CreateDataItemAsync(false, lc.MobileHost).ConfigureAwait(false);
+                deleted.Version = wi.ItemVersion;
+                deleted.IsDeleted = true;
+                return deleted;
+            }
             using (var ms = new MemoryStream(wi.Data, false))
             using (var zin = await BinarySerializer.GetDeflateDecompressStreamAsync(ms).ConfigureAwait(false))
             using (var br = new BinarySerializer.StructBinaryReader(zin)) {
@@ -139,11 +147,12 @@ namespace Evdanex.AppStudio.Runtime
         /// Merges the server copy into the local item when no persistent property was changed on
         /// both sides to different values: the server's changes are taken over, the local ones
         /// kept, and the change is rebased on the server version. Returns false when the two
-        /// changes collide (or the item is new here, having no original to compare with).
+        /// changes collide (or the item is new here, having no original to compare with, or the
+        /// server deleted it).
         /// </summary>
         public async Task<bool> TryAutomaticMergeAsync(DataItem di, DataItem serverItem)
         {
-            if (serverItem == null)
+            if (serverItem == null || serverItem.IsDeleted)
                 return false;
             var lc = LocalCache;
             var ds = lc.DatabaseSynchronizer;
@@ -261,8 +270,13 @@ namespace Evdanex.AppStudio.Runtime
                     await lc.DatabaseSynchronizer.DeleteDataItemChangeAsync(di.Id).ConfigureAwait(false);
                     lc.RefreshChangesCount();
                     // Without a pending change the waiting server copy is imported on the next
-                    // read, and the item is refreshed now.
-                    await lc.GetDataItemAsync(di.Id, true).ConfigureAwait(false);
+                    // read, and the item is refreshed now; a copy deleted on the server removes it.
+                    try {
+                        await lc.GetDataItemAsync(di.Id, true).ConfigureAwait(false);
+                    } catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound)) {
+                        di.SetSynchronizationState(SynchronizationState.Synchronized, null, true);
+                        return;
+                    }
                     await lc.RefreshDataItemAsync(di.Id).ConfigureAwait(false);
                     await lc.DatabaseSynchronizer.RefreshSynchronizationStateAsync(di).ConfigureAwait(false);
                 } catch (Exception ex) {

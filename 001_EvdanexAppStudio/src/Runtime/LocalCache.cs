@@ -591,13 +591,13 @@ public partial class LocalCache : IDataCache, IDataFactory
 		return pir.GetDataResult;
 	}
 
-	internal async Task<bool> ImportRefreshedObjectsAsync(byte[] refreshedObjects)
+	internal async Task<bool> ImportRefreshedObjectsAsync(byte[] refreshedObjects, bool importAll = true)
 	{
 		if (refreshedObjects == null)
 			return false;
 		var ds = new DataSync
 		{
-			ImportDeserializeTask = async (w, stream) => w.Data = await ProcessDataSyncStreamAsync(stream, true).ConfigureAwait(false),
+			ImportDeserializeTask = async (w, stream) => w.Data = await ProcessDataSyncStreamAsync(stream, importAll).ConfigureAwait(false),
 		};
 		using (var mem = new MemoryStream(refreshedObjects))
 		{

@@ -266,7 +266,7 @@ namespace Evdanex.AppStudio.Client.Views {
 			clientHeader.ApplyStyle(mh.ApplicationService, "TabHeader");
 			Grid.SetColumn(clientHeader, 0);
 			ui.Children.Add(clientHeader);
-			var serverHeader = new Label{ Text = mh.Translator["!Server"] };
+			var serverHeader = new Label{ Text = mh.Translator[server_di.IsDeleted ? "!SynchronizationConflict.Deleted" : "!Server"] };
 			serverHeader.ApplyStyle(mh.ApplicationService, "TabHeader");
 			Grid.SetColumn(serverHeader, 2);
 			ui.Children.Add(serverHeader);
