@@ -111,6 +111,44 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnEditOfARecordDeletedOnAnotherDeviceIsAConflictThatDownloadSettlesAndTheNextEditGoesOut()
+        {
+            var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
+            try
+            {
+                var mine = await ReadOnlineAsync("Baltic Tools");
+                _service.SetIsOnline(false, "Manual");
+                await EditAsync(mine, "City", "Faro");
+                await (await ReadOnlineAsync("Baltic Tools", other)).DeleteAsync();
+                await WaitForAsync(() => Held("Baltic Tools").IsDeleted);
+
+                // Back online, the list brings the delete: the edit shows a conflict, whose tap reads
+                // the server's copy under the item's lock; it is the delete, and Download removes the record.
+                _service.SetIsOnline(true, "Manual");
+                await ReadOnlineAsync("Alpine Foods");
+                await WaitForAsync(() => mine.SynchronizationState == SynchronizationState.RefreshRequired);
+                var resolver = _service.ConflictResolver;
+                using (await resolver.WhenReadAsync(mine))
+                {
+                    var read = resolver.GetConflictedServerDataItemAsync(mine, true);
+                    Assert.Same(read, await Task.WhenAny(read, Task.Delay(30000)));
+                    Assert.True((await read).IsDeleted);
+                }
+                resolver.ResolvePull(mine);
+                await WaitForAsync(() => mine.IsDeleted && mine.SynchronizationMessage == null);
+                Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(mine.Id));
+
+                // The device's next edit reaches the stand-in.
+                await EditAsync(await ReadOnlineAsync("Alpine Foods"), "City", "Innsbruck");
+                await WaitForAsync(() => Held("Innsbruck") != null);
+            }
+            finally
+            {
+                other.Connection.StopConnectionMonitor();
+            }
+        }
+
+        [Fact]
         public async Task ARecordDeletedOnAnotherDeviceLeavesRecentItemsOnceItsDeleteIsDownloaded()
         {
             var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
