@@ -100,7 +100,9 @@ namespace Evdanex.AppStudio.Extensions
                 ResetFilters();
             }
             OnLoaded();
-            ResetBuffersFromStart();
+            // The flush ends before a Play that follows starts the new source buffering.
+            await ResetBuffersAsync(true).ConfigureAwait(false);
+            InvokeEvent();
         }
 
         public static float Pcm16ToFloat(short pcm16)
