@@ -91,11 +91,18 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
         protected void AddSample(float s)
         {
+            // A free buffer is awaited outside the lock: ResetDecodeBuffers takes the lock while
+            // it holds up the reader that frees the buffers.
+            var waited = _writeBuffer == null;
+            if (waited)
+                _bufferInput.Wait();
             lock (_lockAddSample)
             {
                 if (_writeBuffer == null)
                 {
-                    _bufferInput.Wait();
+                    // A reset took the buffer back in between and released its place.
+                    if (!waited)
+                        _bufferInput.Wait();
                     _writeBuffer = _decodeBuffers.GetWriteBuffer();
                 }
 
