@@ -25,6 +25,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
         private readonly object _lockAddSample = new object();
         private float[] _writeBuffer;
         private int _writeIndex = 0;
+        protected bool DropChunk;
 
         protected FileMediaSourceBase(SmartFile smartFile)
         {
@@ -105,6 +106,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
                         _bufferInput.Wait();
                     _writeBuffer = _decodeBuffers.GetWriteBuffer();
                 }
+                if (DropChunk)
+                    return;
 
                 _writeBuffer[_writeIndex++] = s;
 
@@ -131,6 +134,19 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
                     _writeIndex = 0;
                 }
+                // What was decoded before the reset is not played: the reader's part-read buffer,
+                // the filled ones and the rest of the decoder's chunk.
+                _decodeBuffers.EnqueueReadBuffer(_readBuffer);
+                if (_readBuffer != null)
+                    _bufferInput.Release();
+                _readBuffer = null;
+                _readIndex = 0;
+                while (_bufferOutput.AcquireWithoutWait())
+                {
+                    _decodeBuffers.EnqueueReadBuffer(_decodeBuffers.GetReadBuffer());
+                    _bufferInput.Release();
+                }
+                DropChunk = true;
             }
         }
     }
@@ -219,6 +235,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             {
                                 if (info.Flags == 0 && info.Size > 0)
                                 {
+                                    DropChunk = false;
                                     ByteBuffer outBuf = codec.GetOutputBuffer(outIndex);
                                     MediaFormat outForamt = codec.GetOutputFormat(outIndex);
 

@@ -28,7 +28,7 @@ namespace Evdanex.AppStudio.Tests
             {
                 // One second of a 16-bit mono saw at 8 kHz: the player buffers many seconds, so
                 // the file loops many times before the first sound.
-                var samples = Enumerable.Range(0, 8000).Select(i => (short)((i % 400) * 80 - 16000)).ToArray();
+                var samples = Enumerable.Range(0, 8000).Select(i => (short)(i * 4 - 16000)).ToArray();
                 var wav = Path.Combine(dir, "saw.wav");
                 using (var w = new BinaryWriter(File.Create(wav)))
                 {
@@ -52,22 +52,42 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal("went on", result);
 
                 // The device plays in real time: a second and a half is the file and its loop, unfiltered.
-                byte[] played = null;
-                for (var wait = 0; wait < 600 && (played == null || played.Length < 44 + 12000 * 4); wait++)
+                async Task<byte[]> PlayedAsync(int length)
                 {
-                    await Task.Delay(100);
-                    var file = Directory.Exists(recordings) ? Directory.GetFiles(recordings).FirstOrDefault() : null;
-                    if (file != null)
-                        using (var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
-                        {
-                            played = new byte[f.Length];
-                            f.ReadExactly(played);
-                        }
+                    byte[] played = null;
+                    for (var wait = 0; wait < 600 && (played == null || played.Length < length); wait++)
+                    {
+                        await Task.Delay(100);
+                        var file = Directory.Exists(recordings) ? Directory.GetFiles(recordings).FirstOrDefault() : null;
+                        if (file != null)
+                            using (var f = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            {
+                                played = new byte[f.Length];
+                                f.ReadExactly(played);
+                            }
+                    }
+                    return played;
                 }
+                var played = await PlayedAsync(44 + 12000 * 4);
                 await new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Media"",""Action"":""Stop"",""Name"":""" + name + @"""}");
                 Assert.True(played?.Length >= 44 + 12000 * 4, "played " + played?.Length + " bytes");
                 for (var i = 0; i < 12000; i++)
                     Assert.Equal(MediaPlayer.Pcm16ToFloat(samples[i % 8000]), BitConverter.ToSingle(played, 44 + i * 4));
+
+                // Stop rewinds: once the track's last write has landed, Play plays the file from its start again.
+                var stopped = 0;
+                while (stopped != played.Length)
+                {
+                    stopped = played.Length;
+                    await Task.Delay(1000);
+                    played = await PlayedAsync(0);
+                }
+                await new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Media"",""Action"":""Play"",""Name"":""" + name + @"""}").WaitAsync(TimeSpan.FromSeconds(60));
+                played = await PlayedAsync(stopped + 8000 * 4);
+                await new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Media"",""Action"":""Stop"",""Name"":""" + name + @"""}");
+                Assert.True(played.Length >= stopped + 8000 * 4, "played " + played.Length + " bytes after " + stopped);
+                for (var i = 0; i < 8000; i++)
+                    Assert.Equal(MediaPlayer.Pcm16ToFloat(samples[i]), BitConverter.ToSingle(played, stopped + i * 4));
             }
             finally
             {
