@@ -25,6 +25,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
         private readonly object _lockAddSample = new object();
         private float[] _writeBuffer;
         private int _writeIndex = 0;
+        protected bool DropChunk;
 
         protected FileMediaSourceBase(SmartFile smartFile)
         {
@@ -91,13 +92,22 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
         protected void AddSample(float s)
         {
+            // A free buffer is awaited outside the lock: ResetDecodeBuffers takes the lock while
+            // it holds up the reader that frees the buffers.
+            var waited = _writeBuffer == null;
+            if (waited)
+                _bufferInput.Wait();
             lock (_lockAddSample)
             {
                 if (_writeBuffer == null)
                 {
-                    _bufferInput.Wait();
+                    // A reset took the buffer back in between and released its place.
+                    if (!waited)
+                        _bufferInput.Wait();
                     _writeBuffer = _decodeBuffers.GetWriteBuffer();
                 }
+                if (DropChunk)
+                    return;
 
                 _writeBuffer[_writeIndex++] = s;
 
@@ -124,6 +134,19 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
                     _writeIndex = 0;
                 }
+                // What was decoded before the reset is not played: the reader's part-read buffer,
+                // the filled ones and the rest of the decoder's chunk.
+                _decodeBuffers.EnqueueReadBuffer(_readBuffer);
+                if (_readBuffer != null)
+                    _bufferInput.Release();
+                _readBuffer = null;
+                _readIndex = 0;
+                while (_bufferOutput.AcquireWithoutWait())
+                {
+                    _decodeBuffers.EnqueueReadBuffer(_decodeBuffers.GetReadBuffer());
+                    _bufferInput.Release();
+                }
+                DropChunk = true;
             }
         }
     }
@@ -212,6 +235,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             {
                                 if (info.Flags == 0 && info.Size > 0)
                                 {
+                                    DropChunk = false;
                                     ByteBuffer outBuf = codec.GetOutputBuffer(outIndex);
                                     MediaFormat outForamt = codec.GetOutputFormat(outIndex);
 
