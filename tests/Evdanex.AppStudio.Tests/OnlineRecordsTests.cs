@@ -249,6 +249,9 @@ namespace Evdanex.AppStudio.Tests
                 await EditAsync(di, key, value);
                 await WaitForAsync(() => di.SynchronizationState == SynchronizationState.Error);
                 Assert.Equal($"{objectName} {value} already exists", di.SynchronizationMessage);
+                // The change keeps the refusal as the stand-in sent it (a Key conflict), which the error prompt reads.
+                var change = await _service.LocalCache.DatabaseSynchronizer.GetDataItemChangeAsync(di.Id);
+                Assert.True((await Assert.ThrowsAsync<MobileException>(() => Security.DataCryptor.DeserializeAsync<MobileException>(change.SynchronizationData))).IsConflict("Key"));
                 Assert.Single(_store.Records.Values, r => r.ObjectId == _store.Metadata.GetObject(objectName).Id && r.Values.Values.Contains(value));
             }
 

@@ -205,7 +205,8 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Records a failed synchronisation on the change and shows it on the item.
+        /// Records a failed synchronisation on the change (its message, and the exception as the
+        /// SynchronizationData the item's error prompt reads) and shows it on the item.
         /// </summary>
         public async Task SetSynchronizationErrorAsync(DataItemChange change, MobileException ex, SynchronizationState state)
         {
@@ -214,7 +215,7 @@ namespace Evdanex.AppStudio.Runtime
             var lc = LocalCache;
             change.SynchronizationState = state;
             change.SynchronizationMessage = ex?.Message;
-            change.SynchronizationData = null;
+            change.SynchronizationData = ex != null ? await Security.DataCryptor.SerializeAsync(ex).ConfigureAwait(false) : null;
             using (var t = await lc.DatabaseSynchronizer.BeginTransactionAsync("SyncError").ConfigureAwait(false)) {
                 await lc.DatabaseSynchronizer.InsertOrUpdateDataItemChangeAsync(change).ConfigureAwait(false);
                 t.Commit();

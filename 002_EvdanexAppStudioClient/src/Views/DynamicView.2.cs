@@ -406,13 +406,14 @@ namespace Evdanex.AppStudio.Client.Views
             void ShowSynchronizationState(DataItem di)
             {
                 // The flags are cleared before the attachment check, so a detached ribbon keeps
-                // its earlier visibility but drops its pending state.
+                // its earlier visibility but drops its pending state, and its delayed show too.
                 _showSync = false;
                 _showSyncError = false;
               
                   
                 if (!this.IsAttachedToPage())
                 {
+                    _delayedShow?.Cancel();
                     return;
                 }
 
