@@ -9,6 +9,9 @@ using Evdanex.AppStudio.ControllerServer;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Net;
 using Evdanex.AppStudio.Runtime;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 using Xamarin.Forms.Platform.Android;
 using Xunit;
 using static Evdanex.AppStudio.Tests.ClientViewsTests;
@@ -79,15 +82,49 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task AWorkflowsPrintReportWritesACustomersValuesFromTheShippedPrintView()
+        public async Task AWorkflowsReportsWriteACustomersValuesFromTheShippedPrintViewAndIntoAPdfTemplatesFields()
         {
             var (_, service) = await InstallShippedAsync();
             var customer = await StoreAsync(service, "Customer", ("Name", "Fjord Fish"), ("City", "Bergen"));
+            var scope = new Dictionary<string, object> { ["c"] = customer, ["t"] = PdfForm("Name", "City", "Note") };
 
-            var html = (string)await service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Report"",""Name"":""Print"",""Root"":""c""}",
-                new Dictionary<string, object> { ["c"] = customer });
+            var html = (string)await service.MobileHost.ExecuteWorkflowAsync(@"{""Type"":""Report"",""Name"":""Print"",""Root"":""c""}", scope);
             Assert.Contains("Fjord Fish", html);
             Assert.Contains("Bergen", html);
+
+            // The fields named after properties are filled and read-only; Note, no property of Customer, stays empty and writable.
+            var pdf = (byte[])await service.MobileHost.ExecuteWorkflowAsync(
+                @"{""Type"":""Report"",""Name"":""Document"",""Root"":""c"",""Format"":""application/pdf"",""Template"":{""Type"":""Expression"",""Content"":""t""}}", scope);
+            var fields = ((PdfArray)PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import).AcroForm.Fields).Elements.Items
+                .Select(i => ((PdfReference)i).Value as PdfDictionary).ToDictionary(f => f.Elements.GetString("/T"), f => (f.Elements.GetString("/V"), f.Elements.GetInteger("/Ff") & 1));
+            Assert.Equal(("Fjord Fish", 1), fields["Name"]);
+            Assert.Equal(("Bergen", 1), fields["City"]);
+            Assert.Equal(("", 0), fields["Note"]);
+        }
+
+        /// <summary>A one-page PDF form with a text field of each name.</summary>
+        private static byte[] PdfForm(params string[] names)
+        {
+            var doc = new PdfDocument();
+            var page = doc.AddPage();
+            var fields = new PdfArray(doc);
+            foreach (var name in names)
+            {
+                var field = new PdfDictionary(doc);
+                field.Elements["/FT"] = new PdfName("/Tx");
+                field.Elements["/T"] = new PdfString(name);
+                field.Elements["/Subtype"] = new PdfName("/Widget");
+                field.Elements["/Rect"] = new PdfArray(doc, new PdfInteger(100), new PdfInteger(700 - 40 * fields.Elements.Count), new PdfInteger(400), new PdfInteger(720 - 40 * fields.Elements.Count));
+                doc.Internals.AddObject(field);
+                fields.Elements.Add(field.Reference);
+            }
+            page.Elements["/Annots"] = fields;
+            var form = new PdfDictionary(doc);
+            form.Elements["/Fields"] = fields;
+            doc.Internals.Catalog.Elements["/AcroForm"] = form;
+            var s = new MemoryStream();
+            doc.Save(s);
+            return s.ToArray();
         }
 
         [Fact]

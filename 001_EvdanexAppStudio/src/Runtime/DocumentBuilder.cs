@@ -623,7 +623,7 @@ namespace Evdanex.AppStudio.Runtime
     {
       // Form fields are matched to data item properties by their full field name. Fields with no
       // matching property stay untouched and writable.
-      DataItemProperty dip=di[fld];
+      DataItemProperty dip=di[fld, false];
       if (dip!=null)
       {
         PdfAcroField field=doc.GetField(fld);

@@ -172,7 +172,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
 			List<object> values = new List<object>();
 			foreach (var d in propNames)
 			{
-				DataItemProperty prop = di[d];
+				DataItemProperty prop = di[d, false];
 				if (prop != null)
 				{
 					var v = await prop.GetValueAsync().ConfigureAwait(false);
