@@ -295,6 +295,33 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ARecordsPageGoesBackOnceTheStandInHoldsTheDeleteOfItsRibbon()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            _service.UserExperience = new RecordingUserExperience { Answer = true };
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
+            var delete = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()),
+                p => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete));
+            // The changes of the record reach the page in batches, as after the platform's start.
+            PropertyChangedDispatcher.IsEnabled = true;
+            try
+            {
+                await HeadlessPlatform.InvokeAsync(() => delete.Command.Execute(null));
+
+                // Confirmed, the stand-in deletes the record and the page goes back to the list, once.
+                await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() == list ? list : null);
+                Assert.True(Held("Baltic Tools").IsDeleted);
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(1));
+                Assert.Same(list, await HeadlessPlatform.InvokeAsync(HeadlessPlatform.FindShownPage));
+            }
+            finally
+            {
+                PropertyChangedDispatcher.IsEnabled = false;
+            }
+        }
+
+        [Fact]
         public async Task OnThePhoneATappedRowShowsTheRibbonWhoseEditOpensTheRecordForEditing()
         {
             var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);

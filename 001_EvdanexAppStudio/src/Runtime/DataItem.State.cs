@@ -236,7 +236,9 @@ namespace Evdanex.AppStudio.Runtime
 				if (_isDeleted == value)
 					return;
 				_isDeleted = value;
-				OnPropertyChanged(nameof(IsDeleted));
+				// Raised at once, ahead of the SynchronizationState set after it (DeletedPermanently):
+				// queued, both reach a record page in one batch, and the page goes back for each.
+				OnPropertyChanged(nameof(IsDeleted), true);
 				OnPropertyChanged(nameof(CanUndo));
 				if (value)
 					_whenDeleted.OnNext(this);

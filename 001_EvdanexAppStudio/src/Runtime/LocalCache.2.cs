@@ -102,7 +102,7 @@ namespace Evdanex.AppStudio.Runtime
                 di.IsDeleted = true;
                 di.IsPersistent = false;
                 di.IsSynchronized = true;
-                di.SynchronizationState = SynchronizationState.Synchronized;
+                di.SynchronizationState = SynchronizationState.DeletedPermanently;
             }
         }
 
