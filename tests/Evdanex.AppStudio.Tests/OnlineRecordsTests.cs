@@ -111,7 +111,7 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task AnEditOfARecordDeletedOnAnotherDeviceIsAConflictThatDownloadSettlesAndTheNextEditGoesOut()
+        public async Task AnEditOfARecordDeletedOnAnotherDeviceIsAConflictThatDownloadSettlesTheNextEditGoesOutAndADeleteAfterTheirsIsDone()
         {
             var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
             try
@@ -139,8 +139,17 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(mine.Id));
 
                 // The device's next edit reaches the stand-in.
-                await EditAsync(await ReadOnlineAsync("Alpine Foods"), "City", "Innsbruck");
+                var alpine = await ReadOnlineAsync("Alpine Foods");
+                await EditAsync(alpine, "City", "Innsbruck");
                 await WaitForAsync(() => Held("Innsbruck") != null);
+
+                // Deleted there too, the record's delete here finds it gone on the stand-in (Record
+                // not found) and is done: no change is left and the record leaves the device.
+                await (await ReadOnlineAsync("Alpine Foods", other)).DeleteAsync();
+                await WaitForAsync(() => Held("Innsbruck").IsDeleted);
+                await alpine.DeleteAsync();
+                await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.Synchronized);
+                Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(alpine.Id));
             }
             finally
             {

@@ -704,7 +704,9 @@ public partial class LocalCache : IDataCache, IDataFactory
 			{
 				cc = null;
 			}
-			if (item.Exception != null)
+			// A delete answered NotFound finds the record already gone on the server (deleted
+			// elsewhere): it is done, as an accepted delete is.
+			if (item.Exception != null && !(item.ClientVersion == -1 && item.Exception.Assertion == AssertionErrorType.NotFound))
 			{
 				MobileException mex = new MobileException(item.Exception);
 				await _service.ConflictResolver.SetSynchronizationErrorAsync(cc, mex, SynchronizationState.Error).ConfigureAwait(false);
