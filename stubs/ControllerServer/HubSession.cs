@@ -436,6 +436,12 @@ namespace Evdanex.AppStudio.ControllerServer
                     db.ServerToClientId[r.Id] = upload.Id;
                     _store.Records[r.Id] = r;
                 }
+                else if (clientVersion == -1 && _store.Records.TryGetValue(db.ToServerId(upload.Id), out r) && r.IsDeleted)
+                {
+                    // deleted elsewhere already: the client's delete of it is done
+                    db.CommittedVersions[upload.Id] = result.Version = r.Version;
+                    return result;
+                }
                 else if (!_store.Records.TryGetValue(db.ToServerId(upload.Id), out r) || r.IsDeleted)
                     throw MobileException.CreateAssertionError(AssertionErrorType.NotFound, "Record not found: " + upload.Id);
                 else if (upload.Version != 0 && upload.Version < r.Version)

@@ -143,12 +143,12 @@ namespace Evdanex.AppStudio.Tests
                 await EditAsync(alpine, "City", "Innsbruck");
                 await WaitForAsync(() => Held("Innsbruck") != null);
 
-                // Deleted there too, the record's delete here finds it gone on the stand-in (Record
-                // not found) and is done: no change is left and the record leaves the device.
+                // Deleted there too, the record's delete here is done on the stand-in: no change is
+                // left and the record leaves the device.
                 await (await ReadOnlineAsync("Alpine Foods", other)).DeleteAsync();
                 await WaitForAsync(() => Held("Innsbruck").IsDeleted);
                 await alpine.DeleteAsync();
-                await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.Synchronized);
+                await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.DeletedPermanently);
                 Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(alpine.Id));
             }
             finally

@@ -704,9 +704,7 @@ public partial class LocalCache : IDataCache, IDataFactory
 			{
 				cc = null;
 			}
-			// A delete answered NotFound finds the record already gone on the server (deleted
-			// elsewhere): it is done, as an accepted delete is.
-			if (item.Exception != null && !(item.ClientVersion == -1 && item.Exception.Assertion == AssertionErrorType.NotFound))
+			if (item.Exception != null)
 			{
 				MobileException mex = new MobileException(item.Exception);
 				await _service.ConflictResolver.SetSynchronizationErrorAsync(cc, mex, SynchronizationState.Error).ConfigureAwait(false);
