@@ -263,6 +263,28 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ARecordRefusedForItsKeyKeepsItsValuesAndItsChangeUntilRenamedToAFreeName()
+        {
+            var di = await _service.Application.GetObject("Customer").CreateDataItemAsync(false, _service.MobileHost);
+            await di.BeginEditAsync();
+            await di.SetValueAsync("City", "Kiruna");
+            await di.SetValueAsync("Name", "Baltic Tools");
+            await di.EndEditAsync();
+            await WaitForAsync(() => di.SynchronizationState == SynchronizationState.Error);
+
+            // Refreshed from the server (as lists and the side menu's Refresh do), it is not taken
+            // for the Baltic Tools the stand-in holds; the side menu's Synchronize keeps its change.
+            await di.RefreshFromServerAsync(true, true);
+            Assert.Equal("Kiruna", await di.GetStringAsync("City"));
+            await _service.MobileHost.Data.SynchronizeAsync();
+            Assert.NotNull(await _service.LocalCache.DatabaseSynchronizer.GetDataItemChangeAsync(di.Id));
+
+            // Renamed to a free name, it reaches the stand-in with its own values.
+            await EditAsync(di, "Name", "Lapland Foods");
+            await WaitForAsync(() => Held("Lapland Foods")?.Values.Values.Contains("Kiruna") == true);
+        }
+
+        [Fact]
         public async Task ARowReadOnlineIsImportedAndOpensByItsId()
         {
             var di = await ReadOnlineAsync("Alpine Foods");

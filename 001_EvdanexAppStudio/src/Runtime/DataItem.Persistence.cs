@@ -48,7 +48,8 @@ namespace Evdanex.AppStudio.Runtime
 
 		/// <summary>
 		/// Reads the record again from the server (or the local store when offline) and takes the
-		/// values read. A record being edited keeps its values unless force is set.
+		/// values read. A record being edited keeps its values unless force is set; another record
+		/// read by the same key (one the server refused for its key) leaves this one as it is.
 		/// </summary>
 		public async Task RefreshFromServerAsync(bool force = false, bool immediately = false)
 		{
@@ -62,7 +63,7 @@ namespace Evdanex.AppStudio.Runtime
 			if (key?.Values == null || key.Values.All(v => v == null))
 				return;
 			var fresh = await MobileHost.Data.GetDataItemAsync(key, true, false).ConfigureAwait(false);
-			if (fresh == null || ReferenceEquals(fresh, this))
+			if (fresh == null || ReferenceEquals(fresh, this) || fresh.Id != Id)
 				return;
 			await RestorePropertiesAsync(fresh).ConfigureAwait(false);
 			Name = fresh.Name ?? Name;

@@ -479,6 +479,9 @@ namespace Evdanex.AppStudio.Runtime
                             await Recalculate_SynchronizationStateAsync(item).ConfigureAwait(continueOnCapturedContext: false);
 
                             RefreshChangesCount();
+                            // The restored values go out as a save's do, so an undone change (one
+                            // the server refused too) is settled and leaves.
+                            await FinalizeItemChangeAsync(item, true).ConfigureAwait(false);
                         }
                         item.IncrementChangeId();
                         _service.SchemaCache.InvokeTriggerAfterPropertiesChange(item.Properties, originalItem, objectCountChanged: false);

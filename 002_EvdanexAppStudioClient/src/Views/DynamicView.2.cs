@@ -411,12 +411,6 @@ namespace Evdanex.AppStudio.Client.Views
                 _showSyncError = false;
               
                   
-                if (!this.IsAttachedToPage())
-                {
-                    _delayedShow?.Cancel();
-                    return;
-                }
-
                 SmartDispatcher.BeginInvoke(async () =>
                 {
                     try
@@ -429,6 +423,12 @@ namespace Evdanex.AppStudio.Client.Views
                             _delayedShow = null;
                             delayedShow.Cancel();
                             delayedShow = null;
+                        }
+                        // Checked here, not when called: a ribbon built for a page (a record's page
+                        // rebuilt on its change) is on the page by now and shows its state.
+                        if (!this.IsAttachedToPage())
+                        {
+                            return;
                         }
 
                         if (di == null)
