@@ -111,7 +111,7 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
-        public async Task AnEditOfARecordDeletedOnAnotherDeviceIsAConflictThatDownloadSettlesTheNextEditGoesOutAndADeleteAfterTheirsIsDone()
+        public async Task AnEditOfARecordDeletedOnAnotherDeviceIsAConflictThatDownloadSettlesTheNextEditGoesOutAndAfterTheirDeleteAnUploadUndoesAndADeleteIsDone()
         {
             var other = await ControllerServerTests.LogOnAsDemoAsync(new Uri(_server.Urls.First().Replace("127.0.0.1", "localhost") + "/"), ShippedDefinition.ApplicationId);
             try
@@ -143,10 +143,17 @@ namespace Evdanex.AppStudio.Tests
                 await EditAsync(alpine, "City", "Innsbruck");
                 await WaitForAsync(() => Held("Innsbruck") != null);
 
-                // Deleted there too, the record's delete here is done on the stand-in: no change is
+                // Deleted there too, an edit here is a conflict whose Upload the stand-in refuses; undone,
+                // the record keeps its values, and its delete is done on the stand-in: no change is
                 // left and the record leaves the device.
                 await (await ReadOnlineAsync("Alpine Foods", other)).DeleteAsync();
                 await WaitForAsync(() => Held("Innsbruck").IsDeleted);
+                await EditAsync(alpine, "City", "Graz");
+                await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.RefreshRequired);
+                resolver.ResolvePush(alpine);
+                await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.Error);
+                await alpine.UndoAsync();
+                Assert.Equal("Innsbruck", await alpine.GetStringAsync("City"));
                 await alpine.DeleteAsync();
                 await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.DeletedPermanently);
                 Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(alpine.Id));

@@ -239,7 +239,9 @@ namespace Evdanex.AppStudio.Runtime
                     var serverItem = await GetConflictedServerDataItemAsync(di, false).ConfigureAwait(false);
                     if (serverItem != null) {
                         change.Version = serverItem.Version;
-                        change.Original = await serverItem.GetOriginalDataAsByteArrayAsync().ConfigureAwait(false);
+                        // A copy deleted on the server has no values: an undo goes back to the change's own original.
+                        if (!serverItem.IsDeleted)
+                            change.Original = await serverItem.GetOriginalDataAsByteArrayAsync().ConfigureAwait(false);
                         lc.DelayedImportCache.Remove(di.Id);
                     }
                     change.SynchronizationState = SynchronizationState.NotSynchronized;
