@@ -329,11 +329,19 @@ namespace Evdanex.AppStudio.Tests
         public async Task ARecordsPageGoesBackOnceTheStandInHoldsTheDeleteOfItsRibbon()
         {
             var di = await ReadOnlineAsync("Baltic Tools");
-            _service.UserExperience = new RecordingUserExperience { Answer = true };
             var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
             var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
-            var delete = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()),
-                p => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete));
+            MobileButton Delete(DataItemPage p) => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
+            // Its Orders, opened and left again: a list page left is released with its list.
+            var orders = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, Xamarin.Forms.Button>(qs.SetValue("Id", di.Id.ToString()),
+                p => Delete(p) == null ? null : ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).SequenceEqual(new[] { "Orders" })));
+            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)orders).SendClicked());
+            var left = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is ListPage p && p != list && ClientViewsTests.Texts(p).Contains("Baltic Tools") ? p : null);
+            await HeadlessPlatform.InvokeAsync(() => left.SendBackButtonPressed());
+            var delete = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p ? Delete(p) : null);
+            // Set only now, as it would also take the Orders navigation; it answers the delete.
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
             // The changes of the record reach the page in batches, as after the platform's start.
             PropertyChangedDispatcher.IsEnabled = true;
             try
@@ -345,6 +353,14 @@ namespace Evdanex.AppStudio.Tests
                 Assert.True(Held("Baltic Tools").IsDeleted);
                 await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(1));
                 Assert.Same(list, await HeadlessPlatform.InvokeAsync(HeadlessPlatform.FindShownPage));
+
+                // Offline and online again, the Orders left of the deleted record are not read again.
+                _service.SetIsOnline(false, "Manual");
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(1));
+                _service.SetIsOnline(true, "Manual");
+                await WaitForAsync(() => _service.IsOnlineAndStableLogOnState);
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(2));
+                Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
             }
             finally
             {

@@ -466,7 +466,7 @@ namespace Evdanex.AppStudio.Client.Pages
                             onlineAndStable = sAndStable;
                             if (onlineAndStable && wasOffline)
                             {
-                                _vm.CurrentDataLoader.ReloadDelayed();
+                                _vm.CurrentDataLoader?.ReloadDelayed();
                             }
                         }
                     });
@@ -503,6 +503,7 @@ namespace Evdanex.AppStudio.Client.Pages
             protected override async Task OnReleaseStateAsync()
             {
                 await ViewModelBuilder.SaveObjectListViewModelStateAsync(this, _vm);
+                _vm?.Dispose();
             }
 
             /// <inheritdoc/>

@@ -124,6 +124,8 @@ namespace Evdanex.AppStudio.Client.ViewModels
 
 			_dtaLoadData = new DelayedTaskAggregator(TimeSpan.FromMilliseconds(50), async () =>
 			{
+				if (_isDisposed)
+					return;
 				CurrentDataLoader = null;
 				ClearNotSelectableSelection();
 
