@@ -332,12 +332,21 @@ namespace Evdanex.AppStudio.Tests
             _service.UserExperience = new RecordingUserExperience { Answer = true };
             var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
             var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
-            var delete = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()),
-                p => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete));
+            MobileButton Delete(Page p) => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
+            var row = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<Xamarin.Forms.Button>()
+                .FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Alpine Foods")));
             // The changes of the record reach the page in batches, as after the platform's start.
             PropertyChangedDispatcher.IsEnabled = true;
             try
             {
+                // On the phone a tapped row shows its record in the list's panel; once the stand-in
+                // holds the delete of its ribbon, the panel closes to the list, though a row follows it.
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+                var panelDelete = await ClientViewsTests.Phone.WaitForAsync(() => Delete(list));
+                await HeadlessPlatform.InvokeAsync(() => panelDelete.Command.Execute(null));
+                await ClientViewsTests.Phone.WaitForAsync(() => Held("Graz").IsDeleted && _service.MobileHost.CurrentDataItem == null ? list : null);
+
+                var delete = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, MobileButton>(qs.SetValue("Id", di.Id.ToString()), Delete);
                 await HeadlessPlatform.InvokeAsync(() => delete.Command.Execute(null));
 
                 // Confirmed, the stand-in deletes the record and the page goes back to the list, once.

@@ -567,7 +567,15 @@ namespace Evdanex.AppStudio.Client.Pages
                 {
                     if (!(IsTwoPanel && !this.IsForceSinglePanel || _isPreviewExpanded))
                     {
-                        return;
+                        // The list selects the next row once the shown record's row leaves it; when
+                        // the server holds that record's delete, the single panel closes it to the
+                        // list, as the record's page goes back.
+                        if (_currentDataItem?.SynchronizationState != SynchronizationState.DeletedPermanently)
+                        {
+                            return;
+                        }
+
+                        di = null;
                     }
                 }
 
