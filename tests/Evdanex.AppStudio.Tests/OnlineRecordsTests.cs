@@ -338,21 +338,33 @@ namespace Evdanex.AppStudio.Tests
             var di = await ReadOnlineAsync("Baltic Tools");
             var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
             var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
-            MobileButton Delete(DataItemPage p) => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
-            // Its Orders, opened and left again: a list page left is released with its list.
-            var orders = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, Xamarin.Forms.Button>(qs.SetValue("Id", di.Id.ToString()),
-                p => Delete(p) == null ? null : ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).SequenceEqual(new[] { "Orders" })));
-            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)orders).SendClicked());
-            var left = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is ListPage p && p != list && ClientViewsTests.Texts(p).Contains("Baltic Tools") ? p : null);
-            await HeadlessPlatform.InvokeAsync(() => left.SendBackButtonPressed());
-            var delete = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p ? Delete(p) : null);
-            // Set only now, as it would also take the Orders navigation; it answers the delete.
+            MobileButton Delete(Page p) => ClientViewsTests.Descendants(p).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
+            var row = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<Xamarin.Forms.Button>()
+                .FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Alpine Foods")));
+            // It answers the deletes; the Orders navigation below goes to the program's own.
+            var shown = _service.UserExperience;
             var ux = new RecordingUserExperience { Answer = true };
             _service.UserExperience = ux;
             // The changes of the record reach the page in batches, as after the platform's start.
             PropertyChangedDispatcher.IsEnabled = true;
             try
             {
+                // On the phone a tapped row shows its record in the list's panel; once the stand-in
+                // holds the delete of its ribbon, the panel closes to the list, though a row follows it.
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+                var panelDelete = await ClientViewsTests.Phone.WaitForAsync(() => Delete(list));
+                await HeadlessPlatform.InvokeAsync(() => panelDelete.Command.Execute(null));
+                await ClientViewsTests.Phone.WaitForAsync(() => Held("Graz").IsDeleted && _service.MobileHost.CurrentDataItem == null ? list : null);
+
+                // Its Orders, opened and left again: a list page left is released with its list.
+                _service.UserExperience = shown;
+                var orders = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, Xamarin.Forms.Button>(qs.SetValue("Id", di.Id.ToString()),
+                    p => Delete(p) == null ? null : ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).SequenceEqual(new[] { "Orders" })));
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)orders).SendClicked());
+                var left = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is ListPage p && p != list && ClientViewsTests.Texts(p).Contains("Baltic Tools") ? p : null);
+                await HeadlessPlatform.InvokeAsync(() => left.SendBackButtonPressed());
+                var delete = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p ? Delete(p) : null);
+                _service.UserExperience = ux;
                 await HeadlessPlatform.InvokeAsync(() => delete.Command.Execute(null));
 
                 // Confirmed, the stand-in deletes the record and the page goes back to the list, once.
@@ -367,7 +379,7 @@ namespace Evdanex.AppStudio.Tests
                 _service.SetIsOnline(true, "Manual");
                 await WaitForAsync(() => _service.IsOnlineAndStableLogOnState);
                 await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(2));
-                Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
+                Assert.Equal(new[] { "Delete?", "Delete?" }, ux.Prompts.Select(p => p.Message));
             }
             finally
             {
