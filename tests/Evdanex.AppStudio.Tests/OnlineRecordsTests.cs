@@ -333,6 +333,24 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheRibbonsMoreListsAndRunsOnlyTheMenuItemsTheUsersRoleMayRun()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            di.MobileObject.MenuItems.Add(new MobileMenuItem { Name = "Export", tidDisplayName = "Export customers", Action = MobileMenuItem.DefaultNameForUpdate });
+            di.MobileObject.MenuItems.Add(new MobileMenuItem { Name = "Call", tidDisplayName = "Call supplier", Action = MobileMenuItem.DefaultNameForDelete });
+            _service.Application.GetRole(ShippedDefinition.UserRoleName).Permissions.Add(new MobilePermission { ObjectName = "Customer", Name = MobilePermissionName.Special, SpecialName = "Export" });
+            var ux = new RecordingUserExperience();
+            _service.UserExperience = ux;
+
+            // The more menu offers Export (granted) but not Call; Export runs.
+            ActionItem.Create(di, new ViewItemButton { MenuName = MobileMenuItem.DefaultNameForMore }, new ActionItem.Settings { IsPermissionRequired = true }).Command.Execute(null);
+            await WaitForAsync(() => ux.Menus.Count == 1);
+            Assert.Equal(new[] { "Export" }, ux.Menus[0].Select(i => i.MenuName));
+            ux.Menus[0][0].Command.Execute(null);
+            await WaitForAsync(() => di.IsEditing);
+        }
+
+        [Fact]
         public async Task ARecordsPageGoesBackOnceTheStandInHoldsTheDeleteOfItsRibbon()
         {
             var di = await ReadOnlineAsync("Baltic Tools");

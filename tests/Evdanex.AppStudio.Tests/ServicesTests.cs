@@ -149,7 +149,8 @@ namespace Evdanex.AppStudio.Tests
         public Task ConvertToMultiPageAsync(IEnumerable<string> inputFiles, string outputFile, string format) => Task.CompletedTask;
         public List<Tuple<NavigationTarget, QueryString>> Navigations { get; } = new List<Tuple<NavigationTarget, QueryString>>();
         public void Navigate(NavigationTarget nd, QueryString qs = null) => Navigations.Add(Tuple.Create(nd, qs));
-        public void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition = true) { }
+        public List<IList<ActionItem>> Menus { get; } = new List<IList<ActionItem>>();
+        public void ShowMenu(IList<ActionItem> menuItems, bool useTapPosition = true) => Menus.Add(menuItems);
         public void LaunchFile(string path, string suggestedFileName, bool preview = false) { }
         public void ShowLookup(DataItemProperty dip, ViewItemData vid, Filter criteria = null, string commitScript = null, string rollbackScript = null) { }
         public Task SaveMultipleFilesAsync(IList<DataItemFile> files, bool compress, string suggestedZipFileName = null) => Task.CompletedTask;

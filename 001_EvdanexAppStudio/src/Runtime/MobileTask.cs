@@ -233,20 +233,26 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// The visible menu items of the record; with a name, those of that name or under it
-        /// ("Name.Sub").
+        /// The visible menu items of the record that the user may run; with a name, those of
+        /// that name or under it ("Name.Sub").
         /// </summary>
-        public void ShowMenu(DataItem di, string name)
+        public async void ShowMenu(DataItem di, string name)
         {
-            var items = di.MobileObject.MenuItems
-                .Where(mi => mi.IsVisible && (name == null || mi.Name == name || mi.Name.StartsWith(name + ".", StringComparison.Ordinal)))
-                .Select(mi => new ActionItem {
-                    Text = mi.tidDisplayName != null ? _mh.Translator[mi.tidDisplayName] : MobileMenuItem.GetDefaultTranslation(_mh, mi.Name) ?? mi.Name,
-                    Image = MobileMenuItem.GetDefaultMenuIcon(_mh, mi.Name),
-                    MenuName = mi.Name,
-                    Command = DelegateCommand.CreateWeak(_ => di.InvokeMenuAsync(mi.Name), true, _mh)
-                }).ToList();
-            ShowMenu(items, true);
+            try {
+                var items = new List<ActionItem>();
+                foreach (var mi in di.MobileObject.MenuItems.Where(mi => mi.IsVisible && (name == null || mi.Name == name || mi.Name.StartsWith(name + ".", StringComparison.Ordinal))))
+                    if (await Service.HasSpecialPermissionDataItemAsync(di, mi.Name, null, null).ConfigureAwait(false))
+                        items.Add(new ActionItem {
+                            Text = mi.tidDisplayName != null ? _mh.Translator[mi.tidDisplayName] : MobileMenuItem.GetDefaultTranslation(_mh, mi.Name) ?? mi.Name,
+                            Image = MobileMenuItem.GetDefaultMenuIcon(_mh, mi.Name),
+                            MenuName = mi.Name,
+                            Command = DelegateCommand.CreateWeak(_ => di.InvokeMenuAsync(mi.Name), true, _mh)
+                        });
+                ShowMenu(items, true);
+            }
+            catch (Exception ex) {
+                ShowException(ex);
+            }
         }
 
         public void ShowContextMenu(IList<ActionItem> items) => ShowMenu(items, true);
