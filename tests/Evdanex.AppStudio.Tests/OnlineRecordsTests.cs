@@ -301,6 +301,20 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnUndoneRefusedRenameGivesTheRecordItsOwnNameBackHereAndOnTheStandIn()
+        {
+            var alpine = await ReadOnlineAsync("Alpine Foods");
+            await EditAsync(alpine, "Name", "Baltic Tools");
+            await WaitForAsync(() => alpine.SynchronizationState == SynchronizationState.Error);
+
+            // Undone, the record is named from its restored values, and so it goes out.
+            await alpine.UndoAsync();
+            await WaitForAsync(() => alpine.IsSynchronized);
+            Assert.Equal("Alpine Foods", alpine.Name);
+            Assert.Equal("Alpine Foods", Held("Graz").Name);
+        }
+
+        [Fact]
         public async Task ARowReadOnlineIsImportedAndOpensByItsId()
         {
             var di = await ReadOnlineAsync("Alpine Foods");

@@ -464,6 +464,7 @@ namespace Evdanex.AppStudio.Runtime
                                 if (dbChange.Original != null)
                                 {
                                     await item.SetPropertiesFromByteArrayAsync(dbChange.Original).ConfigureAwait(continueOnCapturedContext: false);
+                                    await item.GenerateNameAsync().ConfigureAwait(continueOnCapturedContext: false);
                                     await SaveToDatabaseAsync(item).ConfigureAwait(continueOnCapturedContext: false);
                                 }
                                 else
