@@ -1012,6 +1012,13 @@ namespace Evdanex.AppStudio.Client
 
                 if (query is MobileQueryForDetails qfd)
                 {
+                    // The details of a record disposed once the server holds its delete (e.g. its
+                    // Orders, still open on going online) are not read: the join has no values.
+                    if (qfd.Parent.IsDisposed)
+                    {
+                        return null;
+                    }
+
                     dri.SubscribeToQueryChanged(qfd, () => _dataLoader.ReloadDelayed());
 
                     // Details of a created parent that are joined by properties are read offline.

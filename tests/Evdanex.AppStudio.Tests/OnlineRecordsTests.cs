@@ -388,6 +388,39 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ADeletedRecordsOrdersOpenOnGoingOnlineShowNoErrorAndGoBackToTheListWithoutIt()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
+            var page = await ClientViewsTests.Phone.NavigateAsync<DataItemPage, DataItemPage>(qs.SetValue("Id", di.Id.ToString()),
+                p => ClientViewsTests.Descendants(p).OfType<MobileButton>().Any(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete) ? p : null);
+            var shown = _service.UserExperience;
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+
+            // Offline, the record is deleted from its page, and its Orders are opened.
+            _service.SetIsOnline(false, "Manual");
+            var delete = ClientViewsTests.Descendants(page).OfType<MobileButton>().First(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
+            await HeadlessPlatform.InvokeAsync(() => delete.Command.Execute(null));
+            await WaitForAsync(() => di.IsDeleted);
+            _service.UserExperience = shown;
+            var orders = ClientViewsTests.Descendants(page).OfType<Xamarin.Forms.Button>().First(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).SequenceEqual(new[] { "Orders" }));
+            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)orders).SendClicked());
+            var open = await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is ListPage p && p != list
+                && ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Label>().Any(l => l.IsVisible && l.Text == "Empty") ? p : null);
+
+            // Online, the stand-in takes the delete: the open Orders show no error, and back leads to the list without it.
+            _service.UserExperience = ux;
+            _service.SetIsOnline(true, "Manual");
+            await WaitForAsync(() => Held("Baltic Tools").IsDeleted);
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(2));
+            Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
+            await HeadlessPlatform.InvokeAsync(() => open.SendBackButtonPressed());
+            await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() == list && !ClientViewsTests.Texts(list).Contains("Baltic Tools") ? list : null);
+        }
+
+        [Fact]
         public async Task OnThePhoneATappedRowShowsTheRibbonWhoseEditOpensTheRecordForEditing()
         {
             var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
