@@ -117,16 +117,24 @@ namespace Evdanex.AppStudio.Tests
             try
             {
                 var mine = await ReadOnlineAsync("Baltic Tools");
+                // On the phone its tapped row shows it in the list's panel.
+                var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+                var row = await ClientViewsTests.Phone.NavigateAsync<ListPage, Xamarin.Forms.Button>(qs.SetValue("Name", "Customer"),
+                    p => ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Button>().FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Baltic Tools")));
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+                await WaitForAsync(() => _service.MobileHost.CurrentDataItem == mine);
                 _service.SetIsOnline(false, "Manual");
                 await EditAsync(mine, "City", "Faro");
                 await (await ReadOnlineAsync("Baltic Tools", other)).DeleteAsync();
                 await WaitForAsync(() => Held("Baltic Tools").IsDeleted);
 
-                // Back online, the list brings the delete: the edit shows a conflict, whose tap reads
-                // the server's copy under the item's lock; it is the delete, and Download removes the record.
+                // Back online, the list brings the delete (the row leaves, the panel stays on the record):
+                // the edit shows a conflict, whose tap reads the server's copy under the item's lock; it is
+                // the delete, and Download removes the record: the panel closes to the list.
                 _service.SetIsOnline(true, "Manual");
                 await ReadOnlineAsync("Alpine Foods");
-                await WaitForAsync(() => mine.SynchronizationState == SynchronizationState.RefreshRequired);
+                await WaitForAsync(() => mine.SynchronizationState == SynchronizationState.RefreshRequired && _service.IsOnlineAndStableLogOnState);
+                await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(2));
                 var resolver = _service.ConflictResolver;
                 using (await resolver.WhenReadAsync(mine))
                 {
@@ -135,7 +143,7 @@ namespace Evdanex.AppStudio.Tests
                     Assert.True((await read).IsDeleted);
                 }
                 resolver.ResolvePull(mine);
-                await WaitForAsync(() => mine.IsDeleted && mine.SynchronizationMessage == null);
+                await WaitForAsync(() => mine.IsDeleted && mine.SynchronizationMessage == null && _service.MobileHost.CurrentDataItem == null);
                 Assert.Null(await _service.MobileHost.Data.GetDataItemAsync(mine.Id));
 
                 // The device's next edit reaches the stand-in.

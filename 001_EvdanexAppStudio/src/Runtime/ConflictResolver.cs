@@ -277,7 +277,7 @@ namespace Evdanex.AppStudio.Runtime
                     try {
                         await lc.GetDataItemAsync(di.Id, true).ConfigureAwait(false);
                     } catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound)) {
-                        di.SetSynchronizationState(SynchronizationState.Synchronized, null, true);
+                        di.SetSynchronizationState(SynchronizationState.DeletedPermanently, null, true);
                         return;
                     }
                     await lc.RefreshDataItemAsync(di.Id).ConfigureAwait(false);

@@ -585,6 +585,12 @@ namespace Evdanex.AppStudio.Client.Pages
 
                 _currentDataItem = di;
                 this.CurrentDataItem = di;
+                // A record whose delete is settled after its row left the list (a conflict's
+                // Download against a delete elsewhere) closes then, as its own page goes back.
+                di?.SubscribeToPropertyChanged(nameof(DataItem.SynchronizationState), () => SmartDispatcher.BeginInvoke(() => {
+                    if (_currentDataItem == di && di.IsDeleted && di.SynchronizationState == SynchronizationState.DeletedPermanently)
+                        this.ShowPreview(null, false);
+                })).Stick(this);
 
                 _dtaConfigureVisualElements.Execute(false);
                 RootFrame?.HideDeveloperPanel();
