@@ -315,6 +315,29 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ARenameRefusedOnTheRecordsPageOverTheListShowingItPromptsOnce()
+        {
+            var alpine = await ReadOnlineAsync("Alpine Foods");
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            bool HasDelete(Page p) => ClientViewsTests.Descendants(p).OfType<MobileButton>().Any(b => b.IsVisible && b.ActionItem?.MenuName == MobileMenuItem.DefaultNameForDelete);
+            var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ListPage>(qs.Clone().SetValue("Name", "Customer"), p => p);
+            var row = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<Xamarin.Forms.Button>()
+                .FirstOrDefault(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains("Alpine Foods")));
+            await HeadlessPlatform.InvokeAsync(() => ((IButtonController)row).SendClicked());
+            await ClientViewsTests.Phone.WaitForAsync(() => HasDelete(list) ? list : null);
+            await ClientViewsTests.Phone.NavigateAsync<DataItemPage, DataItemPage>(qs.SetValue("Id", alpine.Id.ToString()), p => HasDelete(p) ? p : null);
+            var ux = new RecordingUserExperience();
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+
+            // Refused, the record's page prompts once; the panel of the list below shows the same record.
+            await EditAsync(alpine, "Name", "Baltic Tools");
+            await WaitForAsync(() => ux.Prompts.Count > 0);
+            await HeadlessPlatform.WaitIdleAsync(TimeSpan.FromSeconds(2));
+            Assert.Equal(new[] { _service.Translator["!Synchronization.Blocked.Error"] }, ux.Prompts.Select(p => p.Message));
+        }
+
+        [Fact]
         public async Task ARowReadOnlineIsImportedAndOpensByItsId()
         {
             var di = await ReadOnlineAsync("Alpine Foods");

@@ -515,9 +515,11 @@ namespace Evdanex.AppStudio.Client.Views
                         SmartDispatcher.CallLaterAsync(async () =>
                         {
                             // Half a second later the button is checked again, so an error that
-                            // clears quickly never opens the resolution prompt.
+                            // clears quickly never opens the resolution prompt; only the ribbon of
+                            // the page shown opens it, not one of a page below or one left by a
+                            // rebuild meanwhile, so the record's one refusal prompts once.
                             await Task.Delay(500);
-                            if (_bError.IsVisible)
+                            if (_bError.IsVisible && (this.TryFindParent<Page>() as Pages.Common.IPageWithState)?.PageState?.IsCurrent == true)
                             {
                                 var dataItem = DataItem;
                                 if (dataItem != null) SynchronizationMessageBlock.AskForSolution(dataItem, _bError, true);
