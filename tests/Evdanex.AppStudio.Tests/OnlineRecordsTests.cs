@@ -234,6 +234,25 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task GoingOnlineFromTheSideMenuAsksNothingOnceTheConnectionsOwnSynchronisationSentTheChanges()
+        {
+            var di = await ReadOnlineAsync("Baltic Tools");
+            var ux = new RecordingUserExperience { Answer = false };
+            _service.UserExperience = ux;
+            MobileTask.AllowShowMessage.Set();
+            var mh = _service.MobileHost;
+            mh.SetIsOnline(false, "Manual");
+            await EditAsync(di, "City", "Tallinn");
+
+            // As the side menu's Go online does: online, then the question about the changes left.
+            mh.SetIsOnline(true, "Manual");
+            var confirm = mh.Task.ConfirmSynchronizeAsync();
+            Assert.Same(confirm, await Task.WhenAny(confirm, Task.Delay(30000)));
+            Assert.Empty(ux.Prompts.Select(p => p.Message));
+            Assert.NotNull(Held("Tallinn"));
+        }
+
+        [Fact]
         public async Task AfterTheCacheIsClearedTheRecordsComeOnceIntoTheNewDatabaseAlsoAfterARestart()
         {
             var created = await _service.Application.GetObject("Customer").CreateDataItemAsync(false, _service.MobileHost);

@@ -330,6 +330,7 @@ namespace Evdanex.AppStudio.Net
 
 			public AsyncManualResetEvent WhenAuthenticated { get; } = new AsyncManualResetEvent(false);
 			public AsyncManualResetEvent WhenDataCacheReady { get; } = new AsyncManualResetEvent(false);
+			public AsyncManualResetEvent WhenSynchronized { get; } = new AsyncManualResetEvent(false);
 
 			public ConnectionSemaphore(int connectionNumber)
 			{
@@ -683,7 +684,17 @@ namespace Evdanex.AppStudio.Net
 						SmartDispatcher.RunDetachedTask(() => this.MonitorClientDatabaseStateAsync(CancellationToken.None));
 
 						// Receive changes from cache
-						SmartDispatcher.RunDetachedTask(() => this._service.LocalCache.SynchronizationService.SynchronizeAsync(true));
+						SmartDispatcher.RunDetachedTask(async () =>
+						{
+							try
+							{
+								await this._service.LocalCache.SynchronizationService.SynchronizeAsync(true).ConfigureAwait(false);
+							}
+							finally
+							{
+								cs.WhenSynchronized.Set();
+							}
+						});
 						// ReSharper restore AsyncConverter.AsyncWait
 					}
 				}
@@ -691,6 +702,20 @@ namespace Evdanex.AppStudio.Net
 				{
 					cs.DuringInitDataCache = false;
 				}
+			}
+		}
+
+		/// <summary>
+		/// Completes once the current connection has synchronised the local changes, as it does
+		/// after telling the server its database state (InitDataCacheAsync); a connection replaced
+		/// before that never completes it.
+		/// </summary>
+		public async Task WhenSynchronizedAsync()
+		{
+			using (var tc = CreateTimeCounter("WhenSynchronized"))
+			{
+				var cs = await this.GetAuthenticatedConnectionSemaphoreAsync(true, CancellationToken.None, tc).ConfigureAwait(false);
+				await cs.WhenSynchronized.WaitAsync().ConfigureAwait(false);
 			}
 		}
 

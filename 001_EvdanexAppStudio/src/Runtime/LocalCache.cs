@@ -432,8 +432,8 @@ public partial class LocalCache : IDataCache, IDataFactory
 	/// <returns></returns>
 	public async Task<int> GetChangesCountAsync()
 	{
-		// Any non-negative value is a cached result. Only OnRefreshChangesCountAsync resets it to
-		// -1.
+		// Any non-negative value is a cached result. RefreshChangesCount resets it to -1, so a
+		// count read before the delayed refresh runs is not that of before the change.
 		if (_changesCount >= 0)
 		{
 			return _changesCount;
@@ -494,6 +494,7 @@ public partial class LocalCache : IDataCache, IDataFactory
 
 	internal void RefreshChangesCount()
 	{
+		_changesCount = -1;
 		_delayedTaskForRefreshChangesCount.Execute(false);
 	}
 

@@ -170,10 +170,14 @@ namespace Evdanex.AppStudio.Runtime
         }
 
         /// <summary>
-        /// Switching online asks whether to synchronise the local changes first.
+        /// Switching online asks whether to synchronise the local changes that the connection's own
+        /// synchronisation, once it is up, left; they are counted afresh, as a later synchronisation
+        /// with nothing to send can end before the first one has counted its changes again.
         /// </summary>
         public async Task ConfirmSynchronizeAsync()
         {
+            await _mh.ApplicationService.Connection.WhenSynchronizedAsync().ConfigureAwait(false);
+            _mh.ApplicationService.LocalCache?.RefreshChangesCount();
             var count = await _mh.Data.GetChangesCountAsync().ConfigureAwait(false);
             if (count > 0 && await ConfirmAsync(Translator["!Confirm.Synchronize{count}", count], Translator["!Menu.Synchronize"]).ConfigureAwait(false)) {
                 await _mh.Data.SynchronizeAsync().ConfigureAwait(false);
