@@ -1456,7 +1456,17 @@ namespace Evdanex.AppStudio.Client
                             var daneImported = new List<DataItem>(dane.Count);
                             for (int i = 0; i < dane.Count; i++)
                             {
-                                var di = await dane.GetItemAsync(i).ConfigureAwait(false);
+                                DataItem di;
+                                try
+                                {
+                                    di = await dane.GetItemAsync(i).ConfigureAwait(false);
+                                }
+                                catch (MobileException ex) when (ex.IsAssertion(AssertionErrorType.NotFound))
+                                {
+                                    // A record this device removed meanwhile (e.g. its delete synchronised
+                                    // while the list reloads on going online) is skipped.
+                                    continue;
+                                }
                                 daneImported.Add(di);
                             }
 
