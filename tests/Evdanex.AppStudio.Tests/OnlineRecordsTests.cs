@@ -61,7 +61,13 @@ namespace Evdanex.AppStudio.Tests
             return null;
         }
 
-        private ServerRecord Held(string value) => _store.Records.Values.SingleOrDefault(r => r.Values.Values.Contains(value));
+        private ServerRecord Held(string value)
+        {
+            // The stand-in changes its records under its lock, while a test waits on them.
+            _store.Lock.Wait();
+            try { return _store.Records.Values.SingleOrDefault(r => r.Values.Values.Contains(value)); }
+            finally { _store.Lock.Release(); }
+        }
 
         private static async Task WaitForAsync(Func<bool> done)
         {
