@@ -368,5 +368,20 @@ namespace Evdanex.AppStudio.Tests
                 CommandFactory.DataItemAction -= handler;
             }
         }
+
+        [Fact]
+        public async Task AWorkflowsInvokeOfAnApplicationActionRunsItsClientSide()
+        {
+            var app = CreateApplication();
+            // Only the Client tab written, as the designer saves it; and two differing sides.
+            app.Actions["GreetClient"] = new MobileAction(null, "'hello from client action'");
+            app.Actions["Greet"] = new MobileAction("'server'", "'client'");
+            var host = CreateService(app, false).MobileHost;
+
+            Assert.Equal("hello from client action", await host.ExecuteWorkflowAsync(@"{""Type"":""Invoke"",""Name"":""GreetClient""}"));
+            Assert.Equal("client", await host.ExecuteWorkflowAsync(@"{""Type"":""Invoke"",""Name"":""Greet""}"));
+            var error = await Assert.ThrowsAnyAsync<Exception>(() => host.ExecuteWorkflowAsync(@"{""Type"":""Invoke"",""Name"":""Missing""}"));
+            Assert.Equal("Action 'Missing' not found.", error.Message);
+        }
     }
 }

@@ -260,12 +260,13 @@ namespace Evdanex.AppStudio.Model
 		}
 
 		/// <summary>
-		/// The content of the named application action, or null when there is none.
+		/// The content of the named application action on the given side (by default that of
+		/// MobileAction.DefaultMobileHostSide), or null when there is none.
 		/// </summary>
-		public string GetActionContent(string name, bool isInteractive = false)
+		public string GetActionContent(string name, bool? isClient = null)
 		{
 			if (name != null && Actions.TryGetValue(name, out var ma) && ma != null)
-				return ma.GetContent(isInteractive);
+				return isClient.HasValue ? ma.GetContent(isClient.Value) : ma.Content;
 			return null;
 		}
 		#endregion
