@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Evdanex.AppStudio.Client;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Pages.Common;
+using Evdanex.AppStudio.Client.ViewModels;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.ControllerServer;
 using Evdanex.AppStudio.Extensions;
@@ -523,6 +524,28 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.InvokeAsync(() => edit.Command.Execute(null));
             await ClientViewsTests.Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p
                 && ClientViewsTests.Descendants(p).OfType<Xamarin.Forms.Entry>().Any(e => e.Text == "Graz") ? p : null);
+        }
+
+        [Fact]
+        public async Task TheSelectionsDeleteDeletesTheSelectedRecordsOnTheStandInAfterOneConfirmation()
+        {
+            var qs = QueryString.Create().SetApplicationService(_service.ControllerAddress, ShippedDefinition.ApplicationId, ShippedDefinition.UserName);
+            var list = await ClientViewsTests.Phone.NavigateAsync<ListPage, ObjectList>(qs.SetValue("Name", "Customer"),
+                p => ClientViewsTests.Texts(p).Contains("Baltic Tools") ? ClientViewsTests.Descendants(p).OfType<ObjectList>().FirstOrDefault() : null);
+            var ux = new RecordingUserExperience { Answer = true };
+            _service.UserExperience = ux;
+
+            // Selection on (as the side menu's toggle), both rows tapped, then the selection's Delete.
+            await HeadlessPlatform.InvokeAsync(() => ((ObjectListViewModel)list.BindingContext).IsMultiSelect = true);
+            foreach (var name in new[] { "Alpine Foods", "Baltic Tools" })
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)ClientViewsTests.Descendants(list).OfType<Xamarin.Forms.Button>()
+                    .First(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains(name))).SendClicked());
+            var selected = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.Text == "Selected items: 2, 2"));
+            await HeadlessPlatform.InvokeAsync(() => selected.Command.Execute(null));
+            await WaitForAsync(() => ux.Menus.Count == 1);
+            await HeadlessPlatform.InvokeAsync(() => ux.Menus[0].Single(i => i.MenuName == MobileMenuItem.DefaultNameForDelete).Command.Execute(null));
+            await WaitForAsync(() => Held("Graz").IsDeleted && Held("Riga").IsDeleted);
+            Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
         }
 
         [Fact]

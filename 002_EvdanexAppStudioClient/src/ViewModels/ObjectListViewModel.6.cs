@@ -205,19 +205,9 @@ namespace Evdanex.AppStudio.Client.ViewModels
 										MenuName = sMenuName,
 										Text = service.Translator[mi.tidDisplayName],
 										ToolTip = service.Translator[mi.tidToolTip],
-										Command = DelegateCommand.CreateWeak(async o =>  // o je dip na kojem je stisnut taj menu gumb
-										{  // Zbog multiple asynchrona kada pokrećemo preko commanda od Xamarin.Formsa - ovdje se ne može čitati di.IsProcessing, jer svi čekaju (sekvencijalno) da se (prvi) dođe do postMessage istovremeno za svaki di, a onda tek prestane di.IsProcessing - zato smo uveli malo kašnjenje (delay)
-											// The short delay lets IsProcessing become set by a
-											// run already started for the same item, so repeated
-											// taps are dropped.
-											await Task.Delay(64);
-											DataItem dix = (DataItem)o;
-											if (dix.IsProcessing)
-											{
-												return;  //doubleclick or multiclick
-											}
-											await dix.ExecuteWorkflowAsync(sMenuName);
-										})
+										// Runs the action for the selected records its Items hold (ForEach or
+										// ForAll); a tap while it runs is dropped.
+										Command = DelegateCommand.CreateWeak(_ => maiLocal.RunAsync(service.MobileHost), allowsMultipleExecutions: false)
 									};
 									AddActionItem(sMenuName, mai);
 								}
@@ -240,14 +230,11 @@ namespace Evdanex.AppStudio.Client.ViewModels
 								{
 									MenuName = "@System.Delete",
 									Text = MobileMenuItem.GetDefaultTranslation(service.MobileHost, "@System.Delete"),
-									Command = DelegateCommand.CreateWeak(async o =>
-									{  // Zbog multiple asynchrona kada pokrećemo preko commanda od Xamarin.Formsa - ovdje se ne može čitati di.IsProcessing, jer svi čekaju (sekvencijalno) da se (prvi) dođe do postMessage istovremeno za svaki di, a onda tek prestane di.IsProcessing - zato smo uveli malo kašnjenje (delay)
-										await Task.Delay(64);
-										DataItem dix = (DataItem)o;
-										if (dix.IsProcessing)
-											return;  //doubleclick or multiclick
-										await dix.ExecuteWorkflowAsync("@System.Delete");
-									})
+									Command = DelegateCommand.CreateWeak(async _ =>
+									{  // One confirmation, as a record's own delete asks, then each selected record is deleted.
+										if (await service.MobileHost.Task.ConfirmAsync(service.Translator["!Confirm.Delete"], service.Translator["!Menu.Delete"]))
+											await maiSysDeleteLocal.RunAsync(service.MobileHost);
+									}, allowsMultipleExecutions: false)
 								};
 								AddActionItem("@System.Delete", maiSysDeleteLocal);
 							}
