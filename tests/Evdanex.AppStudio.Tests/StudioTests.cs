@@ -207,6 +207,38 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AScriptWrittenOnAMenuItemsActionPageIsTheMenuItemsAction()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var objects = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:Object" });
+                var customer = objects.Single(o => o.DataContext is MobileObject { Name: "Customer" });
+                var menu = await HeadlessPlatform.InvokeAsync(() => new ViewDesigner(ds.MobileHost).BuildViewAsync(customer, "Menu", MobileObjectViewType.View)).Unwrap();
+                await HeadlessPlatform.InvokeAsync(() =>
+                {
+                    Descendants(menu).OfType<Entry>().First().Text = "Export";
+                    Descendants(menu).OfType<Client.Views.MobileButton>().First().Command.Execute(null);
+                });
+                // The item's settings hold its action button, which opens the script page.
+                var row = await Phone.WaitForAsync(() => Descendants(menu).OfType<Client.Views.ActionBox>().FirstOrDefault(b => Texts(b).Contains("Export")));
+                await HeadlessPlatform.InvokeAsync(() => row.Command.Execute(null));
+                var action = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Button>().FirstOrDefault(b => b.Text == "Export"));
+                await HeadlessPlatform.InvokeAsync(() => ((IButtonController)action).SendClicked());
+                // The script is pasted into the page's editor.
+                var script = "{\"Type\":\"File\",\"Action\":\"Write\",\"Filename\":\"customers.txt\"}";
+                await Xamarin.Essentials.Clipboard.SetTextAsync(script);
+                var root = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Designer.Views.ActionDesignBox>().FirstOrDefault()
+                    is { } box ? Descendants(box).OfType<Client.Views.ActionBox>().FirstOrDefault(b => b.ContextCommand != null) : null);
+                await HeadlessPlatform.InvokeAsync(() => root.ContextCommand.Execute(null));
+                var paste = await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<Client.Views.MobileButton>().FirstOrDefault(b => b.ActionItem?.Text == ds.MobileHost.Translator["!Menu.Paste"]));
+                await HeadlessPlatform.InvokeAsync(() => paste.ActionItem.Command.Execute(null));
+                var obj = ds.DesignedApplication.GetObject("Customer");
+                await Phone.WaitForAsync(() => obj.MenuItems.Single(m => m.Name == "Export").Action?.Contains("customers.txt") == true ? "saved" : null);
+                Assert.False(obj.Actions.ContainsKey("Export"));
+            });
+        }
+
+        [Fact]
         public async Task TheSectionsAddBoxAddsANewPropertyToTheDesignedView()
         {
             await InDesignerAsync(async ds =>

@@ -137,7 +137,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
                     vd.AppendBooleanEditor(stack, menuItem, nameof(MobileMenuItem.IsVisible), "Style.IsVisible");
                     vd.AppendEnumEditor<MobileMenuItem.MultipleModeEnum>(stack, menuItem, nameof(MobileMenuItem.MultipleMode), "MenuItem.MultipleMode", "MenuItem.MultipleMode.");
                     vd.AppendBooleanEditor(stack, menuItem, nameof(MobileMenuItem.IsJavaScriptNotifyEnabled), "Property.IsJavaScriptNotifyEnabled");
-                    await vd.AppendActionEditorAsync(stack, menuItem.Name, DataSource.Name);
+                    await vd.AppendActionEditorAsync(stack, menuItem.Name, DataSource.Name, null, false, false, true);
 
                     // This only refreshes the row's bindings. Other property edits change the
                     // shared MobileMenuItem in place and do not raise Changed by themselves.
