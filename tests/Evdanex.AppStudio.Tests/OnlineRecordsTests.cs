@@ -541,6 +541,8 @@ namespace Evdanex.AppStudio.Tests
                 await HeadlessPlatform.InvokeAsync(() => ((IButtonController)ClientViewsTests.Descendants(list).OfType<Xamarin.Forms.Button>()
                     .First(b => string.IsNullOrEmpty(b.Text) && ClientViewsTests.Texts(b.Parent).Contains(name))).SendClicked());
             var selected = await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.Text == "Selected items: 2, 2"));
+            // Both rows show as selected (their background follows ItemViewModel.IsSelected).
+            await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<IBackgroundView>().Count(v => v.BackgroundColorFromSelection != Color.Default) == 2 ? list : null);
             await HeadlessPlatform.InvokeAsync(() => selected.Command.Execute(null));
             await WaitForAsync(() => ux.Menus.Count == 1);
             await HeadlessPlatform.InvokeAsync(() => ux.Menus[0].Single(i => i.MenuName == MobileMenuItem.DefaultNameForDelete).Command.Execute(null));

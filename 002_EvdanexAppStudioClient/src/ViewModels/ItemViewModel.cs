@@ -67,7 +67,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                 else
                 {
                     _isSelected = value;
-                    OnPropertyChanged();
+                    OnPropertyChanged(nameof(IsSelected));
                 }
             }
             catch { }
