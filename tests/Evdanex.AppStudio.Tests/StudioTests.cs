@@ -40,8 +40,11 @@ namespace Evdanex.AppStudio.Tests
             File.Copy(Path.Combine(Program.DefaultDefinitionFolder, ControllerStore.ApplicationFileName), path);
             try
             {
+                // The page shown may still be that of the previous test's designer: the body waits
+                // for the new designer's home page, which would else come over the body's pages.
+                var before = await HeadlessPlatform.InvokeAsync(() => PageState.Current?.Service);
                 await HeadlessPlatform.InvokeAsync(() => service.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path)));
-                await body(await Phone.WaitForAsync(() => PageState.Current?.Service as DesignerService));
+                await body(await Phone.WaitForAsync(() => PageState.Current?.Service is DesignerService ds && ds != before ? ds : null));
             }
             finally
             {
