@@ -548,6 +548,8 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.InvokeAsync(() => ux.Menus[0].Single(i => i.MenuName == MobileMenuItem.DefaultNameForDelete).Command.Execute(null));
             await WaitForAsync(() => Held("Graz").IsDeleted && Held("Riga").IsDeleted);
             Assert.Equal(new[] { "Delete?" }, ux.Prompts.Select(p => p.Message));
+            // The deleted records leave the selection.
+            await ClientViewsTests.Phone.WaitForAsync(() => ClientViewsTests.Descendants(list).OfType<MobileButton>().FirstOrDefault(b => b.IsVisible && b.Text.StartsWith("Selected items: 0,")));
         }
 
         [Fact]

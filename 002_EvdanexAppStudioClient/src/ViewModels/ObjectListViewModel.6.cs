@@ -231,9 +231,19 @@ namespace Evdanex.AppStudio.Client.ViewModels
 									MenuName = "@System.Delete",
 									Text = MobileMenuItem.GetDefaultTranslation(service.MobileHost, "@System.Delete"),
 									Command = DelegateCommand.CreateWeak(async _ =>
-									{  // One confirmation, as a record's own delete asks, then each selected record is deleted.
+									{  // One confirmation, as a record's own delete asks, then each selected record is deleted
+										// and leaves the selection; records it did not delete stay selected.
 										if (await service.MobileHost.Task.ConfirmAsync(service.Translator["!Confirm.Delete"], service.Translator["!Menu.Delete"]))
-											await maiSysDeleteLocal.RunAsync(service.MobileHost);
+											try
+											{
+												await maiSysDeleteLocal.RunAsync(service.MobileHost);
+											}
+											finally
+											{
+												foreach (DataItem deleted in maiSysDeleteLocal.Items.Where(d => d.IsDeleted))
+													using (DataItemReference dir = await DataItemReference.CreateAsync(deleted))
+														SelectedItemsRemove(dir);
+											}
 									}, allowsMultipleExecutions: false)
 								};
 								AddActionItem("@System.Delete", maiSysDeleteLocal);
