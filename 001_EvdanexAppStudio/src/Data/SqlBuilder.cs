@@ -396,7 +396,7 @@ namespace Evdanex.AppStudio.Data
           if (i == iWar)
           {
             // On a descending column with a null value there is nothing "after" the row, so this
-            // whole OR branch is dropped; an ascending null becomes IS NULL.
+            // whole OR branch is dropped; an ascending null becomes IS NOT NULL.
             if (ord.Descending)
             {
               if (v == null)
@@ -406,7 +406,7 @@ namespace Evdanex.AppStudio.Data
             }
             else if (v == null)
             {
-              op = FilterConditionOperator.Null;
+              op = FilterConditionOperator.NotNull;
             }
             else
             {
@@ -1066,6 +1066,9 @@ namespace Evdanex.AppStudio.Data
                 }
             }
           }
+
+          if (fOperator == FilterConditionOperator.NotIn && (values == null || values.Length == 0))
+            return "1=1";
 
           var hasInvertedValue = false;
           // kosheruje operatory dla multi select
@@ -2010,7 +2013,7 @@ namespace Evdanex.AppStudio.Data
                 // on floating point or blobs cannot be compared reliably.
                 if (dip.Metadata.Type != MobileObjectType.Double && dip.Metadata.Type != MobileObjectType.Binary)
                 {
-                  editedPropConditions.Add(new FilterCondition(propName, await diOriginal.GetProperty(propName, false).GetSerializedValueAsync().ConfigureAwait(false)));
+                  editedPropConditions.Add(new FilterCondition(dip.Metadata.Name, await diOriginal.GetProperty(dip.Metadata.Name, false).GetSerializedValueAsync().ConfigureAwait(false)));
                 }
               }
             }
@@ -2327,7 +2330,7 @@ namespace Evdanex.AppStudio.Data
 
             // ISNULL turns a null key into an empty string; otherwise the whole concatenation
             // would become NULL.
-            result.Append("ISNULL(CONVERT(" + castTarget + ", " + this.EscapeName(mop.Name) + convertDateStyle + "), '')");
+            result.Append("ISNULL(CONVERT(" + castTarget + ", " + this.EscapeName(MetadataBinding.GetSqlPropertyName(mo.Name, mop.Name)) + convertDateStyle + "), '')");
 
             if (mop.Type == MobileObjectType.Text)
               result.Append(@", '&', '&&')");
@@ -2343,7 +2346,7 @@ namespace Evdanex.AppStudio.Data
             if (mop.Type == MobileObjectType.Text)
               result.Append(@"REPLACE(");
 
-            result.Append("IFNULL(CONVERT(" + this.EscapeName(mop.Name) + ", CHAR), '')");
+            result.Append("IFNULL(CONVERT(" + this.EscapeName(MetadataBinding.GetSqlPropertyName(mo.Name, mop.Name)) + ", CHAR), '')");
 
             if (mop.Type == MobileObjectType.Text)
               result.Append(@", '&', '&&')");
