@@ -153,8 +153,8 @@ namespace Evdanex.AppStudio.Extensions
                     }
                 }
                 // This is reached for a collected or expired value; the item is removed here
-                // without Dispose, unlike in RemoveItem.
-                _cache.Remove(key);
+                // and disposed, as in RemoveItem.
+                this.RemoveItem(key);
                 return null;
             }
         }
