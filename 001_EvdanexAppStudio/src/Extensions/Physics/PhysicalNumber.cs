@@ -160,12 +160,14 @@ namespace Evdanex.AppStudio.Extensions.Physics {
                 x = new PhysicalNumber(1);
             }
             var stack = new Stack<PhysicalNumber>();
-            int potencja = 1;
+            var potegi = new Stack<int>();
             for (var m = Regex.Match(t, @"(?<operator>/)?\s*(?<liczba>[0-9.]+\s*\p{L}+(/\p{L}+)?)"); m.Success; m = m.NextMatch()) {
                 var n = new PhysicalNumber(m.Groups["liczba"].Value);
+                int potencja = 1;
                 if (m.Groups["operator"]?.Value == "/") {
                     // A leading '/' finds an empty stack and throws.
                     var prev = stack.Pop();
+                    potencja = potegi.Pop();
                     if (prev.Unit == n.Unit) {
                         n += prev;
                         potencja++;
@@ -174,16 +176,15 @@ namespace Evdanex.AppStudio.Extensions.Physics {
                     }
                 }
                 stack.Push(n);
-            }
-            if (potencja > 1) {
-                // The count is shared across the whole string, so "10mg/10mg" gives 20 mg / 2 = 10
-                // mg.
-                x = new PhysicalNumber(x.Value * potencja, x.Unit);
+                potegi.Push(potencja);
             }
             // A stack enumerates newest first, so reversing restores input order.
             var a = stack.Reverse().ToArray();
+            var p = potegi.Reverse().ToArray();
             for (int i = 0; i < a.Length; i++) {
-                a[i] /= x;
+                // Each entry is divided by its own count, so "10mg/10mg" gives 20 mg / 2 = 10
+                // mg.
+                a[i] /= new PhysicalNumber(x.Value * p[i], x.Unit);
             }
             return a;
         }
