@@ -584,10 +584,10 @@ namespace Evdanex.AppStudio.Extensions.Text
                         // version (n + 1), while the parent document keeps n.
                         int intVersion = int.Parse(versionNumber.GetAttribute("value"));
 
-                        // Unlike the prescription, the id here comes before the header templates.
-                        WriteId(_serviceId + IdAnulowaniaReceptyRootSuffix, doc.Id, true);
-
                         WriteMainHeader("2.16.840.1.113883.3.4424.13.10.1.14");
+
+                        // As in the prescription, the id follows the header templates.
+                        WriteId(_serviceId + IdAnulowaniaReceptyRootSuffix, doc.Id, true);
 
                         WriteCodeLoinc("51851-4", "Administrative note", leaveOpen: true);
                         WriteCode("08.80", "2.16.840.1.113883.3.4424.11.1.32", "Dokument anulujący", "KLAS_DOK_P1", null, "translation");
@@ -1376,6 +1376,7 @@ namespace Evdanex.AppStudio.Extensions.Text
                 WriteStartClass("ingredient", "MMAT", ns: NsPharm);
                 _xw.WriteAttributeString("determinerCode", "KIND");
                 WriteCode(substancja.Code, "2.16.840.1.113883.3.4424.6.3", substancja.DisplayName, ns: NsPharm);
+                _xw.WriteEndElement(); // ingredient
                 _xw.WriteEndElement(); // ingredient
 
                 _xw.WriteEndElement(); // manufacturedMaterial
