@@ -39,6 +39,8 @@ namespace Evdanex.AppStudio.Extensions.Text
                 // matched without regard to case.
                 this[name] = val;
             }
+
+            IsModified = false;
         }
 
         public string this[string name] {
