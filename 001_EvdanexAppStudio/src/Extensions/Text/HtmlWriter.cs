@@ -1117,7 +1117,7 @@ namespace Evdanex.AppStudio.Extensions.Text
             if (writeBaseValue)
             {
                 string stringValue = await dip.GetDisplayValueAsync(vi).ConfigureAwait(false);
-                if (isFreeStanding)
+                if (isFreeStanding && isUri)
                 {
                     if (isUri)
                     {
