@@ -224,6 +224,7 @@ namespace Evdanex.AppStudio.Extensions.Text {
             var wystawca = dokument.Issuer;
             // A missing hidden flag counts as false, so p7 is always written with a value.
             WriteBlokVIII(xw, dokument.Date.Value, dokument.SignatureDate, pozycja.Description, SeriaNumer.Parse(pozycja.ParentId), SeriaNumer.Parse(pozycja.RelatedId), pozycja.IsFixed, dokument.IsHidden ?? false, wystawca.NIP);
+            xw.WriteEndElement();
           }
           break;
         // A cancellation goes only into the original output; the copy receives nothing for this
