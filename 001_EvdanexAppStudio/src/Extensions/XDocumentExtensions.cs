@@ -33,7 +33,7 @@ namespace Evdanex.AppStudio.Extensions {
       foreach(var el in source.DescendantsAndSelf()) {
         // ToList snapshots the attributes because the loop removes and re-adds them.
         foreach(var attr in el.Attributes().ToList()) {
-          if(attr.Name.NamespaceName == nsxmlns) {
+          if(attr.Name.NamespaceName == nsxmlns || attr.IsNamespaceDeclaration) {
             if(attr.Value == xOldNamespace.NamespaceName)
               attr.Value = xNewNamespace.NamespaceName;
           } else {
