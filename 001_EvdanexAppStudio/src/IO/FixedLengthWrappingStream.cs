@@ -174,7 +174,7 @@ namespace Evdanex.AppStudio.IO
         public override void SetLength(long value)
         {
             CheckPositionRange(value);
-            SafeStreamBase.SetLength(value);
+            SafeStreamBase.SetLength(value + startPosition);
         }
 
         public override void Write(byte[] buffer, int offset, int count)
