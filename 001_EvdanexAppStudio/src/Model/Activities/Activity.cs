@@ -1177,7 +1177,7 @@ namespace Evdanex.AppStudio.Model.Activities
 				 || ab.Activities.Count == 0 
 				 || ab.Activities.Count == 1 && ab.Activities[0] is Constant c && c.SerializedValue == null)
 				{
-					var abList = s.ActivityBindings.Where(i => i.Name.StartsWith("$") && i.Activities.Count > 0);
+					var abList = s.ActivityBindings?.Where(i => i.Name.StartsWith("$") && i.Activities.Count > 0) ?? Enumerable.Empty<ActivityBinding>();
 					
 					foreach (var abResult in abList)
 					{
