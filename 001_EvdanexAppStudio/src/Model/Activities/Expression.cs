@@ -767,10 +767,10 @@ namespace Evdanex.AppStudio.Model.Activities
                             {
                                 case "HasPreviousItem":
                                     // The view navigation runs on the dispatcher. The Has* methods
-                                    // discard the result, so they always yield null.
-                                    return new Method(async (_) => { await SmartDispatcher.RunAsync(() => mv.HasPreviousItem()); });
+                                    // return the result of the check.
+                                    return new Method(async (_) => { bool has = false; await SmartDispatcher.RunAsync(() => has = mv.HasPreviousItem()); return has; });
                                 case "HasNextItem":
-                                    return new Method(async (_) => { await SmartDispatcher.RunAsync(() => mv.HasNextItem()); });
+                                    return new Method(async (_) => { bool has = false; await SmartDispatcher.RunAsync(() => has = mv.HasNextItem()); return has; });
                                 case "PreviousItem":
                                     return new Method(async (_) => await SmartDispatcher.RunAsync(() => mv.PreviousItem()));
                                 case "NextItem":
@@ -1660,12 +1660,14 @@ namespace Evdanex.AppStudio.Model.Activities
                 return string.Compare(v1s, v2s, StringComparison.Ordinal) == 0;
             }
 
-            // Decimal equality converts the other side, so 2 == 2.0m is true, while 2 == 2.0d
-            // falls to object.Equals and is false.
+            // Decimal equality converts the other side, so 2 == 2.0m is true. int, long and
+            // double values are compared numerically, so 2 == 2.0d is true.
             if ((v1 is decimal && v2 != null) || (v1 != null && v2 is decimal))
             {
                 return Convert.ToDecimal(v1).CompareTo(Convert.ToDecimal(v2)) == 0;
             }
+            if ((v1 is int || v1 is long || v1 is double) && (v2 is int || v2 is long || v2 is double))
+                return Compare(v1, v2) == 0;
 
             // A TimeSpan or DateTime equals an int or a long when their Ticks match.
             if (v1 is TimeSpan)
@@ -2356,9 +2358,9 @@ namespace Evdanex.AppStudio.Model.Activities
         }
 
         /// <summary>
-        /// The escapes are reversed one replacement at a time. \\ is handled last, so input such as
-        /// \\n is decoded as a newline, not as a backslash followed by n. The text must start and
-        /// end with the same quote character.
+        /// The escapes are decoded in one pass from left to right, so input such as \\n is decoded
+        /// as a backslash followed by n, not as a newline. The text must start and end with the
+        /// same quote character.
         /// </summary>
         public static string ParseText(string t)
         {
@@ -2368,15 +2370,30 @@ namespace Evdanex.AppStudio.Model.Activities
                 if (!t.EndsWith(string.Format("{0}", quote)))
                     throw new InvalidOperationException("String not terminated");
 
-                StringBuilder sb = new StringBuilder(t);
-                sb.Replace(@"\t", "\t");
-                sb.Replace(@"\r", "\r");
-                sb.Replace(@"\n", "\n");
-                sb.Replace(string.Format(@"\{0}", quote), string.Format("{0}", quote));
-                sb.Replace(@"\\", @"\");
+                StringBuilder sb = new StringBuilder(t.Length);
                 // Remove start and end quotes
-                sb.Remove(sb.Length - 1, 1);
-                sb.Remove(0, 1);
+                for (int i = 1; i < t.Length - 1; i++)
+                {
+                    char c = t[i];
+                    if (c == '\\' && i + 1 < t.Length - 1)
+                    {
+                        char n = t[++i];
+                        if (n == 't')
+                            c = '\t';
+                        else if (n == 'r')
+                            c = '\r';
+                        else if (n == 'n')
+                            c = '\n';
+                        else if (n == quote || n == '\\')
+                            c = n;
+                        else
+                        {
+                            sb.Append('\\');
+                            c = n;
+                        }
+                    }
+                    sb.Append(c);
+                }
 
                 return sb.ToString();
             }
