@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reactive.Subjects;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Evdanex.AppStudio.Model.Activities
@@ -142,13 +143,15 @@ namespace Evdanex.AppStudio.Model.Activities
             else if (source is Subject<Barcode> barcodeSubject)
             {
                 // Barcode subjects have no end in advance, so the activity waits until the stream
-                // completes or a pass fails under Break.
+                // completes and its last pass ends, or a pass fails under Break.
                 var tcs = new TaskCompletionSource<int>();
                 int index = 0;
+                var gate = new SemaphoreSlim(1, 1);
                 // Async lambdas here are fire-and-forget; the subject does not wait for one pass
-                // before pushing the next barcode, so passes may overlap.
+                // before pushing the next barcode, so each pass waits on a gate for the previous one.
                 using (barcodeSubject.Subscribe(async iteratorItem =>
                 {
+                    await gate.WaitAsync().ConfigureAwait(false);
                     SetValue(Name, iteratorItem);
                     try
                     {
@@ -165,6 +168,7 @@ namespace Evdanex.AppStudio.Model.Activities
                             // Faulting the task ends the wait, and disposing the subscription then
                             // stops further barcodes from arriving.
                             tcs.TrySetException(e);
+                            gate.Release();
                             return;
                         }
                     }
@@ -178,9 +182,11 @@ namespace Evdanex.AppStudio.Model.Activities
                             Progress = ProgressValue
                         });
                     }
+                    gate.Release();
                 },
-                () =>
+                async () =>
                 {
+                    await gate.WaitAsync().ConfigureAwait(false);
                     tcs.TrySetResult(0);
                 }))
                 {
