@@ -168,6 +168,9 @@ namespace Evdanex.AppStudio.Model.Activities
                                 if (item == null)
                                     continue;
 
+                                if (item.Equals(parent) || Reaches(map, item, parent))
+                                    throw new InvalidOperationException("Data cycle detected.");
+
                                 // Convert.ToDecimal throws if the weight value cannot be
                                 // converted.
                                 treeItem.AddChild(item, Convert.ToDecimal(quantity));
@@ -409,8 +412,8 @@ namespace Evdanex.AppStudio.Model.Activities
 
 			foreach (var diChild in children)
 			{
-				// The processed list spans the whole recursion, so a part reached twice anywhere
-				// in the tree throws, not only a real cycle.
+				// Each level gets its own copy of the processed list, so only rows on the path
+				// from the root (and earlier siblings) are checked, and only a real cycle throws.
 				if (processed.Contains(diChild))
 				{
 					throw new InvalidOperationException("Data cycle detected.");
@@ -466,7 +469,7 @@ namespace Evdanex.AppStudio.Model.Activities
 
 					// Depth-first: each product's own parts are printed right below its row.
 					await AppendTreeLevelAsync(context, hTable, diProduct, branchPath, weightPath, 
-					                           np, processed, level + 1).ConfigureAwait(false);
+					                           np, new List<DataItem>(processed), level + 1).ConfigureAwait(false);
 				}
 			}
 		}
@@ -543,6 +546,25 @@ namespace Evdanex.AppStudio.Model.Activities
 
             map[di] = sum;
             return sum;
+		}
+
+		private static bool Reaches(Dictionary<DataItem, TreeItem> map, DataItem from, DataItem to)
+		{
+			var seen = new HashSet<DataItem>();
+			var stack = new Stack<DataItem>();
+			stack.Push(from);
+			while (stack.Count > 0)
+			{
+				var di = stack.Pop();
+				if (di.Equals(to))
+					return true;
+				TreeItem ti;
+				if (!seen.Add(di) || !map.TryGetValue(di, out ti))
+					continue;
+				foreach (var t in ti.Children)
+					stack.Push(t.Item1);
+			}
+			return false;
 		}
 
 		#endregion
