@@ -34,7 +34,7 @@ namespace Evdanex.AppStudio.Model.Activities
         /// </summary>
         public override void ToJson(JsonTextWriter writer)
         {
-            if(IsSimple)
+            if(IsSimple && ActivityBindings.Count > 0)
             {
                 ActivityBindings[0].ToJson(writer);
                 return;
