@@ -134,7 +134,7 @@ namespace Evdanex.AppStudio.Model.Activities {
         private static async Task<string> GetTextFunctionAsync(ActivityContext context, string name, DateTime dt, DataItem di) {
             if (DateTimeFunctions.Contains(name)) {
                 // Formatting uses the current culture, so "yy" turns 2024 into "24".
-                return dt.ToString(name);
+                return dt.ToString(name.Length == 1 ? "%" + name : name);
             }
             switch (name) {
                 case "CurrentUser.Name":
@@ -184,6 +184,7 @@ namespace Evdanex.AppStudio.Model.Activities {
                     // A doubled opener escapes it: "[[" or "{{" becomes that two-character text
                     // token.
                     if (chars.Length > i + 1 && chars[i + 1] == c) {
+                        TokenType = TokenType.Text;
                         Data = new string(c, 2);
                         RawDataLength = 2;
                         return;
