@@ -12,11 +12,14 @@ namespace Evdanex.AppStudio.Model.Bridge;
 [DataContract]
 public class ApplicationInfo
 {
+    private SemaphoreSafe _appSemaphore;
+
     /// <summary>
     /// Not serialized; each instance gets its own semaphore allowing one holder at a time per
-    /// application.
+    /// application, created lazily because a deserialized instance skips initializers.
     /// </summary>
-    public SemaphoreSafe AppSemaphore { get; } = new(1, 1);
+    public SemaphoreSafe AppSemaphore =>
+        LazyInitializer.EnsureInitialized(ref _appSemaphore, () => new SemaphoreSafe(1, 1));
 
     [DataMember]
     public Guid Id { get; set; }
@@ -34,6 +37,9 @@ public class ApplicationInfo
 public class BridgeInfo : IManipulationSemaphore
 {
     private List<ApplicationInfo> _applications;
+
+    // Created lazily because a deserialized instance skips constructors and initializers.
+    private SemaphoreSafe _manipulationSemaphore;
 
     [DataMember]
     public DateTime StartTime { get; set; }
@@ -94,7 +100,8 @@ public class BridgeInfo : IManipulationSemaphore
     /// <summary>
     /// Guards only the Applications list; per-application work uses AppSemaphore instead.
     /// </summary>
-    public SemaphoreSafe ManipulationSemaphore { get; } = new(1, 1);
+    public SemaphoreSafe ManipulationSemaphore =>
+        LazyInitializer.EnsureInitialized(ref _manipulationSemaphore, () => new SemaphoreSafe(1, 1));
 }
 
 [DataContract]
