@@ -13,6 +13,7 @@ namespace Evdanex.AppStudio.Model
     {
         private List<ChartSeriesConfiguration> _series;
         private ChartAxisConfiguration _categoryAxis;
+        private ChartAxisConfiguration _seriesAxis;
         private MobileParameter _invalidateTrigger;
         private MobileParameter _seriesSelector;
 
@@ -76,7 +77,11 @@ namespace Evdanex.AppStudio.Model
         }
 
         [DataMember]
-        public ChartAxisConfiguration SeriesAxis { get; set; } = new ChartAxisConfiguration();
+        public ChartAxisConfiguration SeriesAxis
+        {
+            get => _seriesAxis ?? (_seriesAxis = new ChartAxisConfiguration());
+            set => _seriesAxis = value;
+        }
 
         /// <summary>
         /// Obsolete use Series
