@@ -23,7 +23,7 @@ namespace Evdanex.AppStudio.Model
 		public Task<DataItem> GetDataItemAsync(int itemId, MobileObject mo, bool isFilled, string name, int Version,
 			Dictionary<int, object> diProperties)
 		{
-			return null;
+			return Task.FromResult<DataItem>(null);
 		}
 
 		public Task RefreshDataItemAsync(int itemId)
@@ -33,12 +33,12 @@ namespace Evdanex.AppStudio.Model
 
 		public Task<bool> AssertItemNotChangedAsync(int ItemId)
 		{
-			return null;
+			return Task.FromResult(true);
 		}
 
 		public Task<DataItem> GetDataItemFromMemoryCacheAsync(int id)
 		{
-			return null;
+			return Task.FromResult<DataItem>(null);
 		}
 	}
 }
