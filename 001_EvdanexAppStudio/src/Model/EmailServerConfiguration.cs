@@ -154,7 +154,7 @@ namespace Evdanex.AppStudio.Model
             }
             XElement xState = await GetStateElementAsync(diBox).ConfigureAwait(false);
             XElement xMailBox = GetMailBoxElement(xState, serviceId, mailBox);
-            if (xMailBox != null)
+            if (xMailBox != null && xMailBox.GetAttributeValue("since") != null)
             {
                 // Times are stored in round-trip "O" form. Parse turns a UTC value ending in Z
                 // into local time with Kind Local, so the value read back can differ in Kind from
