@@ -818,7 +818,7 @@ namespace Evdanex.AppStudio.Model
             }
 
             //Sub-filters without sub-filters as only one condition -> Move it to direct conditions
-            var filtersToRemove = this.Filters.Where(f => f.Filters.Count == 0).ToList();
+            var filtersToRemove = this.Filters.Where(f => f.Filters.Count == 0 && f.Joins.Count == 0).ToList();
             foreach (var f in filtersToRemove)
             {
                 if(f.Conditions.Count == 1 && f.SelfConditions.Count == 0)
