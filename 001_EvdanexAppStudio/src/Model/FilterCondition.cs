@@ -204,7 +204,7 @@ namespace Evdanex.AppStudio.Model
             // A parameter-alias condition also exposes PropertyName as a parameter with a null
             // value, unless the list already holds one.
             if (Alias == AliasParameter && PropertyName != null &&
-                l.All(p => p.PropertyName != PropertyName))
+                l.All(p => p.Name != PropertyName))
             {
                 var p = new MobileParameter() { Name = PropertyName, Value = null };
                 l.Add(p);
