@@ -468,9 +468,8 @@ namespace Evdanex.AppStudio.Model
 
         public void Export(string path)
         {
-            // OpenWrite does not truncate, so a shorter export over a longer existing file leaves
-            // trailing old bytes.
-            using (var fs = File.OpenWrite(path))
+            // Create truncates an existing file, so a shorter export leaves no trailing old bytes.
+            using (var fs = File.Create(path))
             {
                 this.Export(fs);
             }
@@ -585,9 +584,8 @@ namespace Evdanex.AppStudio.Model
 
         public MobileImage Clone()
         {
-            // Width, Height, DataType, variants and rule are not copied, so a clone has NaN size
-            // and no data type.
-            var mi = new MobileImage { Name = this.Name };
+            // Variants and rule are not copied.
+            var mi = new MobileImage { Name = this.Name, Width = this.Width, Height = this.Height, DataType = this.DataType };
             if (this.Data != null)
             {
                 mi.Data = this.Data.ToArray();
