@@ -147,13 +147,14 @@ namespace Evdanex.AppStudio.Model
             foreach (var mp in Items)
             {
                 MobileObject mob = null;
+                var itemIsFilter = isFilter;
                 switch (mp.Type)
                 {
                     case MobileParameterType.Settings: 
                         mob = mav.Application.GetObject(MobileSystemObjectName.Settings); 
-                        // Settings properties are always checked as non-filter, and the reset
-                        // persists for the remaining items.
-                        isFilter = false;
+                        // Settings properties are always checked as non-filter; other items keep
+                        // the caller's flag.
+                        itemIsFilter = false;
                         break;
                     case MobileParameterType.DataItem: 
                         mob = mav.MobileObject;
@@ -165,7 +166,7 @@ namespace Evdanex.AppStudio.Model
                         vr.Details = (vr.Details + string.Format(" Parameter: {0} '{1}'", mp.Type, mp.PropertyName)).Trim();
                         action(vr);
                     }, 
-                    isFilter);
+                    itemIsFilter);
             }
         }
 	}
