@@ -365,7 +365,7 @@ namespace Evdanex.AppStudio.Model
             get
             {
                 return ((ConditionalStyles == null) && (BasedOn == null) && (Background == null) && (Foreground == null) &&
-                        (BorderColor == null) && double.IsNaN(BorderWidth) && 
+                        (BorderColor == null) && double.IsNaN(BorderWidth) && IsFrameEnabled &&
                         (IsVisible == null) && (IsReadOnly == null) && (Opacity == null) && (Text == null) && (Layout == null) &&
                         (Binding == null));
             }
