@@ -272,7 +272,7 @@ namespace Evdanex.AppStudio.Model
 									}
 									else
 									{
-										exp = Exp(propSql, false);
+										exp = Exp(propSql, true);
 									}
 
 									sbProps.Append(exp);
@@ -282,8 +282,8 @@ namespace Evdanex.AppStudio.Model
 										// escaped property name
 										var escPropName = SqlBuilder.EscapeName(st, p.Name);
 
-										// A plain property column keeps its own name; only the
-										// split value column needs an explicit alias.
+										// Every column gets an explicit alias, since a split value
+										// or an inlined default literal has no name of its own.
 										if (dictPrefix == null)
 										{
 											if (isAliasRequired)
