@@ -780,7 +780,7 @@ namespace Evdanex.AppStudio.Model
                         var oo = ce.GetOccurrences(new CalDateTime(visualStart)).TakeWhileBefore(new CalDateTime(visualEnd)).Select(d => new DateTimeInterval(d.Period.StartTime.Value, d.Period.EffectiveEndTime.Value)).ToList();
                         foreach (var o in oo)
                         {
-                            if (!IsKnown(o.Start))
+                            if (!IsKnown(o.Start) && o.Start.Day == DateTime.DaysInMonth(o.Start.Year, o.Start.Month))
                             {
                                 AddToKnownMonth(o.Start);
                                 occurrences.Add(o);
