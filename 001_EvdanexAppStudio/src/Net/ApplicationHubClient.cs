@@ -915,14 +915,14 @@ namespace Evdanex.AppStudio.Net
 				{
 					tc.Mark(String.Format("CreateChannel: {0}", ch.Number));
 					var resp = await ch.InvokeAsync<MobileStream>(ms, ct);
-					tc.Mark(String.Format("IsContentAttached: {0}", ms.IsContentAttached));
-					if (ms.IsContentAttached)
+					tc.Mark(String.Format("IsContentAttached: {0}", resp.IsContentAttached));
+					if (resp.IsContentAttached)
 					{
 						using (var fs = new FileStream(ms.LocalPath, FileMode.Open, FileAccess.Read, FileShare.Read))
 						{
 							// The upload resumes from the position the server reported, not from
 							// the start of the file.
-							fs.Position = ms.ContinuationPosition;
+							fs.Position = resp.ContinuationPosition;
 							await ch.SendAsync(fs, ct, progress).ConfigureAwait(false);
 
 							// wait final response
