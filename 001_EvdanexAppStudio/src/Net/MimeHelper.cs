@@ -159,6 +159,7 @@ namespace Evdanex.AppStudio.Net
                 // Shrinks the prefix roughly in proportion to the overshoot, and always by at
                 // least one character, so the loop ends.
                 splitpos = Math.Min(splitpos - 1, splitpos * maxLength / str.Length);
+                if (splitpos > 1 && char.IsHighSurrogate(text[splitpos - 1])) splitpos--;
                 str = Convert.ToBase64String(enc.GetBytes(text.Substring(0, splitpos)));
             }
             sb.Append(str);
@@ -554,7 +555,7 @@ namespace Evdanex.AppStudio.Net
                     var ch = (char)bch;
                     // "=" is always escaped; "_" is escaped in Q mode because Q uses it for
                     // spaces.
-                    if ((ch != '=') && !(ch == '_' && isQencoded) && !(ch == ' ' && isSpaceEncoded))
+                    if ((ch != '=') && !(ch == '_' && isQencoded) && !(ch == '?' && isQencoded) && !(ch == ' ' && isSpaceEncoded))
                     {
                         if (isQencoded && ch == ' ') ch = '_';
                         buf.Append(ch);
@@ -592,6 +593,7 @@ namespace Evdanex.AppStudio.Net
             }
             catch (FormatException)
             {
+                var original = s;
                 if (s.Contains("=3D")) // probably unreplaced characters before converting
                 {
                     s = s.Replace("=3D", "=");
@@ -614,7 +616,7 @@ namespace Evdanex.AppStudio.Net
                     catch { }
                 }
                 // Not in Base64 encoding, use the UTF-8 bytes instead
-                return Encoding.UTF8.GetBytes(s);
+                return Encoding.UTF8.GetBytes(original);
             }
         }
     }
