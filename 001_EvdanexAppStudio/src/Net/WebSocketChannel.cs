@@ -252,7 +252,7 @@ namespace Evdanex.AppStudio.Net
 
                 // The wait happens outside the lock, so Signal and StartNewMessage can enqueue and
                 // set the event meanwhile.
-                await _whenReceiveReady.WaitAsync().ConfigureAwait(false);
+                await _whenReceiveReady.WaitAsync(ct).ConfigureAwait(false);
             }
         }
 
