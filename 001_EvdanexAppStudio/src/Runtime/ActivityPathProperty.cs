@@ -90,8 +90,8 @@ namespace Evdanex.AppStudio.Runtime {
 					var tid = part;
 					if( qParts.Count > 0 ) {
 						var type2 = qParts.Dequeue();
-						// A kind word not listed here, e.g. "Name/Other", is consumed with no part
-						// added and the parse goes on in the default branch with the next segment.
+						// A word not listed here, e.g. "Name/Other", leaves the name as a Property;
+						// "Count" sets the legacy flag and any other word becomes Unknown.
 						switch( type2 ) {
 							case "Reference" when qParts.Count > 0 && qParts.Peek() == "DataItem":
 								qParts.Dequeue();
@@ -129,6 +129,14 @@ namespace Evdanex.AppStudio.Runtime {
 								break;
 							case "Value":
 								Parts.Add( new PathPart { Type = PartType.Property, Name = tid } );
+								break;
+							default:
+								Parts.Add( new PathPart { Type = PartType.Property, Name = tid } );
+								if( type2 == "Count" ) IsCount = true;
+								else {
+									unknown = true;
+									part    = type2;
+								}
 								break;
 						}
 					}
