@@ -176,9 +176,8 @@ namespace Evdanex.AppStudio.Runtime.Data
         {
             if (this.IsAggregateEnabled)
             {
-                // With aggregation on, a null mode is treated as online, so the auto queue is not
-                // fed from here.
-                return await this.Enqueue(key, online ?? true).ConfigureAwait(false);
+                // With aggregation on, a null mode goes to the auto queue.
+                return await this.Enqueue(key, online).ConfigureAwait(false);
             }
 
             return await this._service.MobileHost.Data.GetDataItemAsync(_service.Application.BuildQuery(key), online).ConfigureAwait(false);
