@@ -428,12 +428,61 @@ namespace Evdanex.AppStudio.Runtime.Data
 
 
                 // Null means the synchronizer chose not to apply this record; the property lists
-                // are left unread, so the stream is usable afterwards only when this is the last
-                // record in it.
+                // are still read and discarded, so the stream stays aligned for the next record.
                 var isNew = await _databaseSynchronizer.ImportDataItemTransactionalAsync(dataItemInfo, serverSource).ConfigureAwait(false);
                 Log.LogData("isNew", isNew);
                 if (isNew == null)
+                {
+                    int skipId;
+                    while ((skipId = br.Read7BitEncodedInt32()) != 0)
+                    {
+                        var skipProperty = metadataObject.GetProperty(skipId) ??
+                                           throw new NullReferenceException(
+                                               $"ObjectId {objectId}, propertyId {skipId} not found (0)");
+                        var skipMop = skipProperty.MobileObjectProperty ??
+                                      throw new NullReferenceException("metadataProperty.MobileObjectProperty (0)");
+                        switch (skipMop.GetStorageObjectType())
+                        {
+                            case StorageObjectType.LongInteger:
+                                br.ReadInt64();
+                                break;
+
+                            case StorageObjectType.Integer:
+                                br.ReadInt32();
+                                break;
+
+                            case StorageObjectType.Double:
+                                br.ReadDouble();
+                                break;
+
+                            case StorageObjectType.Decimal:
+                                br.ReadDecimal();
+                                break;
+
+                            case StorageObjectType.Boolean:
+                                br.ReadBoolean();
+                                break;
+
+                            case StorageObjectType.Guid:
+                                br.ReadGuid();
+                                break;
+
+                            case StorageObjectType.Text:
+                                br.ReadString();
+                                break;
+
+                            case StorageObjectType.Binary:
+                                br.ReadByteArray();
+                                break;
+                        }
+                    }
+
+                    while (br.Read7BitEncodedInt32() != 0)
+                    {
+                    }
+
                     return true;
+                }
 
                 int mid;
                 var mobileObject = metadataObject.MobileObject ??
