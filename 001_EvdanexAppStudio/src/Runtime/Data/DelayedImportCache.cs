@@ -44,13 +44,13 @@ namespace Evdanex.AppStudio.Runtime.Data
             lock (this._cache)
             {
                 int id = wi.ItemId;
-                // An item is counted once for every relative id it lists, and Remove later
+                // Every relative id the item lists is counted once, and Remove later
                 // releases once per relative id, so the two stay balanced.
                 this.GetInitializedCacheItem(id).List.Add(wi);
 
                 for (int i = 0; i < wi.RelativeItemIds.Count; i++)
                 {
-                    this.AddReferenceToDelayedImport(id);
+                    this.AddReferenceToDelayedImport(wi.RelativeItemIds[i]);
                 }
             }
         }
