@@ -78,9 +78,8 @@ namespace Evdanex.AppStudio.Runtime.Data
             if (_gdr == null) return;
             if (_service == null) return;
 
-            // Releases every item id, not only the deferred ones referenced in CreateAsync;
-            // releasing an id with no cache entry does nothing.
-            var toBeReleased = _gdr.Items.Select(di => di.Id).ToList();
+            // Releases only the deferred item ids referenced in CreateAsync.
+            var toBeReleased = _gdr.Items.Where(di => di.IsDelayedImport && di.Id != 0).Select(di => di.Id).ToList();
             if (toBeReleased.Count > 0)
                 _service.LocalCache_ReleaseDelayedImport(toBeReleased.ToArray());
         }
