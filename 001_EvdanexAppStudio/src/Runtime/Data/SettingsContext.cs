@@ -204,6 +204,8 @@ namespace Evdanex.AppStudio.Runtime.Data
                             system = new SystemSettings {
                                 FontSize = SystemSettings.DefaultFontSize,
                             };
+                            _system = system;
+                            _systemInitialized = true;
                             SubmitSystemChanges();
                         }
                     }
