@@ -275,6 +275,7 @@ namespace Evdanex.AppStudio.Runtime
                     {
                         continue;
                     }
+                    LookupResultValues_Reset();
                     LookupResultValues_Register(srcProp);
                     var val = await srcProp.GetValueAsync().ConfigureAwait(false);
                     // The first matching source decides the result: a null there returns false at
