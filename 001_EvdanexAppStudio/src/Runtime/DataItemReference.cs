@@ -229,9 +229,9 @@ namespace Evdanex.AppStudio.Runtime
         internal async Task WaitForSolutionAsync()
         {
             var rt = _resolveTask;
-            // Waits only on a resolve that has already succeeded; in every other case it returns
+            // Waits on the current resolve, if one was started; otherwise it returns
             // immediately without waiting.
-            if (CheckResolveIsInvalid(rt)) return;
+            if (rt == null) return;
             try
             {
                 await rt.ConfigureAwait(false);
