@@ -145,9 +145,8 @@ namespace Evdanex.AppStudio.Runtime
 
         public async Task BuildRibbonAsync()
         {
-            // A ribbon is built only for an edited virtual object, so isEdit is always false here
-            // and the name is never "System.Edit".
-            if (DataItem != null && DataItem.IsEditing && DataItem.MobileObject.IsVirtual)
+            // A ribbon is built only for an edited object; a non-virtual one uses "System.Edit".
+            if (DataItem != null && DataItem.IsEditing)
             {
                 var isEdit = DataItem.MobileObject?.IsVirtual == false;
                 string rvn = "System.Dialog";
