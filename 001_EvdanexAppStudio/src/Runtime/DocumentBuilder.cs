@@ -185,6 +185,7 @@ namespace Evdanex.AppStudio.Runtime
   {
     using(var a=zae.Open())
     {
+      a.SetLength(0);
       xDoc.Save(a);
     }
   }
@@ -827,8 +828,9 @@ namespace Evdanex.AppStudio.Runtime
               if(xMergeCells!=null)
               {
                 // Merged ranges and hyperlink ranges use cell references too, so they are shifted
-                // the same way as formulas.
-                GenerateReportXLSX_SetOffset(xMergeCells.Elements(xNamespaceSheetDoc+"mergeCell"), "ref", r, add);
+                // the same way as formulas. A merge lying wholly on the template row stays on the
+                // first copy.
+                GenerateReportXLSX_SetOffset(xMergeCells.Elements(xNamespaceSheetDoc+"mergeCell").Where(mc => !Regex.IsMatch(mc.Attribute("ref")?.Value??"", @"^[A-Z]+"+r+":[A-Z]+"+r+"$")), "ref", r, add);
               }
               if(xHyperlinks!=null)
               {
