@@ -275,7 +275,10 @@ namespace Evdanex.AppStudio.Runtime
                     _errorPainter = new ImagePainter(errorImage);
                 }
             }
-            _errorPainter?.Paint(canvas, width, height);
+            if (_errorPainter != this)
+            {
+                _errorPainter?.Paint(canvas, width, height);
+            }
         }
 
 
