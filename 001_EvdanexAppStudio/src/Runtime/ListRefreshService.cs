@@ -116,7 +116,7 @@ namespace Evdanex.AppStudio.Runtime
                     var currentFilter = dl.CurrentFilter;
 
                     // Vsi itemi ki spadajo pod ta mobilehost objekt in se morda nahajajo v tem queryju
-                    var nlist = list.Where(item => item.IsOnline == isOnline && item.DataItem.MobileHost == dl.MobileHost && mq.FinalObjectName == item.DataItem.ObjectName).ToList();
+                    var nlist = list.Where(item => item.IsOnline == isOnline && item.DataItem.MobileHost == dl.MobileHost && (mq.FinalObjectName == item.DataItem.ObjectName || mq.GetDependentObjectNames().Contains(item.DataItem.ObjectName))).ToList();
                     if (nlist.Count == 0)
                     {
                         return;
