@@ -49,7 +49,7 @@ namespace Evdanex.AppStudio.Runtime
             var functionArgumentItemId = 0;
             // For a Call, the id of its function argument item is captured first so that the
             // argument's synchronization state can be recalculated once the call is gone.
-            if (Metadata.GetObject(dbdi.ObjectId).MobileObject.SystemName == MobileSystemObjectName.Call)
+            if (Metadata.GetObject(dbdi.ObjectId)?.MobileObject.SystemName == MobileSystemObjectName.Call)
             {
                 if (ci != null)
                 {
@@ -820,7 +820,7 @@ namespace Evdanex.AppStudio.Runtime
             foreach (var id in itemIds)
             {
                 // Samo one iz glavne grupe uvijek cache-a; ostali mogu zbog delay import-a biti izvadili iz cache-a
-                if ((await GetDataItemAsync(id).ConfigureAwait(false)).IsSynchronized)
+                if ((await GetDataItemAsync(id).ConfigureAwait(false))?.IsSynchronized == true)
                     await ResolveExternalReferencesAsync(id).ConfigureAwait(false);
             }
         }
