@@ -28,7 +28,9 @@ namespace Evdanex.AppStudio.Runtime.Media
 
         protected override void OnReset(MediaInfo mi)
         {
-            
+            // A new format needs a new connection; a reset in the same format keeps the one there is.
+            if (_mi != null && (_mi.SampleRate != mi.SampleRate || _mi.ChannelCount != mi.ChannelCount))
+                _hubClient = null;
             _mi = mi;
         }
 
