@@ -59,6 +59,8 @@ namespace Evdanex.AppStudio.Runtime.Media
                     mi.BytesPerSecond = br.ReadInt32();
                     mi.BytesPerSample = br.ReadInt16();
                     mi.BitsPerSample = br.ReadInt16();
+                    // Skip any format bytes beyond the 16 read above, plus the pad byte of an odd size.
+                    br.BaseStream.Seek(fmtSize - 16 + (fmtSize & 1), SeekOrigin.Current);
 
                     // The product check keeps the samples-per-second value used by MediaSource
                     // within int range.
@@ -68,23 +70,30 @@ namespace Evdanex.AppStudio.Runtime.Media
                         throw new InvalidOperationException("invalid format");
                     }
 
-                    if (new string(br.ReadChars(4)) != "data")
+                    // Skip any chunks that come before the data chunk.
+                    var chunkId = new string(br.ReadChars(4));
+                    while (chunkId.Length == 4 && chunkId != "data")
+                    {
+                        var chunkSize = br.ReadInt32();
+                        br.BaseStream.Seek((long)(uint)chunkSize + (chunkSize & 1), SeekOrigin.Current);
+                        chunkId = new string(br.ReadChars(4));
+                    }
+                    if (chunkId != "data")
                     {
                         throw new InvalidOperationException("'data' expected");
                     }
 
                     _dataSize = br.ReadInt32();
 
-                    // The data must hold at least one sample and fit after the 36 header bytes
-                    // before the data chunk.
-                    if (_dataSize < (mi.BitsPerSample + 7) / 8 || _dataSize > fileSize - 36)
+                    // The data must hold at least one sample and fit in the bytes after the
+                    // data chunk header.
+                    if (_dataSize < (mi.BitsPerSample + 7) / 8 || _dataSize > data.Length - br.BaseStream.Position)
                     {
                         throw new InvalidOperationException("invalid dataSize");
                     }
 
-                    // 8 RIFF + 4 WAVE + 8 fmt header + 16 fmt body + 8 data header = 44, which
-                    // assumes a 16-byte fmt chunk.
-                    _dataStart = 8 + 4 + 8 + 16 + 8;
+                    // The samples start right after the data chunk header.
+                    _dataStart = (int)br.BaseStream.Position;
                     _dataIndex = 0;
                 }
             }
