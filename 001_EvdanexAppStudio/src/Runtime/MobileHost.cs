@@ -679,7 +679,7 @@ namespace Evdanex.AppStudio.Runtime {
                     var xml = await item.ToXmlAsync(false, false).ConfigureAwait(false);
                     // Saves only when the XML differs, so ending an edit without changes does not
                     // write again.
-                    if (settings.Settings != xml) {
+                    if (settings != null && settings.Settings != xml) {
                         settings.Settings = xml;
                         SettingsContext.Current.InsertOrReplace(settings);
                     }
