@@ -93,7 +93,7 @@ namespace Evdanex.AppStudio.Runtime.Model
 							quoted = true;
 							continue;
 						case ':':
-							if (quoted)
+							if (quoted || key != null)
 								break;
 
 							OnTerminate(true);
