@@ -34,6 +34,7 @@ namespace Evdanex.AppStudio.Runtime
 		private readonly DateTime _dtApplicationStart;
 		private DateTime _dtApplicationLogOn;
 		private readonly DateTime[] _dtLastChecks;
+		private readonly DateTime[] _dtPreviousChecks;
 		private readonly TaskCompletionSource<int> _tcsExecute;
 		private bool _isDisposed;
 		private Uri _square150X150Logo;
@@ -55,8 +56,12 @@ namespace Evdanex.AppStudio.Runtime
 				.ToArray();
 
 			_dtLastChecks = new DateTime[_notificationConfigurations.Length];
+			_dtPreviousChecks = new DateTime[_notificationConfigurations.Length];
 			for (int i = 0; i < _dtLastChecks.Length; i++)
+			{
 				_dtLastChecks[i] = notBefore;
+				_dtPreviousChecks[i] = notBefore;
+			}
 
 			_cts = new CancellationTokenSource();
 			// Completed when the loop in Execute ends; continuations run asynchronously so
@@ -124,6 +129,7 @@ namespace Evdanex.AppStudio.Runtime
 							// away.
 							delay = nc.Interval;
 							doSprawdzenia.Add(nc);
+							_dtPreviousChecks[i] = _dtLastChecks[i];
 							_dtLastChecks[i] = dtUTCNow;
 						}
 						if (minDelay > delay)
@@ -150,6 +156,9 @@ namespace Evdanex.AppStudio.Runtime
         {
             try
             {
+                var since = new Dictionary<NotificationConfiguration, DateTime>();
+                foreach (var c in doSprawdzenia)
+                    since[c] = _dtPreviousChecks[Array.IndexOf(_notificationConfigurations, c)];
                 foreach (var nc in doSprawdzenia)
                 {
                     if (ct.IsCancellationRequested)
@@ -185,8 +194,8 @@ namespace Evdanex.AppStudio.Runtime
                                     break;
                                 case NotificationTriggerType.New:
                                     // A record counts as new only when its import time is not
-                                    // earlier than the moment this check began.
-                                    izaberi = di.LastImportDateTime.HasValue && dtUtcNow <= di.LastImportDateTime;
+                                    // earlier than the previous check of this configuration.
+                                    izaberi = di.LastImportDateTime.HasValue && since[nc] <= di.LastImportDateTime;
                                     break;
                             }
                             if (izaberi)
