@@ -58,6 +58,7 @@ namespace Evdanex.AppStudio.Runtime
                 // becomes 1234.5, then 1234, then 34. For a negative value the remainder is
                 // negative, for example -34, so the sign is removed next.
                 long fraction = (long)(parts * value) % parts;
+                bool negativeFraction = whole == 0 && fraction < 0;
                 if (fraction < 0)
                 {
                     fraction = -fraction;
@@ -77,6 +78,7 @@ namespace Evdanex.AppStudio.Runtime
                 }
 
                 StringBuilder result = new StringBuilder();
+                if (negativeFraction) result.Append(negative).Append(" ");
                 result.Append(NumberToText(whole)).Append(" ").Append(txtCurrency);
                 result.Append(" ");
                 if (fractionInText)
@@ -142,6 +144,7 @@ namespace Evdanex.AppStudio.Runtime
                     sDifference = sDifference.Substring(1);
                     nZeroes++;
                 }
+                if ((long)value == 0 && value < 0 && sDifference.Length > 0) sb.Append(negative).Append(' ');
                 sb.Append(NumberToText((long)value));
 
                 if (sDifference.Length > 0)
