@@ -172,10 +172,13 @@ namespace Evdanex.AppStudio.Runtime
         {
             if (null == _dataSync)
             {
-                _invalidateTimestamps.TryGetValue(propId, out long ts);
-                ts++;
-                _invalidateTimestamps[propId] = ts;
-                return ts;
+                lock (_invalidateTimestamps)
+                {
+                    _invalidateTimestamps.TryGetValue(propId, out long ts);
+                    ts++;
+                    _invalidateTimestamps[propId] = ts;
+                    return ts;
+                }
             }
 
             long timeStampSrc = await _dataSync.GetInvalidateTimestampAsync(propId, 0).ConfigureAwait(false);
