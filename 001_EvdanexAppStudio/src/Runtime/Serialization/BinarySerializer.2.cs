@@ -490,8 +490,8 @@ namespace Evdanex.AppStudio.Runtime.Serialization
             var result = 0;
             var targetList = new List<object>();
             bool isEnumerated = false;
-            // Enumeration is retried from an empty list whenever it throws, for example after a
-            // concurrent change. It loops for as long as it keeps failing.
+            // Enumeration is retried from an empty list when it reports a concurrent change. Any
+            // other exception propagates.
             while (!isEnumerated)
             {
                 try
@@ -499,7 +499,7 @@ namespace Evdanex.AppStudio.Runtime.Serialization
                     foreach (var item in enumerable) targetList.Add(item);
                     isEnumerated = true;
                 }
-                catch
+                catch (InvalidOperationException)
                 {
                     targetList.Clear();
                 }
@@ -548,7 +548,7 @@ namespace Evdanex.AppStudio.Runtime.Serialization
                             for (var i = 0; i < count; i++) l.Add(list[i]);
                             isCopied = true;
                         }
-                        catch
+                        catch (ArgumentOutOfRangeException)
                         {
                             count = list.Count;
                             l.Clear();
@@ -592,7 +592,7 @@ namespace Evdanex.AppStudio.Runtime.Serialization
                         foreach (System.Collections.DictionaryEntry item in dict) enumerable.Add(item);
                         isEnumerated = true;
                     }
-                    catch
+                    catch (InvalidOperationException)
                     {
                         enumerable.Clear();
                     }
