@@ -186,9 +186,9 @@ namespace Evdanex.AppStudio.Runtime.Serialization
 								if (!getMethod.IsStatic && getMethod.GetParameters().Length == 0)
 								{
 									var attrs = pwpi.PropertyInfo.GetCustomAttributes(true);
-									// A getter is kept only when the property carries
+									// A getter is kept only when the property does not carry
 									// TJsonMemberIgnoreAttribute. Otherwise it is emitted as null.
-									if (attrs.Where(o => o is TJsonMemberIgnoreAttribute).FirstOrDefault() != null)
+									if (attrs.Where(o => o is TJsonMemberIgnoreAttribute).FirstOrDefault() == null)
 									{
 										keepGetter = true;
 									}
