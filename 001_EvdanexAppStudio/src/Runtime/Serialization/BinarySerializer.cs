@@ -75,8 +75,12 @@ namespace Evdanex.AppStudio.Runtime.Serialization
 			{
 				if (global_typeName2InfoCache.ContainsKey(ti.Name)) return;
 
-				global_type2InfoCache[ti.Type] = ti;
-				global_typeName2InfoCache[ti.Name] = ti;
+				var t2i = global_type2InfoCache.Clone();
+				var n2i = global_typeName2InfoCache.Clone();
+				t2i[ti.Type] = ti;
+				n2i[ti.Name] = ti;
+				global_type2InfoCache = t2i;
+				global_typeName2InfoCache = n2i;
 			}
 
 			// Getter delegates are copied outside cacheSync under their own lock, so the two
@@ -196,6 +200,16 @@ namespace Evdanex.AppStudio.Runtime.Serialization
 			}
 			else if (typeName != null && typeName != ti.Name)
 			{
+				if (!wasGlobalChange)
+				{
+					lock (cacheSync)
+					{
+						type2InfoCache = type2InfoCache.Clone();
+						typeName2InfoCache = typeName2InfoCache.Clone();
+						propertyInfo2SerializationId = propertyInfo2SerializationId.Clone();
+						wasGlobalChange = true;
+					}
+				}
 				typeName2InfoCache[typeName] = ti;
 			}
 
