@@ -539,6 +539,7 @@ namespace Evdanex.AppStudio.Runtime
 							// during the loop requires i-- so the next entry is not skipped.
 							if (diInfo == null)
 							{ // it's been executed, but error occured and rollback was executed
+								pi.Finalize(false);
 								_planUpload.Remove(pi);
 								i--;
 							}
