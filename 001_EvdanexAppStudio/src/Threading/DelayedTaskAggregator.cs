@@ -89,7 +89,12 @@ namespace Evdanex.AppStudio.Threading
                 if (list == null)
                     return;
 
-                list.Remove(_cacheItem);
+                if (list.Remove(_cacheItem))
+                {
+                    _busyCount--;
+                    if (_busyCount == 0)
+                        _tcsIsReady.TrySetResult(0);
+                }
             }
         }
 
