@@ -118,7 +118,7 @@ namespace Evdanex.AppStudio.Client.Activities
 
                             return null;
                         case ActionScanKeyboard:
-                            var isBatchMode = Convert.ToBoolean(await ExecuteAsync("IsBatchMode", context).ConfigureAwait(false) ?? false);
+                            var isBatchMode = Convert.ToBoolean(await ExecuteAsync("IsBatchMode", context) ?? false);
 
                             var subject = context.MobileHost.ApplicationService.UserExperience.StartKeyboardBarcodeScanner(isBatchMode);
                             // In batch mode the caller receives the observable itself to consume
@@ -131,6 +131,7 @@ namespace Evdanex.AppStudio.Client.Activities
                             var tcs = new TaskCompletionSource<Barcode>();
                             using (var subscription = subject.Subscribe(
                                 iteratorItem => tcs.TrySetResult(iteratorItem),
+                                error => tcs.TrySetException(error),
                                 () => tcs.TrySetResult(null)))
                             {
                                 return await tcs.Task.ConfigureAwait(false);
