@@ -79,7 +79,9 @@ namespace Evdanex.AppStudio.Client
                 }
 			}
 
-			// The handler is static, and every App instance adds it once more.
+			// The handler is static, so it is removed before it is added to keep a single
+			// subscription.
+			CommandFactory.DataItemAction -= CommandFactory_DataItemAction;
 			CommandFactory.DataItemAction += CommandFactory_DataItemAction;
 			if (page == null)
 			{
@@ -1562,7 +1564,7 @@ namespace Evdanex.AppStudio.Client
 								Text = mh.Translator["!Menu.AutomaticRepair"],
 								SystemImage = SystemImage.Repair,
 								Command = DelegateCommand.Create(async _ => {
-									if (!await mh.Task.ConfirmAsync(vr.AutoRepairMessage, mh.Translator["!Menu.AutomaticRepair"]).ConfigureAwait(false)) {
+									if (!await mh.Task.ConfirmAsync(vr.AutoRepairMessage, mh.Translator["!Menu.AutomaticRepair"]).ConfigureAwait(true)) {
 										return;
 									}
 
