@@ -165,7 +165,7 @@ namespace Evdanex.AppStudio.Client {
                 var parameters = qs.GetDictionary("Parameters");
                 // Navigation runs only if the parameter dialog returns true, so a cancelled dialog
                 // leaves the current view unchanged.
-                if (await mh.ApplicationService.ShowParametersDialogAsync(parameters).ConfigureAwait(false)) {
+                if (await mh.ApplicationService.ShowParametersDialogAsync(parameters)) {
                     doNavigate(qs, parameters);
                 };
             });
