@@ -127,7 +127,7 @@ namespace Evdanex.AppStudio.Client.Builders
                     vm.IsReloadVisible = false;
                     vm.IsAddVisible = false;
 
-                    if (name != null)
+                    if (name != null && page.QueryString.GetItemId("Parent") == 0)
                     {
                         // Must match the context string built when saving, or shared state is
                         // never found again.
