@@ -1445,7 +1445,7 @@ namespace Evdanex.AppStudio.Client
                             // Receive items
                             tc.Mark("Enqueued");
 
-                            if (continuationToken == null && dane.Count == 0)
+                            if (isFromStart && dane.Count == 0)
                             {
                                 _dataLoader.IsEmpty = true;
                                 _dataLoader.RecordCount = 0;
