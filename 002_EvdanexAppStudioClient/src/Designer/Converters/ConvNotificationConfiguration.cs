@@ -48,6 +48,7 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
             {
                 var item = di.DataContext as NotificationConfiguration;
                 item.Name = await di.GetStringAsync("Name").ConfigureAwait(false);
+                item.Interval = (int)(await di.GetTimeAsync("Interval").ConfigureAwait(false)).TotalSeconds;
 
                 // The query is replaced only when the object changes, so other settings on an
                 // unchanged query are kept.
