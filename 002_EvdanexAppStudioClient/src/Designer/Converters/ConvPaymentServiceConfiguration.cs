@@ -26,8 +26,7 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
                 await SetItemAsync(di, item).ConfigureAwait(false);
 
                 var items = Service.DesignedApplication.PaymentServiceConfigurations;
-                // Ids must be unique across payment configurations; this is checked only on
-                // creation.
+                // Ids must be unique across payment configurations.
                 if (items.Any(i => i.Id == item.Id))
                     throw MobileException.CreateUserError(Service.Translator["!Error.Id.Exists"], true);
 
@@ -37,6 +36,9 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
             else
             {
                 var item = await GetDataContextAsync(di).ConfigureAwait(false) as PaymentServiceConfiguration;
+                var id = await di.GetStringAsync("Id").ConfigureAwait(false);
+                if (Service.DesignedApplication.PaymentServiceConfigurations.Any(i => !ReferenceEquals(i, item) && i.Id == id))
+                    throw MobileException.CreateUserError(Service.Translator["!Error.Id.Exists"], true);
                 await SetItemAsync(di, item).ConfigureAwait(false);
             }
         }
