@@ -15,7 +15,8 @@ namespace Evdanex.AppStudio.Client.Designer.Converters
 		public async override Task<DataItem> ToDataItemAsync(DataItem diKey)
 		{
 			MobileApplication app= Service.DesignedApplication;
-			MobileUser user= await app.GetUserAsync(await diKey.GetStringAsync("UserName").ConfigureAwait(false), null, false).ConfigureAwait(false);
+			string userName= await diKey.GetStringAsync("UserName").ConfigureAwait(false);
+			MobileUser user= userName=="System.UserTemplate" ? await ConvUser.GetUserAsync(app, userName).ConfigureAwait(false) : await app.GetUserAsync(userName, null, false).ConfigureAwait(false);
 			MobileUserRoleInGroup ob= await GetRoleAsync(user, diKey).ConfigureAwait(false);
 			return await Factory.ConvertToDataItemAsync(ob, user).ConfigureAwait(false);
 		}
