@@ -514,7 +514,7 @@ namespace Evdanex.AppStudio.Client.Designer
         {
             if (_mh is DesignedHost)
             {
-                return null;
+                return Task.FromResult<DataItem>(null);
             }
 
             return _service.TryGetRegisteredExtraItemAsync(id);
