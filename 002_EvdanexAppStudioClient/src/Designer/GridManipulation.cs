@@ -614,7 +614,9 @@ namespace Evdanex.AppStudio.Client.Designer
                 return;
 
             var vi = fe.BindingContext as ViewItem;
-            var glh = vi.GetViewHint<GridLayoutHint>(false);
+            var glh = vi?.GetViewHint<GridLayoutHint>(false);
+            if (glh == null)
+                return;
             // Each rectangle is shrunk by 0.1 so that items sharing only an edge don't count as
             // overlapping.
             var r1 = new Rectangle(glh.Column, glh.Row,
