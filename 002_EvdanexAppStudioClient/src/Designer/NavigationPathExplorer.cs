@@ -140,7 +140,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
                 // Fallback only when depth 1 found nothing and no filters were given: a synthetic
                 // join with no property joins, producing a single same-object entry.
-                if (deep == 1 && result.Items.Count == 0 && sourcePropertyName == null && innerObjectNames == null)
+                if (deep == 1 && continuationToken == null && result.Items.Count == 0 && sourcePropertyName == null && innerObjectNames == null)
                 {
                     // special case, no relations found but same object, only id
 
