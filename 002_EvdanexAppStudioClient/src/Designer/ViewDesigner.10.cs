@@ -381,14 +381,14 @@ namespace Evdanex.AppStudio.Client.Designer
 				var item = cbObjectReferenceName.SelectedItem as PickerItem<string>;
 				string refViewName = item?.Value;
 				MobileObjectView mov = rObj.GetView(MobileObjectViewType.Reference, refViewName);
-				// When no view is found, the user is asked to confirm before the same lookup is
-				// tried again; if they decline, no navigation happens.
+				// When no view is found, the user is asked to confirm before the default reference
+				// view is edited instead; if they decline, no navigation happens.
 				if (mov == null)
 				{
 					bool ok;
 					ok = await MobileHost.Task.ConfirmAsync(MobileHost.Translator["Confirm.EditDefaultReference"], MobileHost.Translator["!Menu.Edit"]);
 					if (ok)
-						mov = rObj.GetView(MobileObjectViewType.Reference, refViewName);
+						mov = rObj.GetView(MobileObjectViewType.Reference, null);
 					else
 						return;
 				}
