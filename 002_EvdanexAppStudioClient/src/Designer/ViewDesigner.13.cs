@@ -37,7 +37,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				var activeProp = app.GetObject(queryObj, false)
 					?.Properties.Select(p => p.Name).ToList();
 				var intProps = app.GetObject(queryObj, false)?.Properties
-					.Where(p => p.Type == MobileObjectType.Integer)
+					.Where(p => p.Type == MobileObjectType.Integer || p.IsIntegerNumber)
 					.Select(p => p.Name)
 					.ToList();
 
