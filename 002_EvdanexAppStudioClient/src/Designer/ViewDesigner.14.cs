@@ -156,9 +156,9 @@ namespace Evdanex.AppStudio.Client.Designer
                             {
                                 ov = new MobileObjectView() { Id = cl.BaseViewId.Value };
                                 ov = (MobileObjectView)(await mtHost.DataService.Get(ov));
-                                // ov is dereferenced without a null check here, so the Get call is
-                                // expected to return the base view.
-                                if (ov.Designer != null && ov.Designer.Controls != null && ov.Designer.Controls.Count > 0)
+                                // A base view that cannot be found leaves ov null, so a fresh
+                                // view is made below.
+                                if (ov != null && ov.Designer != null && ov.Designer.Controls != null && ov.Designer.Controls.Count > 0)
                                 {
                                     result.Children.Add(new Label() { Text = Platform.Localize(TextKind.ItemView_DesignerBase) + ": " + ov.Title, Style = ApplicationTheme.GetStyleFor(TextKind.ListItemSecondary) });
                                     mBinder.Document = new DataDocument() { DataView = ov, Id = ov.Id, Revision = ov.Revision, Descriptor = di.Descriptor };
@@ -290,6 +290,10 @@ namespace Evdanex.AppStudio.Client.Designer
                                             ov = cldv;
                                         }
                                     }
+                                }
+                                if (ov == null)
+                                {
+                                    return result;
                                 }
                                 // Result and theme views show the form followed by the
                                 // application's own rendering with the view's renderer.
