@@ -216,7 +216,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     // directly on the view.
                     case "Condition":
                         return new FilterDesigner(this.MobileHost, true).BuildDesignCriteriaView(
-                            designedObject.Name, null,
+                            designedObject?.Name, null,
                             () => movDesigned.ItemSubTypeCriteria,
                             f => movDesigned.ItemSubTypeCriteria = f, false);
 
@@ -885,11 +885,13 @@ namespace Evdanex.AppStudio.Client.Designer
                             };
                             // Sizes are halved until both fit within 150, for example 240x105
                             // becomes 120x52.5, and the border padding is halved by the same
-                            // steps. The halved size is then used for pictures chosen later.
-                            while (iW > 150 || iH > 150)
+                            // steps. Pictures chosen later keep the full size.
+                            var dW = iW;
+                            var dH = iH;
+                            while (dW > 150 || dH > 150)
                             {
-                                iW = iW / 2;
-                                iH = iH / 2;
+                                dW = dW / 2;
+                                dH = dH / 2;
                                 border.Padding = new Thickness(border.Padding.Left / 2, border.Padding.Top / 2,
                                     border.Padding.Right / 2, border.Padding.Bottom / 2);
                             }
@@ -905,7 +907,7 @@ namespace Evdanex.AppStudio.Client.Designer
                                 {
                                     img.Source = ImageSource.FromStream(() => new MemoryStream(image3.Data));
                                     // A newly picked picture is stored under the same name at the
-                                    // displayed size; removing it falls back to the placeholder
+                                    // image's full size; removing it falls back to the placeholder
                                     // through showImage.
                                     this.MobileHost.Graphics.SetGraphic(imageName, image3.Data);
                                 }
