@@ -42,6 +42,7 @@ namespace Evdanex.AppStudio.Client.Designer
             // Picking another gateway calls refresh, which swaps the notification and item editors
             // for that gateway.
             AppendPickerEditor(stack, cfg, "Gateway", PaymentConfiguration.GetGatewayNames(), "*", true, o => refresh(), null, true);
+            refresh();
             tabbedPage.Children.Add(new ContentPage() { BackgroundColor = BackgroundColor, Title = MobileHost.Translator["Designer.Payment.Gateway"], Content = sp });
         }
 #endif
