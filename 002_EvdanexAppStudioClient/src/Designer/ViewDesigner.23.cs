@@ -420,7 +420,7 @@ namespace Evdanex.AppStudio.Client.Designer
               vi.FastLookupItemsCountLimit = val;
               return;
             }
-            vi.FastLookupItemsCountLimit = -val;
+            vi.FastLookupItemsCountLimit = val;
           },
           0,
           v =>
