@@ -135,7 +135,8 @@ namespace Evdanex.AppStudio.Client.Designer
 				// source change and once at once, so the panel starts in step.
 				pEditFormat.IsVisible = !this.metadata.IsReadOnly;
 			}
-			this.AppendEnumEditor<DefaultValueSource>(p, metadata, "DefaultValueSource", mbNC => onDefaultValueSourceChanged());
+			Action redesignDefVal = null;
+			this.AppendEnumEditor<DefaultValueSource>(p, metadata, "DefaultValueSource", mbNC => { onDefaultValueSourceChanged(); redesignDefVal?.Invoke(); });
 			onDefaultValueSourceChanged();
 
 			// Hides the required-criteria button while the property is read-only. A null value
@@ -149,7 +150,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
 			// Shows at most one of the constant box, the function panel and the sequence button,
 			// chosen by DefaultValueSource. Any other source hides all three.
-			Action redesignDefVal = () =>
+			redesignDefVal = () =>
 			{
 				switch (metadata.DefaultValueSource)
 				{
@@ -202,6 +203,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			// except -3, which keeps the fast-lookup layout.
 			if (this.metadata == null || this.metadata.ReferenceInfo.IsMultiSelect || (vi.FastLookupItemsCountLimit < 0 && vi.FastLookupItemsCountLimit != -3))
 			{
+				var referenceStyleIndex = -1;
 				if (this.metadata == null || this.MobileObjectView.ViewType != MobileObjectViewType.OccurenceGeneratorForm)
 				{
 					// The header key differs for the general setting and the per-property setting.
@@ -213,6 +215,7 @@ namespace Evdanex.AppStudio.Client.Designer
 					{
 						this.AppendPropertyEditor(p, this.metadata, "ReferenceInfo.ItemsPerPage");
 					}
+					referenceStyleIndex = p.Children.Count();
 					p.Children.Add(pickerReferenceStyle);
 				}
 
@@ -250,6 +253,7 @@ namespace Evdanex.AppStudio.Client.Designer
 						// Applies the picker's first value at once, so a stored 1 is turned into
 						// 30 before the panel is shown.
 						changeShowOrientation(pFastMode.GetSelectedValue<int>());
+						pFastMode.ValueChanged += (s, e) => changeShowOrientation(pFastMode.GetSelectedValue<int>());
 						p.Children.Add(pRefsOrientation);
 						p.Children.Add(pFastMode.LabelView(this));
 					}
@@ -258,9 +262,9 @@ namespace Evdanex.AppStudio.Client.Designer
 				// FastLookupItemsCountLimit above.
 				if (this.metadata == null || this.metadata.ReferenceInfo.IsMultiSelect || (vi.FastLookupItemsCountLimit < 0 && vi.FastLookupItemsCountLimit != -3))
 				{
-					// Looks for the picker in the last child added. This relies on the order of
-					// the Add calls above.
-					var refStyle = p.Children.Last().SelectFirst<ClientViews.Picker>(item: null, this);
+					// Looks for the picker in the child holding the reference style picker, or in
+					// the last child added when none was added above.
+					var refStyle = (referenceStyleIndex >= 0 ? p.Children.ElementAt(referenceStyleIndex) : p.Children.Last()).SelectFirst<ClientViews.Picker>(item: null, this);
 					if (MobileObjectView.ViewType == MobileObjectViewType.ListForm && !(vi.UIModel?.IsFastLookup ?? false))
 						refStyle.SetSelectedValue(vi.ReferenceStyle);
 				}
@@ -320,7 +324,6 @@ namespace Evdanex.AppStudio.Client.Designer
 					dd = new DeduplicationDefinition();
 				}
 				var pDeduplication = new StackLayout() { Orientation = StackOrientation.Horizontal };
-				var pDeduplicationContent = new StackLayout();
 				// Only one-to-many relations to the same referenced object can act as the content
 				// binding, sorted by name.
 				var relationObjects = (from item in this.DesignedApplication.DesignObject.Relations
@@ -331,7 +334,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				Action drawContent = () =>
 				{
 					// Runs on every binding change and clears its own content panel first.
-					pDeduplicationContent.Children.Clear();
+					pDeduplication.Children.Clear();
 					var selectedObjectName = pickerContentObject.GetSelectedValue<string>();
 					// With no binding picked, or an object that can't be found, no field pickers
 					// are shown.
