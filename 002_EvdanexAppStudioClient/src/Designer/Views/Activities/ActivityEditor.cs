@@ -2270,7 +2270,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
 							}
 
 							if (settings.AdvancedEditorType == AdvancedEditorType.SelectPath &&
-								p2.Parts.Count > 0 && p2.Parts.Last().IsCollection && p2.IsCount)
+								p2.Parts.Count > 0 && p2.Parts.Last().IsCollection)
 							{
 								var cb = new CheckBox
 								{
