@@ -138,8 +138,8 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         }
         protected override bool OnValidate(ActivityBinding ab)
 		{
-			if (ab.Name == "BindingName")
-				return ValidateActivityPropertyObjectName("BindingName");
+			if (ab.Name == "ObjectName")
+				return ValidateActivityPropertyObjectName("ObjectName");
 			return base.OnValidate(ab);
 		}
     }
