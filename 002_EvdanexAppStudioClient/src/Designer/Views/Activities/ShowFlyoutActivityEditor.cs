@@ -82,8 +82,11 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             {
                 return null;
             }
-            // Enum.Parse throws if ViewType is not a MobileObjectViewType name.
-            var vt = (MobileObjectViewType)Enum.Parse(typeof(MobileObjectViewType), s);
+            // A ViewType that is not a MobileObjectViewType name yields no name list.
+            if (!Enum.TryParse(s, out MobileObjectViewType vt))
+            {
+                return null;
+            }
             var names = obj.Views.Where(v => (v.ViewType == vt && v.Name != null)).Select(v => v.Name).Distinct().ToList();
             names.Sort();
             return names.ToArray();
