@@ -136,8 +136,8 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 							var f1s = tviSource.ParentItem.DataContext as Filter;
 							if (f1s != null)
 							{
-								var p = tvi.ParentItem;
-								// Walks from this group's parent up to the root. Paste is offered
+								var p = tvi;
+								// Walks from this group up to the root. Paste is offered
 								// only if the cut node is not on that chain, which keeps a group
 								// from being moved under its own descendant.
 								while (p != null && p != tviSource)
@@ -161,8 +161,8 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 											// merged into it instead of nested. ReplaceFilter then
 											// rebuilds the tree and saves, so this return skips
 											// the move below.
-											if (ReplaceFilter(f, fs)) return;
 											f1s.Filters.Remove(fs);
+											if (ReplaceFilter(f, fs)) return;
 											f.Filters.Add(fs);
 										}
 										if (fcs != null)
