@@ -54,7 +54,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
         {
             // The add panel is only ever hidden here. Nothing in this class shows it again when
             // read-only mode is turned off.
-            if (_ds.IsReadOnly)
+            if (_ds != null && _ds.IsReadOnly)
                 AddPanel.IsVisible = false;
 
             var mh = CommonDesigner.GetDesignedHost(MobileHost);
