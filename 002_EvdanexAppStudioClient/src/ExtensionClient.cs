@@ -118,6 +118,7 @@ namespace Evdanex.AppStudio.Client
                             throw new Exception("Not supported scan file: " + firstFile);
                         }
                         File.WriteAllBytes(imageResult, imageData);
+                        imageResultName = fileName + ext;
                     }
                     else
                     {
