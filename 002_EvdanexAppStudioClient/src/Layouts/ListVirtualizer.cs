@@ -81,7 +81,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                 SmartDispatcher.CallLaterAsync(async () =>
                 {
                     var result = await viewTask.ConfigureAwait(false);
-                    grid.Children.Add(result.GetSingleView());
+                    Device.BeginInvokeOnMainThread(() => grid.Children.Add(result.GetSingleView()));
                 });
             }
 
@@ -430,7 +430,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                 tmpItemsList.AddRange(NearViews);
             }
 
-            var ds = ItemsSource.OfType<object>().ToList();
+            var ds = ItemsSource?.OfType<object>().ToList() ?? new List<object>();
             foreach (var item in ds)
             {
                 tmpItemsList.Add(item);
