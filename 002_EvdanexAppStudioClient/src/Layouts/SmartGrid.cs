@@ -455,7 +455,7 @@ namespace Evdanex.AppStudio.Client.Layouts
             var resultSize = new Size(result.ColumnSizes.Sizes.Sum(), result.RowSizes.Sizes.Sum());
 
             WriteDebug($"{nameof(OnMeasure)}.Size({resultSize.Width},{resultSize.Height})");
-            UseMaximumSizeRequest(resultSize);
+            UseMaximumSizeRequest(ref resultSize);
 
             #region ---== Minimum Size
             // The minimum counts only absolute and auto tracks, and star tracks add nothing.
@@ -623,7 +623,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                         || (size.IsStar && (freeIsInfinity || IgnoreUnusedStarSize))
                         || (size.IsAbsolute && (size.Value <= 0))))
                     {
-                        start = Math.Max(rowOffset, _sizeCount);
+                        start = Math.Min(start, Math.Max(rowOffset, _sizeCount));
                     }
                 }
             }
@@ -1203,7 +1203,7 @@ namespace Evdanex.AppStudio.Client.Layouts
         /// Subsidise size request with "Maximum" values
         /// </summary>
         /// <param name="size">Should request size</param>
-        protected void UseMaximumSizeRequest(Size size)
+        protected void UseMaximumSizeRequest(ref Size size)
         {
             if (ClassExtensions.IsFiniteNumber(MaximumWidthRequest))
             {
