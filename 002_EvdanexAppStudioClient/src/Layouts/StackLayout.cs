@@ -39,6 +39,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                 // Skipping equal values avoids a layout pass for no change.
                 if (_orientation == value) return;
                 _orientation = value;
+                ClearCache();
                 InvalidateLayout();
             }
         }
@@ -50,6 +51,7 @@ namespace Evdanex.AppStudio.Client.Layouts
             {
                 if (_spacing == value) return;
                 _spacing = value;
+                ClearCache();
                 InvalidateLayout();
             }
         }
@@ -125,7 +127,7 @@ namespace Evdanex.AppStudio.Client.Layouts
 
             // The clamp is applied before the result is stored, so the cached request already
             // holds the maximum-size limit.
-            UseMaximumSizeRequest(calcSize);
+            UseMaximumSizeRequest(ref calcSize);
             // Minimum is always zero, letting a parent shrink the stack freely.
             ci.SizeMinimum = new Size(0d, 0d);
             ci.SizeRequest = calcSize;
@@ -220,7 +222,7 @@ namespace Evdanex.AppStudio.Client.Layouts
 
                     // Each child gets the full cross-axis width regardless of its measured width;
                     // its own options decide alignment inside that region.
-                    var region = new Rectangle(0,
+                    var region = new Rectangle(x,
                                                childInfo.LayoutOffset + y,
                                                width,
                                                childInfo.Size.Height);
@@ -235,7 +237,7 @@ namespace Evdanex.AppStudio.Client.Layouts
                     var childInfo = ci.Items[i];
 
                     var region = new Rectangle(childInfo.LayoutOffset + x,
-                                               0,
+                                               y,
                                                childInfo.Size.Width,
                                                height);
 
