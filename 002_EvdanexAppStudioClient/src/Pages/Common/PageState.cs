@@ -906,7 +906,8 @@ public abstract class PageState: ViewModelBase, IDisposable, IPageState
 
 	public bool SendBackButtonPressed() 
 	{
-		RootFrame.CurrentView    = null;
+		if (RootFrame != null)
+			RootFrame.CurrentView    = null;
 		
 		// BackButtonPressed := true: NavigateBack/OnSizedChanged/...
 		if ((RootFrame?.OnBackButtonPressed() ?? false) || OnBackButtonPressed())
