@@ -280,6 +280,7 @@ namespace Evdanex.AppStudio.Client.Pages
                         // Restores the list column width when the page widens back into two
                         // panels.
                         p.primaryColumn.Width = new GridLength(400);
+                        primaryColumn = p.primaryColumn.Width.Value;
                     }
                 }
 
@@ -566,7 +567,7 @@ namespace Evdanex.AppStudio.Client.Pages
                 // always go through.
                 if (!isInteractive && di is object)
                 {
-                    if (!(IsTwoPanel && !this.IsForceSinglePanel || _isPreviewExpanded))
+                    if (!(IsTwoPanel && !this.IsForceSinglePanel || _isPreviewExpanded || this.IsForcePreviewExpanded))
                     {
                         // The list selects the next row once the shown record's row leaves it; when
                         // the server holds that record's delete, the single panel closes it to the
