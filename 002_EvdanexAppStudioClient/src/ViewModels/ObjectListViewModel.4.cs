@@ -109,8 +109,8 @@ namespace Evdanex.AppStudio.Client.ViewModels
                     this.NewParameters = !sv.Parameters.DataEquals(parameters);
                     sv.Parameters = parameters;
                     // Change subscriptions are registered only on the first call for this item, so
-                    // later calls never stack duplicate handlers; the handlers capture this call's
-                    // parameters dictionary and parent.
+                    // later calls never stack duplicate handlers; the handlers write into the
+                    // view's current parameters dictionary and capture this call's parent.
                     if (!this._registeredSettingsChanged)
                     {
                         this._registeredSettingsChanged = true;
@@ -173,7 +173,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                             _cd.Add(p.SubscribeToValueChanged(async () =>
                             {
                                 if (par != null)
-                                    parameters[par.Name] = await par.GetSerializedValueAsync(
+                                    sv.Parameters[par.Name] = await par.GetSerializedValueAsync(
                                         MobileHost, di: parent);
                                 if (ObjectList.IsDataLoaded)
                                     ObjectList.LoadData();
@@ -251,8 +251,8 @@ namespace Evdanex.AppStudio.Client.ViewModels
                         result = new MobileQuery();
                         result.ObjectName = ObjectData.MobileObject.Name;
                     }
-                    // Unlike the details branch, this branch always adds VolatileCriteria once the
-                    // clone happens, even when useVolatileCriteria is false.
+                    // Like the details branch, this branch adds VolatileCriteria only when
+                    // useVolatileCriteria is true.
                     bool cloned = false;
                     if (ObjectData.Criteria != null || useVolatileCriteria && ObjectData.VolatileCriteria != null)
                     {
@@ -262,7 +262,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                         cloned = true;
                         result.Criteria = Filter.Combine(FilterType.And, result.Criteria, 
                            ObjectData.Criteria, 
-                           ObjectData.VolatileCriteria);
+                           useVolatileCriteria ? ObjectData.VolatileCriteria : null);
                     }
                     if (!useDefaultOrder && ObjectData.CustomOrders.Count > 0)
                     {
