@@ -63,6 +63,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
                     }
                     picker.ItemsSource = bpl.ItemsSource;
                     picker.SetBinding(Picker.SelectedItemProperty, new Binding { Source = bpl, Path = nameof(bpl.SelectedItem), Mode = BindingMode.TwoWay });
+                    if (onChange != null) di_prop.SubscribeToValueChanged(onChange).Stick(picker);
                 });
 
                 return picker;
