@@ -766,7 +766,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
                 return;
             }
 
-            var layout = vi.Style.Layout;
+            var layout = vi.Style?.Layout;
 
             if (layout != null)
             {
