@@ -257,8 +257,9 @@ namespace Evdanex.AppStudio.Client.Views.Common
 			}
 
 			// r - 1 is the last header row, so the bottom border is drawn under it. With no column
-			// sources this is -1.
-			SetHorizontalBar(_gHeader, LayoutOptions.End, r - 1);
+			// sources there is no header row, so no border is drawn.
+			if (r > 0)
+				SetHorizontalBar(_gHeader, LayoutOptions.End, r - 1);
 		}
 
 		public void RegisterHeader(SmartGrid gHeader)
