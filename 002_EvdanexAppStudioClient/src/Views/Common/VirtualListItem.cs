@@ -146,6 +146,7 @@ namespace Evdanex.AppStudio.Client.Views.Common
 				// The tap box spans every data column so the whole row responds to a tap.
 				if (_columnsCount > 1)
 					Grid.SetColumnSpan(g, _columnsCount);
+				Grid.SetRow(g, RowIndex);
 				AddToItems(g);
 			}
 		}
