@@ -1239,10 +1239,10 @@ namespace Evdanex.AppStudio.Client.Views
 																	}
 																	if (stackImage != null && text != null)
 																	{
-																		// ImageAfter puts the text first and the images in
-																		// column 1. Every other mixed layout puts the images
-																		// first.
-																		var tp = appearance == PicklistAppearance.ImageAfter ? 1 : 0;
+																		// ImageAfter and TextImage put the text first and the
+																		// images in column 1. Every other mixed layout puts the
+																		// images first.
+																		var tp = appearance == PicklistAppearance.ImageAfter || appearance == PicklistAppearance.TextImage ? 0 : 1;
 																		var g = new SmartGrid();
 																		g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Star });
 																		if (tp == 0)
@@ -1584,6 +1584,7 @@ namespace Evdanex.AppStudio.Client.Views
 							}
 							void SubscribeToEditing()
 							{
+								di = di ?? dir.DataItem;
 								if (di == null)
 								{
 									return;
