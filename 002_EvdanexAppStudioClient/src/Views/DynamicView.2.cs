@@ -226,6 +226,8 @@ namespace Evdanex.AppStudio.Client.Views
                     HideMoreFlyout();
                     Sticker.Reset(_sticker);
                     _spButtons.Children.Clear();
+                    _gSystemEdit.Children.Clear();
+                    _gSystemEdit.ColumnDefinitions.Clear();
                     _movedToMore.Clear();
 
                     var hasSystemEdit = false;
@@ -235,9 +237,9 @@ namespace Evdanex.AppStudio.Client.Views
                         if (di != null)
                         {
                             hasSystemEdit = true;
-                            // The system-edit buttons are built only while the grid is empty; this
-                            // method never clears it, so later edits keep the first set of buttons
-                            // even if the item changes.
+                            // The system-edit buttons are built only while the grid is empty; the
+                            // grid is cleared at the start of each rebuild, so every edit gets the
+                            // buttons of the current item.
                             if (_gSystemEdit.Children.Count == 0)
                             {
                                 var es = _mh.ApplicationService.UserExperience;
