@@ -21,6 +21,7 @@ namespace Evdanex.AppStudio.Client.Views
 {
 	public partial class DynamicView : ContentView, IBackgroundView, Runtime.View.IView
 	{
+		private int _rebuildGeneration;
 		/// <summary>
 		/// Rebuilds Content from the current item, view type, name, forced view and settings. Any
 		/// exception is reported as an error message and never propagates to the caller.
@@ -70,6 +71,8 @@ namespace Evdanex.AppStudio.Client.Views
 				_lastViewSettings = viewSettings;
 				_lastFrameProperties = frameProperties;
 
+				var generation = ++_rebuildGeneration;
+
 				// Drops the subscriptions from the previous build, so callbacks tied to the old
 				// item no longer reach this view.
 				Sticker.Reset(_sticker);
@@ -106,6 +109,12 @@ namespace Evdanex.AppStudio.Client.Views
 								if( !( item.MobileHost is Designer.DesignedHost ) )
 								{
 									di = await SmartDispatcher.RunBackgroundAsync( () => dir.LoadDataItemAsync() );
+
+									// A newer rebuild has started meanwhile, so this one is outdated.
+									if( generation != _rebuildGeneration )
+									{
+										return;
+									}
 								}
 							}
 
@@ -145,6 +154,12 @@ namespace Evdanex.AppStudio.Client.Views
 								{
 									return di.GetMobileObjectViewAsync( viewType, viewName, frameProperties );
 								} );
+
+								// A newer rebuild has started meanwhile, so this one is outdated.
+								if( generation != _rebuildGeneration )
+								{
+									return;
+								}
 							}
 
 							// Subscriptions hold only a weak reference, so the item's events do
