@@ -614,7 +614,7 @@ namespace Evdanex.AppStudio.Client.Views
                 // End <= Start still yields one piece.
                 for (var date = i.Start;
                     date < i.End || day == 0;
-                    day++, date = date.AddDays(1))
+                    day++, date = date.Date.AddDays(1))
                 {
                     // Pieces on later days come after items that start before them, so the list is
                     // no longer in start order. The overlap layout below relies on that order,
@@ -751,7 +751,10 @@ namespace Evdanex.AppStudio.Client.Views
                             g = spaces.Count - 1;
                             for (int i2 = fromPos; i2 < j; i2++)
                             {
-                                r[i2].SlotsCount = spaces.Count;
+                                if (r[i2].DaySplitSlotNo == ds && r[i2].SlotsCount > 0)
+                                {
+                                    r[i2].SlotsCount = spaces.Count;
+                                }
                             }
                         }
                         else
@@ -1062,8 +1065,11 @@ namespace Evdanex.AppStudio.Client.Views
             // This converts a y position in view units to minutes since midnight and rounds it
             // down to the time scale interval. Example: StartTime 8, HourHeight 60, y 95 and a
             // 15-minute interval give 575, then 570, which is 9:30.
-            int timeToStart = (int) ((StartTime.TotalHours * HourHeight + p.Y) * 60 / HourHeight);
-            timeToStart = timeToStart - (timeToStart % TimeScaleInterval);
+            int timeToStart = (int) ((StartTime.TotalHours * HourHeightScaled + p.Y) * 60 / HourHeightScaled);
+            if (TimeScaleInterval > 0)
+            {
+                timeToStart = timeToStart - (timeToStart % TimeScaleInterval);
+            }
             var destProps = new ScheduleTouchManipulation.DestinationInfo
             {
                 Start = StartDate.AddDays(dindex).AddMinutes(timeToStart),
