@@ -129,10 +129,10 @@ namespace Evdanex.AppStudio.Client.Views
                     itemStart = SkalowanieCzasuDnia(itemStart);
                     itemEnd = SkalowanieCzasuDnia(itemEnd);
                 }
-                // Items starting before StartDateTime are clamped to the left edge, but their
-                // width is still the full duration, so the bar extends past its true end.
+                // Items starting before StartDateTime are clamped to the left edge, and their
+                // width is shortened so the bar still ends at the item's true end.
                 var x = Math.Max(0, (itemStart - startTime).TotalSeconds / widthTimespan);
-                var wid = (itemEnd - itemStart).TotalSeconds / widthTimespan;
+                var wid = Math.Max(0, (itemEnd - startTime).TotalSeconds / widthTimespan - x);
 
                 item.SetPosition(this, width * x, width * wid);
             }
