@@ -175,6 +175,7 @@ namespace Evdanex.AppStudio.Client.Views
 
                 _lastValueForSetupWebBrowser = value;
                 _lastValueForSetupWebBrowserEditor = null;
+                _isEditorLoaded = false;
 
                 var source = new HtmlWebViewSource { Html = value };
 
@@ -244,9 +245,9 @@ namespace Evdanex.AppStudio.Client.Views
                 _lastValueForSetupWebBrowser = null;
                 _lastValueForSetupWebBrowserEditor = value;
 
-                // An empty value is never pushed, so clearing HtmlText leaves the editor's
-                // previous content in place, although the cache now records the empty value.
-                if (!string.IsNullOrEmpty(value))
+                // An empty value is pushed as well, so clearing HtmlText also clears the
+                // editor's previous content.
+                if (value != null)
                     await _browser.ExecuteJavaScriptAsync($"setContent({MobileAction.StringToExpression(value)}, 'true')");
             }
 
@@ -316,6 +317,9 @@ namespace Evdanex.AppStudio.Client.Views
         /// </summary>
         async void HtmlText_View2Model()
         {
+            var done = new TaskCompletionSource<bool>();
+            _view2ModelTask = done.Task;
+
             try
             {
                 // Content is read back only from a loaded editor in edit mode after the page
@@ -347,7 +351,13 @@ namespace Evdanex.AppStudio.Client.Views
             catch
             {
             }
+            finally
+            {
+                done.TrySetResult(true);
+            }
         }
+
+        Task _view2ModelTask = Task.CompletedTask;
 
         async void OnPropertyChanged()
         {
@@ -439,7 +449,11 @@ namespace Evdanex.AppStudio.Client.Views
                         if (delta > 0 && !_isEditorLoaded)
                         {
                             if (sizeDelta > 100 && przyrostCount > 3)
+                            {
+                                sizeDelta = 0;
+                                przyrostCount = 0;
                                 return;
+                            }
 
                             sizeDelta += delta;
 
@@ -542,6 +556,8 @@ namespace Evdanex.AppStudio.Client.Views
                 IsChanged = (await _browser.ExecuteJavaScriptAsync("getIsChanged()")) == "true";
 
                 Save();
+
+                await _view2ModelTask;
             }
             catch (Exception ex)
             {
