@@ -1396,8 +1396,14 @@ namespace Evdanex.AppStudio.Client.Views
 				}
 
 				_duringLoadMore = true;
-				await SmartDispatcher.RunBackgroundAsync(() => dl.Items.LoadMoreAsync());
-				_duringLoadMore = false;
+				try
+				{
+					await SmartDispatcher.RunBackgroundAsync(() => dl.Items.LoadMoreAsync());
+				}
+				finally
+				{
+					_duringLoadMore = false;
+				}
 			}
 			catch (Exception ex)
 			{
