@@ -115,9 +115,9 @@ namespace Evdanex.AppStudio.Client.Views
 				}
 			});
 
-			this.orderEmpty.Image = ux.GetSystemImage(SystemImage.OrderFilled);
+			this.orderEmpty.Image = ux.GetSystemImage(SystemImage.OrderEmpty);
 			this.orderEmpty.Command = orderCommand;
-			this.orderFilled.Image = ux.GetSystemImage(SystemImage.OrderEmpty);
+			this.orderFilled.Image = ux.GetSystemImage(SystemImage.OrderFilled);
 			this.orderFilled.Command = orderCommand;
 		} //constructor
 	}
