@@ -225,7 +225,7 @@ namespace Evdanex.AppStudio.Client.Views
                             {
                                 var bEdit = (t as ImageButton)!;
                                 var dataItem = (DataItem)o;
-                                bEdit.IsVisible = dataItem.IsPersistent || dataItem.IsEditSuspended;
+                                bEdit.IsVisible = dataItem.IsPersistent || dataItem.IsEditSuspended || bEdit.IsPopupMiniMenu;
                             }, bEdit, _sticker);
                             bEdit.SetStyle(Style.EditSectionButton);
 
@@ -656,6 +656,7 @@ namespace Evdanex.AppStudio.Client.Views
                 {
                     gRoot.Children.Add(head);
                     gRoot.AddRow(new RowDefinition { Height = GridLength.Auto });
+                    Grid.SetRow(head, gRoot.RowDefinitions.Count - 1);
                 }
 
                 if (_gSectionToolbar != null)
@@ -666,10 +667,12 @@ namespace Evdanex.AppStudio.Client.Views
 
                     gRoot.Children.Add(_gSectionToolbar);
                     gRoot.AddRow(new RowDefinition { Height = GridLength.Auto });
+                    Grid.SetRow(_gSectionToolbar, gRoot.RowDefinitions.Count - 1);
                 }
 
                 gRoot.Children.Add(content);
                 gRoot.AddRow(new RowDefinition { Height = GridLength.Auto });
+                Grid.SetRow(content, gRoot.RowDefinitions.Count - 1);
 
                 gRoot.StyleClass = head != null
                     ? new List<string> { title == null ? Style.SectionNoTitlesView : Style.SectionView }
