@@ -76,6 +76,7 @@ namespace Evdanex.AppStudio.Client.Views {
 						break;
 					}
 					case SynchronizationState.Blocked: {
+						if (autoOnError) return;
 						var ido = await mh.ApplicationService.LocalCache.DatabaseSynchronizer.GetDataItemChangeAsync(di.Id).ConfigureAwait(false);
 						MobileException.RelatedActionConfirmation rac = null;
 						if (ido?.SynchronizationData != null) {
