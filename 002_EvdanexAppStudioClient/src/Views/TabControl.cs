@@ -35,6 +35,8 @@ namespace Evdanex.AppStudio.Client.Views
 
 		private CompositeDisposable _tabsIsVisible = new CompositeDisposable();
 
+		private readonly Dictionary<TabItem, SerialDisposable> _contentSubscriptions = new Dictionary<TabItem, SerialDisposable>();
+
 		private readonly MobileHost _mh;
 
 		private bool _duringBatchItemsUpdate;
@@ -259,12 +261,20 @@ namespace Evdanex.AppStudio.Client.Views
 						_items[index] = cv;
 						// When the tab's Content factory is replaced, the built view is dropped
 						// and the refresh reruns so the new content is built on the next pass.
-						ti.SubscribeToPropertyChanged(nameof(TabItem.Content), () =>
+						if (!_contentSubscriptions.TryGetValue(ti, out var sd))
+						{
+							sd = new SerialDisposable();
+							sd.Stick(ti);
+							_contentSubscriptions[ti] = sd;
+						}
+						sd.Disposable = ti.SubscribeToPropertyChanged(nameof(TabItem.Content), () =>
 						{
 							container.Children.Remove(cv);
-							_items[index] = null;
+							int ii = _tabItems.IndexOf(ti);
+							if (ii >= 0)
+								_items[ii] = null;
 							_dtaTapItemChange.Execute();
-						}).Stick(ti);
+						});
 					}
 					bool contains = false;
 					foreach (var child in container.Children)
@@ -605,6 +615,8 @@ namespace Evdanex.AppStudio.Client.Views
 
 		private void RemoveAt(int i)
 		{
+			if (_contentSubscriptions.Remove(_tabItems[i], out var sd))
+				sd.Dispose();
 			_tabItems.RemoveAt(i);
 			_items.RemoveAt(i);
 			_headers.RemoveAt(i);
