@@ -40,9 +40,20 @@ namespace Evdanex.AppStudio.Platform.Extensions
                 _at?.Release();
 
 
-                // Only one or two channels map to a channel mask; any other count gives
+                // One to eight channels map to a channel mask; any other count gives
                 // ChannelOut.None.
-                var audioChannelCount = MediaInfo.ChannelCount == 1 ? ChannelOut.Mono : MediaInfo.ChannelCount  == 2 ? ChannelOut.Stereo : ChannelOut.None;
+                var audioChannelCount = MediaInfo.ChannelCount switch
+                {
+                    1 => ChannelOut.Mono,
+                    2 => ChannelOut.Stereo,
+                    3 => ChannelOut.Stereo | ChannelOut.FrontCenter,
+                    4 => ChannelOut.Quad,
+                    5 => ChannelOut.Quad | ChannelOut.FrontCenter,
+                    6 => ChannelOut.FivePointOne,
+                    7 => ChannelOut.FivePointOne | ChannelOut.BackCenter,
+                    8 => ChannelOut.SevenPointOneSurround,
+                    _ => ChannelOut.None
+                };
                 var encoding = Encoding.PcmFloat;
 
                 // The track buffer is the smallest size the system accepts for this rate, channel

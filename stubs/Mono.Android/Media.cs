@@ -27,6 +27,11 @@ namespace Android.Media
 		None = 0,
 		Mono = 4,
 		Stereo = 12,
+		FrontCenter = 16,
+		Quad = 204,
+		FivePointOne = 252,
+		BackCenter = 1024,
+		SevenPointOneSurround = 6396,
 	}
 
 	public enum AudioTrackMode
@@ -152,7 +157,7 @@ namespace Android.Media
 		public int SampleRate { get; private set; }
 		public ChannelOut ChannelMask { get; private set; } = ChannelOut.Stereo;
 
-		public int ChannelCount => ChannelMask == ChannelOut.Mono ? 1 : 2;
+		public int ChannelCount => System.Numerics.BitOperations.PopCount((uint)ChannelMask);
 
 		public class Builder : Java.Lang.Object
 		{
@@ -208,7 +213,7 @@ namespace Android.Media
 		{
 			if (sampleRateInHz <= 0 || channelConfig == ChannelOut.None)
 				return -2; // ERROR_BAD_VALUE
-			var channels = channelConfig == ChannelOut.Mono ? 1 : 2;
+			var channels = System.Numerics.BitOperations.PopCount((uint)channelConfig);
 			var bytes = audioFormat == Encoding.PcmFloat ? 4 : audioFormat == Encoding.Pcm8bit ? 1 : 2;
 			// 20 ms of audio.
 			return sampleRateInHz / 50 * channels * bytes;
