@@ -148,14 +148,18 @@ namespace Evdanex.AppStudio.Platform.Extensions
             // space gives 0.4 and 0.6, and the smaller one (0.4) sizes the window to 800x400.
             void ResizeClientEvent()
             {
-                width = gWindow.Width;
-                height = gWindow.Height;
+                width = gMain.Width;
+                // The last child is the button panel, whose row is not part of the fit space.
+                height = gMain.Height - gMain.Children[gMain.Children.Count - 1].Height;
+                if (width <= 0 || height <= 0) return;
                 // A factor never goes above 1, so small images are not enlarged to fit.
                 skalaWidth = mi.Width > width ? width / mi.Width : 1;
                 skalaHeight = mi.Height > height ? height / mi.Height : 1;
                 skalaImage = Math.Min(skalaWidth, skalaHeight);
                 gWindow.WidthRequest = mi.Width * skalaImage;
                 gWindow.HeightRequest = mi.Height * skalaImage;
+                gImageWidth.Width = new GridLength(mi.Width * skalaImage);
+                gImageHeight.Height = new GridLength(mi.Height * skalaImage);
                 // The view zoom multiplies the fit factor. Each button press changes it by 0.05,
                 // so 1.0 becomes 0.95 or 1.05.
                 image.Scale = skalaImage * skalaOkna;
@@ -207,7 +211,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                     // Rotates clockwise in place. Data is treated as 4 bytes per pixel, row by
                     // row. Old row i becomes new column (oldHeight - 1 - i). For example, a 3x2
                     // image becomes 2x3.
-                    var imgData = mi.Data;
+                    var imgData = (byte[])mi.Data.Clone();
                     var imgHeight = mi.Height;
                     mi.Width = imgHeight;
                     // The new height equals the old width, taken from the byte count: 24 bytes / 4
