@@ -63,7 +63,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
             else if (input is Picker)
             {
                 var picker = input as Picker;
-                picker.SelectedIndexChanged += (s, e) => { SubmitInput(); };
+                picker.SelectedIndexChanged += (s, e) => { textValue = picker.SelectedItem as string; SubmitInput(); };
                 // The initial selection is captured here so that submitting without a change still
                 // returns a value.
                 textValue = picker.SelectedItem as string;
@@ -125,11 +125,11 @@ namespace Evdanex.AppStudio.Platform.Extensions
             f = PageState.Current.RootFrame.OpenFlyoutFromRight(PageState.Current.RootFrame.PageBody.Width, grid);
 
             // Hook up flyout commands
-            if (inputView != null)
+            if (inputView != null || input is DatePicker || input is TimePicker)
             {
                 // Focus is requested after the flyout opens so the keyboard appears for text
                 // inputs.
-                inputView.Focus();
+                inputView?.Focus();
                 var toolbar = new SmartGrid { Spacing = 10 };
                 toolbar.ColumnDefinitions = DefinitionCollection.Star(1);
                 toolbar.Add(new Button { Text = cancelLocalizedString, BackgroundColor = Xamarin.Forms.Color.Red, Command = new SmartCommand(b => { tcs.TrySetResult(null); f.Close(true); }) }, 0, 0);
@@ -739,9 +739,9 @@ namespace Evdanex.AppStudio.Platform.Extensions
         /// <returns>Task with object Location</returns>
         public async Task<Evdanex.AppStudio.Runtime.Model.Location> GetNativeLocationAsync(Evdanex.AppStudio.Extensions.GeolocationAccuracy accuracy, TimeSpan timeout, bool startListening)
         {
-            // The accuracy value of the app's enum is passed straight to Xamarin.Essentials.
+            // The accuracy value of the app's enum is cast to the Xamarin.Essentials enum.
             // ConvertLocation receives null if no fix is found.
-            var res = await global::Xamarin.Essentials.Geolocation.GetLocationAsync(new Xamarin.Essentials.GeolocationRequest(accuracy: accuracy, timeout: timeout));
+            var res = await global::Xamarin.Essentials.Geolocation.GetLocationAsync(new Xamarin.Essentials.GeolocationRequest(accuracy: (global::Xamarin.Essentials.GeolocationAccuracy)accuracy, timeout: timeout));
             return ConvertLocation(res);
         }
     }
