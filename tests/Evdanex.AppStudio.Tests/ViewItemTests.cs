@@ -259,5 +259,22 @@ namespace Evdanex.AppStudio.Tests
             Assert.Contains("Note:", html);
             Assert.Contains("call Bob", html);
         }
+
+        [Fact]
+        public async Task ItemWithAFreeStandingHeaderIsWrittenWithItsValue()
+        {
+            var mo = new MobileObject { Name = "Task", Properties = { new MobileObjectProperty { Name = "Title", Type = MobileObjectType.Text } } };
+            var mh = new Host();
+            var di = new DataItem { MobileHost = mh, MobileObject = mo };
+            await di.SetValueAsync("Title", "Buy milk");
+            var vs = new ViewSection();
+            vs.ViewItems.Add(new ViewItemData("Title") { tidHeader = "=Title:", ViewHints = { new HeaderViewHint { Location = HeaderLocation.FreeStanding } } });
+
+            var writer = new HtmlWriter(new HtmlWriter.Settings(mh) { RootElement = "div" });
+            await writer.WriteViewSectionAsync(di, vs);
+            var html = writer.ToString();
+            Assert.Contains("Title:", html);
+            Assert.Contains("Buy milk", html);
+        }
     }
 }
