@@ -77,6 +77,14 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task EqualNumbersOfOtherTypesAreEqual()
+        {
+            Assert.Equal(true, await EvalAsync("2 == 2d"));
+            Assert.Equal(true, await EvalAsync("n == 2", new Dictionary<string, object> { ["n"] = 2L }));
+            Assert.Equal(false, await EvalAsync("2 != 2.0d"));
+        }
+
+        [Fact]
         public async Task MemberAccessAndMethodCallOnRecordValue()
         {
             var di = CreateRecord();
