@@ -62,6 +62,12 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnEscapedBackslashBeforeNStaysABackslash()
+        {
+            Assert.Equal(@"C:\new\table", await EvalAsync(MobileAction.StringToExpression(@"C:\new\table")));
+        }
+
+        [Fact]
         public async Task ComparisonLogicAndNullCoalescing()
         {
             Assert.Equal(true, await EvalAsync("2 > 1 && 'x' == 'x'"));
