@@ -123,6 +123,14 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task InterpolationPrintsSingleLetterDateTokensAndDoubledBraces()
+        {
+            var now = DateTime.Now;
+            Assert.Equal($"{now.Day}.{now.Month} {now.Hour}", await StringInterpolation.ExecuteContentAsync("{d}.{M} {H}"));
+            Assert.Equal("a {{b}", await StringInterpolation.ExecuteContentAsync("a {{b}"));
+        }
+
+        [Fact]
         public async Task WorkflowOfSequenceIfWhileAndSetterUpdatesRecord()
         {
             var di = CreateRecord();
