@@ -2,10 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Model;
 using Xunit;
 
 namespace Evdanex.AppStudio.Tests
@@ -149,6 +151,31 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal("three:xxx", result);
             Assert.Equal(3, await di.GetIntegerAsync("Count"));
             Assert.Equal("xxx", await di.GetStringAsync("Title"));
+        }
+
+        [Fact]
+        public async Task IteratorRunsEachScannedBarcodeWithItsOwnValue()
+        {
+            // Each pass waits before it reads its barcode, so the next barcode arrives meanwhile.
+            var scans = new Subject<Barcode>();
+            var seen = new List<string>();
+            var vars = new Dictionary<string, object>
+            {
+                ["scans"] = scans,
+                ["wait"] = new Expression.Method(async _ => await Task.Delay(50)),
+                ["log"] = new Expression.Method(p => seen.Add(((Barcode)p[0]).Text)),
+            };
+            var run = new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Iterator"",""Name"":""b"",""Source"":""scans"",
+                ""Activities"":[{""Type"":""Expression"",""Content"":""wait()""},{""Type"":""Expression"",""Content"":""log(b)""}]}", vars);
+            while (!scans.HasObservers && !run.IsCompleted)
+                await Task.Delay(10);
+
+            scans.OnNext(new Barcode { Text = "1" });
+            scans.OnNext(new Barcode { Text = "2" });
+            scans.OnCompleted();
+            await run;
+
+            Assert.Equal(new[] { "1", "2" }, seen);
         }
 
         [Fact]
