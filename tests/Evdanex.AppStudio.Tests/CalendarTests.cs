@@ -75,5 +75,14 @@ namespace Evdanex.AppStudio.Tests
             await HeadlessPlatform.InvokeAsync(() => appointment.Command.Execute(null));
             await Phone.WaitForAsync(() => HeadlessPlatform.FindShownPage() is DataItemPage p && Texts(p).Contains(today) && Texts(p).Contains("Start") ? p : null);
         }
+
+        [Fact]
+        public void AMonthlyAppointmentOnThe31stKeepsADeletedOccurrenceAwayAndFallsOnTheLastDayOfShortMonths()
+        {
+            // Monthly from 31 January 2027, the 31 March occurrence deleted by the user.
+            var starts = ScheduleBinding.ComputeRecurrenceSet(new DateTime(2027, 1, 31, 10, 0, 0), new DateTime(2027, 1, 1), new DateTime(2027, 6, 1),
+                "FREQ=MONTHLY", null, ScheduleBinding.FormatExceptionDate(new DateTime(2027, 3, 31, 10, 0, 0)), true);
+            Assert.Equal(new[] { new DateTime(2027, 1, 31, 10, 0, 0), new DateTime(2027, 2, 28, 10, 0, 0), new DateTime(2027, 4, 30, 10, 0, 0), new DateTime(2027, 5, 31, 10, 0, 0) }, starts);
+        }
     }
 }
