@@ -284,6 +284,55 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AFullImportGoesOnPastARecordDeclinedOverAPendingLocalChange()
+        {
+            var app = CreateModel();
+            var service = InstallOffline(app, "cyd");
+            var lc = service.LocalCache;
+            await service.SynchronizeAsync(null);
+            var customer = app.GetObject("Customer");
+            var local = await customer.CreateDataItemAsync(false, service.MobileHost);
+            await local.BeginEditAsync();
+            await local.SetValueAsync("Name", "Local");
+            await local.EndEditAsync();
+
+            // A full import (delayed count -1) whose first record is declined, being edited here.
+            var overLocal = await customer.CreateDataItemAsync(false, service.MobileHost);
+            overLocal.Id = local.Id;
+            overLocal.Version = 2;
+            overLocal.IsFilled = true;
+            await overLocal.SetValueAsync("Name", "Local");
+            await overLocal.SetValueAsync("Age", 99);
+            var fromServer = await customer.CreateDataItemAsync(false, service.MobileHost);
+            fromServer.Id = 5;
+            fromServer.Version = 3;
+            fromServer.IsFilled = true;
+            await fromServer.SetValueAsync("Name", "Server");
+            await fromServer.SetValueAsync("Age", 50);
+            using var ms = new MemoryStream();
+            using (var bw = new BinarySerializer.StructBinaryWriter(ms)) {
+                bw.Write7BitEncodedInt32((int)GetDataResultType.GetDataResultWithCount);
+                bw.Write(42L);
+                bw.Write7BitEncodedInt32(0);
+                bw.Write7BitEncodedInt32(0);
+                bw.Write7BitEncodedInt32(-1);
+            }
+            using (var zip = BinarySerializer.GetDeflateCompressStream(ms))
+            using (var rw = new BinarySerializer.StructBinaryWriter(zip)) {
+                await overLocal.WriteToAsync(rw, lc.Metadata);
+                await fromServer.WriteToAsync(rw, lc.Metadata);
+                rw.Write7BitEncodedInt32(0);
+            }
+            ms.Position = 0;
+            await lc.ProcessDataSyncStreamAsync(ms, true);
+
+            lc.Clear();
+            var items = (await lc.GetDataAsync(new GetDataRequest { Query = new MobileQuery { ObjectName = "Customer" } }, null, false)).Items;
+            var ages = await Task.WhenAll(items.Select(async i => (await i.GetStringAsync("Name"), await i.GetIntegerAsync("Age"))));
+            Assert.Contains(("Server", 50), ages);
+        }
+
+        [Fact]
         public async Task DatabaseFollowsTheModelAndRollsBackChanges()
         {
             var path = Path.Combine(_folder, "data.sqlite3");
