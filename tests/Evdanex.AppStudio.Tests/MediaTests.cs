@@ -96,6 +96,34 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
+        private sealed class WaveSamples : Runtime.Media.WaveMediaSource
+        {
+            public WaveSamples(byte[] data) : base(data) { }
+            public Task ReadAsync(float[] buffer) => FillBufferAsync(buffer);
+        }
+
+        [Fact]
+        public async Task AWaveFileWithALongerFormatChunkAndAListChunkLoadsFromItsDataChunk()
+        {
+            // As many recorders write it: an 18-byte fmt chunk and a LIST chunk before the data.
+            var samples = Enumerable.Range(0, 100).Select(i => (short)(i * 300 - 15000)).ToArray();
+            var mem = new MemoryStream();
+            using (var w = new BinaryWriter(mem))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(4 + 26 + 20 + 8 + samples.Length * 2); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(18); w.Write((short)1); w.Write((short)1); w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write((short)0);
+                w.Write("LIST".ToCharArray()); w.Write(12); w.Write("INFOISFT".ToCharArray()); w.Write(0);
+                w.Write("data".ToCharArray()); w.Write(samples.Length * 2);
+                foreach (var s in samples)
+                    w.Write(s);
+            }
+            var source = new WaveSamples(mem.ToArray());
+            Assert.Equal(samples.Length, source.DurationInSamples);
+            var read = new float[samples.Length];
+            await source.ReadAsync(read);
+            Assert.Equal(samples.Select(MediaPlayer.Pcm16ToFloat), read);
+        }
+
         [Fact]
         public async Task AnImageEditorClosesOnConfirmAndHandsOnItsPicture()
         {
