@@ -253,6 +253,15 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public void AnAmountInWordsAboveMinusOneKeepsItsMinus()
+        {
+            // A number shown in words (the "text" format): the whole part of -0.5 is zero, so the
+            // sign stands only in the fraction.
+            Assert.Equal("minus zero USD 50/100", ReportFactory.GetWords(-0.5m, UnitType.Currency, "USD", "en"));
+            Assert.Equal("minus zero dot five", ReportFactory.GetWords(-0.5m, UnitType.General, null, "en"));
+        }
+
+        [Fact]
         public async Task TheContractAndTheJsonFormGiveTheSameValuesBack()
         {
             var service = CreateService(CreateApplication(), false);
