@@ -107,6 +107,13 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AScannedContactCardGivesItsWebAddress()
+        {
+            var vars = new Dictionary<string, object> { ["b"] = new Runtime.Model.Barcode { Text = "MECARD:N:Doe,John;URL:https://example.com;;" } };
+            Assert.Equal("https://example.com", await EvalAsync("b.Contact_Website", vars));
+        }
+
+        [Fact]
         public async Task SyntaxErrorIsReported()
         {
             await Assert.ThrowsAsync<MobileException>(() => EvalAsync("1 +"));
