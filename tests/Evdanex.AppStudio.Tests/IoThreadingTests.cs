@@ -207,6 +207,17 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task DisposingAPendingDelayedTaskMakesItReady()
+        {
+            var runs = 0;
+            var dta = new DelayedTaskAggregator(TimeSpan.FromMinutes(10), () => runs++);
+            dta.Execute();
+            dta.Dispose();
+            await dta.WhenIsReadyAsync().WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(0, runs);
+        }
+
+        [Fact]
         public void PasswordHashVerifiesOnlyTheSamePassword()
         {
             var hash = Password.ComputeHash("s3cret!");
