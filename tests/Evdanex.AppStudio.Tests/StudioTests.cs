@@ -345,6 +345,19 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task ANotificationsIntervalEditedInItsRecordIsKept()
+        {
+            await InDesignerAsync(async ds =>
+            {
+                var nc = new NotificationConfiguration { Name = "New orders", Query = new MobileQuery { ObjectName = "Order" } };
+                ds.DesignedApplication.NotificationConfigurations.Add(nc);
+                var records = await ds.MobileHost.Data.GetAllDataAsync(new MobileQuery { ObjectName = "MADS:NotificationConfiguration" });
+                await records.Last().EditAsync(async di => await di["Interval"].SetValueAsync(TimeSpan.FromMinutes(10)));
+                Assert.Equal(600, nc.Interval);
+            });
+        }
+
+        [Fact]
         public async Task RefreshApplicationReadsTheDataSourceAgainThroughTheWorker()
         {
             await InDesignerAsync(async ds =>
