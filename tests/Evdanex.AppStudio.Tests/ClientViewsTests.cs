@@ -410,6 +410,28 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task StackLayoutPlacesItsChildrenInsideItsPaddingAlongItsCurrentOrientation()
+        {
+            await Phone.StartAsync();
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var stack = new Client.Layouts.StackLayout { Padding = new Thickness(10, 20, 0, 0) };
+                var a = new BoxView { WidthRequest = 30, HeightRequest = 40 };
+                var b = new BoxView { WidthRequest = 30, HeightRequest = 40 };
+                stack.Children.Add(a);
+                stack.Children.Add(b);
+                // As a renderer does for a view shown, so that it is measured.
+                foreach (var v in new VisualElement[] { stack, a, b })
+                    v.IsPlatformEnabled = true;
+                stack.Measure(200, 100); // measured as a vertical stack first
+                stack.Orientation = StackOrientation.Horizontal;
+                stack.Layout(new Rectangle(0, 0, 210, 120));
+                Assert.Equal(new Rectangle(10, 20, 30, 100), a.Bounds);
+                Assert.Equal(new Rectangle(40, 20, 30, 100), b.Bounds);
+            });
+        }
+
+        [Fact]
         public async Task ListPageShowsEachRecordOnceInItsListView()
         {
             var product = new MobileObject { Name = "Product", tidDisplayName = "=Product" };
