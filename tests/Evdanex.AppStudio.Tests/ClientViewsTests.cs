@@ -461,5 +461,21 @@ namespace Evdanex.AppStudio.Tests
                 Assert.Equal(prices.OrderBy(x => x), rows.Select(r => Texts(r).Single()).OrderBy(x => x));
             });
         }
+
+        [Fact]
+        public async Task AListPageForcedToFullScreenOpensItsFirstRecord()
+        {
+            var product = new MobileObject { Name = "Product", tidDisplayName = "=Product" };
+            product.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            product.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Product" } });
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Full screen", Objects = { product } };
+            var (qs, service) = await InstallAsync(app);
+            await StoreAsync(service, "Product", ("Code", "P0"));
+
+            // As a Navigate step with IsForcePreviewExpanded opens it, on the phone's single panel.
+            var shown = await Phone.NavigateAsync<ListPage, DataItem>(qs.SetValue("Name", "Product").SetValue("IsForcePreviewExpanded", "1"),
+                p => PageState.Current?.CurrentDataItem);
+            Assert.Equal("P0", await shown.GetStringAsync("Code"));
+        }
     }
 }
