@@ -84,5 +84,18 @@ namespace Evdanex.AppStudio.Tests
                 "FREQ=MONTHLY", null, ScheduleBinding.FormatExceptionDate(new DateTime(2027, 3, 31, 10, 0, 0)), true);
             Assert.Equal(new[] { new DateTime(2027, 1, 31, 10, 0, 0), new DateTime(2027, 2, 28, 10, 0, 0), new DateTime(2027, 4, 30, 10, 0, 0), new DateTime(2027, 5, 31, 10, 0, 0) }, starts);
         }
+
+        [Fact]
+        public async Task ADeliveryRunningPastMidnightShowsItsPartOfTheNextDayOnThatDay()
+        {
+            var store = await ControllerStore.LoadAsync(Program.DefaultDefinitionFolder);
+            var (qs, service) = await InstallAsync(store.Application);
+            await StoreAsync(service, "Delivery", ("Number", "Overnight"), ("Start", DateTime.Today.AddHours(-10)), ("End", DateTime.Today.AddHours(11)));
+
+            // The phone's first view is today's: the part from midnight to 11:00 stands in today's column.
+            await Phone.NavigateAsync<ListPage, ScheduleBox>(qs.SetValue("Name", "Delivery"), p => Descendants(p).OfType<ScheduleBox>().FirstOrDefault());
+            await Phone.WaitForAsync(() => Descendants(HeadlessPlatform.FindShownPage()).OfType<ScheduleBox>().SelectMany(b => Descendants(b).OfType<ActionBox>())
+                .FirstOrDefault(a => a.IsVisible && a.Margin.Left >= 0 && Texts(a).Contains("Overnight")));
+        }
     }
 }
