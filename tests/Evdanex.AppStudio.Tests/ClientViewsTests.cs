@@ -410,6 +410,28 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task StackLayoutPlacesItsChildrenInsideItsPaddingAlongItsCurrentOrientation()
+        {
+            await Phone.StartAsync();
+            await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var stack = new Client.Layouts.StackLayout { Padding = new Thickness(10, 20, 0, 0) };
+                var a = new BoxView { WidthRequest = 30, HeightRequest = 40 };
+                var b = new BoxView { WidthRequest = 30, HeightRequest = 40 };
+                stack.Children.Add(a);
+                stack.Children.Add(b);
+                // As a renderer does for a view shown, so that it is measured.
+                foreach (var v in new VisualElement[] { stack, a, b })
+                    v.IsPlatformEnabled = true;
+                stack.Measure(200, 100); // measured as a vertical stack first
+                stack.Orientation = StackOrientation.Horizontal;
+                stack.Layout(new Rectangle(0, 0, 210, 120));
+                Assert.Equal(new Rectangle(10, 20, 30, 100), a.Bounds);
+                Assert.Equal(new Rectangle(40, 20, 30, 100), b.Bounds);
+            });
+        }
+
+        [Fact]
         public async Task ListPageShowsEachRecordOnceInItsListView()
         {
             var product = new MobileObject { Name = "Product", tidDisplayName = "=Product" };
@@ -438,6 +460,22 @@ namespace Evdanex.AppStudio.Tests
                 Assert.All(rows, r => Assert.Equal(MobileObjectViewType.List, r.ViewType));
                 Assert.Equal(prices.OrderBy(x => x), rows.Select(r => Texts(r).Single()).OrderBy(x => x));
             });
+        }
+
+        [Fact]
+        public async Task AListPageForcedToFullScreenOpensItsFirstRecord()
+        {
+            var product = new MobileObject { Name = "Product", tidDisplayName = "=Product" };
+            product.Properties.Add(new MobileObjectProperty { Name = "Code", Type = MobileObjectType.Text, IsPrimaryKey = true });
+            product.ListViews.Add(new MobileObjectListView { Name = "All", Query = new MobileQuery { ObjectName = "Product" } });
+            var app = new MobileApplication { Id = Guid.NewGuid(), Name = "Full screen", Objects = { product } };
+            var (qs, service) = await InstallAsync(app);
+            await StoreAsync(service, "Product", ("Code", "P0"));
+
+            // As a Navigate step with IsForcePreviewExpanded opens it, on the phone's single panel.
+            var shown = await Phone.NavigateAsync<ListPage, DataItem>(qs.SetValue("Name", "Product").SetValue("IsForcePreviewExpanded", "1"),
+                p => PageState.Current?.CurrentDataItem);
+            Assert.Equal("P0", await shown.GetStringAsync("Code"));
         }
     }
 }

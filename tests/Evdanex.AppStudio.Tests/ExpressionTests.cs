@@ -2,10 +2,12 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using Evdanex.AppStudio.Model;
 using Evdanex.AppStudio.Model.Activities;
 using Evdanex.AppStudio.Runtime;
+using Evdanex.AppStudio.Runtime.Model;
 using Xunit;
 
 namespace Evdanex.AppStudio.Tests
@@ -62,6 +64,12 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task AnEscapedBackslashBeforeNStaysABackslash()
+        {
+            Assert.Equal(@"C:\new\table", await EvalAsync(MobileAction.StringToExpression(@"C:\new\table")));
+        }
+
+        [Fact]
         public async Task ComparisonLogicAndNullCoalescing()
         {
             Assert.Equal(true, await EvalAsync("2 > 1 && 'x' == 'x'"));
@@ -77,6 +85,14 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task EqualNumbersOfOtherTypesAreEqual()
+        {
+            Assert.Equal(true, await EvalAsync("2 == 2d"));
+            Assert.Equal(true, await EvalAsync("n == 2", new Dictionary<string, object> { ["n"] = 2L }));
+            Assert.Equal(false, await EvalAsync("2 != 2.0d"));
+        }
+
+        [Fact]
         public async Task MemberAccessAndMethodCallOnRecordValue()
         {
             var di = CreateRecord();
@@ -88,6 +104,13 @@ namespace Evdanex.AppStudio.Tests
             // Without a start the chain begins at the default record di.
             Assert.Equal("ell20", await EvalAsync("['Title'].Substring(1, 3) + ['Count'] * 10", vars));
             Assert.Equal("Task", await EvalAsync("di.ObjectName", vars));
+        }
+
+        [Fact]
+        public async Task AScannedContactCardGivesItsWebAddress()
+        {
+            var vars = new Dictionary<string, object> { ["b"] = new Runtime.Model.Barcode { Text = "MECARD:N:Doe,John;URL:https://example.com;;" } };
+            Assert.Equal("https://example.com", await EvalAsync("b.Contact_Website", vars));
         }
 
         [Fact]
@@ -109,6 +132,14 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task InterpolationPrintsSingleLetterDateTokensAndDoubledBraces()
+        {
+            var now = DateTime.Now;
+            Assert.Equal($"{now.Day}.{now.Month} {now.Hour}", await StringInterpolation.ExecuteContentAsync("{d}.{M} {H}"));
+            Assert.Equal("a {{b}", await StringInterpolation.ExecuteContentAsync("a {{b}"));
+        }
+
+        [Fact]
         public async Task WorkflowOfSequenceIfWhileAndSetterUpdatesRecord()
         {
             var di = CreateRecord();
@@ -127,6 +158,31 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal("three:xxx", result);
             Assert.Equal(3, await di.GetIntegerAsync("Count"));
             Assert.Equal("xxx", await di.GetStringAsync("Title"));
+        }
+
+        [Fact]
+        public async Task IteratorRunsEachScannedBarcodeWithItsOwnValue()
+        {
+            // Each pass waits before it reads its barcode, so the next barcode arrives meanwhile.
+            var scans = new Subject<Barcode>();
+            var seen = new List<string>();
+            var vars = new Dictionary<string, object>
+            {
+                ["scans"] = scans,
+                ["wait"] = new Expression.Method(async _ => await Task.Delay(50)),
+                ["log"] = new Expression.Method(p => seen.Add(((Barcode)p[0]).Text)),
+            };
+            var run = new MobileHost().ExecuteWorkflowAsync(@"{""Type"":""Iterator"",""Name"":""b"",""Source"":""scans"",
+                ""Activities"":[{""Type"":""Expression"",""Content"":""wait()""},{""Type"":""Expression"",""Content"":""log(b)""}]}", vars);
+            while (!scans.HasObservers && !run.IsCompleted)
+                await Task.Delay(10);
+
+            scans.OnNext(new Barcode { Text = "1" });
+            scans.OnNext(new Barcode { Text = "2" });
+            scans.OnCompleted();
+            await run;
+
+            Assert.Equal(new[] { "1", "2" }, seen);
         }
 
         [Fact]
