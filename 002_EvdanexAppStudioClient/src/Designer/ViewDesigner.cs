@@ -311,7 +311,7 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 #endif
 
-#if OTHER_VERSION // another version of the user-role binding, built on BuildConfigurationWithQuery; AppendUserRoleConfiguration (ViewDesigner.13) is this version's
+#if OTHER_VERSION // another version of the user-role binding, built on BuildConfigurationWithQuery; AppendUserRoleConfiguration (ViewDesigner.RoleBindings) is this version's
         private View BuildUserRoleConfigurationView(MobileApplication app)
         {
             return BuildConfigurationWithQuery(
@@ -328,7 +328,7 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 #endif
 
-#if OTHER_VERSION // another version of the role binding: RoleConfiguration.Id/IsAdmin and GetProperties(action, ...) exist nowhere here; AppendRoleConfiguration (ViewDesigner.13) is this version's
+#if OTHER_VERSION // another version of the role binding: RoleConfiguration.Id/IsAdmin and GetProperties(action, ...) exist nowhere here; AppendRoleConfiguration (ViewDesigner.RoleBindings) is this version's
         private View BuildRoleConfigurationView(MobileApplication app)
         {
             return BuildConfigurationWithQuery(
@@ -354,7 +354,7 @@ namespace Evdanex.AppStudio.Client.Designer
         }
 #endif
 
-#if OTHER_VERSION // another version of the configuration panel: it reports to the designer's tool windows and view-definition tree (UpdateToolWindows, RegisterViewDefinitionTreeNodes) and styles its buttons through ButtonStyle, Button.ImageIsPrivate and GetLabelStyle(FontStyles), none of which this tree has; AppendConfigurationRow (ViewDesigner.13) is this version's
+#if OTHER_VERSION // another version of the configuration panel: it reports to the designer's tool windows and view-definition tree (UpdateToolWindows, RegisterViewDefinitionTreeNodes) and styles its buttons through ButtonStyle, Button.ImageIsPrivate and GetLabelStyle(FontStyles), none of which this tree has; AppendConfigurationRow (ViewDesigner.RoleBindings) is this version's
         /// <summary>
         /// Shows an Add button while the config is null. Otherwise it shows a header with refresh
         /// and delete buttons followed by the editors that fillView adds. Every action rebuilds the

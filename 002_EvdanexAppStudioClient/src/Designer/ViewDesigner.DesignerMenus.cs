@@ -17,7 +17,7 @@ namespace Evdanex.AppStudio.Client.Designer
 {
     public partial class ViewDesigner : CommonDesigner
     {
-#if REPEATED_MEMBER // Parent is built from ViewDesigner.3.cs
+#if REPEATED_MEMBER // Parent is built from ViewDesigner.PaymentGateway.cs
         public ViewDesigner Parent { get; set; }
 #endif
 

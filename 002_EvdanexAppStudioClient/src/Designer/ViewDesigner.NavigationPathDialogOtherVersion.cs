@@ -57,7 +57,7 @@ namespace Evdanex.AppStudio.Client.Designer
             AppendTextEditor(p, vi, nameof(ViewItemFile.BindingName), "BindingName", false);
         }
 
-#if OTHER_VERSION // MobileObject.GetFinalMobileObject, MobileObjectViewType.Detail_NoQuery; nothing calls it (ShowDesignerSettings(ViewItemNavigationPath) in .11 runs)
+#if OTHER_VERSION // MobileObject.GetFinalMobileObject, MobileObjectViewType.Detail_NoQuery; nothing calls it (ShowDesignerSettings(ViewItemNavigationPath) in ViewDesigner.ItemDialogs runs)
         //ViewItemNavigationPath
         private void ShowDesignerSettings_NavigationPath(StackLayout p, ViewItemNavigationPath vi)
         {

@@ -44,7 +44,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 dsvf.AddPropertySection("!DesignerSettings.Properties.SelectedTab", p => AppendSelectedTabStyleEditor(p, mov));
                 dsvf.AddPropertySection("!DesignerSettings.Properties.Tab", p => AppendTabStyleEditor(p, mov));
                 dsvf.AddPropertySection("!DesignerSettings.Properties.Layout", p => AppendViewStyleLayoutEditor(p, mov));
-#if OTHER_VERSION // the system toolbar section (ViewDesigner.6) uses another version's API
+#if OTHER_VERSION // the system toolbar section (ViewDesigner.ListScreen) uses another version's API
                 AddPropertySectionSystemToolbar(dsvf, obj);
 #endif
 

@@ -52,7 +52,7 @@ namespace Evdanex.AppStudio.Client.Designer
         /// </summary>
         /// <param name="spGateway">Gateway stack</param>
         /// <param name="cfg">Payment service configuration</param>
-#if REPEATED_MEMBER // AppendPaymentServiceConfigurationGateway is built from ViewDesigner.3.cs
+#if REPEATED_MEMBER // AppendPaymentServiceConfigurationGateway is built from ViewDesigner.PaymentGateway.cs
         protected virtual void AppendPaymentServiceConfigurationGateway(StackLayout spGateway, PaymentServiceConfiguration cfg)
         {
             bool hasGateway(params PaymentGateway[] items) => items.Contains(cfg.Gateway);

@@ -158,7 +158,7 @@ namespace Evdanex.AppStudio.Client.Designer
 		}
 
 		#region Private helpers
-#if REPEATED_MEMBER // CreateButtonViewPreview is built from ViewDesigner.7.cs
+#if REPEATED_MEMBER // CreateButtonViewPreview is built from ViewDesigner.DesignViewButtons.cs
 		private static MobileButton CreateButtonViewPreview(WeakReference<ViewDesigner> weakThis, WeakReference<ViewDesigner> weakViewDesigner, Border bView)
 		{
 			MobileButton bPreview = new MobileButton { VerticalOptions = LayoutOptions.Center };

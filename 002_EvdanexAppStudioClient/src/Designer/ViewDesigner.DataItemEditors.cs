@@ -75,7 +75,7 @@ namespace Evdanex.AppStudio.Client.Designer
 		}
 
 		#region Calculation
-#if OTHER_VERSION // reads the path picker's SelectedObject as a MobileObjectProperty with a NavigationType (another picker and property API); its only caller, ViewDesigner.24, is left out
+#if OTHER_VERSION // reads the path picker's SelectedObject as a MobileObjectProperty with a NavigationType (another picker and property API); its only caller, ViewDesigner.PropertyDesignerOtherVersion, is left out
 		void ShowDesignerSettings_FillCalcAggregate(Layout<View> p, ViewItemData vi, MobileObjectProperty.PropertyCalculationDefinition pcd, Action refill = null)
 		{
 			var dataObject = GetDataObject(vi);
