@@ -24,7 +24,7 @@ namespace Evdanex.AppStudio.Runtime.Model
         // Never returns an empty string; a single space keeps a blank row visible.
         return string.IsNullOrEmpty(t) ? " " : t;
       }
-      // Null becomes "", so a cleared text falls back to Value.
+      // Null becomes "", so a cleared text shows blank; only a never-set text falls back to Value.
       set => _displayText = value ?? "";
     }
 
