@@ -301,10 +301,10 @@ namespace Evdanex.AppStudio.Client.Designer
 				// One TextViewModel backs both the picker and the free-text entry below, so a
 				// picked format appears in the entry and a typed custom format is written to the
 				// same formatField.
-				var xxx = new TextViewModel();
-				xxx.SetBinding(formatObject, formatField);
+				var formatModel = new TextViewModel();
+				formatModel.SetBinding(formatObject, formatField);
 
-				var o = Picker.Create(o4, xxx, nameof(TextViewModel.Value));
+				var o = Picker.Create(o4, formatModel, nameof(TextViewModel.Value));
 				this.RegisterEditor(o);
 
 				var headerText = MobileHost.Translator[tidHeader];
@@ -314,7 +314,7 @@ namespace Evdanex.AppStudio.Client.Designer
 				p.Children.Add(o);
 
 				var x = new Entry();
-				x.SetBinding(Xamarin.Forms.Entry.TextProperty, new Binding() { Path = nameof(TextViewModel.Value), Source = xxx, Mode = BindingMode.TwoWay });
+				x.SetBinding(Xamarin.Forms.Entry.TextProperty, new Binding() { Path = nameof(TextViewModel.Value), Source = formatModel, Mode = BindingMode.TwoWay });
 				p.Children.Add(x);
 			}
 		}
