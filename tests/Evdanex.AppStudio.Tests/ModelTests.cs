@@ -168,7 +168,7 @@ namespace Evdanex.AppStudio.Tests
 
 			var mav = app.Validate(null);
 
-			Assert.Contains(mav.Items, i => i.Code == MobileApplicationValidationCode.Duplicated && (string)i.Message == "Order");
+			Assert.Contains(mav.Items, i => i.Code == MobileApplicationValidationCode.Duplicated && i.Message == "Order");
 		}
 
 		[Fact]

@@ -763,7 +763,7 @@ namespace Evdanex.AppStudio.Client.Extensions
                 {
                     return new DataTemplateSettings
                     {
-                        ViewType = (MobileObjectViewType)(lvc.DefaultViewType ?? MobileObjectViewType.GridRow),
+                        ViewType = lvc.DefaultViewType ?? MobileObjectViewType.GridRow,
                         ViewName = lvc.DefaultViewName
                     };
                 }

@@ -48,7 +48,7 @@ namespace Evdanex.AppStudio.Client.Pages
             {
                 InitStyles();
 
-                var page = (SettingsPage)Page;
+                var page = Page;
 
                 page.PageTitle.ApplyStyle(Service, "CollectionHeader");
                 page.PageTitle.Text = Service.Translator["!Menu.Settings"];
@@ -110,9 +110,9 @@ namespace Evdanex.AppStudio.Client.Pages
                 page.SettingsItems.Children.Add(BuildTile(SystemImage.Email, "!ContactSupport",
                     () =>
                     {
-                        // A missing or non-string translation gives an empty subject rather than
+                        // A missing translation gives an empty subject rather than
                         // null, so the Trim calls below never see null.
-                        var s = Service.Translator["!Support.Default.Subject"] as String ?? "";
+                        var s = Service.Translator["!Support.Default.Subject"] ?? "";
                         var a = Service.ApplicationTitle;
 
                         // The application title takes precedence; the application name is only a

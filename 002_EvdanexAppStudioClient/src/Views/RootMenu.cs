@@ -1250,7 +1250,7 @@ namespace Evdanex.AppStudio.Client.Views
                     {
                         settings["np"] = np;
                     }
-                    await ((Task<Object>)mh.ExecuteWorkflowAsync(script, settings)).ConfigureAwait(false);
+                    await mh.ExecuteWorkflowAsync(script, settings).ConfigureAwait(false);
                 }, true, mh);
             }
         }

@@ -129,7 +129,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views
 					return;
 				}
 				if (solid == null) {
-					solid = (MobileSolidColorBrush)DefaultColor.Clone();
+					solid = DefaultColor.Clone();
 				}
 				// Each side gets its own clone, so editing the light side never changes the dark
 				// side.
