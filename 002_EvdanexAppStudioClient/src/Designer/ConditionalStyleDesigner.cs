@@ -101,8 +101,7 @@ namespace Evdanex.AppStudio.Client.Designer
                             AppendHeader(slRoles, MobileHost.Translator["Collection.Roles"], "Header");
                             PermissionsDesigner.AppendRolePermissionConfiguration(slRoles, DesignedApplication, cs, this);
 
-                            ScrollView result = new ScrollView { Content = sg, Orientation = ScrollOrientation.Both };
-                            return result;
+                            return new ScrollView { Content = sg, Orientation = ScrollOrientation.Both };
                         },
                         () => SaveChanges(),
                         a =>

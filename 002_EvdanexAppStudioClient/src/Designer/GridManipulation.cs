@@ -604,8 +604,7 @@ namespace Evdanex.AppStudio.Client.Designer
         private static GridLayoutHint GridLayoutHint(View fe)
         {
             if (!(fe.BindingContext is ViewItem vi)) return null;
-            var glh = vi.GetViewHint<GridLayoutHint>(true);
-            return glh;
+            return vi.GetViewHint<GridLayoutHint>(true);
         }
 
         private void SetZIndexToTop(View fe)

@@ -518,9 +518,7 @@ namespace Evdanex.AppStudio.Client.Designer
 			while (rObj.GetView(mot, sName + ix) != null)
 				ix++;
 			sName = sName + ix;
-			var mct = rObj.CreateDefaultView(mot, sName);
-
-			return mct;
+			return rObj.CreateDefaultView(mot, sName);
 		}
 
 		#endregion

@@ -401,8 +401,7 @@ namespace Evdanex.AppStudio.Client.Designer
                         // IsFilter changes how the dictionary editor is built for the same
                         // property.
                         bool isFilter = await di.GetBooleanAsync("IsFilter");
-                        var vw = desImp.BuildDesignDictionaryView(objectName, mopDesigned, isFilter);
-                        return vw;
+                        return desImp.BuildDesignDictionaryView(objectName, mopDesigned, isFilter);
 
                     case nameof(MobileObjectProperty.DefaultValueSequence):
                         return new SequenceDesigner(
@@ -950,9 +949,8 @@ namespace Evdanex.AppStudio.Client.Designer
                         }
 
                     case "Script":
-                        var vw2 = await new ActionDesigner(
+                        return await new ActionDesigner(
                             this.MobileHost).BuildDesignScriptViewAsync(di);
-                        return vw2;
 
                     case "Style":
                         return await new ConditionalStyleDesigner(

@@ -338,9 +338,7 @@ namespace Evdanex.AppStudio.Client.Designer
 
             AppendHeader(sp, MobileHost.Translator["IndividualSettings"]);
             // Party and item sections are built last, after the general settings and headers.
-            var documentLayout = await DesignerSettingsDocument(sp, obj);
-
-            return documentLayout;
+            return await DesignerSettingsDocument(sp, obj);
         }
     }
 }

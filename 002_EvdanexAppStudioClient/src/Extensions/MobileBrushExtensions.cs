@@ -13,9 +13,7 @@ namespace Evdanex.AppStudio.Client.Extensions
         public static Color GetColor(this MobileBrush br, MobileHost? mh = null)
         {
             var scb = br.ToMobileSolidColorBrush(mh ?? ApplicationService.Browser.MobileHost);
-            var x = Color.FromUint(scb.Color);
-
-            return x;
+            return Color.FromUint(scb.Color);
         }
     }
 }

@@ -648,8 +648,7 @@ namespace Evdanex.AppStudio.Client.ViewModels
 					return false;
 
 				var objects = oi == null ? default : await MobileHost.ApplicationService.GetObjectsToCreateDataItemAsync(obj, Parent, oi.NavigationPath).ConfigureAwait(false);
-				bool isAllowed = objects?.Count > 0;
-				return isAllowed;
+				return objects?.Count > 0;
 			});
 
 		/// <summary>

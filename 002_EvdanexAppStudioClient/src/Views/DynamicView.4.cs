@@ -99,8 +99,7 @@ namespace Evdanex.AppStudio.Client.Views
                 string titleText = _showHeader ? _di.MobileHost.Translator[ViewTab.tidDisplayName] : null;
                 MobileStyle style = ViewTab.Style.WithDesigner(_viewSettings.ViewDesigner, _di.MobileHost, "TabHeader");
                 var sc = new StyleContext { DataItem = _di, Style = style, IsDesigner = _viewSettings.IsDesigner };
-                View tabPart = HeaderedView.CreateHeaderPart(titleText, "TabHeader", sc);
-                return tabPart;
+                return HeaderedView.CreateHeaderPart(titleText, "TabHeader", sc);
             }
 
             private View BuildTab()

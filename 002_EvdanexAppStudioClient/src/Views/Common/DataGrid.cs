@@ -575,14 +575,12 @@ namespace Evdanex.AppStudio.Client.Views.Common
 
         private static BoxView CreateVerticalBar(LayoutOptions opt)
         {
-            var cbar = new BoxView { WidthRequest = DefaultBorderSize, HeightRequest = 0, Color = DefaultBorderColor, HorizontalOptions = opt };
-            return cbar;
+            return new BoxView { WidthRequest = DefaultBorderSize, HeightRequest = 0, Color = DefaultBorderColor, HorizontalOptions = opt };
         }
 
         private static BoxView CreateHorizontalBar(LayoutOptions opt)
         {
-            var hbar = new BoxView { HeightRequest = DefaultBorderSize, WidthRequest = 0, Color = DefaultBorderColor, VerticalOptions = opt };
-            return hbar;
+            return new BoxView { HeightRequest = DefaultBorderSize, WidthRequest = 0, Color = DefaultBorderColor, VerticalOptions = opt };
         }
 
         public VirtualListItem BuildGridItem(ItemViewModel ivm)

@@ -80,8 +80,7 @@ namespace Evdanex.AppStudio.Client.Views.Internal
         {
             var maxMin = Calculate(max, "-", min);
             var x = Calculate(value, "*", maxMin);
-            var xy = Calculate(min, "+", x);
-            return xy;
+            return Calculate(min, "+", x);
         }
 
         /// <summary>

@@ -11,9 +11,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
         /// </summary>
         protected override string OnCreateHeaderText()
         {
-            string name = GetPropertyHeaderText("Name", "Activity.Type.ActivityReference{name}", null, "…");
-
-            return name;
+            return GetPropertyHeaderText("Name", "Activity.Type.ActivityReference{name}", null, "…");
         }
 
         protected override void OnAppendEditor(Layout<View> p, Layout<View> pAdvanced)

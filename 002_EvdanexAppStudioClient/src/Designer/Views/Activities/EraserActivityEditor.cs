@@ -13,8 +13,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             {
                 // Unlike the other headers, the translation key is passed into
                 // GetPropertyHeaderText, which builds the whole header from the Name value.
-                String lcName = GetPropertyHeaderText("Name", "Activity.Type.Eraser{name}", n => TranslateVariable(n, true), "…");
-                return lcName;
+                return GetPropertyHeaderText("Name", "Activity.Type.Eraser{name}", n => TranslateVariable(n, true), "…");
             }
 
             protected override void OnAppendEditor(Xamarin.Forms.Layout<Xamarin.Forms.View> p, Xamarin.Forms.Layout<Xamarin.Forms.View> pAdvanced)

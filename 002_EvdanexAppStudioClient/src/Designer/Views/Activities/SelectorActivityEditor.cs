@@ -127,8 +127,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             var path = this.Activity.GetSimpleProperty("Path")?.SerializedValue;
             if (path != null)
             {
-                var valueInfo = new ActivityPathProperty(path, sourceVariableInfo == null).GetFinalVariableInfo(ViewDesigner.DesignedApplication, sourceVariableInfo, true);
-                return valueInfo;
+                return new ActivityPathProperty(path, sourceVariableInfo == null).GetFinalVariableInfo(ViewDesigner.DesignedApplication, sourceVariableInfo, true);
             }
             return base.GetResultInfo();
         }

@@ -69,8 +69,7 @@ namespace Evdanex.AppStudio.Client.Designer.Views.Activities
             {
                 return null;
             }
-            string[] names = obj.Properties.Select(prop => prop.Name).OrderBy(prop => prop).ToArray();
-            return names;
+            return obj.Properties.Select(prop => prop.Name).OrderBy(prop => prop).ToArray();
         }
 
         protected override string OnCreatePropertyHeaderText(string name)
