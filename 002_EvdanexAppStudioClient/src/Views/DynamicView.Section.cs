@@ -161,7 +161,7 @@ namespace Evdanex.AppStudio.Client.Views
         return v;
       }
 
-#if REPEATED_MEMBER // GridItem is built from DynamicView.Section.2.cs
+#if REPEATED_MEMBER // GridItem is built from DynamicView.SectionView.cs
       private class GridItem
       {
         public ViewBuilderCache ViewBuilderCache { get; set; }

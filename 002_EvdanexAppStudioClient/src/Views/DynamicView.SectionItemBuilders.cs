@@ -54,7 +54,7 @@ namespace Evdanex.AppStudio.Client.Views
                     item.SetRowSpan(glh.RowSpan);
             }
 
-#if REPEATED_MEMBER // BuildViewItemAsync is built from DynamicView.Section.2.cs
+#if REPEATED_MEMBER // BuildViewItemAsync is built from DynamicView.SectionView.cs
             /// <summary>
             /// Internal items are built directly. Other items are first resolved through
             /// AsReference, and a referenced view becomes a nested DynamicView that gets a cloned
@@ -158,7 +158,7 @@ namespace Evdanex.AppStudio.Client.Views
                                 break;
                             case MobileObjectViewItemType.PartialView:
                                 {
-                                    // A designer's partial view is the designer's panel of the record (Section.3).
+                                    // A designer's partial view is the designer's panel of the record (DynamicView.SectionItem.cs).
                                     view = ((ViewItemPartialView)vi).IsDesigner ? await BuildSectionItemAsync(vi, vs, allowNull) : BuildPartialView((ViewItemPartialView)vi, _di, vs);
                                 }
                                 break;
@@ -198,7 +198,7 @@ namespace Evdanex.AppStudio.Client.Views
                                 vi.Name,
                                 new StyleContext { DataItem = _di, Style = vi.HeaderStyle.WithDesigner(vs?.ViewDesigner, mh, "Header") });
 
-#if OTHER_VERSION // view.Set(MobileObjectViewItemChoice...): another version's view attachments; this version builds the designer item in Section.2's BuildViewItemAsync
+#if OTHER_VERSION // view.Set(MobileObjectViewItemChoice...): another version's view attachments; this version builds the designer item in BuildViewItemAsync (DynamicView.SectionView.cs)
                             if (mh.IsDesigned)
                             {
                                 view.Set(MobileObjectViewItemChoice.CustomDesignerItem, CreateDesignerItem(vi));
