@@ -3,7 +3,7 @@
 # block, and repeats until the build is green. With --reset it starts from an empty block, so
 # every file that compiles comes in.
 # usage (after a restore, in build order 001, 002, 003):
-#   python3 .ci/not-compiling-yet.py 001_EvdanexAppStudio/Evdanex.AppStudio.csproj --reset
+#   python3 .ci/not-compiling-yet.py Evdanex.AppStudio/Evdanex.AppStudio.csproj --reset
 import sys, subprocess, re, os
 proj = os.path.abspath(sys.argv[1]); d = os.path.dirname(proj)
 reset = '--reset' in sys.argv
