@@ -1,4 +1,4 @@
-// Stand-in for Android.Views.KeyEvent of Mono.Android (added by the start, issue 13): the key
+// Stand-in for Android.Views.KeyEvent of Mono.Android: the key
 // events a device's keyboard hands the activity. Only the members the program calls.
 namespace Android.Views
 {
