@@ -70,7 +70,7 @@ namespace Evdanex.AppStudio.Data
         /// </summary>
         private T Execute<T>(Func<SqliteCommand, T> run)
         {
-            lock ((object)_connection?.SyncRoot ?? this)
+            lock (_connection?.SyncRoot ?? this)
                 return run(GetCommand());
         }
 

@@ -942,7 +942,7 @@ namespace Evdanex.AppStudio.Model
                     }
                     if (color != null)
                     {
-                        using (var paint = new SKPaint {  Color = new SKColor((uint)color.Color), IsAntialias = true })
+                        using (var paint = new SKPaint {  Color = new SKColor(color.Color), IsAntialias = true })
                         {
                             canvas.DrawPath(skPaths[i], paint);
                         }
@@ -994,7 +994,7 @@ namespace Evdanex.AppStudio.Model
                     case DataTypeBmp:
                     case DataTypeTiff:
                     case DataTypeGif:
-                        img = new MobileImage() { Data = (byte[])data, DataType = ci.Name };
+                        img = new MobileImage() { Data = data, DataType = ci.Name };
                         break;
 
                     case DataTypeEvdanexAppStudioImage:

@@ -1016,7 +1016,7 @@ namespace Evdanex.AppStudio.Net
 									var taskReadObject = SmartDispatcher.RunTask(async () =>
 									{
 										using (var mrRead = memStream.GetReader())
-											return (MobileApplication) await DataCryptor.ReadObjectAsync<MobileApplication>(null, mrRead).ConfigureAwait(false);
+											return await DataCryptor.ReadObjectAsync<MobileApplication>(null, mrRead).ConfigureAwait(false);
 									});
 
 									var taskWriteToFile = SmartDispatcher.RunTask(async () =>

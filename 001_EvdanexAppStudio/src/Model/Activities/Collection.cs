@@ -154,7 +154,7 @@ namespace Evdanex.AppStudio.Model.Activities
 						return value;
 					}
 					else if (action == ActionContains)
-						return (bool)dictionary.Contains(key);
+						return dictionary.Contains(key);
 					else
                         throw MobileException.CreateError("Unknown action: " + action);
 				}

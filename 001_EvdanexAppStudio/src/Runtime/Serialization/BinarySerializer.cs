@@ -536,7 +536,7 @@ namespace Evdanex.AppStudio.Runtime.Serialization
 		/// </summary>
 		private static bool CheckIsNull(StructBinaryReader br, int size = -1)
 		{
-			var sz = (int)br.Read7BitEncodedInt32();
+			var sz = br.Read7BitEncodedInt32();
 			if (sz <= 0) return true;
 			if (size != -1 && size != sz)
 				throw new IndexOutOfRangeException($"Wrong data size {sz} (expected {size})");
