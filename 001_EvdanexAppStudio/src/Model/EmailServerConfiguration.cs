@@ -159,8 +159,7 @@ namespace Evdanex.AppStudio.Model
                 // Times are stored in round-trip "O" form. Parse turns a UTC value ending in Z
                 // into local time with Kind Local, so the value read back can differ in Kind from
                 // the one stored. Text that is not a date throws FormatException.
-                DateTime ret = DateTime.Parse(xMailBox.GetAttributeValue("since"));
-                return ret;
+                return DateTime.Parse(xMailBox.GetAttributeValue("since"));
             }
             return null;
         }

@@ -141,8 +141,7 @@ namespace Evdanex.AppStudio.Model
 
 			// A parameter that appears in several places is listed once. The first occurrence by
 			// name is kept.
-			var result = list.DistinctBy(item => item.Name).ToList();
-			return result;
+			return list.DistinctBy(item => item.Name).ToList();
 		}
 
 		public void ApplyParameters(Worker.GetDataRequest request)
@@ -774,8 +773,7 @@ namespace Evdanex.AppStudio.Model
 			list.AddRange(base.GetParameters());
 			if (this.NavigationCriteria != null) list.AddRange(this.NavigationCriteria.GetParameters());
 
-			var result = list.DistinctBy(item => item.Name).ToList();
-			return result;
+			return list.DistinctBy(item => item.Name).ToList();
 		}
 
 		/// <summary>

@@ -419,8 +419,7 @@ namespace Evdanex.AppStudio.Net
 			using (var tc = CreateTimeCounter("CountBulkImport"))
 			{
 				var cs = await this.GetAuthenticatedConnectionSemaphoreAsync(false, ct, tc).ConfigureAwait(false);
-				var r = await this.InvokeAsync<WorkerGetCountResponse>(bis, ct, cs.ConnectionNumber, false).ConfigureAwait(false);
-				return r;
+				return await this.InvokeAsync<WorkerGetCountResponse>(bis, ct, cs.ConnectionNumber, false).ConfigureAwait(false);
 			}
 		}
 

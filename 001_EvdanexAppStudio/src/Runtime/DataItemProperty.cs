@@ -1461,8 +1461,7 @@ namespace Evdanex.AppStudio.Runtime
             }
             if (val is T)
             {
-                var v = (T)val;
-                return v;
+                return (T)val;
             }
             try
             {
@@ -1474,8 +1473,7 @@ namespace Evdanex.AppStudio.Runtime
             }
             if (val is T)
             {
-                var v = (T)val;
-                return v;
+                return (T)val;
             }
             throw CreateConvertException(pt, val);
         }
@@ -4737,8 +4735,7 @@ namespace Evdanex.AppStudio.Runtime
                 Query = mq,
                 Parameters = pars,
             }).ConfigureAwait(false);
-            var gdc = (IGetDataContext)response.Content;
-            return gdc;
+            return (IGetDataContext)response.Content;
         }
         private bool _duringSelectFirstReference = false;
         private TaskCompletionSource<int> _selectFirstReferenceTask = null;

@@ -168,8 +168,7 @@ namespace Evdanex.AppStudio.Runtime
         {
             get
             {
-                var mh = _dataItem?.MobileHost ?? Property?.DataItem?.MobileHost;
-                return mh;
+                return _dataItem?.MobileHost ?? Property?.DataItem?.MobileHost;
             }
         }
 

@@ -275,8 +275,7 @@ namespace Evdanex.AppStudio.Runtime {
             // run it.
             return await SmartDispatcher.RunBackgroundAsync(async () => {
                 var a = new WorkflowApplication(this, AppStudio.Model.Activities.Activity.Create(content));
-                var result = await a.RunAsync(parameters, changeContext).ConfigureAwait(false);
-                return result;
+                return await a.RunAsync(parameters, changeContext).ConfigureAwait(false);
             }).ConfigureAwait(false);
         }
 

@@ -626,8 +626,7 @@ namespace Evdanex.AppStudio.Model.Activities
 					_name = await GetStringAsync(ctx, PropertyNameSystemName).ConfigureAwait(false);
 					_nameWasSet = true;
 
-					var result = await OnExecuteAsync(ctx).ConfigureAwait(false);
-					return result;
+					return await OnExecuteAsync(ctx).ConfigureAwait(false);
 				}
 			}
 			finally
