@@ -1596,7 +1596,7 @@ namespace Evdanex.AppStudio.Model {
           DateTime d = (DateTime)val;
           // Dates are written as whole days since 0001-01-01; 864000000000 ticks per day. The time
           // of day is dropped.
-          bw.Write((Int32)(d.Ticks / (3600L * 24L * 10000000L)));
+          bw.Write((Int32)(d.Ticks / TimeSpan.TicksPerDay));
           break;
         case MobileObjectType.Time:
           TimeSpan ts = (TimeSpan)val;
@@ -1636,7 +1636,7 @@ namespace Evdanex.AppStudio.Model {
         case MobileObjectType.Date:
           Int32 ti = br.ReadInt32();
           // Kind is Unspecified, and DateTime values are restored from ticks without their Kind.
-          return new DateTime((Int64)ti * 864000000000L);
+          return new DateTime((Int64)ti * TimeSpan.TicksPerDay);
         case MobileObjectType.Time: {
             Int64 ts = br.ReadInt64();
             return new TimeSpan(ts);
