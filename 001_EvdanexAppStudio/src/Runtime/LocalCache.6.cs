@@ -345,9 +345,7 @@ namespace Evdanex.AppStudio.Runtime
       // The serialized text is first turned into its logical value, then into the form stored in
       // the database, so the parameters compare against stored columns.
       var logicalValue = mop.DeserializeValue(value);
-      var crmValue = mop.ConvertToStorageValue(logicalValue);
-
-      return crmValue;
+      return mop.ConvertToStorageValue(logicalValue);
     }
 
     /// <summary>

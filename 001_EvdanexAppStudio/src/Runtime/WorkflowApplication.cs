@@ -44,9 +44,7 @@ namespace Evdanex.AppStudio.Runtime
                     ac.SetValue(k, parameters[k]);
             }
 
-            var resultOfExecution = await this._workflowDefinition.ExecuteAsync(ac).ConfigureAwait(false);
-
-            return resultOfExecution;
+            return await this._workflowDefinition.ExecuteAsync(ac).ConfigureAwait(false);
         }
     }
 }

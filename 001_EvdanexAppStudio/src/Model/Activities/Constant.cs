@@ -41,9 +41,7 @@ namespace Evdanex.AppStudio.Model.Activities
         {
             // Type is set before Value in the initializer because the Value setter serializes with
             // the current Type.
-            var res = new Constant { Type = type, Value = value };
-
-            return res;
+            return new Constant { Type = type, Value = value };
         }
 
         /// <summary>
@@ -80,9 +78,7 @@ namespace Evdanex.AppStudio.Model.Activities
         public static Constant CreateFromSerializedValue(MobileObjectType type, string value)
         {
             // Stores the text as given without converting it through Value.
-            var res = new Constant { Type = type, SerializedValue = value };
-
-            return res;
+            return new Constant { Type = type, SerializedValue = value };
         }
 
         #endregion
