@@ -1350,6 +1350,14 @@ namespace Evdanex.AppStudio.Client
                                 return;
                             }
 
+                            // A details parent disposed while the request was pending (the server
+                            // took its delete) leaves the join without values; as before the
+                            // request, its details are not read.
+                            if (dsc.DataRequestInfo.GetDataRequest.Query is MobileQueryForDetails qfd && qfd.Parent?.IsDisposed == true)
+                            {
+                                return;
+                            }
+
                             var ecex = MobileException.CreateException(ex, true);
 
                             // On a RefreshRequired assertion the list is reloaded from the start
