@@ -100,7 +100,10 @@ namespace Evdanex.AppStudio.Data
         {
             if (disposing) {
                 CurrentTransaction = null;
-                _connection.Dispose();
+                // Disposing the provider's connection disposes its commands, changing its list of
+                // them, which SQLiteCommand changes under the same lock.
+                lock (SyncRoot)
+                    _connection.Dispose();
             }
             base.Dispose(disposing);
         }
