@@ -570,8 +570,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
             if (lista.Count == 0)
                 lista.Add(new Evdanex.AppStudio.Runtime.Model.ActionItem(this.GetSystemImage(SystemImage.E_Mail)) { MenuName = "E-mail", Text = TranslateExtension.GetValue("!Application.Action.Share.Email.Text") });
 
-            // mn is put into a layout that is never shown anywhere, so the task completes only if
-            // MenuCommand is run from somewhere else.
+            // mn is shown below in a flyout that cannot be dismissed, so the task completes only
+            // through MenuCommand.
             var mn = new Evdanex.AppStudio.Client.Views.Menu { ItemsSource = lista, ItemMargin = new Thickness(10) };
             mn.MenuCommand = new SmartCommand(x =>
             {
@@ -646,6 +646,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
             var absoluteLayout = new RelativeLayout { HorizontalOptions = LayoutOptions.CenterAndExpand, VerticalOptions = LayoutOptions.CenterAndExpand };
             absoluteLayout.Children.Add(new Frame { BackgroundColor = Color.White, Content = mn });
+            PageState.Current.RootFrame.ShowFlyout(absoluteLayout, false);
             // The sheet is closed whatever way the share ended, after the task completes.
             return tcs.Task.ContinueWith(t => { PageState.Current.RootFrame.CloseSheet(); });
         }
