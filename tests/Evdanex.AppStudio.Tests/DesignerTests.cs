@@ -288,6 +288,37 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task TheAddBoxOffersANewSettingWhenTheApplicationHasNoSettingsYet()
+        {
+            await ShowPageAsync();
+            var studio = await OpenStudioAsync();
+            var designed = CreateDesignedApplication();
+            designed.Objects.Add(new MobileObject { Name = "Settings", SystemName = MobileSystemObjectName.Settings, IsVirtual = true });
+            var path = await WriteDefinitionAsync(designed);
+
+            studio.UserExperience.Navigate(NavigationTarget.DesignerService, QueryString.Create().SetValue("Path", path));
+            for (var until = DateTime.UtcNow.AddSeconds(60); DateTime.UtcNow < until && !(PageState.Current?.Service is DesignerService ds0 && ds0.DesignedApplication.GetObject("Settings", false) != null);)
+                await Task.Delay(50);
+            var ds = Assert.IsType<DesignerService>(PageState.Current.Service);
+            var customer = ds.DesignedApplication.GetObject("Customer");
+            await CommonDesigner.NavigateToMADSAsync(ds.MobileHost, customer.GetView(MobileObjectViewType.Edit), customer.Name);
+            var box = await ShownAsync(p => All<Client.Designer.Views.ViewItemDesignBox>(p).FirstOrDefault());
+
+            // The settings item type offers the new setting, even with no setting to pick yet.
+            var vm = await HeadlessPlatform.InvokeAsync(() =>
+            {
+                var model = (Client.Designer.ViewModels.ViewItemDesignViewModel)box.BindingContext;
+                model.SelectedItemType = model.ItemTypes.Single(w => w.It == Client.Designer.ViewModels.ViewItemDesignViewModel.ItemType.Settings);
+                return model;
+            });
+            var addNew = "<" + ds.MobileHost.Translator["!Menu.AddNew"] + ">";
+            Assert.True(vm.IsComboBoxVisible);
+            Assert.False(vm.IsTextBoxVisible);
+            Assert.Equal(new[] { addNew }, vm.ComboBoxItems);
+            Assert.Equal(addNew, vm.ComboBoxSelectedItem);
+        }
+
+        [Fact]
         public async Task AReadOnlyDefinitionOpensWithItsEditorsDisabledAndIsNotWritten()
         {
             await ShowPageAsync();

@@ -149,9 +149,9 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                 case ItemType.Settings:
                     List<string> settingsExisting = _mh.Application.GetObject(MobileSystemObjectName.Settings)
                         .Properties.Select(p => p.Name).ToList();
+                    items.Add(_addNewPlaceholder);
                     if (settingsExisting.Count > 0)
                     {
-                        items.Add(_addNewPlaceholder);
                         items.AddRange(settingsExisting.OrderBy(n => n));
                     }
 
