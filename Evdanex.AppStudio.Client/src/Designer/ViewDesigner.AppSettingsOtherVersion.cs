@@ -161,6 +161,9 @@ public partial class ViewDesigner : CommonDesigner
         SetupLogin();
         Evdanex.AppStudio.Client.Views.CheckBox cbActAsLogOnView = new Evdanex.AppStudio.Client.Views.CheckBox();
         cbActAsLogOnView.IsChecked = app.LogOnConfiguration.IsActAsLogOnView;
+        cbActAsLogOnView.CheckedChanged += (b) => app.LogOnConfiguration.IsActAsLogOnView = b == true;
+        cbActAsLogOnView.Label.SetBinding(Label.TextProperty, MobileHost.Translator.GetBinding("Label.ActAsLogOnView"));
+        indentDynamicUsers.AppendRow(cbActAsLogOnView);
         DataEditor eRegWelcome = new DataEditor()
         {
             Form = this,
@@ -385,7 +388,7 @@ public partial class ViewDesigner : CommonDesigner
                         Children =
                         {
                             NewPropertyEditor(null, MobileObjectProperty.GetString(app, "language")),
-                            NewPropertyEditor(null, MobileObjectProperty.GetEnum(app, "translatorType")),
+                            { NewPropertyEditor(null, MobileObjectProperty.GetEnum(app, "translatorType")), 1, 0 },
                         },
                     }, 0, 0
                 },
@@ -459,7 +462,7 @@ public partial class ViewDesigner : CommonDesigner
                         Content = new IndentedLayout(0,
                         NewPropertyEditor(null, OnFilterValueForProperties(MobileObjectProperty.GetEnumAuto(app, "theme"), o =>
                         {
-                            return o is MobileTheme t && t.Name == "Default";
+                            return o is MobileTheme;
                         } )))
                     }, 1, 3
                 },
