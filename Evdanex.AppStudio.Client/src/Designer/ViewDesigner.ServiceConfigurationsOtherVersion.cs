@@ -169,15 +169,16 @@ namespace Evdanex.AppStudio.Client.Designer
             StackLayout DesignerSettingsEntity(StackLayout s, MobileObject objItems, EntityConfiguration c, object configuration, EntityType et, bool isPerson)
             {
                 var spContact = new StackLayout();
-                spContact.Children.Clear();
+                s.Children.Clear();
+                s.Children.Add(spContact);
                 // When the contact references no object, the designed object itself serves as the
                 // contact source.
                 string contactObjectName = c.Contact.GetReferencedObjectNames(obj).FirstOrDefault() ?? obj.Name;
                 if (contactObjectName == null) return null;
                 MobileObject contact = DesignedApplication.GetObject(contactObjectName, false);
                 if (contact == null) return null;
-                // Contact field pickers list only the string properties of the given object.
-                var pText = objItems.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
+                // Contact field pickers list only the string properties of the contact object.
+                var pText = contact.Properties.Where(prop => prop.Type == MobileObjectType.Text).Select(prop => prop.Name).ToList();
                 EntityContactConfiguration cc = c.ContactConfiguration;
                 // The country picker shows for every entity under eDuzel, only for the recipient
                 // under CEZ, and otherwise only when a country mapping is already set. In that
@@ -222,7 +223,8 @@ namespace Evdanex.AppStudio.Client.Designer
             void DesignerSettingsItems(Layout<View> s, MobileObject objItems, DocumentItemConfiguration itemConfiguration)
             {
                 var spObject = new StackLayout();
-                spObject.Children.Clear();
+                s.Children.Clear();
+                s.Children.Add(spObject);
                 // The item source is the first object referenced by the property named in
                 // itemConfiguration.Object. Any null link along the chain leaves the item section
                 // empty.
@@ -251,6 +253,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 var polaAmount = objDocument.Properties.Where(prop => prop.Type == MobileObjectType.Amount || prop.Type == MobileObjectType.Double || prop.Type == MobileObjectType.Currency || prop.Type == MobileObjectType.Decimal).Select(prop => prop.Name).ToList();
                 var polaDict = objDocument.Properties.Where(prop => prop.Type == MobileObjectType.Dict).Select(prop => prop.Name).ToList();
                 var spIssuer = new StackLayout();
+                spDocument.Children.Add(spIssuer);
                 void Issuer()
                 {
                     DesignerSettingsEntity(spIssuer, objDocument, documentConfiguration.Issuer, documentConfiguration.IssuerConfiguration, EntityType.Issuer, false);
@@ -260,6 +263,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 // referenced object.
                 documentConfiguration.Issuer.Observed(nameof(documentConfiguration.Issuer.Object), (o) => Issuer(), true);
                 var spPersonAuthorizedToIssue = new StackLayout();
+                spDocument.Children.Add(spPersonAuthorizedToIssue);
                 void PersonAuthorizedToIssue()
                 {
                     DesignerSettingsEntity(spPersonAuthorizedToIssue, objDocument, documentConfiguration.PersonAuthorizedToIssue, documentConfiguration.PersonAuthorizedToIssueConfiguration, EntityType.PersonAuthorizedToIssue, false);
@@ -267,6 +271,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 PersonAuthorizedToIssue();
                 documentConfiguration.PersonAuthorizedToIssue.Observed(nameof(documentConfiguration.PersonAuthorizedToIssue.Object), (o) => PersonAuthorizedToIssue(), true);
                 var spPayer = new StackLayout();
+                spDocument.Children.Add(spPayer);
                 void Payer()
                 {
                     DesignerSettingsEntity(spPayer, objDocument, documentConfiguration.Payer, documentConfiguration.PayerConfiguration, EntityType.Payer, false);
@@ -274,6 +279,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 Payer();
                 documentConfiguration.Payer.Observed(nameof(documentConfiguration.Payer.Object), (o) => Payer(), true);
                 var spRecipient = new StackLayout();
+                spDocument.Children.Add(spRecipient);
                 void Recipient()
                 {
                     DesignerSettingsEntity(spRecipient, objDocument, documentConfiguration.Recipient, documentConfiguration.RecipientConfiguration, EntityType.Recipient, false);
@@ -281,6 +287,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 Recipient();
                 documentConfiguration.Recipient.Observed(nameof(documentConfiguration.Recipient.Object), (o) => Recipient(), true);
                 var spSubjectPerson = new StackLayout();
+                spDocument.Children.Add(spSubjectPerson);
                 void SubjectPerson()
                 {
                     DesignerSettingsEntity(spSubjectPerson, objDocument, documentConfiguration.SubjectPerson, documentConfiguration.SubjectPersonConfiguration, EntityType.SubjectPerson, true);
@@ -288,6 +295,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 SubjectPerson();
                 documentConfiguration.SubjectPerson.Observed(nameof(documentConfiguration.SubjectPerson.Object), (o) => SubjectPerson(), true);
                 var spContractor = new StackLayout();
+                spDocument.Children.Add(spContractor);
                 void Contractor()
                 {
                     DesignerSettingsEntity(spContractor, objDocument, documentConfiguration.Contractor, documentConfiguration.ContractorConfiguration, EntityType.Contractor, true);
@@ -295,6 +303,7 @@ namespace Evdanex.AppStudio.Client.Designer
                 Contractor();
                 documentConfiguration.Contractor.Observed(nameof(documentConfiguration.Contractor.Object), (o) => Contractor(), true);
                 var spDocumentItem = new StackLayout();
+                spDocument.Children.Add(spDocumentItem);
                 void DocumentItem()
                 {
                     DesignerSettingsItems(spDocumentItem, objDocument, documentConfiguration.DocumentItemConfiguration);
