@@ -88,12 +88,12 @@ namespace Evdanex.AppStudio.Client.Designer
                 var spPaymentNotification = NewStackLayout();
                 // Rebuilds the notification editors from scratch each time. With a
                 // NotificationRelation the target object is the end of that navigation path from
-                // the gateway object, otherwise the gateway object itself; if either cannot be
-                // resolved the group stays empty.
-                void refreshPaymentNotification()
+                // the gateway object, otherwise the picked import object or else the gateway object
+                // itself; if either cannot be resolved the group stays empty.
+                void refreshPaymentNotification(string importObjectName = null)
                 {
                     spPaymentNotification.Children.Clear();
-                    string name = objName;
+                    string name = importObjectName ?? objName;
                     var n = cfg.PaymentNotification;
                     if (p.NotificationRelation != null)
                         name = objPayment?.GetNavigationPath(p.NotificationRelation)?.GetFinalObjectInfo().Name;
@@ -141,16 +141,17 @@ namespace Evdanex.AppStudio.Client.Designer
                 // Changing the import object reruns the notification refresh so its pickers list
                 // that object's properties.
                 AppendPickerEditor(spGateway, cfg, "PaymentNotification.ImportObjectName", DesignedApplication.GetObjectNames(ObjType.Business | ObjType.Mobile).ToList(), "*", false,
-                    o => refreshPaymentNotification());
+                    o => refreshPaymentNotification(o as string));
                 //Payment item properties
                 {
                     var spPaymentItems = NewStackLayout();
-                    // Same resolution as the notification refresh, but through ItemsRelation; an
-                    // unresolved name or object leaves the items group empty.
-                    void refreshPaymentItems()
+                    // Same resolution as the notification refresh, but through ItemsRelation and
+                    // the items import object; an unresolved name or object leaves the items group
+                    // empty.
+                    void refreshPaymentItems(string importObjectName = null)
                     {
                         spPaymentItems.Children.Clear();
-                        string name = objName;
+                        string name = importObjectName ?? objName;
                         var c = cfg.Items;
                         if (p.ItemsRelation != null)
                             name = objPayment?.GetNavigationPath(p.ItemsRelation)?.GetFinalObjectInfo().Name;
@@ -192,7 +193,7 @@ namespace Evdanex.AppStudio.Client.Designer
                     // Changing the items import object reruns the items refresh so its pickers
                     // list that object's properties.
                     AppendPickerEditor(spGateway, cfg, "Items.ImportObjectName", DesignedApplication.GetObjectNames(ObjType.Business | ObjType.Mobile).ToList(), "*", false,
-                        o => refreshPaymentItems());
+                        o => refreshPaymentItems(o as string));
                 }
             }
         }
