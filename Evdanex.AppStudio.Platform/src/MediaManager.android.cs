@@ -175,7 +175,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             System.IO.Directory.CreateDirectory(tmpDir);
                         }
 
-                        filePath = System.IO.Path.Combine(tmpDir, "mediaplayer.tmp");
+                        // Each source has a copy of its own: an extractor keeps reading the file it was given.
+                        filePath = System.IO.Path.Combine(tmpDir, Guid.NewGuid().ToString("N") + ".tmp");
 
                         using (var inputStream = smartFile.OpenStreamForRead())
                         using (var outputStream = System.IO.File.Create(filePath))
@@ -184,7 +185,16 @@ namespace Evdanex.AppStudio.Platform.Extensions
                         }
                     }
 
-                    extractor.SetDataSource(filePath);
+                    try
+                    {
+                        extractor.SetDataSource(filePath);
+                    }
+                    finally
+                    {
+                        // The extractor holds the file open, so the copy leaves the folder at once.
+                        if (filePath != smartFile.Path)
+                            System.IO.File.Delete(filePath);
+                    }
 
                     var codec = CreateMediaCodec(extractor, out var format);
 

@@ -96,6 +96,57 @@ namespace Evdanex.AppStudio.Tests
             }
         }
 
+        /// <summary>Content from memory that hands out its first bytes, then more only once let go.</summary>
+        private sealed class HeldStream : MemoryStream
+        {
+            public readonly System.Threading.ManualResetEventSlim Held = new System.Threading.ManualResetEventSlim();
+            public readonly System.Threading.ManualResetEventSlim LetGo = new System.Threading.ManualResetEventSlim();
+            public HeldStream(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count)
+            {
+                if (Position > 0)
+                {
+                    Held.Set();
+                    LetGo.Wait(TimeSpan.FromSeconds(30));
+                }
+                return base.Read(buffer, offset, Math.Min(count, 1000));
+            }
+        }
+
+        private static byte[] Wave(int rate, int count)
+        {
+            var mem = new MemoryStream();
+            using (var w = new BinaryWriter(mem))
+            {
+                w.Write("RIFF".ToCharArray()); w.Write(36 + count * 2); w.Write("WAVEfmt ".ToCharArray());
+                w.Write(16); w.Write((short)1); w.Write((short)1); w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
+                w.Write("data".ToCharArray()); w.Write(count * 2);
+                for (var i = 0; i < count; i++)
+                    w.Write((short)(i * 4 - 16000));
+            }
+            return mem.ToArray();
+        }
+
+        [Fact]
+        public async Task TwoPlayersLoadingSoundsFromMemoryEachPlayTheirOwn()
+        {
+            // The first sound is still being copied out of memory when the second one loads.
+            var manager = new PlatformMediaManager();
+            var first = new HeldStream(Wave(8000, 8000));
+            var firstPlayer = manager.GetPlayer(Guid.NewGuid().ToString("N"));
+            var firstLoad = Task.Run(() => firstPlayer.LoadAsync(SmartFile.CreateFromStream(first, "first.wav")));
+            Assert.True(first.Held.Wait(TimeSpan.FromSeconds(30)));
+
+            var secondPlayer = manager.GetPlayer(Guid.NewGuid().ToString("N"));
+            await secondPlayer.LoadAsync(new SmartFile(Wave(16000, 4000), "second.wav")).WaitAsync(TimeSpan.FromSeconds(30));
+            first.LetGo.Set();
+            await firstLoad.WaitAsync(TimeSpan.FromSeconds(30));
+
+            Assert.Equal(16000, secondPlayer.MediaInfo.SampleRate);
+            Assert.Equal(8000, firstPlayer.MediaInfo.SampleRate);
+            Assert.Equal(TimeSpan.FromSeconds(1), firstPlayer.MediaInfo.Duration);
+        }
+
         private sealed class WaveSamples : Runtime.Media.WaveMediaSource
         {
             public WaveSamples(byte[] data) : base(data) { }
