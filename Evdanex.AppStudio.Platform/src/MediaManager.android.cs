@@ -135,7 +135,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                     _writeIndex = 0;
                 }
                 // What was decoded before the reset is not played: the reader's part-read buffer,
-                // the filled ones and the rest of the decoder's chunk.
+                // the filled ones and what the decoder gives until it starts again from the start.
                 _decodeBuffers.EnqueueReadBuffer(_readBuffer);
                 if (_readBuffer != null)
                     _bufferInput.Release();
@@ -209,6 +209,15 @@ namespace Evdanex.AppStudio.Platform.Extensions
                         bool isExtracting = false;
                         for (;;)
                         {
+                            if (DropChunk)
+                            {
+                                // A reset rewinds here, on the thread that reads the extractor, and
+                                // the codec drops what it holds from before the reset.
+                                DropChunk = false;
+                                extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
+                                codec.Flush();
+                            }
+
                             if (!isExtracting)
                             {
                                 int inBufIndex = codec.DequeueInputBuffer(10000);
@@ -245,7 +254,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             {
                                 if (info.Flags == 0 && info.Size > 0)
                                 {
-                                    DropChunk = false;
                                     ByteBuffer outBuf = codec.GetOutputBuffer(outIndex);
                                     MediaFormat outForamt = codec.GetOutputFormat(outIndex);
 
@@ -341,8 +349,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
             base.Reset();
 
             ResetDecodeBuffers();
-
-            _extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
         }
     }
 }

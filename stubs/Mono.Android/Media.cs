@@ -532,6 +532,19 @@ namespace Android.Media
 			}
 		}
 
+		/// <summary>Drops the queued input and output: every buffer is the codec's again.</summary>
+		public void Flush()
+		{
+			lock (_lock)
+			{
+				_free.Clear();
+				_output.Clear();
+				for (var i = 0; i < BufferCount; i++)
+					_free.Enqueue(i);
+				Monitor.PulseAll(_lock);
+			}
+		}
+
 		/// <summary>A free input buffer, waiting up to the timeout for one; -1 when none comes.</summary>
 		public int DequeueInputBuffer(long timeoutUs)
 		{
