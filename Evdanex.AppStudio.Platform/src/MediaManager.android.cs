@@ -135,7 +135,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                     _writeIndex = 0;
                 }
                 // What was decoded before the reset is not played: the reader's part-read buffer,
-                // the filled ones and the rest of the decoder's chunk.
+                // the filled ones and what the decoder gives until it starts again from the start.
                 _decodeBuffers.EnqueueReadBuffer(_readBuffer);
                 if (_readBuffer != null)
                     _bufferInput.Release();
@@ -175,7 +175,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             System.IO.Directory.CreateDirectory(tmpDir);
                         }
 
-                        filePath = System.IO.Path.Combine(tmpDir, "mediaplayer.tmp");
+                        // Each source has a copy of its own: an extractor keeps reading the file it was given.
+                        filePath = System.IO.Path.Combine(tmpDir, Guid.NewGuid().ToString("N") + ".tmp");
 
                         using (var inputStream = smartFile.OpenStreamForRead())
                         using (var outputStream = System.IO.File.Create(filePath))
@@ -184,7 +185,16 @@ namespace Evdanex.AppStudio.Platform.Extensions
                         }
                     }
 
-                    extractor.SetDataSource(filePath);
+                    try
+                    {
+                        extractor.SetDataSource(filePath);
+                    }
+                    finally
+                    {
+                        // The extractor holds the file open, so the copy leaves the folder at once.
+                        if (filePath != smartFile.Path)
+                            System.IO.File.Delete(filePath);
+                    }
 
                     var codec = CreateMediaCodec(extractor, out var format);
 
@@ -199,6 +209,15 @@ namespace Evdanex.AppStudio.Platform.Extensions
                         bool isExtracting = false;
                         for (;;)
                         {
+                            if (DropChunk)
+                            {
+                                // A reset rewinds here, on the thread that reads the extractor, and
+                                // the codec drops what it holds from before the reset.
+                                DropChunk = false;
+                                extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
+                                codec.Flush();
+                            }
+
                             if (!isExtracting)
                             {
                                 int inBufIndex = codec.DequeueInputBuffer(10000);
@@ -235,7 +254,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
                             {
                                 if (info.Flags == 0 && info.Size > 0)
                                 {
-                                    DropChunk = false;
                                     ByteBuffer outBuf = codec.GetOutputBuffer(outIndex);
                                     MediaFormat outForamt = codec.GetOutputFormat(outIndex);
 
@@ -331,8 +349,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
             base.Reset();
 
             ResetDecodeBuffers();
-
-            _extractor.SeekTo(0, MediaExtractorSeekTo.ClosestSync);
         }
     }
 }
