@@ -124,6 +124,30 @@ namespace Evdanex.AppStudio.Tests
         }
 
         [Fact]
+        public async Task RevertingAgainAfterAnEditInPlaceGivesTheSystemObjectsDraftBack()
+        {
+            var service = await ControllerServerTests.LogOnAsDemoAsync(_controller, Guid.Empty);
+            try
+            {
+                var generator = new ApplicationGenerator(service.Connection);
+                await generator.Step1_DataSources_Async(null, "Shop", "demo", "PostgreSQL", null);
+                var credentials = await generator.MobileApplication.GetObject(StandInWorker.LogOnObjectName).CreateDataItemAsync();
+                foreach (var kv in StandInWorker.DemoCredentials)
+                    await credentials.SetValueAsync(kv.Key, kv.Value);
+                Assert.True(await generator.Step2_SystemObjects_Async(credentials));
+
+                generator.RevertToStep2Result();
+                generator.MobileApplication.Name = "Changed";
+                generator.RevertToStep2Result();
+                Assert.Equal("Shop", generator.MobileApplication.Name);
+            }
+            finally
+            {
+                await service.DisposeAsync();
+            }
+        }
+
+        [Fact]
         public async Task ImportTakesThePickedDefinitionAndFinalizeUploadsIt()
         {
             var dialog = await OpenDialogAsync();

@@ -140,12 +140,12 @@ namespace Evdanex.AppStudio.Runtime
         MobileApplication MobileApplicationFromSystemObjects { get; set; }
 
         /// <summary>
-        /// Before Step 2 has succeeded, this sets MobileApplication to null. The snapshot itself is
-        /// shared, not copied.
+        /// Before Step 2 has succeeded, this sets MobileApplication to null. MobileApplication gets
+        /// a copy, so edits made to it leave the snapshot for the next revert.
         /// </summary>
         public void RevertToStep2Result()
         {
-            MobileApplication = MobileApplicationFromSystemObjects;
+            MobileApplication = MobileApplicationFromSystemObjects?.CloneUsingSerialization();
         }
 
         public List<string> AvailableObjects { get; }
