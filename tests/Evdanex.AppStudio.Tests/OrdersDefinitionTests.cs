@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Evdanex.AppStudio.Client.Pages;
 using Evdanex.AppStudio.Client.Views;
 using Evdanex.AppStudio.ControllerServer;
@@ -100,6 +102,41 @@ namespace Evdanex.AppStudio.Tests
             Assert.Equal(("Fjord Fish", 1), fields["Name"]);
             Assert.Equal(("Bergen", 1), fields["City"]);
             Assert.Equal(("", 0), fields["Note"]);
+        }
+
+        [Fact]
+        public async Task AWorkbookReportOfATemplateWithACalculationChainNamesOnlyPartsItHolds()
+        {
+            var (_, service) = await InstallShippedAsync();
+            var customer = await StoreAsync(service, "Customer", ("Name", "Delta Dairy"), ("City", "Odense"));
+            const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships/";
+            var template = new MemoryStream();
+            using (var zip = new ZipArchive(template, ZipArchiveMode.Create, true))
+                foreach (var (name, xml) in new[] {
+                    ("[Content_Types].xml", @"<Types xmlns=""http://schemas.openxmlformats.org/package/2006/content-types""><Default Extension=""rels"" ContentType=""application/vnd.openxmlformats-package.relationships+xml""/><Default Extension=""xml"" ContentType=""application/xml""/>"
+                        + @"<Override PartName=""/xl/workbook.xml"" ContentType=""application/vnd.openxmlformats-officedocument.spreadsheetml.sheet.main+xml""/><Override PartName=""/xl/worksheets/sheet1.xml"" ContentType=""application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml""/>"
+                        + @"<Override PartName=""/xl/sharedStrings.xml"" ContentType=""application/vnd.openxmlformats-officedocument.spreadsheetml.sharedStrings+xml""/><Override PartName=""/xl/calcChain.xml"" ContentType=""application/vnd.openxmlformats-officedocument.spreadsheetml.calcChain+xml""/></Types>"),
+                    ("_rels/.rels", $@"<Relationships xmlns=""http://schemas.openxmlformats.org/package/2006/relationships""><Relationship Id=""rId1"" Type=""{rel}officeDocument"" Target=""xl/workbook.xml""/></Relationships>"),
+                    ("xl/workbook.xml", $@"<workbook xmlns=""{main}"" xmlns:r=""{rel.TrimEnd('/')}""><sheets><sheet name=""Sheet1"" sheetId=""1"" r:id=""rId1""/></sheets></workbook>"),
+                    ("xl/_rels/workbook.xml.rels", $@"<Relationships xmlns=""http://schemas.openxmlformats.org/package/2006/relationships""><Relationship Id=""rId1"" Type=""{rel}worksheet"" Target=""worksheets/sheet1.xml""/>"
+                        + $@"<Relationship Id=""rId2"" Type=""{rel}sharedStrings"" Target=""sharedStrings.xml""/><Relationship Id=""rId3"" Type=""{rel}calcChain"" Target=""calcChain.xml""/></Relationships>"),
+                    ("xl/worksheets/sheet1.xml", $@"<worksheet xmlns=""{main}""><sheetData><row r=""1""><c r=""A1""><f>1+1</f><v>2</v></c></row></sheetData></worksheet>"),
+                    ("xl/sharedStrings.xml", $@"<sst xmlns=""{main}"" count=""0"" uniqueCount=""0""/>"),
+                    ("xl/calcChain.xml", $@"<calcChain xmlns=""{main}""><c r=""A1"" i=""1""/></calcChain>") })
+                    using (var w = new StreamWriter(zip.CreateEntry(name).Open()))
+                        w.Write(xml);
+            var scope = new Dictionary<string, object> { ["c"] = customer, ["t"] = template.ToArray() };
+
+            var xlsx = (byte[])await service.MobileHost.ExecuteWorkflowAsync(
+                @"{""Type"":""Report"",""Name"":""Document"",""Root"":""c"",""Format"":""" + DocumentBuilder.ContentTypeOfficeOpenXmlWorkbook + @""",""Template"":{""Type"":""Expression"",""Content"":""t""}}", scope);
+            using (var zip = new ZipArchive(new MemoryStream(xlsx)))
+            {
+                // The calculation chain is dropped, and neither the content types nor the workbook's relationships name it any more.
+                XDocument Read(string name) { using (var s = zip.GetEntry(name).Open()) return XDocument.Load(s); }
+                Assert.Null(zip.GetEntry("xl/calcChain.xml"));
+                Assert.All(Read("[Content_Types].xml").Root.Elements().Where(e => e.Name.LocalName == "Override"), o => Assert.NotNull(zip.GetEntry(o.Attribute("PartName").Value.TrimStart('/'))));
+                Assert.All(Read("xl/_rels/workbook.xml.rels").Root.Elements(), r => Assert.NotNull(zip.GetEntry("xl/" + r.Attribute("Target").Value)));
+            }
         }
 
         /// <summary>A one-page PDF form with a text field of each name.</summary>

@@ -864,10 +864,20 @@ namespace Evdanex.AppStudio.Runtime
       }
       SetXmlEntryInZipDocument(zae, xSharedStrings);
  
-      // Remove calculate chain, no longer needed.
+      // Remove calculate chain, no longer needed, with its content type and its relationship from
+      // the workbook.
 
       var zaec=za.GetEntry("xl/calcChain.xml");
-      zaec?.Delete();
+      if(zaec!=null)
+      {
+        zaec.Delete();
+        var xContentTypes=GetXmlEntryFromZipDocument(za, "[Content_Types].xml");
+        xContentTypes.Root.Elements(xContentTypes.Root.GetDefaultNamespace()+"Override").Where(o => string.Equals(o.Attribute("PartName")?.Value, "/xl/calcChain.xml", StringComparison.OrdinalIgnoreCase)).Remove();
+        SetXmlEntryInZipDocument(za, "[Content_Types].xml", xContentTypes);
+        var xWorkbookRels=GetXmlEntryFromZipDocument(za, "xl/_rels/workbook.xml.rels");
+        xWorkbookRels.Root.Elements(xWorkbookRels.Root.GetDefaultNamespace()+"Relationship").Where(r => r.Attribute("Type")?.Value.EndsWith("/calcChain")==true).Remove();
+        SetXmlEntryInZipDocument(za, "xl/_rels/workbook.xml.rels", xWorkbookRels);
+      }
     }).ConfigureAwait(false);
     return rsltODT;
   }
