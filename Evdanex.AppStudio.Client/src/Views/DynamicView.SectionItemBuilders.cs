@@ -764,9 +764,11 @@ namespace Evdanex.AppStudio.Client.Views
 
                             SmartDispatcher.EnsureInvokeInMainThread(() =>
                             {
+                                // Every notification updates the progress bar and status text.
+                                setStatus(fileBinding.ReadReference());
                                 // The wasAddBuilt flag makes the media bar get built only on the
-                                // first notification for this binding. Later notifications change
-                                // nothing here, so the extra view is never added twice.
+                                // first notification for this binding. Later notifications only
+                                // update the status, so the extra view is never added twice.
                                 if (!wasAddBuilt)
                                 {
                                     wasAddBuilt = true;
@@ -774,7 +776,6 @@ namespace Evdanex.AppStudio.Client.Views
                                     // The action box was already created before this, so only code
                                     // that reads the flag later sees the change.
                                     isActionAllowed = false;
-                                    setStatus(fileBinding.ReadReference());
 
                                     if (fileBinding.IsStateVisible)
                                     {
