@@ -153,7 +153,6 @@ namespace Evdanex.AppStudio.Platform.Extensions
 
     class FileMediaSource : FileMediaSourceBase
     {
-        private MediaExtractor _extractor;
 
         public FileMediaSource(SmartFile smartFile) : base(smartFile)
         {
@@ -164,7 +163,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
         {
             try
             {
-                using (MediaExtractor extractor = _extractor = new MediaExtractor())
+                using (MediaExtractor extractor = new MediaExtractor())
                 {
                     string filePath = smartFile.Path;
                     if (filePath == null)

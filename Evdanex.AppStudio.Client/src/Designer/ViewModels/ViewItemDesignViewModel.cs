@@ -150,10 +150,7 @@ namespace Evdanex.AppStudio.Client.Designer.ViewModels
                     List<string> settingsExisting = _mh.Application.GetObject(MobileSystemObjectName.Settings)
                         .Properties.Select(p => p.Name).ToList();
                     items.Add(_addNewPlaceholder);
-                    if (settingsExisting.Count > 0)
-                    {
-                        items.AddRange(settingsExisting.OrderBy(n => n));
-                    }
+                    items.AddRange(settingsExisting.OrderBy(n => n));
 
                     break;
                 case ItemType.Data:
