@@ -323,6 +323,7 @@ namespace Evdanex.AppStudio.Platform.Extensions
                 Longitude = location.Longitude,
                 Altitude = location.Altitude,
                 Accuracy = location.Accuracy,
+                IsFromMockProvider = location.IsFromMockProvider,
             };
         }
 

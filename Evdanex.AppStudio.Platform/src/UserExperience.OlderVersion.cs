@@ -544,9 +544,10 @@ namespace Evdanex.AppStudio.Platform.Extensions
                 return true;
             }
             var fileName = PageState.Current.Service.MobileHost.Ioc.Resolve<ITemporaryFileManager>().CreateTemporaryFile(file);
-            var uri = Android.Net.Uri.Parse("file://" + fileName);   
+            var uri = AndroidX.Core.Content.FileProvider.GetUriForFile(Xamarin.Forms.Forms.Context, Client.ApplicationManager.DefaultPackageName + ".fileprovider", new Java.IO.File(fileName));
             var localIntent = new Intent(Intent.ActionView);
             localIntent.SetDataAndType(uri, file.ContentType);
+            localIntent.AddFlags(ActivityFlags.GrantReadUriPermission);
             ((Android.App.Activity)Xamarin.Forms.Forms.Context).StartActivity(localIntent);
             await UnblockInputAsync();
             return true;
@@ -721,10 +722,8 @@ namespace Evdanex.AppStudio.Platform.Extensions
                 address = new Address();
 
             address.Location = location;
-            var xfLoc = new global::Xamarin.Essentials.Location { Latitude = location.Latitude, Longitude = location.Longitude };
+            var xfLoc = new global::Xamarin.Essentials.Location { Latitude = location.Latitude, Longitude = location.Longitude, IsFromMockProvider = location.IsFromMockProvider };
 
-            // This Location is built locally and never comes from a provider, so
-            // IsFromMockProvider reflects only its default value.
             if (xfLoc.IsFromMockProvider && MobileEnvironment.Settings.GPS == "Native")
                 throw new AccessDeniedGpsException("Location", "Mock locations are enabled");
 

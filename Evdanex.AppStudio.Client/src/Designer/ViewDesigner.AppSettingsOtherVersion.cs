@@ -64,7 +64,7 @@ public partial class ViewDesigner : CommonDesigner
         };
         // Its visibility is switched by SetupLogin, so it is shown in the login options frame only
         // in multi-user mode.
-        View indentDynamicUsers = new IndentedLayout(0);
+        IndentedLayout indentDynamicUsers = new IndentedLayout(0);
         Evdanex.AppStudio.Client.Views.CheckBox cbDynamicUsers = new Client.Views.CheckBox();
         // It stays null here, so the permissions tab is built with no target object.
         MobileObject objNav = null;

@@ -12,5 +12,9 @@ namespace Evdanex.AppStudio.Runtime.Model
     public double Longitude { get; set; }
     public double? Altitude { get; set; }
     public double? Accuracy { get; set; }
+    /// <summary>
+    /// True when the position came from a mock location provider.
+    /// </summary>
+    public bool IsFromMockProvider { get; set; }
   }
 }
